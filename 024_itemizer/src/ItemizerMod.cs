@@ -174,6 +174,9 @@ namespace itemizer
             // alone does not cover them.
             harmony.Patch(typeof(Vintagestory.GameContent.ItemShield).GetMethod("GetHeldItemInfo"), new HarmonyMethod(patch2));
             harmony.Patch(typeof(Vintagestory.GameContent.ItemWearable).GetMethod("GetHeldItemInfo"), new HarmonyMethod(patch2));
+
+            // Blocks carry no ItemizerBehavior, so their held name gets the custom name from this postfix.
+            harmony.Patch(typeof(CollectibleObject).GetMethod("GetHeldItemName"), postfix: new HarmonyMethod(typeof(Itemizer_CollectibleInfoPatch).GetMethod("ItemizerCollectibleGetNameInfoPostfix")));
         }
 
         /// <summary>
@@ -240,7 +243,7 @@ namespace itemizer
                 // fall through to any operation.
                 if (player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetBool("itemizerLocked", false) == true && player.HasPrivilege(Privilege.gamemode) == false && player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerLockedBy", "") != player.PlayerUID)
                 {
-                    return TextCommandResult.Error("[Itemizer] This item has been locked by " + Api.World.PlayerByUid(player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerLockedBy", ""))?.ToString() + ". Only them or someone with gamemode privilege can change or unlock this item.");
+                    return TextCommandResult.Error("[Itemizer] This item has been locked by " + Api.World.PlayerByUid(player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerLockedBy", ""))?.PlayerName + ". Only them or someone with gamemode privilege can change or unlock this item.");
                 }
                 switch (Str1)
                 {
@@ -327,7 +330,7 @@ namespace itemizer
             // The description is wrapped in \0 markers when appended below. If the builder already
             // holds that exact marked block, the description was added earlier for this tooltip,
             // so the original runs without adding a second copy.
-            if (sb.ToString().Contains("\n\0<i>" + inSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "</i>\0"))
+            if (sb.ToString().Contains("\0<i>" + inSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "</i>\n\0"))
             {
 
                 return true;

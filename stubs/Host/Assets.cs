@@ -1,0 +1,121 @@
+// Stand-in for the engine's asset manager and type loader: assets are the files under each mod's
+// assets/<domain>/ folder and the host's own assets/game/; block and item types come from their JSON.
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+
+namespace Host
+{
+    public class Asset : IAsset
+    {
+        readonly string file;
+
+        public Asset(AssetLocation location, string file) { Location = location; this.file = file; }
+
+        public string Name => System.IO.Path.GetFileName(file);
+        public AssetLocation Location { get; }
+        public byte[] Data => File.ReadAllBytes(file);
+        public string ToText() => File.ReadAllText(file);
+        public T ToObject<T>(JsonSerializerSettings settings = null) => JsonConvert.DeserializeObject<T>(ToText(), settings);
+    }
+
+    public class AssetManager : IAssetManager
+    {
+        public readonly List<(string domain, string folder)> Roots = new();
+
+        IEnumerable<Asset> All => Roots.SelectMany(root => Directory.EnumerateFiles(root.folder, "*", SearchOption.AllDirectories)
+            .OrderBy(f => f, StringComparer.Ordinal)
+            .Select(f => new Asset(new AssetLocation(root.domain, System.IO.Path.GetRelativePath(root.folder, f).Replace('\\', '/')), f)));
+
+        public IAsset TryGet(AssetLocation location, bool loadAsset = true) => All.FirstOrDefault(a => a.Location == location);
+        public IAsset Get(AssetLocation location) => TryGet(location) ?? throw new FileNotFoundException("Asset not found: " + location);
+        public bool Exists(AssetLocation location) => TryGet(location) != null;
+        public T Get<T>(AssetLocation location) => Get(location).ToObject<T>();
+
+        public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true)
+            => All.Where(a => a.Location.Path.StartsWith(pathBegins) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();
+    }
+
+    public class ClassRegistry : IClassRegistryAPI
+    {
+        public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block) };
+        public readonly Dictionary<string, Type> ItemClasses = new()
+        {
+            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
+        };
+        public readonly Dictionary<string, Type> BlockBehaviors = new();
+        public readonly Dictionary<string, Type> CollectibleBehaviors = new();
+        public readonly Dictionary<string, Type> BlockEntities = new();
+        public readonly Dictionary<string, Type> EntityClasses = new();
+
+        public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);
+        public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
+        public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
+        public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
+    }
+
+    /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
+    public static class TypeLoader
+    {
+        public static void LoadLang(AssetManager assets)
+        {
+            foreach (var asset in assets.GetMany("lang/en.json"))
+                Lang.Load(asset.Location.Domain, asset.ToObject<Dictionary<string, string>>());
+        }
+
+        public static void Load(CoreApi api)
+        {
+            var world = api.WorldImpl;
+            world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
+            foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
+            {
+                var json = JObject.Parse(asset.ToText());
+                var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
+                if (block == null) continue;
+                block.Id = world.BlockList.Count;
+                block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                block.BlockBehaviors = Behaviors(api, json, api.ClassRegistryImpl.BlockBehaviors, block).Cast<BlockBehavior>().ToArray();
+                block.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, block, "collectibleBehaviors").ToArray();
+                world.BlockList.Add(block);
+            }
+            foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
+            {
+                var json = JObject.Parse(asset.ToText());
+                var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
+                if (item == null) continue;
+                item.Id = world.ItemList.Count + 1;
+                item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
+                world.ItemList.Add(item);
+            }
+        }
+
+        static CollectibleObject Create(CoreApi api, JObject json, Dictionary<string, Type> classes, string defaultClass, IAsset asset)
+        {
+            string className = (string)json["class"] ?? defaultClass;
+            if (!classes.TryGetValue(className, out var type))
+            {
+                api.Logger.Error("{0}: no {1} class {2} registered", asset.Location, defaultClass.ToLowerInvariant(), className);
+                return null;
+            }
+            var obj = (CollectibleObject)Activator.CreateInstance(type);
+            obj.Code = AssetLocation.Create((string)json["code"], asset.Location.Domain);
+            obj.Class = className;
+            obj.Attributes = new JsonObject(json["attributes"]);
+            obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            return obj;
+        }
+
+        static IEnumerable<CollectibleBehavior> Behaviors(CoreApi api, JObject json, Dictionary<string, Type> classes, CollectibleObject owner, string key = "behaviors")
+        {
+            foreach (var entry in json[key] as JArray ?? new JArray())
+            {
+                if (!classes.TryGetValue((string)entry["name"], out var type)) continue;
+                var behavior = (CollectibleBehavior)Activator.CreateInstance(type, owner);
+                behavior.Initialize(new JsonObject(entry["properties"]));
+                yield return behavior;
+            }
+        }
+    }
+}

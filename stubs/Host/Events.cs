@@ -1,0 +1,65 @@
+// Stand-in for the engine's event bus: game time, tick listeners, callbacks and the server's lifecycle events.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace Host
+{
+    public class EventApi : IServerEventAPI, IClientEventAPI
+    {
+        class Listener { public long Id; public Action<float> Handler; public long Interval; public long Next; public bool Once; }
+
+        readonly GameHost host;
+        readonly List<Listener> listeners = new();
+        readonly Queue<Action> mainThreadTasks = new();
+        long nextId = 1;
+
+        public EventApi(GameHost host) { this.host = host; }
+
+        public event Action SaveGameLoaded;
+        public event Action GameWorldSave;
+        public event PlayerDelegate PlayerJoin;
+        public event PlayerDelegate PlayerNowPlaying;
+        public event PlayerDelegate PlayerDisconnect;
+        public event Action<Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+
+        public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
+        public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
+        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
+        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke(player);
+        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
+
+        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
+            => Add(onGameTick, Math.Max(1, millisecondInterval), millisecondInterval + initialDelayOffsetMs, false);
+
+        public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay)
+            => Add(onDelayedCallback, millisecondDelay, millisecondDelay, true);
+
+        long Add(Action<float> handler, long interval, long delay, bool once)
+        {
+            var listener = new Listener { Id = nextId++, Handler = handler, Interval = interval, Next = host.ElapsedMilliseconds + delay, Once = once };
+            listeners.Add(listener);
+            return listener.Id;
+        }
+
+        public void UnregisterGameTickListener(long listenerId) => listeners.RemoveAll(l => l.Id == listenerId);
+        public void UnregisterCallback(long listenerId) => listeners.RemoveAll(l => l.Id == listenerId);
+        public void EnqueueMainThreadTask(Action action, string code) => mainThreadTasks.Enqueue(action);
+
+        /// <summary>Runs every listener and callback that is due at the given game time.</summary>
+        public void RunDue(long nowMs)
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+            foreach (var listener in listeners.Where(l => l.Next <= nowMs).OrderBy(l => l.Next).ToList())
+            {
+                if (!listeners.Contains(listener)) continue;
+                float dt = (listener.Once ? listener.Interval : Math.Max(listener.Interval, nowMs - listener.Next + listener.Interval)) / 1000f;
+                if (listener.Once) listeners.Remove(listener);
+                else listener.Next = nowMs + listener.Interval;
+                listener.Handler(dt);
+            }
+        }
+    }
+}

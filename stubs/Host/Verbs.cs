@@ -1,0 +1,154 @@
+// The console verbs: one command a line, as a player would drive the game.
+using System.Globalization;
+using System.Text;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Host
+{
+    public partial class GameHost
+    {
+        /// <summary>Runs one console line and lets both sides catch up.</summary>
+        public void Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            try
+            {
+                RunVerb(line);
+            }
+            catch (Exception e)
+            {
+                Print("[exception] " + (e is System.Reflection.TargetInvocationException t ? t.InnerException : e));
+            }
+            if (!Quit) Sync();
+        }
+
+        void RunVerb(string line)
+        {
+            if (line[0] == '/' || line[0] == '.')
+            {
+                RunCommand(line[0] == '/' ? Server : Client, line.Substring(1));
+                return;
+            }
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            switch (words[0])
+            {
+                case "give": Give(words[1], words.Length > 2 ? int.Parse(words[2]) : 1); break;
+                case "inv": Inventory(); break;
+                case "place": Place(words[1], Pos(words, 2)); break;
+                case "look": Look(Pos(words, 1)); break;
+                case "block": BlockInfo(Pos(words, 1)); break;
+                case "break": Break(Pos(words, 1)); break;
+                case "pick": Pick(Pos(words, 1)); break;
+                case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "quit": Stop(); break;
+                default: Print("[error] Unknown verb: " + words[0]); break;
+            }
+        }
+
+        static BlockPos Pos(string[] words, int at)
+            => new BlockPos(int.Parse(words[at], CultureInfo.InvariantCulture), int.Parse(words[at + 1], CultureInfo.InvariantCulture), int.Parse(words[at + 2], CultureInfo.InvariantCulture));
+
+        void RunCommand(CoreApi api, string text)
+        {
+            int space = text.IndexOf(' ');
+            string name = space < 0 ? text : text.Substring(0, space);
+            var args = new TextCommandCallingArgs
+            {
+                Caller = new Caller { Type = EnumCallerType.Player, Player = api.Player, Entity = api.Player.Entity, Pos = api.Player.Entity.Pos.XYZ, CallerPrivileges = api.Player.Privileges },
+                RawArgs = new CmdArgs(space < 0 ? "" : text.Substring(space + 1))
+            };
+            api.ChatCommandsImpl.Execute(name, args, result =>
+            {
+                if (result.Status == EnumCommandStatus.Success && !string.IsNullOrEmpty(result.StatusMessage)) Print("[chat] " + result.StatusMessage);
+                else if (result.Status != EnumCommandStatus.Success && result.Status != EnumCommandStatus.Deferred) Print("[error] " + result.StatusMessage);
+            });
+        }
+
+        void Give(string code, int quantity)
+        {
+            var collectible = Server.WorldImpl.GetCollectible(AssetLocation.Create(code));
+            if (collectible == null) { Print("[error] No such block or item: " + code); return; }
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = collectible is Block block ? new ItemStack(block, quantity) : new ItemStack((Item)collectible, quantity);
+            slot.MarkDirty();
+            Print("Gave " + quantity + "x " + collectible.Code);
+        }
+
+        /// <summary>Lists the client's copy of the inventory: each stack's name and the tooltip below it.</summary>
+        void Inventory()
+        {
+            var manager = Client.Player.InventoryManager;
+            foreach (var inv in manager.Inventories.Values)
+            {
+                for (int i = 0; i < inv.Count; i++)
+                {
+                    var slot = inv[i];
+                    if (slot.Empty) continue;
+                    var active = slot == manager.ActiveHotbarSlot ? " (active)" : "";
+                    Print(inv.ClassName + " " + i + active + ": " + slot.StackSize + "x " + slot.Itemstack.GetName());
+                    var dsc = new StringBuilder();
+                    slot.Itemstack.Collectible.GetHeldItemInfo(slot, dsc, Client.World, false);
+                    foreach (var infoLine in dsc.ToString().Split('\n')) if (infoLine.Trim('\0', '\r').Length > 0) Print("    " + infoLine.TrimEnd('\r'));
+                }
+            }
+        }
+
+        /// <summary>Places a block as the player: with the held stack when it is that block, else with a new stack.</summary>
+        void Place(string code, BlockPos pos)
+        {
+            var block = Server.WorldImpl.GetBlock(AssetLocation.Create(code));
+            if (block == null) { Print("[error] No such block: " + code); return; }
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            bool fromHand = slot.Itemstack?.Collectible == block;
+            var stack = fromHand ? slot.Itemstack : new ItemStack(block);
+            string failure = null;
+            var sel = new BlockSelection(pos, BlockFacing.UP, block);
+            if (!block.TryPlaceBlock(Server.World, Server.Player, stack, sel, ref failure))
+            {
+                Print("[error] Cannot place " + code + ": " + failure);
+                return;
+            }
+            if (fromHand) { slot.TakeOut(1); slot.MarkDirty(); }
+            Print("Placed " + block.Code + " at " + pos);
+        }
+
+        void Look(BlockPos pos)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+                api.Player.CurrentBlockSelection = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+            Print("Looking at " + pos);
+        }
+
+        /// <summary>Prints what the client's block info shows: the code, the name and the info text.</summary>
+        void BlockInfo(BlockPos pos)
+        {
+            var block = Client.WorldImpl.GetBlock(pos);
+            Print("Block " + block.Code + " at " + pos);
+            if (block.BlockId == 0) return;
+            Print("Name: " + block.GetPlacedBlockName(Client.World, pos));
+            foreach (var infoLine in block.GetPlacedBlockInfo(Client.World, pos, Client.Player).Split('\n')) Print("    " + infoLine);
+        }
+
+        void Break(BlockPos pos)
+        {
+            var block = Server.WorldImpl.GetBlock(pos);
+            if (block.BlockId == 0) { Print("[error] Nothing to break at " + pos); return; }
+            block.OnBlockBroken(Server.World, pos, Server.Player);
+            Print("Broke " + block.Code + " at " + pos);
+        }
+
+        /// <summary>Pick block: the block's stack goes into the active hotbar slot.</summary>
+        void Pick(BlockPos pos)
+        {
+            var block = Server.WorldImpl.GetBlock(pos);
+            var stack = block.OnPickBlock(Server.World, pos);
+            if (stack == null) return;
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = stack;
+            slot.MarkDirty();
+            Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+    }
+}

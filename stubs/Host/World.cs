@@ -1,0 +1,168 @@
+// Stand-in for the engine's world: a small world in memory with block and item registries,
+// chunks holding mod data, block entities, and the players. A server world mirrors its changes
+// to the client world, as the game's network does.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+
+namespace Host
+{
+    public class WorldChunk : IWorldChunk
+    {
+        public readonly Dictionary<string, byte[]> ModData = new();
+        public bool Dirty;
+
+        public Dictionary<string, object> LiveModData { get; set; } = new();
+        public byte[] GetModdata(string key) => ModData.GetValueOrDefault(key);
+        public void SetModdata(string key, byte[] data) { ModData[key] = data; MarkModified(); }
+        public T GetModdata<T>(string key, T defaultValue = default) => ModData.TryGetValue(key, out var data) ? SerializerUtil.Deserialize<T>(data) : defaultValue;
+        public void SetModdata<T>(string key, T data) => SetModdata(key, SerializerUtil.Serialize(data));
+        public void RemoveModdata(string key) { if (ModData.Remove(key)) MarkModified(); }
+        public void MarkModified() => Dirty = true;
+    }
+
+    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    {
+        public const int ChunkSize = 32;
+        readonly CoreApi api;
+        readonly Dictionary<BlockPos, int> blocks = new();
+        readonly Dictionary<BlockPos, BlockEntity> blockEntities = new();
+        public readonly Dictionary<Vec3i, WorldChunk> Chunks = new();
+        public readonly List<Entity> Entities = new();
+        public readonly List<Item> ItemList = new();
+        public readonly List<Block> BlockList = new();
+        public Player Player;
+        long nextEntityId = 1;
+
+        public GameWorld(CoreApi api) { this.api = api; }
+
+        GameHost Host => api.Host;
+        bool IsServer => api.Side == EnumAppSide.Server;
+
+        public ICoreAPI Api => api;
+        public EnumAppSide Side => api.Side;
+        public ILogger Logger => api.Logger;
+        public IList<Item> Items => ItemList;
+        public IList<Block> Blocks => BlockList;
+        public IBlockAccessor BlockAccessor => this;
+        public IChunkProvider ChunkProvider => this;
+        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player };
+        public IPlayer[] AllPlayers => AllOnlinePlayers;
+        IClientPlayer IClientWorldAccessor.Player => Player;
+        public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
+        public Random Rand { get; } = new Random(1);
+
+        public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? Player : null;
+        public Block GetBlock(int blockId) => blockId >= 0 && blockId < BlockList.Count ? BlockList[blockId] : null;
+        public Block GetBlock(AssetLocation blockCode) => BlockList.FirstOrDefault(b => b.Code == blockCode);
+        public Item GetItem(int itemId) => ItemList.FirstOrDefault(i => i.Id == itemId);
+        public Item GetItem(AssetLocation itemCode) => ItemList.FirstOrDefault(i => i.Code == itemCode);
+        public CollectibleObject GetCollectible(AssetLocation code) => (CollectibleObject)GetItem(code) ?? GetBlock(code);
+
+        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) => api.Event.RegisterGameTickListener(onGameTick, millisecondInterval, initialDelayOffsetMs);
+        public void UnregisterGameTickListener(long listenerId) => api.Event.UnregisterGameTickListener(listenerId);
+        public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => api.Event.RegisterCallback(onDelayedCallback, millisecondDelay);
+        public void UnregisterCallback(long listenerId) => api.Event.UnregisterCallback(listenerId);
+
+        public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
+        {
+            var entity = new EntityItem { Itemstack = itemstack, EntityId = nextEntityId++, Code = new AssetLocation("item") };
+            entity.Initialize(api);
+            entity.Pos.SetPos(position);
+            entity.ServerPos.SetPos(position);
+            Entities.Add(entity);
+            Host.Print("Dropped " + itemstack.StackSize + "x " + itemstack.GetName() + " at " + position.AsBlockPos);
+            return entity;
+        }
+
+        // Chunks
+
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => GetWorldChunk(new Vec3i(chunkX, chunkY, chunkZ));
+
+        public WorldChunk GetWorldChunk(Vec3i chunkPos)
+        {
+            if (!Chunks.TryGetValue(chunkPos, out var chunk)) Chunks[chunkPos] = chunk = new WorldChunk();
+            return chunk;
+        }
+
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => GetChunk(pos.X / ChunkSize, pos.Y / ChunkSize, pos.Z / ChunkSize);
+
+        // Blocks
+
+        public Block GetBlock(BlockPos pos) => BlockList[GetBlockId(pos)];
+        public int GetBlockId(BlockPos pos) => blocks.GetValueOrDefault(pos);
+        public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
+
+        /// <summary>Removes the old block, sets the new one and, on the server, places it and mirrors it to the client.</summary>
+        public void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack)
+        {
+            pos = pos.Copy();
+            var old = GetBlock(pos);
+            if (old.BlockId != 0) old.OnBlockRemoved(this, pos);
+            if (blockId == 0) blocks.Remove(pos); else blocks[pos] = blockId;
+            if (blockId != 0) GetBlock(blockId).OnBlockPlaced(this, pos, byItemstack);
+            if (IsServer) Host.MirrorBlock(pos, blockId);
+        }
+
+        public void ExchangeBlock(int blockId, BlockPos pos)
+        {
+            if (blockId == 0) blocks.Remove(pos.Copy()); else blocks[pos.Copy()] = blockId;
+            if (IsServer) Host.MirrorBlock(pos, blockId);
+        }
+
+        /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
+        public void SetBlockFromServer(int blockId, BlockPos pos)
+        {
+            if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); }
+            if (blockId == 0) { blocks.Remove(pos); return; }
+            blocks[pos.Copy()] = blockId;
+            var block = GetBlock(blockId);
+            if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos);
+        }
+
+        public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+            => GetBlock(pos).OnBlockBroken(this, pos, byPlayer, dropQuantityMultiplier);
+
+        public BlockEntity GetBlockEntity(BlockPos position) => blockEntities.GetValueOrDefault(position);
+        public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => GetBlockEntity(position) as T;
+
+        public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
+        {
+            var type = api.ClassRegistryImpl.BlockEntities.GetValueOrDefault(classname);
+            if (type == null) { Logger.Error("No block entity class " + classname + " registered"); return; }
+            var be = (BlockEntity)Activator.CreateInstance(type);
+            be.Pos = position.Copy();
+            be.Block = GetBlock(position);
+            blockEntities[be.Pos] = be;
+            be.Initialize(api);
+            if (IsServer)
+            {
+                be.OnBlockPlaced(byItemStack);
+                MarkBlockEntityDirty(be.Pos);
+            }
+        }
+
+        public void RemoveBlockEntity(BlockPos position)
+        {
+            if (!blockEntities.Remove(position, out var be)) return;
+            be.OnBlockRemoved();
+        }
+
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+
+        /// <summary>On the server, sends the block entity's tree to its client copy.</summary>
+        public void MarkBlockEntityDirty(BlockPos pos)
+        {
+            if (!IsServer || !blockEntities.TryGetValue(pos, out var be)) return;
+            var tree = new TreeAttribute();
+            be.ToTreeAttributes(tree);
+            Host.MirrorBlockEntity(pos, tree);
+        }
+
+        public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+    }
+}

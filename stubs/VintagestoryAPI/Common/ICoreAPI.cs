@@ -1,0 +1,134 @@
+// Stand-in for the engine's API entry points: what a mod system is handed on each side.
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public interface ICoreAPI
+    {
+        EnumAppSide Side { get; }
+        IWorldAccessor World { get; }
+        IModLoader ModLoader { get; }
+        ILogger Logger { get; }
+        IEventAPI Event { get; }
+        INetworkAPI Network { get; }
+        IChatCommandApi ChatCommands { get; }
+        IAssetManager Assets { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        Dictionary<string, object> ObjectCache { get; }
+        string DataBasePath { get; }
+
+        void RegisterBlockClass(string blockClassName, Type blockType);
+        void RegisterItemClass(string itemClassName, Type itemType);
+        void RegisterBlockBehaviorClass(string className, Type blockBehaviorType);
+        void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType);
+        void RegisterBlockEntityClass(string className, Type blockentityType);
+        void RegisterEntity(string className, Type entity);
+
+        T LoadModConfig<T>(string jsonfilename);
+        JsonObject LoadModConfig(string filename);
+        void StoreModConfig<T>(T jsonSerializeableData, string filename);
+        string GetOrCreateDataPath(string foldername);
+    }
+
+    public interface IClassRegistryAPI
+    {
+        Type GetBlockClass(string blockClass);
+        Type GetItemClass(string itemClass);
+        Type GetBlockEntity(string blockEntityClass);
+        string GetBlockEntityClass(Type type);
+    }
+
+    public interface IAsset
+    {
+        string Name { get; }
+        AssetLocation Location { get; }
+        byte[] Data { get; }
+        string ToText();
+        T ToObject<T>(JsonSerializerSettings settings = null);
+    }
+
+    public interface IAssetManager
+    {
+        IAsset Get(AssetLocation location);
+        IAsset TryGet(AssetLocation location, bool loadAsset = true);
+        bool Exists(AssetLocation location);
+        List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
+        T Get<T>(AssetLocation location);
+    }
+
+    public delegate void PlayerDelegate(IPlayer byPlayer);
+
+    public interface IEventAPI
+    {
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        void UnregisterGameTickListener(long listenerId);
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
+        void UnregisterCallback(long listenerId);
+        void EnqueueMainThreadTask(Action action, string code);
+    }
+
+    public interface IWorldAccessor
+    {
+        ICoreAPI Api { get; }
+        EnumAppSide Side { get; }
+        ILogger Logger { get; }
+        IList<Item> Items { get; }
+        IList<Block> Blocks { get; }
+        IBlockAccessor BlockAccessor { get; }
+        IChunkProvider ChunkProvider { get; }
+        IPlayer[] AllOnlinePlayers { get; }
+        IPlayer[] AllPlayers { get; }
+        long ElapsedMilliseconds { get; }
+        Random Rand { get; }
+        IPlayer PlayerByUid(string playerUid);
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation blockCode);
+        Item GetItem(int itemId);
+        Item GetItem(AssetLocation itemCode);
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        void UnregisterGameTickListener(long listenerId);
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
+        void UnregisterCallback(long listenerId);
+        Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+    }
+
+    public interface IBlockAccessor
+    {
+        Block GetBlock(BlockPos pos);
+        int GetBlockId(BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
+        void ExchangeBlock(int blockId, BlockPos pos);
+        void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
+        BlockEntity GetBlockEntity(BlockPos position);
+        T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
+        void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
+        void RemoveBlockEntity(BlockPos position);
+        void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
+        void MarkBlockEntityDirty(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+    }
+
+    public interface IChunkProvider
+    {
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        ILogger Logger { get; }
+    }
+
+    public interface IWorldChunk
+    {
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
+        T GetModdata<T>(string key, T defaultValue = default);
+        void SetModdata<T>(string key, T data);
+        void RemoveModdata(string key);
+        void MarkModified();
+        Dictionary<string, object> LiveModData { get; set; }
+    }
+}

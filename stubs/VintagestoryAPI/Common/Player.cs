@@ -1,0 +1,90 @@
+// Stand-in for the engine's player, entity and controls types.
+using System.Collections.Generic;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public interface IPlayer
+    {
+        string PlayerUID { get; }
+        string PlayerName { get; }
+        EntityPlayer Entity { get; }
+        IPlayerInventoryManager InventoryManager { get; }
+        string[] Privileges { get; }
+        BlockSelection CurrentBlockSelection { get; }
+        bool HasPrivilege(string privilegeCode);
+    }
+
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+        int ActiveHotbarSlotNumber { get; set; }
+        Dictionary<string, IInventory> Inventories { get; }
+        IInventory GetHotbarInventory();
+        IInventory GetOwnInventory(string inventoryClassName);
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+    }
+
+    public class EntityControls
+    {
+        public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
+        public bool ShiftKey, CtrlKey;
+    }
+
+    public class EntityAgent : Entity
+    {
+        public EntityControls Controls = new EntityControls();
+        public EntityControls ServerControls => Controls;
+    }
+
+    public class EntityPlayer : EntityAgent
+    {
+        public string PlayerUID;
+        public IPlayer Player => World?.PlayerByUid(PlayerUID);
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    public class EntityPos
+    {
+        public double X, Y, Z;
+        public float Yaw, Pitch, Roll;
+        public int Dimension;
+
+        public Vec3d XYZ => new Vec3d(X, Y, Z);
+        public BlockPos AsBlockPos => new BlockPos((int)System.Math.Floor(X), (int)System.Math.Floor(Y), (int)System.Math.Floor(Z), Dimension);
+        public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
+    }
+
+    public class Entity
+    {
+        public long EntityId;
+        public AssetLocation Code;
+        public IWorldAccessor World;
+        public ICoreAPI Api;
+        public EntityPos Pos = new EntityPos();
+        public EntityPos ServerPos = new EntityPos();
+        public EntityPos SidedPos => Api?.Side == EnumAppSide.Server ? ServerPos : Pos;
+        public ITreeAttribute Attributes = new TreeAttribute();
+        public ITreeAttribute WatchedAttributes = new TreeAttribute();
+        public bool Alive = true;
+
+        public virtual void Initialize(ICoreAPI api)
+        {
+            Api = api;
+            World = api.World;
+        }
+
+        public override string ToString() => Code + " #" + EntityId;
+    }
+
+    /// <summary>An item lying in the world.</summary>
+    public class EntityItem : Entity
+    {
+        public ItemStack Itemstack;
+    }
+}

@@ -1,0 +1,92 @@
+// Stand-in for the engine's positions and vectors: plain values that compute and compare by value.
+using System;
+
+namespace Vintagestory.API.MathTools
+{
+    public class BlockPos : IEquatable<BlockPos>
+    {
+        public int X, Y, Z;
+        public int dimension;
+
+        public BlockPos() { }
+        public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
+        public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
+
+        public BlockPos Copy() => new BlockPos(X, Y, Z, dimension);
+        public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
+        public BlockPos Add(int dx, int dy, int dz) { X += dx; Y += dy; Z += dz; return this; }
+        public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
+        public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
+        public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
+        public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
+        public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
+
+        public bool Equals(BlockPos other) => other != null && X == other.X && Y == other.Y && Z == other.Z && dimension == other.dimension;
+        public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
+        public override string ToString() => X + ", " + Y + ", " + Z;
+    }
+
+    public class Vec3i : IEquatable<Vec3i>
+    {
+        public int X, Y, Z;
+        public Vec3i() { }
+        public Vec3i(int x, int y, int z) { X = x; Y = y; Z = z; }
+        public bool Equals(Vec3i other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
+        public override bool Equals(object obj) => obj is Vec3i v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public override string ToString() => X + ", " + Y + ", " + Z;
+    }
+
+    public class Vec3d : IEquatable<Vec3d>
+    {
+        public double X, Y, Z;
+        public Vec3d() { }
+        public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Vec3d Clone() => new Vec3d(X, Y, Z);
+        public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
+        public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
+        public Vec3d AddCopy(double dx, double dy, double dz) => new Vec3d(X + dx, Y + dy, Z + dz);
+        public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
+        public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
+        public bool Equals(Vec3d other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
+        public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public override string ToString() => X + ", " + Y + ", " + Z;
+    }
+
+    public class Vec3f : IEquatable<Vec3f>
+    {
+        public float X, Y, Z;
+        public Vec3f() { }
+        public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public bool Equals(Vec3f other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
+        public override bool Equals(object obj) => obj is Vec3f v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public override string ToString() => X + ", " + Y + ", " + Z;
+    }
+
+    /// <summary>The six faces of a block.</summary>
+    public class BlockFacing
+    {
+        public static readonly BlockFacing NORTH = new BlockFacing("north", 0, new Vec3i(0, 0, -1));
+        public static readonly BlockFacing EAST = new BlockFacing("east", 1, new Vec3i(1, 0, 0));
+        public static readonly BlockFacing SOUTH = new BlockFacing("south", 2, new Vec3i(0, 0, 1));
+        public static readonly BlockFacing WEST = new BlockFacing("west", 3, new Vec3i(-1, 0, 0));
+        public static readonly BlockFacing UP = new BlockFacing("up", 4, new Vec3i(0, 1, 0));
+        public static readonly BlockFacing DOWN = new BlockFacing("down", 5, new Vec3i(0, -1, 0));
+        public static readonly BlockFacing[] ALLFACES = { NORTH, EAST, SOUTH, WEST, UP, DOWN };
+        public static readonly BlockFacing[] HORIZONTALS = { NORTH, EAST, SOUTH, WEST };
+
+        public string Code { get; }
+        public int Index { get; }
+        public Vec3i Normali { get; }
+        public bool IsHorizontal => Index < 4;
+        public BlockFacing Opposite => ALLFACES[Index < 4 ? (Index + 2) % 4 : 9 - Index];
+
+        BlockFacing(string code, int index, Vec3i normal) { Code = code; Index = index; Normali = normal; }
+
+        public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
+        public override string ToString() => Code;
+    }
+}
