@@ -43,6 +43,9 @@ namespace Host
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "quit": Stop(); break;
+                case "use": Use(Pos(words, 1), words.Length > 4 ? float.Parse(words[4], CultureInfo.InvariantCulture) : 0); break;
+                case "recipe": SelectRecipe(Pos(words, 1), words[4]); break;
+                case "helve": Helve(Pos(words, 1)); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -149,6 +152,41 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        /// <summary>Right-click on a block, held for the given seconds: interact start, step, stop, on the client and then the server.</summary>
+        void Use(BlockPos pos, float seconds)
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var block = api.WorldImpl.GetBlock(pos);
+                var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, block);
+                api.Player.CurrentBlockSelection = sel;
+                if (!block.OnBlockInteractStart(api.World, api.Player, sel)) continue;
+                float used = 0;
+                while (used < seconds && block.OnBlockInteractStep(used, api.World, api.Player, sel)) used += 0.1f;
+                block.OnBlockInteractStop(used, api.World, api.Player, sel);
+            }
+            Print("Used " + Server.WorldImpl.GetBlock(pos).Code + " at " + pos);
+        }
+
+        /// <summary>Picks a smithing recipe (recipes/smithing/, by name) for the work item on the anvil, as the anvil's recipe dialog does.</summary>
+        void SelectRecipe(BlockPos pos, string name)
+        {
+            if (Server.WorldImpl.GetBlockEntity(pos) is not Vintagestory.GameContent.BlockEntityAnvil anvil || anvil.WorkItemStack == null) { Print("[error] No work item on an anvil at " + pos); return; }
+            var recipe = Assets.GetMany("recipes/smithing/").Select(a => a.ToObject<Vintagestory.GameContent.SmithingRecipe>()).FirstOrDefault(r => r.Name == AssetLocation.Create(name));
+            if (recipe == null) { Print("[error] No smithing recipe " + name); return; }
+            anvil.SelectedRecipe = recipe;
+            anvil.MarkDirty();
+            Print("Selected recipe " + recipe.Name);
+        }
+
+        /// <summary>The helve hammer strikes the anvil: it asks the work item how it may be worked there.</summary>
+        void Helve(BlockPos pos)
+        {
+            if (Server.WorldImpl.GetBlockEntity(pos) is not Vintagestory.GameContent.BlockEntityAnvil anvil || anvil.WorkItemStack?.Collectible is not Vintagestory.GameContent.ItemWorkItem workItem) { Print("[error] No work item on an anvil at " + pos); return; }
+            if (anvil.SelectedRecipe == null) { Print("[error] No recipe selected on the anvil at " + pos); return; }
+            Print("Helve hammer: " + workItem.GetHelveWorkableMode(anvil.WorkItemStack, anvil));
         }
     }
 }

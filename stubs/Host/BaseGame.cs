@@ -1,0 +1,16 @@
+// Stand-in for the base game's class registrations: the block, item and block entity classes of the
+// base game that the host's assets/game/ types name.
+using Vintagestory.GameContent;
+
+namespace Host
+{
+    public static class BaseGame
+    {
+        public static void Register(ClassRegistry registry)
+        {
+            registry.BlockClasses["BlockAnvil"] = typeof(BlockAnvil);
+            registry.ItemClasses["ItemWorkItem"] = typeof(ItemWorkItem);
+            registry.BlockEntities["Anvil"] = typeof(BlockEntityAnvil);
+        }
+    }
+}
