@@ -106,6 +106,7 @@ namespace Host
             obj.Class = className;
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            obj.Durability = (int?)json["durability"] ?? 0;
             return obj;
         }
 

@@ -11,6 +11,8 @@ namespace Host
             registry.BlockClasses["BlockAnvil"] = typeof(BlockAnvil);
             registry.ItemClasses["ItemWorkItem"] = typeof(ItemWorkItem);
             registry.BlockEntities["Anvil"] = typeof(BlockEntityAnvil);
+            registry.CollectibleBehaviors["Quenchable"] = typeof(CollectibleBehaviorQuenchable);
+            registry.CollectibleBehaviors["Buffable"] = typeof(CollectibleBehaviorBuffable);
         }
     }
 }

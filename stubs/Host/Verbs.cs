@@ -46,6 +46,8 @@ namespace Host
                 case "use": Use(Pos(words, 1), words.Length > 4 ? float.Parse(words[4], CultureInfo.InvariantCulture) : 0); break;
                 case "recipe": SelectRecipe(Pos(words, 1), words[4]); break;
                 case "helve": Helve(Pos(words, 1)); break;
+                case "heat": Heat(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "quench": Quench(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -187,6 +189,26 @@ namespace Host
             if (Server.WorldImpl.GetBlockEntity(pos) is not Vintagestory.GameContent.BlockEntityAnvil anvil || anvil.WorkItemStack?.Collectible is not Vintagestory.GameContent.ItemWorkItem workItem) { Print("[error] No work item on an anvil at " + pos); return; }
             if (anvil.SelectedRecipe == null) { Print("[error] No recipe selected on the anvil at " + pos); return; }
             Print("Helve hammer: " + workItem.GetHelveWorkableMode(anvil.WorkItemStack, anvil));
+        }
+
+        /// <summary>Heats the held stack to the temperature, as a forge does.</summary>
+        void Heat(float temperature)
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Empty) { Print("[error] Nothing held to heat"); return; }
+            slot.Itemstack.Collectible.SetTemperature(Server.World, slot.Itemstack, temperature);
+            slot.MarkDirty();
+            Print("Heated " + slot.Itemstack.GetName() + " to " + temperature + "°C");
+        }
+
+        /// <summary>Dips the held stack into water until it has cooled.</summary>
+        void Quench()
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Empty) { Print("[error] Nothing held to quench"); return; }
+            string name = slot.Itemstack.GetName();
+            Vintagestory.GameContent.CollectibleBehaviorQuenchable.CoolInWater(Server.World, slot, Server.Player.Entity.Pos.XYZ);
+            Print(slot.Empty ? name + " shattered" : "Cooled " + name + " in water");
         }
     }
 }

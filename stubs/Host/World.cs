@@ -164,5 +164,14 @@ namespace Host
         }
 
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+
+        public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Host.RecordEffect(api.SideName, "sound", location + " at " + new Vec3d(posx, posy, posz));
+
+        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => PlaySoundAt(location, pos.X + 0.5, pos.Y + yOffset, pos.Z + 0.5, dualCallByPlayer, randomizePitch, range, volume);
+
+        public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null)
+            => Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + item?.Collectible?.Code + " at " + pos);
     }
 }

@@ -41,11 +41,55 @@ namespace Vintagestory.API.Common
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
             dsc.AppendLine("Max stack size: " + MaxStackSize);
+            if (inSlot?.Itemstack != null && GetMaxDurability(inSlot.Itemstack) > 0) dsc.AppendLine("Durability: " + GetRemainingDurability(inSlot.Itemstack) + " / " + GetMaxDurability(inSlot.Itemstack));
             if (withDebugInfo) dsc.AppendLine("Id: " + Id + ", code: " + Code);
             foreach (var behavior in CollectibleBehaviors) behavior.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        /// <summary>The type's durability; 0 for things that do not wear.</summary>
+        public int Durability;
+
+        public T GetCollectibleBehavior<T>(bool withInheritance) where T : CollectibleBehavior
+            => (T)CollectibleBehaviors.FirstOrDefault(b => withInheritance ? b is T : b.GetType() == typeof(T));
+
+        /// <summary>The first behavior that handles it decides; otherwise the type's Durability.</summary>
+        public virtual int GetMaxDurability(ItemStack itemstack)
+        {
+            foreach (var behavior in CollectibleBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                int value = behavior.GetMaxDurability(itemstack, Durability, ref handled);
+                if (handled != EnumHandling.PassThrough) return value;
+            }
+            return Durability;
+        }
+
+        public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
+
+        /// <summary>Stores the stack's durability unless a behavior prevents it.</summary>
+        public virtual void SetDurability(ItemStack itemstack, int amount)
+        {
+            foreach (var behavior in CollectibleBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                behavior.OnSetDurability(itemstack, ref amount, ref handled);
+                if (handled == EnumHandling.PreventDefault || handled == EnumHandling.PreventSubsequent) return;
+            }
+            itemstack.Attributes.SetInt("durability", amount);
+        }
+
+        /// <summary>The stack's temperature in °C, kept in its "temperature" attribute tree; 20 when never heated.</summary>
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
+            => itemstack?.Attributes.GetTreeAttribute("temperature")?.GetFloat("temperature", 20) ?? 20;
+
+        public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true)
+        {
+            var tree = itemstack.Attributes.GetOrAddTreeAttribute("temperature");
+            tree.SetFloat("temperature", temperature);
+            tree.SetDouble("temperatureLastUpdate", world?.ElapsedMilliseconds / 3600000.0 ?? 0);
+        }
     }
 
     public class Item : CollectibleObject
@@ -66,6 +110,10 @@ namespace Vintagestory.API.Common
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+
+        /// <summary>Set bhHandling to give the max durability instead of the type's.</summary>
+        public virtual int GetMaxDurability(ItemStack itemstack, int durability, ref EnumHandling bhHandling) => durability;
+        public virtual void OnSetDurability(ItemStack itemstack, ref int amount, ref EnumHandling bhHandling) { }
     }
 
     public class BlockSelection

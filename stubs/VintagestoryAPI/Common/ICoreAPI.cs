@@ -95,6 +95,9 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null);
     }
 
     public interface IBlockAccessor

@@ -38,10 +38,18 @@ namespace Vintagestory.GameContent
 
         public int OwnMetalTier => Block?.Attributes?["metalTier"].AsInt(0) ?? 0;
 
-        /// <summary>A held work item goes onto the empty anvil; with an empty hand the work item comes back.</summary>
+        /// <summary>
+        /// A held work item goes onto the empty anvil; with an empty hand the work item comes back; a held
+        /// hammer smiths the work item into the selected recipe's output (here in one blow).
+        /// </summary>
         public bool OnPlayerInteract(IWorldAccessor world, IPlayer byPlayer)
         {
             var slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+            if (WorkItemStack != null && SelectedRecipe != null && slot.Itemstack?.Collectible.Code.Path.StartsWith("hammer") == true)
+            {
+                if (world.Side == EnumAppSide.Server) FinishWork(world, byPlayer);
+                return true;
+            }
             if (WorkItemStack == null && slot.Itemstack?.Collectible is ItemWorkItem)
             {
                 if (world.Side == EnumAppSide.Server)
@@ -64,6 +72,18 @@ namespace Vintagestory.GameContent
                 return true;
             }
             return false;
+        }
+
+        /// <summary>The output takes the work item's quench buffs and goes to the player.</summary>
+        void FinishWork(IWorldAccessor world, IPlayer byPlayer)
+        {
+            if (!SelectedRecipe.Output.Resolve(world, "smithing recipe " + SelectedRecipe.Name)) return;
+            var made = SelectedRecipe.Output.ResolvedItemstack.Clone();
+            made.Collectible.GetCollectibleBehavior<CollectibleBehaviorBuffable>(true)?.applyQuenchableBuffs(made, WorkItemStack);
+            if (!byPlayer.InventoryManager.TryGiveItemstack(made)) world.SpawnItemEntity(made, Pos.ToVec3d().Add(0.5, 1, 0.5));
+            WorkItemStack = null;
+            SelectedRecipe = null;
+            MarkDirty();
         }
 
         public override void ToTreeAttributes(ITreeAttribute tree)

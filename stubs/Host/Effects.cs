@@ -1,0 +1,11 @@
+// Stand-in for the engine's sound and particle output: nothing is played or drawn, each call is recorded.
+namespace Host
+{
+    public partial class GameHost
+    {
+        /// <summary>Every sound and particle call so far, as "side kind what at where".</summary>
+        public readonly List<string> Effects = new();
+
+        public void RecordEffect(string side, string kind, string what) => Effects.Add(side + " " + kind + " " + what);
+    }
+}
