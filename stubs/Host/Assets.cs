@@ -107,6 +107,8 @@ namespace Host
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
             obj.Durability = (int?)json["durability"] ?? 0;
+            obj.Variant = json["variant"]?.ToObject<Dictionary<string, string>>() ?? new();
+            if (obj is Block withDrops && json["drops"] != null) withDrops.Drops = json["drops"].ToObject<BlockDropItemStack[]>();
             return obj;
         }
 

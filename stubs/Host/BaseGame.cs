@@ -13,6 +13,11 @@ namespace Host
             registry.BlockEntities["Anvil"] = typeof(BlockEntityAnvil);
             registry.CollectibleBehaviors["Quenchable"] = typeof(CollectibleBehaviorQuenchable);
             registry.CollectibleBehaviors["Buffable"] = typeof(CollectibleBehaviorBuffable);
+            registry.BlockClasses["BlockGroundStorage"] = typeof(BlockGroundStorage);
+            registry.BlockEntities["GroundStorage"] = typeof(BlockEntityGroundStorage);
+            registry.CollectibleBehaviors["GroundStorable"] = typeof(CollectibleBehaviorGroundStorable);
+            registry.BlockClasses["BlockCokeOvenDoor"] = typeof(BlockCokeOvenDoor);
+            registry.BlockBehaviors["CanIgnite"] = typeof(BlockBehaviorCanIgnite);
         }
     }
 }

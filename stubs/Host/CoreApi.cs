@@ -118,6 +118,8 @@ namespace Host
         public void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null)
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
+
+        public IWorldManagerAPI WorldManager => new WorldManager(WorldImpl);
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -130,5 +132,8 @@ namespace Host
 
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
+
+        public IBlockTextureAtlasAPI BlockTextureAtlas => Host.BlockAtlas;
+        public ITesselatorAPI Tesselator => Host.TesselatorImpl;
     }
 }

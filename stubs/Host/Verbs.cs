@@ -48,6 +48,10 @@ namespace Host
                 case "helve": Helve(Pos(words, 1)); break;
                 case "heat": Heat(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quench": Quench(); break;
+                case "tick": AdvanceTime((long)(1000 * (words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1))); break;
+                case "hours": Calendar.SkippedHours += double.Parse(words[1], CultureInfo.InvariantCulture); Print("Calendar at hour " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture)); break;
+                case "frame": Frame(); break;
+                case "slot": Server.Player.InventoryManager.ActiveHotbarSlotNumber = int.Parse(words[1]); Print("Active hotbar slot " + words[1]); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -134,6 +138,7 @@ namespace Host
             if (block.BlockId == 0) return;
             Print("Name: " + block.GetPlacedBlockName(Client.World, pos));
             foreach (var infoLine in block.GetPlacedBlockInfo(Client.World, pos, Client.Player).Split('\n')) Print("    " + infoLine);
+            BlockHints(block, pos);
         }
 
         void Break(BlockPos pos)
@@ -209,6 +214,19 @@ namespace Host
             string name = slot.Itemstack.GetName();
             Vintagestory.GameContent.CollectibleBehaviorQuenchable.CoolInWater(Server.World, slot, Server.Player.Entity.Pos.XYZ);
             Print(slot.Empty ? name + " shattered" : "Cooled " + name + " in water");
+        }
+
+        /// <summary>The interaction hints shown while looking at the block; a hint whose matching stacks come back empty is hidden.</summary>
+        void BlockHints(Block block, BlockPos pos)
+        {
+            var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, block);
+            foreach (var wi in block.GetPlacedBlockInteractionHelp(Client.World, sel, Client.Player) ?? new Vintagestory.API.Client.WorldInteraction[0])
+            {
+                var stacks = wi.GetMatchingStacks != null ? wi.GetMatchingStacks(wi, sel, null) : wi.Itemstacks;
+                if (wi.GetMatchingStacks != null && (stacks == null || stacks.Length == 0)) continue;
+                Print("Hint: " + (wi.HotKeyCode != null ? wi.HotKeyCode + " + " : "") + wi.MouseButton + " click: " + Vintagestory.API.Config.Lang.Get(wi.ActionLangCode)
+                    + (stacks?.Length > 0 ? " with " + string.Join(" or ", stacks.Select(st => st.StackSize + "x " + st.Collectible.Code)) : ""));
+            }
         }
     }
 }

@@ -106,6 +106,7 @@ namespace Host
             if (blockId == 0) blocks.Remove(pos); else blocks[pos] = blockId;
             if (blockId != 0) GetBlock(blockId).OnBlockPlaced(this, pos, byItemstack);
             if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (IsServer) TriggerNeighbourBlockUpdate(pos);
         }
 
         public void ExchangeBlock(int blockId, BlockPos pos)
@@ -173,5 +174,22 @@ namespace Host
 
         public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null)
             => Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + item?.Collectible?.Code + " at " + pos);
+
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
+            => Host.RecordEffect(api.SideName, "particles", particlePropertiesProvider is SimpleParticleProperties p ? p.ParticleModel + " at " + p.MinPos : particlePropertiesProvider?.GetType().Name);
+
+        public IGameCalendar Calendar => Host.Calendar;
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, param);
+        public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) { }
+
+        /// <summary>Tells the six neighbours of the position that it changed.</summary>
+        public void TriggerNeighbourBlockUpdate(BlockPos pos)
+        {
+            foreach (var facing in BlockFacing.ALLFACES)
+            {
+                var neib = pos.AddCopy(facing);
+                GetBlock(neib).OnNeighbourBlockChange(this, neib, pos);
+            }
+        }
     }
 }

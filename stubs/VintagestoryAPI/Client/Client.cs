@@ -4,11 +4,15 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public interface IClientPlayer : IPlayer { }
+    public interface IClientPlayer : IPlayer
+    {
+        void TriggerFpAnimation(EnumHandInteract anim);
+    }
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -25,5 +29,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+        IBlockTextureAtlasAPI BlockTextureAtlas { get; }
+        ITesselatorAPI Tesselator { get; }
     }
 }

@@ -73,6 +73,7 @@ namespace Vintagestory.API.Common
             if (preventDefault) return;
             if (world.Side == EnumAppSide.Server)
             {
+                world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
                 foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
                 {
                     world.SpawnItemEntity(drop, new Vec3d(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5));
@@ -82,7 +83,7 @@ namespace Vintagestory.API.Common
         }
 
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
-            => new[] { new ItemStack(this) };
+            => Drops == null ? new[] { new ItemStack(this) } : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(Drops, d => d.Resolve(world, "drops of " + Code)), d => d.ResolvedItemstack.Clone()));
 
         public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
         {
@@ -134,7 +135,29 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
+
+        /// <summary>The light the block gives, as hue, saturation, value.</summary>
+        public byte[] LightHsv = new byte[3];
+
+        public virtual byte[] GetLightHsv(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => LightHsv;
+
+        /// <summary>The extra cost for a creature to path through this block; 0 for none.</summary>
+        public virtual float GetTraversalCost(BlockPos pos, EnumAICreatureType creatureType) => 0;
+
+        public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => api?.World.BlockAccessor.GetBlockEntity(position) as T;
+
+        /// <summary>The hints shown while looking at the placed block.</summary>
+        public virtual Vintagestory.API.Client.WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
+            => new Vintagestory.API.Client.WorldInteraction[0];
+
+        /// <summary>A block next to this one changed.</summary>
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibPos) { }
+
+        /// <summary>What breaking the block drops, from its "drops" JSON; null drops the block itself.</summary>
+        public BlockDropItemStack[] Drops;
     }
+
+    public class BlockDropItemStack : JsonItemStack { }
 
     public abstract class BlockBehavior : CollectibleBehavior
     {

@@ -41,6 +41,7 @@ namespace Vintagestory.API.Common
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
             dsc.AppendLine("Max stack size: " + MaxStackSize);
+            if (inSlot?.Itemstack != null && GetTemperature(world, inSlot.Itemstack) > 20) dsc.AppendLine("Temperature: " + (int)GetTemperature(world, inSlot.Itemstack) + "°C");
             if (inSlot?.Itemstack != null && GetMaxDurability(inSlot.Itemstack) > 0) dsc.AppendLine("Durability: " + GetRemainingDurability(inSlot.Itemstack) + " / " + GetMaxDurability(inSlot.Itemstack));
             if (withDebugInfo) dsc.AppendLine("Id: " + Id + ", code: " + Code);
             foreach (var behavior in CollectibleBehaviors) behavior.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
@@ -90,6 +91,13 @@ namespace Vintagestory.API.Common
             tree.SetFloat("temperature", temperature);
             tree.SetDouble("temperatureLastUpdate", world?.ElapsedMilliseconds / 3600000.0 ?? 0);
         }
+
+        /// <summary>The variant parts of the code, by group ("state": "closed").</summary>
+        public System.Collections.Generic.Dictionary<string, string> Variant = new System.Collections.Generic.Dictionary<string, string>();
+
+        /// <summary>The first behavior of that type: collectible behaviors, then a block's behaviors.</summary>
+        public T GetBehavior<T>() where T : CollectibleBehavior
+            => (T)(CollectibleBehaviors.FirstOrDefault(b => b is T) ?? (this as Block)?.BlockBehaviors.FirstOrDefault(b => b is T));
     }
 
     public class Item : CollectibleObject

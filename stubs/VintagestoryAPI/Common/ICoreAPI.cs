@@ -98,6 +98,8 @@ namespace Vintagestory.API.Common
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null);
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        IGameCalendar Calendar { get; }
     }
 
     public interface IBlockAccessor
@@ -116,6 +118,8 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos);
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
     }
 
     public interface IChunkProvider

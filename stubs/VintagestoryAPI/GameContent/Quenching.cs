@@ -89,8 +89,6 @@ namespace Vintagestory.GameContent
 
         public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {
-            float temperature = collObj.GetTemperature(world, inSlot.Itemstack);
-            if (temperature > 20) dsc.AppendLine("Temperature: " + (int)temperature + "°C");
             if (inSlot.Itemstack.Attributes.GetBool("quenched")) dsc.AppendLine("Quenched");
         }
     }

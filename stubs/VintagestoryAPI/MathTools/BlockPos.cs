@@ -25,6 +25,9 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public BlockPos(int dim) { dimension = dim; }
+        public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -64,6 +67,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3f v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public Vec3f Add(float dx, float dy, float dz) { X += dx; Y += dy; Z += dz; return this; }
     }
 
     /// <summary>The six faces of a block.</summary>

@@ -30,5 +30,16 @@ namespace Vintagestory.API.Server
         new IServerNetworkAPI Network { get; }
         void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
+        IWorldManagerAPI WorldManager { get; }
+    }
+
+    public interface IWorldManagerAPI
+    {
+        int MapSizeX { get; }
+        int MapSizeY { get; }
+        int MapSizeZ { get; }
+        int ChunkSize { get; }
+        /// <summary>The loaded chunk at chunk coordinates, or null.</summary>
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
     }
 }

@@ -1,0 +1,28 @@
+// Stand-in for the engine's particle descriptions: what a mod asks to spawn (the host only records it).
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumParticleModel { Quad, Cube }
+
+    public interface IParticlePropertiesProvider { }
+
+    public class SimpleParticleProperties : IParticlePropertiesProvider
+    {
+        public float MinQuantity, AddQuantity;
+        public int Color;
+        public Vec3d MinPos, AddPos;
+        public Vec3f MinVelocity, AddVelocity;
+        public float LifeLength, GravityEffect, MinSize, MaxSize;
+        public EnumParticleModel ParticleModel;
+
+        public SimpleParticleProperties() { }
+
+        public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
+        {
+            MinQuantity = minQuantity; AddQuantity = maxQuantity - minQuantity; Color = color;
+            MinPos = minPos; AddPos = maxPos; MinVelocity = minVelocity; AddVelocity = maxVelocity;
+            LifeLength = lifeLength; GravityEffect = gravityEffect; MinSize = minSize; MaxSize = maxSize; ParticleModel = model;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for the engine's shapes: a model's named elements (boxes) and its texture codes, read from JSON.
+using System.Collections.Generic;
+
+namespace Vintagestory.API.Common
+{
+    public class ShapeElement
+    {
+        public string Name;
+        public double[] From;
+        public double[] To;
+        public ShapeElement[] Children;
+    }
+
+    public class Shape
+    {
+        public Dictionary<string, string> Textures;
+        public ShapeElement[] Elements;
+
+        /// <summary>The shape at that asset location, or null when there is none.</summary>
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath)?.ToObject<Shape>();
+    }
+}

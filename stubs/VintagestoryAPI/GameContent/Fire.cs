@@ -1,0 +1,60 @@
+// Stand-in for the base game's fire lighting: blocks that can be ignited, the behavior of things that
+// ignite them, and the coke oven door that opens and closes.
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.GameContent
+{
+    public enum EnumIgniteState { NotIgnitable, NotIgnitablePreventDefault, Ignitable, IgniteNow }
+
+    public interface IIgnitable
+    {
+        EnumIgniteState OnTryIgniteBlock(EntityAgent byEntity, BlockPos pos, float secondsIgniting);
+        void OnTryIgniteBlockOver(EntityAgent byEntity, BlockPos pos, float secondsIgniting, ref EnumHandling handling);
+        EnumIgniteState OnTryIgniteStack(EntityAgent byEntity, BlockPos pos, ItemSlot slot, float secondsIgniting);
+    }
+
+    /// <summary>On a block (a torch) that can set fire to things.</summary>
+    public class BlockBehaviorCanIgnite : BlockBehavior
+    {
+        public BlockBehaviorCanIgnite(Block block) : base(block) { }
+
+        /// <summary>A stack of every collectible that can ignite (with firestarter: those with "firestarter" in their code too).</summary>
+        public static List<ItemStack> CanIgniteStacks(ICoreAPI api, bool withFirestarter)
+        {
+            var stacks = new List<ItemStack>();
+            foreach (var block in api.World.Blocks.Where(b => b?.Code != null && b.GetBehavior<BlockBehaviorCanIgnite>() != null)) stacks.Add(new ItemStack(block));
+            if (withFirestarter)
+                foreach (var item in api.World.Items.Where(i => i?.Code != null && i.Code.Path.StartsWith("firestarter"))) stacks.Add(new ItemStack(item));
+            return stacks;
+        }
+    }
+
+    /// <summary>A door with a "state" variant, closed or opened: right-click swaps it for the other state.</summary>
+    public class BlockCokeOvenDoor : Block
+    {
+        public override void OnLoaded(ICoreAPI api) => base.OnLoaded(api);
+
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            Variant.TryGetValue("state", out var state);
+            var other = world.GetBlock(new AssetLocation(Code.Domain, Code.Path.Replace("-" + state, state == "closed" ? "-opened" : "-closed")));
+            if (other == null || other == this) return false;
+            if (world.Side == EnumAppSide.Server)
+            {
+                world.BlockAccessor.ExchangeBlock(other.Id, blockSel.Position);
+                world.PlaySoundAt(new AssetLocation("sounds/block/cokeovendoor-" + (state == "closed" ? "open" : "close")), blockSel.Position, 0, byPlayer);
+            }
+            return true;
+        }
+
+        public override WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer)
+        {
+            Variant.TryGetValue("state", out var state);
+            return new[] { new WorldInteraction { ActionLangCode = state == "closed" ? "blockhelp-door-open" : "blockhelp-door-close", MouseButton = EnumMouseButton.Right } };
+        }
+    }
+}
