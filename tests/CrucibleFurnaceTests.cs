@@ -134,6 +134,25 @@ namespace Tests
         }
 
         [Fact]
+        public void TorchHeldAgainstTheFurnaceForOverFourSecondsIgnitesIt()
+        {
+            using var s = new HostSession(Mod);
+            s.Run(LoadedFurnace());
+            Assert.DoesNotContain("Firing:", s.Run("give game:torch-lit", "look 5 1 5", "hold 4", "block 5 1 5"));
+            Assert.Contains("Firing: 4 hours remaining", s.Run("hold 4.5", "block 5 1 5"));
+        }
+
+        [Fact]
+        public void LitFurnaceGivesLightUntilTheFiringEnds()
+        {
+            using var s = new HostSession(Mod);
+            s.Run(LitFurnace());
+            Assert.Contains("Light: 4,7,14", s.Run("block 5 1 5"));
+            Assert.DoesNotContain("Light:", s.Run("hours 4", "tick 1", "block 5 1 5"));
+            Assert.Contains("server light removed 4,7,14 at 5, 1, 5", s.Host.Effects);
+        }
+
+        [Fact]
         public void FiringTurnsSealedCruciblesIntoHotSteelCrucibles()
         {
             using var s = new HostSession(Mod);

@@ -51,6 +51,7 @@ namespace Host
                 case "tick": AdvanceTime((long)(1000 * (words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1))); break;
                 case "hours": Calendar.SkippedHours += double.Parse(words[1], CultureInfo.InvariantCulture); Print("Calendar at hour " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture)); break;
                 case "frame": Frame(); break;
+                case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 0); break;
                 case "slot": Server.Player.InventoryManager.ActiveHotbarSlotNumber = int.Parse(words[1]); Print("Active hotbar slot " + words[1]); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -138,6 +139,8 @@ namespace Host
             if (block.BlockId == 0) return;
             Print("Name: " + block.GetPlacedBlockName(Client.World, pos));
             foreach (var infoLine in block.GetPlacedBlockInfo(Client.World, pos, Client.Player).Split('\n')) Print("    " + infoLine);
+            var light = block.GetLightHsv(Client.WorldImpl, pos);
+            if (light != null && light.Any(v => v != 0)) Print("Light: " + string.Join(",", light));
             BlockHints(block, pos);
         }
 
@@ -227,6 +230,25 @@ namespace Host
                 Print("Hint: " + (wi.HotKeyCode != null ? wi.HotKeyCode + " + " : "") + wi.MouseButton + " click: " + Vintagestory.API.Config.Lang.Get(wi.ActionLangCode)
                     + (stacks?.Length > 0 ? " with " + string.Join(" or ", stacks.Select(st => st.StackSize + "x " + st.Collectible.Code)) : ""));
             }
+        }
+
+        /// <summary>Right-click with the held stack at what the player looks at, held for the given seconds: start, steps of 0.1 s, stop, on the client and then the server.</summary>
+        void Hold(float seconds)
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (slot.Empty) { if (api == Server) Print("[error] Nothing held"); continue; }
+                var collectible = slot.Itemstack.Collectible;
+                var sel = api.Player.CurrentBlockSelection?.Clone();
+                var handling = EnumHandHandling.NotHandled;
+                collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
+                int steps = 0;
+                if (handling != EnumHandHandling.NotHandled)
+                    while (steps < Math.Round(seconds * 10) && !slot.Empty && collectible.OnHeldInteractStep((steps + 1) / 10f, slot, api.Player.Entity, sel, null)) steps++;
+                if (!slot.Empty) collectible.OnHeldInteractStop(steps / 10f, slot, api.Player.Entity, sel, null);
+            }
+            Print("Held right-click for " + seconds.ToString(CultureInfo.InvariantCulture) + " s");
         }
     }
 }

@@ -180,7 +180,7 @@ namespace Host
 
         public IGameCalendar Calendar => Host.Calendar;
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, param);
-        public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) { }
+        public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => Host.RecordEffect(api.SideName, "light", "removed " + string.Join(",", oldLightHsV) + " at " + pos);
 
         /// <summary>Tells the six neighbours of the position that it changed.</summary>
         public void TriggerNeighbourBlockUpdate(BlockPos pos)

@@ -98,7 +98,48 @@ namespace Vintagestory.API.Common
         /// <summary>The first behavior of that type: collectible behaviors, then a block's behaviors.</summary>
         public T GetBehavior<T>() where T : CollectibleBehavior
             => (T)(CollectibleBehaviors.FirstOrDefault(b => b is T) ?? (this as Block)?.BlockBehaviors.FirstOrDefault(b => b is T));
+
+        /// <summary>The behaviors that see the held interactions: collectible behaviors, then a block's behaviors.</summary>
+        System.Collections.Generic.IEnumerable<CollectibleBehavior> HeldBehaviors
+            => CollectibleBehaviors.Concat((this as Block)?.BlockBehaviors ?? new BlockBehavior[0]);
+
+        /// <summary>Right-click with this in hand: the behaviors may take it (handling set to other than NotHandled).</summary>
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            foreach (var behavior in HeldBehaviors)
+            {
+                var bhHandling = EnumHandling.PassThrough;
+                behavior.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling, ref bhHandling);
+                if (bhHandling == EnumHandling.PreventSubsequent) return;
+            }
+        }
+
+        /// <summary>While the right button is held: false ends the interaction.</summary>
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            bool result = true, handled = false;
+            foreach (var behavior in HeldBehaviors)
+            {
+                var bhHandling = EnumHandling.PassThrough;
+                bool stepResult = behavior.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel, ref bhHandling);
+                if (bhHandling != EnumHandling.PassThrough) { result &= stepResult; handled = true; }
+                if (bhHandling == EnumHandling.PreventSubsequent) break;
+            }
+            return handled && result;
+        }
+
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            foreach (var behavior in HeldBehaviors)
+            {
+                var bhHandling = EnumHandling.PassThrough;
+                behavior.OnHeldInteractStop(secondsUsed, slot, byEntity, blockSel, entitySel, ref bhHandling);
+                if (bhHandling == EnumHandling.PreventSubsequent) return;
+            }
+        }
     }
+
+    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
 
     public class Item : CollectibleObject
     {
@@ -122,6 +163,10 @@ namespace Vintagestory.API.Common
         /// <summary>Set bhHandling to give the max durability instead of the type's.</summary>
         public virtual int GetMaxDurability(ItemStack itemstack, int durability, ref EnumHandling bhHandling) => durability;
         public virtual void OnSetDurability(ItemStack itemstack, ref int amount, ref EnumHandling bhHandling) { }
+
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling) => false;
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling) { }
     }
 
     public class BlockSelection

@@ -22,6 +22,31 @@ namespace Vintagestory.GameContent
     {
         public BlockBehaviorCanIgnite(Block block) : base(block) { }
 
+        /// <summary>Held against a block that can be ignited, it takes the interaction.</summary>
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+            if (blockSel == null || byEntity.World.BlockAccessor.GetBlock(blockSel.Position) is not IIgnitable ignitable) return;
+            var state = ignitable.OnTryIgniteBlock(byEntity, blockSel.Position, 0);
+            if (state == EnumIgniteState.NotIgnitable || state == EnumIgniteState.NotIgnitablePreventDefault) return;
+            handHandling = EnumHandHandling.PreventDefault;
+            handling = EnumHandling.PreventDefault;
+        }
+
+        /// <summary>Asks the block each step; when it says IgniteNow, the ignition is over.</summary>
+        public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling)
+        {
+            if (blockSel == null || byEntity.World.BlockAccessor.GetBlock(blockSel.Position) is not IIgnitable ignitable) return false;
+            handling = EnumHandling.PreventDefault;
+            var state = ignitable.OnTryIgniteBlock(byEntity, blockSel.Position, secondsUsed);
+            if (state == EnumIgniteState.IgniteNow)
+            {
+                var over = EnumHandling.PassThrough;
+                ignitable.OnTryIgniteBlockOver(byEntity, blockSel.Position, secondsUsed, ref over);
+                return false;
+            }
+            return state == EnumIgniteState.Ignitable;
+        }
+
         /// <summary>A stack of every collectible that can ignite (with firestarter: those with "firestarter" in their code too).</summary>
         public static List<ItemStack> CanIgniteStacks(ICoreAPI api, bool withFirestarter)
         {
