@@ -56,6 +56,8 @@ namespace Host
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
 
         public ClassRegistry() { BaseGame.Register(this); }
+
+        public readonly Dictionary<string, Type> BlockEntityBehaviors = new();
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
@@ -109,6 +111,9 @@ namespace Host
             obj.Durability = (int?)json["durability"] ?? 0;
             obj.Variant = json["variant"]?.ToObject<Dictionary<string, string>>() ?? new();
             if (obj is Block withDrops && json["drops"] != null) withDrops.Drops = json["drops"].ToObject<BlockDropItemStack[]>();
+            if (obj is Block liquid && Enum.TryParse((string)json["matterState"], true, out EnumMatterState matterState)) liquid.MatterState = matterState;
+            if (obj is Block withBehaviors && json["entityBehaviors"] is JArray entityBehaviors)
+                withBehaviors.BlockEntityBehaviors = entityBehaviors.Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
             return obj;
         }
 

@@ -18,6 +18,9 @@ namespace Host
             registry.CollectibleBehaviors["GroundStorable"] = typeof(CollectibleBehaviorGroundStorable);
             registry.BlockClasses["BlockCokeOvenDoor"] = typeof(BlockCokeOvenDoor);
             registry.BlockBehaviors["CanIgnite"] = typeof(BlockBehaviorCanIgnite);
+            registry.BlockEntities["MPMultiblock"] = typeof(Vintagestory.GameContent.Mechanics.BEMPMultiblock);
+            registry.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
+            registry.BlockClasses["BlockMultiblock"] = typeof(BlockMultiblock);
         }
     }
 }

@@ -99,6 +99,8 @@ namespace Host
             File.WriteAllText(file, JsonConvert.SerializeObject(jsonSerializeableData, Formatting.Indented));
         }
 
+        public void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType) => ClassRegistryImpl.BlockEntityBehaviors[className] = blockEntityBehaviorType;
+
         public string GetOrCreateDataPath(string foldername)
         {
             var path = System.IO.Path.Combine(Host.DataPath, foldername);

@@ -7,5 +7,8 @@ namespace Host
         public readonly List<string> Effects = new();
 
         public void RecordEffect(string side, string kind, string what) => Effects.Add(side + " " + kind + " " + what);
+
+        /// <summary>The world's settings tree, shared by both sides as the game syncs it to the client.</summary>
+        public readonly Vintagestory.API.Datastructures.TreeAttribute WorldConfig = new();
     }
 }

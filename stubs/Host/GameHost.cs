@@ -134,6 +134,8 @@ namespace Host
             Server.EventImpl.RaiseGameWorldSave();
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();
+            foreach (var api in new CoreApi[] { Client, Server })
+                foreach (var collectible in api.WorldImpl.BlockList.Cast<CollectibleObject>().Concat(api.WorldImpl.ItemList)) collectible.OnUnloaded(api);
         }
 
         /// <summary>Advances game time, running the listeners that fall due on both sides.</summary>

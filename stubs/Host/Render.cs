@@ -86,6 +86,13 @@ namespace Host
             host.RecordEffect("client", "shape", typeForLogging + " elements " + string.Join("+", names) + " textures " + string.Join(",", textures));
         }
 
+        public void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null)
+        {
+            TesselateShape(textureSourceCollectible.Code.ToString(), shape, out modeldata, atlas, null, 0, 0, 0, quantityElements, selectiveElements);
+            if (meshRotationDeg != null)
+                modeldata.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), meshRotationDeg.X * MathF.PI / 180, meshRotationDeg.Y * MathF.PI / 180, meshRotationDeg.Z * MathF.PI / 180);
+        }
+
         static IEnumerable<ShapeElement> Flatten(IEnumerable<ShapeElement> elements)
             => (elements ?? Enumerable.Empty<ShapeElement>()).SelectMany(e => new[] { e }.Concat(Flatten(e.Children)));
     }

@@ -52,6 +52,8 @@ namespace Host
                 case "hours": Calendar.SkippedHours += double.Parse(words[1], CultureInfo.InvariantCulture); Print("Calendar at hour " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture)); break;
                 case "frame": Frame(); break;
                 case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 0); break;
+                case "toss": Toss(Pos(words, 1), words.Length > 4 ? int.Parse(words[4]) : 1); break;
+                case "power": Power(Pos(words, 1), float.Parse(words[4], CultureInfo.InvariantCulture)); break;
                 case "slot": Server.Player.InventoryManager.ActiveHotbarSlotNumber = int.Parse(words[1]); Print("Active hotbar slot " + words[1]); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -249,6 +251,35 @@ namespace Host
                 if (!slot.Empty) collectible.OnHeldInteractStop(steps / 10f, slot, api.Player.Entity, sel, null);
             }
             Print("Held right-click for " + seconds.ToString(CultureInfo.InvariantCulture) + " s");
+        }
+
+        /// <summary>Throws n of the held stack from the position: it falls onto the first block below, which feels the impact.</summary>
+        void Toss(BlockPos pos, int quantity)
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Empty) { Print("[error] Nothing held to toss"); return; }
+            var stack = slot.TakeOut(quantity);
+            slot.MarkDirty();
+            var entity = (Vintagestory.API.Common.Entities.EntityItem)Server.WorldImpl.SpawnItemEntity(stack, new Vec3d(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5));
+            var below = pos.Copy();
+            while (below.Y > 0 && Server.WorldImpl.GetBlockId(below) == 0) below.Y--;
+            var block = Server.WorldImpl.GetBlock(below);
+            if (block.BlockId != 0) block.OnEntityCollide(Server.World, entity, below.Copy(), BlockFacing.UP, new Vec3d(0, -0.5, 0), true);
+            if (!entity.Alive) { Server.WorldImpl.Entities.Remove(entity); Print("The " + stack.GetName() + " landed on " + block.Code + " and was taken in"); }
+            else Print(entity.Itemstack.StackSize + "x " + entity.Itemstack.GetName() + " lies on " + block.Code + " at " + below);
+        }
+
+        /// <summary>Drives the mechanical power block at the position with a network turning at that speed (0 stops it), on both sides.</summary>
+        void Power(BlockPos pos, float speed)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var mp = api.WorldImpl.GetBlockEntity(pos)?.GetBehavior<Vintagestory.GameContent.Mechanics.BEBehaviorMPBase>();
+                if (mp == null) { if (api == Server) Print("[error] No mechanical power block at " + pos); return; }
+                if (speed == 0) mp.LeaveNetwork();
+                else mp.JoinNetwork(new Vintagestory.GameContent.Mechanics.MechanicalNetwork { Speed = speed, clientSpeed = speed });
+                if (api == Server) Print(speed == 0 ? "Power off at " + pos : "Network at " + pos + " turns at speed " + mp.Network.Speed.ToString("0.###", CultureInfo.InvariantCulture));
+            }
         }
     }
 }

@@ -138,6 +138,13 @@ namespace Host
             var be = (BlockEntity)Activator.CreateInstance(type);
             be.Pos = position.Copy();
             be.Block = GetBlock(position);
+            foreach (var bt in be.Block.BlockEntityBehaviors)
+            {
+                if (!api.ClassRegistryImpl.BlockEntityBehaviors.TryGetValue(bt.Name, out var behaviorType)) { Logger.Error("No block entity behavior class " + bt.Name + " registered"); continue; }
+                var behavior = (BlockEntityBehavior)Activator.CreateInstance(behaviorType, be);
+                behavior.properties = bt.properties;
+                be.Behaviors.Add(behavior);
+            }
             blockEntities[be.Pos] = be;
             be.Initialize(api);
             if (IsServer)
@@ -179,6 +186,7 @@ namespace Host
             => Host.RecordEffect(api.SideName, "particles", particlePropertiesProvider is SimpleParticleProperties p ? p.ParticleModel + " at " + p.MinPos : particlePropertiesProvider?.GetType().Name);
 
         public IGameCalendar Calendar => Host.Calendar;
+        public ITreeAttribute Config => Host.WorldConfig;
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, param);
         public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => Host.RecordEffect(api.SideName, "light", "removed " + string.Join(",", oldLightHsV) + " at " + pos);
 

@@ -155,7 +155,36 @@ namespace Vintagestory.API.Common
 
         /// <summary>What breaking the block drops, from its "drops" JSON; null drops the block itself.</summary>
         public BlockDropItemStack[] Drops;
+
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+        public BlockEntityBehaviorType[] BlockEntityBehaviors = new BlockEntityBehaviorType[0];
+        public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>An entity bumped into the placed block (isImpact: it landed or hit it).</summary>
+        public virtual void OnEntityCollide(IWorldAccessor world, Vintagestory.API.Common.Entities.Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
+
+        /// <summary>Mining progress: the resistance left after this step.</summary>
+        public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
+            => remainingResistance - dt;
+
+        /// <summary>The horizontal facing from the block toward the player, first; then the others clockwise.</summary>
+        public BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var pos = byPlayer.Entity.Pos;
+            double dx = pos.X - (blockSel.Position.X + 0.5), dz = pos.Z - (blockSel.Position.Z + 0.5);
+            var facing = System.Math.Abs(dx) >= System.Math.Abs(dz) ? (dx < 0 ? BlockFacing.WEST : BlockFacing.EAST) : (dz < 0 ? BlockFacing.NORTH : BlockFacing.SOUTH);
+            return new[] { facing, facing.GetCW(), facing.Opposite, facing.GetCCW() };
+        }
     }
+
+    /// <summary>A block entity behavior named in a block's JSON, with its properties.</summary>
+    public class BlockEntityBehaviorType
+    {
+        public string Name;
+        public JsonObject properties;
+    }
+
+    public enum EnumMatterState { Solid, Liquid, Gas, Plasma, Boson }
 
     public class BlockDropItemStack : JsonItemStack { }
 

@@ -18,6 +18,7 @@ namespace Vintagestory.API.Common
         {
             Api = api;
             Block ??= api.World.BlockAccessor.GetBlock(Pos);
+            foreach (var behavior in Behaviors) behavior.Initialize(api, behavior.properties);
         }
 
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
@@ -68,5 +69,30 @@ namespace Vintagestory.API.Common
 
         /// <summary>Adds the block entity's own meshes to the chunk's; true when the block's default mesh is left out.</summary>
         public virtual bool OnTesselation(Vintagestory.API.Client.ITerrainMeshPool mesher, Vintagestory.API.Client.ITesselatorAPI tessThreadTesselator) => false;
+
+        /// <summary>The behaviors the block's JSON gives its block entity (entityBehaviors), made before Initialize.</summary>
+        public List<BlockEntityBehavior> Behaviors = new List<BlockEntityBehavior>();
+
+        public T GetBehavior<T>() where T : class => Behaviors.Find(b => b is T) as T;
+    }
+
+    /// <summary>A part of a block entity's work, named in the block's entityBehaviors.</summary>
+    public abstract class BlockEntityBehavior
+    {
+        public BlockEntity Blockentity;
+        public JsonObject properties;
+
+        protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
+
+        public ICoreAPI Api => Blockentity.Api;
+        public BlockPos Pos => Blockentity.Pos;
+        public Block Block => Blockentity.Block;
+
+        public virtual void Initialize(ICoreAPI api, JsonObject properties) { this.properties = properties; }
+        public virtual bool OnTesselation(Vintagestory.API.Client.ITerrainMeshPool mesher, Vintagestory.API.Client.ITesselatorAPI tessThreadTesselator) => false;
+        public virtual void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) { }
+        public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+        public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        public virtual void OnBlockRemoved() { }
     }
 }

@@ -100,6 +100,8 @@ namespace Vintagestory.API.Common
             => (T)(CollectibleBehaviors.FirstOrDefault(b => b is T) ?? (this as Block)?.BlockBehaviors.FirstOrDefault(b => b is T));
 
         /// <summary>The behaviors that see the held interactions: collectible behaviors, then a block's behaviors.</summary>
+        public virtual void OnUnloaded(ICoreAPI api) { }
+
         System.Collections.Generic.IEnumerable<CollectibleBehavior> HeldBehaviors
             => CollectibleBehaviors.Concat((this as Block)?.BlockBehaviors ?? new BlockBehavior[0]);
 

@@ -33,6 +33,7 @@ namespace Vintagestory.API.Common
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
+        void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType);
     }
 
     public interface IClassRegistryAPI
@@ -100,6 +101,8 @@ namespace Vintagestory.API.Common
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null);
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         IGameCalendar Calendar { get; }
+        /// <summary>The world's settings, written by the server and read on both sides.</summary>
+        ITreeAttribute Config { get; }
     }
 
     public interface IBlockAccessor

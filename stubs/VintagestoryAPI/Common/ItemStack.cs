@@ -96,7 +96,7 @@ namespace Vintagestory.API.Common
             this.className = className; this.instanceID = instanceID; Api = api;
         }
 
-        protected InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID.Split('-')[0], inventoryID.Contains('-') ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : null, api) { }
+        protected InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID?.Split('-')[0], inventoryID?.Contains('-') == true ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : null, api) { }
 
         public string InventoryID => instanceID == null ? className : className + "-" + instanceID;
         public string ClassName => className;
@@ -104,7 +104,12 @@ namespace Vintagestory.API.Common
         public abstract ItemSlot this[int slotId] { get; set; }
         public bool Empty => this.All(s => s.Empty);
 
-        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { Api = api; }
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api)
+        {
+            Api = api;
+            className = inventoryID?.Split('-')[0] ?? className;
+            instanceID = inventoryID?.Contains('-') == true ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : instanceID;
+        }
 
         public int GetSlotId(ItemSlot slot)
         {
@@ -132,6 +137,12 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < Count; i++) yield return this[i];
         }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>Points each stored stack at this world's block or item.</summary>
+        public virtual void AfterBlocksLoaded(IWorldAccessor world)
+        {
+            foreach (var slot in this) slot.Itemstack?.ResolveBlockOrItem(world);
+        }
     }
 
     /// <summary>An inventory of plain slots.</summary>
@@ -204,5 +215,7 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => itemstack?.ToString() ?? "(empty)";
+
+        public virtual string GetStackName() => itemstack?.GetName();
     }
 }

@@ -80,7 +80,18 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+
+        public EnumDespawnReason? DespawnReason;
+
+        /// <summary>The entity leaves the world.</summary>
+        public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death)
+        {
+            Alive = false;
+            DespawnReason = reason;
+        }
     }
+
+    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
 
     /// <summary>An item lying in the world.</summary>
     public class EntityItem : Entity

@@ -32,5 +32,8 @@ namespace Vintagestory.API.Datastructures
         }
 
         public override string ToString() => Token?.ToString() ?? "";
+
+        /// <summary>True when the key holds true (or "true").</summary>
+        public bool IsTrue(string attrName) => this[attrName].AsBool(false);
     }
 }

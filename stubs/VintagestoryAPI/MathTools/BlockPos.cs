@@ -28,6 +28,12 @@ namespace Vintagestory.API.MathTools
 
         public BlockPos(int dim) { dimension = dim; }
         public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
+
+        public BlockPos AddCopy(Vec3i vec) => AddCopy(vec.X, vec.Y, vec.Z);
+
+        /// <summary>Moves this position down, in place.</summary>
+        public BlockPos Down(int dy = 1) { Y -= dy; return this; }
+        public BlockPos Up(int dy = 1) { Y += dy; return this; }
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -39,6 +45,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3i v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public static Vec3i operator -(Vec3i a) => new Vec3i(-a.X, -a.Y, -a.Z);
     }
 
     public class Vec3d : IEquatable<Vec3d>
@@ -93,5 +101,11 @@ namespace Vintagestory.API.MathTools
 
         public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
         public override string ToString() => Code;
+
+        public static BlockFacing FromFirstLetter(char firstLetter) => Array.Find(ALLFACES, f => f.Code[0] == char.ToLowerInvariant(firstLetter));
+
+        /// <summary>The horizontal facing turned a quarter clockwise (north to east) or counter-clockwise (north to west), seen from above.</summary>
+        public BlockFacing GetCW() => IsHorizontal ? HORIZONTALS[(Index + 1) % 4] : this;
+        public BlockFacing GetCCW() => IsHorizontal ? HORIZONTALS[(Index + 3) % 4] : this;
     }
 }

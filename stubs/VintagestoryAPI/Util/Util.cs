@@ -25,6 +25,20 @@ namespace Vintagestory.API.Util
         }
     }
 
+    public static class ArrayShuffleExtensions
+    {
+        /// <summary>Shuffles the array in place (Fisher-Yates) with the given random.</summary>
+        public static T[] Shuffle<T>(this T[] array, Random rand)
+        {
+            for (int i = array.Length - 1; i > 0; i--)
+            {
+                int j = rand.Next(i + 1);
+                (array[i], array[j]) = (array[j], array[i]);
+            }
+            return array;
+        }
+    }
+
     /// <summary>Binary serialization with protobuf-net, as the engine's packets and mod data use.</summary>
     public static class SerializerUtil
     {
