@@ -43,6 +43,23 @@ namespace Tests
         }
 
         [Fact]
+        public void MachineNextToAGearTurnsItsConnectorToIt()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("place game:angledgears-w 6 1 3", "place panningmachine:panningmachine-north 5 1 3");
+            Assert.Equal("panningmachine:panningmachine-north", s.Host.Server.World.BlockAccessor.GetBlock(Machine).Code.ToString());
+        }
+
+        [Fact]
+        public void GearDanglingInFrontOfTheMachineBreaks()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("place panningmachine:panningmachine-north 5 1 3");
+            Assert.Contains("Dropped 1x Angled gears at 4, 1, 3", s.Run("place game:angledgears-e 4 1 3"));
+            Assert.Equal(0, s.Host.Server.World.BlockAccessor.GetBlockId(Chest));
+        }
+
+        [Fact]
         public void HandFeedsPannableStacksAndTakesThemBack()
         {
             using var s = new HostSession(Mod);

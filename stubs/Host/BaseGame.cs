@@ -21,6 +21,7 @@ namespace Host
             registry.BlockEntities["MPMultiblock"] = typeof(Vintagestory.GameContent.Mechanics.BEMPMultiblock);
             registry.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
             registry.BlockClasses["BlockMultiblock"] = typeof(BlockMultiblock);
+            registry.BlockClasses["BlockAngledGears"] = typeof(Vintagestory.GameContent.Mechanics.BlockAngledGears);
         }
     }
 }
