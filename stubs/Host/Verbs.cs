@@ -169,17 +169,18 @@ namespace Host
         /// <summary>Right-click on a block, held for the given seconds: interact start, step, stop, on the client and then the server.</summary>
         void Use(BlockPos pos, float seconds)
         {
+            var used = Server.WorldImpl.GetBlock(pos).Code;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var block = api.WorldImpl.GetBlock(pos);
                 var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, block);
                 api.Player.CurrentBlockSelection = sel;
                 if (!block.OnBlockInteractStart(api.World, api.Player, sel)) continue;
-                float used = 0;
-                while (used < seconds && block.OnBlockInteractStep(used, api.World, api.Player, sel)) used += 0.1f;
-                block.OnBlockInteractStop(used, api.World, api.Player, sel);
+                int steps = 0;
+                while (steps < Math.Round(seconds * 10) && block.OnBlockInteractStep(steps / 10f, api.World, api.Player, sel)) steps++;
+                block.OnBlockInteractStop(steps / 10f, api.World, api.Player, sel);
             }
-            Print("Used " + Server.WorldImpl.GetBlock(pos).Code + " at " + pos);
+            Print("Used " + used + " at " + pos);
         }
 
         /// <summary>Picks a smithing recipe (recipes/smithing/, by name) for the work item on the anvil, as the anvil's recipe dialog does.</summary>
