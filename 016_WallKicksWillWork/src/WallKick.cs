@@ -268,7 +268,7 @@ class WallKick
         {
             // The physics watcher is added once the player is ready, because the player entity is
             // needed to attach it.
-            capi.World.Player.Entity.PhysicsUpdateWatcher += perPhysicsTick;
+            capi.World.Player.Entity.PhysicsUpdateWatcher += OnPhysics;
             return true;
         }
 

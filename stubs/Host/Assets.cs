@@ -78,6 +78,7 @@ namespace Host
                 block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
                 block.BlockBehaviors = Behaviors(api, json, api.ClassRegistryImpl.BlockBehaviors, block).Cast<BlockBehavior>().ToArray();
                 block.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, block, "collectibleBehaviors").ToArray();
+                BlockProperties.Read(block, json);
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))

@@ -3,6 +3,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using PlayerDelegate = Vintagestory.API.Server.PlayerDelegate;
 
 namespace Host
 {
@@ -26,9 +27,9 @@ namespace Host
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
-        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
-        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke(player);
-        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaisePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
+        public void RaisePlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
+        public void RaisePlayerDisconnect(IServerPlayer player) => PlayerDisconnect?.Invoke(player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
@@ -60,6 +61,17 @@ namespace Host
                 else listener.Next = nowMs + listener.Interval;
                 listener.Handler(dt);
             }
+        }
+
+        public event Action BlockTexturesLoaded;
+        public event IsPlayerReadyDelegate IsPlayerReady;
+
+        public void RaiseBlockTexturesLoaded() => BlockTexturesLoaded?.Invoke();
+
+        public void RaiseIsPlayerReady()
+        {
+            var handling = EnumHandling.PassThrough;
+            foreach (IsPlayerReadyDelegate handler in IsPlayerReady?.GetInvocationList() ?? new Delegate[0]) handler(ref handling);
         }
     }
 }

@@ -33,6 +33,8 @@ namespace Host
             }
             return source.Empty;
         }
+
+        public ItemSlot OffhandHotbarSlot { get; } = new ItemSlot(null);
     }
 
     /// <summary>A slot outside any inventory.</summary>

@@ -42,6 +42,10 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "key": Key(words[1], words.Length > 2 ? words[2] : null); break;
+                case "tick": AdvanceTime((long)((words.Length > 1 ? Num(words[1]) : 1) * 1000)); Print("Ticked " + (words.Length > 1 ? words[1] : "1") + " s"); break;
+                case "pos": PlayerPos(words); break;
+                case "motion": PlayerMotion(words); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }

@@ -164,5 +164,13 @@ namespace Host
         }
 
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+
+        public CollisionTester CollisionTester { get; } = new CollisionTester();
+
+        public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, int dimension, IPlayer dualCallByPlayer = null, float volume = 1)
+            => Host.PlaySound(api, new SoundParams(location) { Position = new Vec3f((float)posx, (float)posy, (float)posz), Volume = volume });
+
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api, param);
+        public void AddCameraShake(float strength) => Host.Log(api.SideName, null, EnumLogType.Notification, "Camera shake " + strength);
     }
 }

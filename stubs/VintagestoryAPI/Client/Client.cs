@@ -9,11 +9,15 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
+        void AddCameraShake(float strength);
     }
 
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        event Action BlockTexturesLoaded;
+        event IsPlayerReadyDelegate IsPlayerReady;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -25,5 +29,6 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+        IInputAPI Input { get; }
     }
 }

@@ -73,6 +73,7 @@ namespace Vintagestory.API.Common
         void Event(string format, params object[] args);
         void Audit(string format, params object[] args);
         void Fatal(string format, params object[] args);
+        void Chat(string format, params object[] args);
     }
 
     /// <summary>A logger that hands each formatted line to one method.</summary>
@@ -92,5 +93,6 @@ namespace Vintagestory.API.Common
         public void Event(string format, params object[] args) => Log(EnumLogType.Event, format, args);
         public void Audit(string format, params object[] args) => Log(EnumLogType.Audit, format, args);
         public void Fatal(string format, params object[] args) => Log(EnumLogType.Fatal, format, args);
+        public void Chat(string format, params object[] args) => Log(EnumLogType.Chat, format, args);
     }
 }

@@ -129,6 +129,14 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
+
+        public BlockSounds Sounds = new BlockSounds();
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+
+        /// <summary>Boxes, relative to the block's corner, that entities collide with; null for none.</summary>
+        public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
+
+        public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

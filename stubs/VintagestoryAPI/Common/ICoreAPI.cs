@@ -95,6 +95,10 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        CollisionTester CollisionTester { get; }
+
+        /// <summary>Plays a sound at a place in the given dimension (on the server: for everyone but dualCallByPlayer).</summary>
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, int dimension, IPlayer dualCallByPlayer = null, float volume = 1);
     }
 
     public interface IBlockAccessor

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        ItemSlot OffhandHotbarSlot { get; }
     }
 
     public class EntityControls
@@ -37,12 +38,23 @@ namespace Vintagestory.API.Common
     {
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
+
+        public EnumEntityActivity CurrentControls;
+        public IMountableSeat MountedOn;
+        readonly Dictionary<string, long> activityUntilMs = new Dictionary<string, long>();
+
+        /// <summary>Marks an activity as running for the given milliseconds of game time (0 ends it).</summary>
+        public void SetActivityRunning(string key, int milliseconds) => activityUntilMs[key] = World.ElapsedMilliseconds + milliseconds;
+        public bool IsActivityRunning(string key) => activityUntilMs.TryGetValue(key, out var until) && World.ElapsedMilliseconds < until;
     }
 
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+
+        /// <summary>Called with the vertical speed when the player lands.</summary>
+        public System.Action<double> OnImpact;
     }
 }
 
@@ -58,6 +70,20 @@ namespace Vintagestory.API.Common.Entities
         public BlockPos AsBlockPos => new BlockPos((int)System.Math.Floor(X), (int)System.Math.Floor(Y), (int)System.Math.Floor(Z), Dimension);
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
+
+        /// <summary>Movement per physics tick (1/60 s), in blocks.</summary>
+        public Vec3d Motion = new Vec3d();
+        public double InternalY => Y;
+
+        /// <summary>A copy moved the given distance along the horizontal facing (yaw turns from +Z toward +X).</summary>
+        public EntityPos AheadCopy(double offset)
+        {
+            var copy = (EntityPos)MemberwiseClone();
+            copy.Motion = Motion.Clone();
+            copy.X += System.Math.Sin(Yaw) * offset;
+            copy.Z += System.Math.Cos(Yaw) * offset;
+            return copy;
+        }
     }
 
     public class Entity
@@ -80,11 +106,47 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+
+        public bool OnGround;
+        public bool FeetInLiquid;
+        public Cuboidf CollisionBox = new Cuboidf();
+        public Cuboidf SelectionBox = new Cuboidf();
+        public EnumDespawnReason? DespawnReason;
+
+        /// <summary>Called after each physics tick of this entity.</summary>
+        public PhysicsTickDelegate PhysicsUpdateWatcher;
+
+        /// <summary>Animation codes started on this entity, oldest first (nothing is drawn).</summary>
+        public readonly List<string> StartedAnimations = new List<string>();
+
+        public virtual bool StartAnimation(string code)
+        {
+            StartedAnimations.Add(code);
+            return true;
+        }
+
+        /// <summary>Takes the damage off the "health" tree of the watched attributes, if there is one.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
+        {
+            if (!Alive || damage <= 0) return false;
+            var health = WatchedAttributes.GetTreeAttribute("health");
+            if (health != null) health.SetFloat("currenthealth", health.GetFloat("currenthealth") - damage);
+            return true;
+        }
+
+        public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
+        {
+            Alive = false;
+            DespawnReason = reason;
+        }
     }
 
     /// <summary>An item lying in the world.</summary>
     public class EntityItem : Entity
     {
         public ItemStack Itemstack;
+
+        public bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
     }
 }

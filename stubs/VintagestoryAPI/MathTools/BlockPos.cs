@@ -25,6 +25,7 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+        public BlockPos(Vec3i vec, int dim) : this(vec.X, vec.Y, vec.Z, dim) { }
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -53,6 +54,29 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        /// <summary>A new zero vector each time: callers change what they get.</summary>
+        public static Vec3d Zero => new Vec3d();
+        public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
+
+        /// <summary>Scales this vector to length 1 (a zero vector stays zero) and returns it.</summary>
+        public Vec3d Normalize()
+        {
+            double length = Length();
+            if (length > 0) { X /= length; Y /= length; Z /= length; }
+            return this;
+        }
+
+        /// <summary>A copy turned about the Y axis: a negative angle turns it from +Z toward +X.</summary>
+        public Vec3d RotatedCopy(float yaw)
+        {
+            double cos = Math.Cos(yaw), sin = Math.Sin(yaw);
+            return new Vec3d(X * cos - Z * sin, Y, X * sin + Z * cos);
+        }
+
+        public static Vec3d operator +(Vec3d a, Vec3d b) => new Vec3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vec3d operator -(Vec3d a, Vec3d b) => new Vec3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Vec3d operator *(Vec3d a, double f) => new Vec3d(a.X * f, a.Y * f, a.Z * f);
     }
 
     public class Vec3f : IEquatable<Vec3f>

@@ -14,6 +14,8 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor { }
 
+    public delegate void PlayerDelegate(IServerPlayer byPlayer);
+
     public interface IServerEventAPI : IEventAPI
     {
         event Action SaveGameLoaded;
