@@ -26,9 +26,14 @@ namespace Host
             {
                 var (target, type, data, from) = queue.Dequeue();
                 using var ms = new MemoryStream(data);
-                target.Deliver(type, ProtoBuf.Serializer.NonGeneric.Deserialize(type, ms), from);
+                var packet = ProtoBuf.Serializer.NonGeneric.Deserialize(type, ms);
+                Delivered.Add((target, packet));
+                target.Deliver(type, packet, from);
             }
         }
+
+        /// <summary>Every packet delivered, with the channel end that received it, oldest first.</summary>
+        public readonly List<(Channel target, object packet)> Delivered = new();
     }
 
     public class Channel : IServerNetworkChannel, IClientNetworkChannel

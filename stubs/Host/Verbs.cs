@@ -46,6 +46,7 @@ namespace Host
                 case "tick": AdvanceTime((long)((words.Length > 1 ? Num(words[1]) : 1) * 1000)); Print("Ticked " + (words.Length > 1 ? words[1] : "1") + " s"); break;
                 case "pos": PlayerPos(words); break;
                 case "motion": PlayerMotion(words); break;
+                case "frame": Frame(); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }

@@ -96,7 +96,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos ServerPos = new EntityPos();
         public EntityPos SidedPos => Api?.Side == EnumAppSide.Server ? ServerPos : Pos;
         public ITreeAttribute Attributes = new TreeAttribute();
-        public ITreeAttribute WatchedAttributes = new TreeAttribute();
+        public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public bool Alive = true;
 
         public virtual void Initialize(ICoreAPI api)
