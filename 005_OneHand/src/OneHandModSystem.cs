@@ -159,7 +159,7 @@ namespace OneHand
 
         private static void Patch_InventoryPlayerBackPacks_NewSlot()
         {
-            Type type = AccessTools.TypeByName("Vintagestory.Common.InventoryPlayerBackPacks");
+            Type type = AccessTools.TypeByName("Vintagestory.Common.InventoryPlayerBackpacks");
             if (type == null) return;
             MethodInfo newSlot = AccessTools.Method(type, "NewSlot", new[] { typeof(int) });
             if (newSlot == null) return;

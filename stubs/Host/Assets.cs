@@ -45,7 +45,7 @@ namespace Host
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
         };
-        public readonly Dictionary<string, Type> BlockBehaviors = new();
+        public readonly Dictionary<string, Type> BlockBehaviors = new() { ["RightClickConstruction"] = typeof(Vintagestory.GameContent.RightClickConstruction) };
         public readonly Dictionary<string, Type> CollectibleBehaviors = new();
         public readonly Dictionary<string, Type> BlockEntities = new();
         public readonly Dictionary<string, Type> EntityClasses = new();
@@ -105,6 +105,7 @@ namespace Host
             obj.Class = className;
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            BlockProperties.ReadCollectible(obj, json);
             return obj;
         }
 

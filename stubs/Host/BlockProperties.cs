@@ -1,5 +1,5 @@
-// Stand-in for the engine's reading of a block type's physical properties from its JSON: its matter state
-// (liquids and gases have no collision boxes) and its sounds.
+// Stand-in for the engine's reading of a type's properties from its JSON: where a block or item may be
+// stored, and a block's matter state (liquids and gases have no collision boxes) and sounds.
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 
@@ -17,6 +17,11 @@ namespace Host
             block.Sounds.Place = Sound(sounds["place"], block);
             block.Sounds.Break = Sound(sounds["break"], block);
             block.Sounds.Hit = Sound(sounds["hit"], block);
+        }
+
+        public static void ReadCollectible(CollectibleObject obj, JObject json)
+        {
+            if (json["storageFlags"] is JToken flags) obj.StorageFlags = flags.Type == JTokenType.Integer ? (EnumItemStorageFlags)(int)flags : Enum.Parse<EnumItemStorageFlags>((string)flags, true);
         }
 
         static AssetLocation Sound(JToken code, Block block) => code == null ? null : AssetLocation.Create((string)code, block.Code.Domain);

@@ -155,7 +155,7 @@ namespace Host
             Hub.Pump();
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
-            clientInv.ActiveHotbarSlotNumber = serverInv.ActiveHotbarSlotNumber;
+            ((Vintagestory.Client.NoObf.ClientPlayerInventoryManager)clientInv).SetActiveHotbarSlotNumberFromServer(serverInv.ActiveHotbarSlotNumber);
             foreach (var (id, inv) in serverInv.Inventories)
             {
                 var clientSlots = clientInv.Inventories[id];

@@ -15,7 +15,7 @@ namespace Host
         public const double SafeFallHeight = 3.5;               // blocks; each block fallen past it costs one health point
         const double GroundFriction = 0.6;
 
-        /// <summary>The client has the player: its load events run, the player gets its body and health, and physics starts.</summary>
+        /// <summary>The client has the player: the player gets its body and health, the HUD is composed, the load events run and physics starts.</summary>
         void ClientReady()
         {
             foreach (var api in new CoreApi[] { Server, Client })
@@ -28,6 +28,7 @@ namespace Host
                 health.SetFloat("currenthealth", 15);
                 health.SetFloat("maxhealth", 15);
             }
+            ComposeHud();
             Client.EventImpl.RaiseBlockTexturesLoaded();
             Client.EventImpl.RaiseIsPlayerReady();
             Client.EventImpl.RegisterGameTickListener(dt => { for (int i = Math.Max(1, (int)Math.Round(dt * 60)); i > 0; i--) PhysicsTick(); }, 50);

@@ -5,38 +5,6 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class PlayerInventoryManager : IPlayerInventoryManager
-    {
-        readonly InventoryGeneric hotbar, backpack;
-
-        public PlayerInventoryManager(ICoreAPI api, string uid)
-        {
-            hotbar = new InventoryGeneric(10, "hotbar", uid, api);
-            backpack = new InventoryGeneric(24, "backpack", uid, api);
-            Inventories = new Dictionary<string, IInventory> { [hotbar.InventoryID] = hotbar, [backpack.InventoryID] = backpack };
-        }
-
-        public int ActiveHotbarSlotNumber { get; set; }
-        public ItemSlot ActiveHotbarSlot => hotbar[ActiveHotbarSlotNumber];
-        public Dictionary<string, IInventory> Inventories { get; }
-        public IInventory GetHotbarInventory() => hotbar;
-        public IInventory GetOwnInventory(string inventoryClassName) => Inventories.Values.FirstOrDefault(i => i.ClassName == inventoryClassName);
-
-        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
-        {
-            if (itemstack == null || itemstack.StackSize <= 0) return false;
-            var source = new DummySlot(itemstack);
-            foreach (var slot in hotbar.Concat(backpack).OrderBy(s => s.Empty))
-            {
-                if (source.Empty) break;
-                source.TryPutInto(null, slot, source.StackSize);
-            }
-            return source.Empty;
-        }
-
-        public ItemSlot OffhandHotbarSlot { get; } = new ItemSlot(null);
-    }
-
     /// <summary>A slot outside any inventory.</summary>
     public class DummySlot : ItemSlot
     {
@@ -53,7 +21,7 @@ namespace Host
             this.host = host;
             PlayerUID = uid;
             PlayerName = name;
-            InventoryManager = new PlayerInventoryManager(api, uid);
+            InventoryManager = api.Side == EnumAppSide.Server ? new Vintagestory.Common.PlayerInventoryManager(api, uid) : new Vintagestory.Client.NoObf.ClientPlayerInventoryManager(api, uid);
             Entity = new EntityPlayer { PlayerUID = uid, EntityId = 0, Code = new AssetLocation("player") };
             Entity.Initialize(api);
             Entity.Pos.SetPos(0.5, 1, 0.5);

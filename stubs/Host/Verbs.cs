@@ -47,6 +47,11 @@ namespace Host
                 case "pos": PlayerPos(words); break;
                 case "motion": PlayerMotion(words); break;
                 case "frame": Frame(); break;
+                case "slot": NumberKey(int.Parse(words[1])); break;
+                case "scroll": Scroll(int.Parse(words[1])); break;
+                case "click": Click(words[1], int.Parse(words[2])); break;
+                case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
+                case "use": Use(Pos(words, 1)); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }

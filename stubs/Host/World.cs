@@ -172,5 +172,9 @@ namespace Host
 
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api, param);
         public void AddCameraShake(float strength) => Host.Log(api.SideName, null, EnumLogType.Notification, "Camera shake " + strength);
+
+        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Alive && Math.Sqrt(Math.Pow(e.Pos.X - position.X, 2) + Math.Pow(e.Pos.Z - position.Z, 2)) <= horRange
+                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e))).ToArray();
     }
 }

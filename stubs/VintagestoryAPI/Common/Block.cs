@@ -137,6 +137,20 @@ namespace Vintagestory.API.Common
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
 
         public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>Right-click on the block: the behaviors that handle it decide; false means nothing happened.</summary>
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            bool result = false;
+            foreach (var behavior in BlockBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                bool used = behavior.OnBlockInteractStart(world, byPlayer, blockSel, ref handled);
+                if (handled != EnumHandling.PassThrough) result = used;
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+            return result;
+        }
     }
 
     public abstract class BlockBehavior : CollectibleBehavior
@@ -156,5 +170,7 @@ namespace Vintagestory.API.Common
 
         /// <summary>By default a stack of this block, which a later behavior may change.</summary>
         public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) => new ItemStack(block);
+
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
     }
 }

@@ -46,6 +46,12 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
+
+        /// <summary>Where the stack may be kept: general slots, a bag slot, the off-hand...</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
     }
 
     public class Item : CollectibleObject

@@ -99,6 +99,9 @@ namespace Vintagestory.API.Common
 
         /// <summary>Plays a sound at a place in the given dimension (on the server: for everyone but dualCallByPlayer).</summary>
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, int dimension, IPlayer dualCallByPlayer = null, float volume = 1);
+
+        /// <summary>The living entities within the horizontal and vertical ranges of the position that match.</summary>
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
     }
 
     public interface IBlockAccessor

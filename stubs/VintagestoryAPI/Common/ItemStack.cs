@@ -132,6 +132,35 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < Count; i++) yield return this[i];
         }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>How well the target slot suits the source's stack (0 or less: not at all); merging onto a stack beats an empty slot.</summary>
+        public virtual float GetSuitability(ItemSlot sourceSlot, ItemSlot targetSlot, bool isMerge) => isMerge ? 3 : 1;
+
+        /// <summary>A click on a slot with the mouse slot: puts the mouse stack in (or swaps it), or picks the slot's stack up.</summary>
+        public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op)
+        {
+            var targetSlot = this[slotId];
+            if (sourceSlot.Empty)
+            {
+                if (targetSlot.Empty) return null;
+                op.MovedQuantity = targetSlot.StackSize;
+                sourceSlot.Itemstack = targetSlot.TakeOutWhole();
+                targetSlot.MarkDirty();
+                return null;
+            }
+            if (targetSlot.Empty || targetSlot.Itemstack.Equals(op.World, sourceSlot.Itemstack))
+            {
+                op.MovedQuantity = sourceSlot.TryPutInto(op.World, targetSlot, op.RequestedQuantity);
+                return null;
+            }
+            if (!targetSlot.CanTakeFrom(sourceSlot, op.CurrentPriority) || !sourceSlot.CanHold(targetSlot)) return null;
+            var held = targetSlot.Itemstack;
+            targetSlot.Itemstack = sourceSlot.Itemstack;
+            sourceSlot.Itemstack = held;
+            op.MovedQuantity = targetSlot.StackSize;
+            targetSlot.MarkDirty();
+            return null;
+        }
     }
 
     /// <summary>An inventory of plain slots.</summary>
@@ -167,7 +196,7 @@ namespace Vintagestory.API.Common
         public virtual int MaxSlotStackSize { get; set; } = 999999;
 
         public virtual bool CanHold(ItemSlot sourceSlot) => true;
-        public virtual bool CanTakeFrom(ItemSlot sourceSlot) => CanHold(sourceSlot);
+        public virtual bool CanTakeFrom(ItemSlot sourceSlot, EnumMergePriority priority = EnumMergePriority.AutoMerge) => CanHold(sourceSlot);
 
         public virtual void MarkDirty() => inventory?.DidModifyItemSlot(this);
 
@@ -204,5 +233,8 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => itemstack?.ToString() ?? "(empty)";
+
+        /// <summary>The icon drawn in the slot while it is empty.</summary>
+        public string BackgroundIcon;
     }
 }
