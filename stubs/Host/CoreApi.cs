@@ -133,5 +133,6 @@ namespace Host
 
         public readonly InputApi InputImpl = new();
         public IInputAPI Input => InputImpl;
+        public ISettings Settings { get; } = new ClientSettingsStore();
     }
 }

@@ -7,7 +7,7 @@ namespace Host
     {
         readonly Dictionary<Entity, int> animationsShown = new();
 
-        /// <summary>Renders one frame: the animations each side's player started since the last frame, and the HUD.</summary>
+        /// <summary>Renders one frame: the animations each side's player started since the last frame, the camera and the player's head, and the HUD.</summary>
         void Frame()
         {
             foreach (var api in new CoreApi[] { Server, Client })
@@ -18,6 +18,7 @@ namespace Host
                     Print("[" + api.SideName + "] Player animations: " + string.Join(", ", entity.StartedAnimations.Skip(shown)));
                 animationsShown[entity] = entity.StartedAnimations.Count;
             }
+            RenderView(1 / 60f);
             PrintHud();
             Print("Frame rendered");
         }

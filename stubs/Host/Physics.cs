@@ -15,7 +15,7 @@ namespace Host
         public const double SafeFallHeight = 3.5;               // blocks; each block fallen past it costs one health point
         const double GroundFriction = 0.6;
 
-        /// <summary>The client has the player: the player gets its body and health, the HUD is composed, the load events run and physics starts.</summary>
+        /// <summary>The client has the player: the player gets its body and health, the HUD and the view are set up, the load events run and physics starts.</summary>
         void ClientReady()
         {
             foreach (var api in new CoreApi[] { Server, Client })
@@ -29,6 +29,7 @@ namespace Host
                 health.SetFloat("maxhealth", 15);
             }
             ComposeHud();
+            StartView();
             Client.EventImpl.RaiseBlockTexturesLoaded();
             Client.EventImpl.RaiseIsPlayerReady();
             Client.EventImpl.RegisterGameTickListener(dt => { for (int i = Math.Max(1, (int)Math.Round(dt * 60)); i > 0; i--) PhysicsTick(); }, 50);

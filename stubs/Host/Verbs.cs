@@ -52,6 +52,7 @@ namespace Host
                 case "click": Click(words[1], int.Parse(words[2])); break;
                 case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
                 case "use": Use(Pos(words, 1)); break;
+                case "mouse": MouseMove(int.Parse(words[1]), int.Parse(words[2])); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }

@@ -30,5 +30,6 @@ namespace Vintagestory.API.Client
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
         IInputAPI Input { get; }
+        ISettings Settings { get; }
     }
 }

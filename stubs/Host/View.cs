@@ -1,0 +1,56 @@
+// The player's view on the client: client settings, mouse moves, the camera and the player's head pose.
+using Vintagestory.API.Client;
+using Vintagestory.Client;
+using Vintagestory.Client.NoObf;
+
+namespace Host
+{
+    public class SettingsClass<T> : ISettingsClass<T>
+    {
+        readonly Dictionary<string, T> values = new();
+        public T this[string key] { get => values.GetValueOrDefault(key); set => values[key] = value; }
+        public bool Exists(string key) => values.ContainsKey(key);
+    }
+
+    public class ClientSettingsStore : ISettings
+    {
+        public ISettingsClass<bool> Bool { get; } = new SettingsClass<bool>();
+        public ISettingsClass<int> Int { get; } = new SettingsClass<int>();
+        public ISettingsClass<float> Float { get; } = new SettingsClass<float>();
+        public ISettingsClass<string> String { get; } = new SettingsClass<string>();
+
+        public ClientSettingsStore() { Int["mouseSmoothing"] = 50; }
+    }
+
+    public partial class GameHost
+    {
+        public ClientMain ClientGame { get; private set; }
+        public PlayerCamera Camera { get; private set; }
+        public PlayerHeadController HeadController { get; private set; }
+
+        void StartView()
+        {
+            ClientGame = new ClientMain(Client);
+            Camera = new PlayerCamera(Client);
+            HeadController = new PlayerHeadController(Client.Player.Entity);
+        }
+
+        /// <summary>`mouse dx dy`: moves the mouse by that many pixels.</summary>
+        void MouseMove(int dx, int dy)
+        {
+            ClientGame.OnMouseMove(new MouseEvent(0, 0, dx, dy));
+            var pos = Client.Player.Entity.Pos;
+            Print($"Mouse moved {dx}, {dy}: player yaw {pos.Yaw * 180 / Math.PI:0.##}, pitch {pos.Pitch * 180 / Math.PI:0.##}");
+        }
+
+        /// <summary>The 3D part of a frame: the camera's view and the player's head.</summary>
+        void RenderView(float dt)
+        {
+            Camera.OnBeforeRenderFrame3D(dt);
+            HeadController.OnFrame(dt);
+            var rotation = Camera.CameraOffset.Rotation;
+            Print($"[client] Camera yaw {Camera.Yaw * 180 / Math.PI:0.##}, pitch {Camera.Pitch * 180 / Math.PI:0.##}, offset {rotation.X:0.####}, {rotation.Y:0.####}, {rotation.Z:0.####}");
+            Print("[client] Player pose: " + HeadController);
+        }
+    }
+}
