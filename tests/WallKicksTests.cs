@@ -65,6 +65,8 @@ namespace Tests
             var output = new StringWriter();
             var host = new GameHost(output, data).Start(new[] { Mod });
             Assert.Contains("[client] Chat: Hello world", output.ToString());
+            var sent = host.Hub.Delivered.Single(d => d.target == host.Client.NetworkImpl.GetChannel("wallkick_config")).packet;
+            Assert.Equal(2.5, (double)sent.GetType().GetField("verticalMult").GetValue(sent));
             Assert.Contains("\"maxKicks\": 1", File.ReadAllText(Path.Combine(data, "ModConfig", "WallKickConfig.json")));
             foreach (var line in KickAt(90)) host.Execute(line);
             Assert.InRange(host.Client.Player.Entity.Pos.Motion.Y, 0.24, 0.25);

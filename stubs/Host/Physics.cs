@@ -35,11 +35,16 @@ namespace Host
             Client.EventImpl.RegisterGameTickListener(dt => { for (int i = Math.Max(1, (int)Math.Round(dt * 60)); i > 0; i--) PhysicsTick(); }, 50);
         }
 
-        /// <summary>One physics tick (1/60 s) of the client's player.</summary>
+        Vec3d mirroredPos;
+
+        /// <summary>One physics tick (1/60 s) of the client's player; where the server moved the player since the last tick, the client follows first.</summary>
         public void PhysicsTick()
         {
             var entity = Client.Player.Entity;
             var pos = entity.Pos;
+            var serverEntity = Server.Player.Entity;
+            foreach (var serverPos in new[] { serverEntity.ServerPos, serverEntity.Pos })
+                if (mirroredPos != null && !serverPos.XYZ.Equals(mirroredPos)) { pos.SetPos(serverPos.XYZ); break; }
             var motion = pos.Motion;
             var prevPos = pos.XYZ;
             bool wasOnGround = entity.OnGround;
@@ -61,7 +66,6 @@ namespace Host
             bool swimming = Client.WorldImpl.GetBlock(pos.AsBlockPos.UpCopy()).IsLiquid();
             entity.CurrentControls = swimming ? EnumEntityActivity.Swim : motion.Length() > 0 ? EnumEntityActivity.Move : EnumEntityActivity.Idle;
 
-            var serverEntity = Server.Player.Entity;
             foreach (var serverPos in new[] { serverEntity.Pos, serverEntity.ServerPos })
             {
                 serverPos.SetPos(pos.X, pos.Y, pos.Z);
@@ -72,6 +76,7 @@ namespace Host
             serverEntity.OnGround = entity.OnGround;
             serverEntity.FeetInLiquid = entity.FeetInLiquid;
             serverEntity.CurrentControls = entity.CurrentControls;
+            mirroredPos = pos.XYZ;
 
             entity.PhysicsUpdateWatcher?.Invoke(1 / 60f, prevPos);
             if (!wasOnGround && entity.OnGround) Land(fallSpeed);
