@@ -105,9 +105,9 @@ namespace Tests
             using var s = new HostSession(Mod);
             s.Run(SealedCrucibleAt("10 1 10"));
             Assert.Contains("[error] The crucible furnace multiblock structure is not complete.", s.Run("give game:coke 2", "shift on", "use 10 1 10"));
-            s.Run("shift off", "slot 2", "use 10 1 10", "place game:groundstorage 12 1 12", "give game:crucible-fire-fired", "use 12 1 12", "slot 1", "use 12 1 12");
+            s.Run("shift off", "slot 3", "use 10 1 10", "place game:groundstorage 12 1 12", "give game:crucible-fire-fired", "use 12 1 12", "slot 2", "use 12 1 12");
             Assert.Equal(2, Storage(s, new BlockPos(12, 1, 12)).Inventory.Count(slot => !slot.Empty));
-            Assert.Contains("[error] Can only be fired with sealed crucibles.", s.Run("slot 0", "shift on", "use 12 1 12"));
+            Assert.Contains("[error] Can only be fired with sealed crucibles.", s.Run("slot 1", "shift on", "use 12 1 12"));
             Assert.Equal("game:groundstorage", s.Host.Server.World.BlockAccessor.GetBlock(new BlockPos(12, 1, 12)).Code.ToString());
             Assert.Equal(2, Hotbar(s, 0).StackSize);
         }
@@ -183,7 +183,7 @@ namespace Tests
         {
             using var s = new HostSession(Mod);
             s.Run(LitFurnace());
-            s.Run("hours 4", "tick 1", "use 5 1 5", "slot 1", "place game:groundstorage 10 1 10", "use 10 1 10", "give cruciblefurnace:cruciblelid", "shift on", "use 10 1 10");
+            s.Run("hours 4", "tick 1", "use 5 1 5", "slot 2", "place game:groundstorage 10 1 10", "use 10 1 10", "give cruciblefurnace:cruciblelid", "shift on", "use 10 1 10");
             var sealedStack = Storage(s, new BlockPos(10, 1, 10)).Inventory[0].Itemstack;
             Assert.Equal("cruciblefurnace:cruciblesealed-fire-fired", sealedStack.Collectible.Code.ToString());
             Assert.Equal(600, sealedStack.Attributes.GetInt("steelUnits"));

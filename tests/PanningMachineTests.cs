@@ -66,7 +66,7 @@ namespace Tests
             s.Run(Setup);
             Assert.Contains("Input: 4 x Sand (granite)", s.Run("give game:sand-granite 4", "use 5 2 3", "block 5 1 3"));
             Assert.DoesNotContain("Stick", s.Run("give game:stick", "use 5 2 3", "block 5 1 3"));
-            s.Run("slot 1", "use 5 2 3");
+            s.Run("slot 2", "use 5 2 3");
             Assert.Equal(4, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[1].StackSize);
             Assert.Contains("Nothing", s.Run("block 5 1 3"));
         }

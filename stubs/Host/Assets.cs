@@ -45,7 +45,7 @@ namespace Host
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
         };
-        public readonly Dictionary<string, Type> BlockBehaviors = new();
+        public readonly Dictionary<string, Type> BlockBehaviors = new() { ["RightClickConstruction"] = typeof(Vintagestory.GameContent.RightClickConstruction) };
         public readonly Dictionary<string, Type> CollectibleBehaviors = new();
         public readonly Dictionary<string, Type> BlockEntities = new();
         public readonly Dictionary<string, Type> EntityClasses = new();
@@ -82,6 +82,7 @@ namespace Host
                 block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
                 block.BlockBehaviors = Behaviors(api, json, api.ClassRegistryImpl.BlockBehaviors, block).Cast<BlockBehavior>().ToArray();
                 block.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, block, "collectibleBehaviors").ToArray();
+                BlockProperties.Read(block, json);
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
@@ -111,9 +112,9 @@ namespace Host
             obj.Durability = (int?)json["durability"] ?? 0;
             obj.Variant = json["variant"]?.ToObject<Dictionary<string, string>>() ?? new();
             if (obj is Block withDrops && json["drops"] != null) withDrops.Drops = json["drops"].ToObject<BlockDropItemStack[]>();
-            if (obj is Block liquid && Enum.TryParse((string)json["matterState"], true, out EnumMatterState matterState)) liquid.MatterState = matterState;
             if (obj is Block withBehaviors && json["entityBehaviors"] is JArray entityBehaviors)
                 withBehaviors.BlockEntityBehaviors = entityBehaviors.Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
+            BlockProperties.ReadCollectible(obj, json);
             return obj;
         }
 

@@ -137,5 +137,8 @@ namespace Host
 
         public IBlockTextureAtlasAPI BlockTextureAtlas => Host.BlockAtlas;
         public ITesselatorAPI Tesselator => Host.TesselatorImpl;
+        public readonly InputApi InputImpl = new();
+        public IInputAPI Input => InputImpl;
+        public ISettings Settings { get; } = new ClientSettingsStore();
     }
 }

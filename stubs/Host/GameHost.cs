@@ -87,6 +87,7 @@ namespace Host
 
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
+            ClientReady();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -156,7 +157,7 @@ namespace Host
             Hub.Pump();
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
-            clientInv.ActiveHotbarSlotNumber = serverInv.ActiveHotbarSlotNumber;
+            ((Vintagestory.Client.NoObf.ClientPlayerInventoryManager)clientInv).SetActiveHotbarSlotNumberFromServer(serverInv.ActiveHotbarSlotNumber);
             foreach (var (id, inv) in serverInv.Inventories)
             {
                 var clientSlots = clientInv.Inventories[id];

@@ -34,20 +34,6 @@ namespace Host
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => world.GetChunk(chunkX, chunkY, chunkZ);
     }
 
-    public class LoadedSound : ILoadedSound
-    {
-        readonly GameHost host;
-        public LoadedSound(GameHost host, SoundParams param) { this.host = host; Params = param; }
-
-        public SoundParams Params { get; }
-        public bool IsPlaying { get; private set; }
-        public bool IsDisposed { get; private set; }
-
-        public void Start() { IsPlaying = true; host.PlayingSounds.Add(this); host.RecordEffect("client", "sound", "start " + Params.Location + (Params.ShouldLoop ? " (loop)" : "") + " at " + Params.Position); }
-        public void Stop() { if (IsPlaying) host.RecordEffect("client", "sound", "stop " + Params.Location); IsPlaying = false; host.PlayingSounds.Remove(this); }
-        public void Dispose() { Stop(); IsDisposed = true; }
-    }
-
     public class TextureAtlas : IBlockTextureAtlasAPI, ITexPositionSource
     {
         public Size2i Size { get; } = new Size2i(2048, 2048);
@@ -116,10 +102,10 @@ namespace Host
         public Tesselator TesselatorImpl => tesselator ??= new Tesselator(this, BlockAtlas);
 
         /// <summary>
-        /// Renders one frame: each client block entity's meshes (vertices, with the extents of each
+        /// One frame's world: each client block entity's meshes (vertices, with the extents of each
         /// mesh), then the sounds and particles since the last frame, then the sounds still playing.
         /// </summary>
-        void Frame()
+        void RenderWorld()
         {
             foreach (var be in Client.WorldImpl.AllBlockEntities.ToList())
             {

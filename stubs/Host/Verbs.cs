@@ -42,19 +42,26 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "key": Key(words[1], words.Length > 2 ? words[2] : null); break;
+                case "tick": AdvanceTime((long)((words.Length > 1 ? Num(words[1]) : 1) * 1000)); Print("Ticked " + (words.Length > 1 ? words[1] : "1") + " s"); break;
+                case "pos": PlayerPos(words); break;
+                case "motion": PlayerMotion(words); break;
+                case "frame": Frame(); break;
+                case "slot": NumberKey(int.Parse(words[1])); break;
+                case "scroll": Scroll(int.Parse(words[1])); break;
+                case "click": Click(words[1], int.Parse(words[2])); break;
+                case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
+                case "mouse": MouseMove(int.Parse(words[1]), int.Parse(words[2])); break;
                 case "quit": Stop(); break;
                 case "use": Use(Pos(words, 1), words.Length > 4 ? float.Parse(words[4], CultureInfo.InvariantCulture) : 0); break;
                 case "recipe": SelectRecipe(Pos(words, 1), words[4]); break;
                 case "helve": Helve(Pos(words, 1)); break;
                 case "heat": Heat(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quench": Quench(); break;
-                case "tick": AdvanceTime((long)(1000 * (words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1))); break;
                 case "hours": Calendar.SkippedHours += double.Parse(words[1], CultureInfo.InvariantCulture); Print("Calendar at hour " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture)); break;
-                case "frame": Frame(); break;
                 case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 0); break;
                 case "toss": Toss(Pos(words, 1), words.Length > 4 ? int.Parse(words[4]) : 1); break;
                 case "power": Power(Pos(words, 1), float.Parse(words[4], CultureInfo.InvariantCulture)); break;
-                case "slot": Server.Player.InventoryManager.ActiveHotbarSlotNumber = int.Parse(words[1]); Print("Active hotbar slot " + words[1]); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -170,17 +177,21 @@ namespace Host
         void Use(BlockPos pos, float seconds)
         {
             var used = Server.WorldImpl.GetBlock(pos).Code;
+            bool handled = false;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var block = api.WorldImpl.GetBlock(pos);
                 var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, block);
                 api.Player.CurrentBlockSelection = sel;
-                if (!block.OnBlockInteractStart(api.World, api.Player, sel)) continue;
+                handled = block.OnBlockInteractStart(api.World, api.Player, sel);
+                if (!handled) continue;
                 int steps = 0;
                 while (steps < Math.Round(seconds * 10) && block.OnBlockInteractStep(steps / 10f, api.World, api.Player, sel)) steps++;
                 block.OnBlockInteractStop(steps / 10f, api.World, api.Player, sel);
             }
-            Print("Used " + used + " at " + pos);
+            var now = Server.WorldImpl.GetBlock(pos).Code;
+            Print((handled ? "Used " : "Nothing happened using ") + used + " at " + pos);
+            if (handled && !now.Equals(used)) Print("Used " + now + " at " + pos);
         }
 
         /// <summary>Picks a smithing recipe (recipes/smithing/, by name) for the work item on the anvil, as the anvil's recipe dialog does.</summary>

@@ -187,7 +187,6 @@ namespace Host
 
         public IGameCalendar Calendar => Host.Calendar;
         public ITreeAttribute Config => Host.WorldConfig;
-        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, param);
         public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => Host.RecordEffect(api.SideName, "light", "removed " + string.Join(",", oldLightHsV) + " at " + pos);
 
         /// <summary>Tells the six neighbours of the position that it changed.</summary>
@@ -199,5 +198,17 @@ namespace Host
                 GetBlock(neib).OnNeighbourBlockChange(this, neib, pos);
             }
         }
+
+        public CollisionTester CollisionTester { get; } = new CollisionTester();
+
+        public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, int dimension, IPlayer dualCallByPlayer = null, float volume = 1)
+            => Host.PlaySound(api, new SoundParams(location) { Position = new Vec3f((float)posx, (float)posy, (float)posz), Volume = volume });
+
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api, param);
+        public void AddCameraShake(float strength) => Host.Log(api.SideName, null, EnumLogType.Notification, "Camera shake " + strength);
+
+        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Alive && Math.Sqrt(Math.Pow(e.Pos.X - position.X, 2) + Math.Pow(e.Pos.Z - position.Z, 2)) <= horRange
+                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e))).ToArray();
     }
 }

@@ -13,11 +13,14 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         ILoadedSound LoadSound(SoundParams param);
+        void AddCameraShake(float strength);
     }
 
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        event Action BlockTexturesLoaded;
+        event IsPlayerReadyDelegate IsPlayerReady;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -31,5 +34,7 @@ namespace Vintagestory.API.Client
         void TriggerIngameError(object sender, string errorCode, string text);
         IBlockTextureAtlasAPI BlockTextureAtlas { get; }
         ITesselatorAPI Tesselator { get; }
+        IInputAPI Input { get; }
+        ISettings Settings { get; }
     }
 }

@@ -131,8 +131,6 @@ namespace Vintagestory.API.Common
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
 
-        /// <summary>Right-click on the placed block: true when it was handled (then step and stop follow).</summary>
-        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
 
@@ -156,9 +154,7 @@ namespace Vintagestory.API.Common
         /// <summary>What breaking the block drops, from its "drops" JSON; null drops the block itself.</summary>
         public BlockDropItemStack[] Drops;
 
-        public EnumMatterState MatterState = EnumMatterState.Solid;
         public BlockEntityBehaviorType[] BlockEntityBehaviors = new BlockEntityBehaviorType[0];
-        public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
 
         /// <summary>An entity bumped into the placed block (isImpact: it landed or hit it).</summary>
         public virtual void OnEntityCollide(IWorldAccessor world, Vintagestory.API.Common.Entities.Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
@@ -174,6 +170,28 @@ namespace Vintagestory.API.Common
             double dx = pos.X - (blockSel.Position.X + 0.5), dz = pos.Z - (blockSel.Position.Z + 0.5);
             var facing = System.Math.Abs(dx) >= System.Math.Abs(dz) ? (dx < 0 ? BlockFacing.WEST : BlockFacing.EAST) : (dz < 0 ? BlockFacing.NORTH : BlockFacing.SOUTH);
             return new[] { facing, facing.GetCW(), facing.Opposite, facing.GetCCW() };
+        }
+
+        public BlockSounds Sounds = new BlockSounds();
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+
+        /// <summary>Boxes, relative to the block's corner, that entities collide with; null for none.</summary>
+        public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
+
+        public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>Right-click on the placed block: the behaviors that handle it decide; true when it was handled (then step and stop follow).</summary>
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            bool result = false;
+            foreach (var behavior in BlockBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                bool used = behavior.OnBlockInteractStart(world, byPlayer, blockSel, ref handled);
+                if (handled != EnumHandling.PassThrough) result = used;
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+            return result;
         }
     }
 
@@ -205,5 +223,7 @@ namespace Vintagestory.API.Common
 
         /// <summary>By default a stack of this block, which a later behavior may change.</summary>
         public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) => new ItemStack(block);
+
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
     }
 }

@@ -139,6 +139,11 @@ namespace Vintagestory.API.Common
                 if (bhHandling == EnumHandling.PreventSubsequent) return;
             }
         }
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
+
+        /// <summary>Where the stack may be kept: general slots, a bag slot, the off-hand...</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
     }
 
     public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }

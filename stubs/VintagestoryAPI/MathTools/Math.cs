@@ -1,13 +1,6 @@
-// Stand-in for the engine's math helpers: clamping, packed colours and integer sizes.
+// Stand-in for the engine's math helpers: packed colours and integer sizes (GameMath is in GameMath.cs).
 namespace Vintagestory.API.MathTools
 {
-    public static class GameMath
-    {
-        public static int Clamp(int val, int min, int max) => val < min ? min : val > max ? max : val;
-        public static float Clamp(float val, float min, float max) => val < min ? min : val > max ? max : val;
-        public static double Clamp(double val, double min, double max) => val < min ? min : val > max ? max : val;
-    }
-
     public static class ColorUtil
     {
         /// <summary>Packs the four channels into one int, alpha in the top byte.</summary>
