@@ -120,7 +120,7 @@ namespace Host
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
     }
 
-    public class ClientCoreApi : CoreApi, ICoreClientAPI
+    public partial class ClientCoreApi : CoreApi, ICoreClientAPI
     {
         public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client) { }
 

@@ -42,6 +42,13 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "gamemode": GameMode(words[1]); break;
+                case "key": Client.InputImpl.TriggerHotKey(words[1]); break;
+                case "type": Client.InputImpl.Type(line.Substring(line.IndexOf(' ') + 1)); break;
+                case "click": Client.InputImpl.Click(int.Parse(words[1], CultureInfo.InvariantCulture), int.Parse(words[2], CultureInfo.InvariantCulture)); break;
+                case "mouse": Client.InputImpl.MouseX = int.Parse(words[1], CultureInfo.InvariantCulture); Client.InputImpl.MouseY = int.Parse(words[2], CultureInfo.InvariantCulture); break;
+                case "wheel": Client.InputImpl.Wheel(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "frame": Frame(); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -149,6 +156,27 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        /// <summary>Sets the player's game mode on both sides.</summary>
+        void GameMode(string mode)
+        {
+            var gameMode = Enum.Parse<EnumGameMode>(mode, true);
+            foreach (var api in new CoreApi[] { Server, Client }) api.Player.WorldData.CurrentGameMode = gameMode;
+            Print("Game mode: " + gameMode);
+        }
+
+        /// <summary>Renders one frame: each open dialog draws, and each drawn element is printed with its place.</summary>
+        void Frame()
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList())
+            {
+                dialog.OnRenderGUI(1 / 60f);
+                foreach (var (key, composer) in dialog.Composers)
+                    foreach (var element in composer.Elements.Where(e => e.Enabled))
+                        foreach (var drawn in element.Describe())
+                            Print("[gui] " + key + (element.Key != null ? " " + element.Key : "") + ": " + drawn);
+            }
         }
     }
 }

@@ -15,6 +15,14 @@ namespace Vintagestory.API.Common
         string[] Privileges { get; }
         BlockSelection CurrentBlockSelection { get; }
         bool HasPrivilege(string privilegeCode);
+        IWorldPlayerData WorldData { get; }
+    }
+
+    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
+
+    public interface IWorldPlayerData
+    {
+        EnumGameMode CurrentGameMode { get; set; }
     }
 
     public interface IPlayerInventoryManager

@@ -1,0 +1,58 @@
+// Stand-in for the engine's client input: hotkeys, key combinations, the mouse position and buttons.
+using System.Collections.Generic;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Common
+{
+    public delegate bool ActionConsumable<T>(T t1);
+}
+
+namespace Vintagestory.API.Client
+{
+    public enum GlKeys
+    {
+        Unknown = 0, ShiftLeft = 1, ShiftRight = 2, ControlLeft = 3, ControlRight = 4, AltLeft = 5, AltRight = 6,
+        Escape = 50, Enter = 51, Tab = 52, BackSpace = 53,
+        Number0 = 100, Number1, Number2, Number3, Number4, Number5, Number6, Number7, Number8, Number9,
+        A = 200, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+    }
+
+    public enum HotkeyType { HelpAndOverlays, GUIOrOtherControls, MovementControls, MouseModifiers, CharacterControls, CreativeOrSpectatorTool, CreativeTool, DevTool }
+
+    public class KeyCombination
+    {
+        public int KeyCode;
+        public int? SecondKeyCode;
+        public bool Ctrl, Alt, Shift;
+
+        public override string ToString() => (Ctrl ? "Ctrl+" : "") + (Alt ? "Alt+" : "") + (Shift ? "Shift+" : "") + (GlKeys)KeyCode;
+    }
+
+    public class HotKey
+    {
+        public string Code;
+        public string Name;
+        public HotkeyType KeyCombinationType;
+        public KeyCombination DefaultMapping;
+        public KeyCombination CurrentMapping;
+        public ActionConsumable<KeyCombination> Handler;
+    }
+
+    public class MouseButtonState
+    {
+        public bool Left, Middle, Right;
+    }
+
+    public interface IInputAPI
+    {
+        int MouseX { get; }
+        int MouseY { get; }
+        MouseButtonState MouseButton { get; }
+        MouseButtonState InWorldMouseButton { get; }
+        Dictionary<string, HotKey> HotKeys { get; }
+        bool IsHotKeyPressed(string hotKeyCode);
+        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
+        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
+    }
+}
