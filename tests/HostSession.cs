@@ -34,5 +34,12 @@ namespace Tests
         }
 
         public void Dispose() => Host.Stop();
+
+        /// <summary>A host with the given data folder (config files put there beforehand are read at start).</summary>
+        public HostSession(DirectoryInfo data, params string[] mods)
+        {
+            Host = new GameHost(output, data.FullName).Start(mods);
+            Startup = Take();
+        }
     }
 }

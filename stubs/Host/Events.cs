@@ -26,9 +26,9 @@ namespace Host
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
-        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
-        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke(player);
-        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke((IServerPlayer)player);
+        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke((IServerPlayer)player);
+        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke((IServerPlayer)player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)

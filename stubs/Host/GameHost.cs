@@ -87,6 +87,7 @@ namespace Host
 
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
+            StartEntities();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);

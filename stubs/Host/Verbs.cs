@@ -49,6 +49,10 @@ namespace Host
                 case "mouse": Client.InputImpl.MouseX = int.Parse(words[1], CultureInfo.InvariantCulture); Client.InputImpl.MouseY = int.Parse(words[2], CultureInfo.InvariantCulture); break;
                 case "wheel": Client.InputImpl.Wheel(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "frame": Frame(); break;
+                case "spawn": Spawn(words[1], Vec(words, 2), words.Length > 5 ? words[5] : null, words.Length > 6 ? int.Parse(words[6]) : 1); break;
+                case "aim": Aim(Vec(words, 1)); break;
+                case "interact": Interact(Vec(words, 1)); break;
+                case "tick": AdvanceTime((long)(double.Parse(words.Length > 1 ? words[1] : "1", CultureInfo.InvariantCulture) * 1000)); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -56,6 +60,9 @@ namespace Host
 
         static BlockPos Pos(string[] words, int at)
             => new BlockPos(int.Parse(words[at], CultureInfo.InvariantCulture), int.Parse(words[at + 1], CultureInfo.InvariantCulture), int.Parse(words[at + 2], CultureInfo.InvariantCulture));
+
+        static Vec3d Vec(string[] words, int at)
+            => new Vec3d(double.Parse(words[at], CultureInfo.InvariantCulture), double.Parse(words[at + 1], CultureInfo.InvariantCulture), double.Parse(words[at + 2], CultureInfo.InvariantCulture));
 
         void RunCommand(CoreApi api, string text)
         {

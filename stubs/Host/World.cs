@@ -25,7 +25,7 @@ namespace Host
         public void MarkModified() => Dirty = true;
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -70,11 +70,10 @@ namespace Host
 
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
-            var entity = new EntityItem { Itemstack = itemstack, EntityId = nextEntityId++, Code = new AssetLocation("item") };
-            entity.Initialize(api);
+            var entity = new EntityItem { Itemstack = itemstack, Code = new AssetLocation("item") };
             entity.Pos.SetPos(position);
             entity.ServerPos.SetPos(position);
-            Entities.Add(entity);
+            SpawnEntity(entity);
             Host.Print("Dropped " + itemstack.StackSize + "x " + itemstack.GetName() + " at " + position.AsBlockPos);
             return entity;
         }

@@ -61,7 +61,7 @@ namespace Vintagestory.API.Common
         T Get<T>(AssetLocation location);
     }
 
-    public delegate void PlayerDelegate(IPlayer byPlayer);
+    public delegate void PlayerDelegate(Vintagestory.API.Server.IServerPlayer byPlayer);
 
     public interface IEventAPI
     {
@@ -95,6 +95,10 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void SpawnEntity(Entity entity);
+        void DespawnEntity(Entity entity, EntityDespawnData despawnData);
+        Entity GetEntityById(long entityId);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
     }
 
     public interface IBlockAccessor

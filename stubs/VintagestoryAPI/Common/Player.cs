@@ -68,7 +68,7 @@ namespace Vintagestory.API.Common.Entities
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
     }
 
-    public class Entity
+    public partial class Entity
     {
         public long EntityId;
         public AssetLocation Code;
@@ -91,7 +91,7 @@ namespace Vintagestory.API.Common.Entities
     }
 
     /// <summary>An item lying in the world.</summary>
-    public class EntityItem : Entity
+    public partial class EntityItem : Entity
     {
         public ItemStack Itemstack;
     }

@@ -1,0 +1,146 @@
+// Stand-in for the engine's entity handling: entities spawned on the server get a copy on the client,
+// entity types come from entities/ JSON, the player collects what lies near, and the player's aim
+// and right-click on entities.
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+
+namespace Host
+{
+    public partial class GameWorld
+    {
+        /// <summary>Starts the entity in this world; on the server it gets an id and a copy on the client.</summary>
+        public void SpawnEntity(Entity entity)
+        {
+            if (IsServer) entity.EntityId = nextEntityId++;
+            entity.Initialize(entity.Properties ?? new EntityProperties { Code = entity.Code, Class = entity.GetType().Name }, api, 0);
+            Entities.Add(entity);
+            if (IsServer) Host.Client.WorldImpl.SpawnEntity(CopyForClient(entity));
+        }
+
+        Entity CopyForClient(Entity entity)
+        {
+            var copy = (Entity)Activator.CreateInstance(entity.GetType());
+            copy.EntityId = entity.EntityId;
+            copy.Code = entity.Code;
+            copy.Properties = entity.Properties;
+            copy.Pos.SetPos(entity.Pos.XYZ);
+            copy.ServerPos.SetPos(entity.ServerPos.XYZ);
+            copy.WatchedAttributes = entity.WatchedAttributes.Clone();
+            if (entity is EntityItem item) ((EntityItem)copy).Itemstack = Host.ToClientStack(item.Itemstack);
+            var stackProperty = entity.GetType().GetProperty("ProjectileStack");
+            if (stackProperty?.CanWrite == true) stackProperty.SetValue(copy, Host.ToClientStack((ItemStack)stackProperty.GetValue(entity)));
+            return copy;
+        }
+
+        public void DespawnEntity(Entity entity, EntityDespawnData despawnData)
+        {
+            if (!Entities.Remove(entity)) return;
+            entity.Alive = false;
+            if (!IsServer) return;
+            Host.Print(despawnData?.Reason == EnumDespawnReason.PickedUp ? "Picked up " + entity.GetName() : entity.GetName() + " despawned (" + despawnData?.Reason + ")");
+            var copy = Host.Client.WorldImpl.GetEntityById(entity.EntityId);
+            if (copy != null) Host.Client.WorldImpl.DespawnEntity(copy, despawnData);
+        }
+
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+
+        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Alive && Math.Abs(e.SidedPos.Y - position.Y) <= vertRange
+                && Math.Sqrt((e.SidedPos.X - position.X) * (e.SidedPos.X - position.X) + (e.SidedPos.Z - position.Z) * (e.SidedPos.Z - position.Z)) <= horRange
+                && (matches == null || matches(e))).ToArray();
+    }
+
+    public partial class GameHost
+    {
+        /// <summary>The base game's entity classes that entity types may name.</summary>
+        static readonly Dictionary<string, Type> baseEntityClasses = new() { ["EntityItem"] = typeof(EntityItem), ["EntityProjectile"] = typeof(EntityProjectile) };
+
+        public ItemStack ToClientStack(ItemStack stack) => ToClient(stack);
+
+        /// <summary>The player collects items near by, as the game's player does; server entities tick with the game.</summary>
+        void StartEntities()
+        {
+            Server.Player.Entity.AddBehavior(new EntityBehaviorCollectEntities(Server.Player.Entity));
+            Server.Event.RegisterGameTickListener(dt =>
+            {
+                Server.Player.Entity.OnGameTick(dt);
+                foreach (var entity in Server.WorldImpl.Entities.ToList()) if (entity.Alive) entity.OnGameTick(dt);
+            }, 50);
+        }
+
+        /// <summary>Spawns an entity type from an entities/ asset; a projectile or drop is given the named stack.</summary>
+        void Spawn(string code, Vec3d pos, string stackCode, int quantity)
+        {
+            var location = AssetLocation.Create(code);
+            var asset = Assets.GetMany("entities/", location.Domain).FirstOrDefault(a => (string)JObject.Parse(a.ToText())["code"] == location.Path);
+            if (asset == null) { Print("[error] No such entity type: " + code); return; }
+            var json = JObject.Parse(asset.ToText());
+            string className = (string)json["class"] ?? "Entity";
+            var type = Server.ClassRegistryImpl.EntityClasses.GetValueOrDefault(className) ?? baseEntityClasses.GetValueOrDefault(className);
+            if (type == null) { Print("[error] No entity class " + className + " registered"); return; }
+            var entity = (Entity)Activator.CreateInstance(type);
+            entity.Code = location;
+            entity.Properties = new EntityProperties { Code = location, Class = className, Attributes = new JsonObject(json["attributes"]) };
+            if (stackCode != null)
+            {
+                var collectible = Server.WorldImpl.GetCollectible(AssetLocation.Create(stackCode));
+                if (collectible == null) { Print("[error] No such block or item: " + stackCode); return; }
+                var stack = collectible is Block block ? new ItemStack(block, quantity) : new ItemStack((Item)collectible, quantity);
+                if (entity is EntityItem item) item.Itemstack = stack;
+                else entity.GetType().GetProperty("ProjectileStack")?.SetValue(entity, stack);
+            }
+            entity.Pos.SetPos(pos);
+            entity.ServerPos.SetPos(pos);
+            Server.WorldImpl.SpawnEntity(entity);
+            Print("Spawned " + entity.GetName() + " #" + entity.EntityId + " at " + pos);
+        }
+
+        /// <summary>What the client's aim hits on the line from the player's eyes to the point: the nearest interactable entity.</summary>
+        Entity AimAt(Vec3d point, out Vec3d hitPosition)
+        {
+            var eye = Client.Player.Entity.Pos.XYZ.Add(0, 1.6, 0);
+            var ray = new Ray(eye, new Vec3d(point.X - eye.X, point.Y - eye.Y, point.Z - eye.Z));
+            var tester = new AABBIntersectionTest();
+            Entity best = null;
+            double bestDistance = double.MaxValue;
+            foreach (var entity in Client.WorldImpl.Entities.Where(e => e.Alive).ToList())
+            {
+                double distance = 0;
+                int box = 0;
+                if (!entity.IsInteractable || !entity.IntersectsRay(ray, tester, ref distance, ref box) || distance >= bestDistance) continue;
+                best = entity;
+                bestDistance = distance;
+            }
+            hitPosition = best == null ? null : new Vec3d(eye.X + ray.dir.X * bestDistance, eye.Y + ray.dir.Y * bestDistance, eye.Z + ray.dir.Z * bestDistance);
+            return best;
+        }
+
+        void Aim(Vec3d point)
+        {
+            var target = AimAt(point, out _);
+            Print(target == null ? "Aiming at nothing" : "Aiming at " + target.GetName() + " #" + target.EntityId);
+        }
+
+        /// <summary>Right-click at the point: the button is held while aiming, and the entity hit is interacted with on both sides.</summary>
+        void Interact(Vec3d point)
+        {
+            Client.InputImpl.InWorldMouseButton.Right = true;
+            try
+            {
+                var target = AimAt(point, out var hit);
+                if (target == null) { Print("Nothing to interact with"); return; }
+                Print("Interacting with " + target.GetName() + " #" + target.EntityId);
+                target.OnInteract(Client.Player.Entity, Client.Player.InventoryManager.ActiveHotbarSlot, hit, EnumInteractMode.Interact);
+                Server.WorldImpl.GetEntityById(target.EntityId)?.OnInteract(Server.Player.Entity, Server.Player.InventoryManager.ActiveHotbarSlot, hit, EnumInteractMode.Interact);
+            }
+            finally
+            {
+                Client.InputImpl.InWorldMouseButton.Right = false;
+            }
+        }
+    }
+}
