@@ -46,8 +46,12 @@ namespace Host
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
-        public readonly Dictionary<string, Type> CollectibleBehaviors = new();
-        public readonly Dictionary<string, Type> BlockEntities = new();
+        public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };
+        public readonly Dictionary<string, Type> BlockEntities = new()
+        {
+            ["GenericTypedContainer"] = typeof(Vintagestory.GameContent.BlockEntityGenericTypedContainer), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage),
+            ["Forge"] = typeof(Vintagestory.GameContent.BlockEntityForge), ["Bloomery"] = typeof(Vintagestory.GameContent.BlockEntityBloomery)
+        };
         public readonly Dictionary<string, Type> EntityClasses = new();
 
         public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);

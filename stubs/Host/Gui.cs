@@ -28,7 +28,7 @@ namespace Host
         }
     }
 
-    public class GuiApi : IGuiAPI
+    public partial class GuiApi : IGuiAPI
     {
         readonly GameHost host;
 

@@ -43,7 +43,8 @@ namespace Host
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "gamemode": GameMode(words[1]); break;
-                case "key": Client.InputImpl.TriggerHotKey(words[1]); break;
+                case "key": Key(words[1], words.Length > 2 ? words[2] : null); break;
+                case "use": Use(Pos(words, 1)); break;
                 case "type": Client.InputImpl.Type(line.Substring(line.IndexOf(' ') + 1)); break;
                 case "click": Client.InputImpl.Click(int.Parse(words[1], CultureInfo.InvariantCulture), int.Parse(words[2], CultureInfo.InvariantCulture)); break;
                 case "mouse": Client.InputImpl.MouseX = int.Parse(words[1], CultureInfo.InvariantCulture); Client.InputImpl.MouseY = int.Parse(words[2], CultureInfo.InvariantCulture); break;
@@ -173,7 +174,24 @@ namespace Host
             Print("Game mode: " + gameMode);
         }
 
-        /// <summary>Renders one frame: each open dialog draws, and each drawn element is printed with its place.</summary>
+        /// <summary>A hotkey: pressed (fired once), or held down / let go (fired when it goes down).</summary>
+        void Key(string code, string upOrDown)
+        {
+            if (upOrDown == "up") { Client.InputImpl.HeldHotKeys.Remove(code); return; }
+            if (upOrDown == "down") Client.InputImpl.HeldHotKeys.Add(code);
+            Client.InputImpl.TriggerHotKey(code);
+        }
+
+        /// <summary>Right-clicks the block as the player, on the server.</summary>
+        void Use(BlockPos pos)
+        {
+            var block = Server.WorldImpl.GetBlock(pos);
+            var sel = new BlockSelection(pos, BlockFacing.UP, block);
+            bool handled = block.OnBlockInteractStart(Server.World, Server.Player, sel);
+            Print((handled ? "Used " : "Nothing happens using ") + block.Code + " at " + pos);
+        }
+
+        /// <summary>Renders one frame: each open dialog draws, and each drawn element is printed with its place; then the renderers run.</summary>
         void Frame()
         {
             foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList())
@@ -184,6 +202,7 @@ namespace Host
                         foreach (var drawn in element.Describe())
                             Print("[gui] " + key + (element.Key != null ? " " + element.Key : "") + ": " + drawn);
             }
+            Client.EventImpl.RenderFrame(1 / 60f);
         }
     }
 }

@@ -14,6 +14,8 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -27,5 +29,9 @@ namespace Vintagestory.API.Client
         void TriggerIngameError(object sender, string errorCode, string text);
         IGuiAPI Gui { get; }
         IInputAPI Input { get; }
+        IRenderAPI Render { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        ITextureAtlasAPI EntityTextureAtlas { get; }
     }
 }

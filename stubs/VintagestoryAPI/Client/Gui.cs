@@ -14,6 +14,7 @@ namespace Vintagestory.API.Client
         GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         void RegisterDialog(params GuiDialog[] dialogs);
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f);
+        void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture);
     }
 
     public class MouseEvent

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public class Block : CollectibleObject
+    public partial class Block : CollectibleObject
     {
         public int BlockId { get => Id; set => Id = value; }
         public string EntityClass;

@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class BlockEntity
+    public abstract partial class BlockEntity
     {
         public ICoreAPI Api;
         public BlockPos Pos;

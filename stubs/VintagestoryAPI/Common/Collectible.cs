@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class CollectibleObject
+    public abstract partial class CollectibleObject
     {
         public int Id;
         public AssetLocation Code;

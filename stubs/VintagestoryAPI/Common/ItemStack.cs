@@ -7,7 +7,7 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    public class ItemStack
+    public partial class ItemStack
     {
         public EnumItemClass Class;
         public int Id;
@@ -83,7 +83,7 @@ namespace Vintagestory.API.Common
         void MarkSlotDirty(int slotId);
     }
 
-    public abstract class InventoryBase : IInventory
+    public abstract partial class InventoryBase : IInventory
     {
         public ICoreAPI Api;
         public string className;

@@ -51,6 +51,7 @@ namespace Vintagestory.API.Common
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
     }
 }
 

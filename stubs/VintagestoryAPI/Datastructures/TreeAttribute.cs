@@ -65,7 +65,7 @@ namespace Vintagestory.API.Datastructures
         new ITreeAttribute Clone();
     }
 
-    public class TreeAttribute : ITreeAttribute
+    public partial class TreeAttribute : ITreeAttribute
     {
         protected readonly Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
 

@@ -1,0 +1,169 @@
+// Stand-in for the game client's renderer: renderers registered per stage run on `frame`, textures
+// and atlases are bookkeeping (ids, sizes, what was drawn into them), and every draw to the screen
+// or into the world is printed.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Host
+{
+    public partial class EventApi
+    {
+        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage, profilingName));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
+
+        /// <summary>One frame: each stage in order, its renderers by render order.</summary>
+        public void RenderFrame(float deltaTime)
+        {
+            foreach (var (renderer, stage, _) in Renderers.OrderBy(r => r.stage).ThenBy(r => r.renderer.RenderOrder).ToList())
+                renderer.OnRenderFrame(deltaTime, stage);
+        }
+    }
+
+    public partial class ClientCoreApi
+    {
+        RenderApi render;
+
+        public RenderApi RenderImpl => render ??= new RenderApi(Host);
+        public IRenderAPI Render => RenderImpl;
+        public ITextureAtlasAPI ItemTextureAtlas => RenderImpl.ItemAtlas;
+        public ITextureAtlasAPI BlockTextureAtlas => RenderImpl.BlockAtlas;
+        public ITextureAtlasAPI EntityTextureAtlas => RenderImpl.EntityAtlas;
+    }
+
+    public partial class GuiApi
+    {
+        public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
+            => host.Client.RenderImpl.LoadSurface(surface, intoTexture);
+    }
+
+    /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows.</summary>
+    public class TextureAtlas : ITextureAtlasAPI
+    {
+        public const int Size = 1024, Cell = 64;
+        readonly List<TextureAtlasPosition> positions = new();
+        public readonly List<string> Labels = new();
+
+        public TextureAtlas(LoadedTexture texture) { AtlasTextures.Add(texture); }
+
+        public TextureAtlasPosition[] Positions => positions.ToArray();
+        public List<LoadedTexture> AtlasTextures { get; } = new();
+
+        public int Add(string label)
+        {
+            int index = positions.Count, perRow = Size / Cell;
+            float x = index % perRow * Cell, y = index / perRow * Cell;
+            positions.Add(new TextureAtlasPosition { atlasTextureId = AtlasTextures[0].TextureId, atlasNumber = 0, x1 = x / Size, y1 = y / Size, x2 = (x + Cell) / Size, y2 = (y + Cell) / Size });
+            Labels.Add(label);
+            return index;
+        }
+
+        public string LabelAt(float px, float py)
+        {
+            int index = (int)(py / Cell) * (Size / Cell) + (int)(px / Cell);
+            return index >= 0 && index < Labels.Count ? Labels[index] : null;
+        }
+    }
+
+    public class RenderApi : IRenderAPI
+    {
+        readonly GameHost host;
+        int nextTextureId = 1;
+        public readonly Dictionary<int, List<string>> TextureContents = new();
+        public readonly TextureAtlas ItemAtlas, BlockAtlas, EntityAtlas;
+        readonly Dictionary<string, TextureAtlasPosition> collectibleTextures = new();
+        ShaderProgram current;
+
+        public RenderApi(GameHost host)
+        {
+            this.host = host;
+            ItemAtlas = new TextureAtlas(NewAtlasTexture());
+            BlockAtlas = new TextureAtlas(NewAtlasTexture());
+            EntityAtlas = new TextureAtlas(NewAtlasTexture());
+        }
+
+        LoadedTexture NewAtlasTexture() => new LoadedTexture(host.Client, nextTextureId++, TextureAtlas.Size, TextureAtlas.Size);
+
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
+        public float[] CameraMatrixOriginf => new Matrixf().Values;
+        public float[] CurrentProjectionMatrix => new Matrixf().Values;
+
+        /// <summary>Uploads what a Cairo surface holds: the texture gets an id on first upload and the surface's size.</summary>
+        public void LoadSurface(Cairo.ImageSurface surface, LoadedTexture texture)
+        {
+            if (texture.TextureId == 0) texture.TextureId = nextTextureId++;
+            texture.Width = surface.Width;
+            texture.Height = surface.Height;
+            TextureContents[texture.TextureId] = new List<string>(surface.Drawn);
+        }
+
+        public void DeleteTexture(int textureid) => TextureContents.Remove(textureid);
+        public void BindTexture2d(int textureid) { }
+
+        string Describe(int textureId) => string.Join("; ", TextureContents.GetValueOrDefault(textureId) ?? new List<string>());
+
+        public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null)
+            => host.Print("[render] texture #" + textureid + " " + (int)width + "x" + (int)height + " at " + (int)posX + "," + (int)posY + ": " + Describe(textureid));
+
+        /// <summary>Draws part of one texture into another: from an atlas that is the icon found there, else all the source holds.</summary>
+        public void RenderTextureIntoTexture(LoadedTexture fromTexture, float sourceX, float sourceY, float sourceWidth, float sourceHeight, LoadedTexture intoTexture, float targetX, float targetY, float alphaTest = 0.005f)
+        {
+            if (intoTexture.TextureId == 0) return;
+            if (!TextureContents.TryGetValue(intoTexture.TextureId, out var into)) TextureContents[intoTexture.TextureId] = into = new List<string>();
+            var atlas = new[] { ItemAtlas, BlockAtlas, EntityAtlas }.FirstOrDefault(a => a.AtlasTextures[0].TextureId == fromTexture.TextureId);
+            if (atlas != null) into.Add("icon " + atlas.LabelAt(sourceX + 1, sourceY + 1) + " at " + (int)targetX + "," + (int)targetY);
+            else into.AddRange(TextureContents.GetValueOrDefault(fromTexture.TextureId) ?? new List<string>());
+        }
+
+        /// <summary>The collectible's own texture in the item or block atlas.</summary>
+        public TextureAtlasPosition GetTextureAtlasPosition(ItemStack itemstack)
+        {
+            var key = itemstack.Collectible.Code.ToString();
+            if (!collectibleTextures.TryGetValue(key, out var pos))
+            {
+                var atlas = itemstack.Class == EnumItemClass.Block ? BlockAtlas : ItemAtlas;
+                collectibleTextures[key] = pos = atlas.Positions[atlas.Add(itemstack.GetName())];
+            }
+            return pos;
+        }
+
+        /// <summary>Renders the stack's icon into a new place of the atlas; the callback gets its index at once.</summary>
+        public bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0, float scale = 1)
+        {
+            if (atlas is not TextureAtlas hostAtlas) return false;
+            onComplete(hostAtlas.Add(stack.GetName()));
+            return true;
+        }
+
+        public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
+
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => current = new ShaderProgram(this);
+
+        /// <summary>Prints the mesh drawn with the current shader: its texture, and its place and size in the world from the model matrix.</summary>
+        public void RenderMesh(MeshRef meshRef)
+        {
+            if (current == null || meshRef == null || meshRef.Disposed) return;
+            var m = current.ModelMatrix ?? new Matrixf().Values;
+            var cam = host.Client.Player.Entity.CameraPos;
+            double width = 2 * Math.Sqrt(m[0] * m[0] + m[1] * m[1] + m[2] * m[2]), height = 2 * Math.Sqrt(m[4] * m[4] + m[5] * m[5] + m[6] * m[6]);
+            host.Print(FormattableString.Invariant($"[render] quad with texture #{current.Tex2D} at world {m[12] + cam.X:0.##},{m[13] + cam.Y:0.##},{m[14] + cam.Z:0.##} size {width:0.##}x{height:0.##}: {Describe(current.Tex2D)}"));
+        }
+
+        public void StopShader(ShaderProgram program) { if (current == program) current = null; }
+    }
+
+    public class ShaderProgram : IStandardShaderProgram
+    {
+        readonly RenderApi render;
+        public ShaderProgram(RenderApi render) { this.render = render; }
+        public int Tex2D { get; set; }
+        public float[] ModelMatrix { get; set; }
+        public float[] ViewMatrix { get; set; }
+        public float[] ProjectionMatrix { get; set; }
+        public void Use() { }
+        public void Stop() => render.StopShader(this);
+    }
+}

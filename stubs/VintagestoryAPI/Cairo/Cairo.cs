@@ -1,0 +1,54 @@
+// Stand-in for the Cairo 2D drawing library the engine ships: surfaces and contexts draw nothing,
+// they record the text shown on them so the host can print what a texture holds.
+using System;
+using System.Collections.Generic;
+
+namespace Cairo
+{
+    public enum Format { Argb32, Rgb24, A8 }
+    public enum Operator { Clear, Source, Over }
+    public enum FontSlant { Normal, Italic, Oblique }
+    public enum FontWeight { Normal, Bold }
+
+    public struct TextExtents
+    {
+        public double XBearing, YBearing, Width, Height, XAdvance, YAdvance;
+    }
+
+    public class ImageSurface : IDisposable
+    {
+        public readonly List<string> Drawn = new List<string>();
+
+        public ImageSurface(Format format, int width, int height) { Format = format; Width = width; Height = height; }
+
+        public Format Format { get; }
+        public int Width { get; }
+        public int Height { get; }
+        public void Dispose() { }
+    }
+
+    public class Context : IDisposable
+    {
+        readonly ImageSurface surface;
+        double fontSize = 10, x, y;
+
+        public Context(ImageSurface surface) { this.surface = surface; }
+
+        public Operator Operator { get; set; }
+        public void SetSourceRGBA(double r, double g, double b, double a) { }
+        public void Paint() { }
+        public void Rectangle(double x, double y, double width, double height) { }
+        public void Fill() { }
+        public void SelectFontFace(string family, FontSlant slant, FontWeight weight) { }
+        public void SetFontSize(double size) => fontSize = size;
+        public void MoveTo(double x, double y) { this.x = x; this.y = y; }
+
+        /// <summary>Text is taken as 0.6 of the font size wide per letter and 0.7 high, standing on the baseline.</summary>
+        public TextExtents TextExtents(string text)
+            => new TextExtents { Width = text.Length * fontSize * 0.6, Height = fontSize * 0.7, YBearing = -fontSize * 0.7, XAdvance = text.Length * fontSize * 0.6 };
+
+        public void ShowText(string text) => surface.Drawn.Add("text \"" + text + "\" at " + (int)x + "," + (int)y);
+
+        public void Dispose() { }
+    }
+}
