@@ -3,6 +3,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
@@ -54,10 +55,20 @@ namespace Host
         public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
         public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
+
+        /// <summary>An entity of the type's class (registered by a mod, else a plain agent), with the type's code.</summary>
+        public Entity CreateEntity(EntityProperties entityType)
+        {
+            var type = entityType.Class != null ? EntityClasses.GetValueOrDefault(entityType.Class) : null;
+            var entity = (Entity)Activator.CreateInstance(type ?? typeof(EntityAgent));
+            entity.Code = entityType.Code;
+            entity.Properties = entityType;
+            return entity;
+        }
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
-    public static class TypeLoader
+    public static partial class TypeLoader
     {
         public static void LoadLang(AssetManager assets)
         {
@@ -70,8 +81,8 @@ namespace Host
             var world = api.WorldImpl;
             world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
@@ -81,14 +92,15 @@ namespace Host
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
                 if (item == null) continue;
                 item.Id = world.ItemList.Count + 1;
                 item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
                 world.ItemList.Add(item);
             }
+            LoadEntityTypes(api);
         }
 
         static CollectibleObject Create(CoreApi api, JObject json, Dictionary<string, Type> classes, string defaultClass, IAsset asset)
@@ -104,6 +116,7 @@ namespace Host
             obj.Class = className;
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            ReadDetails(obj, json);
             return obj;
         }
 

@@ -130,5 +130,8 @@ namespace Host
 
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
+
+        public IGuiAPI Gui => Host.ClientRender;
+        public IRenderAPI Render => Host.ClientRender;
     }
 }

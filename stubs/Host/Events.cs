@@ -6,7 +6,7 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class EventApi : IServerEventAPI, IClientEventAPI
+    public partial class EventApi : IServerEventAPI, IClientEventAPI
     {
         class Listener { public long Id; public Action<float> Handler; public long Interval; public long Next; public bool Once; }
 

@@ -108,6 +108,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
+            foreach (var system in EngineSystems()) if (system.ShouldLoad(api.Side)) api.ModLoaderImpl.SystemList.Add(system);
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);

@@ -126,5 +126,9 @@ namespace Host
         IServerNetworkChannel IServerNetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
         IClientNetworkChannel IClientNetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
         IClientNetworkChannel IClientNetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
+
+        /// <summary>Hands the packet to the client copy of the block entity at the position.</summary>
+        public void SendBlockEntityPacket(IServerPlayer player, Vintagestory.API.MathTools.BlockPos pos, int packetId, byte[] data = null)
+            => host.Client.WorldImpl.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data);
     }
 }

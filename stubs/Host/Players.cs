@@ -33,6 +33,10 @@ namespace Host
             }
             return source.Empty;
         }
+
+        public List<IInventory> OpenedInventories { get; } = new();
+        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
+        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
     }
 
     /// <summary>A slot outside any inventory.</summary>
@@ -68,5 +72,7 @@ namespace Host
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => host.Print("[chat] " + message);
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
+
+        public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
     }
 }

@@ -37,12 +37,23 @@ namespace Host
                 case "give": Give(words[1], words.Length > 2 ? int.Parse(words[2]) : 1); break;
                 case "inv": Inventory(); break;
                 case "place": Place(words[1], Pos(words, 2)); break;
-                case "look": Look(Pos(words, 1)); break;
+                case "look": Look(Pos(words, 1), Face(words, 4)); break;
                 case "block": BlockInfo(Pos(words, 1)); break;
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "quit": Stop(); break;
+                case "use": Use(Pos(words, 1), Face(words, 4)); break;
+                case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 3); break;
+                case "tick": Tick(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
+                case "hours": Hours(int.Parse(words[1])); break;
+                case "spawn": Spawn(words[1], Pos(words, 2)); break;
+                case "lightning": Lightning(Pos(words, 1)); break;
+                case "gen": Generate(int.Parse(words[1]), int.Parse(words[2]), words.Length > 4 ? int.Parse(words[3]) : int.Parse(words[1]), words.Length > 4 ? int.Parse(words[4]) : int.Parse(words[2])); break;
+                case "take": Take(int.Parse(words[1])); break;
+                case "put": Put(int.Parse(words[1])); break;
+                case "close": CloseInventories(); break;
+                case "frame": Frame(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -114,10 +125,10 @@ namespace Host
             Print("Placed " + block.Code + " at " + pos);
         }
 
-        void Look(BlockPos pos)
+        void Look(BlockPos pos, BlockFacing face)
         {
             foreach (var api in new CoreApi[] { Server, Client })
-                api.Player.CurrentBlockSelection = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                api.Player.CurrentBlockSelection = new BlockSelection(pos, face, api.WorldImpl.GetBlock(pos));
             Print("Looking at " + pos);
         }
 
@@ -149,6 +160,163 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        static BlockFacing Face(string[] words, int at) => words.Length > at ? BlockFacing.FromCode(words[at]) : BlockFacing.UP;
+
+        /// <summary>Right-click on a block, client first: the block's interaction, else the held item's.</summary>
+        void Use(BlockPos pos, BlockFacing face)
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var block = api.WorldImpl.GetBlock(pos);
+                var sel = new BlockSelection(pos, face, block);
+                api.Player.CurrentBlockSelection = sel;
+                if (block.OnBlockInteractStart(api.World, api.Player, sel))
+                {
+                    if (block.OnBlockInteractStep(0, api.World, api.Player, sel)) block.OnBlockInteractStop(0, api.World, api.Player, sel);
+                    continue;
+                }
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (slot.Empty) continue;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
+                if (!slot.Empty && handling != EnumHandHandling.NotHandled) slot.Itemstack.Collectible.OnHeldInteractStop(0, slot, api.Player.Entity, sel, null);
+            }
+            Print("Used " + Server.WorldImpl.GetBlock(pos).Code + " at " + pos);
+        }
+
+        /// <summary>Holds right-click with the held item for the given seconds, in steps of 0.1 s, at the block looked at.</summary>
+        void Hold(float seconds)
+        {
+            var running = new List<CoreApi>();
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (slot.Empty) { Print("[error] Nothing held"); return; }
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, true, ref handling);
+                if (handling != EnumHandHandling.NotHandled) running.Add(api);
+            }
+            float used = 0;
+            for (int step = 1; step <= Math.Round(seconds * 10) && running.Count > 0; step++)
+            {
+                AdvanceTime(100);
+                used = step / 10f;
+                foreach (var api in running.ToList())
+                {
+                    var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                    if (!slot.Empty && slot.Itemstack.Collectible.OnHeldInteractStep(used, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null)) continue;
+                    running.Remove(api);
+                }
+            }
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(used, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null);
+            }
+            Print("Held for " + used.ToString("0.0", CultureInfo.InvariantCulture) + " s");
+        }
+
+        void Tick(float seconds)
+        {
+            AdvanceTime((long)(seconds * 1000));
+            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Skips in-game hours one at a time, letting two seconds of ticks run after each.</summary>
+        void Hours(int hours)
+        {
+            for (int i = 0; i < hours; i++)
+            {
+                Calendar.SkippedHours += 1;
+                AdvanceTime(2000, 250);
+            }
+            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        void Spawn(string code, BlockPos pos)
+        {
+            var type = Server.WorldImpl.GetEntityType(AssetLocation.Create(code));
+            if (type == null) { Print("[error] No such entity: " + code); return; }
+            var entity = Server.ClassRegistryImpl.CreateEntity(type);
+            entity.Pos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+            Server.WorldImpl.SpawnEntity(entity);
+        }
+
+        /// <summary>A lightning strike at the position: the server weather system raises its impact event.</summary>
+        void Lightning(BlockPos pos)
+        {
+            Print("Lightning strikes at " + pos);
+            Server.ModLoaderImpl.GetModSystem<Vintagestory.GameContent.WeatherSystemServer>()?.RaiseLightningImpact(new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5));
+        }
+
+        bool worldgenStarted;
+
+        /// <summary>Generates the chunk columns in the range: a ground layer at y 0 with two tree trunks, then every mod's generation passes.</summary>
+        void Generate(int cx1, int cz1, int cx2, int cz2)
+        {
+            var world = Server.WorldImpl;
+            if (!worldgenStarted)
+            {
+                worldgenStarted = true;
+                foreach (var handler in Server.EventImpl.WorldgenBlockAccessorHandlers) handler(new ChunkProviderThread(world));
+            }
+            var ground = world.GetBlock(new AssetLocation("game:soil-medium-none"));
+            var log = world.GetBlock(new AssetLocation("game:log-oak-ud"));
+            int size = GameWorld.ChunkSize, columns = 0;
+            for (int cx = cx1; cx <= cx2; cx++)
+                for (int cz = cz1; cz <= cz2; cz++)
+                {
+                    for (int x = cx * size; x < (cx + 1) * size; x++)
+                        for (int z = cz * size; z < (cz + 1) * size; z++)
+                        {
+                            world.SetBlock(ground.BlockId, new BlockPos(x, 0, z));
+                            world.TerrainHeight[(x, z)] = 0;
+                        }
+                    foreach (var (tx, tz) in new[] { (8, 8), (24, 20) })
+                        for (int y = 1; y <= 4; y++) world.SetBlock(log.BlockId, new BlockPos(cx * size + tx, y, cz * size + tz));
+                    var request = new ChunkColumnGenerateRequest { ChunkX = cx, ChunkZ = cz };
+                    foreach (var pass in Enum.GetValues<Vintagestory.API.Server.EnumWorldGenPass>())
+                        foreach (var (handler, _, _) in Server.EventImpl.ChunkColumnHandlers.Where(h => h.pass == pass && h.worldType == "standard").ToList()) handler(request);
+                    columns++;
+                }
+            Print("Generated " + columns + " chunk columns");
+        }
+
+        /// <summary>Moves the stack of a slot of the inventory the player has open into the player's inventory.</summary>
+        void Take(int slotId)
+        {
+            var inv = Server.Player.InventoryManager.OpenedInventories.LastOrDefault();
+            if (inv == null) { Print("[error] No inventory open"); return; }
+            var slot = inv[slotId];
+            if (slot.Empty || !slot.CanTake()) { Print("[error] Nothing to take from slot " + slotId); return; }
+            var stack = slot.TakeOutWhole();
+            slot.MarkDirty();
+            Server.Player.InventoryManager.TryGiveItemstack(stack);
+            Print("Took " + stack.StackSize + "x " + stack.GetName());
+        }
+
+        /// <summary>Puts the held stack into a slot of the inventory the player has open.</summary>
+        void Put(int slotId)
+        {
+            var inv = Server.Player.InventoryManager.OpenedInventories.LastOrDefault() as InventoryBase;
+            if (inv == null) { Print("[error] No inventory open"); return; }
+            var held = Server.Player.InventoryManager.ActiveHotbarSlot;
+            int moved = inv.PutLocked ? 0 : held.TryPutInto(Server.World, inv[slotId], held.StackSize);
+            Print(moved > 0 ? "Put " + moved + " into slot " + slotId : "[error] Slot " + slotId + " does not take it");
+        }
+
+        /// <summary>Closes the inventories and dialogs the player has open.</summary>
+        void CloseInventories()
+        {
+            foreach (var dialog in ClientRender.OpenedGuis.ToList()) dialog.TryClose();
+            foreach (var inv in Server.Player.InventoryManager.OpenedInventories.ToList())
+            {
+                Server.Player.InventoryManager.CloseInventory(inv);
+                (inv as InventoryBase)?.Close(Server.Player);
+            }
+            Print("Closed");
         }
     }
 }

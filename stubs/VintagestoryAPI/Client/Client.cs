@@ -14,6 +14,9 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -25,5 +28,8 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+
+        IGuiAPI Gui { get; }
+        IRenderAPI Render { get; }
     }
 }

@@ -58,6 +58,10 @@ namespace Vintagestory.API.Common
         public static implicit operator string(AssetLocation loc) => loc?.ToString();
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
         public override string ToString() => Domain + ":" + Path;
+
+        public string FirstCodePart() => Path.Split('-')[0];
+        public string SecondCodePart() { var parts = Path.Split('-'); return parts.Length > 1 ? parts[1] : null; }
+        public string ToShortString() => Domain == GameDomain ? Path : ToString();
     }
 
     public interface ILogger

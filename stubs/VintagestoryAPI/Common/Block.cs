@@ -71,6 +71,7 @@ namespace Vintagestory.API.Common
                 if (handled == EnumHandling.PreventSubsequent) return;
             }
             if (preventDefault) return;
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
                 foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
@@ -129,6 +130,19 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
+
+        /// <summary>Which faces are solid, by BlockFacing index; all six unless the JSON says otherwise.</summary>
+        public bool[] SideSolid = { true, true, true, true, true, true };
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+        public int Replaceable;
+
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
+        public virtual bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>Air (or a block at least as replaceable as the other) gives way to the other block.</summary>
+        public virtual bool IsReplacableBy(Block block) => BlockId == 0 || Replaceable >= 6000 && Replaceable > block.Replaceable || IsLiquid() && block.IsLiquid();
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

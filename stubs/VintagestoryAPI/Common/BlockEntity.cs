@@ -65,5 +65,7 @@ namespace Vintagestory.API.Common
             foreach (var id in TickHandlers) Api?.Event.UnregisterGameTickListener(id);
             TickHandlers.Clear();
         }
+
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
     }
 }

@@ -46,6 +46,13 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        public EnumTool? Tool;
+        public VariantDictionary Variant = new VariantDictionary();
+
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
     }
 
     public class Item : CollectibleObject

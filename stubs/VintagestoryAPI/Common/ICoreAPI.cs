@@ -41,6 +41,8 @@ namespace Vintagestory.API.Common
         Type GetItemClass(string itemClass);
         Type GetBlockEntity(string blockEntityClass);
         string GetBlockEntityClass(Type type);
+
+        Entity CreateEntity(EntityProperties entityType);
     }
 
     public interface IAsset
@@ -95,6 +97,16 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+
+        int Seed { get; }
+        IGameCalendar Calendar { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        EntityProperties GetEntityType(AssetLocation entityCode);
+        void SpawnEntity(Entity entity);
     }
 
     public interface IBlockAccessor
@@ -113,6 +125,9 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int GetTerrainMapheightAt(BlockPos pos);
     }
 
     public interface IChunkProvider

@@ -96,7 +96,7 @@ namespace Vintagestory.API.Common
             this.className = className; this.instanceID = instanceID; Api = api;
         }
 
-        protected InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID.Split('-')[0], inventoryID.Contains('-') ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : null, api) { }
+        protected InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID?.Split('-')[0], inventoryID?.Contains('-') == true ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : null, api) { }
 
         public string InventoryID => instanceID == null ? className : className + "-" + instanceID;
         public string ClassName => className;
@@ -104,7 +104,12 @@ namespace Vintagestory.API.Common
         public abstract ItemSlot this[int slotId] { get; set; }
         public bool Empty => this.All(s => s.Empty);
 
-        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { Api = api; }
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api)
+        {
+            Api = api;
+            className = inventoryID.Split('-')[0];
+            instanceID = inventoryID.Contains('-') ? inventoryID.Substring(inventoryID.IndexOf('-') + 1) : null;
+        }
 
         public int GetSlotId(ItemSlot slot)
         {
@@ -132,6 +137,15 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < Count; i++) yield return this[i];
         }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public bool PutLocked;
+        public Dictionary<EnumFoodCategory, float> PerishableFactorByFoodCategory;
+        public Dictionary<EnumTransitionType, float> TransitionableSpeedMulByType;
+        public event OnInventoryOpenedDelegate OnInventoryOpened;
+        public event OnInventoryClosedDelegate OnInventoryClosed;
+
+        public virtual object Open(IPlayer player) { OnInventoryOpened?.Invoke(player); return null; }
+        public virtual object Close(IPlayer player) { OnInventoryClosed?.Invoke(player); return null; }
     }
 
     /// <summary>An inventory of plain slots.</summary>
@@ -141,16 +155,18 @@ namespace Vintagestory.API.Common
 
         public InventoryGeneric(int quantitySlots, string className, string instanceId, ICoreAPI api) : base(className, instanceId, api)
         {
-            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+            slots = Enumerable.Range(0, quantitySlots).Select(NewSlot).ToArray();
         }
 
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api) : base(invId, api)
         {
-            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+            slots = Enumerable.Range(0, quantitySlots).Select(NewSlot).ToArray();
         }
 
         public override int Count => slots.Length;
         public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+
+        protected virtual ItemSlot NewSlot(int slotId) => new ItemSlot(this);
     }
 
     public class ItemSlot
@@ -204,5 +220,7 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => itemstack?.ToString() ?? "(empty)";
+
+        public virtual bool CanTake() => true;
     }
 }

@@ -36,6 +36,8 @@ namespace Vintagestory.API.Server
     {
         new IServerNetworkChannel RegisterChannel(string channelName);
         new IServerNetworkChannel GetChannel(string channelName);
+
+        void SendBlockEntityPacket(IServerPlayer player, Vintagestory.API.MathTools.BlockPos pos, int packetId, byte[] data = null);
     }
 }
 

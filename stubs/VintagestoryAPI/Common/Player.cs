@@ -15,6 +15,8 @@ namespace Vintagestory.API.Common
         string[] Privileges { get; }
         BlockSelection CurrentBlockSelection { get; }
         bool HasPrivilege(string privilegeCode);
+
+        IWorldPlayerData WorldData { get; }
     }
 
     public interface IPlayerInventoryManager
@@ -25,6 +27,10 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+
+        object OpenInventory(IInventory inventory);
+        object CloseInventory(IInventory inventory);
+        List<IInventory> OpenedInventories { get; }
     }
 
     public class EntityControls
@@ -43,6 +49,8 @@ namespace Vintagestory.API.Common
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
     }
 }
 
@@ -80,6 +88,8 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+
+        public EntityProperties Properties;
     }
 
     /// <summary>An item lying in the world.</summary>

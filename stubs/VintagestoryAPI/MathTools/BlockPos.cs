@@ -25,6 +25,11 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public BlockPos NorthCopy(int length = 1) => AddCopy(0, 0, -length);
+        public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
+        public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
+        public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -48,11 +53,14 @@ namespace Vintagestory.API.MathTools
         public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
         public Vec3d AddCopy(double dx, double dy, double dz) => new Vec3d(X + dx, Y + dy, Z + dz);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
-        public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
+        public float DistanceTo(Vec3d o) => (float)Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
         public bool Equals(Vec3d other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public Vec3d Sub(Vec3d o) { X -= o.X; Y -= o.Y; Z -= o.Z; return this; }
+        public double LengthSq() => X * X + Y * Y + Z * Z;
     }
 
     public class Vec3f : IEquatable<Vec3f>
@@ -64,6 +72,9 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3f v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public Vec3f Set(float x, float y, float z) { X = x; Y = y; Z = z; return this; }
+        public static Vec3f operator /(Vec3f v, float f) => new Vec3f(v.X / f, v.Y / f, v.Z / f);
     }
 
     /// <summary>The six faces of a block.</summary>
@@ -88,5 +99,13 @@ namespace Vintagestory.API.MathTools
 
         public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
         public override string ToString() => Code;
+
+        /// <summary>The horizontal face nearest to a yaw angle in radians.</summary>
+        public static BlockFacing HorizontalFromAngle(float angle)
+        {
+            int index = (int)Math.Round(angle / (Math.PI / 2)) % 4;
+            if (index < 0) index += 4;
+            return new[] { EAST, NORTH, WEST, SOUTH }[index];
+        }
     }
 }

@@ -21,6 +21,9 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerDisconnect;
+
+        void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler);
+        void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType);
     }
 
     public interface ICoreServerAPI : ICoreAPI

@@ -1,0 +1,33 @@
+// Stand-in for the engine's calendar: in-game hours counted from the host's clock (one game minute a
+// second) plus the hours skipped with the "hours" verb.
+using Vintagestory.API.Common;
+
+namespace Host
+{
+    public class GameCalendar : IGameCalendar
+    {
+        /// <summary>The world starts at 8 in the morning of its first day.</summary>
+        public const double StartHours = 8;
+        public const double HoursPerRealSecond = 1 / 60.0;
+        readonly GameHost host;
+
+        public GameCalendar(GameHost host) { this.host = host; }
+
+        public double SkippedHours;
+        public double TotalHours => StartHours + host.ElapsedMilliseconds / 1000.0 * HoursPerRealSecond + SkippedHours;
+        public double TotalDays => TotalHours / HoursPerDay;
+        public int DaysPerMonth => 9;
+        public float HoursPerDay => 24;
+        public float HourOfDay => (float)(TotalHours % HoursPerDay);
+
+        /// <summary>Full light from 8 to 16, rising from 5 and falling to 19, dark at night.</summary>
+        public float GetDayLightStrength(double x, double z)
+        {
+            float h = HourOfDay;
+            if (h < 5 || h > 19) return 0;
+            if (h < 8) return (h - 5) / 3;
+            if (h > 16) return (19 - h) / 3;
+            return 1;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the engine's global constants. Callers reach it with only Vintagestory.API.Common imported.
+namespace Vintagestory.API.Common
+{
+    public static class GlobalConstants
+    {
+        public const int ChunkSize = 32;
+    }
+}
