@@ -47,7 +47,7 @@ namespace obvivik.src
 
                 if (api.Side == EnumAppSide.Server)
                 {
-                    (byPlayer as IServerPlayer)?.InventoryManager?.OpenInventory(BEhollowchest.Inventory);
+                    BEhollowchest.OnPlayerRightClick(byPlayer, blockSel);
                     BEhollowchest.Inventory.Open(byPlayer);
                 }
 

@@ -111,7 +111,8 @@ namespace Host
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
             if (blockId == 0) blocks.Remove(pos.Copy()); else blocks[pos.Copy()] = blockId;
-            if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (blockEntities.TryGetValue(pos, out var be)) be.Block = GetBlock(blockId);
+            if (IsServer) Host.Client.WorldImpl.ExchangeBlock(blockId, pos);
         }
 
         /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
