@@ -1,4 +1,5 @@
 using galvolor.src.troughs;
+using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 using Vintagestory.API.Client;
@@ -11,9 +12,14 @@ namespace galvolor;
 /// </summary>
 public class galvolorModSystem : ModSystem
 {
+    Harmony harmony;
+
     public override void Start(ICoreAPI api)
     {
         base.Start(api);
+        // Applies the mushroom spore drop postfix on Block.OnBlockBroken.
+        harmony = new Harmony(Mod.Info.ModID);
+        harmony.PatchAll(typeof(galvolorModSystem).Assembly);
         api.RegisterBlockClass(Mod.Info.ModID + ".troughs", typeof(troughs));
         api.RegisterBlockEntityClass(Mod.Info.ModID + ".troughsBE", typeof(troughsBE));
         api.RegisterItemClass(Mod.Info.ModID + ".basetrough", typeof(basetrough));
@@ -26,4 +32,9 @@ public class galvolorModSystem : ModSystem
         public override void StartClientSide(ICoreClientAPI api)
         {
         }
+
+    public override void Dispose()
+    {
+        harmony?.UnpatchAll(harmony.Id);
+    }
 }

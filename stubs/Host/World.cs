@@ -70,6 +70,7 @@ namespace Host
 
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
+            if (!IsServer) return null;
             var entity = new EntityItem { Itemstack = itemstack, EntityId = nextEntityId++, Code = new AssetLocation("item") };
             entity.Initialize(api);
             entity.Pos.SetPos(position);

@@ -128,6 +128,7 @@ namespace Vintagestory.API.Common
 
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         int GetTerrainMapheightAt(BlockPos pos);
+        Block GetBlock(AssetLocation code);
     }
 
     public interface IChunkProvider
