@@ -16,8 +16,7 @@ namespace dorvetro.src.treegrowth.burlapsack
         public string soilType;
         public string soilTypeFinal;
         /// <summary>
-        /// -1 means no soil has been set. Saplings do not start growing until this is positive. The
-        /// value is not saved in the tree attributes, so it resets to -1 after loading.
+        /// -1 means no soil has been set. Saplings do not start growing until this is positive.
         /// </summary>
         public int growthDays = -1;
         public bool BurlapSackGUI = dorvetroModSystem.config.BurlapSackGUI;
@@ -105,6 +104,7 @@ namespace dorvetro.src.treegrowth.burlapsack
             base.ToTreeAttributes(tree);
             tree.SetString("soilType", soilType);
             tree.SetString("soilTypeFinal", soilTypeFinal);
+            tree.SetInt("growthDays", growthDays);
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
@@ -112,6 +112,7 @@ namespace dorvetro.src.treegrowth.burlapsack
             base.FromTreeAttributes(tree, worldForResolving);
             soilType = tree.GetString("soilType");
             soilTypeFinal = tree.GetString("soilTypeFinal");
+            growthDays = tree.GetInt("growthDays", -1);
         }
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)

@@ -1,4 +1,3 @@
-using dorvetro.src.config;
 using System;
 using System.Collections.Concurrent;
 using System.Text;

@@ -43,8 +43,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // per locale.
             string lowTemp = 5d.ToString();
             string highTemp = 34d.ToString();
-            string lowFTemp = 69d.ToString();
-            string highFTemp = 85d.ToString();
+            string lowFTemp = 41d.ToString();
+            string highFTemp = 93d.ToString();
             string newText =
                 $"Sapling Type: Baldcypress\n" +
                 $"Growth Stage: {be.growthElapsedTime} / {be.growthDays}\n" +

@@ -42,8 +42,8 @@ private static readonly System.Random random = new System.Random();
     /// Only the Celsius limits are used by the growth check; the Fahrenheit values are shown in the
     /// block info text and nothing else.
     /// </summary>
-    public const double minTempF = 69;
-    public const double maxTempF = 85;
+    public const double minTempF = 41;
+    public const double maxTempF = 93;
 
 	public override void Initialize(ICoreAPI api)
 	{

@@ -8,7 +8,7 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.ServerMods;
-using static dorvetro.src.dorvetroModSystem;
+using static dorvetro.dorvetroModSystem;
 
 namespace dorvetro.src.treegrowth.sackedsaplings;
 

@@ -44,7 +44,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             string lowTemp = (-27d).ToString();
             string highTemp = 6d.ToString();
             string lowFTemp = (-16d).ToString();
-            string highFTemp = 6d.ToString();
+            string highFTemp = 43d.ToString();
             string newText =
                 $"Sapling Type: Larch\n" +
                 $"Growth Stage: {be.growthElapsedTime} / {be.growthDays}\n" +

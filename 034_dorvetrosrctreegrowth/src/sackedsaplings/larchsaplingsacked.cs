@@ -134,7 +134,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         public const double minTempC = -27;
         public const double maxTempC = 6;
         public const double minTempF = -16;
-        public const double maxTempF = 6;
+        public const double maxTempF = 43;
 
         /// <summary>
         /// Stored as the text "True" or "False" for the info panel. It stays null until this first

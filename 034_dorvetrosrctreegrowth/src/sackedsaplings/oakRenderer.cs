@@ -33,8 +33,8 @@ public class oakRenderer : IRenderer, IDisposable
     {
         string GrowTemp1 = (-8).ToString();
         string GrowTemp2 = (32).ToString();
-        string GrowTemp3 = (0).ToString();
-        string GrowTemp4 = (107).ToString();
+        string GrowTemp3 = (18).ToString();
+        string GrowTemp4 = (90).ToString();
         string getText =
             $"Sapling Type: Oak\n" +
             $"Growth Stage: {be.growthElapsedTime} / {be.growthDays}\n" +

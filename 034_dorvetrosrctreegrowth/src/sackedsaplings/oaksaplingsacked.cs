@@ -45,8 +45,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         public const double minTempC = -8;
         public const double maxTempC = 32;
 
-        public const double minTempF = 0;
-        public const double maxTempF = 107;
+        public const double minTempF = 18;
+        public const double maxTempF = 90;
 
         /// <summary>
         /// The config is read when the object is built, so a config change only affects entities

@@ -85,7 +85,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                     // registered for one block.
                     UnregisterRenderer(capi);
                     textRenderer = new pineRenderer(capi, this);                 
-                    capi.Event.RegisterRenderer(textRenderer, EnumRenderStage.AfterBlit);                 
+                    capi.Event.RegisterRenderer(textRenderer, EnumRenderStage.Ortho);                 
                 }
             }
 
@@ -101,7 +101,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // do nothing.
             if (textRenderer != null)
             {
-                capi.Event.UnregisterRenderer(textRenderer, EnumRenderStage.AfterBlit);
+                capi.Event.UnregisterRenderer(textRenderer, EnumRenderStage.Ortho);
                 textRenderer.Dispose();
                 textRenderer = null;
             }

@@ -73,7 +73,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                     // duplicate renderers.
                     UnregisterRenderer(capi);
                     textRenderer = new purpleheartRenderer(capi, this);
-                    capi.Event.RegisterRenderer(textRenderer, EnumRenderStage.AfterBlit);
+                    capi.Event.RegisterRenderer(textRenderer, EnumRenderStage.Ortho);
                 }
             }
 
@@ -87,7 +87,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         {
             if (textRenderer != null)
             {
-                capi.Event.UnregisterRenderer(textRenderer, EnumRenderStage.AfterBlit);
+                capi.Event.UnregisterRenderer(textRenderer, EnumRenderStage.Ortho);
                 textRenderer.Dispose();
                 textRenderer = null;
             }
