@@ -16,9 +16,12 @@ namespace Host
         public void SpawnEntity(Entity entity)
         {
             if (IsServer) entity.EntityId = nextEntityId++;
+            if (entity.ServerPos.X == 0 && entity.ServerPos.Y == 0 && entity.ServerPos.Z == 0) entity.ServerPos.SetPos(entity.Pos.XYZ);
             entity.Initialize(entity.Properties ?? new EntityProperties { Code = entity.Code, Class = entity.GetType().Name }, api, 0);
             Entities.Add(entity);
-            if (IsServer) Host.Client.WorldImpl.SpawnEntity(CopyForClient(entity));
+            if (!IsServer) return;
+            if (entity is not EntityItem) Host.Print("Spawned " + entity.Code + " at " + entity.Pos.XYZ);
+            Host.Client.WorldImpl.SpawnEntity(CopyForClient(entity));
         }
 
         Entity CopyForClient(Entity entity)
@@ -56,9 +59,6 @@ namespace Host
 
     public partial class GameHost
     {
-        /// <summary>The base game's entity classes that entity types may name.</summary>
-        static readonly Dictionary<string, Type> baseEntityClasses = new() { ["EntityItem"] = typeof(EntityItem), ["EntityProjectile"] = typeof(EntityProjectile) };
-
         public ItemStack ToClientStack(ItemStack stack) => ToClient(stack);
 
         /// <summary>The player collects items near by, as the game's player does; server entities tick with the game.</summary>
@@ -75,16 +75,10 @@ namespace Host
         /// <summary>Spawns an entity type from an entities/ asset; a projectile or drop is given the named stack.</summary>
         void Spawn(string code, Vec3d pos, string stackCode, int quantity)
         {
-            var location = AssetLocation.Create(code);
-            var asset = Assets.GetMany("entities/", location.Domain).FirstOrDefault(a => (string)JObject.Parse(a.ToText())["code"] == location.Path);
-            if (asset == null) { Print("[error] No such entity type: " + code); return; }
-            var json = JObject.Parse(asset.ToText());
-            string className = (string)json["class"] ?? "Entity";
-            var type = Server.ClassRegistryImpl.EntityClasses.GetValueOrDefault(className) ?? baseEntityClasses.GetValueOrDefault(className);
-            if (type == null) { Print("[error] No entity class " + className + " registered"); return; }
-            var entity = (Entity)Activator.CreateInstance(type);
-            entity.Code = location;
-            entity.Properties = new EntityProperties { Code = location, Class = className, Attributes = new JsonObject(json["attributes"]) };
+            var type = Server.WorldImpl.GetEntityType(AssetLocation.Create(code));
+            if (type == null) { Print("[error] No such entity type: " + code); return; }
+            if (type.Class != null && Server.ClassRegistryImpl.GetEntityClass(type.Class) == null) { Print("[error] No entity class " + type.Class + " registered"); return; }
+            var entity = Server.ClassRegistryImpl.CreateEntity(type);
             if (stackCode != null)
             {
                 var collectible = Server.WorldImpl.GetCollectible(AssetLocation.Create(stackCode));

@@ -33,6 +33,10 @@ namespace Host
             }
             return source.Empty;
         }
+
+        public List<IInventory> OpenedInventories { get; } = new();
+        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
+        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
     }
 
     /// <summary>A slot outside any inventory.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the game client's renderer: renderers registered per stage run on `frame`, textures
 // and atlases are bookkeeping (ids, sizes, what was drawn into them), and every draw to the screen
-// or into the world is printed.
+// or into the world is printed. Sounds, particles and 2D textures drawn are recorded and printed on `frame`.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -37,6 +37,13 @@ namespace Host
     {
         public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
             => host.Client.RenderImpl.LoadSurface(surface, intoTexture);
+
+        public int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag)
+        {
+            var texture = new LoadedTexture(host.Client);
+            host.Client.RenderImpl.LoadSurface(surface, texture);
+            return texture.TextureId;
+        }
     }
 
     /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows.</summary>
@@ -72,6 +79,8 @@ namespace Host
         readonly GameHost host;
         int nextTextureId = 1;
         public readonly Dictionary<int, List<string>> TextureContents = new();
+        /// <summary>The plain texts shown on each texture loaded from a Cairo surface.</summary>
+        public readonly Dictionary<int, List<string>> TextureTexts = new();
         public readonly TextureAtlas ItemAtlas, BlockAtlas, EntityAtlas;
         readonly Dictionary<string, TextureAtlasPosition> collectibleTextures = new();
         ShaderProgram current;
@@ -98,9 +107,11 @@ namespace Host
             texture.Width = surface.Width;
             texture.Height = surface.Height;
             TextureContents[texture.TextureId] = new List<string>(surface.Drawn);
+            TextureTexts[texture.TextureId] = new List<string>(surface.Texts);
         }
 
-        public void DeleteTexture(int textureid) => TextureContents.Remove(textureid);
+        public void DeleteTexture(int textureid) { TextureContents.Remove(textureid); TextureTexts.Remove(textureid); }
+        public void GLDeleteTexture(int textureId) => DeleteTexture(textureId);
         public void BindTexture2d(int textureid) { }
 
         string Describe(int textureId) => string.Join("; ", TextureContents.GetValueOrDefault(textureId) ?? new List<string>());
@@ -153,6 +164,49 @@ namespace Host
         }
 
         public void StopShader(ShaderProgram program) { if (current == program) current = null; }
+
+        /// <summary>70 degrees of view, near plane 0.1, far plane 1000.</summary>
+        public double[] PerspectiveProjectionMat
+        {
+            get
+            {
+                double f = 1 / Math.Tan(70 * Math.PI / 360), near = 0.1, far = 1000;
+                var m = new double[16];
+                m[0] = f * FrameHeight / FrameWidth; m[5] = f; m[10] = (far + near) / (near - far); m[11] = -1; m[14] = 2 * far * near / (near - far);
+                return m;
+            }
+        }
+
+        /// <summary>The camera at the origin, turned toward the block the player looks at (else north).</summary>
+        public double[] CameraMatrixOrigin
+        {
+            get
+            {
+                var eye = host.Client.Player.Entity.CameraPos;
+                var sel = host.Client.Player.CurrentBlockSelection?.Position;
+                var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
+                Normalize(f);
+                var r = new Vec3d(-f.Z, 0, f.X);
+                if (r.LengthSq() < 1e-9) r = new Vec3d(1, 0, 0);
+                Normalize(r);
+                var u = new Vec3d(r.Y * f.Z - r.Z * f.Y, r.Z * f.X - r.X * f.Z, r.X * f.Y - r.Y * f.X);
+                return new double[] { r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, 0, 0, 0, 1 };
+            }
+        }
+
+        static void Normalize(Vec3d v)
+        {
+            double len = Math.Sqrt(v.LengthSq());
+            if (len > 0) v.Set(v.X / len, v.Y / len, v.Z / len);
+        }
+
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+
+        public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
+        {
+            var texts = string.Join(" | ", TextureTexts.GetValueOrDefault(textureid) ?? new List<string>());
+            host.Record("client", "2D texture #" + textureid + " " + width + "x" + height + " at " + (int)posX + "," + (int)posY + ": " + texts);
+        }
     }
 
     public class ShaderProgram : IStandardShaderProgram
@@ -165,5 +219,18 @@ namespace Host
         public float[] ProjectionMatrix { get; set; }
         public void Use() { }
         public void Stop() => render.StopShader(this);
+    }
+
+    public partial class GameHost
+    {
+        readonly List<string> records = new();
+        GameCalendar calendar;
+
+        public GameCalendar Calendar => calendar ??= new GameCalendar(this);
+        /// <summary>The temperature everywhere, in degrees Celsius.</summary>
+        public float Temperature = 20;
+
+        /// <summary>Notes a sound, particles or 2D texture drawn; the next `frame` prints it.</summary>
+        public void Record(string side, string what) => records.Add("[" + side + "] " + what);
     }
 }

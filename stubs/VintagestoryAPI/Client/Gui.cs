@@ -15,6 +15,7 @@ namespace Vintagestory.API.Client
         void RegisterDialog(params GuiDialog[] dialogs);
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f);
         void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture);
+        int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag);
     }
 
     public class MouseEvent
@@ -107,7 +108,7 @@ namespace Vintagestory.API.Client
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class GuiDialog
+    public abstract class GuiDialog : IDisposable
     {
         protected ICoreClientAPI capi;
         protected bool opened;
@@ -178,6 +179,13 @@ namespace Vintagestory.API.Client
         {
             foreach (var composer in Composers.Values.ToList()) composer.Render(deltaTime);
         }
+
+        public virtual string DialogTitle { get; protected set; }
+
+        /// <summary>What a frame shows of the dialog.</summary>
+        public virtual string Describe() => "dialog \"" + DialogTitle + "\"";
+
+        public virtual void Dispose() => TryClose();
     }
 
     /// <summary>Builds a dialog's elements; keyed elements can be fetched back.</summary>

@@ -6,19 +6,11 @@ using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
-namespace Vintagestory.API.MathTools
-{
-    public class Vec4f
-    {
-        public float X, Y, Z, W;
-        public Vec4f() { }
-        public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
-    }
-}
-
 namespace Vintagestory.API.Client
 {
     public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+
+    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay }
 
     public interface IRenderer : IDisposable
     {
@@ -157,5 +149,11 @@ namespace Vintagestory.API.Client
         MeshRef UploadMesh(MeshData data);
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
         void RenderMesh(MeshRef meshRef);
+
+        double[] PerspectiveProjectionMat { get; }
+        double[] CameraMatrixOrigin { get; }
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null);
+        void GLDeleteTexture(int textureId);
     }
 }

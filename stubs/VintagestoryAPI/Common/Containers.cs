@@ -73,12 +73,3 @@ namespace Vintagestory.API.Datastructures
         public void Clear() => attributes.Clear();
     }
 }
-
-namespace Vintagestory.API.Config
-{
-    public static class GlobalConstants
-    {
-        /// <summary>Stack attributes that do not make two stacks different.</summary>
-        public static string[] IgnoredStackAttributes = { "temperature" };
-    }
-}

@@ -19,14 +19,6 @@ namespace Vintagestory.API.Common
         public EnumDespawnReason Reason;
     }
 
-    /// <summary>An entity type: its code, class and the attributes of its JSON.</summary>
-    public class EntityProperties
-    {
-        public AssetLocation Code;
-        public string Class;
-        public JsonObject Attributes;
-    }
-
     /// <summary>A flying or stuck arrow, spear or stone: it carries the stack it gives back.</summary>
     public interface IProjectile
     {

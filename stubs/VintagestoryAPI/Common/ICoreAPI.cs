@@ -41,6 +41,8 @@ namespace Vintagestory.API.Common
         Type GetItemClass(string itemClass);
         Type GetBlockEntity(string blockEntityClass);
         string GetBlockEntityClass(Type type);
+
+        Entity CreateEntity(EntityProperties entityType);
     }
 
     public interface IAsset
@@ -99,6 +101,13 @@ namespace Vintagestory.API.Common
         void DespawnEntity(Entity entity, EntityDespawnData despawnData);
         Entity GetEntityById(long entityId);
         Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        int Seed { get; }
+        IGameCalendar Calendar { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        EntityProperties GetEntityType(AssetLocation entityCode);
     }
 
     public interface IBlockAccessor
@@ -117,6 +126,10 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int GetTerrainMapheightAt(BlockPos pos);
+        Block GetBlock(AssetLocation code);
     }
 
     public interface IChunkProvider

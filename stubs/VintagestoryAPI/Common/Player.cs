@@ -18,13 +18,6 @@ namespace Vintagestory.API.Common
         IWorldPlayerData WorldData { get; }
     }
 
-    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
-
-    public interface IWorldPlayerData
-    {
-        EnumGameMode CurrentGameMode { get; set; }
-    }
-
     public interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
@@ -33,6 +26,10 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+
+        object OpenInventory(IInventory inventory);
+        object CloseInventory(IInventory inventory);
+        List<IInventory> OpenedInventories { get; }
     }
 
     public class EntityControls

@@ -1,17 +1,46 @@
 // Stand-in for the base game's containers: chests and other storage, ground storage, bags, the
-// forge and the bloomery. A right-click with a stack puts it in (the game opens a dialog for that).
+// forge and the bloomery. A right-click with a stack puts it in (the game opens a dialog for that);
+// an openable container opens its inventory dialog instead.
+using System.IO;
 using System.Linq;
+using System.Text;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 
 namespace Vintagestory.GameContent
 {
-    /// <summary>A block entity with an inventory, saved under "inventory" and sent to the client.</summary>
+    /// <summary>A block entity with an inventory, saved under "inventory", sent to the client and dropped when broken.</summary>
     public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
     {
         public abstract InventoryBase Inventory { get; }
         IInventory IBlockEntityContainer.Inventory => Inventory;
         public virtual string InventoryClassName => Inventory.ClassName;
+
+        /// <summary>The inventory must exist before this runs.</summary>
+        public override void Initialize(ICoreAPI api)
+        {
+            base.Initialize(api);
+            Inventory.LateInitialize(InventoryClassName + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
+            Inventory.SlotModified += _ => MarkDirty();
+        }
+
+        public override void OnBlockBroken(IPlayer byPlayer = null)
+        {
+            if (Api.Side == EnumAppSide.Server) DropContents(Pos.ToVec3d().Add(0.5, 0.5, 0.5));
+        }
+
+        public virtual void DropContents(Vec3d atPos)
+        {
+            if (Api.Side != EnumAppSide.Server) return;
+            foreach (var slot in Inventory)
+            {
+                if (slot.Empty) continue;
+                Api.World.SpawnItemEntity(slot.TakeOutWhole(), atPos);
+            }
+        }
 
         /// <summary>Moves the held stack into the inventory: onto equal stacks first, then into empty slots.</summary>
         public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
@@ -30,7 +59,9 @@ namespace Vintagestory.GameContent
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);
-            Inventory.ToTreeAttributes(tree.GetOrAddTreeAttribute("inventory"));
+            var inv = tree.GetOrAddTreeAttribute("inventory");
+            inv.SetInt("qslots", Inventory.Count);
+            Inventory.ToTreeAttributes(inv);
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -52,8 +83,8 @@ namespace Vintagestory.GameContent
 
         public override void Initialize(ICoreAPI api)
         {
-            base.Initialize(api);
             inventory = new InventoryGeneric(Block?.Attributes?["quantitySlots"].AsInt(16) ?? 16, "chest", Pos.ToString(), api);
+            base.Initialize(api);
         }
     }
 
@@ -66,8 +97,8 @@ namespace Vintagestory.GameContent
 
         public override void Initialize(ICoreAPI api)
         {
-            base.Initialize(api);
             inventory = new InventoryGeneric(4, "groundstorage", Pos.ToString(), api);
+            base.Initialize(api);
         }
     }
 
@@ -156,6 +187,90 @@ namespace Vintagestory.GameContent
             base.FromTreeAttributes(tree, worldAccessForResolve);
             inventory?.FromTreeAttributes(tree);
             inventory?.ResolveBlocksOrItems(worldAccessForResolve);
+        }
+    }
+
+    /// <summary>A container the player opens: the server opens the inventory and tells the client (packet 5000) to show its dialog.</summary>
+    public abstract class BlockEntityOpenableContainer : BlockEntityContainer
+    {
+        protected GuiDialogBlockEntity invDialog;
+
+        public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            if (Api.Side == EnumAppSide.Server)
+            {
+                byte[] packet = BlockEntityContainerOpen.ToBytes("BlockEntityInventory", InventoryClassName, 4, Inventory);
+                ((ICoreServerAPI)Api).Network.SendBlockEntityPacket((IServerPlayer)byPlayer, Pos, 5000, packet);
+                byPlayer.InventoryManager.OpenInventory(Inventory);
+            }
+            return true;
+        }
+
+        public override void OnReceivedServerPacket(int packetid, byte[] data)
+        {
+            if (packetid != 5000 || invDialog != null) return;
+            var open = BlockEntityContainerOpen.FromBytes(data);
+            invDialog = new GuiDialogBlockEntityInventory(open.DialogTitle, Inventory, Pos, open.Columns, (ICoreClientAPI)Api);
+            invDialog.TryOpen();
+        }
+    }
+
+    /// <summary>What packet 5000 carries: the dialog to open, its title, columns and the inventory.</summary>
+    public class BlockEntityContainerOpen
+    {
+        public string BlockEntityId;
+        public string DialogTitle;
+        public byte Columns;
+        public TreeAttribute Tree;
+
+        public static byte[] ToBytes(string entityId, string dialogTitle, byte columns, InventoryBase inventory)
+        {
+            using var ms = new MemoryStream();
+            using var writer = new BinaryWriter(ms);
+            writer.Write(entityId);
+            writer.Write(dialogTitle ?? "");
+            writer.Write(columns);
+            writer.Write(inventory.InventoryID);
+            writer.Flush();
+            return ms.ToArray();
+        }
+
+        public static BlockEntityContainerOpen FromBytes(byte[] data)
+        {
+            using var reader = new BinaryReader(new MemoryStream(data));
+            return new BlockEntityContainerOpen { BlockEntityId = reader.ReadString(), DialogTitle = reader.ReadString(), Columns = reader.ReadByte() };
+        }
+    }
+
+    public abstract class GuiDialogBlockEntity : GuiDialog
+    {
+        public InventoryBase Inventory { get; }
+        public BlockPos BlockEntityPosition { get; }
+
+        protected GuiDialogBlockEntity(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi)
+        {
+            DialogTitle = dialogTitle; Inventory = inventory; BlockEntityPosition = blockEntityPos;
+        }
+
+        public override string ToggleKeyCombinationCode => null;
+
+        /// <summary>What the dialog shows: each slot with its stack.</summary>
+        public override string Describe()
+        {
+            var sb = new StringBuilder(base.Describe());
+            for (int i = 0; i < Inventory.Count; i++) sb.Append("\n    slot " + i + ": " + (Inventory[i].Empty ? "(empty)" : Inventory[i].StackSize + "x " + Inventory[i].Itemstack.GetName()));
+            return sb.ToString();
+        }
+    }
+
+    public class GuiDialogBlockEntityInventory : GuiDialogBlockEntity
+    {
+        public int Columns { get; }
+
+        public GuiDialogBlockEntityInventory(string dialogTitle, InventoryBase inventory, BlockPos blockEntityPos, int cols, ICoreClientAPI capi)
+            : base(dialogTitle, inventory, blockEntityPos, capi)
+        {
+            Columns = cols;
         }
     }
 }

@@ -1,0 +1,63 @@
+// Stand-in for more of the engine's world: calendar, climate, terrain height, sounds and particles
+// (recorded for "frame") and entity types (spawning: Entities.cs).
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace Host
+{
+    public partial class GameWorld
+    {
+        public readonly List<EntityProperties> EntityTypes = new();
+        /// <summary>Ground height by column, as laid by world generation.</summary>
+        public readonly Dictionary<(int x, int z), int> TerrainHeight = new();
+
+        public int Seed => 12345;
+        public IGameCalendar Calendar => Host.Calendar;
+        public IClassRegistryAPI ClassRegistry => api.ClassRegistry;
+
+        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Host.Record(api.SideName, "sound " + location + " at " + atEntity?.Pos.AsBlockPos + " range " + range + " volume " + volume.ToString("0.##"));
+
+        public void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Host.Record(api.SideName, "sound " + location + " for " + forPlayer?.PlayerName + " volume " + volume.ToString("0.##"));
+
+        public int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
+        {
+            Host.Record(api.SideName, "particles x" + particlePropertiesProvider.Quantity + " at " + particlePropertiesProvider.Pos);
+            return 1;
+        }
+
+        public EntityProperties GetEntityType(AssetLocation entityCode) => EntityTypes.FirstOrDefault(t => t.Code == entityCode);
+
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
+            => new ClimateCondition { Temperature = Host.Temperature, WorldGenTemperature = Host.Temperature, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
+
+        /// <summary>The ground height: as generated, else the highest block that is not part of a tree.</summary>
+        public int GetTerrainMapheightAt(BlockPos pos)
+        {
+            if (TerrainHeight.TryGetValue((pos.X, pos.Z), out int y)) return y;
+            for (y = 255; y > 0; y--)
+            {
+                var block = GetBlock(new BlockPos(pos.X, y, pos.Z));
+                if (block.BlockId != 0 && !block.Code.Path.StartsWith("log") && !block.Code.Path.StartsWith("leaves")) return y;
+            }
+            return 0;
+        }
+    }
+
+    /// <summary>The world generation thread's view of the server world.</summary>
+    public class ChunkProviderThread : IChunkProviderThread
+    {
+        readonly GameWorld world;
+        public ChunkProviderThread(GameWorld world) { this.world = world; }
+        public IBlockAccessor GetBlockAccessor(bool updateHeightmap) => world;
+    }
+
+    public class ChunkColumnGenerateRequest : IChunkColumnGenerateRequest
+    {
+        public int ChunkX { get; set; }
+        public int ChunkZ { get; set; }
+    }
+}
