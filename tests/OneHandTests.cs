@@ -73,7 +73,7 @@ namespace Tests
         public void ConstructionTakesIngredientsFromItemsLyingNearby()
         {
             using var s = new HostSession(Mod);
-            var output = s.Run("place game:campfire-unbuilt 1 1 1", "give game:stick 3", "drop 2", "use 1 1 1");
+            var output = s.Run("place game:campfire-unbuilt 1 1 1", "give game:stick 3", "drop 2", "pos 5 1 5", "tick 1", "pos 0.5 1 0.5", "use 1 1 1");
             Assert.Contains("Used game:campfire at 1, 1, 1", output);
             Assert.True(Inv(s, "hotbar")[0].Empty);
             var dropped = (EntityItem)s.Host.Server.WorldImpl.Entities.Single();

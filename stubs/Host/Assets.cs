@@ -3,6 +3,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
@@ -46,9 +47,15 @@ namespace Host
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new() { ["RightClickConstruction"] = typeof(Vintagestory.GameContent.RightClickConstruction) };
-        public readonly Dictionary<string, Type> CollectibleBehaviors = new();
-        public readonly Dictionary<string, Type> BlockEntities = new();
-        public readonly Dictionary<string, Type> EntityClasses = new();
+        public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };
+        public readonly Dictionary<string, Type> BlockEntities = new()
+        {
+            ["GenericTypedContainer"] = typeof(Vintagestory.GameContent.BlockEntityGenericTypedContainer), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage),
+            ["Forge"] = typeof(Vintagestory.GameContent.BlockEntityForge), ["Bloomery"] = typeof(Vintagestory.GameContent.BlockEntityBloomery)
+        };
+        public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityItem"] = typeof(EntityItem), ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
+
+        public Type GetEntityClass(string entityClass) => EntityClasses.GetValueOrDefault(entityClass);
 
         public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);
         public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
@@ -58,10 +65,20 @@ namespace Host
         public ClassRegistry() { BaseGame.Register(this); }
 
         public readonly Dictionary<string, Type> BlockEntityBehaviors = new();
+
+        /// <summary>An entity of the type's class (registered by a mod, else a plain agent), with the type's code.</summary>
+        public Entity CreateEntity(EntityProperties entityType)
+        {
+            var type = entityType.Class != null ? EntityClasses.GetValueOrDefault(entityType.Class) : null;
+            var entity = (Entity)Activator.CreateInstance(type ?? typeof(EntityAgent));
+            entity.Code = entityType.Code;
+            entity.Properties = entityType;
+            return entity;
+        }
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
-    public static class TypeLoader
+    public static partial class TypeLoader
     {
         public static void LoadLang(AssetManager assets)
         {
@@ -74,8 +91,8 @@ namespace Host
             var world = api.WorldImpl;
             world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
@@ -86,14 +103,15 @@ namespace Host
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
                 if (item == null) continue;
                 item.Id = world.ItemList.Count + 1;
                 item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
                 world.ItemList.Add(item);
             }
+            LoadEntityTypes(api);
         }
 
         static CollectibleObject Create(CoreApi api, JObject json, Dictionary<string, Type> classes, string defaultClass, IAsset asset)
@@ -110,11 +128,11 @@ namespace Host
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
             obj.Durability = (int?)json["durability"] ?? 0;
-            obj.Variant = json["variant"]?.ToObject<Dictionary<string, string>>() ?? new();
             if (obj is Block withDrops && json["drops"] != null) withDrops.Drops = json["drops"].ToObject<BlockDropItemStack[]>();
             if (obj is Block withBehaviors && json["entityBehaviors"] is JArray entityBehaviors)
                 withBehaviors.BlockEntityBehaviors = entityBehaviors.Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
             BlockProperties.ReadCollectible(obj, json);
+            ReadDetails(obj, json);
             return obj;
         }
 

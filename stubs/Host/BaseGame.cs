@@ -14,12 +14,10 @@ namespace Host
             registry.CollectibleBehaviors["Quenchable"] = typeof(CollectibleBehaviorQuenchable);
             registry.CollectibleBehaviors["Buffable"] = typeof(CollectibleBehaviorBuffable);
             registry.BlockClasses["BlockGroundStorage"] = typeof(BlockGroundStorage);
-            registry.BlockEntities["GroundStorage"] = typeof(BlockEntityGroundStorage);
             registry.CollectibleBehaviors["GroundStorable"] = typeof(CollectibleBehaviorGroundStorable);
             registry.BlockClasses["BlockCokeOvenDoor"] = typeof(BlockCokeOvenDoor);
             registry.BlockBehaviors["CanIgnite"] = typeof(BlockBehaviorCanIgnite);
             registry.BlockEntities["MPMultiblock"] = typeof(Vintagestory.GameContent.Mechanics.BEMPMultiblock);
-            registry.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
             registry.BlockClasses["BlockMultiblock"] = typeof(BlockMultiblock);
             registry.BlockClasses["BlockAngledGears"] = typeof(Vintagestory.GameContent.Mechanics.BlockAngledGears);
         }

@@ -124,7 +124,7 @@ namespace Host
         public IWorldManagerAPI WorldManager => new WorldManager(WorldImpl);
     }
 
-    public class ClientCoreApi : CoreApi, ICoreClientAPI
+    public partial class ClientCoreApi : CoreApi, ICoreClientAPI
     {
         public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client) { }
 
@@ -135,10 +135,7 @@ namespace Host
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
 
-        public IBlockTextureAtlasAPI BlockTextureAtlas => Host.BlockAtlas;
         public ITesselatorAPI Tesselator => Host.TesselatorImpl;
-        public readonly InputApi InputImpl = new();
-        public IInputAPI Input => InputImpl;
         public ISettings Settings { get; } = new ClientSettingsStore();
     }
 }

@@ -7,7 +7,7 @@ using PlayerDelegate = Vintagestory.API.Server.PlayerDelegate;
 
 namespace Host
 {
-    public class EventApi : IServerEventAPI, IClientEventAPI
+    public partial class EventApi : IServerEventAPI, IClientEventAPI
     {
         class Listener { public long Id; public Action<float> Handler; public long Interval; public long Next; public bool Once; }
 
@@ -27,9 +27,9 @@ namespace Host
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
-        public void RaisePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
-        public void RaisePlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
-        public void RaisePlayerDisconnect(IServerPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke((IServerPlayer)player);
+        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke((IServerPlayer)player);
+        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke((IServerPlayer)player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)

@@ -88,6 +88,7 @@ namespace Host
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
             ClientReady();
+            StartEntities();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -109,6 +110,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
+            foreach (var system in EngineSystems()) if (system.ShouldLoad(api.Side)) api.ModLoaderImpl.SystemList.Add(system);
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);

@@ -21,7 +21,7 @@ namespace Host
             var composer = Hud?.Composer;
             if (composer == null) return;
             Print("[client] HUD " + composer.DialogName + ", width " + composer.Width.ToString("0.#"));
-            foreach (var element in composer.Elements)
+            foreach (var element in composer.Elements.OfType<Vintagestory.API.Client.GuiElementItemSlotGrid>())
                 Print("    " + element + ": " + string.Join(", ", (element.Slots ?? new int[0]).Select(i => element.Inventory[i]?.ToString() ?? "-")));
         }
 

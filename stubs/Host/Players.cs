@@ -40,5 +40,11 @@ namespace Host
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
 
         public void TriggerFpAnimation(EnumHandInteract anim) { }
+        public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
+    }
+
+    public class WorldPlayerData : IWorldPlayerData
+    {
+        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
     }
 }

@@ -1,130 +1,243 @@
-// Stand-in for the engine's client rendering and sound, and the game calendar: meshes are built as plain
-// vertex lists, sounds are loaded and started as records, nothing is drawn or played.
+// Stand-in for the game client's renderer: renderers registered per stage run on `frame`, textures
+// and atlases are bookkeeping (ids, sizes, what was drawn into them), and every draw to the screen
+// or into the world is printed. Sounds, particles and 2D textures drawn are recorded and printed on `frame`.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
 
 namespace Host
 {
-    /// <summary>Counts in-game hours from the host's clock (RealSecondsPerHour real seconds an hour) plus the hours skipped.</summary>
-    public class GameCalendar : IGameCalendar
+    public partial class EventApi
     {
-        public const double RealSecondsPerHour = 120;
-        public const double StartHours = 24 * 30 + 8;
-        readonly GameHost host;
-        public double SkippedHours;
+        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
 
-        public GameCalendar(GameHost host) { this.host = host; }
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage, profilingName));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
 
-        public double TotalHours => StartHours + host.ElapsedMilliseconds / 1000.0 / RealSecondsPerHour + SkippedHours;
-        public double TotalDays => TotalHours / 24;
-        public float HourOfDay => (float)(TotalHours % 24);
+        /// <summary>One frame: each stage in order, its renderers by render order.</summary>
+        public void RenderFrame(float deltaTime)
+        {
+            foreach (var (renderer, stage, _) in Renderers.OrderBy(r => r.stage).ThenBy(r => r.renderer.RenderOrder).ToList())
+                renderer.OnRenderFrame(deltaTime, stage);
+        }
     }
 
-    public class WorldManager : IWorldManagerAPI
+    public partial class ClientCoreApi
     {
-        readonly GameWorld world;
-        public WorldManager(GameWorld world) { this.world = world; }
+        RenderApi render;
 
-        public int MapSizeX => 1024;
-        public int MapSizeY => 256;
-        public int MapSizeZ => 1024;
-        public int ChunkSize => GameWorld.ChunkSize;
-        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => world.GetChunk(chunkX, chunkY, chunkZ);
+        public RenderApi RenderImpl => render ??= new RenderApi(Host);
+        public IRenderAPI Render => RenderImpl;
+        public ITextureAtlasAPI ItemTextureAtlas => RenderImpl.ItemAtlas;
+        public IBlockTextureAtlasAPI BlockTextureAtlas => RenderImpl.BlockAtlas;
+        public ITextureAtlasAPI EntityTextureAtlas => RenderImpl.EntityAtlas;
     }
 
+    public partial class GuiApi
+    {
+        public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
+            => host.Client.RenderImpl.LoadSurface(surface, intoTexture);
+
+        public int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag)
+        {
+            var texture = new LoadedTexture(host.Client);
+            host.Client.RenderImpl.LoadSurface(surface, texture);
+            return texture.TextureId;
+        }
+    }
+
+    /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows.</summary>
     public class TextureAtlas : IBlockTextureAtlasAPI, ITexPositionSource
     {
-        public Size2i Size { get; } = new Size2i(2048, 2048);
-        public Size2i AtlasSize => Size;
+        public const int Size = 1024, Cell = 64;
+        readonly List<TextureAtlasPosition> positions = new();
+        public readonly List<string> Labels = new();
+
+        public TextureAtlas(LoadedTexture texture) { AtlasTextures.Add(texture); }
+
+        public TextureAtlasPosition[] Positions => positions.ToArray();
+        public List<LoadedTexture> AtlasTextures { get; } = new();
+
+        public int Add(string label)
+        {
+            int index = positions.Count, perRow = Size / Cell;
+            float x = index % perRow * Cell, y = index / perRow * Cell;
+            positions.Add(new TextureAtlasPosition { atlasTextureId = AtlasTextures[0].TextureId, atlasNumber = 0, x1 = x / Size, y1 = y / Size, x2 = (x + Cell) / Size, y2 = (y + Cell) / Size });
+            Labels.Add(label);
+            return index;
+        }
+
+        Size2i IBlockTextureAtlasAPI.Size => AtlasSize;
+        public Size2i AtlasSize => new Size2i(Size, Size);
         public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition { Code = "unknown" };
 
         /// <summary>Every texture code has a place: the atlas holds no pictures, only names.</summary>
         public TextureAtlasPosition this[string textureCode] => new TextureAtlasPosition { Code = textureCode };
+
+        public string LabelAt(float px, float py)
+        {
+            int index = (int)(py / Cell) * (Size / Cell) + (int)(px / Cell);
+            return index >= 0 && index < Labels.Count ? Labels[index] : null;
+        }
     }
 
-    /// <summary>Builds meshes as plain boxes: a block or item is one cube, a shape one cube per element.</summary>
-    public class Tesselator : ITesselatorAPI
+    public class RenderApi : IRenderAPI
     {
         readonly GameHost host;
-        readonly TextureAtlas atlas;
-        public Tesselator(GameHost host, TextureAtlas atlas) { this.host = host; this.atlas = atlas; }
+        int nextTextureId = 1;
+        public readonly Dictionary<int, List<string>> TextureContents = new();
+        /// <summary>The plain texts shown on each texture loaded from a Cairo surface.</summary>
+        public readonly Dictionary<int, List<string>> TextureTexts = new();
+        public readonly TextureAtlas ItemAtlas, BlockAtlas, EntityAtlas;
+        readonly Dictionary<string, TextureAtlasPosition> collectibleTextures = new();
+        ShaderProgram current;
 
-        public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = MeshData.Cube(0, 0, 0, 1, 1, 1);
-        public void TesselateItem(Item item, out MeshData modeldata) => modeldata = MeshData.Cube(0.25f, 0, 0.25f, 0.75f, 0.5f, 0.75f);
-        public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => atlas;
-
-        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null)
+        public RenderApi(GameHost host)
         {
-            modeldata = new MeshData(24, 36);
-            var names = new List<string>();
-            var textures = new SortedSet<string>();
-            foreach (var element in Flatten(shapeBase.Elements))
+            this.host = host;
+            ItemAtlas = new TextureAtlas(NewAtlasTexture());
+            BlockAtlas = new TextureAtlas(NewAtlasTexture());
+            EntityAtlas = new TextureAtlas(NewAtlasTexture());
+        }
+
+        LoadedTexture NewAtlasTexture() => new LoadedTexture(host.Client, nextTextureId++, TextureAtlas.Size, TextureAtlas.Size);
+
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
+        public float[] CameraMatrixOriginf => new Matrixf().Values;
+        public float[] CurrentProjectionMatrix => new Matrixf().Values;
+
+        /// <summary>Uploads what a Cairo surface holds: the texture gets an id on first upload and the surface's size.</summary>
+        public void LoadSurface(Cairo.ImageSurface surface, LoadedTexture texture)
+        {
+            if (texture.TextureId == 0) texture.TextureId = nextTextureId++;
+            texture.Width = surface.Width;
+            texture.Height = surface.Height;
+            TextureContents[texture.TextureId] = new List<string>(surface.Drawn);
+            TextureTexts[texture.TextureId] = new List<string>(surface.Texts);
+        }
+
+        public void DeleteTexture(int textureid) { TextureContents.Remove(textureid); TextureTexts.Remove(textureid); }
+        public void GLDeleteTexture(int textureId) => DeleteTexture(textureId);
+        public void BindTexture2d(int textureid) { }
+
+        string Describe(int textureId) => string.Join("; ", TextureContents.GetValueOrDefault(textureId) ?? new List<string>());
+
+        public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null)
+            => host.Print("[render] texture #" + textureid + " " + (int)width + "x" + (int)height + " at " + (int)posX + "," + (int)posY + ": " + Describe(textureid));
+
+        /// <summary>Draws part of one texture into another: from an atlas that is the icon found there, else all the source holds.</summary>
+        public void RenderTextureIntoTexture(LoadedTexture fromTexture, float sourceX, float sourceY, float sourceWidth, float sourceHeight, LoadedTexture intoTexture, float targetX, float targetY, float alphaTest = 0.005f)
+        {
+            if (intoTexture.TextureId == 0) return;
+            if (!TextureContents.TryGetValue(intoTexture.TextureId, out var into)) TextureContents[intoTexture.TextureId] = into = new List<string>();
+            var atlas = new[] { ItemAtlas, BlockAtlas, EntityAtlas }.FirstOrDefault(a => a.AtlasTextures[0].TextureId == fromTexture.TextureId);
+            if (atlas != null) into.Add("icon " + atlas.LabelAt(sourceX + 1, sourceY + 1) + " at " + (int)targetX + "," + (int)targetY);
+            else into.AddRange(TextureContents.GetValueOrDefault(fromTexture.TextureId) ?? new List<string>());
+        }
+
+        /// <summary>The collectible's own texture in the item or block atlas.</summary>
+        public TextureAtlasPosition GetTextureAtlasPosition(ItemStack itemstack)
+        {
+            var key = itemstack.Collectible.Code.ToString();
+            if (!collectibleTextures.TryGetValue(key, out var pos))
             {
-                if (selectiveElements != null && !selectiveElements.Contains(element.Name)) continue;
-                var from = element.From ?? new double[3];
-                var to = element.To ?? new double[] { 16, 16, 16 };
-                modeldata.AddMeshData(MeshData.Cube((float)from[0] / 16, (float)from[1] / 16, (float)from[2] / 16, (float)to[0] / 16, (float)to[1] / 16, (float)to[2] / 16));
-                names.Add(element.Name);
-                foreach (var code in shapeBase.Textures?.Keys ?? Enumerable.Empty<string>()) if (texSource[code] is { } tex) textures.Add(code + "=" + tex.Code);
+                var atlas = itemstack.Class == EnumItemClass.Block ? BlockAtlas : ItemAtlas;
+                collectibleTextures[key] = pos = atlas.Positions[atlas.Add(itemstack.GetName())];
             }
-            host.RecordEffect("client", "shape", typeForLogging + " elements " + string.Join("+", names) + " textures " + string.Join(",", textures));
+            return pos;
         }
 
-        public void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null)
+        /// <summary>Renders the stack's icon into a new place of the atlas; the callback gets its index at once.</summary>
+        public bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0, float scale = 1)
         {
-            TesselateShape(textureSourceCollectible.Code.ToString(), shape, out modeldata, atlas, null, 0, 0, 0, quantityElements, selectiveElements);
-            if (meshRotationDeg != null)
-                modeldata.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), meshRotationDeg.X * MathF.PI / 180, meshRotationDeg.Y * MathF.PI / 180, meshRotationDeg.Z * MathF.PI / 180);
+            if (atlas is not TextureAtlas hostAtlas) return false;
+            onComplete(hostAtlas.Add(stack.GetName()));
+            return true;
         }
 
-        static IEnumerable<ShapeElement> Flatten(IEnumerable<ShapeElement> elements)
-            => (elements ?? Enumerable.Empty<ShapeElement>()).SelectMany(e => new[] { e }.Concat(Flatten(e.Children)));
+        public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
+
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => current = new ShaderProgram(this);
+
+        /// <summary>Prints the mesh drawn with the current shader: its texture, and its place and size in the world from the model matrix.</summary>
+        public void RenderMesh(MeshRef meshRef)
+        {
+            if (current == null || meshRef == null || meshRef.Disposed) return;
+            var m = current.ModelMatrix ?? new Matrixf().Values;
+            var cam = host.Client.Player.Entity.CameraPos;
+            double width = 2 * Math.Sqrt(m[0] * m[0] + m[1] * m[1] + m[2] * m[2]), height = 2 * Math.Sqrt(m[4] * m[4] + m[5] * m[5] + m[6] * m[6]);
+            host.Print(FormattableString.Invariant($"[render] quad with texture #{current.Tex2D} at world {m[12] + cam.X:0.##},{m[13] + cam.Y:0.##},{m[14] + cam.Z:0.##} size {width:0.##}x{height:0.##}: {Describe(current.Tex2D)}"));
+        }
+
+        public void StopShader(ShaderProgram program) { if (current == program) current = null; }
+
+        /// <summary>70 degrees of view, near plane 0.1, far plane 1000.</summary>
+        public double[] PerspectiveProjectionMat
+        {
+            get
+            {
+                double f = 1 / Math.Tan(70 * Math.PI / 360), near = 0.1, far = 1000;
+                var m = new double[16];
+                m[0] = f * FrameHeight / FrameWidth; m[5] = f; m[10] = (far + near) / (near - far); m[11] = -1; m[14] = 2 * far * near / (near - far);
+                return m;
+            }
+        }
+
+        /// <summary>The camera at the origin, turned toward the block the player looks at (else north).</summary>
+        public double[] CameraMatrixOrigin
+        {
+            get
+            {
+                var eye = host.Client.Player.Entity.CameraPos;
+                var sel = host.Client.Player.CurrentBlockSelection?.Position;
+                var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
+                Normalize(f);
+                var r = new Vec3d(-f.Z, 0, f.X);
+                if (r.LengthSq() < 1e-9) r = new Vec3d(1, 0, 0);
+                Normalize(r);
+                var u = new Vec3d(r.Y * f.Z - r.Z * f.Y, r.Z * f.X - r.X * f.Z, r.X * f.Y - r.Y * f.X);
+                return new double[] { r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, 0, 0, 0, 1 };
+            }
+        }
+
+        static void Normalize(Vec3d v)
+        {
+            double len = Math.Sqrt(v.LengthSq());
+            if (len > 0) v.Set(v.X / len, v.Y / len, v.Z / len);
+        }
+
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+
+        public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
+        {
+            var texts = string.Join(" | ", TextureTexts.GetValueOrDefault(textureid) ?? new List<string>());
+            host.Record("client", "2D texture #" + textureid + " " + width + "x" + height + " at " + (int)posX + "," + (int)posY + ": " + texts);
+        }
     }
 
-    /// <summary>The meshes a block entity adds to its chunk.</summary>
-    public class MeshPool : ITerrainMeshPool
+    public class ShaderProgram : IStandardShaderProgram
     {
-        public readonly List<MeshData> Meshes = new();
-        public void AddMeshData(MeshData data, int lodlevel = 1) { if (data != null) Meshes.Add(data); }
+        readonly RenderApi render;
+        public ShaderProgram(RenderApi render) { this.render = render; }
+        public int Tex2D { get; set; }
+        public float[] ModelMatrix { get; set; }
+        public float[] ViewMatrix { get; set; }
+        public float[] ProjectionMatrix { get; set; }
+        public void Use() { }
+        public void Stop() => render.StopShader(this);
     }
 
     public partial class GameHost
     {
-        public readonly List<LoadedSound> PlayingSounds = new();
-        public readonly TextureAtlas BlockAtlas = new();
+        readonly List<string> records = new();
         GameCalendar calendar;
-        Tesselator tesselator;
-        int effectsShown;
 
         public GameCalendar Calendar => calendar ??= new GameCalendar(this);
-        public Tesselator TesselatorImpl => tesselator ??= new Tesselator(this, BlockAtlas);
+        /// <summary>The temperature everywhere, in degrees Celsius.</summary>
+        public float Temperature = 20;
 
-        /// <summary>
-        /// One frame's world: each client block entity's meshes (vertices, with the extents of each
-        /// mesh), then the sounds and particles since the last frame, then the sounds still playing.
-        /// </summary>
-        void RenderWorld()
-        {
-            foreach (var be in Client.WorldImpl.AllBlockEntities.ToList())
-            {
-                var pool = new MeshPool();
-                bool skipDefault = be.OnTesselation(pool, TesselatorImpl);
-                if (pool.Meshes.Count == 0 && !skipDefault) continue;
-                Print("Mesh " + be.Block?.Code + " at " + be.Pos + ": " + string.Join(", ", pool.Meshes.Select(Describe)) + (skipDefault ? "" : " + block"));
-            }
-            foreach (var effect in Effects.Skip(effectsShown)) Print("  " + effect);
-            effectsShown = Effects.Count;
-            foreach (var sound in PlayingSounds) Print("  playing " + sound.Params.Location + (sound.Params.ShouldLoop ? " (loop)" : ""));
-        }
-
-        static string Describe(MeshData mesh)
-        {
-            if (mesh.VerticesCount == 0) return "0 vertices";
-            float minY = float.MaxValue, maxY = float.MinValue;
-            for (int i = 0; i < mesh.VerticesCount; i++) { minY = Math.Min(minY, mesh.xyz[i * 3 + 1]); maxY = Math.Max(maxY, mesh.xyz[i * 3 + 1]); }
-            return mesh.VerticesCount + " vertices, y " + minY.ToString("0.###") + ".." + maxY.ToString("0.###") + (mesh.Rgba != null && mesh.VerticesCount > 0 ? ", rgba " + string.Join(",", mesh.Rgba.Take(4)) : "");
-        }
+        /// <summary>Notes a sound, particles or 2D texture drawn; the next `frame` prints it.</summary>
+        public void Record(string side, string what) => records.Add("[" + side + "] " + what);
     }
 }

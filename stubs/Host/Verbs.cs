@@ -37,37 +37,54 @@ namespace Host
                 case "give": Give(words[1], words.Length > 2 ? int.Parse(words[2]) : 1); break;
                 case "inv": Inventory(); break;
                 case "place": Place(words[1], Pos(words, 2)); break;
-                case "look": Look(Pos(words, 1)); break;
+                case "look": Look(Pos(words, 1), Face(words, 4)); break;
                 case "block": BlockInfo(Pos(words, 1)); break;
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "gamemode": GameMode(words[1]); break;
                 case "key": Key(words[1], words.Length > 2 ? words[2] : null); break;
-                case "tick": AdvanceTime((long)((words.Length > 1 ? Num(words[1]) : 1) * 1000)); Print("Ticked " + (words.Length > 1 ? words[1] : "1") + " s"); break;
+                case "tick": Tick(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
                 case "pos": PlayerPos(words); break;
                 case "motion": PlayerMotion(words); break;
                 case "frame": Frame(); break;
                 case "slot": NumberKey(int.Parse(words[1])); break;
                 case "scroll": Scroll(int.Parse(words[1])); break;
-                case "click": Click(words[1], int.Parse(words[2])); break;
+                case "click":
+                    if (int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int clickX)) Client.InputImpl.Click(clickX, int.Parse(words[2], CultureInfo.InvariantCulture));
+                    else Click(words[1], int.Parse(words[2]));
+                    break;
                 case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
-                case "mouse": MouseMove(int.Parse(words[1]), int.Parse(words[2])); break;
+                case "mouse": MouseMove(int.Parse(words[1], CultureInfo.InvariantCulture), int.Parse(words[2], CultureInfo.InvariantCulture)); break;
                 case "quit": Stop(); break;
-                case "use": Use(Pos(words, 1), words.Length > 4 ? float.Parse(words[4], CultureInfo.InvariantCulture) : 0); break;
+                case "use": Use(Pos(words, 1), words.Length > 4 && float.TryParse(words[4], NumberStyles.Float, CultureInfo.InvariantCulture, out float useSeconds) ? useSeconds : null, Face(words, 4)); break;
                 case "recipe": SelectRecipe(Pos(words, 1), words[4]); break;
                 case "helve": Helve(Pos(words, 1)); break;
                 case "heat": Heat(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quench": Quench(); break;
-                case "hours": Calendar.SkippedHours += double.Parse(words[1], CultureInfo.InvariantCulture); Print("Calendar at hour " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture)); break;
-                case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 0); break;
+                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 3); break;
                 case "toss": Toss(Pos(words, 1), words.Length > 4 ? int.Parse(words[4]) : 1); break;
                 case "power": Power(Pos(words, 1), float.Parse(words[4], CultureInfo.InvariantCulture)); break;
+                case "type": Client.InputImpl.Type(line.Substring(line.IndexOf(' ') + 1)); break;
+                case "wheel": Client.InputImpl.Wheel(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "spawn": Spawn(words[1], SpawnPos(words, 2), words.Length > 5 ? words[5] : null, words.Length > 6 ? int.Parse(words[6]) : 1); break;
+                case "aim": Aim(Vec(words, 1)); break;
+                case "interact": Interact(Vec(words, 1)); break;
+                case "lightning": Lightning(Pos(words, 1)); break;
+                case "gen": Generate(int.Parse(words[1]), int.Parse(words[2]), words.Length > 4 ? int.Parse(words[3]) : int.Parse(words[1]), words.Length > 4 ? int.Parse(words[4]) : int.Parse(words[2])); break;
+                case "take": Take(int.Parse(words[1])); break;
+                case "put": Put(int.Parse(words[1])); break;
+                case "close": CloseInventories(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
 
         static BlockPos Pos(string[] words, int at)
             => new BlockPos(int.Parse(words[at], CultureInfo.InvariantCulture), int.Parse(words[at + 1], CultureInfo.InvariantCulture), int.Parse(words[at + 2], CultureInfo.InvariantCulture));
+
+        static Vec3d Vec(string[] words, int at)
+            => new Vec3d(double.Parse(words[at], CultureInfo.InvariantCulture), double.Parse(words[at + 1], CultureInfo.InvariantCulture), double.Parse(words[at + 2], CultureInfo.InvariantCulture));
 
         void RunCommand(CoreApi api, string text)
         {
@@ -133,10 +150,10 @@ namespace Host
             Print("Placed " + block.Code + " at " + pos);
         }
 
-        void Look(BlockPos pos)
+        void Look(BlockPos pos, BlockFacing face)
         {
             foreach (var api in new CoreApi[] { Server, Client })
-                api.Player.CurrentBlockSelection = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                api.Player.CurrentBlockSelection = new BlockSelection(pos, face, api.WorldImpl.GetBlock(pos));
             Print("Looking at " + pos);
         }
 
@@ -173,21 +190,50 @@ namespace Host
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
         }
 
-        /// <summary>Right-click on a block, held for the given seconds: interact start, step, stop, on the client and then the server.</summary>
-        void Use(BlockPos pos, float seconds)
+        /// <summary>Sets the player's game mode on both sides.</summary>
+        void GameMode(string mode)
+        {
+            var gameMode = Enum.Parse<EnumGameMode>(mode, true);
+            foreach (var api in new CoreApi[] { Server, Client }) api.Player.WorldData.CurrentGameMode = gameMode;
+            Print("Game mode: " + gameMode);
+        }
+
+        static BlockFacing Face(string[] words, int at) => words.Length > at ? BlockFacing.FromCode(words[at]) ?? BlockFacing.UP : BlockFacing.UP;
+
+        /// <summary>
+        /// Right-click on a block at a face, client first: the block's interaction (start, then steps of 0.1 s for the seconds given, then stop),
+        /// else the held item's.
+        /// </summary>
+        void Use(BlockPos pos, float? seconds, BlockFacing face)
         {
             var used = Server.WorldImpl.GetBlock(pos).Code;
             bool handled = false;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var block = api.WorldImpl.GetBlock(pos);
-                var sel = new BlockSelection(pos.Copy(), BlockFacing.UP, block);
+                var sel = new BlockSelection(pos.Copy(), face, block);
                 api.Player.CurrentBlockSelection = sel;
-                handled = block.OnBlockInteractStart(api.World, api.Player, sel);
-                if (!handled) continue;
-                int steps = 0;
-                while (steps < Math.Round(seconds * 10) && block.OnBlockInteractStep(steps / 10f, api.World, api.Player, sel)) steps++;
-                block.OnBlockInteractStop(steps / 10f, api.World, api.Player, sel);
+                if (block.OnBlockInteractStart(api.World, api.Player, sel))
+                {
+                    if (seconds == null)
+                    {
+                        if (block.OnBlockInteractStep(0, api.World, api.Player, sel)) block.OnBlockInteractStop(0, api.World, api.Player, sel);
+                    }
+                    else
+                    {
+                        int steps = 0;
+                        while (steps < Math.Round(seconds.Value * 10) && block.OnBlockInteractStep(steps / 10f, api.World, api.Player, sel)) steps++;
+                        block.OnBlockInteractStop(steps / 10f, api.World, api.Player, sel);
+                    }
+                    handled |= api == Server;
+                    continue;
+                }
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (slot.Empty) continue;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
+                if (!slot.Empty && handling != EnumHandHandling.NotHandled) slot.Itemstack.Collectible.OnHeldInteractStop(0, slot, api.Player.Entity, sel, null);
+                handled |= api == Server && handling != EnumHandHandling.NotHandled;
             }
             var now = Server.WorldImpl.GetBlock(pos).Code;
             Print((handled ? "Used " : "Nothing happened using ") + used + " at " + pos);
@@ -246,23 +292,137 @@ namespace Host
             }
         }
 
-        /// <summary>Right-click with the held stack at what the player looks at, held for the given seconds: start, steps of 0.1 s, stop, on the client and then the server.</summary>
+        /// <summary>Holds right-click with the held item for the given seconds, in steps of 0.1 s, at the block looked at.</summary>
         void Hold(float seconds)
         {
+            var running = new List<CoreApi>();
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var slot = api.Player.InventoryManager.ActiveHotbarSlot;
-                if (slot.Empty) { if (api == Server) Print("[error] Nothing held"); continue; }
-                var collectible = slot.Itemstack.Collectible;
-                var sel = api.Player.CurrentBlockSelection?.Clone();
+                if (slot.Empty) { Print("[error] Nothing held"); return; }
                 var handling = EnumHandHandling.NotHandled;
-                collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
-                int steps = 0;
-                if (handling != EnumHandHandling.NotHandled)
-                    while (steps < Math.Round(seconds * 10) && !slot.Empty && collectible.OnHeldInteractStep((steps + 1) / 10f, slot, api.Player.Entity, sel, null)) steps++;
-                if (!slot.Empty) collectible.OnHeldInteractStop(steps / 10f, slot, api.Player.Entity, sel, null);
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, true, ref handling);
+                if (handling != EnumHandHandling.NotHandled) running.Add(api);
             }
-            Print("Held right-click for " + seconds.ToString(CultureInfo.InvariantCulture) + " s");
+            float used = 0;
+            for (int step = 1; step <= Math.Round(seconds * 10) && running.Count > 0; step++)
+            {
+                AdvanceTime(100);
+                used = step / 10f;
+                foreach (var api in running.ToList())
+                {
+                    var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                    if (!slot.Empty && slot.Itemstack.Collectible.OnHeldInteractStep(used, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null)) continue;
+                    running.Remove(api);
+                }
+            }
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(used, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null);
+            }
+            Print("Held for " + used.ToString("0.0", CultureInfo.InvariantCulture) + " s");
+        }
+
+        void Tick(float seconds)
+        {
+            AdvanceTime((long)(seconds * 1000));
+            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Skips in-game hours one at a time, letting two seconds of ticks run after each; a part of an hour is skipped last, at once.</summary>
+        void Hours(double hours)
+        {
+            for (int i = 0; i < (int)hours; i++)
+            {
+                Calendar.SkippedHours += 1;
+                AdvanceTime(2000, 250);
+            }
+            Calendar.SkippedHours += hours - (int)hours;
+            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>A spawn place: whole numbers name a block and stand for its centre, else the exact point.</summary>
+        static Vec3d SpawnPos(string[] words, int at)
+        {
+            var pos = Vec(words, at);
+            if (words.Skip(at).Take(3).All(w => !w.Contains('.'))) pos.Add(0.5, 0, 0.5);
+            return pos;
+        }
+
+        /// <summary>A lightning strike at the position: the server weather system raises its impact event.</summary>
+        void Lightning(BlockPos pos)
+        {
+            Print("Lightning strikes at " + pos);
+            Server.ModLoaderImpl.GetModSystem<Vintagestory.GameContent.WeatherSystemServer>()?.RaiseLightningImpact(new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5));
+        }
+
+        bool worldgenStarted;
+
+        /// <summary>Generates the chunk columns in the range: a ground layer at y 0 with two tree trunks, then every mod's generation passes.</summary>
+        void Generate(int cx1, int cz1, int cx2, int cz2)
+        {
+            var world = Server.WorldImpl;
+            if (!worldgenStarted)
+            {
+                worldgenStarted = true;
+                foreach (var handler in Server.EventImpl.WorldgenBlockAccessorHandlers) handler(new ChunkProviderThread(world));
+            }
+            var ground = world.GetBlock(new AssetLocation("game:soil-medium-none"));
+            var log = world.GetBlock(new AssetLocation("game:log-oak-ud"));
+            int size = GameWorld.ChunkSize, columns = 0;
+            for (int cx = cx1; cx <= cx2; cx++)
+                for (int cz = cz1; cz <= cz2; cz++)
+                {
+                    for (int x = cx * size; x < (cx + 1) * size; x++)
+                        for (int z = cz * size; z < (cz + 1) * size; z++)
+                        {
+                            world.SetBlock(ground.BlockId, new BlockPos(x, 0, z));
+                            world.TerrainHeight[(x, z)] = 0;
+                        }
+                    foreach (var (tx, tz) in new[] { (8, 8), (24, 20) })
+                        for (int y = 1; y <= 4; y++) world.SetBlock(log.BlockId, new BlockPos(cx * size + tx, y, cz * size + tz));
+                    var request = new ChunkColumnGenerateRequest { ChunkX = cx, ChunkZ = cz };
+                    foreach (var pass in Enum.GetValues<Vintagestory.API.Server.EnumWorldGenPass>())
+                        foreach (var (handler, _, _) in Server.EventImpl.ChunkColumnHandlers.Where(h => h.pass == pass && h.worldType == "standard").ToList()) handler(request);
+                    columns++;
+                }
+            Print("Generated " + columns + " chunk columns");
+        }
+
+        /// <summary>Moves the stack of a slot of the inventory the player has open into the player's inventory.</summary>
+        void Take(int slotId)
+        {
+            var inv = Server.Player.InventoryManager.OpenedInventories.LastOrDefault();
+            if (inv == null) { Print("[error] No inventory open"); return; }
+            var slot = inv[slotId];
+            if (slot.Empty || !slot.CanTake()) { Print("[error] Nothing to take from slot " + slotId); return; }
+            var stack = slot.TakeOutWhole();
+            slot.MarkDirty();
+            Server.Player.InventoryManager.TryGiveItemstack(stack);
+            Print("Took " + stack.StackSize + "x " + stack.GetName());
+        }
+
+        /// <summary>Puts the held stack into a slot of the inventory the player has open.</summary>
+        void Put(int slotId)
+        {
+            var inv = Server.Player.InventoryManager.OpenedInventories.LastOrDefault() as InventoryBase;
+            if (inv == null) { Print("[error] No inventory open"); return; }
+            var held = Server.Player.InventoryManager.ActiveHotbarSlot;
+            int moved = inv.PutLocked ? 0 : held.TryPutInto(Server.World, inv[slotId], held.StackSize);
+            Print(moved > 0 ? "Put " + moved + " into slot " + slotId : "[error] Slot " + slotId + " does not take it");
+        }
+
+        /// <summary>Closes the inventories and dialogs the player has open.</summary>
+        void CloseInventories()
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList()) dialog.TryClose();
+            foreach (var inv in Server.Player.InventoryManager.OpenedInventories.ToList())
+            {
+                Server.Player.InventoryManager.CloseInventory(inv);
+                (inv as InventoryBase)?.Close(Server.Player);
+            }
+            Print("Closed");
         }
 
         /// <summary>Throws n of the held stack from the position: it falls onto the first block below, which feels the impact.</summary>
@@ -292,6 +452,43 @@ namespace Host
                 else mp.JoinNetwork(new Vintagestory.GameContent.Mechanics.MechanicalNetwork { Speed = speed, clientSpeed = speed });
                 if (api == Server) Print(speed == 0 ? "Power off at " + pos : "Network at " + pos + " turns at speed " + mp.Network.Speed.ToString("0.###", CultureInfo.InvariantCulture));
             }
+        }
+
+        readonly Dictionary<Vintagestory.API.Common.Entities.Entity, int> animationsShown = new();
+
+        /// <summary>
+        /// Renders one frame: each open dialog draws, and each drawn element is printed with its place; then the renderers
+        /// run; then the animations each side's player started since the last frame, the block entities' meshes and the effects
+        /// (RenderWorld), the camera and the player's head, and the HUD; then what was recorded since the last frame (sounds,
+        /// particles, 2D textures) and the open dialogs are printed.
+        /// </summary>
+        void Frame()
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList())
+            {
+                dialog.OnRenderGUI(1 / 60f);
+                foreach (var (key, composer) in dialog.Composers)
+                    foreach (var element in composer.Elements.Where(e => e.Enabled))
+                        foreach (var drawn in element.Describe())
+                            Print("[gui] " + key + (element.Key != null ? " " + element.Key : "") + ": " + drawn);
+            }
+            Client.EventImpl.RenderFrame(1 / 60f);
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var entity = api.Player.Entity;
+                int shown = animationsShown.GetValueOrDefault(entity);
+                if (entity.StartedAnimations.Count > shown)
+                    Print("[" + api.SideName + "] Player animations: " + string.Join(", ", entity.StartedAnimations.Skip(shown)));
+                animationsShown[entity] = entity.StartedAnimations.Count;
+            }
+            RenderWorld();
+            RenderView(1 / 60f);
+            PrintHud();
+            foreach (var dialog in Client.GuiImpl.OpenedGuis) Record("client", dialog.Describe());
+            foreach (var line in records) Print(line);
+            if (records.Count == 0) Print("(nothing drawn)");
+            records.Clear();
+            Print("Frame rendered");
         }
     }
 }

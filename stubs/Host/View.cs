@@ -35,9 +35,11 @@ namespace Host
             HeadController = new PlayerHeadController(Client.Player.Entity);
         }
 
-        /// <summary>`mouse dx dy`: moves the mouse by that many pixels.</summary>
+        /// <summary>`mouse x y`: the cursor goes to x, y (for dialogs and what is drawn under it); the grabbed mouse moves by that many pixels (turning the view).</summary>
         void MouseMove(int dx, int dy)
         {
+            Client.InputImpl.MouseX = dx;
+            Client.InputImpl.MouseY = dy;
             ClientGame.OnMouseMove(new MouseEvent(0, 0, dx, dy));
             var pos = Client.Player.Entity.Pos;
             Print($"Mouse moved {dx}, {dy}: player yaw {pos.Yaw * 180 / Math.PI:0.##}, pitch {pos.Pitch * 180 / Math.PI:0.##}");

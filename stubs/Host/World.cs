@@ -25,7 +25,7 @@ namespace Host
         public void MarkModified() => Dirty = true;
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -70,11 +70,11 @@ namespace Host
 
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
-            var entity = new EntityItem { Itemstack = itemstack, EntityId = nextEntityId++, Code = new AssetLocation("item") };
-            entity.Initialize(api);
+            if (!IsServer) return null;
+            var entity = new EntityItem { Itemstack = itemstack, Code = new AssetLocation("item") };
             entity.Pos.SetPos(position);
             entity.ServerPos.SetPos(position);
-            Entities.Add(entity);
+            SpawnEntity(entity);
             Host.Print("Dropped " + itemstack.StackSize + "x " + itemstack.GetName() + " at " + position.AsBlockPos);
             return entity;
         }
@@ -112,7 +112,8 @@ namespace Host
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
             if (blockId == 0) blocks.Remove(pos.Copy()); else blocks[pos.Copy()] = blockId;
-            if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (blockEntities.TryGetValue(pos, out var be)) be.Block = GetBlock(blockId);
+            if (IsServer) Host.Client.WorldImpl.ExchangeBlock(blockId, pos);
         }
 
         /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
@@ -182,10 +183,6 @@ namespace Host
         public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null)
             => Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + item?.Collectible?.Code + " at " + pos);
 
-        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
-            => Host.RecordEffect(api.SideName, "particles", particlePropertiesProvider is SimpleParticleProperties p ? p.ParticleModel + " at " + p.MinPos : particlePropertiesProvider?.GetType().Name);
-
-        public IGameCalendar Calendar => Host.Calendar;
         public ITreeAttribute Config => Host.WorldConfig;
         public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => Host.RecordEffect(api.SideName, "light", "removed " + string.Join(",", oldLightHsV) + " at " + pos);
 
@@ -206,9 +203,5 @@ namespace Host
 
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api, param);
         public void AddCameraShake(float strength) => Host.Log(api.SideName, null, EnumLogType.Notification, "Camera shake " + strength);
-
-        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
-            => Entities.Where(e => e.Alive && Math.Sqrt(Math.Pow(e.Pos.X - position.X, 2) + Math.Pow(e.Pos.Z - position.Z, 2)) <= horRange
-                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e))).ToArray();
     }
 }

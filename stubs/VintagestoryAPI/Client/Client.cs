@@ -21,6 +21,8 @@ namespace Vintagestory.API.Client
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
         event Action BlockTexturesLoaded;
         event IsPlayerReadyDelegate IsPlayerReady;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -36,5 +38,9 @@ namespace Vintagestory.API.Client
         ITesselatorAPI Tesselator { get; }
         IInputAPI Input { get; }
         ISettings Settings { get; }
+        IGuiAPI Gui { get; }
+        IRenderAPI Render { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        ITextureAtlasAPI EntityTextureAtlas { get; }
     }
 }

@@ -1,15 +1,6 @@
-// Stand-in for the engine's mouse events and client settings.
+// Stand-in for the engine's client settings (the mouse events are in Gui.cs).
 namespace Vintagestory.API.Client
 {
-    public class MouseEvent
-    {
-        public int X, Y;
-        public int DeltaX, DeltaY;
-        public bool Handled;
-
-        public MouseEvent(int x, int y, int deltaX, int deltaY) { X = x; Y = y; DeltaX = deltaX; DeltaY = deltaY; }
-    }
-
     public interface ISettingsClass<T>
     {
         T this[string key] { get; set; }

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public class Block : CollectibleObject
+    public partial class Block : CollectibleObject
     {
         public int BlockId { get => Id; set => Id = value; }
         public string EntityClass;
@@ -71,9 +71,9 @@ namespace Vintagestory.API.Common
                 if (handled == EnumHandling.PreventSubsequent) return;
             }
             if (preventDefault) return;
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
-                world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
                 foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
                 {
                     world.SpawnItemEntity(drop, new Vec3d(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5));
@@ -173,26 +173,37 @@ namespace Vintagestory.API.Common
         }
 
         public BlockSounds Sounds = new BlockSounds();
-        public EnumMatterState MatterState = EnumMatterState.Solid;
 
         /// <summary>Boxes, relative to the block's corner, that entities collide with; null for none.</summary>
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
 
-        public bool IsLiquid() => MatterState == EnumMatterState.Liquid;
-
-        /// <summary>Right-click on the placed block: the behaviors that handle it decide; true when it was handled (then step and stop follow).</summary>
+        /// <summary>
+        /// Right-click on the placed block: the behaviors that handle it decide; unless one prevents the default, the block
+        /// entity handles it too. True when it was handled (then step and stop follow).
+        /// </summary>
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
-            bool result = false;
+            bool result = false, preventDefault = false;
             foreach (var behavior in BlockBehaviors)
             {
                 var handled = EnumHandling.PassThrough;
                 bool used = behavior.OnBlockInteractStart(world, byPlayer, blockSel, ref handled);
                 if (handled != EnumHandling.PassThrough) result = used;
+                if (handled == EnumHandling.PreventDefault || handled == EnumHandling.PreventSubsequent) preventDefault = true;
                 if (handled == EnumHandling.PreventSubsequent) break;
             }
-            return result;
+            if (preventDefault) return result;
+            return (world.BlockAccessor.GetBlockEntity(blockSel.Position)?.OnPlayerRightClick(byPlayer, blockSel) ?? false) || result;
         }
+        /// <summary>Which faces are solid, by BlockFacing index; all six unless the JSON says otherwise.</summary>
+        public bool[] SideSolid = { true, true, true, true, true, true };
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+        public int Replaceable;
+
+        public virtual bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>Air (or a block at least as replaceable as the other) gives way to the other block.</summary>
+        public virtual bool IsReplacableBy(Block block) => BlockId == 0 || Replaceable >= 6000 && Replaceable > block.Replaceable || IsLiquid() && block.IsLiquid();
     }
 
     /// <summary>A block entity behavior named in a block's JSON, with its properties.</summary>
@@ -201,8 +212,6 @@ namespace Vintagestory.API.Common
         public string Name;
         public JsonObject properties;
     }
-
-    public enum EnumMatterState { Solid, Liquid, Gas, Plasma, Boson }
 
     public class BlockDropItemStack : JsonItemStack { }
 

@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class BlockEntity
+    public abstract partial class BlockEntity
     {
         public ICoreAPI Api;
         public BlockPos Pos;
@@ -74,6 +74,8 @@ namespace Vintagestory.API.Common
         public List<BlockEntityBehavior> Behaviors = new List<BlockEntityBehavior>();
 
         public T GetBehavior<T>() where T : class => Behaviors.Find(b => b is T) as T;
+
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
     }
 
     /// <summary>A part of a block entity's work, named in the block's entityBehaviors.</summary>

@@ -1,11 +1,13 @@
-// Stand-in for the engine's game calendar: in-game time counted in hours.
+// Stand-in for the engine's calendar: in-game time counted in hours.
 namespace Vintagestory.API.Common
 {
     public interface IGameCalendar
     {
-        /// <summary>In-game hours since the world began.</summary>
         double TotalHours { get; }
         double TotalDays { get; }
+        int DaysPerMonth { get; }
+        float HoursPerDay { get; }
         float HourOfDay { get; }
+        float GetDayLightStrength(double x, double z);
     }
 }

@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class CollectibleObject
+    public abstract partial class CollectibleObject
     {
         public int Id;
         public AssetLocation Code;
@@ -93,7 +93,7 @@ namespace Vintagestory.API.Common
         }
 
         /// <summary>The variant parts of the code, by group ("state": "closed").</summary>
-        public System.Collections.Generic.Dictionary<string, string> Variant = new System.Collections.Generic.Dictionary<string, string>();
+        public VariantDictionary Variant = new VariantDictionary();
 
         /// <summary>The first behavior of that type: collectible behaviors, then a block's behaviors.</summary>
         public T GetBehavior<T>() where T : CollectibleBehavior
@@ -144,9 +144,8 @@ namespace Vintagestory.API.Common
         /// <summary>Where the stack may be kept: general slots, a bag slot, the off-hand...</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
+        public EnumTool? Tool;
     }
-
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
 
     public class Item : CollectibleObject
     {

@@ -42,6 +42,8 @@ namespace Vintagestory.API.Common
         Type GetItemClass(string itemClass);
         Type GetBlockEntity(string blockEntityClass);
         string GetBlockEntityClass(Type type);
+
+        Entity CreateEntity(EntityProperties entityType);
     }
 
     public interface IAsset
@@ -62,7 +64,7 @@ namespace Vintagestory.API.Common
         T Get<T>(AssetLocation location);
     }
 
-    public delegate void PlayerDelegate(IPlayer byPlayer);
+    public delegate void PlayerDelegate(Vintagestory.API.Server.IServerPlayer byPlayer);
 
     public interface IEventAPI
     {
@@ -99,8 +101,6 @@ namespace Vintagestory.API.Common
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null);
-        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
-        IGameCalendar Calendar { get; }
         /// <summary>The world's settings, written by the server and read on both sides.</summary>
         ITreeAttribute Config { get; }
         CollisionTester CollisionTester { get; }
@@ -110,6 +110,16 @@ namespace Vintagestory.API.Common
 
         /// <summary>The living entities within the horizontal and vertical ranges of the position that match.</summary>
         Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        void SpawnEntity(Entity entity);
+        void DespawnEntity(Entity entity, EntityDespawnData despawnData);
+        Entity GetEntityById(long entityId);
+        int Seed { get; }
+        IGameCalendar Calendar { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        EntityProperties GetEntityType(AssetLocation entityCode);
     }
 
     public interface IBlockAccessor
@@ -130,6 +140,10 @@ namespace Vintagestory.API.Common
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos);
         void TriggerNeighbourBlockUpdate(BlockPos pos);
+
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int GetTerrainMapheightAt(BlockPos pos);
+        Block GetBlock(AssetLocation code);
     }
 
     public interface IChunkProvider

@@ -7,7 +7,7 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    public class ItemStack
+    public partial class ItemStack
     {
         public EnumItemClass Class;
         public int Id;
@@ -83,7 +83,7 @@ namespace Vintagestory.API.Common
         void MarkSlotDirty(int slotId);
     }
 
-    public abstract class InventoryBase : IInventory
+    public abstract partial class InventoryBase : IInventory
     {
         public ICoreAPI Api;
         public string className;
@@ -172,6 +172,14 @@ namespace Vintagestory.API.Common
             targetSlot.MarkDirty();
             return null;
         }
+        public bool PutLocked;
+        public Dictionary<EnumFoodCategory, float> PerishableFactorByFoodCategory;
+        public Dictionary<EnumTransitionType, float> TransitionableSpeedMulByType;
+        public event OnInventoryOpenedDelegate OnInventoryOpened;
+        public event OnInventoryClosedDelegate OnInventoryClosed;
+
+        public virtual object Open(IPlayer player) { OnInventoryOpened?.Invoke(player); return null; }
+        public virtual object Close(IPlayer player) { OnInventoryClosed?.Invoke(player); return null; }
     }
 
     /// <summary>An inventory of plain slots.</summary>
@@ -181,16 +189,18 @@ namespace Vintagestory.API.Common
 
         public InventoryGeneric(int quantitySlots, string className, string instanceId, ICoreAPI api) : base(className, instanceId, api)
         {
-            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+            slots = Enumerable.Range(0, quantitySlots).Select(NewSlot).ToArray();
         }
 
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api) : base(invId, api)
         {
-            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+            slots = Enumerable.Range(0, quantitySlots).Select(NewSlot).ToArray();
         }
 
         public override int Count => slots.Length;
         public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+
+        protected virtual ItemSlot NewSlot(int slotId) => new ItemSlot(this);
     }
 
     public class ItemSlot
@@ -248,5 +258,6 @@ namespace Vintagestory.API.Common
         public virtual string GetStackName() => itemstack?.GetName();
         /// <summary>The icon drawn in the slot while it is empty.</summary>
         public string BackgroundIcon;
+        public virtual bool CanTake() => true;
     }
 }

@@ -1,11 +1,15 @@
-// Stand-in for the engine's particle descriptions: what a mod asks to spawn (the host only records it).
+// Stand-in for the engine's particle properties: spawning them only records the call.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
     public enum EnumParticleModel { Quad, Cube }
 
-    public interface IParticlePropertiesProvider { }
+    public interface IParticlePropertiesProvider
+    {
+        Vec3d Pos { get; }
+        float Quantity { get; }
+    }
 
     public class SimpleParticleProperties : IParticlePropertiesProvider
     {
@@ -14,6 +18,8 @@ namespace Vintagestory.API.Common
         public Vec3d MinPos, AddPos;
         public Vec3f MinVelocity, AddVelocity;
         public float LifeLength, GravityEffect, MinSize, MaxSize;
+        public bool WithTerrainCollision = true;
+        public bool RandomVelocityChange;
         public EnumParticleModel ParticleModel;
 
         public SimpleParticleProperties() { }
@@ -24,5 +30,8 @@ namespace Vintagestory.API.Common
             MinPos = minPos; AddPos = maxPos; MinVelocity = minVelocity; AddVelocity = maxVelocity;
             LifeLength = lifeLength; GravityEffect = gravityEffect; MinSize = minSize; MaxSize = maxSize; ParticleModel = model;
         }
+
+        public Vec3d Pos => MinPos;
+        public float Quantity => MinQuantity + AddQuantity / 2;
     }
 }

@@ -15,6 +15,7 @@ namespace Vintagestory.API.Common
         string[] Privileges { get; }
         BlockSelection CurrentBlockSelection { get; }
         bool HasPrivilege(string privilegeCode);
+        IWorldPlayerData WorldData { get; }
     }
 
     public interface IPlayerInventoryManager
@@ -26,6 +27,10 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
         ItemSlot OffhandHotbarSlot { get; }
+
+        object OpenInventory(IInventory inventory);
+        object CloseInventory(IInventory inventory);
+        List<IInventory> OpenedInventories { get; }
     }
 
     public class EntityControls
@@ -55,6 +60,7 @@ namespace Vintagestory.API.Common
 
         /// <summary>Called with the vertical speed when the player lands.</summary>
         public System.Action<double> OnImpact;
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
     }
 }
 
@@ -86,7 +92,7 @@ namespace Vintagestory.API.Common.Entities
         }
     }
 
-    public class Entity
+    public partial class Entity
     {
         public long EntityId;
         public AssetLocation Code;
@@ -135,7 +141,7 @@ namespace Vintagestory.API.Common.Entities
             return true;
         }
 
-        /// <summary>The entity leaves the world.</summary>
+        /// <summary>The entity leaves the world: it is marked dead with the reason and stays in the world's list (Die(reason) in Entities.cs also despawns it).</summary>
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
             Alive = false;
@@ -144,10 +150,8 @@ namespace Vintagestory.API.Common.Entities
     }
 
     /// <summary>An item lying in the world.</summary>
-    public class EntityItem : Entity
+    public partial class EntityItem : Entity
     {
         public ItemStack Itemstack;
-
-        public bool CanCollect(Entity byEntity) => Alive && Itemstack != null;
     }
 }

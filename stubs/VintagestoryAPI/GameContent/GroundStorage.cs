@@ -51,18 +51,17 @@ namespace Vintagestory.GameContent
             => (world.BlockAccessor.GetBlockEntity(pos) as BlockEntityGroundStorage)?.Inventory.Where(s => !s.Empty).Select(s => s.Itemstack.Clone()).ToArray() ?? new ItemStack[0];
     }
 
-    public class BlockEntityGroundStorage : BlockEntity
+    /// <summary>Items set down on the ground, up to four stacks; breaking the block drops them (BlockGroundStorage.GetDrops).</summary>
+    public class BlockEntityGroundStorage : BlockEntityContainer
     {
-        public InventoryGeneric Inventory = new InventoryGeneric(4, "groundstorage", null, null);
+        readonly InventoryGeneric inventory = new InventoryGeneric(4, "groundstorage", null, null);
         public GroundStorageProperties StorageProps;
         public float MeshAngle;
         bool forcedStorageProps;
 
-        public override void Initialize(ICoreAPI api)
-        {
-            base.Initialize(api);
-            Inventory.LateInitialize("groundstorage-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
-        }
+        public override InventoryBase Inventory => inventory;
+
+        public override void OnBlockBroken(IPlayer byPlayer = null) { }
 
         /// <summary>Takes the layout of the given slot's item, or of the first stored item.</summary>
         public void DetermineStorageProperties(ItemSlot sourceSlot)
@@ -120,7 +119,6 @@ namespace Vintagestory.GameContent
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);
-            Inventory.ToTreeAttributes(tree.GetOrAddTreeAttribute("inventory"));
             tree.SetFloat("meshAngle", MeshAngle);
             if (StorageProps != null) tree.SetString("layout", StorageProps.Layout.ToString());
             tree.SetBool("forcedProps", forcedStorageProps);
@@ -129,9 +127,6 @@ namespace Vintagestory.GameContent
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
         {
             base.FromTreeAttributes(tree, worldAccessForResolve);
-            var inv = tree.GetTreeAttribute("inventory");
-            if (inv != null) Inventory.FromTreeAttributes(inv);
-            foreach (var slot in Inventory.Where(s => !s.Empty)) slot.Itemstack.ResolveBlockOrItem(worldAccessForResolve);
             MeshAngle = tree.GetFloat("meshAngle");
             if (System.Enum.TryParse(tree.GetString("layout"), out EnumGroundStorageLayout layout)) StorageProps = new GroundStorageProperties { Layout = layout };
             forcedStorageProps = tree.GetBool("forcedProps");

@@ -35,6 +35,10 @@ namespace Vintagestory.API.MathTools
         public BlockPos Down(int dy = 1) { Y -= dy; return this; }
         public BlockPos Up(int dy = 1) { Y += dy; return this; }
         public BlockPos(Vec3i vec, int dim) : this(vec.X, vec.Y, vec.Z, dim) { }
+        public BlockPos NorthCopy(int length = 1) => AddCopy(0, 0, -length);
+        public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
+        public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
+        public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -60,7 +64,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
         public Vec3d AddCopy(double dx, double dy, double dz) => new Vec3d(X + dx, Y + dy, Z + dz);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
-        public double DistanceTo(Vec3d o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
+        public float DistanceTo(Vec3d o) => (float)Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
         public bool Equals(Vec3d other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -88,6 +92,8 @@ namespace Vintagestory.API.MathTools
         public static Vec3d operator +(Vec3d a, Vec3d b) => new Vec3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vec3d operator -(Vec3d a, Vec3d b) => new Vec3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vec3d operator *(Vec3d a, double f) => new Vec3d(a.X * f, a.Y * f, a.Z * f);
+        public Vec3d Sub(Vec3d o) { X -= o.X; Y -= o.Y; Z -= o.Z; return this; }
+        public double LengthSq() => X * X + Y * Y + Z * Z;
     }
 
     public class Vec3f : IEquatable<Vec3f>
@@ -101,6 +107,8 @@ namespace Vintagestory.API.MathTools
         public override string ToString() => X + ", " + Y + ", " + Z;
 
         public Vec3f Add(float dx, float dy, float dz) { X += dx; Y += dy; Z += dz; return this; }
+        public Vec3f Set(float x, float y, float z) { X = x; Y = y; Z = z; return this; }
+        public static Vec3f operator /(Vec3f v, float f) => new Vec3f(v.X / f, v.Y / f, v.Z / f);
     }
 
     /// <summary>The six faces of a block.</summary>
@@ -131,5 +139,12 @@ namespace Vintagestory.API.MathTools
         /// <summary>The horizontal facing turned a quarter clockwise (north to east) or counter-clockwise (north to west), seen from above.</summary>
         public BlockFacing GetCW() => IsHorizontal ? HORIZONTALS[(Index + 1) % 4] : this;
         public BlockFacing GetCCW() => IsHorizontal ? HORIZONTALS[(Index + 3) % 4] : this;
+        /// <summary>The horizontal face nearest to a yaw angle in radians.</summary>
+        public static BlockFacing HorizontalFromAngle(float angle)
+        {
+            int index = (int)Math.Round(angle / (Math.PI / 2)) % 4;
+            if (index < 0) index += 4;
+            return new[] { EAST, NORTH, WEST, SOUTH }[index];
+        }
     }
 }

@@ -43,7 +43,7 @@ namespace Vintagestory.Client.NoObf
             backpackInv = manager.GetOwnInventory("backpack");
             float width = 850;
             var bounds = ElementStdBounds.SlotGrid(EnumDialogArea.CenterBottom, 0, 10, 10, 1);
-            Composer = new GuiComposer("hotbar", width)
+            Composer = new GuiComposer(capi, ElementBounds.Fixed(0, 0, width, 0), "hotbar")
                 .AddItemSlotGrid(hotbarInv, SendInvPacket, 1, new[] { Vintagestory.Common.InventoryPlayerHotbar.OffhandSlotId }, ElementStdBounds.SlotGrid(EnumDialogArea.LeftFixed, 0, 10, 1, 1), "offhandgrid")
                 .AddItemSlotGrid(hotbarInv, SendInvPacket, 10, Enumerable.Range(0, 10).ToArray(), bounds, "hotbargrid")
                 .AddItemSlotGrid(backpackInv, SendInvPacket, 4, Enumerable.Range(0, Vintagestory.Common.InventoryPlayerBackpacks.BagSlotCount).ToArray(), ElementStdBounds.SlotGrid(EnumDialogArea.RightFixed, 0, 10, 4, 1), "backpackgrid");

@@ -125,5 +125,9 @@ namespace Vintagestory.Common
             }
             return source.Empty;
         }
+
+        public List<IInventory> OpenedInventories { get; } = new();
+        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
+        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
     }
 }

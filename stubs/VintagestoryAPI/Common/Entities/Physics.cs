@@ -14,7 +14,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumDamageType { Gravity, BluntAttack, SlashingAttack, PiercingAttack, Fire, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
     public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Suicide, Internal, Entity, Explosion, Machine, Unknown, Weather }
-    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
 
     public class DamageSource
     {
