@@ -2,9 +2,11 @@
 // assets/<domain>/ folder and the host's own assets/game/; block and item types come from their JSON.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.Util;
 
 namespace Host
 {
@@ -40,10 +42,14 @@ namespace Host
 
     public class ClassRegistry : IClassRegistryAPI
     {
-        public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block) };
+        public readonly Dictionary<string, Type> BlockClasses = new()
+        {
+            ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock)
+        };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
-            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
+            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
+            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
         public readonly Dictionary<string, Type> CollectibleBehaviors = new();
@@ -104,6 +110,10 @@ namespace Host
             obj.Class = className;
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            obj.Variant = new RelaxedReadOnlyDictionary<string, string>(json["variant"]?.ToObject<Dictionary<string, string>>() ?? new());
+            var textures = (json["textures"] as JObject)?.Properties().ToDictionary(p => p.Name, p => new CompositeTexture(AssetLocation.Create((string)(p.Value["base"] ?? p.Value), asset.Location.Domain)));
+            if (textures != null && obj is Block block) block.Textures = textures;
+            if (textures != null && obj is Item item) item.Textures = textures;
             return obj;
         }
 

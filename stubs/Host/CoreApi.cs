@@ -130,5 +130,8 @@ namespace Host
 
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
+        public ITesselatorAPI Tesselator { get; } = new Tesselator();
+        public TextureAtlas BlockTextureAtlasImpl { get; } = new();
+        public IBlockTextureAtlasAPI BlockTextureAtlas => BlockTextureAtlasImpl;
     }
 }

@@ -61,5 +61,11 @@ namespace Host
                 listener.Handler(dt);
             }
         }
+
+        /// <summary>Runs the tasks queued for the main thread, as a frame does.</summary>
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
     }
 }

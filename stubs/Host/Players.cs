@@ -68,5 +68,6 @@ namespace Host
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => host.Print("[chat] " + message);
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
+        public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
     }
 }

@@ -42,6 +42,8 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "use": Use(Pos(words, 1)); break;
+                case "frame": Frame(); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -150,5 +152,24 @@ namespace Host
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
         }
+
+        /// <summary>Right-click at a block, on the client then the server: the held item first, then the block if the item left it unclaimed.</summary>
+        void Use(BlockPos pos)
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var player = api.Player;
+                var slot = player.InventoryManager.ActiveHotbarSlot;
+                var sel = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                player.CurrentBlockSelection = sel;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
+                string by = handling != EnumHandHandling.NotHandled ? "item" : sel.Block.OnBlockInteractStart(api.World, player, sel) ? "block" : "nothing";
+                if (api == Server) Print("Used " + (slot.Itemstack?.Collectible.Code?.ToString() ?? "hand") + " on " + sel.Block.Code + " at " + pos + ": taken by " + by);
+            }
+        }
+
+        /// <summary>Renders one frame: tesselates each client block entity and prints the meshes it added.</summary>
+        void Frame() => new FrameRecorder(this).Render();
     }
 }

@@ -164,5 +164,8 @@ namespace Host
         }
 
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+
+        /// <summary>No climate or season tint in this world: every block gets the plain map.</summary>
+        public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0);
     }
 }

@@ -9,6 +9,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -25,5 +26,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+        ITesselatorAPI Tesselator { get; }
+        IBlockTextureAtlasAPI BlockTextureAtlas { get; }
     }
 }

@@ -129,6 +129,11 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
+
+        public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
+
+        /// <summary>Right-click on the placed block; true when the block took the click.</summary>
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

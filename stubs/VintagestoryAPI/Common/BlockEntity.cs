@@ -65,5 +65,8 @@ namespace Vintagestory.API.Common
             foreach (var id in TickHandlers) Api?.Event.UnregisterGameTickListener(id);
             TickHandlers.Clear();
         }
+
+        /// <summary>Adds the block entity's meshes to the chunk; true means the block's default mesh is left out.</summary>
+        public virtual bool OnTesselation(Vintagestory.API.Client.ITerrainMeshPool mesher, Vintagestory.API.Client.ITesselatorAPI tessThreadTesselator) => false;
     }
 }

@@ -46,12 +46,28 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        public Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string> Variant = new Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string>(new System.Collections.Generic.Dictionary<string, string>());
+
+        /// <summary>Right-click with the item: each behavior in turn; a behavior that handles it sets the hand handling.</summary>
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            foreach (var behavior in CollectibleBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                var local = handling;
+                behavior.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref local, ref handled);
+                if (handled != EnumHandling.PassThrough) handling = local;
+                if (handled == EnumHandling.PreventSubsequent) return;
+            }
+        }
     }
 
     public class Item : CollectibleObject
     {
         public int ItemId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Item;
+        public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
     }
 
     public abstract class CollectibleBehavior
@@ -66,6 +82,8 @@ namespace Vintagestory.API.Common
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
     }
 
     public class BlockSelection

@@ -15,6 +15,7 @@ namespace Vintagestory.API.Common
         string[] Privileges { get; }
         BlockSelection CurrentBlockSelection { get; }
         bool HasPrivilege(string privilegeCode);
+        IWorldPlayerData WorldData { get; }
     }
 
     public interface IPlayerInventoryManager
@@ -43,6 +44,14 @@ namespace Vintagestory.API.Common
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+
+        /// <summary>Hands each slot of the player's inventories to the handler until it returns false.</summary>
+        public void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var inventory in (IEnumerable<IInventory>)Player?.InventoryManager.Inventories.Values ?? new IInventory[0])
+                foreach (var slot in inventory)
+                    if (!handler(slot)) return;
+        }
     }
 }
 

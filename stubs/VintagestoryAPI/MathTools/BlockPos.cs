@@ -88,5 +88,9 @@ namespace Vintagestory.API.MathTools
 
         public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
         public override string ToString() => Code;
+
+        /// <summary>The next horizontal face clockwise seen from above (north, east, south, west); up and down stay.</summary>
+        public BlockFacing GetCW() => IsHorizontal ? HORIZONTALS[(Index + 1) % 4] : this;
+        public BlockFacing GetCCW() => IsHorizontal ? HORIZONTALS[(Index + 3) % 4] : this;
     }
 }

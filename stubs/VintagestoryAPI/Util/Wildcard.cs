@@ -1,0 +1,30 @@
+// Stand-in for the engine's wildcard and string helpers: "*" matches any run of characters.
+using System.Text.RegularExpressions;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Util
+{
+    public static class WildcardUtil
+    {
+        /// <summary>Case-insensitive match of a text against a pattern where "*" stands for any run of characters.</summary>
+        public static bool Match(string needle, string haystack)
+        {
+            if (needle == null || haystack == null) return false;
+            return Regex.IsMatch(haystack, "^" + Regex.Escape(needle).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>The pattern's domain (game when it names none) must equal the code's, and its path must match.</summary>
+        public static bool Match(string needle, AssetLocation haystack)
+        {
+            if (needle == null || haystack == null) return false;
+            var pattern = new AssetLocation(needle);
+            return pattern.Domain == haystack.Domain && Match(pattern.Path, haystack.Path);
+        }
+    }
+
+    public static class StringUtil
+    {
+        /// <summary>The text as an int, or the default when it is not a number.</summary>
+        public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int value) ? value : defaultValue;
+    }
+}
