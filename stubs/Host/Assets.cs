@@ -44,16 +44,17 @@ namespace Host
     {
         public readonly Dictionary<string, Type> BlockClasses = new()
         {
-            ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock)
+            ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock),
+            ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock)
         };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
-            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood)
+            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
         public readonly Dictionary<string, Type> CollectibleBehaviors = new();
-        public readonly Dictionary<string, Type> BlockEntities = new();
+        public readonly Dictionary<string, Type> BlockEntities = new() { ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel) };
         public readonly Dictionary<string, Type> EntityClasses = new();
 
         public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);
@@ -77,7 +78,7 @@ namespace Host
             world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
             {
-                var json = JObject.Parse(asset.ToText());
+                var json = JsonPatcher.Load(api.AssetsImpl, asset);
                 var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
@@ -88,7 +89,7 @@ namespace Host
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
             {
-                var json = JObject.Parse(asset.ToText());
+                var json = JsonPatcher.Load(api.AssetsImpl, asset);
                 var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
                 if (item == null) continue;
                 item.Id = world.ItemList.Count + 1;
@@ -114,6 +115,8 @@ namespace Host
             var textures = (json["textures"] as JObject)?.Properties().ToDictionary(p => p.Name, p => new CompositeTexture(AssetLocation.Create((string)(p.Value["base"] ?? p.Value), asset.Location.Domain)));
             if (textures != null && obj is Block block) block.Textures = textures;
             if (textures != null && obj is Item item) item.Textures = textures;
+            if (obj is Block asBlock && json["blockmaterial"] != null) asBlock.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
+            if (obj is Block asCube && json["drawtype"] != null) asCube.DrawType = Enum.Parse<EnumDrawType>((string)json["drawtype"], true);
             return obj;
         }
 

@@ -118,6 +118,7 @@ namespace Host
         public void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null)
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
+        public IWorldManagerAPI WorldManager => WorldImpl;
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -133,5 +134,9 @@ namespace Host
         public ITesselatorAPI Tesselator { get; } = new Tesselator();
         public TextureAtlas BlockTextureAtlasImpl { get; } = new();
         public IBlockTextureAtlasAPI BlockTextureAtlas => BlockTextureAtlasImpl;
+        public InputApi InputImpl { get; } = new();
+        public IInputAPI Input => InputImpl;
+        public RenderApi RenderImpl { get; } = new();
+        public IRenderAPI Render => RenderImpl;
     }
 }

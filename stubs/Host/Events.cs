@@ -23,6 +23,10 @@ namespace Host
         public event PlayerDelegate PlayerNowPlaying;
         public event PlayerDelegate PlayerDisconnect;
         public event Action<Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        public event MouseEventDelegate MouseDown;
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
+        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
@@ -67,5 +71,18 @@ namespace Host
         {
             while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
         }
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage, profilingName));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
+
+        /// <summary>Raises a mouse button press; true when a handler marked it handled.</summary>
+        public bool RaiseMouseDown(MouseEvent e)
+        {
+            MouseDown?.Invoke(e);
+            return e.Handled;
+        }
+
+        public void RaiseChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
+        public void RaiseChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's frame: main-thread tasks run, chunks are tesselated, and what each part drew is printed.
+// Stand-in for the engine's frame: main-thread tasks run, chunks are tesselated, renderers draw, and what each drew is printed.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -10,13 +10,28 @@ namespace Host
 
         public FrameRecorder(GameHost host) { this.host = host; }
 
-        public void Render()
+        /// <summary>One frame; quiet frames (the ones between console lines) print nothing.</summary>
+        public void Render(bool print = true)
         {
             var capi = host.Client;
             capi.EventImpl.RunMainThreadTasks();
             // The atlas holds every block and item texture from the start, as the game's does.
             foreach (var texture in capi.WorldImpl.BlockList.SelectMany(b => b.Textures.Values).Concat(capi.WorldImpl.ItemList.SelectMany(i => i.Textures.Values)))
                 capi.BlockTextureAtlasImpl.GetOrInsertTexture(texture, out _, out _);
+            if (print) TesselateBlockEntities(capi);
+            foreach (var (renderer, stage, name) in capi.EventImpl.Renderers.OrderBy(r => r.renderer.RenderOrder).ToList())
+            {
+                capi.RenderImpl.Drawn.Clear();
+                renderer.OnRenderFrame(1 / 60f, stage);
+                if (!print || capi.RenderImpl.Drawn.Count == 0) continue;
+                host.Print("Renderer " + (name ?? renderer.GetType().Name) + " (" + stage + ") drew:");
+                foreach (var group in capi.RenderImpl.Drawn.GroupBy(d => d)) host.Print("    " + (group.Count() > 1 ? group.Count() + "x " : "") + group.Key);
+            }
+            capi.RenderImpl.Drawn.Clear();
+        }
+
+        void TesselateBlockEntities(ClientCoreApi capi)
+        {
             foreach (var be in capi.WorldImpl.AllBlockEntities.ToList())
             {
                 var pool = new MeshPool();

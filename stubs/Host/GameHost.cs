@@ -96,6 +96,7 @@ namespace Host
 
         void StartSide(CoreApi api, List<(ModInfo info, string folder, Assembly assembly)> mods)
         {
+            AddBaseGameSystems(api);
             foreach (var (info, folder, assembly) in mods)
             {
                 var mod = new Mod(info, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);

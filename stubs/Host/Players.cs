@@ -7,12 +7,12 @@ namespace Host
 {
     public class PlayerInventoryManager : IPlayerInventoryManager
     {
-        readonly InventoryGeneric hotbar, backpack;
+        readonly PlayerInventory hotbar, backpack;
 
         public PlayerInventoryManager(ICoreAPI api, string uid)
         {
-            hotbar = new InventoryGeneric(10, "hotbar", uid, api);
-            backpack = new InventoryGeneric(24, "backpack", uid, api);
+            hotbar = new PlayerInventory(10, "hotbar", uid, api);
+            backpack = new PlayerInventory(24, "backpack", uid, api);
             Inventories = new Dictionary<string, IInventory> { [hotbar.InventoryID] = hotbar, [backpack.InventoryID] = backpack };
         }
 

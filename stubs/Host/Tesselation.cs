@@ -52,5 +52,6 @@ namespace Host
     public class WorldPlayerData : IWorldPlayerData
     {
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        public float PickingRange { get; set; } = 4.5f;
     }
 }

@@ -44,6 +44,11 @@ namespace Host
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "use": Use(Pos(words, 1)); break;
                 case "frame": Frame(); break;
+                case "key": Key(words[1]); break;
+                case "click": Click(words[1] == "left", Pos(words, 2), words.Length > 5 ? BlockFacing.FromCode(words[5]) : BlockFacing.UP); break;
+                case "toolmode": ToolMode(words.Length > 1 ? int.Parse(words[1]) : -1); break;
+                case "craft": Craft(); break;
+                case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -154,13 +159,14 @@ namespace Host
         }
 
         /// <summary>Right-click at a block, on the client then the server: the held item first, then the block if the item left it unclaimed.</summary>
-        void Use(BlockPos pos)
+        void Use(BlockPos pos, BlockFacing face = null)
         {
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var player = api.Player;
                 var slot = player.InventoryManager.ActiveHotbarSlot;
-                var sel = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                var sel = new BlockSelection(pos, face ?? BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                if (face != null) sel.HitPosition = player.CurrentBlockSelection.HitPosition;
                 player.CurrentBlockSelection = sel;
                 var handling = EnumHandHandling.NotHandled;
                 slot.Itemstack?.Collectible.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
@@ -171,5 +177,107 @@ namespace Host
 
         /// <summary>Renders one frame: tesselates each client block entity and prints the meshes it added.</summary>
         void Frame() => new FrameRecorder(this).Render();
+
+        /// <summary>Presses a client hotkey.</summary>
+        void Key(string code)
+        {
+            if (!Client.InputImpl.HotKeys.TryGetValue(code, out var hotkey) || hotkey.Handler == null) { Print("[error] No hotkey " + code); return; }
+            Print("Key " + code + (hotkey.Handler(hotkey.CurrentMapping) ? ": handled" : ": not handled"));
+        }
+
+        /// <summary>
+        /// Aims at a block face from 1.5 blocks in front of it and clicks: the mouse event, then the in-world action;
+        /// a right click nobody took goes on to the item and the block (as "use").
+        /// </summary>
+        void Click(bool left, BlockPos pos, BlockFacing face)
+        {
+            Aim(pos, face);
+            new FrameRecorder(this).Render(false);
+            var button = left ? Vintagestory.API.Client.EnumMouseButton.Left : Vintagestory.API.Client.EnumMouseButton.Right;
+            bool taken = Client.EventImpl.RaiseMouseDown(new Vintagestory.API.Client.MouseEvent(0, 0, button))
+                || Client.InputImpl.RaiseInWorldAction(left ? EnumEntityAction.InWorldLeftMouseDown : EnumEntityAction.InWorldRightMouseDown, true);
+            Print("Clicked " + (left ? "left" : "right") + " on " + pos + " " + face + (taken ? ": taken by input handler" : ""));
+            if (!taken && !left) Use(pos, face);
+        }
+
+        /// <summary>Looks at the centre of a block face from 1.5 blocks out, on both sides.</summary>
+        void Aim(BlockPos pos, BlockFacing face)
+        {
+            var n = face.Normali;
+            var hit = new Vec3d(0.5 + n.X * 0.5, 0.5 + n.Y * 0.5, 0.5 + n.Z * 0.5);
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var entity = api.Player.Entity;
+                var eye = new Vec3d(pos.X + hit.X + n.X * 1.5, pos.Y + hit.Y + n.Y * 1.5, pos.Z + hit.Z + n.Z * 1.5);
+                entity.Pos.SetPos(eye.X - entity.LocalEyePos.X, eye.Y - entity.LocalEyePos.Y, eye.Z - entity.LocalEyePos.Z);
+                entity.ServerPos.SetPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z);
+                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-n.X, -n.Z);
+                entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(-n.Y);
+                api.Player.CurrentBlockSelection = new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
+            }
+        }
+
+        /// <summary>Lists the held tool's modes for the aimed block, or picks one.</summary>
+        void ToolMode(int mode)
+        {
+            if (mode < 0)
+            {
+                var slot = Client.Player.InventoryManager.ActiveHotbarSlot;
+                var modes = slot.Itemstack?.Collectible.GetToolModes(slot, Client.Player, Client.Player.CurrentBlockSelection);
+                Print(modes == null ? "No tool modes" : "Tool modes: " + string.Join(", ", modes.Select(m => m.Name)));
+                return;
+            }
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                slot.Itemstack?.Collectible.SetToolMode(slot, api.Player, api.Player.CurrentBlockSelection, mode);
+            }
+            Print("Tool mode " + mode);
+        }
+
+        /// <summary>Crafts with the held stack as the only ingredient, by the first grid recipe that takes it.</summary>
+        void Craft()
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            var recipe = GridRecipe.All(Assets).FirstOrDefault(r => r.Matches(slot.Itemstack));
+            if (recipe == null) { Print("[error] No recipe takes " + (slot.Itemstack?.ToString() ?? "an empty hand")); return; }
+            var input = slot.Itemstack;
+            var output = recipe.Output.Contains('*') ? input.Collectible : Server.WorldImpl.GetCollectible(AssetLocation.Create(recipe.Output));
+            var stack = output is Block block ? new ItemStack(block) : new ItemStack((Item)output);
+            if (recipe.CopyAttributes) stack.Attributes = input.Attributes.Clone();
+            var outputSlot = new DummySlot(stack);
+            stack.Collectible.OnCreatedByCrafting(new ItemSlot[] { new DummySlot(input) }, outputSlot, recipe);
+            slot.TakeOut(1);
+            if (slot.Empty) slot.Itemstack = outputSlot.Itemstack;
+            else Server.Player.InventoryManager.TryGiveItemstack(outputSlot.Itemstack);
+            slot.MarkDirty();
+            Print("Crafted " + outputSlot.Itemstack + " by " + recipe.Name);
+        }
+
+        /// <summary>
+        /// Raises the chunk column events: "chunk load cx cz" loads every chunk of the column on the server and sends
+        /// each to the client (newly loaded there); "chunk unload cx cy cz" unloads it on the server.
+        /// </summary>
+        void Chunk(bool load, int[] at)
+        {
+            if (load)
+            {
+                int height = Server.WorldImpl.Chunks.Keys.Where(c => c.X == at[0] && c.Z == at[1]).Select(c => c.Y + 1).DefaultIfEmpty(1).Max();
+                Server.EventImpl.RaiseChunkColumnLoaded(new Vec2i(at[0], at[1]), Enumerable.Range(0, height).Select(y => Server.WorldImpl.GetChunk(at[0], y, at[1])).ToArray());
+                for (int y = 0; y < height; y++)
+                {
+                    var chunk = Server.WorldImpl.GetWorldChunk(new Vec3i(at[0], y, at[1]));
+                    var clientChunk = Client.WorldImpl.GetWorldChunk(new Vec3i(at[0], y, at[1]));
+                    foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
+                    Client.EventImpl.RaiseChunkDirty(new Vec3i(at[0], y, at[1]), clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.NewlyLoaded);
+                }
+                Print("Loaded chunk column " + at[0] + ", " + at[1]);
+            }
+            else
+            {
+                Server.EventImpl.RaiseChunkColumnUnloaded(new Vec3i(at[0], at[1], at[2]));
+                Print("Unloaded chunk column " + at[0] + ", " + at[1] + ", " + at[2]);
+            }
+        }
     }
 }

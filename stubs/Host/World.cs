@@ -25,7 +25,7 @@ namespace Host
         public void MarkModified() => Dirty = true;
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IWorldManagerAPI
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -167,5 +167,8 @@ namespace Host
 
         /// <summary>No climate or season tint in this world: every block gets the plain map.</summary>
         public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0);
+
+        /// <summary>Full daylight everywhere.</summary>
+        public Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
     }
 }

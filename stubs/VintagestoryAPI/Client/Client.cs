@@ -15,6 +15,9 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        event MouseEventDelegate MouseDown;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -28,5 +31,7 @@ namespace Vintagestory.API.Client
         void TriggerIngameError(object sender, string errorCode, string text);
         ITesselatorAPI Tesselator { get; }
         IBlockTextureAtlasAPI BlockTextureAtlas { get; }
+        IInputAPI Input { get; }
+        IRenderAPI Render { get; }
     }
 }

@@ -134,6 +134,23 @@ namespace Vintagestory.API.Common
 
         /// <summary>Right-click on the placed block; true when the block took the click.</summary>
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+
+        public EnumBlockMaterial BlockMaterial;
+        public EnumDrawType DrawType = EnumDrawType.Cube;
+        public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
+
+        /// <summary>Air has no boxes; other blocks have their collision boxes (a full cube by default).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Id == 0 ? null : CollisionBoxes;
+
+        /// <summary>How well a face keeps a room sealed: 0 for what is not a full cube; for a cube, sound 10 and heat -1 for earth and stone, else 1.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type)
+        {
+            if (Id == 0 || DrawType != EnumDrawType.Cube) return 0;
+            if (type == EnumRetentionType.Sound) return 10;
+            return BlockMaterial is EnumBlockMaterial.Soil or EnumBlockMaterial.Stone or EnumBlockMaterial.Ore or EnumBlockMaterial.Ceramic ? -1 : 1;
+        }
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

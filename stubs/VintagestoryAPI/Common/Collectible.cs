@@ -61,6 +61,14 @@ namespace Vintagestory.API.Common
                 if (handled == EnumHandling.PreventSubsequent) return;
             }
         }
+
+        /// <summary>The modes a tool offers; null for none.</summary>
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, Vintagestory.API.Client.IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
+
+        /// <summary>Called on the output when a recipe makes this collectible.</summary>
+        public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
     }
 
     public class Item : CollectibleObject

@@ -113,6 +113,7 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        Vec4f GetLightRGBs(int posX, int posY, int posZ);
     }
 
     public interface IChunkProvider

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
     public interface IWorldPlayerData
     {
         EnumGameMode CurrentGameMode { get; set; }
+        float PickingRange { get; set; }
     }
 
     public delegate bool OnInventorySlot(ItemSlot slot);

@@ -52,6 +52,10 @@ namespace Vintagestory.API.Common
                 foreach (var slot in inventory)
                     if (!handler(slot)) return;
         }
+
+        /// <summary>Where the camera is: at the player's feet; the eyes are LocalEyePos above it.</summary>
+        public Vec3d CameraPos => Pos.XYZ;
+        public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
     }
 }
 
@@ -67,6 +71,9 @@ namespace Vintagestory.API.Common.Entities
         public BlockPos AsBlockPos => new BlockPos((int)System.Math.Floor(X), (int)System.Math.Floor(Y), (int)System.Math.Floor(Z), Dimension);
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
+
+        /// <summary>The unit vector the yaw (about Y, 0 looking toward +Z) and pitch (up positive) look along.</summary>
+        public Vec3f GetViewVector() => new Vec3f((float)(System.Math.Sin(Yaw) * System.Math.Cos(Pitch)), (float)System.Math.Sin(Pitch), (float)(System.Math.Cos(Yaw) * System.Math.Cos(Pitch)));
     }
 
     public class Entity

@@ -87,3 +87,49 @@ namespace Vintagestory.GameContent
         }
     }
 }
+
+namespace Vintagestory.GameContent
+{
+    /// <summary>A chiseled block; its shape is in its BlockEntityMicroBlock.</summary>
+    public class BlockMicroBlock : Block { }
+
+    /// <summary>
+    /// The chisel. Its tool modes set the carving size (1, 2, 4, 8 voxels) or turn the shape; right-click on a block
+    /// that can be chiseled turns it into a chiseled block of that material.
+    /// </summary>
+    public class ItemChisel : Item
+    {
+        public SkillItem[] ToolModes;
+
+        public override void OnLoaded(ICoreAPI api)
+        {
+            base.OnLoaded(api);
+            ToolModes = new[] { "1size", "2size", "4size", "8size", "rotate", "flip" }
+                .Select(code => new SkillItem { Code = new AssetLocation(code), Name = code }).ToArray();
+        }
+
+        /// <summary>A block can be chiseled when its attributes say "chiselable".</summary>
+        public static bool IsValidChiselingMaterial(ICoreAPI api, BlockPos pos, Block block, IPlayer player)
+            => block?.Attributes?["chiselable"].AsBool() == true;
+
+        public override SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => ToolModes;
+        public override int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => slot.Itemstack.Attributes.GetInt("toolMode");
+        public override void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) => slot.Itemstack.Attributes.SetInt("toolMode", toolMode);
+
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+            if (blockSel == null || handling != EnumHandHandling.NotHandled) return;
+            var world = byEntity.World;
+            var block = world.BlockAccessor.GetBlock(blockSel.Position);
+            var chiseled = world.GetBlock(new AssetLocation("game:chiseledblock"));
+            if (world.Side != EnumAppSide.Server || chiseled == null || !IsValidChiselingMaterial(api, blockSel.Position, block, null)) return;
+            world.BlockAccessor.SetBlock(chiseled.Id, blockSel.Position);
+            var be = world.BlockAccessor.GetBlockEntity<BlockEntityMicroBlock>(blockSel.Position);
+            be.BlockIds = new[] { block.Id };
+            be.VoxelCuboids = new List<uint> { BlockEntityMicroBlock.ToUint(0, 0, 0, 16, 16, 16, 0) };
+            be.MarkDirty(true);
+            handling = EnumHandHandling.PreventDefault;
+        }
+    }
+}

@@ -53,6 +53,7 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+        public Vec3d Add(Vec3d other) => Add(other.X, other.Y, other.Z);
     }
 
     public class Vec3f : IEquatable<Vec3f>

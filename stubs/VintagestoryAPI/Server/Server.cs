@@ -21,6 +21,8 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerDisconnect;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -30,5 +32,15 @@ namespace Vintagestory.API.Server
         new IServerNetworkAPI Network { get; }
         void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
+        IWorldManagerAPI WorldManager { get; }
+    }
+
+    public delegate void ChunkColumnLoadedDelegate(Vintagestory.API.MathTools.Vec2i chunkCoord, IWorldChunk[] chunks);
+
+    public delegate void ChunkColumnUnloadDelegate(Vintagestory.API.MathTools.Vec3i chunkCoord);
+
+    public interface IWorldManagerAPI
+    {
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
     }
 }

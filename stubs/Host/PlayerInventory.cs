@@ -1,0 +1,18 @@
+// Stand-in for the engine's player inventories: a hotbar or backpack of plain slots that belongs to the player.
+using Vintagestory.API.Common;
+
+namespace Host
+{
+    public class PlayerInventory : InventoryBasePlayer
+    {
+        readonly ItemSlot[] slots;
+
+        public PlayerInventory(int quantitySlots, string className, string playerUID, ICoreAPI api) : base(className, playerUID, api)
+        {
+            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+        }
+
+        public override int Count => slots.Length;
+        public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+    }
+}

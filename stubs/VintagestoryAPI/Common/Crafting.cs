@@ -1,0 +1,24 @@
+// Stand-in for the engine's recipes, tool modes and room-sealing types.
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public interface IRecipeBase
+    {
+        AssetLocation Name { get; }
+    }
+
+    /// <summary>One choice of a tool's modes.</summary>
+    public class SkillItem
+    {
+        public AssetLocation Code;
+        public string Name;
+        public override string ToString() => Name ?? Code?.ToString();
+    }
+
+    public enum EnumRetentionType { Heat, Sound }
+
+    public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Fire, Meta, Other }
+
+    public enum EnumDrawType { BlockLayer_1, BlockLayer_2, BlockLayer_3, BlockLayer_4, BlockLayer_5, BlockLayer_6, BlockLayer_7, JSONAndWater, JSONAndSnowLayer, TransparentCube, SurfaceLayer, JSON, Empty, Cube, Transparent, Liquid, TopSoil, CrossAndSnowlayer, CrossAndSnowlayer_2, CrossAndSnowlayer_3, CrossAndSnowlayer_4, SidesAndBase }
+}
