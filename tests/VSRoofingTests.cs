@@ -83,9 +83,9 @@ namespace Tests
         public void SneakingWithFirewoodFuelsTheFirepit()
         {
             using var s = new HostSession(Mod);
-            s.Run("give game:firewood 4", "place game:firepit 5 1 5");
-            Assert.Contains("taken by item", s.Run("use 5 1 5"));
-            Assert.Contains("game:firepit at 5, 1, 5 took 1 firewood", s.Run("shift on", "use 5 1 5"));
+            s.Run("give game:firewood 4", "place game:firepit 5 1 5", "place game:planks-oak 7 1 5", "shift on");
+            Assert.Contains("taken by item", s.Run("use 7 1 5"));
+            Assert.Contains("game:firepit at 5, 1, 5 took 1 firewood", s.Run("use 5 1 5"));
             Assert.Equal(3, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }
     }

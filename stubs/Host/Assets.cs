@@ -45,16 +45,21 @@ namespace Host
         public readonly Dictionary<string, Type> BlockClasses = new()
         {
             ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock),
-            ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock)
+            ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock),
+            ["BlockGroundStorage"] = typeof(Vintagestory.GameContent.BlockGroundStorage), ["BlockOilLamp"] = typeof(Vintagestory.GameContent.BlockOilLamp)
         };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
-            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel)
+            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel),
+            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
-        public readonly Dictionary<string, Type> CollectibleBehaviors = new();
-        public readonly Dictionary<string, Type> BlockEntities = new() { ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel) };
+        public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["GroundStorable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorGroundStorable) };
+        public readonly Dictionary<string, Type> BlockEntities = new()
+        {
+            ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage)
+        };
         public readonly Dictionary<string, Type> EntityClasses = new();
 
         public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);
@@ -75,7 +80,7 @@ namespace Host
         public static void Load(CoreApi api)
         {
             var world = api.WorldImpl;
-            world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
+            world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0, Replaceable = 9999 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
             {
                 var json = JsonPatcher.Load(api.AssetsImpl, asset);
@@ -117,6 +122,8 @@ namespace Host
             if (textures != null && obj is Item item) item.Textures = textures;
             if (obj is Block asBlock && json["blockmaterial"] != null) asBlock.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
             if (obj is Block asCube && json["drawtype"] != null) asCube.DrawType = Enum.Parse<EnumDrawType>((string)json["drawtype"], true);
+            if (obj is Block asReplaceable) asReplaceable.Replaceable = (int?)json["replaceable"] ?? 0;
+            if (obj is Block asBoxed && json["collisionbox"] != null) asBoxed.CollisionBoxes = new[] { json["collisionbox"].ToObject<Vintagestory.API.MathTools.Cuboidf>() };
             return obj;
         }
 

@@ -45,7 +45,8 @@ namespace Host
                 case "use": Use(Pos(words, 1)); break;
                 case "frame": Frame(); break;
                 case "key": Key(words[1]); break;
-                case "click": Click(words[1] == "left", Pos(words, 2), words.Length > 5 ? BlockFacing.FromCode(words[5]) : BlockFacing.UP); break;
+                case "click": Click(words[1] == "left", Pos(words, 2), words.Length > 5 ? BlockFacing.FromCode(words[5]) : BlockFacing.UP, words.Length > 7 ? new[] { double.Parse(words[6], CultureInfo.InvariantCulture), double.Parse(words[7], CultureInfo.InvariantCulture) } : null); break;
+                case "boxes": Boxes(Pos(words, 1)); break;
                 case "toolmode": ToolMode(words.Length > 1 ? int.Parse(words[1]) : -1); break;
                 case "craft": Craft(); break;
                 case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
@@ -158,9 +159,13 @@ namespace Host
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
         }
 
-        /// <summary>Right-click at a block, on the client then the server: the held item first, then the block if the item left it unclaimed.</summary>
-        void Use(BlockPos pos, BlockFacing face = null)
+        /// <summary>
+        /// Right-click at a block, on the client then the server: the block first, then the held item if the block
+        /// did not take it; sneaking, the held item first.
+        /// </summary>
+        string Use(BlockPos pos, BlockFacing face = null)
         {
+            string result = null;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var player = api.Player;
@@ -168,11 +173,49 @@ namespace Host
                 var sel = new BlockSelection(pos, face ?? BlockFacing.UP, api.WorldImpl.GetBlock(pos));
                 if (face != null) sel.HitPosition = player.CurrentBlockSelection.HitPosition;
                 player.CurrentBlockSelection = sel;
-                var handling = EnumHandHandling.NotHandled;
-                slot.Itemstack?.Collectible.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
-                string by = handling != EnumHandHandling.NotHandled ? "item" : sel.Block.OnBlockInteractStart(api.World, player, sel) ? "block" : "nothing";
-                if (api == Server) Print("Used " + (slot.Itemstack?.Collectible.Code?.ToString() ?? "hand") + " on " + sel.Block.Code + " at " + pos + ": taken by " + by);
+                string held = slot.Itemstack?.Collectible.Code?.ToString() ?? "hand";
+                bool ItemTakes()
+                {
+                    var handling = EnumHandHandling.NotHandled;
+                    slot.Itemstack?.Collectible.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
+                    return handling != EnumHandHandling.NotHandled;
+                }
+                // Sneaking, the held item acts first; otherwise the block does.
+                string by = player.Entity.Controls.ShiftKey
+                    ? ItemTakes() ? "item" : sel.Block.OnBlockInteractStart(api.World, player, sel) ? "block" : "nothing"
+                    : sel.Block.OnBlockInteractStart(api.World, player, sel) ? "block" : ItemTakes() ? "item" : "nothing";
+                if (api == Server) Print("Used " + held + " on " + sel.Block.Code + " at " + pos + ": taken by " + by);
+                result = by;
             }
+            return result;
+        }
+
+        /// <summary>Places the held block against the selected face, as a right click nothing else took: the selection keeps its hit point on the clicked block.</summary>
+        void PlaceHeld(BlockSelection clicked)
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Itemstack?.Block is not Block block) return;
+            var sel = clicked.Clone();
+            sel.Position = clicked.Position.AddCopy(clicked.Face);
+            sel.DidOffset = true;
+            string failure = null;
+            if (!block.TryPlaceBlock(Server.World, Server.Player, slot.Itemstack, sel, ref failure))
+            {
+                Print("[error] Cannot place " + block.Code + ": " + Vintagestory.API.Config.Lang.Get(failure ?? "?"));
+                return;
+            }
+            slot.TakeOut(1);
+            slot.MarkDirty();
+            Print("Placed " + Server.WorldImpl.GetBlock(sel.Position).Code + " at " + sel.Position);
+        }
+
+        /// <summary>Prints the client's selection and collision boxes of a block.</summary>
+        void Boxes(BlockPos pos)
+        {
+            var block = Client.WorldImpl.GetBlock(pos);
+            string Show(Cuboidf[] boxes) => boxes == null || boxes.Length == 0 ? "none" : string.Join("; ", boxes.Select(b => b.ToString() + (b is CuboidfWithId withId ? " (" + withId.Id + ")" : "")));
+            Print("Selection boxes of " + block.Code + " at " + pos + ": " + Show(block.GetSelectionBoxes(Client.WorldImpl, pos)));
+            Print("Collision boxes of " + block.Code + " at " + pos + ": " + Show(block.GetCollisionBoxes(Client.WorldImpl, pos)));
         }
 
         /// <summary>Renders one frame: tesselates each client block entity and prints the meshes it added.</summary>
@@ -189,22 +232,44 @@ namespace Host
         /// Aims at a block face from 1.5 blocks in front of it and clicks: the mouse event, then the in-world action;
         /// a right click nobody took goes on to the item and the block (as "use").
         /// </summary>
-        void Click(bool left, BlockPos pos, BlockFacing face)
+        void Click(bool left, BlockPos pos, BlockFacing face, double[] at = null)
         {
-            Aim(pos, face);
+            Aim(pos, face, at);
             new FrameRecorder(this).Render(false);
             var button = left ? Vintagestory.API.Client.EnumMouseButton.Left : Vintagestory.API.Client.EnumMouseButton.Right;
             bool taken = Client.EventImpl.RaiseMouseDown(new Vintagestory.API.Client.MouseEvent(0, 0, button))
                 || Client.InputImpl.RaiseInWorldAction(left ? EnumEntityAction.InWorldLeftMouseDown : EnumEntityAction.InWorldRightMouseDown, true);
-            Print("Clicked " + (left ? "left" : "right") + " on " + pos + " " + face + (taken ? ": taken by input handler" : ""));
-            if (!taken && !left) Use(pos, face);
+            var sel = Server.Player.CurrentBlockSelection;
+            Print("Clicked " + (left ? "left" : "right") + " on " + sel.Position + " " + sel.Face + " at height " + sel.HitPosition.Y.ToString("0.###", CultureInfo.InvariantCulture) + (taken ? ": taken by input handler" : ""));
+            if (!taken && !left && Use(sel.Position, sel.Face) == "nothing") PlaceHeld(sel);
+            if (!taken && left) Attack();
         }
 
-        /// <summary>Looks at the centre of a block face from 1.5 blocks out, on both sides.</summary>
-        void Aim(BlockPos pos, BlockFacing face)
+        /// <summary>Left-click with the held item at the aimed block, on the client then the server.</summary>
+        void Attack()
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldAttackStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, ref handling);
+            }
+        }
+
+        /// <summary>
+        /// Looks at the centre of a block face from 1.5 blocks out, on both sides: the selection is the first block box
+        /// the look ray meets (so a carved-out face is hit inside), else that face.
+        /// </summary>
+        void Aim(BlockPos pos, BlockFacing face, double[] at = null)
         {
             var n = face.Normali;
             var hit = new Vec3d(0.5 + n.X * 0.5, 0.5 + n.Y * 0.5, 0.5 + n.Z * 0.5);
+            if (at != null)
+            {
+                // The two given values place the point on the face: x and z on top or bottom, else the horizontal one and y.
+                if (n.Y != 0) { hit.X = at[0]; hit.Z = at[1]; }
+                else { if (n.X != 0) hit.Z = at[0]; else hit.X = at[0]; hit.Y = at[1]; }
+            }
             foreach (var api in new CoreApi[] { Server, Client })
             {
                 var entity = api.Player.Entity;
@@ -213,7 +278,8 @@ namespace Host
                 entity.ServerPos.SetPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z);
                 entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-n.X, -n.Z);
                 entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(-n.Y);
-                api.Player.CurrentBlockSelection = new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
+                var ray = new AABBIntersectionTest(api.WorldImpl) { RayOrigin = eye, RayDirection = new Vec3d(-n.X, -n.Y, -n.Z) };
+                api.Player.CurrentBlockSelection = ray.GetSelectedBlock(3f) ?? new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
             }
         }
 

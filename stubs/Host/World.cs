@@ -106,6 +106,7 @@ namespace Host
             if (blockId == 0) blocks.Remove(pos); else blocks[pos] = blockId;
             if (blockId != 0) GetBlock(blockId).OnBlockPlaced(this, pos, byItemstack);
             if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (IsServer) NotifyNeighbours(pos);
         }
 
         public void ExchangeBlock(int blockId, BlockPos pos)
@@ -170,5 +171,32 @@ namespace Host
 
         /// <summary>Full daylight everywhere.</summary>
         public Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
+
+        /// <summary>The player holds every privilege, so every claim lets them in.</summary>
+        public ILandClaimAPI Claims { get; } = new OpenClaims();
+        public CollisionTester CollisionTester { get; } = new CollisionTester();
+
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
+            => Host.Particles.Add(particlePropertiesProvider switch
+            {
+                SimpleParticleProperties simple => simple.MinPos.Clone(),
+                AdvancedParticleProperties advanced => advanced.basePos.Clone(),
+                _ => null
+            });
+
+        public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null) => Host.Particles.Add(pos.Clone());
+
+        public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null) => Host.Particles.Add(pos.Clone());
+
+        /// <summary>Tells the six neighbours of a changed block.</summary>
+        void NotifyNeighbours(BlockPos pos)
+        {
+            foreach (var face in BlockFacing.ALLFACES)
+            {
+                var neighbour = pos.AddCopy(face);
+                var block = GetBlock(neighbour);
+                if (block.BlockId != 0) block.OnNeighbourBlockChange(this, neighbour, pos);
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the engine's Block and BlockBehavior: placing, breaking, picking and the block's name and info.
+using System;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Vintagestory.API.Datastructures;
@@ -150,6 +151,60 @@ namespace Vintagestory.API.Common
             if (Id == 0 || DrawType != EnumDrawType.Cube) return 0;
             if (type == EnumRetentionType.Sound) return 10;
             return BlockMaterial is EnumBlockMaterial.Soil or EnumBlockMaterial.Stone or EnumBlockMaterial.Ore or EnumBlockMaterial.Ceramic ? -1 : 1;
+        }
+
+        /// <summary>9999 for air: from 6000 up, a block may be placed over this one.</summary>
+        public int Replaceable;
+        public Cuboidf[] SelectionBoxes;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Id == 0 ? null : SelectionBoxes ?? CollisionBoxes;
+
+        /// <summary>Whether the given block may hang on, or stand on, this block's face: a full cube's faces carry anything.</summary>
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace) => Id != 0 && DrawType == EnumDrawType.Cube;
+
+        /// <summary>A block next to this one changed.</summary>
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos) { }
+
+        /// <summary>Client particles of a placed block, ticked off the main thread.</summary>
+        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
+
+        /// <summary>A dash-separated part of the code, counted from the right.</summary>
+        public string LastCodePart(int posFromRight = 0)
+        {
+            var parts = Code.Path.Split('-');
+            return posFromRight < parts.Length ? parts[parts.Length - 1 - posFromRight] : null;
+        }
+
+        /// <summary>The code with its last parts replaced by the given ones.</summary>
+        public AssetLocation CodeWithParts(params string[] components)
+        {
+            var parts = Code.Path.Split('-');
+            Array.Copy(components, 0, parts, parts.Length - components.Length, components.Length);
+            return new AssetLocation(Code.Domain, string.Join("-", parts));
+        }
+
+        /// <summary>The code with one variant's value swapped for another.</summary>
+        public AssetLocation CodeWithVariant(string type, string value)
+        {
+            var parts = Code.Path.Split('-');
+            int index = Variant.TryGetValue(type, out var current) ? Array.LastIndexOf(parts, current) : -1;
+            if (index < 0) return Code.Clone();
+            parts[index] = value;
+            return new AssetLocation(Code.Domain, string.Join("-", parts));
+        }
+
+        /// <summary>The horizontal face toward the player, then up or down by where the block face was clicked.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var entity = byPlayer?.Entity;
+            BlockFacing horizontal = BlockFacing.NORTH;
+            if (entity != null)
+            {
+                double dx = entity.Pos.X - (blockSel.Position.X + 0.5), dz = entity.Pos.Z - (blockSel.Position.Z + 0.5);
+                horizontal = Math.Abs(dx) > Math.Abs(dz) ? (dx > 0 ? BlockFacing.EAST : BlockFacing.WEST) : (dz > 0 ? BlockFacing.SOUTH : BlockFacing.NORTH);
+            }
+            return new[] { horizontal, blockSel.HitPosition != null && blockSel.HitPosition.Y < 0.5 ? BlockFacing.DOWN : BlockFacing.UP };
         }
     }
 

@@ -69,6 +69,11 @@ namespace Vintagestory.API.Common
 
         /// <summary>Called on the output when a recipe makes this collectible.</summary>
         public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
+
+        public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
+
+        /// <summary>Left-click with the item.</summary>
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
     }
 
     public class Item : CollectibleObject
@@ -104,5 +109,8 @@ namespace Vintagestory.API.Common
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; HitPosition = new Vec3d(0.5, 0.5, 0.5); }
         public BlockSelection Clone() => new BlockSelection(Position?.Copy(), Face, Block) { HitPosition = HitPosition?.Clone() };
+        public int SelectionBoxIndex;
+        public string SelectionBoxId;
+        public bool DidOffset;
     }
 }

@@ -95,6 +95,11 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        ILandClaimAPI Claims { get; }
+        CollisionTester CollisionTester { get; }
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
     }
 
     public interface IBlockAccessor

@@ -96,6 +96,14 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+
+        public virtual void TeleportTo(Vec3d position)
+        {
+            Pos.SetPos(position);
+            ServerPos.SetPos(position);
+        }
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -72,10 +73,120 @@ namespace Vintagestory.GameContent
             mesher.AddMeshData(CreateMesh(Api as ICoreClientAPI, VoxelCuboids, BlockIds, null, Pos));
             return true;
         }
+
+        /// <summary>The voxels as a 16x16x16 grid of material indices, -1 where empty.</summary>
+        protected int[,,] ToGrid()
+        {
+            var grid = new int[16, 16, 16];
+            for (int x = 0; x < 16; x++) for (int y = 0; y < 16; y++) for (int z = 0; z < 16; z++) grid[x, y, z] = -1;
+            foreach (var cuboid in VoxelCuboids)
+            {
+                FromUint(cuboid, out int x1, out int y1, out int z1, out int x2, out int y2, out int z2, out int material);
+                for (int x = x1; x < x2; x++) for (int y = y1; y < y2; y++) for (int z = z1; z < z2; z++) grid[x, y, z] = material;
+            }
+            return grid;
+        }
+
+        /// <summary>Packs a grid back into cuboids: each grows from its first voxel along X, then Z, then Y, over equal voxels.</summary>
+        protected void FromGrid(int[,,] grid)
+        {
+            VoxelCuboids = new List<uint>();
+            var done = new bool[16, 16, 16];
+            bool Free(int x, int y, int z, int material) => grid[x, y, z] == material && !done[x, y, z];
+            for (int y = 0; y < 16; y++)
+                for (int z = 0; z < 16; z++)
+                    for (int x = 0; x < 16; x++)
+                    {
+                        int material = grid[x, y, z];
+                        if (material < 0 || done[x, y, z]) continue;
+                        int x2 = x + 1, z2 = z + 1, y2 = y + 1;
+                        while (x2 < 16 && Free(x2, y, z, material)) x2++;
+                        while (z2 < 16 && Enumerable.Range(x, x2 - x).All(ix => Free(ix, y, z2, material))) z2++;
+                        while (y2 < 16 && Enumerable.Range(x, x2 - x).All(ix => Enumerable.Range(z, z2 - z).All(iz => Free(ix, y2, iz, material)))) y2++;
+                        for (int ix = x; ix < x2; ix++) for (int iy = y; iy < y2; iy++) for (int iz = z; iz < z2; iz++) done[ix, iy, iz] = true;
+                        VoxelCuboids.Add(ToUint(x, y, z, x2, y2, z2, material));
+                    }
+        }
+
+        /// <summary>Fills (add) or empties a cube of size voxels from voxelPos; true when a voxel changed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool SetVoxel(Vec3i voxelPos, bool add, byte materialId, int size)
+        {
+            var grid = ToGrid();
+            bool changed = false;
+            for (int x = voxelPos.X; x < Math.Min(16, voxelPos.X + size); x++)
+                for (int y = voxelPos.Y; y < Math.Min(16, voxelPos.Y + size); y++)
+                    for (int z = voxelPos.Z; z < Math.Min(16, voxelPos.Z + size); z++)
+                    {
+                        if (x < 0 || y < 0 || z < 0) continue;
+                        int value = add ? materialId : -1;
+                        if (grid[x, y, z] == value) continue;
+                        grid[x, y, z] = value;
+                        changed = true;
+                    }
+            if (!changed) return false;
+            FromGrid(grid);
+            MarkDirty(true);
+            return true;
+        }
+
+        /// <summary>Replaces the shape and its materials.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetData(List<uint> voxelCuboids, int[] blockIds)
+        {
+            VoxelCuboids = new List<uint>(voxelCuboids);
+            BlockIds = blockIds;
+            MarkDirty(true);
+        }
+
+        /// <summary>Turns the shape about the vertical axis by a multiple of 90 degrees (clockwise seen from above).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RotateModel(int degrees)
+        {
+            var grid = ToGrid();
+            var turned = new int[16, 16, 16];
+            int turns = ((degrees / 90) % 4 + 4) % 4;
+            for (int x = 0; x < 16; x++) for (int y = 0; y < 16; y++) for (int z = 0; z < 16; z++)
+                    {
+                        int nx = x, nz = z;
+                        for (int t = 0; t < turns; t++) (nx, nz) = (15 - nz, nx);
+                        turned[nx, y, nz] = grid[x, y, z];
+                    }
+            FromGrid(turned);
+            MarkDirty(true);
+        }
+
+        /// <summary>Mirrors the shape along the given face's axis.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FlipVoxels(BlockFacing frontFacing)
+        {
+            var grid = ToGrid();
+            var flipped = new int[16, 16, 16];
+            for (int x = 0; x < 16; x++) for (int y = 0; y < 16; y++) for (int z = 0; z < 16; z++)
+                    {
+                        int fx = frontFacing.Normali.X != 0 ? 15 - x : x, fy = frontFacing.Normali.Y != 0 ? 15 - y : y, fz = frontFacing.Normali.Z != 0 ? 15 - z : z;
+                        flipped[fx, fy, fz] = grid[x, y, z];
+                    }
+            FromGrid(flipped);
+            MarkDirty(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnBlockRemoved() => base.OnBlockRemoved();
     }
 
     public class BlockEntityChisel : BlockEntityMicroBlock
     {
+        /// <summary>A chisel stroke of the player's tool-mode size (1, 2, 4 or 8 voxels), snapped to that grid.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool SetVoxel(Vec3i voxelPos, bool add, IPlayer byPlayer, byte materialId)
+        {
+            var slot = byPlayer?.InventoryManager.ActiveHotbarSlot;
+            int mode = slot?.Itemstack?.Collectible.GetToolMode(slot, byPlayer, null) ?? 0;
+            int size = 1 << Math.Clamp(mode, 0, 3);
+            return SetVoxel(new Vec3i(voxelPos.X / size * size, voxelPos.Y / size * size, voxelPos.Z / size * size), add, materialId, size);
+        }
+
         /// <summary>Adds a material; isFull when the block already holds the most materials it can (16).</summary>
         public int AddMaterial(Block addblock, out bool isFull, bool compareToPickBlock = true)
         {
@@ -91,7 +202,48 @@ namespace Vintagestory.GameContent
 namespace Vintagestory.GameContent
 {
     /// <summary>A chiseled block; its shape is in its BlockEntityMicroBlock.</summary>
-    public class BlockMicroBlock : Block { }
+    public class BlockMicroBlock : Block
+    {
+        /// <summary>One box per voxel cuboid.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Boxes(blockAccessor, pos);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Boxes(blockAccessor, pos);
+
+        static Cuboidf[] Boxes(IBlockAccessor blockAccessor, BlockPos pos)
+        {
+            var be = blockAccessor.GetBlockEntity<BlockEntityMicroBlock>(pos);
+            if (be == null) return new[] { Cuboidf.Default() };
+            return be.VoxelCuboids.Select(c =>
+            {
+                BlockEntityMicroBlock.FromUint(c, out int x1, out int y1, out int z1, out int x2, out int y2, out int z2, out _);
+                return new Cuboidf(x1 / 16f, y1 / 16f, z1 / 16f, x2 / 16f, y2 / 16f, z2 / 16f);
+            }).ToArray();
+        }
+
+        /// <summary>Only a face fully covered by voxels carries a block.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool CanAttachBlockAt(IBlockAccessor world, Block block, BlockPos pos, BlockFacing blockFace)
+        {
+            var be = world.GetBlockEntity<BlockEntityMicroBlock>(pos);
+            if (be == null) return false;
+            var grid = new bool[16, 16, 16];
+            foreach (var c in be.VoxelCuboids)
+            {
+                BlockEntityMicroBlock.FromUint(c, out int x1, out int y1, out int z1, out int x2, out int y2, out int z2, out _);
+                for (int x = x1; x < x2; x++) for (int y = y1; y < y2; y++) for (int z = z1; z < z2; z++) grid[x, y, z] = true;
+            }
+            var n = blockFace.Normali;
+            for (int a = 0; a < 16; a++)
+                for (int b = 0; b < 16; b++)
+                {
+                    int x = n.X != 0 ? (n.X > 0 ? 15 : 0) : a, y = n.Y != 0 ? (n.Y > 0 ? 15 : 0) : (n.X != 0 ? a : b), z = n.Z != 0 ? (n.Z > 0 ? 15 : 0) : b;
+                    if (!grid[x, y, z]) return false;
+                }
+            return true;
+        }
+    }
 
     /// <summary>
     /// The chisel. Its tool modes set the carving size (1, 2, 4, 8 voxels) or turn the shape; right-click on a block
@@ -113,6 +265,20 @@ namespace Vintagestory.GameContent
             => block?.Attributes?["chiselable"].AsBool() == true;
 
         public override SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => ToolModes;
+
+        /// <summary>Left-click on a chiseled block removes the voxels at the hit point, by the tool mode's size.</summary>
+        public override void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling)
+        {
+            var world = byEntity.World;
+            if (blockSel?.HitPosition == null || world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityChisel be) return;
+            var n = blockSel.Face.Normali;
+            var hit = blockSel.HitPosition;
+            var voxel = new Vec3i(Math.Clamp((int)Math.Floor(hit.X * 16 - n.X * 0.5), 0, 15), Math.Clamp((int)Math.Floor(hit.Y * 16 - n.Y * 0.5), 0, 15), Math.Clamp((int)Math.Floor(hit.Z * 16 - n.Z * 0.5), 0, 15));
+            if (world.Side == EnumAppSide.Server) be.SetVoxel(voxel, false, PlayerOf(byEntity), 0);
+            handling = EnumHandHandling.PreventDefault;
+        }
+
+        static IPlayer PlayerOf(EntityAgent byEntity) => (byEntity as EntityPlayer)?.Player;
         public override int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => slot.Itemstack.Attributes.GetInt("toolMode");
         public override void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) => slot.Itemstack.Attributes.SetInt("toolMode", toolMode);
 

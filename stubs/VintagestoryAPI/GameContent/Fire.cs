@@ -1,5 +1,8 @@
 // Stand-in for the base game's firewood and the blocks it fuels: fire pit, pit kiln and clay oven.
+using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Util;
 
 namespace Vintagestory.GameContent
 {
@@ -13,16 +16,38 @@ namespace Vintagestory.GameContent
         }
     }
 
-    /// <summary>A fire pit takes one held firewood per right-click as fuel.</summary>
+    /// <summary>
+    /// A fire pit takes one held firewood per right-click: as the next construction stage while it is built
+    /// ("firepit-construct1" to 4, then "firepit"), else as fuel.
+    /// </summary>
     public class BlockFirepit : Block
     {
+        int Stage => Code.Path.StartsWith("firepit-construct") ? Code.Path.Substring("firepit-construct".Length).ToInt() : 0;
+
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             var slot = byPlayer.InventoryManager.ActiveHotbarSlot;
+            if (Stage > 0) return slot.Itemstack != null && TryConstruct(world, blockSel.Position, slot.Itemstack.Collectible, byPlayer);
             if (slot.Itemstack?.Collectible is not ItemFirewood) return false;
             slot.TakeOut(1);
             slot.MarkDirty();
             world.Logger.Notification("{0} at {1} took 1 firewood", Code, blockSel.Position);
+            return true;
+        }
+
+        /// <summary>Swaps the construction stage for the next one, using one held firewood.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool TryConstruct(IWorldAccessor world, BlockPos pos, CollectibleObject obj, IPlayer player)
+        {
+            if (obj is not ItemFirewood) return false;
+            var next = world.GetBlock(new AssetLocation(Code.Domain, Stage < 4 ? "firepit-construct" + (Stage + 1) : "firepit"));
+            if (next == null) return false;
+            if (world.Side == EnumAppSide.Server)
+            {
+                world.BlockAccessor.SetBlock(next.Id, pos);
+                player?.InventoryManager.ActiveHotbarSlot.TakeOut(1);
+                player?.InventoryManager.ActiveHotbarSlot.MarkDirty();
+            }
             return true;
         }
     }

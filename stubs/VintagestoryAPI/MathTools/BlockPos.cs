@@ -25,6 +25,9 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        /// <summary>Y with the dimension folded in: each dimension is 32768 blocks above the last.</summary>
+        public int InternalY => Y + dimension * 32768;
     }
 
     public class Vec3i : IEquatable<Vec3i>

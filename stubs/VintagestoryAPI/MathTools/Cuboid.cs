@@ -46,6 +46,12 @@ namespace Vintagestory.API.MathTools
         }
 
         public override string ToString() => $"{X1:0.###},{Y1:0.###},{Z1:0.###} -> {X2:0.###},{Y2:0.###},{Z2:0.###}";
+
+        public Cuboidf Offset(float dx, float dy, float dz)
+        {
+            X1 += dx; Y1 += dy; Z1 += dz; X2 += dx; Y2 += dy; Z2 += dz;
+            return this;
+        }
     }
 
     public class Size2i

@@ -43,4 +43,7 @@ namespace Vintagestory.API.Server
     {
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
     }
+
+    /// <summary>A server event about one player (joined, now playing, left).</summary>
+    public delegate void PlayerDelegate(IServerPlayer byPlayer);
 }
