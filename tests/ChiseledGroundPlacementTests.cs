@@ -119,6 +119,36 @@ namespace Tests
         }
 
         [Fact]
+        public void LooseItemPileIsSetInTheRecess()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "8 1 8", "up");
+            s.Run("give game:peatbrick 5", "shift on", "click right 8 1 8 up");
+            Assert.Contains("Selection boxes of game:peatpile at 8, 2, 8: 0,-0.5,0 -> 1,0.5,1", s.Run("boxes 8 2 8"));
+        }
+
+        [Fact]
+        public void GroundStorageIsDrawnLowered()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "8 1 8", "up");
+            s.Run("give game:ingot-copper 4", "shift on", "click right 8 1 8 up");
+            Assert.Contains("mesh 24 vertices at 8, 2, 8 (model at 8, 1.5, 8)", s.Run("frame"));
+        }
+
+        [Fact]
+        public void BedSpansTwoRecessesAndItsSleeperGetsUpOntoItsLoweredTop()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "5 1 5", "up");
+            CarveHalf(s, "5 1 4", "up");
+            Assert.Contains("Placed game:bed-wood-feet-south at 5, 2, 5", s.Run("give game:bed-wood-feet-south", "click right 5 1 5 up"));
+            Assert.Contains("Selection boxes of game:bed-wood-head-south at 5, 2, 4: 0,-0.5,0 -> 1,0.063,1", s.Run("boxes 5 2 4"));
+            s.Run("use 5 2 5", "use 5 2 5");
+            Assert.Equal(2.0625, s.Host.Server.Player.Entity.Pos.Y, 3);
+        }
+
+        [Fact]
         public void BlacklistedBlocksArePlacedTheVanillaWay()
         {
             var data = Path.Combine(Path.GetTempPath(), "cgp-" + Guid.NewGuid().ToString("N"));

@@ -46,19 +46,21 @@ namespace Host
         {
             ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock),
             ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock),
-            ["BlockGroundStorage"] = typeof(Vintagestory.GameContent.BlockGroundStorage), ["BlockOilLamp"] = typeof(Vintagestory.GameContent.BlockOilLamp)
+            ["BlockGroundStorage"] = typeof(Vintagestory.GameContent.BlockGroundStorage), ["BlockOilLamp"] = typeof(Vintagestory.GameContent.BlockOilLamp),
+            ["BlockBed"] = typeof(Vintagestory.GameContent.BlockBed), ["BlockItemPile"] = typeof(Vintagestory.GameContent.BlockItemPile)
         };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
             ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel),
-            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass)
+            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass), ["ItemPileable"] = typeof(Vintagestory.GameContent.ItemPileable)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
         public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["GroundStorable"] = typeof(Vintagestory.GameContent.CollectibleBehaviorGroundStorable) };
         public readonly Dictionary<string, Type> BlockEntities = new()
         {
-            ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage)
+            ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage),
+            ["Bed"] = typeof(Vintagestory.GameContent.BlockEntityBed)
         };
         public readonly Dictionary<string, Type> EntityClasses = new();
 

@@ -66,7 +66,11 @@ namespace Host
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new(data);
 
         public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0)
-            => Drawn.Add("mesh " + mmr.Mesh.VerticesCount + " vertices at " + shaderPos);
+        {
+            var model = current?.ModelMatrix;
+            Drawn.Add("mesh " + mmr.Mesh.VerticesCount + " vertices at " + shaderPos
+                + (model != null && (model[12] != 0 || model[13] != 0 || model[14] != 0) ? " (model at " + string.Join(", ", model.Skip(12).Take(3).Select(v => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))) + ")" : ""));
+        }
 
         public void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color)
             => Drawn.Add("line at " + origin);

@@ -7,15 +7,50 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent
 {
-    /// <summary>A bed half: codes end in "-head-{facing}" or "-feet-{facing}".</summary>
-    public class BlockBed : Block { }
+    /// <summary>
+    /// A bed half: codes end in "-head-{facing}" or "-feet-{facing}". Placed, the feet go where clicked and the head
+    /// one block away from the player; right-click lies down on it, or gets up.
+    /// </summary>
+    public class BlockBed : Block
+    {
+        public override bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            var toward = SuggestedHVOrientation(byPlayer, blockSel)[0];
+            var feet = world.GetBlock(CodeWithParts("feet", toward.Opposite.Code));
+            var head = world.GetBlock(CodeWithParts("head", toward.Opposite.Code));
+            var headPos = blockSel.Position.AddCopy(toward);
+            if (feet == null || head == null || world.BlockAccessor.GetBlock(headPos).Replaceable < 6000) return false;
+            world.BlockAccessor.SetBlock(feet.Id, blockSel.Position, byItemStack);
+            world.BlockAccessor.SetBlock(head.Id, headPos, byItemStack);
+            return true;
+        }
+
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var be = world.BlockAccessor.GetBlockEntity<BlockEntityBed>(blockSel.Position);
+            if (be == null || world.Side != EnumAppSide.Server) return be != null;
+            if (be.MountedBy == byPlayer.Entity) be.DidUnmount(byPlayer.Entity);
+            else be.DidMount(byPlayer.Entity);
+            return true;
+        }
+    }
 
     public class BlockEntityBed : BlockEntity
     {
+        public EntityAgent MountedBy;
+
+        /// <summary>The sleeper lies down in the bed.</summary>
+        public void DidMount(EntityAgent entityAgent)
+        {
+            MountedBy = entityAgent;
+            entityAgent.TeleportTo(new Vec3d(Pos.X + 0.5, Pos.Y + 0.3, Pos.Z + 0.5));
+        }
+
         /// <summary>The sleeper gets up: they are set on top of the bed.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DidUnmount(EntityAgent entityAgent)
         {
+            MountedBy = null;
             entityAgent.TeleportTo(new Vec3d(Pos.X + 0.5, Pos.Y + 0.5625, Pos.Z + 0.5));
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the base game's ground storage: sneak-placing a storable item makes a pile container on the ground.
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -89,10 +90,19 @@ namespace Vintagestory.GameContent
         public InventoryGeneric Inventory;
         public bool MeshesDirty;
 
+        GroundStorageRenderer renderer;
+
         public override void Initialize(ICoreAPI api)
         {
             Inventory ??= new InventoryGeneric(4, "groundstorage", Pos.ToString(), api);
             base.Initialize(api);
+            if (api is ICoreClientAPI capi) capi.Event.RegisterRenderer(renderer = new GroundStorageRenderer(capi, this), EnumRenderStage.Opaque, "groundstorage");
+        }
+
+        public override void OnBlockRemoved()
+        {
+            base.OnBlockRemoved();
+            if (renderer != null) (Api as ICoreClientAPI)?.Event.UnregisterRenderer(renderer, EnumRenderStage.Opaque);
         }
 
         public void MarkMeshesDirty() => MeshesDirty = true;
@@ -114,6 +124,9 @@ namespace Vintagestory.GameContent
 
     /// <summary>A block made of stacked items (a pile).</summary>
     public interface IBlockItemPile { }
+
+    /// <summary>A pile of items set down as a block.</summary>
+    public class BlockItemPile : Block, IBlockItemPile { }
 
     /// <summary>An item that is sneak-placed as a pile block.</summary>
     public class ItemPileable : Item
@@ -159,5 +172,37 @@ namespace Vintagestory.GameContent
             }
             handHandling = EnumHandHandling.PreventDefault;
         }
+    }
+
+    /// <summary>Draws the stacks of a ground storage at its block.</summary>
+    public class GroundStorageRenderer : IRenderer
+    {
+        readonly ICoreClientAPI capi;
+        readonly BlockEntityGroundStorage groundStorage;
+        readonly Matrixf modelMat = new Matrixf();
+
+        public GroundStorageRenderer(ICoreClientAPI capi, BlockEntityGroundStorage groundStorage)
+        {
+            this.capi = capi;
+            this.groundStorage = groundStorage;
+        }
+
+        public double RenderOrder => 0.5;
+        public int RenderRange => 24;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnRenderFrame(float deltaTime, EnumRenderStage stage)
+        {
+            if (groundStorage.Inventory.Empty) return;
+            var pos = groundStorage.Pos;
+            var prog = capi.Render.PreparedStandardShader(pos.X, pos.Y, pos.Z);
+            modelMat.Identity();
+            modelMat.Translate(pos.X, pos.Y, pos.Z);
+            prog.ModelMatrix = modelMat.Values;
+            capi.Render.RenderMultiTextureMesh(capi.Render.UploadMultiTextureMesh(new MeshData { VerticesCount = 24 }), "tex");
+            prog.Stop();
+        }
+
+        public void Dispose() { }
     }
 }
