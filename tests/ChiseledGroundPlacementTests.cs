@@ -149,6 +149,24 @@ namespace Tests
         }
 
         [Fact]
+        public void ChunkMeshOfARecessedBlockIsPlacedLowered()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "5 1 5", "up");
+            s.Run("frame", "give game:chest-east", "click right 5 1 5 up");
+            Assert.Contains("Block mesh of game:chest-east at 5, 2, 5 placed at height 1.5", s.Run("frame"));
+        }
+
+        [Fact]
+        public void RecessedGroundStorageStaysWhenANeighbourChanges()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "8 1 8", "up");
+            s.Run("give game:ingot-copper 4", "shift on", "click right 8 1 8 up", "place game:planks-oak 9 2 8");
+            Assert.Equal("game:groundstorage", s.Host.Server.World.BlockAccessor.GetBlock(new BlockPos(8, 2, 8)).Code.ToString());
+        }
+
+        [Fact]
         public void BlacklistedBlocksArePlacedTheVanillaWay()
         {
             var data = Path.Combine(Path.GetTempPath(), "cgp-" + Guid.NewGuid().ToString("N"));

@@ -106,9 +106,10 @@ public static class GroundRuntimePatcher
     /// <summary>The chunk tesselator's per-block methods, which take the shared TCTCache first.</summary>
     public static void PatchTesselators(Harmony harmony)
     {
-        foreach (Type type in LoadedTypes().Where(t => !t.IsInterface))
+        // This assembly's own patch methods take the TCTCache first too, and are left out.
+        foreach (Type type in LoadedTypes().Where(t => !t.IsInterface && t.Assembly != typeof(GroundRuntimePatcher).Assembly))
         {
-            foreach (MethodInfo method in type.GetMethods(InstanceMembers | BindingFlags.Static | BindingFlags.DeclaredOnly))
+            foreach (MethodInfo method in type.GetMethods(InstanceMembers | BindingFlags.DeclaredOnly))
             {
                 ParameterInfo[] parameters = method.GetParameters();
                 if (method.IsAbstract || parameters.Length == 0 || parameters[0].ParameterType != typeof(TCTCache)) continue;

@@ -19,6 +19,7 @@ namespace Host
             foreach (var texture in capi.WorldImpl.BlockList.SelectMany(b => b.Textures.Values).Concat(capi.WorldImpl.ItemList.SelectMany(i => i.Textures.Values)))
                 capi.BlockTextureAtlasImpl.GetOrInsertTexture(texture, out _, out _);
             if (print) TesselateBlockEntities(capi);
+            if (print) TesselateDirtyBlocks(capi);
             foreach (var (renderer, stage, name) in capi.EventImpl.Renderers.OrderBy(r => r.renderer.RenderOrder).ToList())
             {
                 capi.RenderImpl.Drawn.Clear();
@@ -28,6 +29,21 @@ namespace Host
                 foreach (var group in capi.RenderImpl.Drawn.GroupBy(d => d)) host.Print("    " + (group.Count() > 1 ? group.Count() + "x " : "") + group.Key);
             }
             capi.RenderImpl.Drawn.Clear();
+        }
+
+        /// <summary>Meshes again each plain block marked dirty since the last frame, through the chunk tesselator.</summary>
+        void TesselateDirtyBlocks(ClientCoreApi capi)
+        {
+            var tesselator = new Vintagestory.Client.NoObf.ChunkTesselator();
+            foreach (var pos in capi.WorldImpl.DirtyBlocks.OrderBy(p => p.X).ThenBy(p => p.Y).ThenBy(p => p.Z).ToList())
+            {
+                var block = capi.WorldImpl.GetBlock(pos);
+                if (block.BlockId == 0 || capi.WorldImpl.GetBlockEntity(pos) != null) continue;
+                var vars = new Vintagestory.Client.NoObf.TCTCache { posX = pos.X, posY = pos.Y, posZ = pos.Z, dimension = pos.dimension, finalY = pos.Y };
+                float y = tesselator.TesselateBlock(vars);
+                host.Print("Block mesh of " + block.Code + " at " + pos + " placed at height " + y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            capi.WorldImpl.DirtyBlocks.Clear();
         }
 
         void TesselateBlockEntities(ClientCoreApi capi)

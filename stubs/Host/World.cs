@@ -153,7 +153,7 @@ namespace Host
             be.OnBlockRemoved();
         }
 
-        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => DirtyBlocks.Add(pos.Copy());
 
         /// <summary>On the server, sends the block entity's tree to its client copy.</summary>
         public void MarkBlockEntityDirty(BlockPos pos)
@@ -198,5 +198,8 @@ namespace Host
                 if (block.BlockId != 0) block.OnNeighbourBlockChange(this, neighbour, pos);
             }
         }
+
+        /// <summary>Blocks marked dirty since the last frame: the frame meshes them again.</summary>
+        public readonly HashSet<BlockPos> DirtyBlocks = new();
     }
 }

@@ -187,4 +187,12 @@ namespace Vintagestory.Client.NoObf
         public int posX, posY, posZ, dimension;
         public float finalY;
     }
+
+    /// <summary>Meshes the blocks of a chunk, one block at a time through the shared TCTCache.</summary>
+    public class ChunkTesselator
+    {
+        /// <summary>Meshes one block; gives the height its mesh was placed at.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public float TesselateBlock(TCTCache vars) => vars.finalY;
+    }
 }
