@@ -106,6 +106,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ParticlesOfARecessedFirepitRiseFromItsLoweredPlace()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "11 1 11", "up");
+            s.Run("give game:drygrass 2", "shift on", "click right 11 1 11 up", "shift off", "give game:firewood 4");
+            for (int i = 0; i < 4; i++) s.Run("use 11 2 11");
+            var frame = s.Run("place game:firepit 3 1 3", "frame");
+            Assert.Contains("Particles of game:firepit at 3, 1, 3 spawned at 3.5, 1.5, 3.5", frame);
+            Assert.Contains("Particles of game:firepit at 11, 2, 11 spawned at 11.5, 2, 11.5", frame);
+        }
+
+        [Fact]
         public void RecordsReachTheClientAndStayInChunkData()
         {
             using var s = new HostSession(Mod);

@@ -20,6 +20,7 @@ namespace Host
                 capi.BlockTextureAtlasImpl.GetOrInsertTexture(texture, out _, out _);
             if (print) TesselateBlockEntities(capi);
             if (print) TesselateDirtyBlocks(capi);
+            if (print) TickParticles(capi);
             foreach (var (renderer, stage, name) in capi.EventImpl.Renderers.OrderBy(r => r.renderer.RenderOrder).ToList())
             {
                 capi.RenderImpl.Drawn.Clear();
@@ -46,6 +47,21 @@ namespace Host
             capi.WorldImpl.DirtyBlocks.Clear();
         }
 
+        /// <summary>Runs the particle tick of each placed block whose class has one, and prints where its particles were spawned.</summary>
+        void TickParticles(ClientCoreApi capi)
+        {
+            var manager = new ParticleManager(capi.WorldImpl);
+            foreach (var (pos, block) in capi.WorldImpl.AllBlocks.OrderBy(b => b.pos.X).ThenBy(b => b.pos.Y).ThenBy(b => b.pos.Z))
+            {
+                var tick = block.GetType().GetMethod(nameof(Block.OnAsyncClientParticleTick));
+                if (tick.DeclaringType == typeof(Block)) continue;
+                manager.Spawned.Clear();
+                block.OnAsyncClientParticleTick(manager, pos, 0, 1 / 60f);
+                foreach (var at in manager.Spawned)
+                    host.Print("Particles of " + block.Code + " at " + pos + " spawned at " + string.Join(", ", new[] { at.X, at.Y, at.Z }.Select(v => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))));
+            }
+        }
+
         void TesselateBlockEntities(ClientCoreApi capi)
         {
             foreach (var be in capi.WorldImpl.AllBlockEntities.ToList())
@@ -61,6 +77,29 @@ namespace Host
                     host.Print("    mesh " + mesh.VerticesCount + " vertices" + (colormap != null ? ", tinted" : "")
                         + (mesh.Textures.Count > 0 ? ", textures " + string.Join(", ", mesh.Textures.Select(capi.BlockTextureAtlasImpl.NameOf)) : ""));
             }
+        }
+    }
+
+    /// <summary>The client's particle system: it records where each particle was spawned.</summary>
+    public class ParticleManager : IAsyncParticleManager
+    {
+        public readonly List<Vintagestory.API.MathTools.Vec3d> Spawned = new();
+
+        public ParticleManager(IBlockAccessor blockAccess) { BlockAccess = blockAccess; }
+
+        public IBlockAccessor BlockAccess { get; }
+        public int ParticlesAlive(EnumParticleModel model) => Spawned.Count;
+
+        public int Spawn(IParticlePropertiesProvider particleProperties)
+        {
+            var at = particleProperties switch
+            {
+                AdvancedParticleProperties advanced => advanced.basePos,
+                SimpleParticleProperties simple => simple.MinPos,
+                _ => null
+            };
+            if (at != null) Spawned.Add(at.Clone());
+            return 1;
         }
     }
 }

@@ -201,5 +201,8 @@ namespace Host
 
         /// <summary>Blocks marked dirty since the last frame: the frame meshes them again.</summary>
         public readonly HashSet<BlockPos> DirtyBlocks = new();
+
+        /// <summary>Every placed block, by position.</summary>
+        public IEnumerable<(BlockPos pos, Block block)> AllBlocks => blocks.Select(b => (b.Key, GetBlock(b.Value))).ToList();
     }
 }

@@ -35,6 +35,12 @@ namespace Vintagestory.GameContent
             return true;
         }
 
+        /// <summary>A built fire pit smokes: one particle above its middle.</summary>
+        public override void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking)
+        {
+            if (Stage == 0) manager.Spawn(new AdvancedParticleProperties { basePos = new Vec3d(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5) });
+        }
+
         /// <summary>Swaps the construction stage for the next one, using one held firewood.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryConstruct(IWorldAccessor world, BlockPos pos, CollectibleObject obj, IPlayer player)
