@@ -67,7 +67,9 @@ namespace Tests
         public void TestStampAndClear()
         {
             using var s = Start();
-            Assert.Contains("stamped overlay at 6, 1, 3 material=game:rock-granite", s.Run("look 6 1 3", ".chiseltest"));
+            var stamped = s.Run("look 6 1 3", ".chiseltest");
+            Assert.Contains("stamped overlay at 6, 1, 3 material=game:rock-granite", stamped);
+            Assert.Contains("Rooms of chunk 0, 0, 0 dropped (MarkedDirty)", stamped);
             Assert.Single(ClientOverlays(s));
             Assert.Contains("cleared overlay at 6, 1, 3", s.Run(".chiseltest clear"));
             Assert.Empty(ClientOverlays(s));

@@ -48,10 +48,4 @@ namespace Host
         public void AddMeshData(MeshData data, int lodlevel = 1) { if (data != null) Added.Add((data, null)); }
         public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1) { if (data != null) Added.Add((data, colormapdata)); }
     }
-
-    public class WorldPlayerData : IWorldPlayerData
-    {
-        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
-        public float PickingRange { get; set; } = 4.5f;
-    }
 }
