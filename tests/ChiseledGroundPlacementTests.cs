@@ -179,6 +179,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnimatedModelOfARecessedObjectIsDrawnLowered()
+        {
+            using var s = new HostSession(Mod);
+            CarveHalf(s, "5 1 5", "up");
+            s.Run("give game:chest-east", "click right 5 1 5 up");
+            var capi = s.Host.Client;
+            // Nothing in the stand-in animates, so the renderer an animated block entity would make is made here.
+            capi.EventImpl.RegisterRenderer(new AnimatableRenderer(capi, new Vec3d(5.5, 2, 5.5), new Vintagestory.API.Client.MeshData()), Vintagestory.API.Client.EnumRenderStage.Opaque);
+            Assert.Contains("mesh 0 vertices at 5, 1, 5 (model at 5.5, 1.5, 5.5)", s.Run("frame"));
+        }
+
+        [Fact]
         public void BlacklistedBlocksArePlacedTheVanillaWay()
         {
             var data = Path.Combine(Path.GetTempPath(), "cgp-" + Guid.NewGuid().ToString("N"));

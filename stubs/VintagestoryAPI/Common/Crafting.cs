@@ -1,4 +1,4 @@
-// Stand-in for the engine's recipes, tool modes and room-sealing types.
+// Stand-in for the engine's recipes, tool modes, and the material, draw and room-sealing kinds of blocks.
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
