@@ -167,7 +167,7 @@ namespace Host
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
 
         /// <summary>No climate or season tint in this world: every block gets the plain map.</summary>
-        public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => new ColorMapData(0);
+        public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => default;
 
         /// <summary>Full daylight everywhere.</summary>
         public Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);

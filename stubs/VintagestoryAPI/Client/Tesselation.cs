@@ -81,11 +81,8 @@ namespace Vintagestory.API.Client
         bool GetOrInsertTexture(CompositeTexture ct, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0f);
     }
 
-    public struct ColorMapData
-    {
-        public int Value;
-        public ColorMapData(int value) { Value = value; }
-    }
+    /// <summary>Which climate and season tint a block gets.</summary>
+    public struct ColorMapData { }
 
     /// <summary>Vertex data; Textures records the atlas places the mesh was tesselated with.</summary>
     public class MeshData
@@ -126,17 +123,9 @@ namespace Vintagestory.API.Common
 {
     using Vintagestory.API.Client;
 
-    public class ShapeElement
-    {
-        public string Name;
-        public float[] From, To;
-        public ShapeElement[] Children;
-    }
-
-    /// <summary>A shape file: its texture codes and elements.</summary>
+    /// <summary>A shape file; only its texture codes are read here.</summary>
     public class Shape
     {
         public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
-        public ShapeElement[] Elements = new ShapeElement[0];
     }
 }
