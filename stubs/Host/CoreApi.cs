@@ -33,7 +33,7 @@ namespace Host
             => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class CoreApi : ICoreAPI
+    public abstract partial class CoreApi : ICoreAPI
     {
         public readonly GameHost Host;
         public readonly GameWorld WorldImpl;
@@ -120,7 +120,7 @@ namespace Host
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
     }
 
-    public class ClientCoreApi : CoreApi, ICoreClientAPI
+    public partial class ClientCoreApi : CoreApi, ICoreClientAPI
     {
         public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client) { }
 

@@ -43,6 +43,10 @@ namespace Host
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "quit": Stop(); break;
+                case "tick": Tick(words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
+                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "spawn": Spawn(words[1], Pos(words, 2)); break;
+                case "climate": SetClimate(words); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -149,6 +153,43 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        /// <summary>Advances game time by the given seconds: listeners, callbacks and the calendar.</summary>
+        void Tick(double seconds)
+        {
+            AdvanceTime((long)(seconds * 1000));
+            Print(string.Format(CultureInfo.InvariantCulture, "Time {0:0.##}s, {1:00}:{2:00} day {3}", ElapsedMilliseconds / 1000.0, (int)Calendar.HourOfDay, (int)(Calendar.HourOfDay % 1 * 60), (int)Calendar.TotalDays));
+        }
+
+        /// <summary>Moves the calendar on by the given in-game hours.</summary>
+        void Hours(double hours)
+        {
+            Calendar.AddedHours += hours;
+            Print(string.Format(CultureInfo.InvariantCulture, "Calendar {0:00}:{1:00} day {2}, month {3}, {4}", (int)Calendar.HourOfDay, (int)(Calendar.HourOfDay % 1 * 60), (int)Calendar.TotalDays, Calendar.Month, Calendar.GetSeason(null)));
+        }
+
+        void Spawn(string code, BlockPos pos)
+        {
+            var loc = AssetLocation.Create(code);
+            var type = EntityType(loc);
+            if (type == null) { Print("[error] No such entity type: " + code); return; }
+            var at = new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+            long id = Server.WorldImpl.NextEntityId();
+            var entity = Server.WorldImpl.SpawnEntityOfType(type, loc, at, id);
+            if (entity == null) return;
+            Client.WorldImpl.SpawnEntityOfType(type, loc, at, id);
+            Print("Spawned " + entity.Code + " #" + id + " at " + pos);
+        }
+
+        /// <summary>climate &lt;temperature&gt; [rainfall] [forest density]: the climate at every position.</summary>
+        void SetClimate(string[] words)
+        {
+            float Arg(int i, float old) => words.Length > i ? float.Parse(words[i], CultureInfo.InvariantCulture) : old;
+            Climate.Temperature = Arg(1, Climate.Temperature);
+            Climate.Rainfall = Climate.WorldgenRainfall = Arg(2, Climate.Rainfall);
+            Climate.ForestDensity = Arg(3, Climate.ForestDensity);
+            Print(string.Format(CultureInfo.InvariantCulture, "Climate {0} C, rainfall {1}, forest {2}", Climate.Temperature, Climate.Rainfall, Climate.ForestDensity));
         }
     }
 }

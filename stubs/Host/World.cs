@@ -25,7 +25,7 @@ namespace Host
         public void MarkModified() => Dirty = true;
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;

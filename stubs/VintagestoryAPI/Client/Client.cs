@@ -9,6 +9,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -25,5 +26,6 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+        long ElapsedMilliseconds { get; }
     }
 }

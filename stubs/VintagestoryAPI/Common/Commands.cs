@@ -217,6 +217,7 @@ namespace Vintagestory.API.Common
             var player = api.World.AllOnlinePlayers.FirstOrDefault(p => string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase));
             return player != null ? (true, player, null) : (false, null, "No such player online: " + name);
         });
+        public ICommandArgumentParser OptionalFloat(string argName, float defaultValue = 0) => new ArgumentParserBase(argName, false, a => Number(a, s => ParseInt(s, x => float.Parse(x, CultureInfo.InvariantCulture)), "a number"), defaultValue);
     }
 
     public interface IChatCommand

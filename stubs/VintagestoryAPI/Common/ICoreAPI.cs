@@ -95,6 +95,9 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        IGameCalendar Calendar { get; }
+        int SeaLevel { get; }
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
     }
 
     public interface IBlockAccessor
@@ -113,6 +116,12 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        Block GetBlock(BlockPos pos, int layer);
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        Vec3d GetWindSpeedAt(BlockPos pos);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IChunkProvider
