@@ -341,20 +341,25 @@ public class ConfigLibSupport
         ImGui.TextWrapped("");
         ImGui.TextWrapped("required items");
         ImGui.BeginChild("scrolling");
+        string toRemove = null;
         foreach (var item in items)
         {
             ImGui.TextWrapped(item);
             ImGui.SameLine();
-            if (ImGui.Button("remove"))
+            // Each row's button gets its own ImGui id; the item is removed after the loop, not
+            // while the set is being enumerated.
+            if (ImGui.Button("remove##" + item))
             {
-                // Removing from the set while enumerating it. The button handler runs inside the
-                // foreach loop.
-                parent.settingsManager.serverSettings.requiredItems.Remove(item);
-                parent.SendServerSettings();
+                toRemove = item;
             }
             ImGui.Separator();
         }
         ImGui.EndChild();
+        if (toRemove != null)
+        {
+            parent.settingsManager.serverSettings.requiredItems.Remove(toRemove);
+            parent.SendServerSettings();
+        }
 
         ImGui.InputTextWithHint("", "new item (code)", ref itemToAdd, 256);
         ImGui.SameLine();

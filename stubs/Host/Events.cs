@@ -6,7 +6,7 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class EventApi : IServerEventAPI, IClientEventAPI
+    public partial class EventApi : IServerEventAPI, IClientEventAPI
     {
         class Listener { public long Id; public Action<float> Handler; public long Interval; public long Next; public bool Once; }
 
@@ -19,16 +19,16 @@ namespace Host
 
         public event Action SaveGameLoaded;
         public event Action GameWorldSave;
-        public event PlayerDelegate PlayerJoin;
-        public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerDisconnect;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
         public event Action<Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
-        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
-        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke(player);
-        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaisePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
+        public void RaisePlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
+        public void RaisePlayerDisconnect(IServerPlayer player) => PlayerDisconnect?.Invoke(player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)

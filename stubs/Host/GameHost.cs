@@ -87,6 +87,7 @@ namespace Host
 
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
+            StartEngineClient();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -108,6 +109,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
+            api.ModLoaderImpl.SystemList.AddRange(EngineSystems().Where(s => s.ShouldLoad(api.Side)));
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);

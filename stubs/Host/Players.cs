@@ -41,7 +41,7 @@ namespace Host
         public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
     }
 
-    public class Player : IServerPlayer, IClientPlayer
+    public partial class Player : IServerPlayer, IClientPlayer
     {
         readonly GameHost host;
         public readonly HashSet<string> PrivilegeSet = new(Privilege.AllCodes);

@@ -47,6 +47,9 @@ namespace Host
                 case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "spawn": Spawn(words[1], Pos(words, 2)); break;
                 case "climate": SetClimate(words); break;
+                case "frame": RenderFrame(); break;
+                case "key": Key(words[1]); break;
+                case "waypoint": Waypoint(words); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -190,6 +193,22 @@ namespace Host
             Climate.Rainfall = Climate.WorldgenRainfall = Arg(2, Climate.Rainfall);
             Climate.ForestDensity = Arg(3, Climate.ForestDensity);
             Print(string.Format(CultureInfo.InvariantCulture, "Climate {0} C, rainfall {1}, forest {2}", Climate.Temperature, Climate.Rainfall, Climate.ForestDensity));
+        }
+
+        /// <summary>Presses a hotkey: its handler runs on the client.</summary>
+        void Key(string code)
+        {
+            var hotkey = Client.InputImpl.GetHotKeyByCode(code);
+            if (hotkey == null) { Print("[error] No such hotkey: " + code); return; }
+            Print("Key " + code + (hotkey.Handler?.Invoke(hotkey.CurrentMapping) == true ? " handled" : " not handled"));
+        }
+
+        /// <summary>waypoint &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;pinned|unpinned&gt; &lt;title&gt;: the player adds a map waypoint.</summary>
+        void Waypoint(string[] words)
+        {
+            var pos = Pos(words, 1);
+            AddWaypoint(new Vec3d(pos.X, pos.Y, pos.Z), string.Join(" ", words.Skip(5)), words[4] == "pinned");
+            Print("Waypoint " + string.Join(" ", words.Skip(5)) + " at " + pos);
         }
     }
 }

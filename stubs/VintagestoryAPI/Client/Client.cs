@@ -4,7 +4,10 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public interface IClientPlayer : IPlayer { }
+    public interface IClientPlayer : IPlayer
+    {
+        void ShowChatNotification(string message);
+    }
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
@@ -15,6 +18,10 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+        event ActionBoolReturn ReloadShader;
+        event Action ReloadTextures;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -27,5 +34,11 @@ namespace Vintagestory.API.Client
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
         long ElapsedMilliseconds { get; }
+        IRenderAPI Render { get; }
+        IShaderAPI Shader { get; }
+        IGuiAPI Gui { get; }
+        IInputAPI Input { get; }
+        ISettings Settings { get; }
+        void SendChatMessage(string message, string data = null);
     }
 }

@@ -1,0 +1,92 @@
+// Stand-in for the ConfigLib mod: other mods register a settings page drawn with ImGui each frame.
+// `.configlib <page> [save|restore|defaults]` draws one frame of a page, pressing the named button.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using ImGuiNET;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+
+namespace ConfigLib
+{
+    public class ControlButtons
+    {
+        public bool Save;
+        public bool Restore;
+        public bool Defaults;
+        public bool Reload;
+    }
+
+    public class ConfigLibModSystem : ModSystem
+    {
+        readonly Dictionary<string, Action<string, ControlButtons>> pages = new Dictionary<string, Action<string, ControlButtons>>();
+        static bool resolverSet;
+
+        public IEnumerable<string> Domains => pages.Keys;
+
+        public void RegisterCustomConfig(string domain, Action<string, ControlButtons> drawDelegate) => pages[domain] = drawDelegate;
+
+        public override void StartClientSide(ICoreClientAPI api)
+        {
+            var parsers = api.ChatCommands.Parsers;
+            api.ChatCommands.Create("configlib")
+                .WithDescription("Draws one frame of a registered settings page")
+                .WithArgs(parsers.OptionalWord("page"), parsers.OptionalWordRange("button", "save", "restore", "defaults"))
+                .HandleWith(args =>
+                {
+                    var page = args[0] as string;
+                    if (page == null || !pages.TryGetValue(page, out var draw))
+                        return TextCommandResult.Success("Pages: " + string.Join(", ", pages.Keys));
+                    var buttons = new ControlButtons { Save = (string)args[1] == "save", Restore = (string)args[1] == "restore", Defaults = (string)args[1] == "defaults" };
+                    try
+                    {
+                        DrawFrame(page, draw, buttons);
+                    }
+                    catch (Exception e) when (e is DllNotFoundException || e is TypeInitializationException || e is EntryPointNotFoundException)
+                    {
+                        return TextCommandResult.Error("ImGui's native library (cimgui) is not available on this machine (" + RuntimeInformation.ProcessArchitecture + "): the page can't be drawn");
+                    }
+                    return TextCommandResult.Success("Drew page " + page);
+                });
+        }
+
+        static void DrawFrame(string page, Action<string, ControlButtons> draw, ControlButtons buttons)
+        {
+            SetResolver();
+            var context = ImGui.CreateContext();
+            try
+            {
+                var io = ImGui.GetIO();
+                io.DisplaySize = new System.Numerics.Vector2(1280, 720);
+                io.Fonts.AddFontDefault();
+                io.Fonts.GetTexDataAsRGBA32(out IntPtr _, out int _, out int _);
+                ImGui.NewFrame();
+                ImGui.Begin(page);
+                draw(page, buttons);
+                ImGui.End();
+                ImGui.Render();
+            }
+            finally
+            {
+                ImGui.DestroyContext(context);
+            }
+        }
+
+        /// <summary>ImGui.NET's native library ships under runtimes/&lt;rid&gt;/native beside the assembly.</summary>
+        static void SetResolver()
+        {
+            if (resolverSet) return;
+            resolverSet = true;
+            NativeLibrary.SetDllImportResolver(typeof(ImGui).Assembly, (name, assembly, path) =>
+            {
+                var dir = Path.GetDirectoryName(typeof(ImGui).Assembly.Location);
+                var rid = (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux") + "-" + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+                var native = Directory.Exists(Path.Combine(dir, "runtimes", rid, "native")) ? Directory.GetFiles(Path.Combine(dir, "runtimes", rid, "native")).FirstOrDefault(f => Path.GetFileName(f).Contains(name)) : null;
+                return native != null ? NativeLibrary.Load(native) : IntPtr.Zero;
+            });
+        }
+    }
+}
