@@ -263,7 +263,7 @@ namespace Host
             {
                 foreach (var (renderer, _) in Client.EventImpl.Renderers.Where(r => r.stage == stage).OrderBy(r => r.renderer.RenderOrder).ToList())
                 {
-                    if (!CanRender(renderer)) continue;
+                    if (!CanRender(renderer)) { Print("[frame] " + renderer.GetType().Name + " (" + stage + "): not drawn, it calls OpenGL directly and this host has no GL context"); continue; }
                     render.Calls.Clear();
                     renderer.OnRenderFrame(dt, stage);
                     foreach (var call in render.Calls) Print("[frame] " + renderer.GetType().Name + " (" + stage + "): " + call);
@@ -279,7 +279,7 @@ namespace Host
             }
         }
 
-        /// <summary>Whether a renderer can run without a real graphics context (see GraphicsContext).</summary>
-        public Func<IRenderer, bool> CanRender = _ => true;
+        /// <summary>A renderer whose mod calls OpenGL itself (through OpenTK) needs a GL context, which this host doesn't have.</summary>
+        public Func<IRenderer, bool> CanRender = renderer => !renderer.GetType().Assembly.GetReferencedAssemblies().Any(a => a.Name.StartsWith("OpenTK"));
     }
 }

@@ -37,6 +37,7 @@ namespace Host
             this.output = output;
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
+            Vintagestory.API.Config.GamePaths.DataPath = DataPath;
         }
 
         public void Print(string line) => output.WriteLine(line.Replace("\0", ""));

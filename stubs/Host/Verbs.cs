@@ -50,6 +50,7 @@ namespace Host
                 case "frame": RenderFrame(); break;
                 case "key": Key(words[1]); break;
                 case "waypoint": Waypoint(words); break;
+                case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -209,6 +210,16 @@ namespace Host
             var pos = Pos(words, 1);
             AddWaypoint(new Vec3d(pos.X, pos.Y, pos.Z), string.Join(" ", words.Skip(5)), words[4] == "pinned");
             Print("Waypoint " + string.Join(" ", words.Skip(5)) + " at " + pos);
+        }
+
+        /// <summary>gui &lt;element key&gt; [value]: the player works an element of an open dialog (slider, switch, tab, title bar's close).</summary>
+        void GuiInput(string key, string value)
+        {
+            var element = Client.GuiImpl.OpenedGuis.AsEnumerable().Reverse().SelectMany(d => d.Composers.Values.Where(c => c != null))
+                .Select(c => c.GetElement(key)).FirstOrDefault(e => e != null);
+            if (element == null) { Print("[error] No element " + key + " in an open dialog"); return; }
+            element.OnPlayerInput(value);
+            Print("Set " + key + (value != null ? " to " + value : ""));
         }
     }
 }
