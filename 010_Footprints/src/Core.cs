@@ -188,6 +188,8 @@ public class Core : ModSystem
     /// </summary>
     public override void Dispose()
     {
+        // Stops the tracker's background expiry loop and unhooks the players.
+        tracker?.Dispose();
         renderer?.Dispose();
         renderer = null;
         FootprintTickManager.Dispose();

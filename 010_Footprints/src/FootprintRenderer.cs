@@ -6,7 +6,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Footprints.components.Footprints;
+using components.Footprints;
 using Footprints.src.managers.rendering;
 using Footprints.src.utils;
 

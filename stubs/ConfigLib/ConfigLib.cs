@@ -31,16 +31,18 @@ namespace ConfigLib
 
         public override void StartClientSide(ICoreClientAPI api)
         {
-            var parsers = api.ChatCommands.Parsers;
             api.ChatCommands.Create("configlib")
                 .WithDescription("Draws one frame of a registered settings page")
-                .WithArgs(parsers.OptionalWord("page"), parsers.OptionalWordRange("button", "save", "restore", "defaults"))
+                .WithArgs(api.ChatCommands.Parsers.OptionalAll("page [save|restore|defaults]"))
                 .HandleWith(args =>
                 {
-                    var page = args[0] as string;
-                    if (page == null || !pages.TryGetValue(page, out var draw))
+                    var words = ((string)args[0] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+                    string button = words.Count > 0 && new[] { "save", "restore", "defaults" }.Contains(words[^1]) ? words[^1] : null;
+                    if (button != null) words.RemoveAt(words.Count - 1);
+                    var page = string.Join(" ", words);
+                    if (!pages.TryGetValue(page, out var draw))
                         return TextCommandResult.Success("Pages: " + string.Join(", ", pages.Keys));
-                    var buttons = new ControlButtons { Save = (string)args[1] == "save", Restore = (string)args[1] == "restore", Defaults = (string)args[1] == "defaults" };
+                    var buttons = new ControlButtons { Save = button == "save", Restore = button == "restore", Defaults = button == "defaults" };
                     try
                     {
                         DrawFrame(page, draw, buttons);
@@ -87,6 +89,22 @@ namespace ConfigLib
                 var native = Directory.Exists(Path.Combine(dir, "runtimes", rid, "native")) ? Directory.GetFiles(Path.Combine(dir, "runtimes", rid, "native")).FirstOrDefault(f => Path.GetFileName(f).Contains(name)) : null;
                 return native != null ? NativeLibrary.Load(native) : IntPtr.Zero;
             });
+        }
+    }
+}
+
+namespace ImGuiNET
+{
+    /// <summary>ImGui calls newer than the ImGui.NET package served here, which ConfigLib's own ImGui offers the mods.</summary>
+    public static class ImGuiNewerCalls
+    {
+        extension(ImGui)
+        {
+            /// <summary>A tooltip for the last item, shown while it is hovered.</summary>
+            public static void SetItemTooltip(string text)
+            {
+                if (ImGui.IsItemHovered()) ImGui.SetTooltip(text);
+            }
         }
     }
 }

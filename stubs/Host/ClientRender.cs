@@ -27,10 +27,10 @@ namespace Host
         public int FrameWidth { get; set; } = 1280;
         public int FrameHeight { get; set; } = 720;
         public IShaderProgram CurrentActiveShader => ActiveShader;
-        public double[] CurrentProjectionMatrix { get; } = Identity();
+        public float[] CurrentProjectionMatrix { get; } = Array.ConvertAll(Identity(), d => (float)d);
         public double[] CameraMatrixOrigin { get; } = Identity();
         public float[] CameraMatrixOriginf { get; } = Array.ConvertAll(Identity(), d => (float)d);
-        public float[] FogColor { get; } = { 0.7f, 0.8f, 0.9f, 1 };
+        public Vec4f FogColor { get; } = new Vec4f(0.7f, 0.8f, 0.9f, 1);
         public float FogMin => 0;
         public float FogDensity => 0.001f;
 

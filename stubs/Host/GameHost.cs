@@ -171,6 +171,7 @@ namespace Host
                 foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
                 Client.EventImpl.RaiseChunkDirty(pos, clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.MarkedDirty);
             }
+            SyncEntities();
             Hub.Pump();
         }
 
@@ -182,7 +183,12 @@ namespace Host
             return copy;
         }
 
-        public void MirrorBlock(BlockPos pos, int blockId) => Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+        public void MirrorBlock(BlockPos pos, int blockId)
+        {
+            var old = Client.WorldImpl.GetBlock(pos);
+            Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+            Client.EventImpl.RaiseBlockChanged(pos.Copy(), old);
+        }
 
         public void MirrorBlockEntity(BlockPos pos, ITreeAttribute tree)
             => Client.WorldImpl.GetBlockEntity(pos)?.FromTreeAttributes(tree.Clone(), Client.World);

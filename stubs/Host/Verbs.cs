@@ -51,6 +51,8 @@ namespace Host
                 case "key": Key(words[1]); break;
                 case "waypoint": Waypoint(words); break;
                 case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
+                case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;
+                case "land": Land(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -220,6 +222,72 @@ namespace Host
             if (element == null) { Print("[error] No element " + key + " in an open dialog"); return; }
             element.OnPlayerInput(value);
             Print("Set " + key + (value != null ? " to " + value : ""));
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player walks on the ground in a straight line to the block, a foot step each block.</summary>
+        void WalkPlayer(BlockPos to)
+        {
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            var entities = new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity };
+            var from = entities[1].Pos.XYZ;
+            double length = from.DistanceTo(target), sinceStep = 0;
+            float yaw = (float)Math.Atan2(target.X - from.X, target.Z - from.Z);
+            int steps = 0;
+            for (double done = 0; done < length;)
+            {
+                double step = Math.Min(0.1, length - done);
+                done += step;
+                sinceStep += step;
+                foreach (var e in entities)
+                {
+                    e.OnGround = true;
+                    e.Pos.Yaw = e.ServerPos.Yaw = yaw;
+                    e.Pos.Motion.Set((target.X - from.X) / length * 0.1, 0, (target.Z - from.Z) / length * 0.1);
+                    e.Pos.SetPos(from.X + (target.X - from.X) * done / length, target.Y, from.Z + (target.Z - from.Z) * done / length);
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (sinceStep >= 1 - 1e-9) { sinceStep = 0; steps++; entities[1].TriggerFootStep(); }
+            }
+            foreach (var e in entities) e.Pos.Motion.Set(0, 0, 0);
+            Print("Walked to " + to + ", " + steps + " steps");
+        }
+
+        /// <summary>land &lt;speed&gt;: the player lands on the ground falling at that speed (blocks a tick).</summary>
+        void Land(double speed)
+        {
+            foreach (var e in new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity }) e.OnGround = true;
+            Client.Player.Entity.TriggerImpact(-speed);
+            Print("Landed at " + speed);
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;entity id&gt;: the entity walks there at 0.6 blocks a second, playing its walk animation on the server.</summary>
+        void WalkEntity(long id, BlockPos to)
+        {
+            var server = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            var client = Client.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            if (server == null) { Print("[error] No entity #" + id); return; }
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            const double speed = 0.6;
+            server.AnimManager?.StartAnimation("walk");
+            long listener = 0;
+            listener = Server.EventImpl.RegisterGameTickListener(dt =>
+            {
+                var pos = server.Pos.XYZ;
+                double dist = pos.DistanceTo(target), step = Math.Min(dist, speed * dt);
+                foreach (var e in new[] { server, client }.Where(e => e != null))
+                {
+                    e.Pos.Yaw = (float)Math.Atan2(target.X - pos.X, target.Z - pos.Z);
+                    e.Pos.Motion.Set(dist > 0 ? (target.X - pos.X) / dist * speed / 60 : 0, 0, dist > 0 ? (target.Z - pos.Z) / dist * speed / 60 : 0);
+                    e.Pos.SetPos(pos.X + (dist > 0 ? (target.X - pos.X) / dist * step : 0), target.Y, pos.Z + (dist > 0 ? (target.Z - pos.Z) / dist * step : 0));
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (step < dist) return;
+                foreach (var e in new[] { server, client }.Where(e => e != null)) e.Pos.Motion.Set(0, 0, 0);
+                server.AnimManager?.StopAnimation("walk");
+                Server.EventImpl.UnregisterGameTickListener(listener);
+                Print("#" + id + " arrived at " + to);
+            }, 50);
+            Print("#" + id + " walks to " + to);
         }
     }
 }

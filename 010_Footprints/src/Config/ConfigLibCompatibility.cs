@@ -131,7 +131,7 @@ public class ConfigLibCompatibility
         {
           value = config.AffectPlayer
         });
-        PlayerFootprintsSync.serverChannel.BroadcastPacket(new ServerConfigsSync.NetworkApiConfigServerSync()
+        ServerConfigsSync.serverChannel.BroadcastPacket(new ServerConfigsSync.NetworkApiConfigServerSync()
         {
           BroadcastServerConfigs = config.BroadcastServerConfigs,
           PlayerFootprintLifespan = config.PlayerFootprintLifespan,

@@ -112,7 +112,7 @@ namespace Footprints.src.utils
             {
                 try
                 {
-                    if (UVCoordStorage.GetCoords(new Footprints.components.Footprints.Footprint(new Vec3f(), 0f, false, false, 1f, texture, true, i), false) == null)
+                    if (UVCoordStorage.GetCoords(new components.Footprints.Footprint(new Vec3f(), 0f, false, false, 1f, texture, true, i), false) == null)
                         break;
                     i++;
                 }

@@ -22,6 +22,10 @@ namespace Vintagestory.API.Client
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
         event ActionBoolReturn ReloadShader;
         event Action ReloadTextures;
+        event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
+        event EntityDespawnDelegate OnEntityDespawn;
+        event BlockChangedDelegate BlockChanged;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -40,5 +44,8 @@ namespace Vintagestory.API.Client
         IInputAPI Input { get; }
         ISettings Settings { get; }
         void SendChatMessage(string message, string data = null);
+        bool IsGamePaused { get; }
+        bool IsShuttingDown { get; }
+        IAmbientManager Ambient { get; }
     }
 }

@@ -112,10 +112,10 @@ namespace Vintagestory.API.Client
         int FrameWidth { get; }
         int FrameHeight { get; }
         IShaderProgram CurrentActiveShader { get; }
-        double[] CurrentProjectionMatrix { get; }
+        float[] CurrentProjectionMatrix { get; }
         double[] CameraMatrixOrigin { get; }
         float[] CameraMatrixOriginf { get; }
-        float[] FogColor { get; }
+        Vec4f FogColor { get; }
         float FogMin { get; }
         float FogDensity { get; }
 

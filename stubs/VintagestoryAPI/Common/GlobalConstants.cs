@@ -4,5 +4,6 @@ namespace Vintagestory.API.Common
     public static class GlobalConstants
     {
         public const int GeneralChatGroup = 0;
+        public const int CurrentChatGroup = -1;
     }
 }

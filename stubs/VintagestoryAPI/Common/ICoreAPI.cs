@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+        IEntityTagRegistry EntityTagRegistry { get; }
     }
 
     public interface IClassRegistryAPI

@@ -43,6 +43,13 @@ namespace Vintagestory.API.Common
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+        public event System.Action OnFootStep;
+        public event System.Action<double> OnImpact;
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
+
+        /// <summary>The game raises these as the player walks and lands.</summary>
+        public void TriggerFootStep() => OnFootStep?.Invoke();
+        public void TriggerImpact(double motionY) => OnImpact?.Invoke(motionY);
     }
 }
 
@@ -58,6 +65,7 @@ namespace Vintagestory.API.Common.Entities
         public BlockPos AsBlockPos => new BlockPos((int)System.Math.Floor(X), (int)System.Math.Floor(Y), (int)System.Math.Floor(Z), Dimension);
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
+        public Vec3d Motion = new Vec3d();
     }
 
     public class Entity
@@ -70,7 +78,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos ServerPos = new EntityPos();
         public EntityPos SidedPos => Api?.Side == EnumAppSide.Server ? ServerPos : Pos;
         public ITreeAttribute Attributes = new TreeAttribute();
-        public ITreeAttribute WatchedAttributes = new TreeAttribute();
+        public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public bool Alive = true;
 
         public virtual void Initialize(ICoreAPI api)
@@ -81,6 +89,11 @@ namespace Vintagestory.API.Common.Entities
 
         public override string ToString() => Code + " #" + EntityId;
         public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1f, 0.3f);
+        public IAnimationManager AnimManager;
+        public EntityProperties Properties = new EntityProperties();
+        public TagSetFast Tags;
+        public bool OnGround;
+        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
     }
 
     /// <summary>An item lying in the world.</summary>

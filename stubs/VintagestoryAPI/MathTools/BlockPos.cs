@@ -55,6 +55,9 @@ namespace Vintagestory.API.MathTools
         public override string ToString() => X + ", " + Y + ", " + Z;
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
+        public Vec3d Set(Vec3d o) { X = o.X; Y = o.Y; Z = o.Z; return this; }
+        public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+        public Vec3f ToVec3f() => new Vec3f((float)X, (float)Y, (float)Z);
     }
 
     public class Vec3f : IEquatable<Vec3f>
@@ -66,6 +69,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3f v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+        public Vec3f Clone() => new Vec3f(X, Y, Z);
+        public double DistanceSq(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
     }
 
     /// <summary>The six faces of a block.</summary>

@@ -10,6 +10,7 @@ namespace Vintagestory.API.Server
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
+        void SendLocalisedMessage(int groupId, string message, params object[] args);
     }
 
     public interface IServerWorldAccessor : IWorldAccessor { }

@@ -16,3 +16,11 @@ namespace Vintagestory.API.Util
             => Regex.IsMatch(haystack, "^" + Regex.Escape(needle).Replace("\\*", ".*") + "$");
     }
 }
+
+namespace Vintagestory.API.Util
+{
+    public static class StringUtil
+    {
+        public static bool StartsWithFast(this string value, string reference) => value.StartsWith(reference, System.StringComparison.Ordinal);
+    }
+}

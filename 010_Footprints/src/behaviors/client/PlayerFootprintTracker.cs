@@ -172,13 +172,13 @@ public class PlayerFootprintTracker
 						
 					}
 				}
-				footprintPos = renderer.AddFootprint(player, firstPos, Degree, true, leftSide, 1f, playerTexture, i);
+				footprintPos = renderer.AddFootprint(player, firstPos, Degree, true, leftSide, 1f, playerTexture, i, 1f);
 			}
 			else
 			{
 				int i = UVCoordStorage.GetInitTextureIndex(playerTexture, Core.ConfigClient.LowResolution);
 				beforeSecondPos = Footprint.GetGroundedPos(playerPos, yaw, StepOffset, leftNext, playerTexture, i);
-				footprintPos = renderer.AddFootprint(player, beforeSecondPos, Degree, true, leftSide, 1f, playerTexture, i);
+				footprintPos = renderer.AddFootprint(player, beforeSecondPos, Degree, true, leftSide, 1f, playerTexture, i, 1f);
 				
 			}
 

@@ -1,0 +1,148 @@
+// Stand-in for the engine's entity behaviors, entity properties, animations, tags and despawn data.
+using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Common
+{
+    public class AnimationMetaData
+    {
+        public string Code;
+        public string Animation;
+        public float AnimationSpeed = 1;
+    }
+
+    public delegate bool StartAnimationDelegate(ref AnimationMetaData animationMeta, ref EnumHandling handling);
+
+    public interface IAnimationManager
+    {
+        Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; }
+        event StartAnimationDelegate OnStartAnimation;
+        event Action<string> OnAnimationStopped;
+        bool StartAnimation(string configCode);
+        bool StartAnimation(AnimationMetaData animdata);
+        void StopAnimation(string code);
+    }
+
+    /// <summary>Keeps the running animations; the start handlers may veto a start, stops are announced.</summary>
+    public class AnimationManager : IAnimationManager
+    {
+        public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; } = new Dictionary<string, AnimationMetaData>();
+        public event StartAnimationDelegate OnStartAnimation;
+        public event Action<string> OnAnimationStopped;
+
+        public bool StartAnimation(string configCode) => StartAnimation(new AnimationMetaData { Code = configCode, Animation = configCode });
+
+        public bool StartAnimation(AnimationMetaData animdata)
+        {
+            var handling = EnumHandling.PassThrough;
+            if (OnStartAnimation != null)
+            {
+                foreach (StartAnimationDelegate handler in OnStartAnimation.GetInvocationList())
+                {
+                    if (!handler(ref animdata, ref handling)) return false;
+                    if (handling == EnumHandling.PreventSubsequent) break;
+                }
+            }
+            ActiveAnimationsByAnimCode[animdata.Code] = animdata;
+            return true;
+        }
+
+        public void StopAnimation(string code)
+        {
+            if (ActiveAnimationsByAnimCode.Remove(code)) OnAnimationStopped?.Invoke(code);
+        }
+    }
+
+    public class DamageSource
+    {
+        public Entity SourceEntity;
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+
+    public class EntityDespawnData
+    {
+        public EnumDespawnReason Reason;
+        public DamageSource DamageSourceForDeath;
+    }
+
+    public class EntityClientProperties
+    {
+        public float SizeGrowthFactor;
+    }
+
+    public class EntityProperties
+    {
+        public AssetLocation Code;
+        public string Class;
+        public JsonObject Attributes;
+        public EntityClientProperties Client = new EntityClientProperties();
+    }
+
+    public abstract class EntityBehavior
+    {
+        public Entity entity;
+
+        protected EntityBehavior(Entity entity) { this.entity = entity; }
+
+        public abstract string PropertyName();
+        public virtual void Initialize(EntityProperties properties, JsonObject attributes) { }
+        public virtual void OnEntitySpawn() { }
+        public virtual void OnEntityLoaded() { }
+        public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+        public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }
+        public virtual void OnGameTick(float deltaTime) { }
+    }
+
+    /// <summary>A tree whose changed paths are marked, so they can be sent to the other side and its listeners told.</summary>
+    public class SyncedTreeAttribute : TreeAttribute
+    {
+        readonly Dictionary<string, List<Action>> listeners = new Dictionary<string, List<Action>>();
+        public readonly HashSet<string> DirtyPaths = new HashSet<string>();
+
+        public void MarkPathDirty(string path) => DirtyPaths.Add(path);
+
+        public void RegisterModifiedListener(string path, Action listener)
+        {
+            if (!listeners.TryGetValue(path, out var list)) listeners[path] = list = new List<Action>();
+            list.Add(listener);
+        }
+
+        public void UnregisterListener(Action listener)
+        {
+            foreach (var list in listeners.Values) list.Remove(listener);
+        }
+
+        /// <summary>Tells the listeners of a path that its value changed.</summary>
+        public void OnModified(string path)
+        {
+            if (listeners.TryGetValue(path, out var list)) foreach (var listener in list.ToArray()) listener();
+        }
+    }
+}
+
+namespace Vintagestory.API.Datastructures
+{
+    /// <summary>A set of up to 64 entity tags, as bits of the ids the tag registry gives them.</summary>
+    public struct TagSetFast
+    {
+        public ulong Bits;
+
+        public TagSetFast(ulong bits) { Bits = bits; }
+
+        public bool IsEmpty => Bits == 0;
+
+        /// <summary>Every tag of this set is also in the other.</summary>
+        public bool IsFullyContainedIn(ref TagSetFast other) => (Bits & other.Bits) == Bits;
+    }
+
+    public interface IEntityTagRegistry
+    {
+        bool TryCreateTagSetAndLogIssues(out TagSetFast tagSet, params string[] tags);
+    }
+}
