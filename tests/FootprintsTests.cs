@@ -146,6 +146,39 @@ namespace Tests
         }
 
         [Fact]
+        public void AnotherModsPrintTexturesAreAddedWhenThatModIsThere()
+        {
+            var mods = Path.Combine(Path.GetTempPath(), "vsmods-" + Guid.NewGuid().ToString("N"));
+            var built = Path.Combine(GameHost.FindModsFolder(), Mod);
+            foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(mods, Mod, Path.GetRelativePath(built, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            Directory.CreateDirectory(Path.Combine(mods, "cats"));
+            File.WriteAllText(Path.Combine(mods, "cats", "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"cats\", \"name\": \"Cats\", \"version\": \"1.0.0\" }");
+            var data = Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+            File.WriteAllText(Path.Combine(data, "ModConfig", "Footprints-Client.json"), "{ \"ConfigVersion\": 2, \"DebugLogging\": true }");
+            var output = new StringWriter();
+            var host = new GameHost(output, data).Start(null, mods);
+            try
+            {
+                host.Execute("place game:soil-medium-normal 200 0 0");
+                host.Execute("walk 200 1 0");
+                host.Execute("tick 3.5");
+                var grid = output.ToString();
+                Assert.Contains("[Footprints Debug] ===== GRID LEGEND =====", grid);
+                Assert.DoesNotContain("Missing texture atlas for [cat]", grid);
+                output.GetStringBuilder().Clear();
+                host.Execute("frame");
+                Assert.Contains("texture footprints:textures/decals/cats/high.png", output.ToString());
+            }
+            finally { host.Stop(); }
+        }
+
+        [Fact]
         public void ConfigLibPagesAreRegistered()
         {
             using var s = new HostSession(Mod, "ConfigLib");

@@ -69,7 +69,8 @@ namespace Host
                 var folderName = Path.GetFileName(folder);
                 if (wanted.Count > 0 && !wanted.Any(w => string.Equals(w.TrimEnd('/'), folderName, StringComparison.OrdinalIgnoreCase) || string.Equals(w, info.ModID, StringComparison.OrdinalIgnoreCase))) continue;
                 foreach (var dll in Directory.GetFiles(folder, "*.dll")) assemblyFolders.TryAdd(Path.GetFileNameWithoutExtension(dll), folder);
-                mods.Add((info, folder, Assembly.LoadFrom(Path.Combine(folder, folderName + ".dll"))));
+                var modDll = Path.Combine(folder, folderName + ".dll");
+                mods.Add((info, folder, info.Type == "content" && !File.Exists(modDll) ? null : Assembly.LoadFrom(modDll)));
             }
 
             Assets.Roots.Add(("game", Path.Combine(AppContext.BaseDirectory, "assets", "game")));
@@ -102,7 +103,7 @@ namespace Host
             {
                 var mod = new Mod(info, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);
                 api.ModLoaderImpl.ModList.Add(mod);
-                foreach (var type in assembly.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+                foreach (var type in (assembly?.GetTypes() ?? Type.EmptyTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
                 {
                     var system = (ModSystem)Activator.CreateInstance(type);
                     if (!system.ShouldLoad(api.Side)) continue;
