@@ -1,3 +1,4 @@
+using Host;
 using Xunit;
 
 namespace Tests
@@ -22,15 +23,24 @@ namespace Tests
         }
 
         [Fact]
-        public void RenderersLoadTheirShadersAndRegisterAtTheirStages()
+        public void EnabledRenderersDrawWithTheirSettingsAsUniforms()
         {
             using var s = new HostSession(Mod);
             var programs = s.Host.Client.ShaderImpl.Programs;
             Assert.True(programs["edgeeffects_fx"].Compiled && programs["paletteswap_fx"].Compiled && programs["crt_fx"].Compiled);
             Assert.Contains("uniform float crtBrightness;", programs["crt_fx"].FragmentShader.Code);
-            var frame = s.Run("frame");
-            Assert.Contains("[frame] CRTShaderRenderer (AfterBlit): not drawn", frame);
-            Assert.True(frame.IndexOf("EdgeEffectsRenderer (AfterFinalComposition)") < frame.IndexOf("PaletteSwapRenderer (AfterFinalComposition)"));
+            Assert.DoesNotContain("EdgeEffectsRenderer", s.Run("frame"));
+            var frame = s.Run(".xv", "gui switch-EdgeEffectsConfig-Enabled on", "gui tabs 1", "gui switch-PaletteSwapConfig-Enabled on", "gui slider-PaletteSwapConfig-ColorDepth 3", "frame");
+            if (!GlContext.Available)
+            {
+                Assert.Contains("EdgeEffectsRenderer (AfterFinalComposition): not drawn, it calls OpenGL directly", frame);
+                return;
+            }
+            Assert.Contains("[frame] EdgeEffectsRenderer (AfterFinalComposition): mesh of 3 vertices with shader edgeeffects_fx {edgeeffectsEdgeRadius=1, edgeeffectsEdgeType=0, edgeeffectsSensitivity=1,", frame);
+            Assert.Contains("[frame] PaletteSwapRenderer (AfterFinalComposition): mesh of 3 vertices with shader paletteswap_fx {paletteswapBlueRemapping=0, paletteswapBlueSaturation=1, paletteswapColorDepth=3,", frame);
+            Assert.Contains("paletteswapSynthwavePalette=0, primaryScene=texture #", frame);
+            Assert.True(frame.IndexOf("EdgeEffectsRenderer") < frame.IndexOf("PaletteSwapRenderer"));
+            Assert.DoesNotContain("CRTShaderRenderer", frame);
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace Host
 
         public int GetOrLoadTexture(AssetLocation name)
         {
-            if (!textures.TryGetValue(name, out var id)) textures[name] = id = textures.Count + 1;
+            if (!textures.TryGetValue(name, out var id)) textures[name] = id = 200000 + textures.Count;
             return id;
         }
 
@@ -259,15 +259,24 @@ namespace Host
         public void RenderFrame(float dt = 1 / 60f)
         {
             var render = Client.RenderImpl;
-            foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
+            bool gl = Client.EventImpl.Renderers.Any(r => NeedsGl(r.renderer)) && GlContext.TryCreate(render.FrameWidth, render.FrameHeight);
+            if (gl) GlContext.MakeCurrent();
+            try
             {
-                foreach (var (renderer, _) in Client.EventImpl.Renderers.Where(r => r.stage == stage).OrderBy(r => r.renderer.RenderOrder).ToList())
+                foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
-                    if (!CanRender(renderer)) { Print("[frame] " + renderer.GetType().Name + " (" + stage + "): not drawn, it calls OpenGL directly and this host has no GL context"); continue; }
-                    render.Calls.Clear();
-                    renderer.OnRenderFrame(dt, stage);
-                    foreach (var call in render.Calls) Print("[frame] " + renderer.GetType().Name + " (" + stage + "): " + call);
+                    foreach (var (renderer, _) in Client.EventImpl.Renderers.Where(r => r.stage == stage).OrderBy(r => r.renderer.RenderOrder).ToList())
+                    {
+                        if (NeedsGl(renderer) && !gl) { Print("[frame] " + renderer.GetType().Name + " (" + stage + "): not drawn, it calls OpenGL directly and this host has no GL context (" + GlContext.Failure + ")"); continue; }
+                        render.Calls.Clear();
+                        renderer.OnRenderFrame(dt, stage);
+                        foreach (var call in render.Calls) Print("[frame] " + renderer.GetType().Name + " (" + stage + "): " + call);
+                    }
                 }
+            }
+            finally
+            {
+                if (gl) GlContext.Release();
             }
             render.Calls.Clear();
             foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList())
@@ -279,7 +288,7 @@ namespace Host
             }
         }
 
-        /// <summary>A renderer whose mod calls OpenGL itself (through OpenTK) needs a GL context, which this host doesn't have.</summary>
-        public Func<IRenderer, bool> CanRender = renderer => !renderer.GetType().Assembly.GetReferencedAssemblies().Any(a => a.Name.StartsWith("OpenTK"));
+        /// <summary>A renderer whose mod calls OpenGL itself (through OpenTK) needs a GL context (GlContext.cs).</summary>
+        static bool NeedsGl(IRenderer renderer) => renderer.GetType().Assembly.GetReferencedAssemblies().Any(a => a.Name.StartsWith("OpenTK"));
     }
 }
