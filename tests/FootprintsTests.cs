@@ -148,16 +148,7 @@ namespace Tests
         [Fact]
         public void AnotherModsPrintTexturesAreAddedWhenThatModIsThere()
         {
-            var mods = Path.Combine(Path.GetTempPath(), "vsmods-" + Guid.NewGuid().ToString("N"));
-            var built = Path.Combine(GameHost.FindModsFolder(), Mod);
-            foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(mods, Mod, Path.GetRelativePath(built, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            Directory.CreateDirectory(Path.Combine(mods, "cats"));
-            File.WriteAllText(Path.Combine(mods, "cats", "modinfo.json"), "{ \"type\": \"content\", \"modid\": \"cats\", \"name\": \"Cats\", \"version\": \"1.0.0\" }");
+            var mods = ModsFolder.With(new[] { Mod }, ("cats", "1.0.0"));
             var data = Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
             File.WriteAllText(Path.Combine(data, "ModConfig", "Footprints-Client.json"), "{ \"ConfigVersion\": 2, \"DebugLogging\": true }");

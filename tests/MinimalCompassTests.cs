@@ -80,6 +80,18 @@ namespace Tests
         }
 
         [Fact]
+        public void CartographerIsUsedFromItsMinimumVersion()
+        {
+            foreach (var (version, expected) in new[] { ("2.0.3", "[chat] Player: [minimalcompass] Cartographer mod has to be at least v2.0.11 to be compatible"), ("2.1.0", "[minimalcompass] Cartographer found") })
+            {
+                var output = new StringWriter();
+                var host = new Host.GameHost(output).Start(null, ModsFolder.With(new[] { Mod }, ("nbcartographer", version)));
+                host.Stop();
+                Assert.Contains(expected, output.ToString());
+            }
+        }
+
+        [Fact]
         public void ConfigLibPageIsRegistered()
         {
             using var s = new HostSession(Mod, "ConfigLib");

@@ -231,7 +231,7 @@ namespace Host
         public void SendChatMessage(string message, string data = null)
         {
             if (message.StartsWith("/")) Host.Execute(message);
-            else Host.Print("[chat] " + Player.PlayerName + ": " + message);
+            else Host.Print("[chat] " + GameHost.PlayerName + ": " + message);
         }
     }
 
