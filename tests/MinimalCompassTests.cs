@@ -66,6 +66,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ServerSettingsOfAnotherModVersionAreNotAdopted()
+        {
+            using var s = new HostSession(Mod);
+            s.Host.Client.ModLoaderImpl.GetMod("minimalcompass").Info.Version = "0.9.0";
+            WriteConfig(s, "minimalcompass-server.json", "{ \"requiresItem\": true, \"requiredItems\": [\"game:stick\"] }");
+            Assert.Contains("[notification] server has mod, but on different version, client: 0.9.0, server: 1.0.0", s.Run("/mmc load"));
+            Assert.Contains("text 'N'", s.Run("tick 1", "frame"));
+        }
+
+        [Fact]
         public void SettingsFilesAreWrittenAndServerSaveNeedsAnOperator()
         {
             using var s = new HostSession(Mod);

@@ -101,7 +101,7 @@ namespace Host
         {
             foreach (var (info, folder, assembly) in mods)
             {
-                var mod = new Mod(info, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);
+                var mod = new Mod(new ModInfo { Type = info.Type, ModID = info.ModID, Name = info.Name, Version = info.Version }, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);
                 api.ModLoaderImpl.ModList.Add(mod);
                 foreach (var type in (assembly?.GetTypes() ?? Type.EmptyTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
                 {
