@@ -28,7 +28,6 @@ namespace Host
         public int FrameHeight { get; set; } = 720;
         public IShaderProgram CurrentActiveShader => ActiveShader;
         public float[] CurrentProjectionMatrix { get; } = Array.ConvertAll(Identity(), d => (float)d);
-        public double[] CameraMatrixOrigin { get; } = Identity();
         public float[] CameraMatrixOriginf { get; } = Array.ConvertAll(Identity(), d => (float)d);
         public Vec4f FogColor { get; } = new Vec4f(0.7f, 0.8f, 0.9f, 1);
         public float FogMin => 0;
@@ -81,7 +80,6 @@ namespace Host
         public HostShader(EnumShaderType type) { Type = type; }
         public EnumShaderType Type { get; }
         public string Code { get; set; }
-        public string PrefixCode { get; set; }
     }
 
     /// <summary>A shader program: it compiles when both sources are there, and keeps the uniforms set while in use.</summary>
@@ -99,7 +97,6 @@ namespace Host
         public bool Compiled { get; private set; }
         public IShader FragmentShader { get; set; }
         public IShader VertexShader { get; set; }
-        public IShader GeometryShader { get; set; }
 
         public bool Compile() => Compiled = !string.IsNullOrWhiteSpace(FragmentShader?.Code) && !string.IsNullOrWhiteSpace(VertexShader?.Code);
         public void Use() => render.ActiveShader = this;
@@ -137,8 +134,6 @@ namespace Host
             Programs[name] = p;
             return p.PassId;
         }
-
-        public IShaderProgram GetProgramByName(string name) => Programs.GetValueOrDefault(name);
     }
 
     public class GuiApi : IGuiAPI

@@ -23,7 +23,6 @@ namespace Vintagestory.API.Client
     {
         EnumShaderType Type { get; }
         string Code { get; set; }
-        string PrefixCode { get; set; }
     }
 
     public interface IShaderProgram : IDisposable
@@ -33,7 +32,6 @@ namespace Vintagestory.API.Client
         bool Disposed { get; }
         IShader FragmentShader { get; set; }
         IShader VertexShader { get; set; }
-        IShader GeometryShader { get; set; }
         bool Compile();
         void Use();
         void Stop();
@@ -52,7 +50,6 @@ namespace Vintagestory.API.Client
         IShaderProgram NewShaderProgram();
         IShader NewShader(EnumShaderType shaderType);
         int RegisterMemoryShaderProgram(string name, IShaderProgram program);
-        IShaderProgram GetProgramByName(string name);
     }
 
     public class MeshData
@@ -113,7 +110,6 @@ namespace Vintagestory.API.Client
         int FrameHeight { get; }
         IShaderProgram CurrentActiveShader { get; }
         float[] CurrentProjectionMatrix { get; }
-        double[] CameraMatrixOrigin { get; }
         float[] CameraMatrixOriginf { get; }
         Vec4f FogColor { get; }
         float FogMin { get; }

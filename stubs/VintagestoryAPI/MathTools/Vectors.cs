@@ -17,9 +17,6 @@ namespace Vintagestory.API.MathTools
         public Vec2d() { }
         public Vec2d(double x, double y) { X = x; Y = y; }
         public static Vec2d operator *(Vec2d v, double f) => new Vec2d(v.X * f, v.Y * f);
-        public static Vec2d operator +(Vec2d a, Vec2d b) => new Vec2d(a.X + b.X, a.Y + b.Y);
-        public static Vec2d operator -(Vec2d a, Vec2d b) => new Vec2d(a.X - b.X, a.Y - b.Y);
-        public double Length() => Math.Sqrt(X * X + Y * Y);
         public override string ToString() => X + ", " + Y;
     }
 
