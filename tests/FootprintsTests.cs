@@ -134,6 +134,23 @@ namespace Tests
         }
 
         [Fact]
+        public void EditedServerConfigIsTakenOnlyFromAnOperator()
+        {
+            using var s = new HostSession(Mod);
+            void Send() => Packets.SendFromClient(s.Host, "footprints_config", Mod, "Footprints.src.configs.ClientServerConfigSync+NetworkApiConfigClientServerSync",
+                p => Packets.Set(p, "ConfigData", "{ \"ConfigVersion\": 2, \"AffectPlayer\": false, \"PlayerFootprintLifespan\": 3 }"));
+            s.Host.Server.Player.PrivilegeSet.Remove("controlserver");
+            Send();
+            Assert.Contains("[chat] You need the controlserver privilege to change the footprints server settings.", s.Run());
+            s.Host.Server.Player.PrivilegeSet.Add("controlserver");
+            Send();
+            Assert.Contains("\"PlayerFootprintLifespan\": 3", File.ReadAllText(Path.Combine(s.Host.DataPath, "ModConfig", "Footprints-Server.json")));
+            s.Run(Ground(120));
+            s.Run("walk 120 1 5");
+            Assert.Equal(0, Prints(s.Run("frame")));
+        }
+
+        [Fact]
         public void DebugLoggingLaysTheGridAndLogsStats()
         {
             using var s = new DataSession(new() { ["Footprints-Client.json"] = "{ \"ConfigVersion\": 2, \"DebugLogging\": true }" }, Mod);

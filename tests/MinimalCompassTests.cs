@@ -66,6 +66,26 @@ namespace Tests
         }
 
         [Fact]
+        public void OperatorsSettingsUpdateIsBroadcastOthersAreRefused()
+        {
+            using var s = new HostSession(Mod);
+            void Send() => Packets.SendFromClient(s.Host, "minimalcompass", Mod, "MinimalCompass.UpdateServerConfig", p =>
+            {
+                var settings = Activator.CreateInstance(p.GetType().GetField("settings").FieldType);
+                Packets.Set(settings, "requiresItem", true);
+                ((HashSet<string>)settings.GetType().GetField("requiredItems").GetValue(settings)).Add("game:stick");
+                Packets.Set(p, "settings", settings);
+            });
+            s.Host.Server.Player.PrivilegeSet.Remove("controlserver");
+            Send();
+            Assert.Contains("text 'N'", s.Run("tick 1", "frame"));
+            s.Host.Server.Player.PrivilegeSet.Add("controlserver");
+            Send();
+            Assert.DoesNotContain("HudRenderer", s.Run("tick 1", "frame"));
+            Assert.Contains("text 'N'", s.Run("give game:stick", "tick 1", "frame"));
+        }
+
+        [Fact]
         public void ServerSettingsOfAnotherModVersionAreNotAdopted()
         {
             using var s = new HostSession(Mod);
