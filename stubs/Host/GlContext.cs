@@ -51,7 +51,7 @@ namespace Host
                 Release();
                 return Available = true;
             }
-            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException || e is GraphicsContextException)
+            catch (Exception e)
             {
                 return Fail(e.Message);
             }
