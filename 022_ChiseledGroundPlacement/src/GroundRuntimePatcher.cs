@@ -111,7 +111,7 @@ public static class GroundRuntimePatcher
         {
             foreach (MethodInfo method in type.GetMethods(InstanceMembers | BindingFlags.DeclaredOnly))
             {
-                ParameterInfo[] parameters = method.GetParameters();
+                ParameterInfo[] parameters = ParametersOf(method);
                 if (method.IsAbstract || parameters.Length == 0 || parameters[0].ParameterType != typeof(TCTCache)) continue;
                 Patch(harmony, method, typeof(GroundTesselationPatch), nameof(GroundTesselationPatch.Prefix), null, nameof(GroundTesselationPatch.Finalizer));
             }
@@ -146,5 +146,12 @@ public static class GroundRuntimePatcher
         try { return assembly.GetTypes(); }
         catch (ReflectionTypeLoadException error) { return error.Types.Where(type => type is not null); }
         catch { return Array.Empty<Type>(); }
+    }
+
+    /// <summary>No parameters when a parameter's type lives in an assembly that is not there (OpenTK's System.Drawing).</summary>
+    private static ParameterInfo[] ParametersOf(MethodInfo method)
+    {
+        try { return method.GetParameters(); }
+        catch { return Array.Empty<ParameterInfo>(); }
     }
 }

@@ -33,7 +33,7 @@ namespace Host
             => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class CoreApi : ICoreAPI
+    public abstract partial class CoreApi : ICoreAPI
     {
         public readonly GameHost Host;
         public readonly GameWorld WorldImpl;
@@ -121,7 +121,7 @@ namespace Host
         public IWorldManagerAPI WorldManager => WorldImpl;
     }
 
-    public class ClientCoreApi : CoreApi, ICoreClientAPI
+    public partial class ClientCoreApi : CoreApi, ICoreClientAPI
     {
         public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client) { }
 
@@ -134,9 +134,5 @@ namespace Host
         public ITesselatorAPI Tesselator { get; } = new Tesselator();
         public TextureAtlas BlockTextureAtlasImpl { get; } = new();
         public IBlockTextureAtlasAPI BlockTextureAtlas => BlockTextureAtlasImpl;
-        public InputApi InputImpl { get; } = new();
-        public IInputAPI Input => InputImpl;
-        public RenderApi RenderImpl { get; } = new();
-        public IRenderAPI Render => RenderImpl;
     }
 }

@@ -21,15 +21,7 @@ namespace Host
             if (print) TesselateBlockEntities(capi);
             if (print) TesselateDirtyBlocks(capi);
             if (print) TickParticles(capi);
-            foreach (var (renderer, stage, name) in capi.EventImpl.Renderers.OrderBy(r => r.renderer.RenderOrder).ToList())
-            {
-                capi.RenderImpl.Drawn.Clear();
-                renderer.OnRenderFrame(1 / 60f, stage);
-                if (!print || capi.RenderImpl.Drawn.Count == 0) continue;
-                host.Print("Renderer " + (name ?? renderer.GetType().Name) + " (" + stage + ") drew:");
-                foreach (var group in capi.RenderImpl.Drawn.GroupBy(d => d)) host.Print("    " + (group.Count() > 1 ? group.Count() + "x " : "") + group.Key);
-            }
-            capi.RenderImpl.Drawn.Clear();
+            host.RenderFrame(print);
         }
 
         /// <summary>Meshes again each plain block marked dirty since the last frame, through the chunk tesselator.</summary>

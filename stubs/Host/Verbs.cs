@@ -51,6 +51,14 @@ namespace Host
                 case "craft": Craft(); break;
                 case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
                 case "quit": Stop(); break;
+                case "tick": Tick(words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
+                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "spawn": Spawn(words[1], Pos(words, 2)); break;
+                case "climate": SetClimate(words); break;
+                case "waypoint": Waypoint(words); break;
+                case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
+                case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;
+                case "land": Land(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -344,6 +352,127 @@ namespace Host
                 Server.EventImpl.RaiseChunkColumnUnloaded(new Vec3i(at[0], at[1], at[2]));
                 Print("Unloaded chunk column " + at[0] + ", " + at[1] + ", " + at[2]);
             }
+        }
+
+        /// <summary>Advances game time by the given seconds: listeners, callbacks and the calendar.</summary>
+        void Tick(double seconds)
+        {
+            AdvanceTime((long)(seconds * 1000));
+            Print(string.Format(CultureInfo.InvariantCulture, "Time {0:0.##}s, {1:00}:{2:00} day {3}", ElapsedMilliseconds / 1000.0, (int)Calendar.HourOfDay, (int)(Calendar.HourOfDay % 1 * 60), (int)Calendar.TotalDays));
+        }
+
+        /// <summary>Moves the calendar on by the given in-game hours.</summary>
+        void Hours(double hours)
+        {
+            Calendar.AddedHours += hours;
+            Print(string.Format(CultureInfo.InvariantCulture, "Calendar {0:00}:{1:00} day {2}, month {3}, {4}", (int)Calendar.HourOfDay, (int)(Calendar.HourOfDay % 1 * 60), (int)Calendar.TotalDays, Calendar.Month, Calendar.GetSeason(null)));
+        }
+
+        void Spawn(string code, BlockPos pos)
+        {
+            var loc = AssetLocation.Create(code);
+            var type = EntityType(loc);
+            if (type == null) { Print("[error] No such entity type: " + code); return; }
+            var at = new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+            long id = Server.WorldImpl.NextEntityId();
+            var entity = Server.WorldImpl.SpawnEntityOfType(type, loc, at, id);
+            if (entity == null) return;
+            Client.WorldImpl.SpawnEntityOfType(type, loc, at, id);
+            Print("Spawned " + entity.Code + " #" + id + " at " + pos);
+        }
+
+        /// <summary>climate &lt;temperature&gt; [rainfall] [forest density]: the climate at every position.</summary>
+        void SetClimate(string[] words)
+        {
+            float Arg(int i, float old) => words.Length > i ? float.Parse(words[i], CultureInfo.InvariantCulture) : old;
+            Climate.Temperature = Arg(1, Climate.Temperature);
+            Climate.Rainfall = Climate.WorldgenRainfall = Arg(2, Climate.Rainfall);
+            Climate.ForestDensity = Arg(3, Climate.ForestDensity);
+            Print(string.Format(CultureInfo.InvariantCulture, "Climate {0} C, rainfall {1}, forest {2}", Climate.Temperature, Climate.Rainfall, Climate.ForestDensity));
+        }
+
+        /// <summary>waypoint &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;pinned|unpinned&gt; &lt;title&gt;: the player adds a map waypoint.</summary>
+        void Waypoint(string[] words)
+        {
+            var pos = Pos(words, 1);
+            AddWaypoint(new Vec3d(pos.X, pos.Y, pos.Z), string.Join(" ", words.Skip(5)), words[4] == "pinned");
+            Print("Waypoint " + string.Join(" ", words.Skip(5)) + " at " + pos);
+        }
+
+        /// <summary>gui &lt;element key&gt; [value]: the player works an element of an open dialog (slider, switch, tab, title bar's close).</summary>
+        void GuiInput(string key, string value)
+        {
+            var element = Client.GuiImpl.OpenedGuis.AsEnumerable().Reverse().SelectMany(d => d.Composers.Values.Where(c => c != null))
+                .Select(c => c.GetElement(key)).FirstOrDefault(e => e != null);
+            if (element == null) { Print("[error] No element " + key + " in an open dialog"); return; }
+            element.OnPlayerInput(value);
+            Print("Set " + key + (value != null ? " to " + value : ""));
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player walks on the ground in a straight line to the block, a foot step each block.</summary>
+        void WalkPlayer(BlockPos to)
+        {
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            var entities = new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity };
+            var from = entities[1].Pos.XYZ;
+            double length = from.DistanceTo(target), sinceStep = 0;
+            float yaw = (float)Math.Atan2(target.X - from.X, target.Z - from.Z);
+            int steps = 0;
+            for (double done = 0; done < length;)
+            {
+                double step = Math.Min(0.1, length - done);
+                done += step;
+                sinceStep += step;
+                foreach (var e in entities)
+                {
+                    e.OnGround = true;
+                    e.Pos.Yaw = e.ServerPos.Yaw = yaw;
+                    e.Pos.Motion.Set((target.X - from.X) / length * 0.1, 0, (target.Z - from.Z) / length * 0.1);
+                    e.Pos.SetPos(from.X + (target.X - from.X) * done / length, target.Y, from.Z + (target.Z - from.Z) * done / length);
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (sinceStep >= 1 - 1e-9) { sinceStep = 0; steps++; entities[1].TriggerFootStep(); }
+            }
+            foreach (var e in entities) e.Pos.Motion.Set(0, 0, 0);
+            Print("Walked to " + to + ", " + steps + " steps");
+        }
+
+        /// <summary>land &lt;speed&gt;: the player lands on the ground falling at that speed (blocks a tick).</summary>
+        void Land(double speed)
+        {
+            foreach (var e in new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity }) e.OnGround = true;
+            Client.Player.Entity.TriggerImpact(-speed);
+            Print("Landed at " + speed);
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;entity id&gt;: the entity walks there at 0.6 blocks a second, playing its walk animation on the server.</summary>
+        void WalkEntity(long id, BlockPos to)
+        {
+            var server = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            var client = Client.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            if (server == null) { Print("[error] No entity #" + id); return; }
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            const double speed = 0.6;
+            server.AnimManager?.StartAnimation("walk");
+            long listener = 0;
+            listener = Server.EventImpl.RegisterGameTickListener(dt =>
+            {
+                var pos = server.Pos.XYZ;
+                double dist = pos.DistanceTo(target), step = Math.Min(dist, speed * dt);
+                foreach (var e in new[] { server, client }.Where(e => e != null))
+                {
+                    e.Pos.Yaw = (float)Math.Atan2(target.X - pos.X, target.Z - pos.Z);
+                    e.Pos.Motion.Set(dist > 0 ? (target.X - pos.X) / dist * speed / 60 : 0, 0, dist > 0 ? (target.Z - pos.Z) / dist * speed / 60 : 0);
+                    e.Pos.SetPos(pos.X + (dist > 0 ? (target.X - pos.X) / dist * step : 0), target.Y, pos.Z + (dist > 0 ? (target.Z - pos.Z) / dist * step : 0));
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (step < dist) return;
+                foreach (var e in new[] { server, client }.Where(e => e != null)) e.Pos.Motion.Set(0, 0, 0);
+                server.AnimManager?.StopAnimation("walk");
+                Server.EventImpl.UnregisterGameTickListener(listener);
+                Print("#" + id + " arrived at " + to);
+            }, 50);
+            Print("#" + id + " walks to " + to);
         }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the engine's client input: hotkeys, mouse events and in-world actions.
+// Stand-in for the engine's client input and settings: hotkeys, mouse events, in-world actions and the client settings store.
+using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 
@@ -6,13 +7,14 @@ namespace Vintagestory.API.Client
 {
     public enum GlKeys { Unknown = 0, A = 83, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
 
-    public enum HotkeyType { GUIOrOtherControls, HelpAndOverlays, CharacterControls, MovementControls, CreativeTool, CreativeOrSpectatorTool, DevTool, MouseModifiers }
+    public enum HotkeyType { GUIOrOtherControls, HelpAndOverlays, CharacterControls, MovementControls, CreativeTool, CreativeOrSpectatorTool, DevTool, MouseModifiers, MouseControls }
 
     public enum EnumMouseButton { Left, Middle, Right, Button4, Button5, Button6, Button7, Button8, None = 255 }
 
     public class KeyCombination
     {
         public int KeyCode;
+        public int? SecondKeyCode;
         public bool Ctrl, Alt, Shift;
     }
 
@@ -21,11 +23,9 @@ namespace Vintagestory.API.Client
         public string Code;
         public string Name;
         public KeyCombination CurrentMapping;
-        public HotkeyType KeyType;
+        public HotkeyType KeyCombinationType;
         public ActionConsumable<KeyCombination> Handler;
     }
-
-    public delegate bool ActionConsumable<T>(T t);
 
     public class MouseButtonState
     {
@@ -53,6 +53,25 @@ namespace Vintagestory.API.Client
         event OnEntityAction InWorldAction;
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
+    }
+
+    public interface ISettingsClass<T>
+    {
+        T this[string key] { get; set; }
+        T Get(string key, T defaultValue = default);
+        void Set(string key, T value, bool shouldTriggerWatchers);
+        void AddWatcher(string key, OnSettingsChanged<T> handler);
+    }
+
+    public delegate void OnSettingsChanged<T>(T newValue);
+
+    public interface ISettings
+    {
+        ISettingsClass<bool> Bool { get; }
+        ISettingsClass<int> Int { get; }
+        ISettingsClass<float> Float { get; }
+        ISettingsClass<string> String { get; }
     }
 }
 

@@ -1,6 +1,8 @@
-// Stand-in for the engine's rendering API: renderers, shaders, uploaded meshes and matrices; draws are recorded, not made.
+// Stand-in for the engine's client rendering: renderers, meshes, shaders, textures and matrices. Nothing is drawn;
+// the host records each call and prints it on `frame`.
 using System;
 using System.Collections.Generic;
+using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
@@ -50,9 +52,69 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public interface IShaderProgram
+    public delegate bool ActionBoolReturn();
+
+    public enum EnumShaderType { FragmentShader, VertexShader, GeometryShader }
+
+    public interface IShader
     {
+        EnumShaderType Type { get; }
+        string Code { get; set; }
+    }
+
+    public interface IShaderProgram : IDisposable
+    {
+        int PassId { get; }
+        string PassName { get; }
+        bool Disposed { get; }
+        IShader FragmentShader { get; set; }
+        IShader VertexShader { get; set; }
+        bool Compile();
+        void Use();
         void Stop();
+        void Uniform(string uniformName, float value);
+        void Uniform(string uniformName, int value);
+        void Uniform(string uniformName, float x, float y);
+        void Uniform(string uniformName, Vec2f value);
+        void Uniform(string uniformName, Vec3f value);
+        void Uniform(string uniformName, Vec4f value);
+        void UniformMatrix(string uniformName, float[] matrix);
+        void BindTexture2D(string samplerName, int textureId, int textureNumber);
+    }
+
+    public interface IShaderAPI
+    {
+        IShaderProgram NewShaderProgram();
+        IShader NewShader(EnumShaderType shaderType);
+        int RegisterMemoryShaderProgram(string name, IShaderProgram program);
+    }
+
+    public abstract class MeshRef : IDisposable
+    {
+        public abstract bool Initialized { get; }
+        public bool Disposed { get; protected set; }
+        public virtual void Dispose() => Disposed = true;
+    }
+
+    public class FrameBufferRef
+    {
+        public int FboId;
+        public int Width;
+        public int Height;
+    }
+
+    /// <summary>A texture held by the GPU: its id and size.</summary>
+    public class LoadedTexture : IDisposable
+    {
+        protected ICoreClientAPI capi;
+        public int TextureId;
+        public int Width;
+        public int Height;
+
+        public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) { this.capi = capi; TextureId = textureId; Width = width; Height = height; }
+
+        public virtual void Dispose() => TextureId = 0;
     }
 
     public interface IStandardShaderProgram : IShaderProgram
@@ -74,19 +136,50 @@ namespace Vintagestory.API.Client
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
         void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
         void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color);
+        int FrameWidth { get; }
+        int FrameHeight { get; }
+        IShaderProgram CurrentActiveShader { get; }
+        float[] CurrentProjectionMatrix { get; }
+        Vec4f FogColor { get; }
+        float FogMin { get; }
+        float FogDensity { get; }
+
+        MeshRef UploadMesh(MeshData data);
+        void DeleteMesh(MeshRef vao);
+        void RenderMesh(MeshRef meshRef);
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
+        void GLEnableDepthTest();
+        void GLDisableDepthTest();
+        void BindTexture2d(int textureid);
+        int GetOrLoadTexture(AssetLocation name);
+        bool RemoveTexture(AssetLocation name);
+        void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color);
+        void Render2DTexture(int textureid, float x1, float y1, float width, float height, float z = 50, Vec4f color = null);
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50);
+    }
+
+    public enum EnumBlendMode { Standard, Additive, Multiply, Overlay, PremultipliedAlpha }
+
+    /// <summary>Builds quads for simple flat meshes.</summary>
+    public static class QuadMeshUtil
+    {
+        /// <summary>A quad in the XY plane from (x,y) of the given size, with uvs from 0 to 1.</summary>
+        public static MeshData GetCustomQuadModelData(float x, float y, float z, float dw, float dh)
+        {
+            var m = new MeshData(4, 6);
+            float[] corners = { x, y, z, x + dw, y, z, x + dw, y + dh, z, x, y + dh, z };
+            Array.Copy(corners, m.xyz, 12);
+            Array.Copy(new float[] { 0, 0, 1, 0, 1, 1, 0, 1 }, m.Uv, 8);
+            Array.Copy(new[] { 0, 1, 2, 0, 2, 3 }, m.Indices, 6);
+            m.VerticesCount = 4;
+            m.IndicesCount = 6;
+            return m;
+        }
     }
 }
 
 namespace Vintagestory.API.MathTools
 {
-    public class Vec4f
-    {
-        public float X, Y, Z, W;
-        public Vec4f() { }
-        public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
-        public override string ToString() => X + ", " + Y + ", " + Z + ", " + W;
-    }
-
     public class Vec2i : IEquatable<Vec2i>
     {
         public int X, Y;

@@ -91,9 +91,24 @@ namespace Vintagestory.API.Client
         public byte[] Rgba = new byte[0];
         public int VerticesCount;
         public List<TextureAtlasPosition> Textures = new List<TextureAtlasPosition>();
+        public float[] Uv;
+        public int[] Indices;
+        public int IndicesCount;
+        public int VerticesMax;
+        public int IndicesMax;
 
         public MeshData() { }
         public MeshData(int capacityVertices) { }
+
+        public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true)
+        {
+            VerticesMax = capacityVertices;
+            IndicesMax = capacityIndices;
+            xyz = new float[capacityVertices * 3];
+            Indices = new int[capacityIndices];
+            if (withUv) Uv = new float[capacityVertices * 2];
+            if (withRgba) Rgba = new byte[capacityVertices * 4];
+        }
 
         public void AddMeshData(MeshData data)
         {

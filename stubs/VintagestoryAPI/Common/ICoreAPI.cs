@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+        IEntityTagRegistry EntityTagRegistry { get; }
     }
 
     public interface IClassRegistryAPI
@@ -100,6 +102,9 @@ namespace Vintagestory.API.Common
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        IGameCalendar Calendar { get; }
+        int SeaLevel { get; }
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
     }
 
     public interface IBlockAccessor
@@ -119,6 +124,12 @@ namespace Vintagestory.API.Common
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         Vec4f GetLightRGBs(int posX, int posY, int posZ);
+        Block GetBlock(BlockPos pos, int layer);
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        Vec3d GetWindSpeedAt(BlockPos pos);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IChunkProvider

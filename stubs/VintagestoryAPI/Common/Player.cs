@@ -56,6 +56,15 @@ namespace Vintagestory.API.Common
         /// <summary>Where the camera is: at the player's feet; the eyes are LocalEyePos above it.</summary>
         public Vec3d CameraPos => Pos.XYZ;
         public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
+        public event System.Action OnFootStep;
+        public event System.Action<double> OnImpact;
+
+        /// <summary>The game raises these as the player walks and lands.</summary>
+        public void TriggerFootStep() => OnFootStep?.Invoke();
+        public void TriggerImpact(double motionY) => OnImpact?.Invoke(motionY);
+
+        /// <summary>A player stands 1.8 blocks tall.</summary>
+        public EntityPlayer() { SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f); }
     }
 }
 
@@ -74,6 +83,7 @@ namespace Vintagestory.API.Common.Entities
 
         /// <summary>The unit vector the yaw (about Y, 0 looking toward +Z) and pitch (up positive) look along.</summary>
         public Vec3f GetViewVector() => new Vec3f((float)(System.Math.Sin(Yaw) * System.Math.Cos(Pitch)), (float)System.Math.Sin(Pitch), (float)(System.Math.Cos(Yaw) * System.Math.Cos(Pitch)));
+        public Vec3d Motion = new Vec3d();
     }
 
     public class Entity
@@ -86,7 +96,7 @@ namespace Vintagestory.API.Common.Entities
         public EntityPos ServerPos = new EntityPos();
         public EntityPos SidedPos => Api?.Side == EnumAppSide.Server ? ServerPos : Pos;
         public ITreeAttribute Attributes = new TreeAttribute();
-        public ITreeAttribute WatchedAttributes = new TreeAttribute();
+        public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
         public bool Alive = true;
 
         public virtual void Initialize(ICoreAPI api)
@@ -97,13 +107,18 @@ namespace Vintagestory.API.Common.Entities
 
         public override string ToString() => Code + " #" + EntityId;
 
-        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1f, 0.3f);
 
         public virtual void TeleportTo(Vec3d position)
         {
             Pos.SetPos(position);
             ServerPos.SetPos(position);
         }
+        public IAnimationManager AnimManager;
+        public EntityProperties Properties = new EntityProperties();
+        public TagSetFast Tags;
+        public bool OnGround;
+        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the engine's boxes and small math helpers: cuboids that rotate and clamp, sizes, hashes.
+// Stand-in for the engine's boxes and small math helpers: cuboids that rotate and clamp, sizes.
 using System;
 
 namespace Vintagestory.API.MathTools
@@ -52,6 +52,12 @@ namespace Vintagestory.API.MathTools
             X1 += dx; Y1 += dy; Z1 += dz; X2 += dx; Y2 += dy; Z2 += dz;
             return this;
         }
+
+        public float XSize => X2 - X1;
+        public float YSize => Y2 - Y1;
+        public float ZSize => Z2 - Z1;
+
+        public float MaxY => System.Math.Max(Y1, Y2);
     }
 
     public class Size2i
@@ -59,16 +65,5 @@ namespace Vintagestory.API.MathTools
         public int Width, Height;
         public Size2i() { }
         public Size2i(int width, int height) { Width = width; Height = height; }
-    }
-
-    public static class GameMath
-    {
-        /// <summary>A hash of three ints brought into 0..mod-1.</summary>
-        public static int MurmurHash3Mod(int x, int y, int z, int mod)
-        {
-            uint h = (uint)x * 0xcc9e2d51 ^ (uint)y * 0x1b873593 ^ (uint)z * 0xe6546b64;
-            h ^= h >> 16; h *= 0x85ebca6b; h ^= h >> 13; h *= 0xc2b2ae35; h ^= h >> 16;
-            return (int)(h % (uint)mod);
-        }
     }
 }

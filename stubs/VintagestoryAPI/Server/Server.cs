@@ -10,6 +10,7 @@ namespace Vintagestory.API.Server
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
+        void SendLocalisedMessage(int groupId, string message, params object[] args);
     }
 
     public interface IServerWorldAccessor : IWorldAccessor { }
@@ -43,7 +44,4 @@ namespace Vintagestory.API.Server
     {
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
     }
-
-    /// <summary>A server event about one player (joined, now playing, left).</summary>
-    public delegate void PlayerDelegate(IServerPlayer byPlayer);
 }

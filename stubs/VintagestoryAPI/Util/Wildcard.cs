@@ -26,5 +26,7 @@ namespace Vintagestory.API.Util
     {
         /// <summary>The text as an int, or the default when it is not a number.</summary>
         public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int value) ? value : defaultValue;
+
+        public static bool StartsWithFast(this string value, string reference) => value.StartsWith(reference, System.StringComparison.Ordinal);
     }
 }
