@@ -2,6 +2,7 @@
 // assets/<domain>/ folder and the host's own assets/game/; block and item types come from their JSON.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
@@ -41,17 +42,26 @@ namespace Host
 
     public class ClassRegistry : IClassRegistryAPI
     {
-        public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block) };
+        public readonly Dictionary<string, Type> BlockClasses = new()
+        {
+            ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock),
+            ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock),
+            ["BlockGroundStorage"] = typeof(Vintagestory.GameContent.BlockGroundStorage), ["BlockOilLamp"] = typeof(Vintagestory.GameContent.BlockOilLamp),
+            ["BlockBed"] = typeof(Vintagestory.GameContent.BlockBed), ["BlockItemPile"] = typeof(Vintagestory.GameContent.BlockItemPile)
+        };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
-            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
+            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
+            ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel),
+            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass), ["ItemPileable"] = typeof(Vintagestory.GameContent.ItemPileable)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new() { ["RightClickConstruction"] = typeof(Vintagestory.GameContent.RightClickConstruction) };
         public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };
         public readonly Dictionary<string, Type> BlockEntities = new()
         {
             ["GenericTypedContainer"] = typeof(Vintagestory.GameContent.BlockEntityGenericTypedContainer), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage),
-            ["Forge"] = typeof(Vintagestory.GameContent.BlockEntityForge), ["Bloomery"] = typeof(Vintagestory.GameContent.BlockEntityBloomery)
+            ["Forge"] = typeof(Vintagestory.GameContent.BlockEntityForge), ["Bloomery"] = typeof(Vintagestory.GameContent.BlockEntityBloomery),
+            ["Chisel"] = typeof(Vintagestory.GameContent.BlockEntityChisel), ["Bed"] = typeof(Vintagestory.GameContent.BlockEntityBed)
         };
         public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityItem"] = typeof(EntityItem), ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
 
@@ -89,9 +99,9 @@ namespace Host
         public static void Load(CoreApi api)
         {
             var world = api.WorldImpl;
-            world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
+            world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0, Replaceable = 9999 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
-            foreach (var json in Variants(JObject.Parse(asset.ToText())))
+            foreach (var json in Variants(JsonPatcher.Load(api.AssetsImpl, asset)))
             {
                 var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
                 if (block == null) continue;
@@ -103,7 +113,7 @@ namespace Host
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
-            foreach (var json in Variants(JObject.Parse(asset.ToText())))
+            foreach (var json in Variants(JsonPatcher.Load(api.AssetsImpl, asset)))
             {
                 var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
                 if (item == null) continue;
@@ -133,6 +143,12 @@ namespace Host
                 withBehaviors.BlockEntityBehaviors = entityBehaviors.Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
             BlockProperties.ReadCollectible(obj, json);
             ReadDetails(obj, json);
+            var textures = (json["textures"] as JObject)?.Properties().ToDictionary(p => p.Name, p => new CompositeTexture(AssetLocation.Create((string)(p.Value["base"] ?? p.Value), asset.Location.Domain)));
+            if (textures != null && obj is Block block) block.Textures = textures;
+            if (textures != null && obj is Item item) item.Textures = textures;
+            if (obj is Block asBlock && json["blockmaterial"] != null) asBlock.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
+            if (obj is Block asCube && json["drawtype"] != null) asCube.DrawType = Enum.Parse<EnumDrawType>((string)json["drawtype"], true);
+            if (obj is Block asBoxed && json["collisionbox"] != null) asBoxed.CollisionBoxes = new[] { json["collisionbox"].ToObject<Vintagestory.API.MathTools.Cuboidf>() };
             return obj;
         }
 

@@ -33,7 +33,7 @@ namespace Host
             => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class CoreApi : ICoreAPI
+    public abstract partial class CoreApi : ICoreAPI
     {
         public readonly GameHost Host;
         public readonly GameWorld WorldImpl;
@@ -136,6 +136,5 @@ namespace Host
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
 
         public ITesselatorAPI Tesselator => Host.TesselatorImpl;
-        public ISettings Settings { get; } = new ClientSettingsStore();
     }
 }

@@ -20,10 +20,13 @@ namespace Host
 
         public event Action SaveGameLoaded;
         public event Action GameWorldSave;
-        public event PlayerDelegate PlayerJoin;
-        public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerDisconnect;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
         public event Action<Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        public event MouseEventDelegate MouseDown;
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
@@ -73,5 +76,21 @@ namespace Host
             var handling = EnumHandling.PassThrough;
             foreach (IsPlayerReadyDelegate handler in IsPlayerReady?.GetInvocationList() ?? new Delegate[0]) handler(ref handling);
         }
+
+        /// <summary>Runs the tasks queued for the main thread, as a frame does.</summary>
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
+
+        /// <summary>Raises a mouse button press; true when a handler marked it handled.</summary>
+        public bool RaiseMouseDown(MouseEvent e)
+        {
+            MouseDown?.Invoke(e);
+            return e.Handled;
+        }
+
+        public void RaiseChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
+        public void RaiseChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
     }
 }

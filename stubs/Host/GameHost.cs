@@ -37,6 +37,7 @@ namespace Host
             this.output = output;
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
+            Vintagestory.API.Config.GamePaths.DataPath = DataPath;
         }
 
         public void Print(string line) => output.WriteLine(line.Replace("\0", ""));
@@ -68,7 +69,8 @@ namespace Host
                 var folderName = Path.GetFileName(folder);
                 if (wanted.Count > 0 && !wanted.Any(w => string.Equals(w.TrimEnd('/'), folderName, StringComparison.OrdinalIgnoreCase) || string.Equals(w, info.ModID, StringComparison.OrdinalIgnoreCase))) continue;
                 foreach (var dll in Directory.GetFiles(folder, "*.dll")) assemblyFolders.TryAdd(Path.GetFileNameWithoutExtension(dll), folder);
-                mods.Add((info, folder, Assembly.LoadFrom(Path.Combine(folder, folderName + ".dll"))));
+                var modDll = Path.Combine(folder, folderName + ".dll");
+                mods.Add((info, folder, info.Type == "content" && !File.Exists(modDll) ? null : Assembly.LoadFrom(modDll)));
             }
 
             Assets.Roots.Add(("game", Path.Combine(AppContext.BaseDirectory, "assets", "game")));
@@ -89,6 +91,7 @@ namespace Host
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
             ClientReady();
             StartEntities();
+            StartEngineClient();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -100,9 +103,9 @@ namespace Host
         {
             foreach (var (info, folder, assembly) in mods)
             {
-                var mod = new Mod(info, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);
+                var mod = new Mod(new ModInfo { Type = info.Type, ModID = info.ModID, Name = info.Name, Version = info.Version }, new SideLogger(this, api.SideName, info.ModID), Path.Combine(folder, Path.GetFileName(folder) + ".dll"), folder);
                 api.ModLoaderImpl.ModList.Add(mod);
-                foreach (var type in assembly.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+                foreach (var type in (assembly?.GetTypes() ?? Type.EmptyTypes).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
                 {
                     var system = (ModSystem)Activator.CreateInstance(type);
                     if (!system.ShouldLoad(api.Side)) continue;
@@ -173,6 +176,7 @@ namespace Host
                 foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
                 Client.EventImpl.RaiseChunkDirty(pos, clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.MarkedDirty);
             }
+            SyncEntities();
             Hub.Pump();
         }
 
@@ -184,7 +188,12 @@ namespace Host
             return copy;
         }
 
-        public void MirrorBlock(BlockPos pos, int blockId) => Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+        public void MirrorBlock(BlockPos pos, int blockId)
+        {
+            var old = Client.WorldImpl.GetBlock(pos);
+            Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+            Client.EventImpl.RaiseBlockChanged(pos.Copy(), old);
+        }
 
         public void MirrorBlockEntity(BlockPos pos, ITreeAttribute tree)
             => Client.WorldImpl.GetBlockEntity(pos)?.FromTreeAttributes(tree.Clone(), Client.World);

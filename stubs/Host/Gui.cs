@@ -59,7 +59,22 @@ namespace Host
         public Dictionary<string, HotKey> HotKeys { get; } = new();
         public HashSet<string> HeldHotKeys { get; } = new();
 
+        public bool MouseGrabbed => true;
+        public event OnEntityAction InWorldAction;
+
         public bool IsHotKeyPressed(string hotKeyCode) => HeldHotKeys.Contains(hotKeyCode);
+
+        /// <summary>Raises an in-world action; true when a handler took it.</summary>
+        public bool RaiseInWorldAction(EnumEntityAction action, bool on)
+        {
+            var handled = EnumHandling.PassThrough;
+            foreach (OnEntityAction handler in InWorldAction?.GetInvocationList() ?? Array.Empty<Delegate>())
+            {
+                handler(action, on, ref handled);
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+            return handled != EnumHandling.PassThrough;
+        }
         public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
 
         public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)

@@ -1,5 +1,7 @@
 // Stand-in for the engine's world manager and tesselation: meshes are built as plain vertex lists and the
 // block entities' meshes, effects and sounds playing are printed on `frame` (the renderers are in Render.cs).
+// A shape with elements gives a cube per element; one without (only texture codes) gives 4 vertices per selected
+// element, 24 when none are selected. Each mesh keeps the atlas places of the shape's textures.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -24,6 +26,9 @@ namespace Host
     {
         readonly GameHost host;
         readonly TextureAtlas atlas;
+        /// <summary>What was tesselated since it was last cleared: "'type': n elements" (or "all elements").</summary>
+        public readonly List<string> Log = new();
+
         public Tesselator(GameHost host, TextureAtlas atlas) { this.host = host; this.atlas = atlas; }
 
         public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = MeshData.Cube(0, 0, 0, 1, 1, 1);
@@ -32,9 +37,18 @@ namespace Host
 
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null)
         {
+            Log.Add("'" + typeForLogging + "': " + (selectiveElements != null ? selectiveElements.Length + " elements" : "all elements"));
+            if (shapeBase?.Elements == null || shapeBase.Elements.Length == 0)
+            {
+                int vertices = selectiveElements != null ? 4 * selectiveElements.Length : 24;
+                modeldata = new MeshData { VerticesCount = vertices, xyz = new float[vertices * 3], Rgba = Enumerable.Repeat((byte)255, vertices * 4).ToArray(), Flags = new int[vertices] };
+                foreach (var code in shapeBase?.Textures?.Keys ?? Enumerable.Empty<string>()) modeldata.Textures.Add(texSource[code]);
+                return;
+            }
             modeldata = new MeshData(24, 36);
             var names = new List<string>();
             var textures = new SortedSet<string>();
+            Dictionary<string, TextureAtlasPosition> places = null;
             foreach (var element in Flatten(shapeBase.Elements))
             {
                 if (selectiveElements != null && !selectiveElements.Contains(element.Name)) continue;
@@ -42,8 +56,10 @@ namespace Host
                 var to = element.To ?? new double[] { 16, 16, 16 };
                 modeldata.AddMeshData(MeshData.Cube((float)from[0] / 16, (float)from[1] / 16, (float)from[2] / 16, (float)to[0] / 16, (float)to[1] / 16, (float)to[2] / 16));
                 names.Add(element.Name);
-                foreach (var code in shapeBase.Textures?.Keys ?? Enumerable.Empty<string>()) if (texSource[code] is { } tex) textures.Add(code + "=" + tex.Code);
+                places ??= (shapeBase.Textures?.Keys ?? Enumerable.Empty<string>()).ToDictionary(code => code, code => texSource[code]);
+                foreach (var (code, tex) in places) if (tex != null) textures.Add(code + "=" + tex.Code);
             }
+            if (places != null) modeldata.Textures.AddRange(places.Values);
             host.RecordEffect("client", "shape", typeForLogging + " elements " + string.Join("+", names) + " textures " + string.Join(",", textures));
         }
 
@@ -58,11 +74,13 @@ namespace Host
             => (elements ?? Enumerable.Empty<ShapeElement>()).SelectMany(e => new[] { e }.Concat(Flatten(e.Children)));
     }
 
-    /// <summary>The meshes a block entity adds to its chunk.</summary>
+    /// <summary>The meshes a block entity adds to its chunk, with the tint each was given.</summary>
     public class MeshPool : ITerrainMeshPool
     {
-        public readonly List<MeshData> Meshes = new();
-        public void AddMeshData(MeshData data, int lodlevel = 1) { if (data != null) Meshes.Add(data); }
+        public readonly List<(MeshData mesh, ColorMapData? colormap)> Added = new();
+        public IEnumerable<MeshData> Meshes => Added.Select(a => a.mesh);
+        public void AddMeshData(MeshData data, int lodlevel = 1) { if (data != null) Added.Add((data, null)); }
+        public void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1) { if (data != null) Added.Add((data, colormapdata)); }
     }
 
     public partial class GameHost
@@ -71,21 +89,33 @@ namespace Host
         public TextureAtlas BlockAtlas => Client.RenderImpl.BlockAtlas;
         Tesselator tesselator;
         int effectsShown;
+        /// <summary>Where a block entity's meshes replaced the block's own this frame.</summary>
+        readonly HashSet<BlockPos> ownMeshes = new();
 
         public Tesselator TesselatorImpl => tesselator ??= new Tesselator(this, BlockAtlas);
 
         /// <summary>
         /// One frame's world: each client block entity's meshes (vertices, with the extents of each
-        /// mesh), then the sounds and particles since the last frame, then the sounds still playing.
+        /// mesh; then as "Tesselated ...": the shapes tesselated and each mesh's vertices, tint and textures),
+        /// then the sounds and particles since the last frame, then the sounds still playing.
         /// </summary>
         void RenderWorld()
         {
+            ownMeshes.Clear();
             foreach (var be in Client.WorldImpl.AllBlockEntities.ToList())
             {
                 var pool = new MeshPool();
+                TesselatorImpl.Log.Clear();
                 bool skipDefault = be.OnTesselation(pool, TesselatorImpl);
-                if (pool.Meshes.Count == 0 && !skipDefault) continue;
+                if (skipDefault) ownMeshes.Add(be.Pos.Copy());
+                if (pool.Added.Count == 0 && !skipDefault) continue;
                 Print("Mesh " + be.Block?.Code + " at " + be.Pos + ": " + string.Join(", ", pool.Meshes.Select(Describe)) + (skipDefault ? "" : " + block"));
+                if (pool.Added.Count == 0) continue;
+                Print("Tesselated " + be.Block.Code + " at " + be.Pos + (skipDefault ? "" : " (with its block mesh)") + ":");
+                foreach (var entry in TesselatorImpl.Log) Print("    shape " + entry);
+                foreach (var (mesh, colormap) in pool.Added)
+                    Print("    mesh " + mesh.VerticesCount + " vertices" + (colormap != null ? ", tinted" : "")
+                        + (mesh.Textures.Count > 0 ? ", textures " + string.Join(", ", mesh.Textures.Select(BlockAtlas.NameOf)) : ""));
             }
             foreach (var effect in Effects.Skip(effectsShown)) Print("  " + effect);
             effectsShown = Effects.Count;

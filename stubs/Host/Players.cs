@@ -11,7 +11,7 @@ namespace Host
         public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
     }
 
-    public class Player : IServerPlayer, IClientPlayer
+    public partial class Player : IServerPlayer, IClientPlayer
     {
         readonly GameHost host;
         public readonly HashSet<string> PrivilegeSet = new(Privilege.AllCodes);
@@ -41,10 +41,5 @@ namespace Host
 
         public void TriggerFpAnimation(EnumHandInteract anim) { }
         public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
-    }
-
-    public class WorldPlayerData : IWorldPlayerData
-    {
-        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
     }
 }

@@ -1,6 +1,9 @@
 // Stand-in for the game client's renderer: renderers registered per stage run on `frame`, textures
 // and atlases are bookkeeping (ids, sizes, what was drawn into them), and every draw to the screen
 // or into the world is printed. Sounds, particles and 2D textures drawn are recorded and printed on `frame`.
+// Each draw call is also noted in Calls, which `frame` prints with the renderer that made it (ClientRender.cs);
+// shader programs keep the uniforms set while in use.
+using System.Globalization;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -13,13 +16,6 @@ namespace Host
 
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage, profilingName));
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
-
-        /// <summary>One frame: each stage in order, its renderers by render order.</summary>
-        public void RenderFrame(float deltaTime)
-        {
-            foreach (var (renderer, stage, _) in Renderers.OrderBy(r => r.stage).ThenBy(r => r.renderer.RenderOrder).ToList())
-                renderer.OnRenderFrame(deltaTime, stage);
-        }
     }
 
     public partial class ClientCoreApi
@@ -30,11 +26,15 @@ namespace Host
         public IRenderAPI Render => RenderImpl;
         public ITextureAtlasAPI ItemTextureAtlas => RenderImpl.ItemAtlas;
         public IBlockTextureAtlasAPI BlockTextureAtlas => RenderImpl.BlockAtlas;
+        public TextureAtlas BlockTextureAtlasImpl => RenderImpl.BlockAtlas;
         public ITextureAtlasAPI EntityTextureAtlas => RenderImpl.EntityAtlas;
     }
 
     public partial class GuiApi
     {
+        TextTextureUtil textTexture;
+        public TextTextureUtil TextTexture => textTexture ??= new TextTextureUtil(host.Client);
+
         public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
             => host.Client.RenderImpl.LoadSurface(surface, intoTexture);
 
@@ -70,6 +70,27 @@ namespace Host
         Size2i IBlockTextureAtlasAPI.Size => AtlasSize;
         public Size2i AtlasSize => new Size2i(Size, Size);
         public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition { Code = "unknown" };
+        readonly Dictionary<AssetLocation, TextureAtlasPosition> inserted = new();
+
+        /// <summary>The place of a texture inserted before (by its baked name), else null.</summary>
+        public TextureAtlasPosition this[AssetLocation textureLocation] => textureLocation != null ? inserted.GetValueOrDefault(textureLocation) : null;
+
+        /// <summary>Each baked texture name gets a place the first time it is inserted.</summary>
+        public bool GetOrInsertTexture(CompositeTexture ct, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0f)
+        {
+            if (ct.Baked == null) ct.Bake(null);
+            var name = ct.Baked.BakedName;
+            if (!inserted.TryGetValue(name, out texPos))
+            {
+                inserted[name] = texPos = positions[Add(name.ToString())];
+                texPos.Code = name.ToString();
+            }
+            textureSubId = positions.IndexOf(texPos);
+            ct.Baked.TextureSubId = textureSubId;
+            return true;
+        }
+
+        public string NameOf(TextureAtlasPosition pos) => pos == UnknownTexturePosition ? "unknown" : inserted.FirstOrDefault(p => p.Value == pos).Key?.ToString() ?? "?";
 
         /// <summary>Every texture code has a place: the atlas holds no pictures, only names.</summary>
         public TextureAtlasPosition this[string textureCode] => new TextureAtlasPosition { Code = textureCode };
@@ -91,6 +112,14 @@ namespace Host
         public readonly TextureAtlas ItemAtlas, BlockAtlas, EntityAtlas;
         readonly Dictionary<string, TextureAtlasPosition> collectibleTextures = new();
         ShaderProgram current;
+        /// <summary>The draw calls since they were last cleared, as `frame` prints them.</summary>
+        public readonly List<string> Calls = new();
+        /// <summary>While set (a frame between console lines), draws are not printed or recorded.</summary>
+        public bool Quiet;
+        public IShaderProgram ActiveShader;
+        int boundTexture;
+        readonly Dictionary<AssetLocation, int> textures = new();
+        BlockPos shaderPos;
 
         public RenderApi(GameHost host)
         {
@@ -102,8 +131,50 @@ namespace Host
 
         LoadedTexture NewAtlasTexture() => new LoadedTexture(host.Client, nextTextureId++, TextureAtlas.Size, TextureAtlas.Size);
 
-        public int FrameWidth => 1920;
-        public int FrameHeight => 1080;
+        public int FrameWidth { get; set; } = 1280;
+        public int FrameHeight { get; set; } = 720;
+        public IShaderProgram CurrentActiveShader => ActiveShader;
+        public Vec4f FogColor { get; } = new Vec4f(0.7f, 0.8f, 0.9f, 1);
+        public float FogMin => 0;
+        public float FogDensity => 0.001f;
+
+        static string F(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+        void Call(string call) { if (!Quiet) Calls.Add(call); }
+
+        public void DeleteMesh(MeshRef vao) => vao?.Dispose();
+        public void GLEnableDepthTest() { }
+        public void GLDisableDepthTest() { }
+
+        public int GetOrLoadTexture(AssetLocation name)
+        {
+            if (!textures.TryGetValue(name, out var id)) textures[name] = id = 200000 + textures.Count;
+            return id;
+        }
+
+        public bool RemoveTexture(AssetLocation name) => textures.Remove(name);
+
+        /// <summary>A texture's name as `frame` prints it: the text it shows, the asset it was loaded from, else its id.</summary>
+        public string TextureName(int id)
+            => host.Client.GuiImpl.TextTexture.Texts.TryGetValue(id, out var text) ? "'" + text + "'" : textures.FirstOrDefault(p => p.Value == id).Key?.ToString() ?? "#" + id;
+
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new(data);
+
+        public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0)
+        {
+            var model = current?.ModelMatrix;
+            Call("mesh " + mmr.Mesh.VerticesCount + " vertices at " + shaderPos
+                + (model != null && (model[12] != 0 || model[13] != 0 || model[14] != 0) ? " (model at " + string.Join(", ", model.Skip(12).Take(3).Select(v => v.ToString("0.###", CultureInfo.InvariantCulture))) + ")" : ""));
+        }
+
+        public void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color)
+            => Call("line at " + origin);
+
+        public void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color)
+            => Call("rectangle at " + F(posX) + ", " + F(posY) + " (" + F(width) + "x" + F(height) + ") color #" + color.ToString("x8"));
+
+        public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50)
+            => Call((host.Client.GuiImpl.TextTexture.Texts.TryGetValue(textTexture.TextureId, out var text) ? "text '" + text + "'" : "texture #" + textTexture.TextureId)
+                + " at " + F(posX) + ", " + F(posY));
         public float[] CameraMatrixOriginf => new Matrixf().Values;
         public float[] CurrentProjectionMatrix => new Matrixf().Values;
 
@@ -119,12 +190,14 @@ namespace Host
 
         public void DeleteTexture(int textureid) { TextureContents.Remove(textureid); TextureTexts.Remove(textureid); }
         public void GLDeleteTexture(int textureId) => DeleteTexture(textureId);
-        public void BindTexture2d(int textureid) { }
+        public void BindTexture2d(int textureid) => boundTexture = textureid;
 
         string Describe(int textureId) => string.Join("; ", TextureContents.GetValueOrDefault(textureId) ?? new List<string>());
 
         public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null)
-            => host.Print("[render] texture #" + textureid + " " + (int)width + "x" + (int)height + " at " + (int)posX + "," + (int)posY + ": " + Describe(textureid));
+        {
+            if (!Quiet) host.Print("[render] texture #" + textureid + " " + (int)width + "x" + (int)height + " at " + (int)posX + "," + (int)posY + ": " + Describe(textureid));
+        }
 
         /// <summary>Draws part of one texture into another: from an atlas that is the icon found there, else all the source holds.</summary>
         public void RenderTextureIntoTexture(LoadedTexture fromTexture, float sourceX, float sourceY, float sourceWidth, float sourceHeight, LoadedTexture intoTexture, float targetX, float targetY, float alphaTest = 0.005f)
@@ -158,19 +231,37 @@ namespace Host
 
         public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
 
-        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null) => current = new ShaderProgram(this);
+        /// <summary>The standard shader, prepared for a block position: meshes drawn with it are recorded at that position.</summary>
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null)
+        {
+            shaderPos = new BlockPos(posX, posY, posZ);
+            current = new ShaderProgram(this) { Name = "standard" };
+            current.Use();
+            return current;
+        }
 
-        /// <summary>Prints the mesh drawn with the current shader: its texture, and its place and size in the world from the model matrix.</summary>
+        /// <summary>
+        /// Notes the mesh drawn with the active shader (its uniforms and bound texture); prints the mesh drawn with the prepared
+        /// standard shader: its texture, and its place and size in the world from the model matrix.
+        /// </summary>
         public void RenderMesh(MeshRef meshRef)
         {
-            if (current == null || meshRef == null || meshRef.Disposed) return;
+            var shader = ActiveShader as ShaderProgram;
+            Call("mesh of " + (meshRef?.Data?.VerticesCount ?? 0) + " vertices"
+                + (shader != null ? " with shader " + shader.Name + shader.DescribeUniforms() : "")
+                + (boundTexture != 0 ? " texture " + TextureName(boundTexture) : ""));
+            if (Quiet || current == null || meshRef == null || meshRef.Disposed) return;
             var m = current.ModelMatrix ?? new Matrixf().Values;
             var cam = host.Client.Player.Entity.CameraPos;
             double width = 2 * Math.Sqrt(m[0] * m[0] + m[1] * m[1] + m[2] * m[2]), height = 2 * Math.Sqrt(m[4] * m[4] + m[5] * m[5] + m[6] * m[6]);
             host.Print(FormattableString.Invariant($"[render] quad with texture #{current.Tex2D} at world {m[12] + cam.X:0.##},{m[13] + cam.Y:0.##},{m[14] + cam.Z:0.##} size {width:0.##}x{height:0.##}: {Describe(current.Tex2D)}"));
         }
 
-        public void StopShader(ShaderProgram program) { if (current == program) current = null; }
+        public void StopShader(ShaderProgram program)
+        {
+            if (current == program) current = null;
+            if (ActiveShader == program) ActiveShader = null;
+        }
 
         /// <summary>70 degrees of view, near plane 0.1, far plane 1000.</summary>
         public double[] PerspectiveProjectionMat
@@ -189,7 +280,7 @@ namespace Host
         {
             get
             {
-                var eye = host.Client.Player.Entity.CameraPos;
+                var eye = host.Client.Player.Entity.CameraPos.Clone().Add(host.Client.Player.Entity.LocalEyePos);
                 var sel = host.Client.Player.CurrentBlockSelection?.Position;
                 var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
                 Normalize(f);
@@ -211,33 +302,69 @@ namespace Host
 
         public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
         {
+            Call("texture " + TextureName(textureid) + " at " + F(posX) + ", " + F(posY) + " (" + F(width) + "x" + F(height) + ")" + (color != null ? " color " + color : ""));
+            if (Quiet) return;
             var texts = string.Join(" | ", TextureTexts.GetValueOrDefault(textureid) ?? new List<string>());
             host.Record("client", "2D texture #" + textureid + " " + width + "x" + height + " at " + (int)posX + "," + (int)posY + ": " + texts);
         }
     }
 
+    public class HostShader : IShader
+    {
+        public HostShader(EnumShaderType type) { Type = type; }
+        public EnumShaderType Type { get; }
+        public string Code { get; set; }
+    }
+
+    /// <summary>A shader program (the standard one among them): it compiles when both sources are there, and keeps the uniforms set while in use.</summary>
     public class ShaderProgram : IStandardShaderProgram
     {
         readonly RenderApi render;
+        public string Name = "unnamed";
+        public readonly SortedDictionary<string, string> Uniforms = new(StringComparer.Ordinal);
+
         public ShaderProgram(RenderApi render) { this.render = render; }
         public int Tex2D { get; set; }
         public float[] ModelMatrix { get; set; }
         public float[] ViewMatrix { get; set; }
         public float[] ProjectionMatrix { get; set; }
-        public void Use() { }
+        public int NormalShaded { get; set; }
+        public float AlphaTest { get; set; }
+        public int ExtraGlow { get; set; }
+        public float DamageEffect { get; set; }
+        public float OverlayOpacity { get; set; }
+        public Vec4f RgbaTint { get; set; }
+
+        public int PassId { get; set; }
+        public string PassName => Name;
+        public bool Disposed { get; private set; }
+        public bool Compiled { get; private set; }
+        public IShader FragmentShader { get; set; }
+        public IShader VertexShader { get; set; }
+
+        public bool Compile() => Compiled = !string.IsNullOrWhiteSpace(FragmentShader?.Code) && !string.IsNullOrWhiteSpace(VertexShader?.Code);
+        public void Use() => render.ActiveShader = this;
         public void Stop() => render.StopShader(this);
+        public void Dispose() => Disposed = true;
+
+        static string F(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+        public void Uniform(string uniformName, float value) => Uniforms[uniformName] = F(value);
+        public void Uniform(string uniformName, int value) => Uniforms[uniformName] = value.ToString(CultureInfo.InvariantCulture);
+        public void Uniform(string uniformName, float x, float y) => Uniforms[uniformName] = "(" + F(x) + ", " + F(y) + ")";
+        public void Uniform(string uniformName, Vec2f value) => Uniform(uniformName, value.X, value.Y);
+        public void Uniform(string uniformName, Vec3f value) => Uniforms[uniformName] = "(" + F(value.X) + ", " + F(value.Y) + ", " + F(value.Z) + ")";
+        public void Uniform(string uniformName, Vec4f value) => Uniforms[uniformName] = "(" + F(value.X) + ", " + F(value.Y) + ", " + F(value.Z) + ", " + F(value.W) + ")";
+        public void UniformMatrix(string uniformName, float[] matrix) => Uniforms[uniformName] = "matrix";
+        public void BindTexture2D(string samplerName, int textureId, int textureNumber) => Uniforms[samplerName] = "texture " + render.TextureName(textureId) + " unit " + textureNumber;
+
+        public string DescribeUniforms() => Uniforms.Count == 0 ? "" : " {" + string.Join(", ", Uniforms.Select(u => u.Key + "=" + u.Value)) + "}";
     }
 
     public partial class GameHost
     {
         readonly List<string> records = new();
-        GameCalendar calendar;
-
-        public GameCalendar Calendar => calendar ??= new GameCalendar(this);
-        /// <summary>The temperature everywhere, in degrees Celsius.</summary>
-        public float Temperature = 20;
 
         /// <summary>Notes a sound, particles or 2D texture drawn; the next `frame` prints it.</summary>
-        public void Record(string side, string what) => records.Add("[" + side + "] " + what);
+        public void Record(string side, string what) { if (Client?.RenderImpl.Quiet != true) records.Add("[" + side + "] " + what); }
     }
 }

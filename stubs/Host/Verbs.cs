@@ -51,7 +51,9 @@ namespace Host
                 case "slot": NumberKey(int.Parse(words[1])); break;
                 case "scroll": Scroll(int.Parse(words[1])); break;
                 case "click":
-                    if (int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int clickX)) Client.InputImpl.Click(clickX, int.Parse(words[2], CultureInfo.InvariantCulture));
+                    if (words[1] == "left" || words[1] == "right")
+                        ClickBlock(words[1] == "left", Pos(words, 2), words.Length > 5 ? BlockFacing.FromCode(words[5]) : BlockFacing.UP, words.Length > 7 ? new[] { double.Parse(words[6], CultureInfo.InvariantCulture), double.Parse(words[7], CultureInfo.InvariantCulture) } : null);
+                    else if (int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int clickX)) Client.InputImpl.Click(clickX, int.Parse(words[2], CultureInfo.InvariantCulture));
                     else Click(words[1], int.Parse(words[2]));
                     break;
                 case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
@@ -76,6 +78,15 @@ namespace Host
                 case "take": Take(int.Parse(words[1])); break;
                 case "put": Put(int.Parse(words[1])); break;
                 case "close": CloseInventories(); break;
+                case "boxes": Boxes(Pos(words, 1)); break;
+                case "toolmode": ToolMode(words.Length > 1 ? int.Parse(words[1]) : -1); break;
+                case "craft": Craft(); break;
+                case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
+                case "climate": SetClimate(words); break;
+                case "waypoint": Waypoint(words); break;
+                case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
+                case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;
+                case "land": LandOnGround(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -202,19 +213,25 @@ namespace Host
 
         /// <summary>
         /// Right-click on a block at a face, client first: the block's interaction (start, then steps of 0.1 s for the seconds given, then stop),
-        /// else the held item's.
+        /// else the held item's; with sneakItemFirst (a click while sneaking), the held item first. The selection keeps the player's
+        /// hit point when keepHit is set. Returns what took it: "block", "item" or "nothing" (on the server).
         /// </summary>
-        void Use(BlockPos pos, float? seconds, BlockFacing face)
+        string Use(BlockPos pos, float? seconds, BlockFacing face, bool sneakItemFirst = false, bool keepHit = false)
         {
             var used = Server.WorldImpl.GetBlock(pos).Code;
             bool handled = false;
+            string result = null;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var block = api.WorldImpl.GetBlock(pos);
-                var sel = new BlockSelection(pos.Copy(), face, block);
+                var sel = new BlockSelection(pos.Copy(), face ?? BlockFacing.UP, block);
+                if (keepHit && api.Player.CurrentBlockSelection?.HitPosition != null) sel.HitPosition = api.Player.CurrentBlockSelection.HitPosition;
                 api.Player.CurrentBlockSelection = sel;
-                if (block.OnBlockInteractStart(api.World, api.Player, sel))
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                string held = slot.Itemstack?.Collectible.Code?.ToString() ?? "hand";
+                bool BlockTakes()
                 {
+                    if (!block.OnBlockInteractStart(api.World, api.Player, sel)) return false;
                     if (seconds == null)
                     {
                         if (block.OnBlockInteractStep(0, api.World, api.Player, sel)) block.OnBlockInteractStop(0, api.World, api.Player, sel);
@@ -225,19 +242,30 @@ namespace Host
                         while (steps < Math.Round(seconds.Value * 10) && block.OnBlockInteractStep(steps / 10f, api.World, api.Player, sel)) steps++;
                         block.OnBlockInteractStop(steps / 10f, api.World, api.Player, sel);
                     }
-                    handled |= api == Server;
-                    continue;
+                    return true;
                 }
-                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
-                if (slot.Empty) continue;
-                var handling = EnumHandHandling.NotHandled;
-                slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
-                if (!slot.Empty && handling != EnumHandHandling.NotHandled) slot.Itemstack.Collectible.OnHeldInteractStop(0, slot, api.Player.Entity, sel, null);
-                handled |= api == Server && handling != EnumHandHandling.NotHandled;
+                bool ItemTakes()
+                {
+                    if (slot.Empty) return false;
+                    var handling = EnumHandHandling.NotHandled;
+                    slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, sel, null, true, ref handling);
+                    if (!slot.Empty && handling != EnumHandHandling.NotHandled) slot.Itemstack.Collectible.OnHeldInteractStop(0, slot, api.Player.Entity, sel, null);
+                    return handling != EnumHandHandling.NotHandled;
+                }
+                string by = sneakItemFirst && api.Player.Entity.Controls.ShiftKey
+                    ? ItemTakes() ? "item" : BlockTakes() ? "block" : "nothing"
+                    : BlockTakes() ? "block" : ItemTakes() ? "item" : "nothing";
+                if (api == Server)
+                {
+                    Print("Used " + held + " on " + block.Code + " at " + pos + ": taken by " + by);
+                    handled = by != "nothing";
+                    result = by;
+                }
             }
             var now = Server.WorldImpl.GetBlock(pos).Code;
             Print((handled ? "Used " : "Nothing happened using ") + used + " at " + pos);
             if (handled && !now.Equals(used)) Print("Used " + now + " at " + pos);
+            return result;
         }
 
         /// <summary>Picks a smithing recipe (recipes/smithing/, by name) for the work item on the anvil, as the anvil's recipe dialog does.</summary>
@@ -457,22 +485,27 @@ namespace Host
         readonly Dictionary<Vintagestory.API.Common.Entities.Entity, int> animationsShown = new();
 
         /// <summary>
-        /// Renders one frame: each open dialog draws, and each drawn element is printed with its place; then the renderers
-        /// run; then the animations each side's player started since the last frame, the block entities' meshes and the effects
-        /// (RenderWorld), the camera and the player's head, and the HUD; then what was recorded since the last frame (sounds,
+        /// Renders one frame: the main-thread tasks run and the block atlas takes every block and item texture; each open dialog
+        /// draws, and each drawn element is printed with its place; then the renderers run (each call printed as "[frame] ...");
+        /// then each open dialog's elements are printed as "[frame] Dialog: ..."; then the animations each side's player started
+        /// since the last frame, the block entities' meshes and the effects (RenderWorld), the plain blocks meshed again and the
+        /// blocks' particles, the camera and the player's head, and the HUD; then what was recorded since the last frame (sounds,
         /// particles, 2D textures) and the open dialogs are printed.
         /// </summary>
         void Frame()
         {
+            Client.EventImpl.RunMainThreadTasks();
+            InsertAtlasTextures();
             foreach (var dialog in Client.GuiImpl.OpenedGuis.ToList())
             {
                 dialog.OnRenderGUI(1 / 60f);
-                foreach (var (key, composer) in dialog.Composers)
+                foreach (var (key, composer) in dialog.Composers.Where(c => c.Value != null))
                     foreach (var element in composer.Elements.Where(e => e.Enabled))
                         foreach (var drawn in element.Describe())
                             Print("[gui] " + key + (element.Key != null ? " " + element.Key : "") + ": " + drawn);
             }
-            Client.EventImpl.RenderFrame(1 / 60f);
+            RenderRenderers();
+            PrintDialogElements();
             foreach (var api in new CoreApi[] { Server, Client })
             {
                 var entity = api.Player.Entity;
@@ -482,6 +515,8 @@ namespace Host
                 animationsShown[entity] = entity.StartedAnimations.Count;
             }
             RenderWorld();
+            TesselateDirtyBlocks();
+            TickParticles();
             RenderView(1 / 60f);
             PrintHud();
             foreach (var dialog in Client.GuiImpl.OpenedGuis) Record("client", dialog.Describe());
@@ -489,6 +524,246 @@ namespace Host
             if (records.Count == 0) Print("(nothing drawn)");
             records.Clear();
             Print("Frame rendered");
+        }
+
+        /// <summary>Places the held block against the selected face, as a right click nothing else took: the selection keeps its hit point on the clicked block.</summary>
+        void PlaceHeld(BlockSelection clicked)
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (slot.Itemstack?.Block is not Block block) return;
+            var sel = clicked.Clone();
+            sel.Position = clicked.Position.AddCopy(clicked.Face);
+            sel.DidOffset = true;
+            string failure = null;
+            if (!block.TryPlaceBlock(Server.World, Server.Player, slot.Itemstack, sel, ref failure))
+            {
+                Print("[error] Cannot place " + block.Code + ": " + Vintagestory.API.Config.Lang.Get(failure ?? "?"));
+                return;
+            }
+            slot.TakeOut(1);
+            slot.MarkDirty();
+            Print("Placed " + Server.WorldImpl.GetBlock(sel.Position).Code + " at " + sel.Position);
+        }
+
+        /// <summary>Prints the client's selection and collision boxes of a block.</summary>
+        void Boxes(BlockPos pos)
+        {
+            var block = Client.WorldImpl.GetBlock(pos);
+            string Show(Cuboidf[] boxes) => boxes == null || boxes.Length == 0 ? "none" : string.Join("; ", boxes.Select(b => b.ToString() + (b is CuboidfWithId withId ? " (" + withId.Id + ")" : "")));
+            Print("Selection boxes of " + block.Code + " at " + pos + ": " + Show(block.GetSelectionBoxes(Client.WorldImpl, pos)));
+            Print("Collision boxes of " + block.Code + " at " + pos + ": " + Show(block.GetCollisionBoxes(Client.WorldImpl, pos)));
+        }
+
+        /// <summary>
+        /// Aims at a block face from 1.5 blocks in front of it and clicks: the mouse event, then the in-world action;
+        /// a right click nobody took goes on to the item and the block (as "use").
+        /// </summary>
+        void ClickBlock(bool left, BlockPos pos, BlockFacing face, double[] at = null)
+        {
+            Aim(pos, face, at);
+            QuietFrame();
+            var button = left ? Vintagestory.API.Client.EnumMouseButton.Left : Vintagestory.API.Client.EnumMouseButton.Right;
+            bool taken = Client.EventImpl.RaiseMouseDown(new Vintagestory.API.Client.MouseEvent(0, 0, button))
+                || Client.InputImpl.RaiseInWorldAction(left ? EnumEntityAction.InWorldLeftMouseDown : EnumEntityAction.InWorldRightMouseDown, true);
+            var sel = Server.Player.CurrentBlockSelection;
+            Print("Clicked " + (left ? "left" : "right") + " on " + sel.Position + " " + sel.Face + " at height " + sel.HitPosition.Y.ToString("0.###", CultureInfo.InvariantCulture) + (taken ? ": taken by input handler" : ""));
+            if (!taken && !left && Use(sel.Position, null, sel.Face, sneakItemFirst: true, keepHit: true) == "nothing") PlaceHeld(sel);
+            if (!taken && left) Attack();
+        }
+
+        /// <summary>Left-click with the held item at the aimed block, on the client then the server.</summary>
+        void Attack()
+        {
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldAttackStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, ref handling);
+            }
+        }
+
+        /// <summary>
+        /// Looks at the centre of a block face from 1.5 blocks out, on both sides: the selection is the first block box
+        /// the look ray meets (so a carved-out face is hit inside), else that face.
+        /// </summary>
+        void Aim(BlockPos pos, BlockFacing face, double[] at = null)
+        {
+            var n = face.Normali;
+            var hit = new Vec3d(0.5 + n.X * 0.5, 0.5 + n.Y * 0.5, 0.5 + n.Z * 0.5);
+            if (at != null)
+            {
+                // The two given values place the point on the face: x and z on top or bottom, else the horizontal one and y.
+                if (n.Y != 0) { hit.X = at[0]; hit.Z = at[1]; }
+                else { if (n.X != 0) hit.Z = at[0]; else hit.X = at[0]; hit.Y = at[1]; }
+            }
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var entity = api.Player.Entity;
+                var eye = new Vec3d(pos.X + hit.X + n.X * 1.5, pos.Y + hit.Y + n.Y * 1.5, pos.Z + hit.Z + n.Z * 1.5);
+                entity.Pos.SetPos(eye.X - entity.LocalEyePos.X, eye.Y - entity.LocalEyePos.Y, eye.Z - entity.LocalEyePos.Z);
+                entity.ServerPos.SetPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z);
+                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-n.X, -n.Z);
+                entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(-n.Y);
+                var ray = new AABBIntersectionTest(api.WorldImpl) { RayOrigin = eye, RayDirection = new Vec3d(-n.X, -n.Y, -n.Z) };
+                api.Player.CurrentBlockSelection = ray.GetSelectedBlock(3f) ?? new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
+            }
+        }
+
+        /// <summary>Lists the held tool's modes for the aimed block, or picks one.</summary>
+        void ToolMode(int mode)
+        {
+            if (mode < 0)
+            {
+                var slot = Client.Player.InventoryManager.ActiveHotbarSlot;
+                var modes = slot.Itemstack?.Collectible.GetToolModes(slot, Client.Player, Client.Player.CurrentBlockSelection);
+                Print(modes == null ? "No tool modes" : "Tool modes: " + string.Join(", ", modes.Select(m => m.Name)));
+                return;
+            }
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                slot.Itemstack?.Collectible.SetToolMode(slot, api.Player, api.Player.CurrentBlockSelection, mode);
+            }
+            Print("Tool mode " + mode);
+        }
+
+        /// <summary>Crafts with the held stack as the only ingredient, by the first grid recipe that takes it.</summary>
+        void Craft()
+        {
+            var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
+            var recipe = GridRecipe.All(Assets).FirstOrDefault(r => r.Matches(slot.Itemstack));
+            if (recipe == null) { Print("[error] No recipe takes " + (slot.Itemstack?.ToString() ?? "an empty hand")); return; }
+            var input = slot.Itemstack;
+            var output = recipe.Output.Contains('*') ? input.Collectible : Server.WorldImpl.GetCollectible(AssetLocation.Create(recipe.Output));
+            var stack = output is Block block ? new ItemStack(block) : new ItemStack((Item)output);
+            if (recipe.CopyAttributes) stack.Attributes = input.Attributes.Clone();
+            var outputSlot = new DummySlot(stack);
+            stack.Collectible.OnCreatedByCrafting(new ItemSlot[] { new DummySlot(input) }, outputSlot, recipe);
+            slot.TakeOut(1);
+            if (slot.Empty) slot.Itemstack = outputSlot.Itemstack;
+            else Server.Player.InventoryManager.TryGiveItemstack(outputSlot.Itemstack);
+            slot.MarkDirty();
+            Print("Crafted " + outputSlot.Itemstack + " by " + recipe.Name);
+        }
+
+        /// <summary>
+        /// Raises the chunk column events: "chunk load cx cz" loads every chunk of the column on the server and sends
+        /// each to the client (newly loaded there); "chunk unload cx cy cz" unloads it on the server.
+        /// </summary>
+        void Chunk(bool load, int[] at)
+        {
+            if (load)
+            {
+                int height = Server.WorldImpl.Chunks.Keys.Where(c => c.X == at[0] && c.Z == at[1]).Select(c => c.Y + 1).DefaultIfEmpty(1).Max();
+                Server.EventImpl.RaiseChunkColumnLoaded(new Vec2i(at[0], at[1]), Enumerable.Range(0, height).Select(y => Server.WorldImpl.GetChunk(at[0], y, at[1])).ToArray());
+                for (int y = 0; y < height; y++)
+                {
+                    var chunk = Server.WorldImpl.GetWorldChunk(new Vec3i(at[0], y, at[1]));
+                    var clientChunk = Client.WorldImpl.GetWorldChunk(new Vec3i(at[0], y, at[1]));
+                    foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
+                    Client.EventImpl.RaiseChunkDirty(new Vec3i(at[0], y, at[1]), clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.NewlyLoaded);
+                }
+                Print("Loaded chunk column " + at[0] + ", " + at[1]);
+            }
+            else
+            {
+                Server.EventImpl.RaiseChunkColumnUnloaded(new Vec3i(at[0], at[1], at[2]));
+                Print("Unloaded chunk column " + at[0] + ", " + at[1] + ", " + at[2]);
+            }
+        }
+
+        /// <summary>climate &lt;temperature&gt; [rainfall] [forest density]: the climate at every position.</summary>
+        void SetClimate(string[] words)
+        {
+            float Arg(int i, float old) => words.Length > i ? float.Parse(words[i], CultureInfo.InvariantCulture) : old;
+            Climate.Temperature = Arg(1, Climate.Temperature);
+            Climate.Rainfall = Climate.WorldgenRainfall = Arg(2, Climate.Rainfall);
+            Climate.ForestDensity = Arg(3, Climate.ForestDensity);
+            Print(string.Format(CultureInfo.InvariantCulture, "Climate {0} C, rainfall {1}, forest {2}", Climate.Temperature, Climate.Rainfall, Climate.ForestDensity));
+        }
+
+        /// <summary>waypoint &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;pinned|unpinned&gt; &lt;title&gt;: the player adds a map waypoint.</summary>
+        void Waypoint(string[] words)
+        {
+            var pos = Pos(words, 1);
+            AddWaypoint(new Vec3d(pos.X, pos.Y, pos.Z), string.Join(" ", words.Skip(5)), words[4] == "pinned");
+            Print("Waypoint " + string.Join(" ", words.Skip(5)) + " at " + pos);
+        }
+
+        /// <summary>gui &lt;element key&gt; [value]: the player works an element of an open dialog (slider, switch, tab, title bar's close).</summary>
+        void GuiInput(string key, string value)
+        {
+            var element = Client.GuiImpl.OpenedGuis.AsEnumerable().Reverse().SelectMany(d => d.Composers.Values.Where(c => c != null))
+                .Select(c => c.GetElement(key)).FirstOrDefault(e => e != null);
+            if (element == null) { Print("[error] No element " + key + " in an open dialog"); return; }
+            element.OnPlayerInput(value);
+            Print("Set " + key + (value != null ? " to " + value : ""));
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player walks on the ground in a straight line to the block, a foot step each block.</summary>
+        void WalkPlayer(BlockPos to)
+        {
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            var entities = new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity };
+            var from = entities[1].Pos.XYZ;
+            double length = from.DistanceTo(target), sinceStep = 0;
+            float yaw = (float)Math.Atan2(target.X - from.X, target.Z - from.Z);
+            int steps = 0;
+            for (double done = 0; done < length;)
+            {
+                double step = Math.Min(0.1, length - done);
+                done += step;
+                sinceStep += step;
+                foreach (var e in entities)
+                {
+                    e.OnGround = true;
+                    e.Pos.Yaw = e.ServerPos.Yaw = yaw;
+                    e.Pos.Motion.Set((target.X - from.X) / length * 0.1, 0, (target.Z - from.Z) / length * 0.1);
+                    e.Pos.SetPos(from.X + (target.X - from.X) * done / length, target.Y, from.Z + (target.Z - from.Z) * done / length);
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (sinceStep >= 1 - 1e-9) { sinceStep = 0; steps++; entities[1].TriggerFootStep(); }
+            }
+            foreach (var e in entities) e.Pos.Motion.Set(0, 0, 0);
+            Print("Walked to " + to + ", " + steps + " steps");
+        }
+
+        /// <summary>land &lt;speed&gt;: the player lands on the ground falling at that speed (blocks a tick).</summary>
+        void LandOnGround(double speed)
+        {
+            foreach (var e in new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity }) e.OnGround = true;
+            Client.Player.Entity.TriggerImpact(-speed);
+            Print("Landed at " + speed);
+        }
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt; &lt;entity id&gt;: the entity walks there at 0.6 blocks a second, playing its walk animation on the server.</summary>
+        void WalkEntity(long id, BlockPos to)
+        {
+            var server = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            var client = Client.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == id);
+            if (server == null) { Print("[error] No entity #" + id); return; }
+            var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
+            const double speed = 0.6;
+            server.AnimManager?.StartAnimation("walk");
+            long listener = 0;
+            listener = Server.EventImpl.RegisterGameTickListener(dt =>
+            {
+                var pos = server.Pos.XYZ;
+                double dist = pos.DistanceTo(target), step = Math.Min(dist, speed * dt);
+                foreach (var e in new[] { server, client }.Where(e => e != null))
+                {
+                    e.Pos.Yaw = (float)Math.Atan2(target.X - pos.X, target.Z - pos.Z);
+                    e.Pos.Motion.Set(dist > 0 ? (target.X - pos.X) / dist * speed / 60 : 0, 0, dist > 0 ? (target.Z - pos.Z) / dist * speed / 60 : 0);
+                    e.Pos.SetPos(pos.X + (dist > 0 ? (target.X - pos.X) / dist * step : 0), target.Y, pos.Z + (dist > 0 ? (target.Z - pos.Z) / dist * step : 0));
+                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                }
+                if (step < dist) return;
+                foreach (var e in new[] { server, client }.Where(e => e != null)) e.Pos.Motion.Set(0, 0, 0);
+                server.AnimManager?.StopAnimation("walk");
+                Server.EventImpl.UnregisterGameTickListener(listener);
+                Print("#" + id + " arrived at " + to);
+            }, 50);
+            Print("#" + id + " walks to " + to);
         }
     }
 }

@@ -1,27 +1,10 @@
-// The player's view on the client: client settings, mouse moves, the camera and the player's head pose.
+// The player's view on the client: mouse moves, the camera and the player's head pose (client settings: ClientRender.cs).
 using Vintagestory.API.Client;
 using Vintagestory.Client;
 using Vintagestory.Client.NoObf;
 
 namespace Host
 {
-    public class SettingsClass<T> : ISettingsClass<T>
-    {
-        readonly Dictionary<string, T> values = new();
-        public T this[string key] { get => values.GetValueOrDefault(key); set => values[key] = value; }
-        public bool Exists(string key) => values.ContainsKey(key);
-    }
-
-    public class ClientSettingsStore : ISettings
-    {
-        public ISettingsClass<bool> Bool { get; } = new SettingsClass<bool>();
-        public ISettingsClass<int> Int { get; } = new SettingsClass<int>();
-        public ISettingsClass<float> Float { get; } = new SettingsClass<float>();
-        public ISettingsClass<string> String { get; } = new SettingsClass<string>();
-
-        public ClientSettingsStore() { Int["mouseSmoothing"] = 50; }
-    }
-
     public partial class GameHost
     {
         public ClientMain ClientGame { get; private set; }

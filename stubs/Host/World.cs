@@ -161,7 +161,7 @@ namespace Host
             be.OnBlockRemoved();
         }
 
-        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => DirtyBlocks.Add(pos.Copy());
 
         /// <summary>On the server, sends the block entity's tree to its client copy.</summary>
         public void MarkBlockEntityDirty(BlockPos pos)
@@ -180,8 +180,17 @@ namespace Host
         public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
             => PlaySoundAt(location, pos.X + 0.5, pos.Y + yOffset, pos.Z + 0.5, dualCallByPlayer, randomizePitch, range, volume);
 
-        public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null)
-            => Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + item?.Collectible?.Code + " at " + pos);
+        public void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null)
+        {
+            Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + item?.Collectible?.Code + " at " + pos);
+            Host.Particles.Add(pos.Clone());
+        }
+
+        public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null)
+        {
+            Host.RecordEffect(api.SideName, "particles", quantity + " cubes of " + GetBlock(blockPos)?.Code + " at " + pos);
+            Host.Particles.Add(pos.Clone());
+        }
 
         public ITreeAttribute Config => Host.WorldConfig;
         public void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos) => Host.RecordEffect(api.SideName, "light", "removed " + string.Join(",", oldLightHsV) + " at " + pos);
@@ -201,7 +210,20 @@ namespace Host
         public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, int dimension, IPlayer dualCallByPlayer = null, float volume = 1)
             => Host.PlaySound(api, new SoundParams(location) { Position = new Vec3f((float)posx, (float)posy, (float)posz), Volume = volume });
 
-        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api, param);
         public void AddCameraShake(float strength) => Host.Log(api.SideName, null, EnumLogType.Notification, "Camera shake " + strength);
+        /// <summary>No climate or season tint in this world: every block gets the plain map.</summary>
+        public ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ) => default;
+
+        /// <summary>Full daylight everywhere.</summary>
+        public Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
+
+        /// <summary>The player holds every privilege, so every claim lets them in.</summary>
+        public ILandClaimAPI Claims { get; } = new OpenClaims();
+
+        /// <summary>Blocks marked dirty since the last frame: the frame meshes them again.</summary>
+        public readonly HashSet<BlockPos> DirtyBlocks = new();
+
+        /// <summary>Every placed block, by position.</summary>
+        public IEnumerable<(BlockPos pos, Block block)> AllBlocks => blocks.Select(b => (b.Key, GetBlock(b.Value))).ToList();
     }
 }

@@ -14,7 +14,6 @@ namespace Host
         public readonly Dictionary<(int x, int z), int> TerrainHeight = new();
 
         public int Seed => 12345;
-        public IGameCalendar Calendar => Host.Calendar;
         public IClassRegistryAPI ClassRegistry => api.ClassRegistry;
 
         public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
@@ -27,13 +26,16 @@ namespace Host
         {
             Host.RecordEffect(api.SideName, "particles", particlePropertiesProvider is SimpleParticleProperties p ? p.ParticleModel + " at " + p.MinPos : particlePropertiesProvider?.GetType().Name);
             Host.Record(api.SideName, "particles x" + particlePropertiesProvider.Quantity + " at " + particlePropertiesProvider.Pos);
+            Host.Particles.Add(particlePropertiesProvider switch
+            {
+                SimpleParticleProperties simple => simple.MinPos?.Clone(),
+                AdvancedParticleProperties advanced => advanced.basePos.Clone(),
+                _ => null
+            });
             return 1;
         }
 
         public EntityProperties GetEntityType(AssetLocation entityCode) => EntityTypes.FirstOrDefault(t => t.Code == entityCode);
-
-        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
-            => new ClimateCondition { Temperature = Host.Temperature, WorldGenTemperature = Host.Temperature, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
 
         /// <summary>The ground height: as generated, else the highest block that is not part of a tree.</summary>
         public int GetTerrainMapheightAt(BlockPos pos)

@@ -7,6 +7,7 @@ namespace Vintagestory.API.Client
     public interface IClientPlayer : IPlayer
     {
         void TriggerFpAnimation(EnumHandInteract anim);
+        void ShowChatNotification(string message);
     }
 
     public interface IClientWorldAccessor : IWorldAccessor
@@ -14,6 +15,7 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
         ILoadedSound LoadSound(SoundParams param);
         void AddCameraShake(float strength);
+        ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -23,6 +25,13 @@ namespace Vintagestory.API.Client
         event IsPlayerReadyDelegate IsPlayerReady;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+        event MouseEventDelegate MouseDown;
+        event ActionBoolReturn ReloadShader;
+        event Action ReloadTextures;
+        event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
+        event EntityDespawnDelegate OnEntityDespawn;
+        event BlockChangedDelegate BlockChanged;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -42,5 +51,11 @@ namespace Vintagestory.API.Client
         IRenderAPI Render { get; }
         ITextureAtlasAPI ItemTextureAtlas { get; }
         ITextureAtlasAPI EntityTextureAtlas { get; }
+        long ElapsedMilliseconds { get; }
+        IShaderAPI Shader { get; }
+        void SendChatMessage(string message, string data = null);
+        bool IsGamePaused { get; }
+        bool IsShuttingDown { get; }
+        IAmbientManager Ambient { get; }
     }
 }

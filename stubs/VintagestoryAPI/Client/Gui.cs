@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
@@ -16,6 +17,7 @@ namespace Vintagestory.API.Client
         void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f);
         void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture);
         int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag);
+        TextTextureUtil TextTexture { get; }
     }
 
     public class MouseEvent
@@ -23,7 +25,9 @@ namespace Vintagestory.API.Client
         public int X, Y;
         public int DeltaX, DeltaY;
         public bool Handled;
+        public EnumMouseButton Button;
         public MouseEvent(int x, int y) { X = x; Y = y; }
+        public MouseEvent(int x, int y, EnumMouseButton button) { X = x; Y = y; Button = button; }
         public MouseEvent(int x, int y, int deltaX, int deltaY) { X = x; Y = y; DeltaX = deltaX; DeltaY = deltaY; }
     }
 
@@ -47,20 +51,32 @@ namespace Vintagestory.API.Client
     {
         public static double TitleBarHeight = 31;
         public static double ElementToDialogPadding = 20;
+        public static double DialogToScreenPadding = 10;
+        public static double SmallFontSize = 12;
+        public static double SubNormalFontSize = 14;
+        public static double NormalFontSize = 20;
     }
+
+    public enum EnumButtonStyle { None, MainMenu, Normal, Small }
 
     public class CairoFont
     {
         public double UnscaledFontsize = 14;
         public double[] Color = { 1, 1, 1, 1 };
+        public string Fontname = "sans";
         public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
+        public static CairoFont SmallButtonText(EnumButtonStyle style = EnumButtonStyle.Normal) => new CairoFont();
+        public static CairoFont ButtonPressedText() => new CairoFont { Color = new double[] { 0.8, 0.7, 0.5, 1 } };
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont Clone() => new CairoFont { UnscaledFontsize = UnscaledFontsize, Fontname = Fontname, Color = (double[])Color.Clone() };
     }
 
     /// <summary>A box placed relative to its parent: fixed offsets and size, or filling the parent.</summary>
     public class ElementBounds
     {
         public double fixedX, fixedY, fixedWidth, fixedHeight;
+        public double fixedOffsetX, fixedOffsetY;
         public ElementBounds ParentBounds;
         public List<ElementBounds> ChildBounds = new List<ElementBounds>();
         bool fill;
@@ -68,9 +84,11 @@ namespace Vintagestory.API.Client
         public static ElementBounds Fill => new ElementBounds { fill = true };
         public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
             => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+        public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight)
+            => new ElementBounds { Alignment = alignment, fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
 
-        public double absX => fill ? ParentBounds?.absX ?? 0 : (ParentBounds?.absX ?? 0) + fixedX;
-        public double absY => fill ? ParentBounds?.absY ?? 0 : (ParentBounds?.absY ?? 0) + fixedY;
+        public double absX => fill ? ParentBounds?.absX ?? 0 : (ParentBounds?.absX ?? 0) + fixedX + fixedOffsetX;
+        public double absY => fill ? ParentBounds?.absY ?? 0 : (ParentBounds?.absY ?? 0) + fixedY + fixedOffsetY;
         public double OuterWidth => fill ? ParentBounds?.OuterWidth ?? 0 : fixedWidth;
         public double OuterHeight => fill ? ParentBounds?.OuterHeight ?? 0 : fixedHeight;
 
@@ -81,7 +99,16 @@ namespace Vintagestory.API.Client
             return this;
         }
 
-        public ElementBounds FlatCopy() => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight, ParentBounds = ParentBounds, fill = fill };
+        public ElementBounds FlatCopy() => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight, ParentBounds = ParentBounds, fill = fill,
+            fixedOffsetX = fixedOffsetX, fixedOffsetY = fixedOffsetY, Alignment = Alignment };
+        public ElementBounds WithFixedHeight(double height) { fixedHeight = height; return this; }
+        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds WithFixedOffset(double offx, double offy) { fixedOffsetX = offx; fixedOffsetY = offy; return this; }
+        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+
+        /// <summary>The fixed place, size and alignment, as `frame` prints them beside each dialog element.</summary>
+        public string FixedToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.##}, {1:0.##} ({2:0.##}x{3:0.##}{4})",
+            fixedX + fixedOffsetX, fixedY + fixedOffsetY, fixedWidth, fixedHeight, Alignment == EnumDialogArea.None ? "" : ", " + Alignment);
 
         /// <summary>The absolute place is computed from the parents when read, so there is nothing to cache.</summary>
         public void CalcWorldBounds() { }
@@ -101,7 +128,7 @@ namespace Vintagestory.API.Client
         public GuiComposer this[string key]
         {
             get => composers.TryGetValue(key, out var c) ? c : null;
-            set => composers[key] = value;
+            set { if (value == null) composers.Remove(key); else composers[key] = value; }
         }
 
         public IEnumerable<GuiComposer> Values => composers.Values;
@@ -120,7 +147,14 @@ namespace Vintagestory.API.Client
 
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
-        public abstract string ToggleKeyCombinationCode { get; }
+        public virtual string ToggleKeyCombinationCode => null;
+        public virtual bool DisableMouseGrab => false;
+
+        public GuiComposer SingleComposer
+        {
+            get => Composers["single"];
+            set => Composers["single"] = value;
+        }
         public virtual string DebugName => GetType().Name;
         public virtual bool IsOpened() => opened;
         public virtual void OnGuiOpened() { }
@@ -212,7 +246,7 @@ namespace Vintagestory.API.Client
         {
             element.Key = key;
             element.ClipBounds = clips.Count > 0 ? clips.Peek() : null;
-            if (element.Bounds.ParentBounds == null && element.Bounds != Bounds) element.Bounds.WithParent(Bounds);
+            if (element.Bounds != null && element.Bounds.ParentBounds == null && element.Bounds != Bounds && Bounds != null) element.Bounds.WithParent(Bounds);
             Elements.Add(element);
             if (key != null) KeyedElements[key] = element;
             return this;
@@ -298,6 +332,32 @@ namespace Vintagestory.API.Client
         }
 
         public double Width => Bounds?.fixedWidth ?? 0;
+
+        GuiComposer Add(GuiElement element, ElementBounds bounds, string key)
+        {
+            element.Bounds = bounds;
+            return AddElement(element, key);
+        }
+
+        public GuiComposer AddDialogTitleBar(string text, Action onClose = null, CairoFont font = null, ElementBounds bounds = null)
+            => Add(new GuiElementDialogTitleBar { Text = text, OnClose = onClose }, bounds, "titlebar");
+        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => Add(new GuiElementStaticText { Text = text }, bounds, key);
+        public GuiComposer AddHoverText(GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
+            => Add(new GuiElementHoverText { Text = text }, bounds, key);
+        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
+            => Add(new GuiElementDynamicText { Text = text, Font = font }, bounds, key);
+        public GuiComposer AddSlider(ActionConsumable<int> onNewSliderValue, ElementBounds bounds, string key = null)
+            => Add(new GuiElementSlider { onNewSliderValue = onNewSliderValue }, bounds, key);
+        public GuiComposer AddSwitch(Action<bool> onToggle, ElementBounds bounds, string key = null, double size = 30, double padding = 4)
+            => Add(new GuiElementSwitch { handler = onToggle }, bounds, key);
+        public GuiComposer AddHorizontalTabs(GuiTab[] tabs, ElementBounds bounds, Action<int> onTabClicked, CairoFont font, CairoFont selectedFont, string key = null)
+            => Add(new GuiElementHorizontalTabs { tabs = tabs, handler = onTabClicked }, bounds, key);
+
+        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
+        public GuiElementSlider GetSlider(string key) => GetElement(key) as GuiElementSlider;
+        public GuiElementSwitch GetSwitch(string key) => GetElement(key) as GuiElementSwitch;
+        public GuiElementHorizontalTabs GetHorizontalTabs(string key) => GetElement(key) as GuiElementHorizontalTabs;
     }
 
     /// <summary>One part of a composed dialog. Drawing describes the element in lines the host prints on a frame.</summary>
@@ -312,6 +372,7 @@ namespace Vintagestory.API.Client
         public virtual bool Focusable => false;
 
         protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        protected GuiElement() { }
 
         public virtual bool IsPositionInside(int posX, int posY)
             => Bounds.PointInside(posX, posY) && (ClipBounds == null || ClipBounds.PointInside(posX, posY));
@@ -327,5 +388,30 @@ namespace Vintagestory.API.Client
 
         /// <summary>What the element shows, one line per drawn part, with its place on screen.</summary>
         public virtual IEnumerable<string> Describe() { yield return GetType().Name + " at " + Bounds; }
+
+        /// <summary>A player's input on this element (slide, switch, click), as the host's `gui` verb gives it.</summary>
+        public virtual void OnPlayerInput(string value) { }
+    }
+
+    public abstract class HudElement : GuiDialog
+    {
+        protected HudElement(ICoreClientAPI capi) : base(capi) { }
+    }
+
+    /// <summary>Makes textures showing a text; the texts are kept by texture id.</summary>
+    public class TextTextureUtil
+    {
+        readonly ICoreClientAPI capi;
+        public readonly Dictionary<int, string> Texts = new Dictionary<int, string>();
+        int nextId = 100000;
+
+        public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
+
+        public LoadedTexture GenUnscaledTextTexture(string text, CairoFont font)
+        {
+            var texture = new LoadedTexture(capi, nextId++, (int)Math.Ceiling(text.Length * font.UnscaledFontsize * 0.6), (int)Math.Ceiling(font.UnscaledFontsize * 1.2));
+            Texts[texture.TextureId] = text;
+            return texture;
+        }
     }
 }

@@ -1,9 +1,10 @@
 // Stand-in for the engine's dialog elements (tab columns, text inputs, lists, scrollbars) and the
-// composer helpers that add and fetch them.
+// composer helpers that add and fetch them; texts, sliders, switches and horizontal tabs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
@@ -215,6 +216,90 @@ namespace Vintagestory.API.Client
         public GuiElementStatic(ICoreClientAPI capi, ElementBounds bounds, string what) : base(capi, bounds) { this.what = () => what; }
         public GuiElementStatic(ICoreClientAPI capi, ElementBounds bounds, Func<string> what) : base(capi, bounds) { this.what = what; }
         public override IEnumerable<string> Describe() { yield return what() + " at " + Bounds; }
+    }
+
+    public class GuiElementStaticText : GuiElement
+    {
+        public string Text;
+        public override IEnumerable<string> Describe() { yield return "text '" + Text + "'"; }
+    }
+
+    public class GuiElementDialogTitleBar : GuiElement
+    {
+        public string Text;
+        public Action OnClose;
+        public override IEnumerable<string> Describe() { yield return "title '" + Text + "'"; }
+        public override void OnPlayerInput(string value) => OnClose?.Invoke();
+    }
+
+    public class GuiElementHoverText : GuiElement
+    {
+        public string Text;
+        public override IEnumerable<string> Describe() { yield return "hover text '" + Text + "'"; }
+    }
+
+    public class GuiElementDynamicText : GuiElement
+    {
+        public string Text;
+        public CairoFont Font;
+        public override IEnumerable<string> Describe() { yield return "text '" + Text + "'"; }
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
+    }
+
+    public class GuiElementSlider : GuiElement
+    {
+        public ActionConsumable<int> onNewSliderValue;
+        public int currentValue, minValue, maxValue = 100, step = 1;
+        public Func<int, string> OnSliderTooltip;
+        public Func<int, string> OnSliderRestingText;
+
+        public void SetValues(int currentValue, int minValue, int maxValue, int step, string unit = "")
+        {
+            this.currentValue = currentValue; this.minValue = minValue; this.maxValue = maxValue; this.step = step;
+        }
+
+        public int GetValue() => currentValue;
+
+        public override IEnumerable<string> Describe() { yield return "slider " + currentValue + " in " + minValue + ".." + maxValue + (OnSliderRestingText != null ? " '" + OnSliderRestingText(currentValue) + "'" : ""); }
+
+        /// <summary>The player drags the slider: the value is kept in range and on the step, then handed on.</summary>
+        public override void OnPlayerInput(string value)
+        {
+            int v = Math.Clamp(int.Parse(value, System.Globalization.CultureInfo.InvariantCulture), minValue, maxValue);
+            currentValue = minValue + (v - minValue) / Math.Max(1, step) * Math.Max(1, step);
+            onNewSliderValue?.Invoke(currentValue);
+        }
+    }
+
+    public class GuiElementSwitch : GuiElement
+    {
+        public Action<bool> handler;
+        public bool On;
+        public void SetValue(bool on) => On = on;
+        public override IEnumerable<string> Describe() { yield return "switch " + (On ? "on" : "off"); }
+
+        public override void OnPlayerInput(string value)
+        {
+            On = value == null ? !On : value == "on" || value == "true" || value == "1";
+            handler?.Invoke(On);
+        }
+    }
+
+    public class GuiElementHorizontalTabs : GuiElement
+    {
+        public GuiTab[] tabs;
+        public Action<int> handler;
+        public int activeElement;
+
+        public void SetValue(int selectedIndex, bool callhandler = true)
+        {
+            activeElement = selectedIndex;
+            for (int i = 0; i < tabs.Length; i++) tabs[i].Active = i == selectedIndex;
+            if (callhandler) handler?.Invoke(tabs[selectedIndex].DataInt);
+        }
+
+        public override IEnumerable<string> Describe() { yield return "tabs " + string.Join(" | ", tabs.Select((t, i) => i == activeElement ? "[" + t.Name + "]" : t.Name)); }
+        public override void OnPlayerInput(string value) => SetValue(int.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public static class GuiComposerHelpers

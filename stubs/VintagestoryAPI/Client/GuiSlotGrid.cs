@@ -7,10 +7,12 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftTop, CenterTop, RightTop, LeftMiddle, CenterMiddle, RightMiddle, LeftBottom, CenterBottom, RightBottom, LeftFixed, CenterFixed, RightFixed }
+    public enum EnumDialogArea { None, LeftTop, CenterTop, RightTop, LeftMiddle, CenterMiddle, RightMiddle, LeftBottom, CenterBottom, RightBottom, LeftFixed, CenterFixed, RightFixed, FixedTop, FixedMiddle, FixedBottom }
 
     public static class ElementStdBounds
     {
+        public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle };
+
         /// <summary>Bounds for a grid of slots: each slot with its padding on both sides.</summary>
         public static ElementBounds SlotGrid(EnumDialogArea alignment, double x, double y, int columns, int rows)
         {

@@ -2,11 +2,6 @@
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 
-namespace Vintagestory.API.Common
-{
-    public delegate bool ActionConsumable<T>(T t1);
-}
-
 namespace Vintagestory.API.Client
 {
     public enum GlKeys
@@ -47,6 +42,10 @@ namespace Vintagestory.API.Client
         public bool Left, Middle, Right;
     }
 
+    public delegate void MouseEventDelegate(MouseEvent e);
+
+    public delegate void OnEntityAction(EnumEntityAction action, bool on, ref EnumHandling handled);
+
     public interface IInputAPI
     {
         int MouseX { get; }
@@ -58,5 +57,12 @@ namespace Vintagestory.API.Client
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
         HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
+        bool MouseGrabbed { get; }
+        event OnEntityAction InWorldAction;
     }
+}
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumEntityAction { Forward, Backward, Left, Right, Jump, Sneak, Sprint, Glide, FloorSit, LeftMouseDown, RightMouseDown, Up, Down, CtrlKey, ShiftKey, InWorldLeftMouseDown, InWorldRightMouseDown }
 }

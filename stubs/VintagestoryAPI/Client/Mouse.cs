@@ -5,7 +5,12 @@ namespace Vintagestory.API.Client
     {
         T this[string key] { get; set; }
         bool Exists(string key);
+        T Get(string key, T defaultValue = default);
+        void Set(string key, T value, bool shouldTriggerWatchers);
+        void AddWatcher(string key, OnSettingsChanged<T> handler);
     }
+
+    public delegate void OnSettingsChanged<T>(T newValue);
 
     /// <summary>The client's settings, by kind of value.</summary>
     public interface ISettings

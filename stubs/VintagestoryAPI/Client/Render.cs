@@ -10,7 +10,7 @@ namespace Vintagestory.API.Client
 {
     public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
 
-    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay }
+    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay, Additive }
 
     public interface IRenderer : IDisposable
     {
@@ -63,15 +63,25 @@ namespace Vintagestory.API.Client
         public int VerticesCount;
         public int IndicesCount;
 
+        /// <summary>The atlas places the mesh was tesselated with.</summary>
+        public List<TextureAtlasPosition> Textures = new List<TextureAtlasPosition>();
+        public int VerticesMax;
+        public int IndicesMax;
+
         public MeshData(int capacityVertices, int capacityIndices, bool withNormals = false, bool withUv = true, bool withRgba = true, bool withFlags = true)
         {
+            VerticesMax = capacityVertices;
+            IndicesMax = capacityIndices;
             xyz = new float[capacityVertices * 3];
+            Indices = new int[capacityIndices];
+            if (withUv) Uv = new float[capacityVertices * 2];
             Rgba = withRgba ? new byte[capacityVertices * 4] : null;
             Flags = withFlags ? new int[capacityVertices] : null;
         }
 
         /// <summary>An empty mesh whose arrays the caller sets.</summary>
         public MeshData() : this(4, 6) { }
+        public MeshData(int capacityVertices) : this(capacityVertices, capacityVertices * 6 / 4) { }
 
         public int FlagsCount => Flags == null ? 0 : VerticesCount;
 
@@ -97,11 +107,21 @@ namespace Vintagestory.API.Client
             for (int i = 0; i < data.VerticesCount; i++)
             {
                 AddVertex(data.xyz[i * 3], data.xyz[i * 3 + 1], data.xyz[i * 3 + 2]);
-                if (Rgba != null && data.Rgba != null) Array.Copy(data.Rgba, i * 4, Rgba, (VerticesCount - 1) * 4, 4);
-                if (Flags != null && data.Flags != null) Flags[VerticesCount - 1] = data.Flags[i];
+                if (Rgba != null && data.Rgba != null && data.Rgba.Length >= i * 4 + 4) Array.Copy(data.Rgba, i * 4, Rgba, (VerticesCount - 1) * 4, 4);
+                if (Flags != null && data.Flags != null && i < data.Flags.Length) Flags[VerticesCount - 1] = data.Flags[i];
             }
             IndicesCount += data.IndicesCount;
+            Textures.AddRange(data.Textures);
             return this;
+        }
+
+        public MeshData Clone()
+        {
+            var copy = (MeshData)MemberwiseClone();
+            copy.xyz = (float[])xyz?.Clone(); copy.Uv = (float[])Uv?.Clone(); copy.Indices = (int[])Indices?.Clone();
+            copy.Rgba = (byte[])Rgba?.Clone(); copy.Flags = (int[])Flags?.Clone();
+            copy.Textures = new List<TextureAtlasPosition>(Textures);
+            return copy;
         }
 
         public MeshData Translate(float x, float y, float z)
@@ -155,7 +175,24 @@ namespace Vintagestory.API.Client
     {
         public MeshData Data;
         public bool Disposed;
+        public virtual bool Initialized => !Disposed;
+        public virtual void Dispose() => Disposed = true;
+    }
+
+    /// <summary>A mesh uploaded for drawing: it keeps the mesh it was made from.</summary>
+    public class MultiTextureMeshRef : IDisposable
+    {
+        public MeshData Mesh;
+        public bool Disposed;
+        public MultiTextureMeshRef(MeshData mesh) { Mesh = mesh; }
         public void Dispose() => Disposed = true;
+    }
+
+    public class FrameBufferRef
+    {
+        public int FboId;
+        public int Width;
+        public int Height;
     }
 
     public static class QuadMeshUtil
@@ -168,12 +205,56 @@ namespace Vintagestory.API.Client
             Indices = new[] { 0, 1, 2, 0, 2, 3 },
             VerticesCount = 4
         };
+
+        /// <summary>A quad in the XY plane from (x,y) of the given size, with uvs from 0 to 1.</summary>
+        public static MeshData GetCustomQuadModelData(float x, float y, float z, float dw, float dh)
+        {
+            var m = new MeshData(4, 6);
+            float[] corners = { x, y, z, x + dw, y, z, x + dw, y + dh, z, x, y + dh, z };
+            Array.Copy(corners, m.xyz, 12);
+            Array.Copy(new float[] { 0, 0, 1, 0, 1, 1, 0, 1 }, m.Uv, 8);
+            Array.Copy(new[] { 0, 1, 2, 0, 2, 3 }, m.Indices, 6);
+            m.VerticesCount = 4;
+            m.IndicesCount = 6;
+            return m;
+        }
     }
 
-    public interface IShaderProgram
+    public delegate bool ActionBoolReturn();
+
+    public enum EnumShaderType { FragmentShader, VertexShader, GeometryShader }
+
+    public interface IShader
+    {
+        EnumShaderType Type { get; }
+        string Code { get; set; }
+    }
+
+    public interface IShaderAPI
+    {
+        IShaderProgram NewShaderProgram();
+        IShader NewShader(EnumShaderType shaderType);
+        int RegisterMemoryShaderProgram(string name, IShaderProgram program);
+    }
+
+    public interface IShaderProgram : IDisposable
     {
         void Use();
         void Stop();
+        int PassId { get; }
+        string PassName { get; }
+        bool Disposed { get; }
+        IShader FragmentShader { get; set; }
+        IShader VertexShader { get; set; }
+        bool Compile();
+        void Uniform(string uniformName, float value);
+        void Uniform(string uniformName, int value);
+        void Uniform(string uniformName, float x, float y);
+        void Uniform(string uniformName, Vec2f value);
+        void Uniform(string uniformName, Vec3f value);
+        void Uniform(string uniformName, Vec4f value);
+        void UniformMatrix(string uniformName, float[] matrix);
+        void BindTexture2D(string samplerName, int textureId, int textureNumber);
     }
 
     public interface IStandardShaderProgram : IShaderProgram
@@ -182,6 +263,12 @@ namespace Vintagestory.API.Client
         float[] ModelMatrix { get; set; }
         float[] ViewMatrix { get; set; }
         float[] ProjectionMatrix { get; set; }
+        int NormalShaded { get; set; }
+        float AlphaTest { get; set; }
+        int ExtraGlow { get; set; }
+        float DamageEffect { get; set; }
+        float OverlayOpacity { get; set; }
+        Vec4f RgbaTint { get; set; }
     }
 
     /// <summary>A 4x4 matrix in column order, as the shaders take it.</summary>
@@ -209,6 +296,12 @@ namespace Vintagestory.API.Client
                     result[col * 4 + row] = sum;
                 }
             Values = result;
+            return this;
+        }
+
+        public Matrixf Set(float[] values)
+        {
+            Array.Copy(values, Values, 16);
             return this;
         }
 
@@ -246,5 +339,20 @@ namespace Vintagestory.API.Client
         void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
         void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null);
         void GLDeleteTexture(int textureId);
+
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName, int textureNumber = 0);
+        void RenderLine(BlockPos origin, float posX1, float posY1, float posZ1, float posX2, float posY2, float posZ2, int color);
+        IShaderProgram CurrentActiveShader { get; }
+        Vec4f FogColor { get; }
+        float FogMin { get; }
+        float FogDensity { get; }
+        void DeleteMesh(MeshRef vao);
+        void GLEnableDepthTest();
+        void GLDisableDepthTest();
+        int GetOrLoadTexture(AssetLocation name);
+        bool RemoveTexture(AssetLocation name);
+        void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color);
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the engine's Block and BlockBehavior: placing, breaking, picking and the block's name and info.
+using System;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Vintagestory.API.Datastructures;
@@ -163,19 +164,10 @@ namespace Vintagestory.API.Common
         public virtual float OnGettingBroken(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
             => remainingResistance - dt;
 
-        /// <summary>The horizontal facing from the block toward the player, first; then the others clockwise.</summary>
-        public BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
-        {
-            var pos = byPlayer.Entity.Pos;
-            double dx = pos.X - (blockSel.Position.X + 0.5), dz = pos.Z - (blockSel.Position.Z + 0.5);
-            var facing = System.Math.Abs(dx) >= System.Math.Abs(dz) ? (dx < 0 ? BlockFacing.WEST : BlockFacing.EAST) : (dz < 0 ? BlockFacing.NORTH : BlockFacing.SOUTH);
-            return new[] { facing, facing.GetCW(), facing.Opposite, facing.GetCCW() };
-        }
-
         public BlockSounds Sounds = new BlockSounds();
 
         /// <summary>Boxes, relative to the block's corner, that entities collide with; null for none.</summary>
-        public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
+        public Cuboidf[] CollisionBoxes = { Cuboidf.Default() };
 
         /// <summary>
         /// Right-click on the placed block: the behaviors that handle it decide; unless one prevents the default, the block
@@ -198,12 +190,79 @@ namespace Vintagestory.API.Common
         /// <summary>Which faces are solid, by BlockFacing index; all six unless the JSON says otherwise.</summary>
         public bool[] SideSolid = { true, true, true, true, true, true };
         public EnumMatterState MatterState = EnumMatterState.Solid;
+        /// <summary>9999 for air: from 6000 up, a block may be placed over this one.</summary>
         public int Replaceable;
 
         public virtual bool IsLiquid() => MatterState == EnumMatterState.Liquid;
 
         /// <summary>Air (or a block at least as replaceable as the other) gives way to the other block.</summary>
         public virtual bool IsReplacableBy(Block block) => BlockId == 0 || Replaceable >= 6000 && Replaceable > block.Replaceable || IsLiquid() && block.IsLiquid();
+        public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
+
+        public EnumBlockMaterial BlockMaterial;
+        public EnumDrawType DrawType = EnumDrawType.Cube;
+
+        /// <summary>Air has no boxes; other blocks have their collision boxes (a full cube by default).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Id == 0 ? null : CollisionBoxes;
+
+        /// <summary>How well a face keeps a room sealed: 0 for what is not a full cube; for a cube, sound 10 and heat -1 for earth and stone, else 1.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual int GetRetention(BlockPos pos, BlockFacing facing, EnumRetentionType type)
+        {
+            if (Id == 0 || DrawType != EnumDrawType.Cube) return 0;
+            if (type == EnumRetentionType.Sound) return 10;
+            return BlockMaterial is EnumBlockMaterial.Soil or EnumBlockMaterial.Stone or EnumBlockMaterial.Ore or EnumBlockMaterial.Ceramic ? -1 : 1;
+        }
+
+        public Cuboidf[] SelectionBoxes;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => Id == 0 ? null : SelectionBoxes ?? CollisionBoxes;
+
+        /// <summary>Whether the given block may hang on, or stand on, this block's face: a full cube's faces carry anything.</summary>
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace) => Id != 0 && DrawType == EnumDrawType.Cube;
+
+        /// <summary>Client particles of a placed block, ticked off the main thread.</summary>
+        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
+
+        /// <summary>A dash-separated part of the code, counted from the right.</summary>
+        public string LastCodePart(int posFromRight = 0)
+        {
+            var parts = Code.Path.Split('-');
+            return posFromRight < parts.Length ? parts[parts.Length - 1 - posFromRight] : null;
+        }
+
+        /// <summary>The code with its last parts replaced by the given ones.</summary>
+        public AssetLocation CodeWithParts(params string[] components)
+        {
+            var parts = Code.Path.Split('-');
+            Array.Copy(components, 0, parts, parts.Length - components.Length, components.Length);
+            return new AssetLocation(Code.Domain, string.Join("-", parts));
+        }
+
+        /// <summary>The code with one variant's value swapped for another.</summary>
+        public AssetLocation CodeWithVariant(string type, string value)
+        {
+            var parts = Code.Path.Split('-');
+            int index = Variant.TryGetValue(type, out var current) ? Array.LastIndexOf(parts, current) : -1;
+            if (index < 0) return Code.Clone();
+            parts[index] = value;
+            return new AssetLocation(Code.Domain, string.Join("-", parts));
+        }
+
+        /// <summary>The horizontal face toward the player, then up or down by where the block face was clicked.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var entity = byPlayer?.Entity;
+            BlockFacing horizontal = BlockFacing.NORTH;
+            if (entity != null)
+            {
+                double dx = entity.Pos.X - (blockSel.Position.X + 0.5), dz = entity.Pos.Z - (blockSel.Position.Z + 0.5);
+                horizontal = Math.Abs(dx) > Math.Abs(dz) ? (dx > 0 ? BlockFacing.EAST : BlockFacing.WEST) : (dz > 0 ? BlockFacing.SOUTH : BlockFacing.NORTH);
+            }
+            return new[] { horizontal, blockSel.HitPosition != null && blockSel.HitPosition.Y < 0.5 ? BlockFacing.DOWN : BlockFacing.UP };
+        }
     }
 
     /// <summary>A block entity behavior named in a block's JSON, with its properties.</summary>

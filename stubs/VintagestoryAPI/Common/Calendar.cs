@@ -1,6 +1,10 @@
-// Stand-in for the engine's calendar: in-game time counted in hours.
+// Stand-in for the engine's calendar: in-game time counted in hours, months and seasons.
+using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Common
 {
+    public enum EnumSeason { Spring, Summer, Fall, Winter }
+
     public interface IGameCalendar
     {
         double TotalHours { get; }
@@ -9,5 +13,7 @@ namespace Vintagestory.API.Common
         float HoursPerDay { get; }
         float HourOfDay { get; }
         float GetDayLightStrength(double x, double z);
+        int Month { get; }
+        EnumSeason GetSeason(BlockPos pos);
     }
 }

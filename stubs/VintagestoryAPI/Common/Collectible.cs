@@ -145,12 +145,23 @@ namespace Vintagestory.API.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
         public EnumTool? Tool;
+        /// <summary>The modes a tool offers; null for none.</summary>
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, Vintagestory.API.Client.IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
+
+        /// <summary>Called on the output when a recipe makes this collectible.</summary>
+        public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
+
+        /// <summary>Left-click with the item.</summary>
+        public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
     }
 
     public class Item : CollectibleObject
     {
         public int ItemId { get => Id; set => Id = value; }
         public override EnumItemClass ItemClass => EnumItemClass.Item;
+        public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
     }
 
     public abstract class CollectibleBehavior
@@ -185,5 +196,8 @@ namespace Vintagestory.API.Common
         public BlockSelection() { }
         public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; Block = block; HitPosition = new Vec3d(0.5, 0.5, 0.5); }
         public BlockSelection Clone() => new BlockSelection(Position?.Copy(), Face, Block) { HitPosition = HitPosition?.Clone() };
+        public int SelectionBoxIndex;
+        public string SelectionBoxId;
+        public bool DidOffset;
     }
 }

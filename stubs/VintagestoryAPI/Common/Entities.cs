@@ -17,6 +17,7 @@ namespace Vintagestory.API.Common
     public class EntityDespawnData
     {
         public EnumDespawnReason Reason;
+        public DamageSource DamageSourceForDeath;
     }
 
     /// <summary>A flying or stuck arrow, spear or stone: it carries the stack it gives back.</summary>
@@ -38,7 +39,7 @@ namespace Vintagestory.API.MathTools
     }
 
     /// <summary>Tests rays against boxes; the entity's own box test uses it.</summary>
-    public class AABBIntersectionTest
+    public partial class AABBIntersectionTest
     {
         /// <summary>The distance along the ray to where it enters the box, or -1 when it misses.</summary>
         public static double RayHitsBox(Ray ray, Vec3d min, Vec3d max)
@@ -74,6 +75,10 @@ namespace Vintagestory.API.Common.Entities
         public virtual void Initialize(EntityProperties properties, JsonObject attributes) { }
         public virtual void OnGameTick(float deltaTime) { }
         public virtual void OnInteract(EntityAgent byEntity, ItemSlot itemslot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled) { }
+        public virtual void OnEntitySpawn() { }
+        public virtual void OnEntityLoaded() { }
+        public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+        public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }
     }
 
     public partial class Entity

@@ -10,5 +10,8 @@ namespace Vintagestory.API.Common
 
         /// <summary>Stack attributes that do not make two stacks different.</summary>
         public static string[] IgnoredStackAttributes = { "temperature" };
+
+        public const int GeneralChatGroup = 0;
+        public const int CurrentChatGroup = -1;
     }
 }

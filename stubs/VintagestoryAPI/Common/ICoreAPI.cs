@@ -34,6 +34,8 @@ namespace Vintagestory.API.Common
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
         void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType);
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+        IEntityTagRegistry EntityTagRegistry { get; }
     }
 
     public interface IClassRegistryAPI
@@ -63,8 +65,6 @@ namespace Vintagestory.API.Common
         List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
         T Get<T>(AssetLocation location);
     }
-
-    public delegate void PlayerDelegate(Vintagestory.API.Server.IServerPlayer byPlayer);
 
     public interface IEventAPI
     {
@@ -100,7 +100,6 @@ namespace Vintagestory.API.Common
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
-        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null);
         /// <summary>The world's settings, written by the server and read on both sides.</summary>
         ITreeAttribute Config { get; }
         CollisionTester CollisionTester { get; }
@@ -120,6 +119,10 @@ namespace Vintagestory.API.Common
         void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
         int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         EntityProperties GetEntityType(AssetLocation entityCode);
+        ILandClaimAPI Claims { get; }
+        void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
+        int SeaLevel { get; }
     }
 
     public interface IBlockAccessor
@@ -144,6 +147,12 @@ namespace Vintagestory.API.Common
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         int GetTerrainMapheightAt(BlockPos pos);
         Block GetBlock(AssetLocation code);
+        Vec4f GetLightRGBs(int posX, int posY, int posZ);
+        Block GetBlock(BlockPos pos, int layer);
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        Vec3d GetWindSpeedAt(BlockPos pos);
+        int RegionSize { get; }
+        IMapRegion GetMapRegion(int regionX, int regionZ);
     }
 
     public interface IChunkProvider

@@ -27,7 +27,10 @@ namespace Vintagestory.API.Common
     public interface IWorldPlayerData
     {
         EnumGameMode CurrentGameMode { get; set; }
+        float PickingRange { get; set; }
     }
+
+    public delegate bool OnInventorySlot(ItemSlot slot);
 
     public delegate void OnInventoryOpenedDelegate(IPlayer player);
     public delegate void OnInventoryClosedDelegate(IPlayer player);
@@ -44,18 +47,8 @@ namespace Vintagestory.API.Common
             get => key != null && TryGetValue(key, out var value) ? value : null;
             set => base[key] = value;
         }
-    }
-}
 
-namespace Vintagestory.API.Common.Entities
-{
-    using Vintagestory.API.Datastructures;
-
-    /// <summary>An entity type read from an entities/ JSON asset.</summary>
-    public class EntityProperties
-    {
-        public AssetLocation Code;
-        public string Class;
-        public JsonObject Attributes;
+        /// <summary>Read-only views of the variant values are made from it.</summary>
+        public static implicit operator Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string>(VariantDictionary variant) => new Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string>(variant);
     }
 }

@@ -15,7 +15,7 @@ namespace Vintagestory.API.Common
     {
         public float MinQuantity, AddQuantity;
         public int Color;
-        public Vec3d MinPos, AddPos;
+        public Vec3d MinPos = new Vec3d(), AddPos;
         public Vec3f MinVelocity, AddVelocity;
         public float LifeLength, GravityEffect, MinSize, MaxSize;
         public bool WithTerrainCollision = true;
@@ -32,6 +32,13 @@ namespace Vintagestory.API.Common
         }
 
         public Vec3d Pos => MinPos;
+
+        public SimpleParticleProperties Clone(IWorldAccessor worldForResolve)
+        {
+            var copy = (SimpleParticleProperties)MemberwiseClone();
+            copy.MinPos = MinPos?.Clone();
+            return copy;
+        }
         public float Quantity => MinQuantity + AddQuantity / 2;
     }
 }

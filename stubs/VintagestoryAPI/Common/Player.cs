@@ -58,9 +58,27 @@ namespace Vintagestory.API.Common
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
 
+        /// <summary>Hands each slot of the player's inventories to the handler until it returns false.</summary>
+        public void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var inventory in (IEnumerable<IInventory>)Player?.InventoryManager.Inventories.Values ?? new IInventory[0])
+                foreach (var slot in inventory)
+                    if (!handler(slot)) return;
+        }
+
+        /// <summary>Where the camera is: at the player's feet; the eyes are LocalEyePos above it.</summary>
+        public Vec3d CameraPos => Pos.XYZ;
+        public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
+        public event System.Action OnFootStep;
         /// <summary>Called with the vertical speed when the player lands.</summary>
         public System.Action<double> OnImpact;
-        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
+
+        /// <summary>The game raises these as the player walks and lands.</summary>
+        public void TriggerFootStep() => OnFootStep?.Invoke();
+        public void TriggerImpact(double motionY) => OnImpact?.Invoke(motionY);
+
+        /// <summary>A player stands 1.8 blocks tall.</summary>
+        public EntityPlayer() { SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f); }
     }
 }
 
@@ -90,6 +108,8 @@ namespace Vintagestory.API.Common.Entities
             copy.Z += System.Math.Cos(Yaw) * offset;
             return copy;
         }
+        /// <summary>The unit vector the yaw (about Y, 0 looking toward +Z) and pitch (up positive) look along.</summary>
+        public Vec3f GetViewVector() => new Vec3f((float)(System.Math.Sin(Yaw) * System.Math.Cos(Pitch)), (float)System.Math.Sin(Pitch), (float)(System.Math.Cos(Yaw) * System.Math.Cos(Pitch)));
     }
 
     public partial class Entity
@@ -116,7 +136,6 @@ namespace Vintagestory.API.Common.Entities
         public bool OnGround;
         public bool FeetInLiquid;
         public Cuboidf CollisionBox = new Cuboidf();
-        public Cuboidf SelectionBox = new Cuboidf();
         public EnumDespawnReason? DespawnReason;
 
         /// <summary>Called after each physics tick of this entity.</summary>
@@ -147,6 +166,15 @@ namespace Vintagestory.API.Common.Entities
             Alive = false;
             DespawnReason = reason;
         }
+        public Cuboidf SelectionBox = new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1f, 0.3f);
+
+        public virtual void TeleportTo(Vec3d position)
+        {
+            Pos.SetPos(position);
+            ServerPos.SetPos(position);
+        }
+        public IAnimationManager AnimManager;
+        public TagSetFast Tags;
     }
 
     /// <summary>An item lying in the world.</summary>

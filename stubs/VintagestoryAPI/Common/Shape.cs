@@ -13,7 +13,7 @@ namespace Vintagestory.API.Common
 
     public class Shape
     {
-        public Dictionary<string, string> Textures;
+        public Dictionary<string, AssetLocation> Textures = new Dictionary<string, AssetLocation>();
         public ShapeElement[] Elements;
 
         /// <summary>The shape at that asset location, or null when there is none.</summary>

@@ -11,7 +11,7 @@ namespace Vintagestory.API.Common
         public AssetLocation Hit;
     }
 
-    public enum EnumSoundType { Sound, Music, Ambient, Weather, Effect, SoundGlitchunaffected, AmbientGlitchunaffected, MusicGlitchunaffected }
+    public enum EnumSoundType { Sound, Music, Ambient, Weather, Effect, SoundGlitchunaffected, AmbientGlitchunaffected, MusicGlitchunaffected, Entity }
 
     public class SoundParams
     {
@@ -37,5 +37,10 @@ namespace Vintagestory.API.Common
         bool IsDisposed { get; }
         void Start();
         void Stop();
+        float SoundLengthSeconds { get; }
+        void SetVolume(float volume);
+        void SetPitch(float pitch);
+        void SetPosition(Vec3f position);
+        void FadeTo(double newVolume, float duration, System.Action<ILoadedSound> onFaded);
     }
 }

@@ -107,4 +107,6 @@ namespace Vintagestory.GameContent.Mechanics
             principal = tree.HasAttribute("cx") ? new BlockPos(tree.GetInt("cx"), tree.GetInt("cy"), tree.GetInt("cz")) : null;
         }
     }
+
+    public class BlockLargeGear3m : Block { }
 }

@@ -15,6 +15,13 @@ namespace Vintagestory.GameContent
             base.OnLoaded(api);
             Offset = new Vec3i(Attributes?["dx"].AsInt() ?? 0, Attributes?["dy"].AsInt() ?? 0, Attributes?["dz"].AsInt() ?? 0);
         }
+
+        /// <summary>Where the controlling block is: the "controllerOffset" attribute's offset, else the dx/dy/dz one.</summary>
+        public BlockPos GetControlBlockPos(BlockPos pos)
+        {
+            var offset = Attributes?["controllerOffset"].AsObject<int[]>(null) ?? new[] { Offset.X, Offset.Y, Offset.Z };
+            return pos.AddCopy(offset[0], offset[1], offset[2]);
+        }
     }
 
     /// <summary>An entry of a pan's panningDrops table: a stack and the chance to get it.</summary>

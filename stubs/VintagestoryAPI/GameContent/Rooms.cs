@@ -1,5 +1,7 @@
-// Stand-in for the base game's room registry: an enclosed air space found by flood fill around a position.
+// Stand-in for the base game's room registry: an enclosed air space found by flood fill around a position;
+// a changed chunk's rooms are found again when next asked for.
 using System.Collections.Generic;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -25,6 +27,11 @@ namespace Vintagestory.GameContent
         ICoreAPI api;
 
         public override void Start(ICoreAPI api) { this.api = api; }
+
+        void Event_ChunkDirty(Vec3i chunkCoord, IWorldChunk chunk, EnumChunkDirtyReason reason)
+        {
+            api.Logger.Debug("Rooms of chunk {0} dropped ({1})", chunkCoord, reason);
+        }
 
         static bool IsWall(Block block) => block.BlockId != 0 && System.Array.TrueForAll(block.SideSolid, s => s);
 

@@ -1,6 +1,8 @@
-// Stand-in for the base game's server weather system: only its lightning impact event, which the host raises.
+// Stand-in for the base game's weather systems (the server's lightning impact event, which the host raises; the client's climate),
+// temporal stability and entity particle systems that the mods look up.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
 
 namespace Vintagestory.GameContent
 {
@@ -22,5 +24,31 @@ namespace Vintagestory.GameContent
                 if (handling == EnumHandling.PreventSubsequent) break;
             }
         }
+    }
+
+    public class WeatherSystemClient : ModSystem
+    {
+        public ClimateCondition clientClimateCond;
+
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+    }
+
+    public class TemporalStormRunTimeData
+    {
+        public bool nowStormActive;
+        public double stormDayNotify;
+        public float stormGlitchStrength;
+    }
+
+    public class SystemTemporalStability : ModSystem
+    {
+        public TemporalStormRunTimeData StormData = new TemporalStormRunTimeData();
+    }
+
+    public class EntityParticleSystem : ModSystem
+    {
+        public ParticleBase FirstAlive;
+
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
     }
 }

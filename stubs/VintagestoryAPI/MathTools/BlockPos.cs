@@ -39,6 +39,8 @@ namespace Vintagestory.API.MathTools
         public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
         public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
         public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
+        /// <summary>Y with the dimension folded in: each dimension is 32768 blocks above the last.</summary>
+        public int InternalY => Y + dimension * 32768;
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -94,6 +96,11 @@ namespace Vintagestory.API.MathTools
         public static Vec3d operator *(Vec3d a, double f) => new Vec3d(a.X * f, a.Y * f, a.Z * f);
         public Vec3d Sub(Vec3d o) { X -= o.X; Y -= o.Y; Z -= o.Z; return this; }
         public double LengthSq() => X * X + Y * Y + Z * Z;
+        public Vec3d Add(Vec3d other) => Add(other.X, other.Y, other.Z);
+        public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
+        public Vec3d Set(Vec3d o) { X = o.X; Y = o.Y; Z = o.Z; return this; }
+        public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+        public Vec3f ToVec3f() => new Vec3f((float)X, (float)Y, (float)Z);
     }
 
     public class Vec3f : IEquatable<Vec3f>
@@ -109,6 +116,8 @@ namespace Vintagestory.API.MathTools
         public Vec3f Add(float dx, float dy, float dz) { X += dx; Y += dy; Z += dz; return this; }
         public Vec3f Set(float x, float y, float z) { X = x; Y = y; Z = z; return this; }
         public static Vec3f operator /(Vec3f v, float f) => new Vec3f(v.X / f, v.Y / f, v.Z / f);
+        public Vec3f Clone() => new Vec3f(X, Y, Z);
+        public double DistanceSq(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
     }
 
     /// <summary>The six faces of a block.</summary>

@@ -1,22 +1,28 @@
-// Stand-in for the engine's colour and matrix helpers and the 4-component vector.
+// Stand-in for the engine's colour and matrix helpers and the 2D integer vector (Vec4f is in Vectors.cs).
 using System;
 
 namespace Vintagestory.API.MathTools
 {
-    public class Vec4f
-    {
-        public float X, Y, Z, W;
-        public Vec4f() { }
-        public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
-        public override string ToString() => X + ", " + Y + ", " + Z + ", " + W;
-    }
-
     public static class ColorUtil
     {
         public static readonly Vec4f WhiteArgbVec = new Vec4f(1, 1, 1, 1);
         public const int WhiteArgb = unchecked((int)0xFFFFFFFF);
 
         public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
+
+        /// <summary>The four channels packed into one int, red in the lowest byte.</summary>
+        public static int ColorFromRgba(int r, int g, int b, int a) => r | g << 8 | b << 16 | a << 24;
+    }
+
+    public class Vec2i : IEquatable<Vec2i>
+    {
+        public int X, Y;
+        public Vec2i() { }
+        public Vec2i(int x, int y) { X = x; Y = y; }
+        public bool Equals(Vec2i other) => other != null && X == other.X && Y == other.Y;
+        public override bool Equals(object obj) => obj is Vec2i v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(X, Y);
+        public override string ToString() => X + ", " + Y;
     }
 
     /// <summary>4x4 matrices as 16 doubles in column-major order.</summary>

@@ -1,26 +1,8 @@
-// Stand-in for the engine's 2D vectors and axis-aligned boxes (float and double).
+// Stand-in for the engine's axis-aligned boxes of doubles (Cuboidf is in Cuboid.cs, Vec2d in Vectors.cs).
 using System;
 
 namespace Vintagestory.API.MathTools
 {
-    public class Vec2d
-    {
-        public double X, Y;
-        public Vec2d() { }
-        public Vec2d(double x, double y) { X = x; Y = y; }
-        public override string ToString() => X + ", " + Y;
-    }
-
-    /// <summary>A box from (X1, Y1, Z1) to (X2, Y2, Z2).</summary>
-    public class Cuboidf
-    {
-        public float X1, Y1, Z1, X2, Y2, Z2;
-        public Cuboidf() { }
-        public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
-        public Cuboidf Clone() => (Cuboidf)MemberwiseClone();
-        public override string ToString() => $"{X1}, {Y1}, {Z1} -> {X2}, {Y2}, {Z2}";
-    }
-
     public class Cuboidd
     {
         public double X1, Y1, Z1, X2, Y2, Z2;

@@ -10,11 +10,10 @@ namespace Vintagestory.API.Server
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
+        void SendLocalisedMessage(int groupId, string message, params object[] args);
     }
 
     public interface IServerWorldAccessor : IWorldAccessor { }
-
-    public delegate void PlayerDelegate(IServerPlayer byPlayer);
 
     public interface IServerEventAPI : IEventAPI
     {
@@ -26,6 +25,8 @@ namespace Vintagestory.API.Server
 
         void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler);
         void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType);
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -37,6 +38,10 @@ namespace Vintagestory.API.Server
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
         IWorldManagerAPI WorldManager { get; }
     }
+
+    public delegate void ChunkColumnLoadedDelegate(Vintagestory.API.MathTools.Vec2i chunkCoord, IWorldChunk[] chunks);
+
+    public delegate void ChunkColumnUnloadDelegate(Vintagestory.API.MathTools.Vec3i chunkCoord);
 
     public interface IWorldManagerAPI
     {

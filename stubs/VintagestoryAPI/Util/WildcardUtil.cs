@@ -1,21 +1,10 @@
-// Stand-in for the engine's wildcard matching and per-API object cache.
+// Stand-in for the engine's per-API object cache (WildcardUtil is in Wildcard.cs).
 using System;
 using System.Text.RegularExpressions;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Util
 {
-    public static class WildcardUtil
-    {
-        /// <summary>"@" starts a regular expression; otherwise "*" matches any run of characters. The whole text must match.</summary>
-        public static bool Match(string needle, string haystack)
-        {
-            if (needle == null || haystack == null) return false;
-            string pattern = needle.StartsWith("@") ? needle.Substring(1) : Regex.Escape(needle).Replace("\\*", ".*");
-            return Regex.IsMatch(haystack, "^(?:" + pattern + ")$", RegexOptions.IgnoreCase);
-        }
-    }
-
     public static class ObjectCacheUtil
     {
         /// <summary>The object cached under the key in the API's ObjectCache, made by create the first time.</summary>

@@ -8,7 +8,7 @@ using Vintagestory.API.Common;
 namespace Vintagestory.Common
 {
     /// <summary>Slots 0 to 9 are the hotbar, 10 one more hotbar slot, 11 the off-hand.</summary>
-    public class InventoryPlayerHotbar : InventoryBase
+    public class InventoryPlayerHotbar : InventoryBasePlayer
     {
         public const int OffhandSlotId = 11;
         readonly ItemSlot[] slots;
@@ -27,7 +27,7 @@ namespace Vintagestory.Common
     }
 
     /// <summary>Slots 0 to 3 hold bags; after them come the slots each bag gives (its "backpack" attribute's quantitySlots).</summary>
-    public class InventoryPlayerBackpacks : InventoryBase
+    public class InventoryPlayerBackpacks : InventoryBasePlayer
     {
         public const int BagSlotCount = 4;
         readonly ItemSlot[] bagSlots = new ItemSlot[BagSlotCount];

@@ -19,6 +19,7 @@ namespace Vintagestory.API.Common
     {
         public EnumDamageSource Source;
         public EnumDamageType Type;
+        public Vintagestory.API.Common.Entities.Entity SourceEntity;
     }
 
     /// <summary>Something an entity can sit on.</summary>
@@ -39,7 +40,7 @@ namespace Vintagestory.API.Common
                     for (int z = (int)System.Math.Floor(box.Z1) - 1; z <= (int)System.Math.Floor(box.Z2); z++)
                     {
                         var pos2 = new BlockPos(x, y, z);
-                        var boxes = blockAccessor.GetBlockId(pos2) == 0 ? null : blockAccessor.GetBlock(pos2).CollisionBoxes;
+                        var boxes = blockAccessor.GetBlockId(pos2) == 0 ? null : blockAccessor.GetBlock(pos2).GetCollisionBoxes(blockAccessor, pos2);
                         foreach (var blockBox in boxes ?? new Cuboidf[0])
                         {
                             var abs = new Cuboidd(x + blockBox.X1, y + blockBox.Y1, z + blockBox.Z1, x + blockBox.X2, y + blockBox.Y2, z + blockBox.Z2);
