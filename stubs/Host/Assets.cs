@@ -54,6 +54,8 @@ namespace Host
         public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
         public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
+
+        public ClassRegistry() => EngineClasses.AddTo(this);
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>

@@ -130,5 +130,8 @@ namespace Host
 
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
+
+        public readonly InputApi InputImpl = new();
+        public IInputAPI Input => InputImpl;
     }
 }

@@ -42,6 +42,10 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "ctrl": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.CtrlKey = words.Length < 2 || words[1] == "on"; break;
+                case "slot": SelectSlot(int.Parse(words[1])); break;
+                case "use": Use(Pos(words, 1), words.Length > 6 ? new Vec3d(double.Parse(words[4], CultureInfo.InvariantCulture), double.Parse(words[5], CultureInfo.InvariantCulture), double.Parse(words[6], CultureInfo.InvariantCulture)) : null); break;
+                case "key": Key(words[1]); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -149,6 +153,47 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        void SelectSlot(int number)
+        {
+            Server.Player.InventoryManager.ActiveHotbarSlotNumber = number;
+            Print("Active hotbar slot " + number);
+        }
+
+        /// <summary>Right-click on a block (hit point inside it, default its middle): the client's in-world action
+        /// handlers first; unless one handles it, the block's interaction on the client, then, if that did something, on the server.</summary>
+        void Use(BlockPos pos, Vec3d hit)
+        {
+            BlockSelection Select(CoreApi api)
+                => api.Player.CurrentBlockSelection = new BlockSelection(pos, BlockFacing.UP, api.WorldImpl.GetBlock(pos)) { HitPosition = hit ?? new Vec3d(0.5, 0.5, 0.5) };
+            var clientSel = Select(Client);
+            var serverSel = Select(Server);
+            if (Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, true) != EnumHandling.PassThrough)
+            {
+                Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
+                return;
+            }
+            bool used = Interact(Client, clientSel) && Interact(Server, serverSel);
+            Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
+            if (!used) Print("Nothing happened");
+        }
+
+        static bool Interact(CoreApi api, BlockSelection sel)
+        {
+            var block = api.WorldImpl.GetBlock(sel.Position);
+            if (!block.OnBlockInteractStart(api.World, api.Player, sel)) return false;
+            block.OnBlockInteractStep(0, api.World, api.Player, sel);
+            block.OnBlockInteractStop(0, api.World, api.Player, sel);
+            return true;
+        }
+
+        /// <summary>Presses a registered hotkey: its handler runs on the client.</summary>
+        void Key(string code)
+        {
+            var hotkey = Client.InputImpl.GetHotKeyByCode(code);
+            if (hotkey == null) { Print("[error] No hotkey " + code); return; }
+            hotkey.Handler?.Invoke(hotkey.CurrentMapping);
         }
     }
 }

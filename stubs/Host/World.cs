@@ -164,5 +164,11 @@ namespace Host
         }
 
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+
+        public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Host.RecordSound(api.SideName, location, posx, posy, posz);
+
+        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => PlaySoundAt(location, atEntity.Pos.X, atEntity.Pos.Y, atEntity.Pos.Z, dualCallByPlayer, randomizePitch, range, volume);
     }
 }

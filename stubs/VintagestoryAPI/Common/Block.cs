@@ -129,6 +129,11 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
+
+        /// <summary>Right-click on the placed block; true if it did something (the client then asks the server).</summary>
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
+        public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

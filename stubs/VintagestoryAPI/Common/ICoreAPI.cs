@@ -95,6 +95,10 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+
+        /// <summary>Plays a sound at a place; the host only records it.</summary>
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
     }
 
     public interface IBlockAccessor

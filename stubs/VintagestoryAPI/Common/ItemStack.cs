@@ -132,6 +132,30 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < Count; i++) yield return this[i];
         }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
+
+        /// <summary>The slot a stack best goes into: one holding the same item with room left, else an empty one.</summary>
+        public virtual WeightedSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null)
+        {
+            var best = new WeightedSlot();
+            if (sourceSlot?.Itemstack == null) return best;
+            foreach (var slot in this)
+            {
+                if (skipSlots != null && skipSlots.Contains(slot) || !slot.CanHold(sourceSlot)) continue;
+                int max = Math.Min(sourceSlot.Itemstack.Collectible?.MaxStackSize ?? 64, slot.MaxSlotStackSize);
+                float weight = slot.Empty ? 1 : slot.Itemstack.Equals(Api?.World, sourceSlot.Itemstack) && slot.StackSize < max ? 3 : 0;
+                if (weight > best.weight) { best.slot = slot; best.weight = weight; }
+            }
+            return best;
+        }
+
+        /// <summary>Points every stack at this side's blocks and items; drops those that no longer exist.</summary>
+        public virtual void ResolveBlocksOrItems()
+        {
+            foreach (var slot in this)
+                if (slot.Itemstack != null && !slot.Itemstack.ResolveBlockOrItem(Api.World)) slot.Itemstack = null;
+        }
     }
 
     /// <summary>An inventory of plain slots.</summary>

@@ -43,6 +43,14 @@ namespace Vintagestory.API.Common
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
+
+        /// <summary>Hands each slot of the player's inventories to the handler until it returns false.</summary>
+        public virtual void WalkInventory(OnInventorySlot handler)
+        {
+            foreach (var inv in Player.InventoryManager.Inventories.Values)
+                foreach (var slot in inv)
+                    if (!handler(slot)) return;
+        }
     }
 }
 

@@ -1,0 +1,14 @@
+// The base game's own block, item and block entity classes, registered on each side before the mods'.
+using Vintagestory.GameContent;
+
+namespace Host
+{
+    public static class EngineClasses
+    {
+        public static void AddTo(ClassRegistry registry)
+        {
+            registry.BlockClasses["BlockCrate"] = typeof(BlockCrate);
+            registry.BlockEntities["Crate"] = typeof(BlockEntityCrate);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the engine's entity actions and the small delegates handed inventory slots or values.
+namespace Vintagestory.API.Common
+{
+    public enum EnumEntityAction
+    {
+        Forward, Backward, Left, Right, Jump, Sneak, Sprint, Glide, FloorSit,
+        LeftMouseDown, RightMouseDown, InWorldLeftMouseDown, InWorldRightMouseDown
+    }
+
+    /// <summary>Returns true if the value was consumed (or, when walking, to go on).</summary>
+    public delegate bool ActionConsumable<T>(T t);
+
+    /// <summary>Called per slot while walking an inventory; false stops the walk.</summary>
+    public delegate bool OnInventorySlot(ItemSlot slot);
+}

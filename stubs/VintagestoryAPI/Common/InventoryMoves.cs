@@ -1,0 +1,33 @@
+// Stand-in for the engine's item move types: a move operation and a slot weighted for a move.
+using Vintagestory.API.Common.Entities;
+
+namespace Vintagestory.API.Common
+{
+    public class ItemStackMoveOperation
+    {
+        public IWorldAccessor World;
+        public IPlayer ActingPlayer;
+        public int RequestedQuantity;
+        public int MovedQuantity;
+        public int NotMovedQuantity => RequestedQuantity - MovedQuantity;
+
+        public ItemStackMoveOperation(IWorldAccessor world, int requestedQuantity)
+        {
+            World = world; RequestedQuantity = requestedQuantity;
+        }
+    }
+
+    /// <summary>A slot and how well it suits a move (higher is better; no slot, weight 0).</summary>
+    public class WeightedSlot
+    {
+        public ItemSlot slot;
+        public float weight;
+    }
+
+    /// <summary>Something holding an inventory, such as a container block entity.</summary>
+    public interface IBlockEntityContainer
+    {
+        IInventory Inventory { get; }
+        string InventoryClassName { get; }
+    }
+}
