@@ -34,5 +34,12 @@ namespace Tests
         }
 
         public void Dispose() => Host.Stop();
+
+        /// <summary>A host whose config and save folder is the given one.</summary>
+        public HostSession(string[] mods, string dataPath)
+        {
+            Host = new GameHost(output, dataPath).Start(mods);
+            Startup = Take();
+        }
     }
 }

@@ -91,6 +91,7 @@ namespace Host
                 item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
                 world.ItemList.Add(item);
             }
+            LoadGridRecipes(api);
         }
 
         static CollectibleObject Create(CoreApi api, JObject json, Dictionary<string, Type> classes, string defaultClass, IAsset asset)
@@ -117,6 +118,31 @@ namespace Host
                 var behavior = (CollectibleBehavior)Activator.CreateInstance(type, owner);
                 behavior.Initialize(new JsonObject(entry["properties"]));
                 yield return behavior;
+            }
+        }
+
+        /// <summary>The grid recipes of recipes/grid/, each file one recipe or an array of them, outputs resolved.</summary>
+        public static void LoadGridRecipes(CoreApi api)
+        {
+            foreach (var asset in api.AssetsImpl.GetMany("recipes/grid/"))
+            {
+                var token = JToken.Parse(asset.ToText());
+                foreach (var json in token is JArray array ? array.Cast<JObject>() : new[] { (JObject)token })
+                {
+                    var output = json["output"];
+                    var recipe = new GridRecipe
+                    {
+                        Name = asset.Location,
+                        IngredientPattern = (string)json["ingredientPattern"],
+                        Output = new CraftingRecipeIngredient
+                        {
+                            Type = string.Equals((string)output["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item,
+                            Code = AssetLocation.Create((string)output["code"], asset.Location.Domain),
+                            Quantity = (int?)output["quantity"] ?? 1
+                        }
+                    };
+                    if (recipe.Output.Resolve(api.World, asset.Location.ToString())) api.WorldImpl.GridRecipes.Add(recipe);
+                }
             }
         }
     }

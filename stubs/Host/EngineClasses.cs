@@ -9,6 +9,7 @@ namespace Host
         {
             registry.BlockClasses["BlockCrate"] = typeof(BlockCrate);
             registry.BlockEntities["Crate"] = typeof(BlockEntityCrate);
+            registry.BlockEntities["Barrel"] = typeof(BlockEntityBarrel);
         }
     }
 }

@@ -54,6 +54,7 @@ namespace Host
             InventoryManager = new PlayerInventoryManager(api, uid);
             Entity = new EntityPlayer { PlayerUID = uid, EntityId = 0, Code = new AssetLocation("player") };
             Entity.Initialize(api);
+            Entity.AnimManager = new RecordingAnimationManager(host, api.SideName);
             Entity.Pos.SetPos(0.5, 1, 0.5);
             Entity.ServerPos.SetPos(0.5, 1, 0.5);
         }

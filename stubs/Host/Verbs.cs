@@ -46,6 +46,9 @@ namespace Host
                 case "slot": SelectSlot(int.Parse(words[1])); break;
                 case "use": Use(Pos(words, 1), words.Length > 6 ? new Vec3d(double.Parse(words[4], CultureInfo.InvariantCulture), double.Parse(words[5], CultureInfo.InvariantCulture), double.Parse(words[6], CultureInfo.InvariantCulture)) : null); break;
                 case "key": Key(words[1]); break;
+                case "hold": Hold(words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
+                case "tick": AdvanceTime((long)((words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1) * 1000)); break;
+                case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -194,6 +197,37 @@ namespace Host
             var hotkey = Client.InputImpl.GetHotKeyByCode(code);
             if (hotkey == null) { Print("[error] No hotkey " + code); return; }
             hotkey.Handler?.Invoke(hotkey.CurrentMapping);
+        }
+
+        /// <summary>Holds the right mouse button down with the held item for the given game seconds, then lets go.</summary>
+        void Hold(double seconds)
+        {
+            foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.RightMouseDown = true;
+            Sync();
+            AdvanceTime((long)(seconds * 1000));
+            foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.RightMouseDown = false;
+        }
+
+        /// <summary>Puts a liquid portion into the held container's contents, or into the last slot of the container block at a position.</summary>
+        void Fill(string code, int amount, BlockPos pos)
+        {
+            if (Server.WorldImpl.GetItem(AssetLocation.Create(code)) is not Item liquid) { Print("[error] No such item: " + code); return; }
+            if (pos != null)
+            {
+                var be = Server.WorldImpl.GetBlockEntity(pos);
+                if (be is not IBlockEntityContainer container) { Print("[error] No container at " + pos); return; }
+                var slot = container.Inventory[container.Inventory.Count - 1];
+                slot.Itemstack = new ItemStack(liquid, amount);
+                slot.MarkDirty();
+                be.MarkDirty(true);
+                Print("Filled " + amount + "x " + liquid.Code + " into " + be.Block.Code + " at " + pos);
+                return;
+            }
+            var held = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (held.Empty) { Print("[error] Nothing held to fill"); return; }
+            held.Itemstack.Attributes.GetOrAddTreeAttribute("contents").SetItemstack("0", new ItemStack(liquid, amount));
+            held.MarkDirty();
+            Print("Filled " + amount + "x " + liquid.Code + " into the held " + held.Itemstack.Collectible.Code);
         }
     }
 }

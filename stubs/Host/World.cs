@@ -170,5 +170,10 @@ namespace Host
 
         public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
             => PlaySoundAt(location, atEntity.Pos.X, atEntity.Pos.Y, atEntity.Pos.Z, dualCallByPlayer, randomizePitch, range, volume);
+
+        public List<GridRecipe> GridRecipes { get; } = new();
+
+        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
+            => Host.RecordParticles(api.SideName, particlePropertiesProvider);
     }
 }

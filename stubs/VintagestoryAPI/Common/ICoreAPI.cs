@@ -99,6 +99,9 @@ namespace Vintagestory.API.Common
         /// <summary>Plays a sound at a place; the host only records it.</summary>
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        List<GridRecipe> GridRecipes { get; }
+        /// <summary>Spawns particles; the host only records them.</summary>
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
     }
 
     public interface IBlockAccessor

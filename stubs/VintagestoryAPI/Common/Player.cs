@@ -31,6 +31,7 @@ namespace Vintagestory.API.Common
     {
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
+        public bool LeftMouseDown, RightMouseDown;
     }
 
     public class EntityAgent : Entity
@@ -88,6 +89,7 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+        public IAnimationManager AnimManager = new AnimationManager();
     }
 
     /// <summary>An item lying in the world.</summary>
