@@ -217,6 +217,8 @@ public abstract class BlockEntityPowderPile :
         // A pile emptied by the slump is turned into air.
         if (inventory.Empty)
             Api.World.BlockAccessor.SetBlock(0, Pos);
+        else
+            MarkDirty(true);
         return true;
     }
 

@@ -91,6 +91,9 @@ namespace Host
                 item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
                 world.ItemList.Add(item);
             }
+            world.BlockList[0].Replaceable = 9999;
+            foreach (var collectible in world.BlockList.Cast<CollectibleObject>().Concat(world.ItemList))
+                collectible.CombustibleProps?.SmeltedStack?.Resolve(api.World, collectible.Code + " smelted stack");
             LoadGridRecipes(api);
         }
 
@@ -107,6 +110,7 @@ namespace Host
             obj.Class = className;
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+            ReadMore(obj, json);
             return obj;
         }
 
@@ -144,6 +148,16 @@ namespace Host
                     if (recipe.Output.Resolve(api.World, asset.Location.ToString())) api.WorldImpl.GridRecipes.Add(recipe);
                 }
             }
+        }
+
+        /// <summary>The rest of a type's JSON the mods read: combustible properties, and a block's replaceability and textures.</summary>
+        static void ReadMore(CollectibleObject obj, JObject json)
+        {
+            obj.CombustibleProps = (json["combustibleProps"] ?? json["combustibleprops"])?.ToObject<CombustibleProperties>();
+            if (obj is not Block block) return;
+            block.Replaceable = (int?)json["replaceable"] ?? 0;
+            foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                block.Textures[texture.Name] = new CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new BakedCompositeTexture() };
         }
     }
 }

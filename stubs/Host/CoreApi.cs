@@ -122,7 +122,11 @@ namespace Host
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
     {
-        public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client) { }
+        public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client)
+        {
+            TesselatorImpl = new Tesselator(this);
+            RenderImpl = new RenderApi(this);
+        }
 
         IClientWorldAccessor ICoreClientAPI.World => WorldImpl;
         IClientEventAPI ICoreClientAPI.Event => EventImpl;
@@ -133,5 +137,12 @@ namespace Host
 
         public readonly InputApi InputImpl = new();
         public IInputAPI Input => InputImpl;
+
+        public readonly Tesselator TesselatorImpl;
+        public readonly RenderApi RenderImpl;
+        public ITesselatorAPI Tesselator => TesselatorImpl;
+        public ITesselatorManager TesselatorManager => TesselatorImpl;
+        public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas();
+        public IRenderAPI Render => RenderImpl;
     }
 }

@@ -10,6 +10,8 @@ namespace Host
             registry.BlockClasses["BlockCrate"] = typeof(BlockCrate);
             registry.BlockEntities["Crate"] = typeof(BlockEntityCrate);
             registry.BlockEntities["Barrel"] = typeof(BlockEntityBarrel);
+            registry.BlockClasses["BlockBeeHiveKiln"] = typeof(BlockBeeHiveKiln);
+            registry.BlockEntities["BeeHiveKiln"] = typeof(BlockEntityBeeHiveKiln);
         }
     }
 }

@@ -61,5 +61,18 @@ namespace Host
                 listener.Handler(dt);
             }
         }
+
+        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+            => Renderers.Add((renderer, renderStage, profilingName ?? renderer.GetType().Name));
+
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
+            => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
+
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
     }
 }

@@ -48,6 +48,9 @@ namespace Host
                 case "key": Key(words[1]); break;
                 case "hold": Hold(words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
                 case "tick": AdvanceTime((long)((words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1) * 1000)); break;
+                case "frame": Frame(); break;
+                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "worldconfig": WorldConfig(words[1], words[2]); break;
                 case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
@@ -228,6 +231,26 @@ namespace Host
             held.Itemstack.Attributes.GetOrAddTreeAttribute("contents").SetItemstack("0", new ItemStack(liquid, amount));
             held.MarkDirty();
             Print("Filled " + amount + "x " + liquid.Code + " into the held " + held.Itemstack.Collectible.Code);
+        }
+
+        /// <summary>Skips the calendar ahead; tick listeners see the hours gone by when they next run (`tick`).</summary>
+        void Hours(double hours)
+        {
+            Calendar.SkippedHours += hours;
+            Print("Calendar at " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture) + " hours");
+        }
+
+        /// <summary>Sets a world config value on both sides: true/false, a number, or text.</summary>
+        void WorldConfig(string key, string value)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var config = api.World.Config;
+                if (bool.TryParse(value, out var b)) config.SetBool(key, b);
+                else if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) config.SetDouble(key, d);
+                else config.SetString(key, value);
+            }
+            Print("World config " + key + " = " + value);
         }
     }
 }

@@ -120,6 +120,7 @@ namespace Host
             if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); }
             if (blockId == 0) { blocks.Remove(pos); return; }
             blocks[pos.Copy()] = blockId;
+            DirtyBlocks.Add(pos.Copy());
             var block = GetBlock(blockId);
             if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos);
         }
@@ -152,7 +153,7 @@ namespace Host
             be.OnBlockRemoved();
         }
 
-        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => (IsServer ? Host.Client.WorldImpl : this).DirtyBlocks.Add(pos.Copy());
 
         /// <summary>On the server, sends the block entity's tree to its client copy.</summary>
         public void MarkBlockEntityDirty(BlockPos pos)
@@ -175,5 +176,28 @@ namespace Host
 
         public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
             => Host.RecordParticles(api.SideName, particlePropertiesProvider);
+
+        public IGameCalendar Calendar => Host.Calendar;
+        public ITreeAttribute Config { get; } = new TreeAttribute();
+
+        public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Alive && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e)))
+                .OrderBy(e => e.Pos.XYZ.DistanceTo(position)).FirstOrDefault();
+
+        public void SpawnEntity(Entity entity)
+        {
+            entity.EntityId = nextEntityId++;
+            Entities.Add(entity);
+            entity.Initialize(api);
+            Host.Print("Spawned " + entity.Code + " at " + entity.Pos.AsBlockPos);
+        }
+
+        public Block GetBlockOrNull(int x, int y, int z, int layer = 4) => y < 0 ? null : GetBlock(new BlockPos(x, y, z));
+
+        /// <summary>Neighbour updates are not part of the stand-in world.</summary>
+        public void TriggerNeighbourBlockUpdate(BlockPos pos) { }
+
+        /// <summary>Client side: the blocks whose meshes are to be made again at the next frame.</summary>
+        public readonly HashSet<BlockPos> DirtyBlocks = new();
     }
 }

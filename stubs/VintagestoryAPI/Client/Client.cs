@@ -14,6 +14,8 @@ namespace Vintagestory.API.Client
     public interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -26,5 +28,9 @@ namespace Vintagestory.API.Client
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
         IInputAPI Input { get; }
+        ITesselatorAPI Tesselator { get; }
+        ITesselatorManager TesselatorManager { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        IRenderAPI Render { get; }
     }
 }

@@ -134,6 +134,9 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
+        /// <summary>How easily another block replaces this one (air 9999; above 6000 counts as free space).</summary>
+        public int Replaceable;
+        public System.Collections.Generic.Dictionary<string, CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, CompositeTexture>();
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

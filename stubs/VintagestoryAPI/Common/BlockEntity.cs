@@ -65,5 +65,8 @@ namespace Vintagestory.API.Common
             foreach (var id in TickHandlers) Api?.Event.UnregisterGameTickListener(id);
             TickHandlers.Clear();
         }
+
+        /// <summary>Adds the block's meshes when its chunk is tesselated on the client; true if the default block mesh is to be left out.</summary>
+        public virtual bool OnTesselation(Vintagestory.API.Client.ITerrainMeshPool mesher, Vintagestory.API.Client.ITesselatorAPI tessThreadTesselator) => false;
     }
 }

@@ -46,6 +46,24 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        public CombustibleProperties CombustibleProps;
+
+        public virtual CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack stack, BlockPos pos) => CombustibleProps;
+
+        /// <summary>The stack's temperature in °C (20 when never heated); kept in its "temperature" attribute.</summary>
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
+            => (itemstack?.Attributes["temperature"] as ITreeAttribute)?.GetFloat("temperature", 20) ?? 20;
+
+        /// <summary>The temperature while the stack has just received heat for the given hours.</summary>
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack, double didReceiveHeat) => GetTemperature(world, itemstack);
+
+        public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true)
+        {
+            var tree = itemstack.Attributes.GetOrAddTreeAttribute("temperature");
+            tree.SetFloat("temperature", temperature);
+            tree.SetDouble("temperatureLastUpdate", world?.Calendar?.TotalHours ?? 0);
+        }
     }
 
     public class Item : CollectibleObject

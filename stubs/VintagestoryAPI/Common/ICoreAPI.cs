@@ -102,6 +102,11 @@ namespace Vintagestory.API.Common
         List<GridRecipe> GridRecipes { get; }
         /// <summary>Spawns particles; the host only records them.</summary>
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        IGameCalendar Calendar { get; }
+        /// <summary>The world's settings (world config).</summary>
+        ITreeAttribute Config { get; }
+        Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        void SpawnEntity(Entity entity);
     }
 
     public interface IBlockAccessor
@@ -120,6 +125,9 @@ namespace Vintagestory.API.Common
         void MarkBlockEntityDirty(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        /// <summary>The block at a position, or null outside the world.</summary>
+        Block GetBlockOrNull(int x, int y, int z, int layer = 4);
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
     }
 
     public interface IChunkProvider
