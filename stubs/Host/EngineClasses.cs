@@ -12,6 +12,8 @@ namespace Host
             registry.BlockEntities["Barrel"] = typeof(BlockEntityBarrel);
             registry.BlockClasses["BlockBeeHiveKiln"] = typeof(BlockBeeHiveKiln);
             registry.BlockEntities["BeeHiveKiln"] = typeof(BlockEntityBeeHiveKiln);
+            registry.BlockClasses["BlockFirepit"] = typeof(BlockFirepit);
+            registry.BlockEntities["Firepit"] = typeof(BlockEntityFirepit);
         }
     }
 }

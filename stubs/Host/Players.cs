@@ -33,6 +33,9 @@ namespace Host
             }
             return source.Empty;
         }
+
+        /// <summary>There are no other players to tell.</summary>
+        public void BroadcastHotbarSlot() { }
     }
 
     /// <summary>A slot outside any inventory.</summary>

@@ -199,5 +199,9 @@ namespace Host
 
         /// <summary>Client side: the blocks whose meshes are to be made again at the next frame.</summary>
         public readonly HashSet<BlockPos> DirtyBlocks = new();
+
+        /// <summary>A mild climate everywhere: 15 °C.</summary>
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
+            => new ClimateCondition { Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
     }
 }

@@ -64,6 +64,30 @@ namespace Vintagestory.API.Common
             tree.SetFloat("temperature", temperature);
             tree.SetDouble("temperatureLastUpdate", world?.Calendar?.TotalHours ?? 0);
         }
+
+        /// <summary>Whether the stack can smelt into its smelted stack: enough of it, and room or a match in the output.</summary>
+        public virtual bool CanSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemStack inputStack, ItemStack outputStack)
+        {
+            var props = GetCombustibleProperties(world, inputStack, null);
+            var smelted = props?.SmeltedStack?.ResolvedItemstack;
+            if (smelted == null || inputStack.StackSize < props.SmeltedRatio) return false;
+            return outputStack == null || outputStack.Equals(world, smelted, GlobalConstants.IgnoredStackAttributes);
+        }
+
+        /// <summary>Turns the input slot's stack into its smelted stack (count divided by the smelted ratio), into the output slot.</summary>
+        public virtual void DoSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot, ItemSlot outputSlot)
+        {
+            if (!CanSmelt(world, cookingSlotsProvider, inputSlot.Itemstack, outputSlot.Itemstack)) return;
+            var props = GetCombustibleProperties(world, inputSlot.Itemstack, null);
+            int batches = inputSlot.StackSize / props.SmeltedRatio;
+            var output = props.SmeltedStack.ResolvedItemstack.Clone();
+            output.StackSize *= batches;
+            if (outputSlot.Empty) outputSlot.Itemstack = output;
+            else outputSlot.Itemstack.StackSize += output.StackSize;
+            inputSlot.TakeOut(batches * props.SmeltedRatio);
+            inputSlot.MarkDirty();
+            outputSlot.MarkDirty();
+        }
     }
 
     public class Item : CollectibleObject

@@ -128,6 +128,7 @@ namespace Vintagestory.API.Common
         /// <summary>The block at a position, or null outside the world.</summary>
         Block GetBlockOrNull(int x, int y, int z, int layer = 4);
         void TriggerNeighbourBlockUpdate(BlockPos pos);
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
     }
 
     public interface IChunkProvider

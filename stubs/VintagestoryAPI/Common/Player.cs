@@ -25,6 +25,8 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        /// <summary>Sends the active hotbar slot to the other players.</summary>
+        void BroadcastHotbarSlot();
     }
 
     public class EntityControls

@@ -25,6 +25,10 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+        public BlockPos NorthCopy(int length = 1) => AddCopy(0, 0, -length);
+        public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
+        public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
+        public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
     }
 
     public class Vec3i : IEquatable<Vec3i>
