@@ -247,8 +247,8 @@ public class EsStewData
         IsLit = tree.GetBool("isLit2", IsLit);
         HasBaseLiquid = tree.GetBool("hasBaseLiquid2", HasBaseLiquid);
         IsRotten = tree.GetBool("isRotten2", IsRotten);
-        // Clamped to 0..5 so a corrupt stored integer still maps onto an enum value.
-        State = (EsStewState)GameMath.Clamp(tree.GetInt("state2", (int)State), 0, 5);
+        // Clamped to the enum's range so a corrupt stored integer still maps onto an enum value.
+        State = (EsStewState)GameMath.Clamp(tree.GetInt("state2", (int)State), 0, (int)EsStewState.FilledWater);
         HasCookedOnce = tree.GetBool("hasCookedOnce", HasCookedOnce);
         CoolingPerishHoursAccum = tree.GetFloat("coolingPerishAccum", CoolingPerishHoursAccum);
 

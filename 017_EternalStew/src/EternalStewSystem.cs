@@ -42,7 +42,8 @@ public class EternalStewSystem : ModSystem
             .RegisterMessageType<EsConfigSyncPacket>();
         api.RegisterBlockClass("BlockEternalStewPot", typeof(BlockEternalStewPot));
         api.RegisterBlockClass("BlockEternalStewStove", typeof(BlockEternalStewStove));
-        api.RegisterBlockClass("BlockMealEternalStewBowl", typeof(BlockMealEternalStewBowl));
+        api.RegisterBlockClass("BlockMealEternalStewBowl", typeof(BlockMealStewBonus));
+        api.RegisterCollectibleBehaviorClass("EternalStewBowlInfo", typeof(BehaviorEternalStewBowlInfo));
         api.RegisterItemClass("ItemEternalStewNutritionPortion", typeof(ItemEternalStewNutritionPortion));
         api.RegisterBlockEntityClass("BlockEntityEternalStewPot", typeof(BlockEntityEternalStewPot));
         api.RegisterBlockEntityClass("BlockEntityEternalStewStove", typeof(BlockEntityEternalStewStove));

@@ -22,7 +22,8 @@ public enum EsStewState
     Simmering,
     Cooked,
     KeptWarm,
-    Cooling
+    Cooling,
+    FilledWater
 }
 internal enum EsPreparedMealKind
 {

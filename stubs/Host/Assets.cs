@@ -36,6 +36,9 @@ namespace Host
 
         public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true)
             => All.Where(a => a.Location.Path.StartsWith(pathBegins) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();
+
+        public List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true)
+            => GetMany(categoryCode + "/" + pathBegins, domain, loadAsset);
     }
 
     public class ClassRegistry : IClassRegistryAPI

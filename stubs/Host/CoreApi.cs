@@ -118,6 +118,8 @@ namespace Host
         public void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null)
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
+
+        public IWorldManagerAPI WorldManager { get; } = new WorldManager();
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -144,5 +146,7 @@ namespace Host
         public ITesselatorManager TesselatorManager => TesselatorImpl;
         public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas();
         public IRenderAPI Render => RenderImpl;
+        public IGuiAPI Gui { get; } = new GuiApi();
+        public int TesselationThreadId => Environment.CurrentManagedThreadId;
     }
 }

@@ -19,16 +19,16 @@ namespace Host
 
         public event Action SaveGameLoaded;
         public event Action GameWorldSave;
-        public event PlayerDelegate PlayerJoin;
-        public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerDisconnect;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
         public event Action<Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
 
         public void RaiseSaveGameLoaded() => SaveGameLoaded?.Invoke();
         public void RaiseGameWorldSave() => GameWorldSave?.Invoke();
-        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke(player);
-        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke(player);
-        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
+        public void RaisePlayerJoin(IPlayer player) => PlayerJoin?.Invoke((IServerPlayer)player);
+        public void RaisePlayerNowPlaying(IPlayer player) => PlayerNowPlaying?.Invoke((IServerPlayer)player);
+        public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke((IServerPlayer)player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
@@ -74,5 +74,12 @@ namespace Host
         {
             while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
         }
+
+        public event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        public event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
+        ChunkDirtyDelegate serverChunkDirty;
+        event ChunkDirtyDelegate IServerEventAPI.ChunkDirty { add => serverChunkDirty += value; remove => serverChunkDirty -= value; }
+        public event Action LeaveWorld;
+        public event Action BlockTexturesLoaded;
     }
 }

@@ -72,5 +72,7 @@ namespace Host
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => host.Print("[chat] " + message);
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
+        public string LanguageCode => "en";
+        public EnumClientState ConnectionState => EnumClientState.Playing;
     }
 }

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 
 namespace Host
 {
@@ -24,11 +25,72 @@ namespace Host
         }
 
         public MeshData GetDefaultBlockMesh(Block block) => MeshData.Box(block.Code.ToString(), 0, 0, 0, 1, 1, 1);
+
+        /// <summary>A full-block box named by the shape's first element (or "shape"), or only the selected elements.</summary>
+        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null)
+        {
+            foreach (var code in shapeBase?.Textures?.Keys ?? Enumerable.Empty<string>()) _ = texSource?[code];
+            modeldata = MeshData.Box(typeForLogging + (selectiveElements != null ? "[" + string.Join(",", selectiveElements) + "]" : ""), 0, 0, 0, 1, 1, 1);
+        }
+
+        public void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null)
+            => modeldata = MeshData.Box(textureSourceCollectible.Code.ToString(), 0, 0, 0, 1, 1, 1);
+
+        public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => new BlockTextureSource(capi);
     }
 
+    class BlockTextureSource : ITexPositionSource
+    {
+        readonly ClientCoreApi capi;
+        public BlockTextureSource(ClientCoreApi capi) { this.capi = capi; }
+        public TextureAtlasPosition this[string textureCode] => capi.BlockTextureAtlas.UnknownTexturePosition;
+    }
+
+    /// <summary>A sound loaded for playing again; starting it is recorded as a sound played.</summary>
+    public class LoadedSound : ILoadedSound
+    {
+        readonly GameHost host;
+        readonly string side;
+        public LoadedSound(GameHost host, string side, SoundParams param) { this.host = host; this.side = side; Params = param; }
+        public bool IsPlaying { get; private set; }
+        public SoundParams Params { get; }
+        public void Start()
+        {
+            IsPlaying = true;
+            var p = Params.Position ?? new Vec3f();
+            host.RecordSound(side, Params.Location, p.X, p.Y, p.Z);
+        }
+        public void Stop() => IsPlaying = false;
+        public void SetPosition(Vec3f position) => Params.Position = position;
+        public void Dispose() => IsPlaying = false;
+    }
+
+    public class GuiApi : IGuiAPI
+    {
+        public List<GuiDialog> OpenedGuis { get; } = new();
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName, bounds);
+    }
+
+    public class WorldManager : IWorldManagerAPI
+    {
+        public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => ((long)chunkY * 1024 + chunkZ) * 1024 + chunkX;
+        public long MapChunkIndex2D(int chunkX, int chunkZ) => (long)chunkZ * 1024 + chunkX;
+    }
+
+    /// <summary>One texture place for every texture.</summary>
     public class TextureAtlas : ITextureAtlasAPI
     {
         public TextureAtlasPosition[] Positions { get; } = { new TextureAtlasPosition { x2 = 1, y2 = 1 } };
+        public TextureAtlasPosition this[AssetLocation textureLocation] => Positions[0];
+        public TextureAtlasPosition UnknownTexturePosition => Positions[0];
+        public Size2i Size { get; } = new Size2i(4096, 4096);
+
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
+        {
+            textureSubId = 0;
+            texPos = Positions[0];
+            return true;
+        }
     }
 
     public class TerrainMeshPool : ITerrainMeshPool
@@ -63,6 +125,7 @@ namespace Host
         public Vec3d CameraPos => capi.Player.Entity.Pos.XYZ.Add(0, 1.5, 0);
 
         public MeshRef UploadMesh(MeshData data) => new MeshRef(data.Clone());
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(UploadMesh(data));
         public void DeleteMesh(MeshRef meshRef) => meshRef?.Dispose();
 
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ)

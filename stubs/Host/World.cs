@@ -23,6 +23,7 @@ namespace Host
         public void SetModdata<T>(string key, T data) => SetModdata(key, SerializerUtil.Serialize(data));
         public void RemoveModdata(string key) { if (ModData.Remove(key)) MarkModified(); }
         public void MarkModified() => Dirty = true;
+        public Dictionary<BlockPos, BlockEntity> BlockEntities { get; } = new();
     }
 
     public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
@@ -117,7 +118,7 @@ namespace Host
         /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
         public void SetBlockFromServer(int blockId, BlockPos pos)
         {
-            if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); }
+            if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); ((WorldChunk)GetChunkAtBlockPos(pos)).BlockEntities.Remove(pos); }
             if (blockId == 0) { blocks.Remove(pos); return; }
             blocks[pos.Copy()] = blockId;
             DirtyBlocks.Add(pos.Copy());
@@ -139,6 +140,7 @@ namespace Host
             be.Pos = position.Copy();
             be.Block = GetBlock(position);
             blockEntities[be.Pos] = be;
+            ((WorldChunk)GetChunkAtBlockPos(be.Pos)).BlockEntities[be.Pos] = be;
             be.Initialize(api);
             if (IsServer)
             {
@@ -150,6 +152,7 @@ namespace Host
         public void RemoveBlockEntity(BlockPos position)
         {
             if (!blockEntities.Remove(position, out var be)) return;
+            ((WorldChunk)GetChunkAtBlockPos(position)).BlockEntities.Remove(position);
             be.OnBlockRemoved();
         }
 
@@ -203,5 +206,7 @@ namespace Host
         /// <summary>A mild climate everywhere: 15 °C.</summary>
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
             => new ClimateCondition { Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
+
+        public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api.SideName, param);
     }
 }

@@ -9,6 +9,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
     }
 
     public interface IClientEventAPI : IEventAPI
@@ -16,6 +17,8 @@ namespace Vintagestory.API.Client
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+        event System.Action LeaveWorld;
+        event System.Action BlockTexturesLoaded;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
@@ -32,5 +35,8 @@ namespace Vintagestory.API.Client
         ITesselatorManager TesselatorManager { get; }
         ITextureAtlasAPI BlockTextureAtlas { get; }
         IRenderAPI Render { get; }
+        IGuiAPI Gui { get; }
+        /// <summary>The managed thread id of the tesselation thread (the main thread in the stand-in).</summary>
+        int TesselationThreadId { get; }
     }
 }

@@ -69,6 +69,47 @@ namespace Vintagestory.API.Client
                 for (int a = 0; a < 3; a++) { min[a] = Math.Min(min[a], xyz[i * 3 + a]); max[a] = Math.Max(max[a], xyz[i * 3 + a]); }
             return (min, max);
         }
+
+        public byte[] Rgba;
+        public short[] RenderPassesAndExtraBits;
+
+        public MeshData Translate(Vintagestory.API.MathTools.Vec3f offset) => offset == null ? this : Translate(offset.X, offset.Y, offset.Z);
+
+        /// <summary>Scales every vertex about the origin.</summary>
+        public MeshData Scale(Vintagestory.API.MathTools.Vec3f origin, float scaleX, float scaleY, float scaleZ)
+        {
+            for (int i = 0; i < VerticesCount; i++)
+            {
+                xyz[i * 3] = origin.X + (xyz[i * 3] - origin.X) * scaleX;
+                xyz[i * 3 + 1] = origin.Y + (xyz[i * 3 + 1] - origin.Y) * scaleY;
+                xyz[i * 3 + 2] = origin.Z + (xyz[i * 3 + 2] - origin.Z) * scaleZ;
+            }
+            return this;
+        }
+
+        /// <summary>Rotates every vertex about the origin, by radians around x, then y, then z.</summary>
+        public MeshData Rotate(Vintagestory.API.MathTools.Vec3f origin, float radX, float radY, float radZ)
+        {
+            var m = new Matrixf().Translate(origin.X, origin.Y, origin.Z);
+            if (radZ != 0) m.Mul(new float[] { (float)Math.Cos(radZ), (float)Math.Sin(radZ), 0, 0, -(float)Math.Sin(radZ), (float)Math.Cos(radZ), 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+            if (radY != 0) m.RotateY(radY);
+            if (radX != 0) m.Mul(new float[] { 1, 0, 0, 0, 0, (float)Math.Cos(radX), (float)Math.Sin(radX), 0, 0, -(float)Math.Sin(radX), (float)Math.Cos(radX), 0, 0, 0, 0, 1 });
+            return MatrixTransform(m.Translate(-origin.X, -origin.Y, -origin.Z).Values);
+        }
+
+        /// <summary>Appends another mesh's vertices; the source names both.</summary>
+        public MeshData AddMeshData(MeshData data)
+        {
+            if (data == null) return this;
+            var merged = new float[(VerticesCount + data.VerticesCount) * 3];
+            System.Array.Copy(xyz, merged, VerticesCount * 3);
+            System.Array.Copy(data.xyz, 0, merged, VerticesCount * 3, data.VerticesCount * 3);
+            xyz = merged;
+            VerticesCount += data.VerticesCount;
+            IndicesCount += data.IndicesCount;
+            Source = Source == null ? data.Source : Source + "+" + data.Source;
+            return this;
+        }
     }
 
     /// <summary>A mesh uploaded for drawing.</summary>
@@ -104,6 +145,7 @@ namespace Vintagestory.API.Client
         float[] CameraMatrixOriginf { get; }
         float[] CurrentProjectionMatrix { get; }
         Vintagestory.API.MathTools.Vec3d CameraPos { get; }
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
     }
 
     /// <summary>Where a block's tesselation puts its meshes.</summary>
@@ -126,11 +168,19 @@ namespace Vintagestory.API.Client
     public interface ITextureAtlasAPI
     {
         TextureAtlasPosition[] Positions { get; }
+        TextureAtlasPosition this[AssetLocation textureLocation] { get; }
+        TextureAtlasPosition UnknownTexturePosition { get; }
+        Vintagestory.API.MathTools.Size2i Size { get; }
+        /// <summary>The texture's place in the atlas, inserted if new; false if it cannot be had.</summary>
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, System.Func<object> onCreate = null, float alphaTest = 0);
     }
 
     public interface ITesselatorAPI
     {
         void TesselateShape(string typeForLogging, AssetLocation shapeLoc, CompositeShape forShape, out MeshData modeldata, ITexPositionSource texSource);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vintagestory.API.MathTools.Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null);
+        void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata, Vintagestory.API.MathTools.Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null);
+        ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false);
     }
 
     public interface ITesselatorManager

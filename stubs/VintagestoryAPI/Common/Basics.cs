@@ -58,6 +58,10 @@ namespace Vintagestory.API.Common
         public static implicit operator string(AssetLocation loc) => loc?.ToString();
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
         public override string ToString() => Domain + ":" + Path;
+
+        /// <summary>The code without the domain when it is the game's.</summary>
+        public string ToShortString() => Domain == GameDomain ? Path : ToString();
+        public bool EndsWithWildCard => Path != null && Path.EndsWith("*");
     }
 
     public interface ILogger

@@ -137,6 +137,53 @@ namespace Vintagestory.API.Common
         /// <summary>How easily another block replaces this one (air 9999; above 6000 counts as free space).</summary>
         public int Replaceable;
         public System.Collections.Generic.Dictionary<string, CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, CompositeTexture>();
+        public CompositeShape Shape;
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos) { }
+        /// <summary>Which faces (by BlockFacing.Index) are solid: all six by default.</summary>
+        public bool[] SideSolid = { true, true, true, true, true, true };
+
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && Replaceable > block.Replaceable;
+
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideSolid[blockFace.Index];
+
+        /// <summary>This block's code with one variant part changed, or null when the code has no such part.</summary>
+        public AssetLocation CodeWithVariant(string type, string value)
+        {
+            if (!Variant.TryGetValue(type, out var current)) return null;
+            var parts = Code.Path.Split('-');
+            int at = System.Array.LastIndexOf(parts, current);
+            if (at < 0) return null;
+            parts[at] = value;
+            return new AssetLocation(Code.Domain, string.Join("-", parts));
+        }
+
+        /// <summary>The horizontal facing toward the player, then its opposite.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var player = byPlayer?.Entity?.Pos;
+            var pos = blockSel.Position;
+            double dx = (player?.X ?? pos.X + 0.5) - (pos.X + 0.5), dz = (player?.Z ?? pos.Z + 0.5) - (pos.Z + 0.5);
+            var facing = System.Math.Abs(dx) > System.Math.Abs(dz) ? (dx > 0 ? BlockFacing.EAST : BlockFacing.WEST) : (dz > 0 ? BlockFacing.SOUTH : BlockFacing.NORTH);
+            return new[] { facing, facing.Opposite };
+        }
+
+        /// <summary>Particles the block gives off on the client, from its JSON.</summary>
+        public AdvancedParticleProperties[] ParticleProperties;
+
+        public virtual bool ShouldReceiveClientParticleTicks(IWorldAccessor world, IPlayer byPlayer, BlockPos pos, out bool isWindAffected)
+        {
+            isWindAffected = false;
+            return ParticleProperties != null && ParticleProperties.Length > 0;
+        }
+
+        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking)
+        {
+            foreach (var particles in ParticleProperties ?? new AdvancedParticleProperties[0])
+            {
+                particles.basePos.Set(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5);
+                manager.Spawn(particles);
+            }
+        }
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

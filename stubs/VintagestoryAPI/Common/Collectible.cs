@@ -88,6 +88,53 @@ namespace Vintagestory.API.Common
             inputSlot.MarkDirty();
             outputSlot.MarkDirty();
         }
+
+        /// <summary>The parts of the code's path by name, from the type's "variant" JSON.</summary>
+        public System.Collections.Generic.Dictionary<string, string> Variant = new System.Collections.Generic.Dictionary<string, string>();
+        public FoodNutritionProperties NutritionProps;
+        public TransitionableProperties[] TransitionableProps;
+
+        public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Vintagestory.API.Common.Entities.Entity forEntity) => NutritionProps;
+
+        public virtual int GetRandomColor(Vintagestory.API.Client.ICoreClientAPI capi, ItemStack stack) => Vintagestory.API.MathTools.ColorUtil.WhiteArgb;
+
+        public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Vintagestory.API.Common.Entities.Entity forEntity)
+            => TransitionableProps;
+
+        /// <summary>The stack's perish state: hours since it was made (its "createdTotalHours"), against its fresh and transition hours.</summary>
+        public virtual TransitionState UpdateAndGetTransitionState(IWorldAccessor world, ItemSlot inslot, EnumTransitionType type)
+        {
+            var stack = inslot?.Itemstack;
+            var props = System.Array.Find(GetTransitionableProperties(world, stack, null) ?? new TransitionableProperties[0], p => p.Type == type);
+            if (stack == null || props == null) return null;
+            var tree = stack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            double now = world?.Calendar?.TotalHours ?? 0;
+            if (!tree.HasAttribute("createdTotalHours")) tree.SetDouble("createdTotalHours", now);
+            float fresh = tree.GetFloat("freshHours", props.FreshHours.nextFloat());
+            float transition = tree.GetFloat("transitionHours", props.TransitionHours.nextFloat());
+            tree.SetFloat("freshHours", fresh);
+            tree.SetFloat("transitionHours", transition);
+            float hours = (float)(now - tree.GetDouble("createdTotalHours"));
+            float level = hours <= fresh ? 0 : transition <= 0 ? 1 : System.Math.Min(1, (hours - fresh) / transition);
+            return new TransitionState { Props = props, FreshHours = fresh, TransitionHours = transition, TransitionedHours = hours, FreshHoursLeft = System.Math.Max(0, fresh - hours), TransitionLevel = level };
+        }
+
+        /// <summary>Gives the stack a new perish profile, keeping how fresh it was as a share of its fresh hours.</summary>
+        public static void CarryOverFreshness(ICoreAPI api, ItemSlot inputSlot, ItemStack outStack, TransitionableProperties perishProps)
+        {
+            var inTree = inputSlot?.Itemstack?.Attributes["transitionstate"] as Vintagestory.API.Datastructures.ITreeAttribute;
+            double now = api?.World?.Calendar?.TotalHours ?? 0;
+            float share = 0;
+            if (inTree != null && inTree.GetFloat("freshHours") > 0) share = (float)((now - inTree.GetDouble("createdTotalHours")) / inTree.GetFloat("freshHours"));
+            var tree = outStack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            float fresh = perishProps.FreshHours.nextFloat();
+            tree.SetFloat("freshHours", fresh);
+            tree.SetFloat("transitionHours", perishProps.TransitionHours.nextFloat());
+            tree.SetDouble("createdTotalHours", now - System.Math.Max(0, share) * fresh);
+        }
+
+        /// <summary>Right-click with the item held; nothing happens unless a subclass handles it.</summary>
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
     }
 
     public class Item : CollectibleObject

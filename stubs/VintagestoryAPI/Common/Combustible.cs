@@ -44,5 +44,6 @@ namespace Vintagestory.API.Common
         public EnumSmeltType SmeltingType;
         public JsonItemStack SmeltedStack;
         public bool RequiresContainer = true;
+        public int MaxTemperature;
     }
 }

@@ -59,6 +59,8 @@ namespace Vintagestory.API.Common
         bool Exists(AssetLocation location);
         List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
         T Get<T>(AssetLocation location);
+        /// <summary>Assets under category/pathBegins (e.g. "textures", "block/liquid/").</summary>
+        List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true);
     }
 
     public delegate void PlayerDelegate(IPlayer byPlayer);
@@ -129,6 +131,7 @@ namespace Vintagestory.API.Common
         Block GetBlockOrNull(int x, int y, int z, int layer = 4);
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        Block GetBlock(AssetLocation code);
     }
 
     public interface IChunkProvider
@@ -146,5 +149,7 @@ namespace Vintagestory.API.Common
         void RemoveModdata(string key);
         void MarkModified();
         Dictionary<string, object> LiveModData { get; set; }
+        /// <summary>The block entities in the chunk, by position.</summary>
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
     }
 }

@@ -20,7 +20,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Block block, int stacksize = 1) : this((CollectibleObject)block, stacksize) { }
         public ItemStack(Item item, int stacksize = 1) : this((CollectibleObject)item, stacksize) { }
 
-        ItemStack(CollectibleObject collectible, int stacksize)
+        public ItemStack(CollectibleObject collectible, int stacksize = 1)
         {
             Collectible = collectible;
             Class = collectible.ItemClass;
@@ -69,6 +69,7 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => StackSize + "x " + Collectible?.Code;
+        public JsonObject ItemAttributes => Collectible?.Attributes;
     }
 
     public interface IInventory : IEnumerable<ItemSlot>

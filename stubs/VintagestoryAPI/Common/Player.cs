@@ -92,6 +92,9 @@ namespace Vintagestory.API.Common.Entities
 
         public override string ToString() => Code + " #" + EntityId;
         public IAnimationManager AnimManager = new AnimationManager();
+        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
+        public EntityStats Stats = new EntityStats();
+        public T GetBehavior<T>() where T : EntityBehavior => System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<T>(Behaviors));
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -5,6 +5,7 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public float rotateX, rotateY, rotateZ;
+        public Vintagestory.API.MathTools.Vec3f RotateXYZCopy => new Vintagestory.API.MathTools.Vec3f(rotateX, rotateY, rotateZ);
     }
 
     public class BakedCompositeTexture
@@ -20,5 +21,32 @@ namespace Vintagestory.API.Common
 
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation baseLoc) { Base = baseLoc; }
+        public CompositeTexture Clone() => new CompositeTexture(Base?.Clone()) { Baked = Baked };
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public class ShapeElement
+    {
+        public string Name;
+        public double[] From, To;
+        public ShapeElement[] Children;
+    }
+
+    /// <summary>A shape file: its texture codes and elements.</summary>
+    public class Shape
+    {
+        public System.Collections.Generic.Dictionary<string, AssetLocation> Textures;
+        public ShapeElement[] Elements;
+
+        /// <summary>The shape asset at the location ("shapes/" and ".json" added when missing), or null if there is none.</summary>
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
+        {
+            var path = shapePath.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json");
+            var asset = api.Assets.TryGet(path);
+            if (asset == null) return null;
+            try { return asset.ToObject<Shape>(); } catch (Newtonsoft.Json.JsonException) { return null; }
+        }
     }
 }

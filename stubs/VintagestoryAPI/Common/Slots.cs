@@ -4,6 +4,7 @@ namespace Vintagestory.API.Common
     public class DummySlot : ItemSlot
     {
         public DummySlot(ItemStack stack = null) : base(null) { itemstack = stack; }
+        public DummySlot(ItemStack stack, InventoryBase inventory) : base(inventory) { itemstack = stack; }
     }
 
     public interface ISlotProvider

@@ -7,5 +7,8 @@ namespace Vintagestory.API.Config
         public static string[] IgnoredStackAttributes = new string[] { "toolMode" };
         public const string hotBarInvClassName = "hotbar";
         public const string backpackInvClassName = "backpack";
+        public const int GeneralChatGroup = 0;
+        public const int InfoLogChatGroup = -2;
+        public const int CurrentChatGroup = -1;
     }
 }

@@ -22,5 +22,8 @@ namespace Vintagestory.API.Config
         }
 
         public static string GetMatching(string key, params object[] args) => Get(key, args);
+
+        /// <summary>In the given language: the stand-in has one.</summary>
+        public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
     }
 }

@@ -32,5 +32,7 @@ namespace Vintagestory.API.Datastructures
         }
 
         public override string ToString() => Token?.ToString() ?? "";
+
+        public bool IsTrue(string attrName) => this[attrName].AsBool(false);
     }
 }

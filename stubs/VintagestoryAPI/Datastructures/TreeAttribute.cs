@@ -63,6 +63,10 @@ namespace Vintagestory.API.Datastructures
         ITreeAttribute GetTreeAttribute(string key);
         ITreeAttribute GetOrAddTreeAttribute(string key);
         new ITreeAttribute Clone();
+        /// <summary>The tree as JSON.</summary>
+        Newtonsoft.Json.Linq.JToken ToJsonToken();
+        /// <summary>A number held under the key as int, whatever its stored type.</summary>
+        int GetAsInt(string key, int defaultValue = 0);
     }
 
     public class TreeAttribute : ITreeAttribute
@@ -121,5 +125,16 @@ namespace Vintagestory.API.Datastructures
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public override string ToString() => "{" + string.Join(", ", attributes.Select(p => p.Key + ": " + p.Value)) + "}";
+
+        public Newtonsoft.Json.Linq.JToken ToJsonToken()
+        {
+            var obj = new Newtonsoft.Json.Linq.JObject();
+            foreach (var pair in attributes)
+                obj[pair.Key] = pair.Value is ITreeAttribute tree ? tree.ToJsonToken() : Newtonsoft.Json.Linq.JToken.FromObject(pair.Value?.GetValue()?.ToString() ?? "");
+            return obj;
+        }
+
+        public int GetAsInt(string key, int defaultValue = 0)
+            => attributes.TryGetValue(key, out var v) && v.GetValue() is System.IConvertible c && !(c is string) ? System.Convert.ToInt32(c) : defaultValue;
     }
 }

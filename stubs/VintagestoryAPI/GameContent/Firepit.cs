@@ -20,8 +20,11 @@ namespace Vintagestory.GameContent
 
     public class BlockEntityFirepit : BlockEntityContainer, IHeatSource
     {
-        readonly InventoryGeneric inventory = new InventoryGeneric(3, "firepit", null, null);
+        readonly InventorySmelting inventory = new InventorySmelting("firepit", null);
         bool burning;
+        /// <summary>Temperature of the stack in the input slot, °C.</summary>
+        public float InputStackTemp = 20;
+        public EnumFirepitModel CurrentModel = EnumFirepitModel.Normal;
 
         public override InventoryBase Inventory => inventory;
         public override string InventoryClassName => "firepit";

@@ -19,5 +19,6 @@ namespace Vintagestory.API.MathTools
         public static float Lerp(float v0, float v1, float t) => v0 + (v1 - v0) * t;
         public static double Lerp(double v0, double v1, double t) => v0 + (v1 - v0) * t;
         public static float Mix(float v0, float v1, float t) => v0 + (v1 - v0) * t;
+        public const float DEG2RAD = PI / 180f;
     }
 }

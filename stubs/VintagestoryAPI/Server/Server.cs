@@ -10,6 +10,8 @@ namespace Vintagestory.API.Server
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
+        string LanguageCode { get; }
+        EnumClientState ConnectionState { get; }
     }
 
     public interface IServerWorldAccessor : IWorldAccessor { }
@@ -21,6 +23,9 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerDisconnect;
+        event ChunkDirtyDelegate ChunkDirty;
+        event ChunkColumnLoadedDelegate ChunkColumnLoaded;
+        event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -30,5 +35,6 @@ namespace Vintagestory.API.Server
         new IServerNetworkAPI Network { get; }
         void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
+        IWorldManagerAPI WorldManager { get; }
     }
 }

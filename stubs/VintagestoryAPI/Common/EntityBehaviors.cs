@@ -1,0 +1,34 @@
+// Stand-in for the engine's entity behaviors and entity stats (named stat values made of keyed modifiers).
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Vintagestory.API.Common.Entities
+{
+    public abstract class EntityBehavior
+    {
+        public Entity entity;
+        protected EntityBehavior(Entity entity) { this.entity = entity; }
+        public abstract string PropertyName();
+    }
+
+    /// <summary>Each stat is a base value of 1 plus the sum of its keyed modifiers.</summary>
+    public class EntityStats
+    {
+        readonly Dictionary<string, Dictionary<string, float>> stats = new Dictionary<string, Dictionary<string, float>>();
+
+        public void Set(string category, string code, float value, bool persistent = false)
+        {
+            if (!stats.TryGetValue(category, out var mods)) stats[category] = mods = new Dictionary<string, float>();
+            mods[code] = value;
+        }
+
+        public void Remove(string category, string code)
+        {
+            if (stats.TryGetValue(category, out var mods)) mods.Remove(code);
+        }
+
+        public float GetBlended(string category) => 1 + (stats.TryGetValue(category, out var mods) ? mods.Values.Sum() : 0);
+
+        public bool Has(string category, string code) => stats.TryGetValue(category, out var mods) && mods.ContainsKey(code);
+    }
+}
