@@ -48,11 +48,12 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
     internal static float SimmerDurationMultiplier => EsConfig.Current?.SimmerDurationMult ?? 3f;
 
     /// <summary>
-    /// The stove is matched by type name, so only that exact block entity type qualifies.
+    /// A pot held in a container counts as on a stove only in a firepit's input slot; the stew
+    /// stove itself holds no slots, its pot stands on it.
     /// </summary>
     private static bool IsAllowedStewStove(BlockEntityContainer be)
     {
-        return be != null && be.GetType().Name == "BlockEntityEternalStewStove";
+        return be is BlockEntityFirepit;
     }
 
     public override void OnLoaded(ICoreAPI api)
@@ -107,7 +108,7 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
 
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropChanceMultiplier)
     {
-        return new ItemStack[] { new ItemStack(this) };
+        return new ItemStack[] { (world.BlockAccessor.GetBlockEntity(pos) as BlockEntityEternalStewPot)?.CreatePickupStack() ?? new ItemStack(this) };
     }
 
     /// <summary>

@@ -95,6 +95,7 @@ namespace Host
                 world.ItemList.Add(item);
             }
             world.BlockList[0].Replaceable = 9999;
+            world.BlockList[0].SideSolid = new bool[6];
             foreach (var collectible in world.BlockList.Cast<CollectibleObject>().Concat(world.ItemList))
                 collectible.CombustibleProps?.SmeltedStack?.Resolve(api.World, collectible.Code + " smelted stack");
             LoadGridRecipes(api);
@@ -157,6 +158,9 @@ namespace Host
         static void ReadMore(CollectibleObject obj, JObject json)
         {
             obj.CombustibleProps = (json["combustibleProps"] ?? json["combustibleprops"])?.ToObject<CombustibleProperties>();
+            obj.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
+            obj.TransitionableProps = json["transitionableProps"]?.ToObject<TransitionableProperties[]>();
+            foreach (var part in (json["variant"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) obj.Variant[part.Name] = (string)part.Value;
             if (obj is not Block block) return;
             block.Replaceable = (int?)json["replaceable"] ?? 0;
             foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())

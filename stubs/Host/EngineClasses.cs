@@ -14,6 +14,7 @@ namespace Host
             registry.BlockEntities["BeeHiveKiln"] = typeof(BlockEntityBeeHiveKiln);
             registry.BlockClasses["BlockFirepit"] = typeof(BlockFirepit);
             registry.BlockEntities["Firepit"] = typeof(BlockEntityFirepit);
+            registry.BlockClasses["BlockBucket"] = typeof(BlockLiquidContainerBase);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Vintagestory.API.Common
         }
 
         /// <summary>The parts of the code's path by name, from the type's "variant" JSON.</summary>
-        public System.Collections.Generic.Dictionary<string, string> Variant = new System.Collections.Generic.Dictionary<string, string>();
+        public RelaxedReadOnlyDictionary<string, string> Variant = new RelaxedReadOnlyDictionary<string, string>();
         public FoodNutritionProperties NutritionProps;
         public TransitionableProperties[] TransitionableProps;
 

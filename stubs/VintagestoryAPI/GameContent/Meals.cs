@@ -96,10 +96,14 @@ namespace Vintagestory.GameContent
             return result.ToArray();
         }
 
+        /// <summary>A meal gives this many times its contents' satiety.</summary>
+        public const float MealSatietyMultiplier = 1.3f;
+
+        /// <summary>The meal's nutrition as eaten: its contents', satiety times the meal multiplier.</summary>
         public FoodNutritionProperties[] GetContentNutritionProperties(IWorldAccessor world, ItemSlot inSlot, EntityAgent forEntity)
         {
             var mul = GetNutritionHealthMul(world, inSlot, forEntity);
-            return GetContentNutritionProperties(world, inSlot, GetNonEmptyContents(world, inSlot.Itemstack), forEntity, true, mul[0], mul[1]);
+            return GetContentNutritionProperties(world, inSlot, GetNonEmptyContents(world, inSlot.Itemstack), forEntity, true, mul[0] * MealSatietyMultiplier, mul[1]);
         }
 
         /// <summary>Nutrition and health multipliers: both 1 in the stand-in.</summary>
