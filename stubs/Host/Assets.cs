@@ -163,6 +163,7 @@ namespace Host
             foreach (var part in (json["variant"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) obj.Variant[part.Name] = (string)part.Value;
             if (obj is not Block block) return;
             block.Replaceable = (int?)json["replaceable"] ?? 0;
+            block.ParticleProperties = json["particleProperties"]?.ToObject<AdvancedParticleProperties[]>();
             foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 block.Textures[texture.Name] = new CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new BakedCompositeTexture() };
         }

@@ -179,7 +179,12 @@ namespace Host
             return copy;
         }
 
-        public void MirrorBlock(BlockPos pos, int blockId) => Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+        /// <summary>The client gets the block, then the server block entity's tree (sent before the client had the block).</summary>
+        public void MirrorBlock(BlockPos pos, int blockId)
+        {
+            Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
+            Server.WorldImpl.MarkBlockEntityDirty(pos);
+        }
 
         public void MirrorBlockEntity(BlockPos pos, ITreeAttribute tree)
             => Client.WorldImpl.GetBlockEntity(pos)?.FromTreeAttributes(tree.Clone(), Client.World);

@@ -71,6 +71,18 @@ namespace Host
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName, bounds);
     }
 
+    public class ParticleManager : IAsyncParticleManager
+    {
+        readonly GameHost host;
+        public ParticleManager(GameHost host, GameWorld world) { this.host = host; BlockAccess = world; }
+        public IBlockAccessor BlockAccess { get; }
+        public int Spawn(IParticlePropertiesProvider particleProperties)
+        {
+            host.RecordParticles("client", particleProperties);
+            return 1;
+        }
+    }
+
     public class WorldManager : IWorldManagerAPI
     {
         public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => ((long)chunkY * 1024 + chunkZ) * 1024 + chunkX;
@@ -178,6 +190,23 @@ namespace Host
                     renderer.OnRenderFrame(deltaTime, stage);
                 }
             foreach (var line in render.Drawn) Print("[frame] " + line);
+            ParticleTicks(deltaTime);
+            foreach (var dialog in Client.Gui.OpenedGuis.ToList())
+            {
+                var texts = dialog.SingleComposer?.Elements.Select(e => e.Text).Where(t => !string.IsNullOrEmpty(t)) ?? Enumerable.Empty<string>();
+                Print("[frame] dialog " + (dialog.SingleComposer?.DialogName ?? dialog.GetType().Name) + ": " + string.Join(" | ", texts).Replace("\n", " / "));
+            }
+        }
+
+        /// <summary>Client blocks that want particle ticks get one, with a manager that records each spawn.</summary>
+        void ParticleTicks(float deltaTime)
+        {
+            var manager = new ParticleManager(this, Client.WorldImpl);
+            foreach (var pos in Client.WorldImpl.BlockPositions.ToList())
+            {
+                var block = Client.WorldImpl.GetBlock(pos);
+                if (block.ShouldReceiveClientParticleTicks(Client.World, Client.Player, pos, out _)) block.OnAsyncClientParticleTick(manager, pos, 0, deltaTime);
+            }
         }
     }
 }

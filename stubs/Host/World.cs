@@ -208,5 +208,7 @@ namespace Host
             => new ClimateCondition { Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
 
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api.SideName, param);
+
+        public IEnumerable<BlockPos> BlockPositions => blocks.Keys;
     }
 }

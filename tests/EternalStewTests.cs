@@ -1,0 +1,142 @@
+using Vintagestory.API.Common;
+using Xunit;
+
+namespace Tests
+{
+    public class EternalStewTests
+    {
+        const string Stove = "3 1 3", Pot = "3 2 3";
+
+        static string[] Repeat(string line, int n) => Enumerable.Repeat(line, n).ToArray();
+
+        /// <summary>A stove with a pot on it, three firewood in the stove and lit; hotbar slot 2 holds a bucket of water.</summary>
+        static HostSession LitStoveWithPot(string dataPath = null)
+        {
+            string[] mods = { "017_EternalStew" };
+            var s = dataPath == null ? new HostSession(mods) : new HostSession(mods, dataPath);
+            s.Run("place eternalstew:eternalstewstove " + Stove, "place eternalstew:eternalstewpot " + Pot, "give game:firewood 3");
+            s.Run(Repeat("use " + Stove, 3));
+            s.Run("slot 1", "use " + Stove, "slot 2", "give game:bucket", "fill game:waterportion 1000");
+            return s;
+        }
+
+        /// <summary>Ten litres of water poured, heated to a simmer, three carrots added and simmered into a stew kept warm.</summary>
+        static void CookCarrotStew(HostSession s)
+        {
+            s.Run(Repeat("use " + Pot, 10));
+            s.Run("tick 60", "slot 3", "give game:vegetable-carrot 6");
+            s.Run(Repeat("use " + Pot, 3));
+            s.Run("tick 130");
+        }
+
+        static string Info(HostSession s, string pos) => s.Run("block " + pos);
+
+        [Fact]
+        public void MissingConfigKeysAreWrittenBack()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "eternalstew-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            var file = Path.Combine(dir, "ModConfig", "eternalstew_config.json");
+            File.WriteAllText(file, "{ \"max-fuel-items\": 4 }");
+            using var s = LitStoveWithPot(dir);
+            var written = File.ReadAllText(file);
+            foreach (var key in new[] { "simmer-burn-mult", "keepwarm-burn-mult", "max-ingredient-items", "simmer-duration-mult", "bowl-satiety-target", "bowl-fresh-hours", "bowl-rot-hours" })
+                Assert.Contains("\"" + key + "\"", written);
+            Assert.Contains("Fuel: 3 of 4", Info(s, Stove));
+        }
+
+        [Fact]
+        public void StoveBurnsItsFuelThenGoesOut()
+        {
+            using var s = new HostSession("017_EternalStew");
+            s.Run("place eternalstew:eternalstewstove " + Stove, "give game:firewood 1", "use " + Stove, "slot 1", "use " + Stove, "tick 10");
+            var burning = Info(s, Stove);
+            Assert.Contains("Fire: lit", burning);
+            Assert.Contains("Temperature: 80.6°C (target 700°C)", burning);
+            Assert.Contains("Fuel left: 35 s", burning);
+            s.Run("tick 80");
+            Assert.Contains("Fire: out", Info(s, Stove));
+        }
+
+        [Fact]
+        public void PotNeedsGroundAndAStoveForLiquid()
+        {
+            using var s = new HostSession("017_EternalStew");
+            Assert.Contains("Cannot place eternalstew:eternalstewpot: require-solid-ground", s.Run("place eternalstew:eternalstewpot 3 5 3"));
+            s.Run("place game:crate 5 1 5", "place eternalstew:eternalstewpot 5 2 5", "give game:bucket", "fill game:waterportion 500");
+            Assert.Contains("The pot needs a stew stove below it.", s.Run("use 5 2 5"));
+        }
+
+        [Fact]
+        public void WaterIsPouredALitreAClickAndHeatsOnTheStove()
+        {
+            using var s = LitStoveWithPot();
+            s.Run(Repeat("use " + Pot, 3));
+            Assert.Contains("[sound] server game:sounds/effect/water-pour", s.Run("use " + Pot));
+            Assert.Equal(600, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[2].Itemstack.Attributes.GetTreeAttribute("contents").GetItemstack("0").StackSize);
+            s.Run("tick 60");
+            var info = Info(s, Pot);
+            Assert.Contains("Broth: 4 L", info);
+            Assert.Contains("Temperature: 95°C (target 95°C)", info);
+            Assert.Contains("Needs 10 L of broth to start", info);
+        }
+
+        [Fact]
+        public void IngredientsWaitForBrothAndOnlyRuleAcceptedOnesGoIn()
+        {
+            using var s = LitStoveWithPot();
+            s.Run("tick 60", "slot 3", "give game:vegetable-carrot 2");
+            Assert.Contains("A new batch needs 10 L of broth first.", s.Run("use " + Pot));
+            s.Run("slot 2");
+            s.Run(Repeat("use " + Pot, 10));
+            s.Run("slot 4", "give game:stick 2");
+            Assert.Contains("That does not go in the stew.", s.Run("use " + Pot));
+            s.Run("slot 3", "use " + Pot);
+            Assert.Contains("Ingredients added: 1", Info(s, Pot));
+        }
+
+        [Fact]
+        public void CarrotsSimmerIntoAStewKeptWarmAndABowlIsLadled()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            var cooked = Info(s, Pot);
+            Assert.Contains("State: kept warm", cooked);
+            Assert.Contains("Total satiety: 300", cooked);
+            var bowl = s.Run("slot 4", "give game:bowl-blue-burned", "use " + Pot, "inv");
+            Assert.Contains("hotbar 4 (active): 1x Bowl of eternal stew", bowl);
+            var after = Info(s, Pot);
+            Assert.Contains("Total satiety: 29.3", after);
+            Assert.Contains("Broth: 9.77 L", after);
+            var contents = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetTreeAttribute("contents");
+            Assert.Equal("eternalstew:nutritionportion", contents.GetItemstack("0").Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void RawStewShowsItsLidAndTheInfoDialogOpensOnAnEmptyHand()
+        {
+            using var s = LitStoveWithPot();
+            s.Run(Repeat("use " + Pot, 10));
+            s.Run("tick 60", "slot 3", "give game:vegetable-carrot 1", "use " + Pot);
+            Assert.Contains("[frame] eternalstewpotlid: mesh eternalstew:eternalstewpot (24 vertices) from 3, 2, 3 to 4, 3, 4", s.Run("frame"));
+            var dialog = s.Run("slot 5", "use " + Pot, "frame");
+            Assert.Contains("[frame] dialog eternalstewinfo: Eternal stew pot | State: raw", dialog);
+            Assert.Contains("[particles] client", dialog);
+        }
+
+        [Fact]
+        public void BrokenPotKeepsItsStewWhenPlacedAgain()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            Assert.Contains("Dropped 1x Eternal stew pot", s.Run("break " + Pot));
+            var dropped = s.Host.Server.WorldImpl.Entities.OfType<Vintagestory.API.Common.Entities.EntityItem>().Last().Itemstack;
+            Assert.True(dropped.Attributes.HasAttribute("esStew"));
+            var hand = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot;
+            hand.Itemstack = dropped;
+            hand.MarkDirty();
+            s.Run("place eternalstew:eternalstewpot " + Pot);
+            Assert.Contains("Total satiety: 300", Info(s, Pot));
+        }
+    }
+}
