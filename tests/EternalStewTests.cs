@@ -138,5 +138,44 @@ namespace Tests
             s.Run("place eternalstew:eternalstewpot " + Pot);
             Assert.Contains("Total satiety: 300", Info(s, Pot));
         }
+
+        [Fact]
+        public void ServerConfigIsSentToTheClient()
+        {
+            using var s = new HostSession("017_EternalStew");
+            Assert.Contains(("eternalstew", "EsConfigSyncPacket"), s.Host.Hub.Delivered);
+        }
+
+        [Fact]
+        public void StarterBrothIsDrawnAndAStewBowlIsPouredBack()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            Assert.Contains("You draw a starter broth.", s.Run("slot 4", "give game:bowl-blue-burned", "shift on", "use " + Pot, "shift off"));
+            Assert.Contains("Broth: 9 L", Info(s, Pot));
+            s.Run("slot 5", "give game:bowl-blue-burned", "use " + Pot);
+            Assert.Contains("Total satiety: 26.3", Info(s, Pot));
+            s.Run("shift on", "use " + Pot);
+            var back = Info(s, Pot);
+            Assert.Contains("Total satiety: 297", back);
+            Assert.Contains("Broth: 9 L", back);
+        }
+
+        [Fact]
+        public void StewAgesWhileKeptWarmAndSpoilsWhileCooling()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            s.Run("hours 24", "tick 1");
+            var warm = Info(s, Pot);
+            Assert.Contains("State: kept warm", warm);
+            Assert.Contains("Age: 1 days", warm);
+            s.Run("tick 1200");
+            var cooling = Info(s, Pot);
+            Assert.Contains("State: cooling", cooling);
+            Assert.Contains("The stove's fuel is spent", cooling);
+            s.Run("hours 50", "tick 1");
+            Assert.Contains("Total satiety: 120", Info(s, Pot));
+        }
     }
 }

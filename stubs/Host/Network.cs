@@ -26,9 +26,13 @@ namespace Host
             {
                 var (target, type, data, from) = queue.Dequeue();
                 using var ms = new MemoryStream(data);
+                Delivered.Add((target.ChannelName, type.Name));
                 target.Deliver(type, ProtoBuf.Serializer.NonGeneric.Deserialize(type, ms), from);
             }
         }
+
+        /// <summary>Each packet delivered: its channel and type.</summary>
+        public readonly List<(string channel, string type)> Delivered = new();
     }
 
     public class Channel : IServerNetworkChannel, IClientNetworkChannel
