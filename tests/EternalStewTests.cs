@@ -177,5 +177,23 @@ namespace Tests
             s.Run("hours 50", "tick 1");
             Assert.Contains("Total satiety: 120", Info(s, Pot));
         }
+
+        [Fact]
+        public void AgedStewBowlWarmsAndSlowsHungerWhenEatenAndTheHudShowsIt()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            s.Run("hours 1400", "tick 1");
+            Assert.Contains("Age bonuses: +0.8°C body warmth; -3% hunger rate for 5:58", Info(s, Pot));
+            var tooltip = s.Run("slot 4", "give game:bowl-blue-burned", "use " + Pot, "inv");
+            Assert.Contains("    Age bonuses: +0.8°C body warmth; -3% hunger rate for 5:58", tooltip);
+            var entity = s.Host.Server.Player.Entity;
+            float bodyTemp = entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorBodyTemperature>().CurBodyTemperature;
+            s.Run("satiety 1300", "hold 2");
+            Assert.Contains("0.3 servings", s.Run("inv"));
+            Assert.InRange(entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorBodyTemperature>().CurBodyTemperature - bodyTemp, 0.8f, 0.85f);
+            Assert.InRange(entity.Stats.GetBlended("hungerrate"), 0.96f, 0.97f);
+            Assert.Contains("[frame] dialog eternalstewhud: Stew bonuses | +0.8°C body warmth / -3% hunger rate for 5:58", s.Run("tick 1", "frame"));
+        }
     }
 }

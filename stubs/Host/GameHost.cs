@@ -155,6 +155,7 @@ namespace Host
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
             clientInv.ActiveHotbarSlotNumber = serverInv.ActiveHotbarSlotNumber;
+            Client.Player.Entity.WatchedAttributes = Server.Player.Entity.WatchedAttributes.Clone();
             foreach (var (id, inv) in serverInv.Inventories)
             {
                 var clientSlots = clientInv.Inventories[id];

@@ -58,6 +58,9 @@ namespace Host
             Entity = new EntityPlayer { PlayerUID = uid, EntityId = 0, Code = new AssetLocation("player") };
             Entity.Initialize(api);
             Entity.AnimManager = new RecordingAnimationManager(host, api.SideName);
+            Entity.Behaviors.Add(new Vintagestory.GameContent.EntityBehaviorBodyTemperature(Entity));
+            Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("currentsaturation", 750);
+            Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("maxsaturation", 1500);
             Entity.Pos.SetPos(0.5, 1, 0.5);
             Entity.ServerPos.SetPos(0.5, 1, 0.5);
         }

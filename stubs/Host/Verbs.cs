@@ -51,6 +51,7 @@ namespace Host
                 case "frame": Frame(); break;
                 case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "worldconfig": WorldConfig(words[1], words[2]); break;
+                case "satiety": Satiety(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
@@ -202,13 +203,36 @@ namespace Host
             hotkey.Handler?.Invoke(hotkey.CurrentMapping);
         }
 
-        /// <summary>Holds the right mouse button down with the held item for the given game seconds, then lets go.</summary>
+        /// <summary>Holds the right mouse button down with the held item for the given game seconds, then lets go:
+        /// the held item's interaction starts, steps and stops on each side.</summary>
         void Hold(double seconds)
         {
-            foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.RightMouseDown = true;
+            var handled = new Dictionary<CoreApi, EnumHandHandling>();
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                api.Player.Entity.Controls.RightMouseDown = true;
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                var handling = EnumHandHandling.NotHandled;
+                slot.Itemstack?.Collectible.OnHeldInteractStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, true, ref handling);
+                handled[api] = handling;
+            }
             Sync();
             AdvanceTime((long)(seconds * 1000));
-            foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.RightMouseDown = false;
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                api.Player.Entity.Controls.RightMouseDown = false;
+                var slot = api.Player.InventoryManager.ActiveHotbarSlot;
+                if (handled[api] == EnumHandHandling.NotHandled || slot.Empty) continue;
+                slot.Itemstack.Collectible.OnHeldInteractStep((float)seconds, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null);
+                slot.Itemstack?.Collectible.OnHeldInteractStop((float)seconds, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null);
+            }
+        }
+
+        /// <summary>Sets the player's satiety (how full they are, of 1500).</summary>
+        void Satiety(float value)
+        {
+            Server.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("currentsaturation", value);
+            Print("Satiety " + value.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>Puts a liquid portion into the held container's contents, or into the last slot of the container block at a position.</summary>

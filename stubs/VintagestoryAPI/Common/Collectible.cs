@@ -135,6 +135,11 @@ namespace Vintagestory.API.Common
 
         /// <summary>Right-click with the item held; nothing happens unless a subclass handles it.</summary>
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+
+        /// <summary>Each step while the right mouse button stays down; false ends the interaction.</summary>
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
     }
 
     public class Item : CollectibleObject

@@ -120,9 +120,42 @@ namespace Vintagestory.GameContent
             return sb.ToString();
         }
 
-        /// <summary>Eats up to the remaining servings; returns the servings left.</summary>
+        /// <summary>Seconds of holding the right mouse button that eating a meal takes.</summary>
+        public const float EatSeconds = 1.5f;
+
+        /// <summary>Eats as many of the remaining servings as the player has room for (the "hunger" watched
+        /// attributes currentsaturation / maxsaturation); returns the servings eaten.</summary>
         public virtual float Consume(IWorldAccessor world, IPlayer eatingPlayer, ItemSlot inSlot, ItemStack[] contentStacks, float remainingServings, bool mulwithStackSize)
-            => Math.Max(0, remainingServings - 1);
+        {
+            var props = GetContentNutritionProperties(world, inSlot, eatingPlayer?.Entity);
+            float satietyPerServing = props.Sum(p => p.Satiety);
+            var hunger = eatingPlayer?.Entity?.WatchedAttributes.GetOrAddTreeAttribute("hunger");
+            if (hunger == null) return 0;
+            float current = hunger.GetFloat("currentsaturation", 1500), max = hunger.GetFloat("maxsaturation", 1500);
+            float eaten = satietyPerServing <= 0 ? remainingServings : Math.Min(remainingServings, Math.Max(0, max - current) / satietyPerServing);
+            hunger.SetFloat("currentsaturation", Math.Min(max, current + eaten * satietyPerServing));
+            return eaten;
+        }
+
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            if (GetQuantityServings(byEntity.World, slot.Itemstack) > 0) handling = EnumHandHandling.PreventDefault;
+        }
+
+        public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+            => secondsUsed < EatSeconds;
+
+        /// <summary>After eating long enough, on the server: eats, and the bowl keeps the servings left.</summary>
+        public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            var world = byEntity.World;
+            if (secondsUsed < EatSeconds || world.Side != EnumAppSide.Server || slot.Empty) return;
+            float servings = GetQuantityServings(world, slot.Itemstack);
+            if (servings <= 0) return;
+            float eaten = Consume(world, (byEntity as EntityPlayer)?.Player, slot, GetNonEmptyContents(world, slot.Itemstack), servings, true);
+            SetQuantityServings(world, slot.Itemstack, Math.Max(0, servings - eaten));
+            slot.MarkDirty();
+        }
 
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos forBlockPos = null) => MeshData.Box(Code.ToString(), 0, 0, 0, 1, 0.5f, 1);
