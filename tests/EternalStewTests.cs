@@ -195,5 +195,17 @@ namespace Tests
             Assert.InRange(entity.Stats.GetBlended("hungerrate"), 0.96f, 0.97f);
             Assert.Contains("[frame] dialog eternalstewhud: Stew bonuses | +0.8°C body warmth / -3% hunger rate for 5:58", s.Run("tick 1", "frame"));
         }
+
+        [Fact]
+        public void PotSettlesWhenItsStoveGoesAndBreaksWithNothingBelow()
+        {
+            using var s = new HostSession("017_EternalStew");
+            s.Run("place game:crate 3 0 3", "place eternalstew:eternalstewstove 3 1 3", "place eternalstew:eternalstewpot 3 2 3", "give game:bucket", "fill game:waterportion 500", "use 3 2 3");
+            s.Run("break 3 1 3");
+            Assert.Contains("Block game:air", Info(s, "3 2 3"));
+            Assert.Contains("Broth: 1 L", Info(s, "3 1 3"));
+            Assert.Contains("Dropped 1x Eternal stew pot at 3, 1, 3", s.Run("break 3 0 3"));
+            Assert.Contains("Block game:air", Info(s, "3 1 3"));
+        }
     }
 }

@@ -107,6 +107,7 @@ namespace Host
             if (blockId == 0) blocks.Remove(pos); else blocks[pos] = blockId;
             if (blockId != 0) GetBlock(blockId).OnBlockPlaced(this, pos, byItemstack);
             if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (IsServer) NotifyNeighbours(pos);
         }
 
         public void ExchangeBlock(int blockId, BlockPos pos)
@@ -210,5 +211,16 @@ namespace Host
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api.SideName, param);
 
         public IEnumerable<BlockPos> BlockPositions => blocks.Keys;
+
+        /// <summary>Server: each block next to a changed position hears of the change.</summary>
+        void NotifyNeighbours(BlockPos pos)
+        {
+            foreach (var face in BlockFacing.ALLFACES)
+            {
+                var neighbour = pos.AddCopy(face);
+                var block = GetBlock(neighbour);
+                if (block.BlockId != 0) block.OnNeighbourBlockChange(this, neighbour, pos);
+            }
+        }
     }
 }
