@@ -207,5 +207,18 @@ namespace Tests
             Assert.Contains("Dropped 1x Eternal stew pot at 3, 1, 3", s.Run("break 3 0 3"));
             Assert.Contains("Block game:air", Info(s, "3 1 3"));
         }
+
+        [Fact]
+        public void PotInAFirepitTakesBrothAndIngredientsCooksAndServes()
+        {
+            using var s = new HostSession("017_EternalStew");
+            s.Run("place game:firepit 3 1 3", "give eternalstew:eternalstewpot", "use 3 1 3", "slot 1", "use 3 1 3", "slot 2", "give game:bucket", "fill game:waterportion 1000");
+            s.Run(Repeat("use 3 1 3", 10));
+            s.Run("tick 20", "slot 3", "give game:vegetable-carrot 4", "use 3 1 3", "use 3 1 3");
+            Assert.Contains("Cooking: 2x Carrot", Info(s, "3 1 3"));
+            s.Run("tick 200");
+            Assert.DoesNotContain("Cooking:", Info(s, "3 1 3"));
+            Assert.Contains("hotbar 4 (active): 1x Bowl of eternal stew", s.Run("slot 4", "give game:bowl-blue-burned", "use 3 1 3", "inv"));
+        }
     }
 }

@@ -3042,8 +3042,9 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
 
     private bool TryLadle(BlockEntityContainer be, ItemSlot potSlot, ItemSlot handSlot, IPlayer player)
     {
-        // Serves a bowl from a pot that sits in the stove's input slot.
-        if (potSlot?.Itemstack == null || handSlot == null)
+        // Serves a bowl from a pot that sits in the stove's input slot; other held items are left
+        // to the ingredient path, as on a placed pot.
+        if (potSlot?.Itemstack == null || handSlot == null || !IsBowlLike(handSlot.Itemstack))
             return false;
 
         if (api?.Side != EnumAppSide.Server) return true;

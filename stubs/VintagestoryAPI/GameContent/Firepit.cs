@@ -1,4 +1,5 @@
-// Stand-in for the base game's firepit: lit by a right-click, it then gives heat to the blocks next to it.
+// Stand-in for the base game's firepit: lit by a right-click, it gives heat to the blocks next to it, and heats
+// and cooks what stands in its input slot (a cooking pot, whose ingredients sit in the cooking slots).
 using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -8,10 +9,25 @@ namespace Vintagestory.GameContent
 {
     public class BlockFirepit : Block
     {
-        /// <summary>Lights an unlit firepit; sneaking right-click puts it out.</summary>
+        /// <summary>A pot in the input slot handles the click first; a held cooking pot goes into the empty input
+        /// slot; otherwise right-click lights it and sneaking right-click puts it out.</summary>
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityFirepit firepit) return false;
+            var hand = byPlayer.InventoryManager.ActiveHotbarSlot;
+            var input = firepit.Inventory[BlockEntityFirepit.InputSlot];
+            if (!hand.Empty && input.Itemstack?.Collectible is IContainedInteractable contained && contained.OnContainedInteractStart(firepit, input, byPlayer, blockSel))
+            {
+                firepit.MarkDirty(true);
+                return true;
+            }
+            if (!hand.Empty && hand.Itemstack.Collectible is BlockCookingContainer && input.Empty)
+            {
+                input.Itemstack = hand.TakeOut(1);
+                hand.MarkDirty();
+                firepit.MarkDirty(true);
+                return true;
+            }
             if (byPlayer.Entity.Controls.ShiftKey) firepit.Extinguish();
             else firepit.Ignite();
             return true;
@@ -20,8 +36,12 @@ namespace Vintagestory.GameContent
 
     public class BlockEntityFirepit : BlockEntityContainer, IHeatSource
     {
+        public const int FuelSlot = 0, InputSlot = 1, OutputSlot = 2;
+        public const float MaxTemperature = 300, HeatPerSecond = 10, CoolPerSecond = 5;
+
         readonly InventorySmelting inventory = new InventorySmelting("firepit", null);
         bool burning;
+        float cookingSeconds;
         /// <summary>Temperature of the stack in the input slot, °C.</summary>
         public float InputStackTemp = 20;
         public EnumFirepitModel CurrentModel = EnumFirepitModel.Normal;
@@ -33,21 +53,57 @@ namespace Vintagestory.GameContent
         public void Ignite() { burning = true; MarkDirty(true); }
         public void Extinguish() { burning = false; MarkDirty(true); }
 
+        public override void Initialize(ICoreAPI api)
+        {
+            base.Initialize(api);
+            if (api.Side == EnumAppSide.Server) RegisterGameTickListener(OnServerTick, 500);
+        }
+
+        /// <summary>The input stack warms while burning and cools otherwise; held at its melting point for its
+        /// melting duration, it smelts (a pot cooks its cooking slots).</summary>
+        void OnServerTick(float dt)
+        {
+            var input = inventory[InputSlot];
+            InputStackTemp = burning ? System.Math.Min(MaxTemperature, InputStackTemp + HeatPerSecond * dt) : System.Math.Max(20, InputStackTemp - CoolPerSecond * dt);
+            if (input.Empty) { cookingSeconds = 0; MarkDirty(); return; }
+            var collectible = input.Itemstack.Collectible;
+            float meltingPoint = collectible is BlockCookingContainer pot ? pot.GetMeltingPoint(Api.World, inventory, input) : collectible.CombustibleProps?.MeltingPoint ?? float.MaxValue;
+            float duration = collectible is BlockCookingContainer pot2 ? pot2.GetMeltingDuration(Api.World, inventory, input) : collectible.CombustibleProps?.MeltingDuration ?? 0;
+            if (InputStackTemp < meltingPoint || !collectible.CanSmelt(Api.World, inventory, input.Itemstack, inventory[OutputSlot].Itemstack)) cookingSeconds = 0;
+            else if ((cookingSeconds += dt) >= duration)
+            {
+                collectible.DoSmelt(Api.World, inventory, input, inventory[OutputSlot]);
+                cookingSeconds = 0;
+                MarkDirty(true);
+            }
+            MarkDirty();
+        }
+
         /// <summary>10 while burning, else nothing.</summary>
         public float GetHeatStrength(IWorldAccessor world, BlockPos heatSourcePos, BlockPos heatReceiverPos) => burning ? 10 : 0;
 
-        public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc) => dsc.AppendLine(burning ? "Burning" : "Not lit");
+        public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
+        {
+            dsc.AppendLine(burning ? "Burning" : "Not lit");
+            var input = inventory[InputSlot];
+            if (!input.Empty) dsc.AppendLine("Input: " + input.Itemstack.GetName() + " (" + InputStackTemp.ToString("0") + "°C)");
+            foreach (var slot in inventory.CookingSlots) if (!slot.Empty) dsc.AppendLine("Cooking: " + slot.StackSize + "x " + slot.Itemstack.GetName());
+        }
 
         public override void ToTreeAttributes(ITreeAttribute tree)
         {
             base.ToTreeAttributes(tree);
             tree.SetBool("burning", burning);
+            tree.SetFloat("inputStackTemp", InputStackTemp);
+            tree.SetFloat("cookingSeconds", cookingSeconds);
         }
 
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
         {
             base.FromTreeAttributes(tree, worldAccessForResolve);
             burning = tree.GetBool("burning");
+            InputStackTemp = tree.GetFloat("inputStackTemp", 20);
+            cookingSeconds = tree.GetFloat("cookingSeconds");
         }
     }
 }

@@ -106,14 +106,16 @@ namespace Vintagestory.GameContent
         public TextureAtlasPosition this[string textureCode] => capi.BlockTextureAtlas[contentTexture?.Base] ?? capi.BlockTextureAtlas.UnknownTexturePosition;
     }
 
-    /// <summary>A firepit's slots: fuel, input, output and the cooking slots of a pot in it.</summary>
-    public class InventorySmelting : InventoryGeneric
+    /// <summary>A firepit's slots: fuel, input, output, then the four cooking slots of a pot in it.</summary>
+    public class InventorySmelting : InventoryGeneric, ISlotProvider
     {
         public ItemSlot[] CookingSlots;
 
-        public InventorySmelting(string inventoryID, ICoreAPI api) : base(3, inventoryID, api)
+        public InventorySmelting(string inventoryID, ICoreAPI api) : base(7, inventoryID, api)
         {
-            CookingSlots = new ItemSlot[0];
+            CookingSlots = new[] { slots[3], slots[4], slots[5], slots[6] };
         }
+
+        public ItemSlot[] Slots => CookingSlots;
     }
 }
