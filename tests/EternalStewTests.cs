@@ -220,5 +220,22 @@ namespace Tests
             Assert.DoesNotContain("Cooking:", Info(s, "3 1 3"));
             Assert.Contains("hotbar 4 (active): 1x Bowl of eternal stew", s.Run("slot 4", "give game:bowl-blue-burned", "use 3 1 3", "inv"));
         }
+
+        [Fact]
+        public void APreparedMealIsStirredInOnlyWhileSneaking()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            s.Run("slot 5", "give game:bowl-blue-meal");
+            var world = s.Host.Server.World;
+            var hand = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot;
+            var carrots = new ItemStack(world.GetItem(new AssetLocation("game:vegetable-carrot")), 2);
+            ((Vintagestory.GameContent.BlockMeal)hand.Itemstack.Block).SetContents("vegetablestew", hand.Itemstack, new[] { carrots }, 1);
+            hand.MarkDirty();
+            Assert.Contains("Sneak to add a prepared meal.", s.Run("use " + Pot));
+            s.Run("shift on", "use " + Pot, "shift off");
+            Assert.Contains("Total satiety: 400", Info(s, Pot));
+            Assert.Equal("game:bowl-blue-burned", s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
     }
 }

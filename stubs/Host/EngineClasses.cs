@@ -15,6 +15,7 @@ namespace Host
             registry.BlockClasses["BlockFirepit"] = typeof(BlockFirepit);
             registry.BlockEntities["Firepit"] = typeof(BlockEntityFirepit);
             registry.BlockClasses["BlockBucket"] = typeof(BlockLiquidContainerBase);
+            registry.BlockClasses["BlockMeal"] = typeof(BlockMeal);
         }
     }
 }
