@@ -1,5 +1,4 @@
-// Stand-in for the CarryOn mod: a sneaking right-click on a block picks it up. Only the input handler
-// that other mods patch by name (OnEntityAction) is here; picking up is only logged.
+// Stand-in for the CarryOn mod: only its input handler OnEntityAction, which logs picking up a block on a sneaking right-click.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 

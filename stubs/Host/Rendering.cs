@@ -1,5 +1,4 @@
-// Stand-in for the engine's client rendering: the tesselator makes box meshes named by their shape or block,
-// block meshes are made again for blocks marked dirty, and `frame` runs every renderer, printing what each drew.
+// Stand-in for the engine's client rendering: box meshes per shape or block, remade for dirty blocks, and `frame` printing what each renderer drew.
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;

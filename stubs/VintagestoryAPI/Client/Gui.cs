@@ -1,5 +1,4 @@
-// Stand-in for the engine's GUI: dialogs and HUD elements composed of titled, text-holding elements. Nothing is
-// drawn; an open dialog's composer keeps its texts, which the host prints on `frame`.
+// Stand-in for the engine's GUI: dialogs and HUDs whose composers keep their texts (printed by the host on `frame`); nothing is drawn.
 using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;

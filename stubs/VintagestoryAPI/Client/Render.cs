@@ -1,5 +1,4 @@
-// Stand-in for the engine's client rendering: meshes, renderers, the tesselator and the render API. Nothing is
-// drawn; the host records what each renderer hands over.
+// Stand-in for the engine's client rendering: meshes, renderers, the tesselator and the render API; nothing is drawn.
 using System;
 using Vintagestory.API.Common;
 

@@ -1,5 +1,4 @@
-// Stand-in for the base game's display block entity: a container that draws the first items of its inventory,
-// each item's mesh placed by its own transformation matrix.
+// Stand-in for the base game's display block entity: a container drawing its first items, each placed by its own matrix.
 using System.Collections.Generic;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

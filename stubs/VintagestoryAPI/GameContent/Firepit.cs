@@ -1,5 +1,4 @@
-// Stand-in for the base game's firepit: lit by a right-click, it gives heat to the blocks next to it, and heats
-// and cooks what stands in its input slot (a cooking pot, whose ingredients sit in the cooking slots).
+// Stand-in for the base game's firepit: lit by a right-click, it heats its neighbours and heats and cooks what stands in its input slot.
 using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

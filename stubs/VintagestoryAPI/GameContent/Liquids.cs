@@ -1,5 +1,4 @@
-// Stand-in for the base game's liquid containers: the liquid is a portion item kept in the stack's "contents"
-// tree (slot "0"), measured in litres by the portion's "waterTightContainerProps".
+// Stand-in for the base game's liquid containers: a portion item in the stack's "contents" tree, in litres by its "waterTightContainerProps".
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

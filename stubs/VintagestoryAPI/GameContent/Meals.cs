@@ -1,5 +1,4 @@
-// Stand-in for the base game's meals and cooking containers: meal blocks keep their contents and servings in the
-// stack's attributes, and their nutrition is summed from the contents.
+// Stand-in for the base game's meals and cooking containers: contents and servings in the stack's attributes, nutrition summed from the contents.
 using System;
 using System.Collections.Generic;
 using System.Linq;
