@@ -54,6 +54,8 @@ namespace Host
         public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
         public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
+
+        public readonly Dictionary<string, Type> EntityBehaviors = new();
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
@@ -76,6 +78,7 @@ namespace Host
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
                 block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                block.Resistance = (float?)json["resistance"] ?? block.Resistance;
                 block.BlockBehaviors = Behaviors(api, json, api.ClassRegistryImpl.BlockBehaviors, block).Cast<BlockBehavior>().ToArray();
                 block.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, block, "collectibleBehaviors").ToArray();
                 world.BlockList.Add(block);

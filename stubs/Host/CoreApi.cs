@@ -105,6 +105,8 @@ namespace Host
             Directory.CreateDirectory(path);
             return path;
         }
+
+        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => ClassRegistryImpl.EntityBehaviors[className] = entityBehavior;
     }
 
     public class ServerCoreApi : CoreApi, ICoreServerAPI

@@ -116,6 +116,7 @@ namespace Host
             foreach (var s in systems) s.Start(api);
             foreach (var s in systems) s.AssetsLoaded(api);
             TypeLoader.Load(api);
+            EntityLoader.RegisterBaseGame(api);
             foreach (var s in systems) s.AssetsFinalize(api);
             foreach (var block in api.WorldImpl.BlockList) block.OnLoaded(api);
             foreach (var item in api.WorldImpl.ItemList) item.OnLoaded(api);
@@ -144,6 +145,7 @@ namespace Host
                 ElapsedMilliseconds += Math.Min(stepMs, milliseconds - done);
                 Server.EventImpl.RunDue(ElapsedMilliseconds);
                 Client.EventImpl.RunDue(ElapsedMilliseconds);
+                TickEntities(Math.Min(stepMs, milliseconds - done) / 1000f);
                 Sync();
             }
         }

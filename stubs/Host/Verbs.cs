@@ -42,6 +42,8 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
+                case "spawn": Spawn(words[1], words.Skip(2).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
+                case "tick": AdvanceTime((long)((words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1) * 1000)); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -149,6 +151,14 @@ namespace Host
             slot.Itemstack = stack;
             slot.MarkDirty();
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
+        }
+
+        /// <summary>Spawns an entity of the given type on the server, at x y z (default beside the player).</summary>
+        void Spawn(string code, double[] xyz)
+        {
+            var entity = EntityLoader.Spawn(Server, AssetLocation.Create(code), xyz.Length >= 3 ? new Vec3d(xyz[0], xyz[1], xyz[2]) : new Vec3d(2.5, 1, 2.5));
+            if (entity == null) { Print("[error] No such entity type: " + code); return; }
+            Print("Spawned " + entity.Code + " #" + entity.EntityId + " at " + entity.Pos.XYZ);
         }
     }
 }

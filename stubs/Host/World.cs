@@ -164,5 +164,14 @@ namespace Host
         }
 
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
+
+        public Dictionary<long, Entity> LoadedEntities => Entities.ToDictionary(e => e.EntityId);
+
+        /// <summary>Adds an initialized entity to the world under a new id.</summary>
+        public void SpawnEntity(Entity entity)
+        {
+            entity.EntityId = nextEntityId++;
+            Entities.Add(entity);
+        }
     }
 }

@@ -129,6 +129,10 @@ namespace Vintagestory.API.Common
             base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
+
+        /// <summary>A full cube unless the type says otherwise.</summary>
+        public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
+        public float Resistance = 2f;
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

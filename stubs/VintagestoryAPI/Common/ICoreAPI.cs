@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
+
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
     }
 
     public interface IClassRegistryAPI
@@ -95,6 +97,8 @@ namespace Vintagestory.API.Common
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterCallback(long listenerId);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+
+        void SpawnEntity(Entity entity);
     }
 
     public interface IBlockAccessor

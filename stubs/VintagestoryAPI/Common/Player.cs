@@ -31,6 +31,8 @@ namespace Vintagestory.API.Common
     {
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
+
+        public bool TriesToMove => Forward || Backward || Left || Right;
     }
 
     public class EntityAgent : Entity
@@ -80,6 +82,23 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public override string ToString() => Code + " #" + EntityId;
+
+        public EntityProperties Properties;
+        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
+        public IAnimationManager AnimManager = new AnimationManager();
+        public Cuboidf SelectionBox;
+
+        public T GetBehavior<T>() where T : EntityBehavior
+        {
+            foreach (var behavior in Behaviors) if (behavior is T found) return found;
+            return null;
+        }
+
+        /// <summary>Runs each behavior's tick.</summary>
+        public virtual void OnGameTick(float dt)
+        {
+            foreach (var behavior in Behaviors.ToArray()) behavior.OnGameTick(dt);
+        }
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -32,5 +32,7 @@ namespace Vintagestory.API.Datastructures
         }
 
         public override string ToString() => Token?.ToString() ?? "";
+
+        public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => Try(() => Token.ToObject<T[]>(), defaultValue);
     }
 }

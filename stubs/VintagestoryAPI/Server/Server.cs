@@ -1,5 +1,7 @@
 // Stand-in for the engine's server-side API.
 using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server
@@ -12,7 +14,10 @@ namespace Vintagestory.API.Server
         void SendIngameError(string code, string message = null, params object[] langparams);
     }
 
-    public interface IServerWorldAccessor : IWorldAccessor { }
+    public interface IServerWorldAccessor : IWorldAccessor
+    {
+        Dictionary<long, Entity> LoadedEntities { get; }
+    }
 
     public interface IServerEventAPI : IEventAPI
     {
