@@ -18,6 +18,13 @@ namespace Tests
             Startup = Take();
         }
 
+        /// <summary>A host whose config and save folder is the given one (e.g. with a config file written first).</summary>
+        public HostSession(DirectoryInfo data, params string[] mods)
+        {
+            Host = new GameHost(output, data.FullName).Start(mods);
+            Startup = Take();
+        }
+
         public string Startup { get; }
 
         public string Run(params string[] lines)

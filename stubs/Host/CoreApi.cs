@@ -132,5 +132,8 @@ namespace Host
 
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
+
+        public readonly GuiApi GuiImpl = new();
+        public IGuiAPI Gui => GuiImpl;
     }
 }

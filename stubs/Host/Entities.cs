@@ -17,6 +17,11 @@ namespace Host
             var registry = api.ClassRegistryImpl;
             registry.EntityClasses.TryAdd("EntityAgent", typeof(EntityAgent));
             registry.EntityBehaviors.TryAdd("taskai", typeof(Vintagestory.GameContent.EntityBehaviorTaskAI));
+            registry.EntityClasses.TryAdd("EntityTradingHumanoid", typeof(Vintagestory.GameContent.EntityTradingHumanoid));
+            registry.EntityBehaviors.TryAdd("conversable", typeof(Vintagestory.GameContent.EntityBehaviorConversable));
+            registry.EntityBehaviors.TryAdd("emotionstates", typeof(Vintagestory.GameContent.EntityBehaviorEmotionStates));
+            registry.BlockEntities.TryAdd("GroundStorage", typeof(Vintagestory.GameContent.BlockEntityGroundStorage));
+            registry.BlockEntities.TryAdd("ToolRack", typeof(Vintagestory.GameContent.BlockEntityToolrack));
         }
 
         /// <summary>The JSON of the entity type with this code, from any entitytypes/ asset.</summary>
@@ -47,8 +52,8 @@ namespace Host
             if (json["selectionBoxSize"] is JObject box) entity.SelectionBox = new Cuboidf(0, 0, 0, (float?)box["x"] ?? 0.5f, (float?)box["y"] ?? 1.8f, (float?)box["x"] ?? 0.5f);
             entity.Pos.SetPos(pos);
             entity.ServerPos.SetPos(pos);
-            entity.Initialize(api);
             api.WorldImpl.SpawnEntity(entity);
+            entity.Initialize(api);
             var side = json[api.Side == EnumAppSide.Server ? "server" : "client"];
             foreach (var entry in side?["behaviors"] as JArray ?? new JArray())
             {
@@ -72,6 +77,25 @@ namespace Host
         {
             foreach (var entity in Server.WorldImpl.Entities.ToList())
                 if (entity.Alive) entity.OnGameTick(dt);
+        }
+    }
+}
+
+namespace Host
+{
+    public partial class GameHost
+    {
+        /// <summary>The player entity's watched attributes marked dirty on the server reach the client's copy.</summary>
+        void SyncWatchedAttributes()
+        {
+            if (Server.Player.Entity.WatchedAttributes is not Vintagestory.API.Datastructures.TreeAttribute server) return;
+            var client = Client.Player.Entity.WatchedAttributes;
+            foreach (var path in server.DirtyPaths)
+            {
+                if (server.HasAttribute(path)) client[path] = server[path].Clone();
+                else client.RemoveAttribute(path);
+            }
+            server.DirtyPaths.Clear();
         }
     }
 }

@@ -31,6 +31,18 @@ namespace Host
         public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke(player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
+        public event TestBlockAccessDelegate OnTestBlockAccess;
+        public event EntityDeathDelegate OnEntityDeath;
+
+        public EnumWorldAccessResponse RaiseTestBlockAccess(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, EnumWorldAccessResponse response)
+        {
+            if (OnTestBlockAccess == null) return response;
+            foreach (TestBlockAccessDelegate handler in OnTestBlockAccess.GetInvocationList()) response = handler(player, blockSel, accessType, ref claimant, response);
+            return response;
+        }
+
+        public void RaiseEntityDeath(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource) => OnEntityDeath?.Invoke(entity, damageSource);
+
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
             => Add(onGameTick, Math.Max(1, millisecondInterval), millisecondInterval + initialDelayOffsetMs, false);
 

@@ -170,6 +170,7 @@ namespace Host
                 foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
                 Client.EventImpl.RaiseChunkDirty(pos, clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.MarkedDirty);
             }
+            SyncWatchedAttributes();
             Hub.Pump();
         }
 

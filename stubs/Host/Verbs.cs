@@ -44,6 +44,11 @@ namespace Host
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
                 case "spawn": Spawn(words[1], words.Skip(2).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
                 case "tick": AdvanceTime((long)((words.Length > 1 ? double.Parse(words[1], CultureInfo.InvariantCulture) : 1) * 1000)); break;
+                case "use": Use(Pos(words, 1)); break;
+                case "kill": Kill(long.Parse(words[1])); break;
+                case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
+                case "frame": Frame(); break;
+                case "hours": SkipHours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -102,6 +107,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(AssetLocation.Create(code));
             if (block == null) { Print("[error] No such block: " + code); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
             bool fromHand = slot.Itemstack?.Collectible == block;
             var stack = fromHand ? slot.Itemstack : new ItemStack(block);
@@ -137,6 +143,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(pos);
             if (block.BlockId == 0) { Print("[error] Nothing to break at " + pos); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             block.OnBlockBroken(Server.World, pos, Server.Player);
             Print("Broke " + block.Code + " at " + pos);
         }
@@ -159,6 +166,74 @@ namespace Host
             var entity = EntityLoader.Spawn(Server, AssetLocation.Create(code), xyz.Length >= 3 ? new Vec3d(xyz[0], xyz[1], xyz[2]) : new Vec3d(2.5, 1, 2.5));
             if (entity == null) { Print("[error] No such entity type: " + code); return; }
             Print("Spawned " + entity.Code + " #" + entity.EntityId + " at " + entity.Pos.XYZ);
+        }
+
+        /// <summary>The player kills the entity: it dies and the server's OnEntityDeath handlers learn who did it.</summary>
+        void Kill(long entityId)
+        {
+            var entity = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId && e.Alive);
+            if (entity == null) { Print("[error] No live entity #" + entityId); return; }
+            entity.Alive = false;
+            Server.EventImpl.RaiseEntityDeath(entity, new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = Server.Player.Entity, CauseEntity = Server.Player.Entity });
+            Print("Killed " + entity.Code + " #" + entityId);
+        }
+
+        /// <summary>Renders one frame: each open dialog's elements.</summary>
+        void Frame()
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis)
+            {
+                Print("[frame] dialog " + (dialog.SingleComposer?.DialogName ?? dialog.GetType().Name));
+                foreach (var line in dialog.SingleComposer?.Describe() ?? Enumerable.Empty<string>()) Print("[frame]   " + line);
+            }
+        }
+
+        /// <summary>Skips the calendar forward; then one tick runs so listeners see the new time.</summary>
+        void SkipHours(double hours)
+        {
+            Calendar.SkippedHours += hours;
+            AdvanceTime(50);
+            Print("Calendar at day " + Calendar.TotalDays.ToString("0.##") + ", hour " + (Calendar.TotalHours % Calendar.HoursPerDay).ToString("0.##"));
+        }
+
+        /// <summary>Right-click on a block as the player, if the player may use it there.</summary>
+        void Use(BlockPos pos)
+        {
+            var block = Server.WorldImpl.GetBlock(pos);
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.Use)) return;
+            var sel = new BlockSelection(pos, BlockFacing.UP, block);
+            block.OnBlockInteractStart(Server.World, Server.Player, sel);
+            Print("Used " + block.Code + " at " + pos);
+        }
+
+        /// <summary>Trades with a trader: "trade id" opens the trade and lists its goods; "trade id buy n [times]" puts
+        /// selling slot n in the cart; "trade id sell" puts the held stack in the selling cart. Totals are the inventory's.</summary>
+        void Trade(long entityId, string[] args)
+        {
+            if (Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId) is not Vintagestory.GameContent.EntityTradingHumanoid trader || !trader.Alive)
+            {
+                Print("[error] No trader #" + entityId);
+                return;
+            }
+            var inv = trader.Inventory;
+            if (args.Length == 0)
+            {
+                trader.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityTradingHumanoid.PlayerOpenTradePacketId, null);
+                Print("Trading with " + trader.GetName() + " #" + entityId);
+                for (int i = 0; i < inv.SellingSlots.Count; i++) Print("  sells " + i + ": " + inv.SellingSlots[i].StackSize + "x " + inv.SellingSlots[i].Itemstack.GetName() + " for " + inv.SellingSlots[i].Price + " gears");
+                for (int i = 0; i < inv.BuyingSlots.Count; i++) Print("  buys " + i + ": " + inv.BuyingSlots[i].StackSize + "x " + inv.BuyingSlots[i].Itemstack.GetName() + " for " + inv.BuyingSlots[i].Price + " gears");
+            }
+            else if (args[0] == "buy")
+            {
+                inv.AddToBuyingCart(int.Parse(args[1]), args.Length > 2 ? int.Parse(args[2]) : 1);
+                Print("Total cost: " + inv.GetTotalCost() + " gears");
+            }
+            else if (args[0] == "sell")
+            {
+                if (!inv.AddToSellingCart(Server.Player.InventoryManager.ActiveHotbarSlot)) { Print("[error] The trader does not buy that"); return; }
+                Server.Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+                Print("Total gain: " + inv.GetTotalGain() + " gears");
+            }
         }
     }
 }

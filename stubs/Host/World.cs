@@ -173,5 +173,12 @@ namespace Host
             entity.EntityId = nextEntityId++;
             Entities.Add(entity);
         }
+
+        Vintagestory.Common.WorldMap worldMap;
+
+        /// <summary>The land claims; on the server, the access test runs the OnTestBlockAccess handlers.</summary>
+        public Vintagestory.Common.WorldMap WorldMap => worldMap ??= new Vintagestory.Common.WorldMap { OnTestBlockAccess = IsServer ? api.EventImpl.RaiseTestBlockAccess : null };
+        public ILandClaimAPI Claims => WorldMap;
+        public IGameCalendar Calendar => Host.Calendar;
     }
 }

@@ -25,5 +25,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         void ShowChatMessage(string message);
         void TriggerIngameError(object sender, string errorCode, string text);
+
+        IGuiAPI Gui { get; }
     }
 }

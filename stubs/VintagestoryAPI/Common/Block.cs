@@ -133,6 +133,8 @@ namespace Vintagestory.API.Common
         /// <summary>A full cube unless the type says otherwise.</summary>
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
         public float Resistance = 2f;
+
+        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

@@ -21,6 +21,8 @@ namespace Vintagestory.API.Common.Entities
         public virtual void Initialize(EntityProperties properties, JsonObject attributes) { }
         public virtual void OnGameTick(float deltaTime) { }
         public abstract string PropertyName();
+
+        public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data, ref EnumHandling handled) { }
     }
 }
 

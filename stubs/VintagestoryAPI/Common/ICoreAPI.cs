@@ -99,6 +99,9 @@ namespace Vintagestory.API.Common
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
 
         void SpawnEntity(Entity entity);
+
+        ILandClaimAPI Claims { get; }
+        IGameCalendar Calendar { get; }
     }
 
     public interface IBlockAccessor

@@ -99,6 +99,19 @@ namespace Vintagestory.API.Common.Entities
         {
             foreach (var behavior in Behaviors.ToArray()) behavior.OnGameTick(dt);
         }
+
+        /// <summary>A packet the client sent to this entity: each behavior sees it until one prevents the rest.</summary>
+        public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data)
+        {
+            foreach (var behavior in Behaviors.ToArray())
+            {
+                var handled = EnumHandling.PassThrough;
+                behavior.OnReceivedClientPacket(player, packetid, data, ref handled);
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+        }
+
+        public virtual string GetName() => Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -22,5 +22,7 @@ namespace Vintagestory.API.Config
         }
 
         public static string GetMatching(string key, params object[] args) => Get(key, args);
+
+        public static string GetIfExists(string key, params object[] args) => HasTranslation(key) ? Get(key, args) : null;
     }
 }

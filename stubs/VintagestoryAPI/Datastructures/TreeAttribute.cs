@@ -63,6 +63,8 @@ namespace Vintagestory.API.Datastructures
         ITreeAttribute GetTreeAttribute(string key);
         ITreeAttribute GetOrAddTreeAttribute(string key);
         new ITreeAttribute Clone();
+
+        void MarkPathDirty(string path);
     }
 
     public class TreeAttribute : ITreeAttribute
@@ -121,5 +123,9 @@ namespace Vintagestory.API.Datastructures
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public override string ToString() => "{" + string.Join(", ", attributes.Select(p => p.Key + ": " + p.Value)) + "}";
+
+        /// <summary>Paths changed since the last sync, for the host to send to the other side.</summary>
+        public readonly HashSet<string> DirtyPaths = new HashSet<string>();
+        public void MarkPathDirty(string path) => DirtyPaths.Add(path);
     }
 }

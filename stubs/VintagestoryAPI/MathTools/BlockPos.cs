@@ -53,6 +53,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
     }
 
     public class Vec3f : IEquatable<Vec3f>

@@ -26,6 +26,9 @@ namespace Vintagestory.API.Server
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerDisconnect;
+
+        event TestBlockAccessDelegate OnTestBlockAccess;
+        event EntityDeathDelegate OnEntityDeath;
     }
 
     public interface ICoreServerAPI : ICoreAPI

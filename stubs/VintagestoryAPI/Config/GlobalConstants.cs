@@ -1,0 +1,8 @@
+// Stand-in for the engine's global constants.
+namespace Vintagestory.API.Config
+{
+    public static class GlobalConstants
+    {
+        public const int GeneralChatGroup = 0;
+    }
+}
