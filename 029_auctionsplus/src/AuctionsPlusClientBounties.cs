@@ -18,6 +18,7 @@ internal static class AuctionsPlusClientBounties
   private static bool listRequestPending;
   private static long currentTraderEntityId;
   private static bool suppressNextRequest;
+  private static BountyDto? claimingBounty;
 
   internal static List<BountyDto> LatestBounties { get; private set; } = new();
 
@@ -80,6 +81,7 @@ internal static class AuctionsPlusClientBounties
   {
     if (channel?.Connected == true)
     {
+      claimingBounty = LatestBounties.FirstOrDefault(bounty => bounty.Id == bountyId);
       channel.SendPacket(new BountyClaimRequest { BountyId = bountyId, TraderEntityId = traderEntityId });
     }
   }
@@ -103,9 +105,13 @@ internal static class AuctionsPlusClientBounties
       {
         string rewardText = FormatClientStack(response.RewardType, response.RewardCode, response.RewardQuantity,
           response.UseItemIcons, response.ItemIconSize);
-        // The zero and empty arguments fill the template's other placeholders. The reward text
-        // goes in as the third argument.
-        ShowChatMessage(Lang.Get("bounties:bounty-claimed", 0, "", rewardText, ""));
+        // The arguments follow the server's order for this key: id, request, reward, hours left and
+        // trader, taken from the listed bounty the claim was sent for.
+        BountyDto? claimed = claimingBounty;
+        string requestText = claimed == null ? "" : FormatClientStack(claimed.RequestType, claimed.RequestCode, claimed.RequestQuantity,
+          response.UseItemIcons, response.ItemIconSize);
+        ShowChatMessage(Lang.Get("bounties:bounty-claimed", claimed?.Id ?? 0, requestText, rewardText,
+          $"{Math.Max(0, claimed?.HoursLeft ?? 0):0.#}", claimed?.RequesterName ?? ""));
       }
       else
       {

@@ -120,6 +120,9 @@ namespace Host
         public void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null)
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
+
+        Host.WorldManager worldManager;
+        public IWorldManagerAPI WorldManager => worldManager ??= new Host.WorldManager(this);
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -133,7 +136,11 @@ namespace Host
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
 
-        public readonly GuiApi GuiImpl = new();
+        GuiApi guiImpl;
+        public GuiApi GuiImpl => guiImpl ??= new GuiApi(this);
         public IGuiAPI Gui => GuiImpl;
+        public IRenderAPI Render { get; } = new RenderApi();
+        public IInputAPI Input { get; } = new InputApi();
+        public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new();
     }
 }

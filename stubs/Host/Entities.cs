@@ -11,6 +11,9 @@ namespace Host
 {
     public static class EntityLoader
     {
+        /// <summary>The base game's own mod systems, started beside the mods'.</summary>
+        public static IEnumerable<ModSystem> BaseGameSystems() => new ModSystem[] { new Vintagestory.GameContent.WorldMapManager() };
+
         /// <summary>The base game's entity classes and behaviors, unless a mod registered its own under the name.</summary>
         public static void RegisterBaseGame(CoreApi api)
         {
@@ -36,7 +39,7 @@ namespace Host
         }
 
         /// <summary>Builds the entity with its class and this side's behaviors, places it and adds it to the world.</summary>
-        public static Entity Spawn(CoreApi api, AssetLocation code, Vec3d pos)
+        public static Entity Spawn(CoreApi api, AssetLocation code, Vec3d pos, long mirrorOfId = 0)
         {
             var json = FindType(api, code);
             if (json == null) return null;
@@ -53,6 +56,7 @@ namespace Host
             entity.Pos.SetPos(pos);
             entity.ServerPos.SetPos(pos);
             api.WorldImpl.SpawnEntity(entity);
+            if (mirrorOfId > 0) entity.EntityId = mirrorOfId;
             entity.Initialize(api);
             var side = json[api.Side == EnumAppSide.Server ? "server" : "client"];
             foreach (var entry in side?["behaviors"] as JArray ?? new JArray())
@@ -66,6 +70,7 @@ namespace Host
                 entity.Behaviors.Add(behavior);
                 behavior.Initialize(entity.Properties, new JsonObject(entry));
             }
+            if (api is ServerCoreApi) api.EventImpl.RaiseEntitySpawn(entity);
             return entity;
         }
     }

@@ -33,6 +33,15 @@ namespace Host
 
         public event TestBlockAccessDelegate OnTestBlockAccess;
         public event EntityDeathDelegate OnEntityDeath;
+        public event EntityDelegate OnEntitySpawn;
+        public event EntityDelegate OnEntityLoaded;
+
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
+
+        public void RaiseEntitySpawn(Vintagestory.API.Common.Entities.Entity entity) => OnEntitySpawn?.Invoke(entity);
 
         public EnumWorldAccessResponse RaiseTestBlockAccess(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, EnumWorldAccessResponse response)
         {

@@ -108,6 +108,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
+            api.ModLoaderImpl.SystemList.AddRange(EntityLoader.BaseGameSystems().Where(s => s.ShouldLoad(api.Side)));
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);
@@ -172,6 +173,8 @@ namespace Host
             }
             SyncWatchedAttributes();
             Hub.Pump();
+            Server.EventImpl.RunMainThreadTasks();
+            Client.EventImpl.RunMainThreadTasks();
         }
 
         ItemStack ToClient(ItemStack stack)

@@ -33,6 +33,9 @@ namespace Host
             }
             return source.Empty;
         }
+
+        public IEnumerable<IInventory> InventoriesOrdered => new IInventory[] { hotbar, backpack };
+        public void NotifySlot(IPlayer toPlayer, ItemSlot slot) { }
     }
 
     /// <summary>A slot outside any inventory.</summary>

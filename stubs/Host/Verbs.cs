@@ -48,6 +48,8 @@ namespace Host
                 case "kill": Kill(long.Parse(words[1])); break;
                 case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
                 case "frame": Frame(); break;
+                case "talk": Talk(long.Parse(words[1])); break;
+                case "click": Click(words[1], words.Length > 2 ? int.Parse(words[2]) : 0); break;
                 case "hours": SkipHours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
@@ -165,6 +167,7 @@ namespace Host
         {
             var entity = EntityLoader.Spawn(Server, AssetLocation.Create(code), xyz.Length >= 3 ? new Vec3d(xyz[0], xyz[1], xyz[2]) : new Vec3d(2.5, 1, 2.5));
             if (entity == null) { Print("[error] No such entity type: " + code); return; }
+            EntityLoader.Spawn(Client, entity.Code, entity.Pos.XYZ, entity.EntityId);
             Print("Spawned " + entity.Code + " #" + entity.EntityId + " at " + entity.Pos.XYZ);
         }
 
@@ -174,6 +177,8 @@ namespace Host
             var entity = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId && e.Alive);
             if (entity == null) { Print("[error] No live entity #" + entityId); return; }
             entity.Alive = false;
+            var clientCopy = Client.WorldImpl.GetEntityById(entityId);
+            if (clientCopy != null) clientCopy.Alive = false;
             Server.EventImpl.RaiseEntityDeath(entity, new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = Server.Player.Entity, CauseEntity = Server.Player.Entity });
             Print("Killed " + entity.Code + " #" + entityId);
         }
@@ -220,6 +225,12 @@ namespace Host
             {
                 trader.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityTradingHumanoid.PlayerOpenTradePacketId, null);
                 Print("Trading with " + trader.GetName() + " #" + entityId);
+                if (Client.WorldImpl.GetEntityById(entityId) is Vintagestory.GameContent.EntityTradingHumanoid clientTrader)
+                {
+                    var dialog = new Vintagestory.GameContent.GuiDialogTrader(clientTrader.Inventory, clientTrader, Client);
+                    Client.GuiImpl.RegisterDialog(dialog);
+                    dialog.TryOpen();
+                }
                 for (int i = 0; i < inv.SellingSlots.Count; i++) Print("  sells " + i + ": " + inv.SellingSlots[i].StackSize + "x " + inv.SellingSlots[i].Itemstack.GetName() + " for " + inv.SellingSlots[i].Price + " gears");
                 for (int i = 0; i < inv.BuyingSlots.Count; i++) Print("  buys " + i + ": " + inv.BuyingSlots[i].StackSize + "x " + inv.BuyingSlots[i].Itemstack.GetName() + " for " + inv.BuyingSlots[i].Price + " gears");
             }
@@ -234,6 +245,31 @@ namespace Host
                 Server.Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
                 Print("Total gain: " + inv.GetTotalGain() + " gears");
             }
+        }
+
+        /// <summary>Starts a conversation with the entity, as right-clicking a trader does.</summary>
+        void Talk(long entityId)
+        {
+            var entity = Server.WorldImpl.GetEntityById(entityId);
+            if (entity == null || !entity.Alive) { Print("[error] No live entity #" + entityId); return; }
+            entity.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityBehaviorConversable.BeginConvoPacketId, null);
+            Print("Talking to " + entity.GetName() + " #" + entityId);
+        }
+
+        /// <summary>Clicks the element with this key in an open dialog: a tab (by index), a button, or a list's cell (by index).</summary>
+        void Click(string key, int index)
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis)
+            {
+                switch (dialog.SingleComposer?.GetElement(key))
+                {
+                    case Vintagestory.API.Client.GuiElementHorizontalTabs tabs: Print("Clicked tab " + tabs.tabs[index].Name); tabs.SetValue(index); return;
+                    case Vintagestory.API.Client.GuiElementTextButton button: Print("Clicked " + button.Text + (button.Click() ? "" : " (nothing happened)")); return;
+                    case Vintagestory.API.Client.GuiElement element when element.GetType().GetMethod("Click") is { } click:
+                        Print("Clicked " + key + " row " + index); click.Invoke(element, new object[] { index }); return;
+                }
+            }
+            Print("[error] No element " + key + " in an open dialog");
         }
     }
 }

@@ -180,5 +180,6 @@ namespace Host
         public Vintagestory.Common.WorldMap WorldMap => worldMap ??= new Vintagestory.Common.WorldMap { OnTestBlockAccess = IsServer ? api.EventImpl.RaiseTestBlockAccess : null };
         public ILandClaimAPI Claims => WorldMap;
         public IGameCalendar Calendar => Host.Calendar;
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's client-side API.
 using System;
+using System.Collections.Generic;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
@@ -27,5 +28,8 @@ namespace Vintagestory.API.Client
         void TriggerIngameError(object sender, string errorCode, string text);
 
         IGuiAPI Gui { get; }
+        IRenderAPI Render { get; }
+        IInputAPI Input { get; }
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
     }
 }

@@ -46,6 +46,8 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => Code?.ToString() ?? base.ToString();
+
+        public bool IsMissing;
     }
 
     public class Item : CollectibleObject

@@ -19,4 +19,6 @@ namespace Vintagestory.API.Common
     }
 
     public delegate void EntityDeathDelegate(Entity entity, DamageSource damageSource);
+
+    public delegate void EntityDelegate(Entity entity);
 }

@@ -102,6 +102,7 @@ namespace Vintagestory.API.Common
 
         ILandClaimAPI Claims { get; }
         IGameCalendar Calendar { get; }
+        Entity GetEntityById(long entityId);
     }
 
     public interface IBlockAccessor

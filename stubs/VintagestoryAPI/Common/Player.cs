@@ -25,6 +25,9 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+
+        IEnumerable<IInventory> InventoriesOrdered { get; }
+        void NotifySlot(IPlayer toPlayer, ItemSlot slot);
     }
 
     public class EntityControls

@@ -4,5 +4,6 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const int GeneralChatGroup = 0;
+        public static System.Globalization.CultureInfo DefaultCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
     }
 }

@@ -29,6 +29,8 @@ namespace Vintagestory.API.Server
 
         event TestBlockAccessDelegate OnTestBlockAccess;
         event EntityDeathDelegate OnEntityDeath;
+        event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -38,5 +40,7 @@ namespace Vintagestory.API.Server
         new IServerNetworkAPI Network { get; }
         void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
+
+        IWorldManagerAPI WorldManager { get; }
     }
 }
