@@ -5,9 +5,12 @@ using Xunit;
 
 namespace Tests
 {
-    public class NoprotectedzonesTests
+    public class NoprotectedzonesTests : IDisposable
     {
         const string Mod = "018_Noprotectedzones";
+
+        /// <summary>The mod never unpatches (the game never unloads it); the tests' process goes on with other mods.</summary>
+        public void Dispose() => new HarmonyLib.Harmony("noprotectedzones").UnpatchAll("noprotectedzones");
 
         static double Anger(HostSession s) => s.Host.Server.Player.Entity.WatchedAttributes.GetDouble("noprotectedzones:anger");
 

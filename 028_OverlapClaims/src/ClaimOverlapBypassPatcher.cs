@@ -2047,7 +2047,19 @@ namespace OverlapClaims
             bool poppedSuppression = false;
             try
             {
-                // The resize check must come first and return early, because the prefix also
+                // The prefix pushed a command scope, and the fast path for highlight commands,
+                // unless it returned at its first check; both are popped here to stay balanced.
+                if (!(ClaimOverlapContext.IsIgnoringClaimResizeCommands && LooksLikeResizeOperationMethod(__originalMethod)))
+                {
+                    if (ShouldUseVanillaHighlightFastPath(__args))
+                    {
+                        ClaimOverlapContext.PopVanillaHighlightFastPathCommand();
+                    }
+
+                    ClaimOverlapContext.PopCommandScope();
+                }
+
+                // The resize check must return early here, because the prefix also
                 // returned early for resize commands and pushed neither a suppression nor a load
                 // context that could be popped here.
                 if (HasDirectResizeCommandToken(__args))

@@ -101,6 +101,8 @@ namespace Host
         }
 
         string InheritedPrivilege => privilege ?? parent?.InheritedPrivilege;
+
+        public Dictionary<string, IChatCommand> AllSubcommands => Subcommands;
     }
 
     public class ChatCommandApi : IChatCommandApi

@@ -123,6 +123,10 @@ namespace Host
 
         Host.WorldManager worldManager;
         public IWorldManagerAPI WorldManager => worldManager ??= new Host.WorldManager(this);
+        public IPlayerDataManager PlayerData => WorldImpl;
+        public IServerAPI Server => WorldImpl;
+        public IGroupManager Groups { get; } = new GroupManager();
+        public Vintagestory.Server.CmdLand CmdLand;
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI

@@ -90,6 +90,8 @@ namespace Host
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
+            Server.WorldImpl.WorldMap.OnSendClaims = SendClaimsToClient;
+            Server.WorldImpl.WorldMap.SendClaims(Server.Player, Server.WorldImpl.WorldMap.All);
             Sync();
             return this;
         }
@@ -121,6 +123,7 @@ namespace Host
             foreach (var s in systems) s.AssetsFinalize(api);
             foreach (var block in api.WorldImpl.BlockList) block.OnLoaded(api);
             foreach (var item in api.WorldImpl.ItemList) item.OnLoaded(api);
+            if (api is ServerCoreApi server) server.CmdLand = new Vintagestory.Server.CmdLand(server, server.WorldImpl.WorldMap);
             foreach (var s in systems)
             {
                 if (api is ServerCoreApi sapi) s.StartServerSide(sapi);

@@ -71,5 +71,17 @@ namespace Host
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => host.Print("[chat] " + message);
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
+
+        public IPlayerRole Role { get; } = new PlayerRole();
+        public ServerPlayerData ServerData => serverData ??= new ServerPlayerData { PlayerUID = PlayerUID, LastKnownPlayername = PlayerName };
+        ServerPlayerData serverData;
+    }
+
+    /// <summary>The player's role: how many land claims and how many claimed blocks it allows.</summary>
+    public class PlayerRole : IPlayerRole
+    {
+        public string Code => "admin";
+        public int LandClaimMaxAreas { get; set; } = 3;
+        public int LandClaimAllowance { get; set; } = 100000;
     }
 }

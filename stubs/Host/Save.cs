@@ -22,3 +22,24 @@ namespace Host
         public List<LandClaim> LandClaims => api.WorldImpl.WorldMap.All;
     }
 }
+
+namespace Host
+{
+    /// <summary>Player groups: none in a single-player world.</summary>
+    public class GroupManager : Vintagestory.API.Server.IGroupManager { }
+}
+
+namespace Host
+{
+    public partial class GameHost
+    {
+        /// <summary>The claims the server sends replace what the console player's client shows.</summary>
+        void SendClaimsToClient(Vintagestory.API.Server.IServerPlayer player, List<LandClaim> claims)
+        {
+            if (player != Server.Player) return;
+            var shown = claims.ToList();
+            Client.WorldImpl.WorldMap.All.Clear();
+            Client.WorldImpl.WorldMap.All.AddRange(shown);
+        }
+    }
+}

@@ -49,6 +49,8 @@ namespace Host
                 case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
                 case "frame": Frame(); break;
                 case "talk": Talk(long.Parse(words[1])); break;
+                case "tp": Teleport(words.Skip(1).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
+                case "join": Join(words[1]); break;
                 case "click": Click(words[1], words.Length > 2 ? int.Parse(words[2]) : 0); break;
                 case "hours": SkipHours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quit": Stop(); break;
@@ -270,6 +272,27 @@ namespace Host
                 }
             }
             Print("[error] No element " + key + " in an open dialog");
+        }
+
+        /// <summary>Moves the console player to x y z, on both sides.</summary>
+        void Teleport(double[] xyz)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                api.Player.Entity.Pos.SetPos(xyz[0], xyz[1], xyz[2]);
+                api.Player.Entity.ServerPos.SetPos(xyz[0], xyz[1], xyz[2]);
+            }
+            Print("Teleported to " + Server.Player.Entity.Pos.XYZ);
+        }
+
+        /// <summary>Another player joins the server (no client of their own): a target for grants and transfers.</summary>
+        void Join(string name)
+        {
+            var player = new Player(this, Server, name.ToLowerInvariant() + "-uid", name);
+            player.PrivilegeSet.IntersectWith(new[] { Privilege.chat, Privilege.build, Privilege.useblock, Privilege.claimland });
+            Server.WorldImpl.OtherPlayers.Add(player);
+            Server.EventImpl.RaisePlayerJoin(player);
+            Print(name + " joined");
         }
     }
 }

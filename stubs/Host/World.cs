@@ -25,7 +25,7 @@ namespace Host
         public void MarkModified() => Dirty = true;
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IPlayerDataManager, IServerAPI
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -50,13 +50,13 @@ namespace Host
         public IList<Block> Blocks => BlockList;
         public IBlockAccessor BlockAccessor => this;
         public IChunkProvider ChunkProvider => this;
-        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player };
+        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player }.Concat(OtherPlayers).ToArray();
         public IPlayer[] AllPlayers => AllOnlinePlayers;
         IClientPlayer IClientWorldAccessor.Player => Player;
         public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
         public Random Rand { get; } = new Random(1);
 
-        public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? Player : null;
+        public IPlayer PlayerByUid(string playerUid) => AllOnlinePlayers.FirstOrDefault(p => p?.PlayerUID == playerUid);
         public Block GetBlock(int blockId) => blockId >= 0 && blockId < BlockList.Count ? BlockList[blockId] : null;
         public Block GetBlock(AssetLocation blockCode) => BlockList.FirstOrDefault(b => b.Code == blockCode);
         public Item GetItem(int itemId) => ItemList.FirstOrDefault(i => i.Id == itemId);
@@ -181,5 +181,10 @@ namespace Host
         public ILandClaimAPI Claims => WorldMap;
         public IGameCalendar Calendar => Host.Calendar;
         public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+
+        /// <summary>Players other than the console's own, who joined the server (the `join` verb).</summary>
+        public readonly List<Player> OtherPlayers = new();
+        public ServerPlayerData GetPlayerDataByUid(string playerUid) => (PlayerByUid(playerUid) as Player)?.ServerData;
+        public IServerPlayer[] Players => AllOnlinePlayers.Cast<IServerPlayer>().ToArray();
     }
 }

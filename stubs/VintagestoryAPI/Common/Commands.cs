@@ -217,6 +217,9 @@ namespace Vintagestory.API.Common
             var player = api.World.AllOnlinePlayers.FirstOrDefault(p => string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase));
             return player != null ? (true, player, null) : (false, null, "No such player online: " + name);
         });
+
+        /// <summary>Reads nothing: the rest of the line stays in RawArgs for the handler.</summary>
+        public ICommandArgumentParser Unparsed(string argName) => new ArgumentParserBase(argName, false, a => (true, a.ToString(), null));
     }
 
     public interface IChatCommand
@@ -239,6 +242,8 @@ namespace Vintagestory.API.Common
         IChatCommand IgnoreAdditionalArgs();
         IChatCommand Validate();
         void Execute(TextCommandCallingArgs callargs, Action<TextCommandResult> onCommandComplete = null);
+
+        Dictionary<string, IChatCommand> AllSubcommands { get; }
     }
 
     public interface IChatCommandApi : IEnumerable<KeyValuePair<string, IChatCommand>>

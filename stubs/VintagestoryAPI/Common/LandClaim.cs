@@ -22,9 +22,7 @@ namespace Vintagestory.API.Common
     {
         public List<Cuboidi> Areas = new List<Cuboidi>();
         public int ProtectionLevel = 1;
-        public long OwnedByEntityId;
         public string OwnedByPlayerUid;
-        public int OwnedByPlayerGroupUid;
         public string LastKnownOwnerName;
         public string Description;
         public Dictionary<int, EnumBlockAccessFlags> PermittedPlayerGroupIds = new Dictionary<int, EnumBlockAccessFlags>();

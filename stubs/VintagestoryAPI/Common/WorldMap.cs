@@ -26,6 +26,8 @@ namespace Vintagestory.Common
     {
         /// <summary>Set by the host: runs the server event API's OnTestBlockAccess handlers.</summary>
         public TestBlockAccessDelegate OnTestBlockAccess;
+        /// <summary>Set by the host: delivers claims to the player's client.</summary>
+        public System.Action<IServerPlayer, List<LandClaim>> OnSendClaims;
 
         public List<LandClaim> All { get; } = new List<LandClaim>();
 
@@ -69,6 +71,10 @@ namespace Vintagestory.Common
 
         public EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag)
             => TestBlockAccess(player, new BlockSelection { Position = pos }, accessFlag, out _);
+
+        /// <summary>Sends the player's client the claims it shows.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendClaims(IServerPlayer player, List<LandClaim> claims) => OnSendClaims?.Invoke(player, claims);
 
         /// <summary>Tests the access; when denied, tells the player why.</summary>
         public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag)

@@ -25,6 +25,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is BlockPos p && Equals(p);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public BlockPos(int dim) { dimension = dim; }
     }
 
     public class Vec3i : IEquatable<Vec3i>

@@ -12,6 +12,9 @@ namespace Vintagestory.API.Server
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
+
+        IPlayerRole Role { get; }
+        ServerPlayerData ServerData { get; }
     }
 
     public interface IServerWorldAccessor : IWorldAccessor
@@ -42,5 +45,8 @@ namespace Vintagestory.API.Server
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
 
         IWorldManagerAPI WorldManager { get; }
+        IPlayerDataManager PlayerData { get; }
+        IServerAPI Server { get; }
+        IGroupManager Groups { get; }
     }
 }
