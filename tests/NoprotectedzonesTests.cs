@@ -63,6 +63,7 @@ namespace Tests
             Assert.Contains("Standing with traders: Hostile. Anger: 20.0. Blood-feud days left: 108.0.", output);
             var other = (EntityTradingHumanoid)s.Host.Server.WorldImpl.Entities[1];
             Assert.True(other.GetBehavior<EntityBehaviorEmotionStates>().IsInEmotionState("aggressiveondamage"));
+            Assert.Contains("Player takes 4 BluntAttack damage from game:trader #2", s.Run("tick 5"));
         }
 
         [Fact]

@@ -115,6 +115,14 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public virtual string GetName() => Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
+
+        /// <summary>Takes the hit: logged on the entity's side (there is no health to lose).</summary>
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
+        {
+            if (!Alive) return false;
+            World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
+            return true;
+        }
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -57,8 +57,8 @@ namespace Vintagestory.GameContent
     /// <summary>Task codes of the AI configs and the classes they build.</summary>
     public static class AiTaskRegistry
     {
-        public static readonly Dictionary<string, Type> TaskTypes = new Dictionary<string, Type> { ["seekentity"] = typeof(AiTaskSeekEntity) };
-        public static readonly Dictionary<Type, string> TaskCodes = new Dictionary<Type, string> { [typeof(AiTaskSeekEntity)] = "seekentity" };
+        public static readonly Dictionary<string, Type> TaskTypes = new Dictionary<string, Type> { ["seekentity"] = typeof(AiTaskSeekEntity), ["meleeattack"] = typeof(AiTaskMeleeAttack) };
+        public static readonly Dictionary<Type, string> TaskCodes = new Dictionary<Type, string> { [typeof(AiTaskSeekEntity)] = "seekentity", [typeof(AiTaskMeleeAttack)] = "meleeattack" };
 
         public static void Register(string code, Type type)
         {
@@ -175,6 +175,41 @@ namespace Vintagestory.GameContent
         {
             entity.Controls.Forward = false;
             TargetEntity = null;
+        }
+    }
+
+    /// <summary>While the entity is in the configured emotion state toward an entity, it walks up to it and hits it
+    /// every attackIntervalMs for the configured damage.</summary>
+    public class AiTaskMeleeAttack : AiTaskSeekEntity
+    {
+        readonly string whenInEmotionState;
+        readonly float damage;
+        readonly int attackIntervalMs;
+        long lastAttackMs = -1;
+
+        public AiTaskMeleeAttack(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
+        {
+            whenInEmotionState = taskConfig["whenInEmotionState"].AsString();
+            damage = taskConfig["damage"].AsFloat(2f);
+            attackIntervalMs = taskConfig["attackIntervalMs"].AsInt(1000);
+        }
+
+        public override bool ShouldExecute()
+        {
+            var states = entity.GetBehavior<EntityBehaviorEmotionStates>();
+            if (whenInEmotionState == null || states == null || !states.ActiveStatesById.TryGetValue(whenInEmotionState, out long targetId)) return false;
+            TargetEntity = world.AllOnlinePlayers.Select(p => (Entity)p.Entity).FirstOrDefault(e => e != null && e.EntityId == targetId && e.Alive);
+            return TargetEntity != null;
+        }
+
+        public override bool ContinueExecute(float dt)
+        {
+            if (!base.ContinueExecute(dt)) return false;
+            if (TargetEntity.Pos.XYZ.DistanceTo(entity.Pos.XYZ) > 2.5 || world.ElapsedMilliseconds - lastAttackMs < attackIntervalMs) return true;
+            lastAttackMs = world.ElapsedMilliseconds;
+            entity.AnimManager?.StartAnimation("attack");
+            TargetEntity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.BluntAttack, SourceEntity = entity, CauseEntity = entity }, damage);
+            return true;
         }
     }
 }
