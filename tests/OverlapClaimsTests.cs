@@ -36,6 +36,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SeparateAreasOfASubclaimAreAccepted()
+        {
+            using var s = new HostSession(Mod);
+            s.Run(Claim("Home", 0, 1, 0, 20, 10, 20));
+            s.Run(Claim("Sheds", 5, 1, 5, 6, 2, 6).SkipLast(1).ToArray());
+            Assert.Contains("[chat] Area added (8 blocks)", s.Run("tp 12 1 12", "/land claim start", "tp 13 2 13", "/land claim end", "/land claim add"));
+            s.Run("/land claim save Sheds");
+            Assert.Equal(2, Claims(s).Single(c => c.Description == "Sheds").Areas.Count);
+        }
+
+        [Fact]
         public void OverlapWithAnotherOwnersClaimIsStillRefused()
         {
             using var s = new HostSession(Mod);

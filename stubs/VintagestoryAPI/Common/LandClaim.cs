@@ -44,13 +44,14 @@ namespace Vintagestory.API.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Intersects(Cuboidi cuboidi) => Areas.Any(a => a.Intersects(cuboidi));
 
-        /// <summary>Adds an area that touches or overlaps the claim's others (or is the first).</summary>
+        /// <summary>Adds the area, then says whether it touches or overlaps the claim's others (or is the first);
+        /// a caller that gets an error takes the area out again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public EnumClaimError AddArea(Cuboidi cuboidi)
         {
-            if (Areas.Count > 0 && !Areas.Any(a => a.Intersects(cuboidi.Clone().GrowBy(1, 1, 1)))) return EnumClaimError.NotAdjacent;
+            bool adjacent = Areas.Count == 0 || Areas.Any(a => a.Intersects(cuboidi.Clone().GrowBy(1, 1, 1)));
             Areas.Add(cuboidi);
-            return EnumClaimError.NoError;
+            return adjacent ? EnumClaimError.NoError : EnumClaimError.NotAdjacent;
         }
 
         public int SizeXZ => Areas.Sum(a => a.SizeX * a.SizeZ);

@@ -168,7 +168,11 @@ namespace Vintagestory.Server
             long volume = claims.Sum(c => (long)c.SizeXYZ) + claim.SizeXYZ + (long)area.SizeX * area.SizeY * area.SizeZ;
             if (volume > allowance) return TextCommandResult.Error("Your land claims would exceed your allowance of " + allowance + " blocks");
             var error = claim.AddArea(area);
-            if (error != EnumClaimError.NoError) return TextCommandResult.Error("Cannot add this area: " + error);
+            if (error != EnumClaimError.NoError)
+            {
+                claim.Areas.Remove(area);
+                return TextCommandResult.Error("Cannot add this area: " + error);
+            }
             ResendHighlights(player, claim);
             return TextCommandResult.Success("Area added (" + area.SizeX * area.SizeY * area.SizeZ + " blocks)");
         }
