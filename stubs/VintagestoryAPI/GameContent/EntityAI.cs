@@ -1,5 +1,5 @@
 // Stand-in for the engine's entity task AI: the task registry, tasks, the task manager and the taskai behavior,
-// with one base-game task (seekentity) that chases the nearest player.
+// with the base-game tasks seekentity (chases the nearest player) and meleeattack (hits the entity an emotion state names).
 using System;
 using System.Collections.Generic;
 using System.Linq;
