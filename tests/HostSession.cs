@@ -18,6 +18,9 @@ namespace Tests
             Startup = Take();
         }
 
+        /// <summary>A host whose config and save folder is the given one (e.g. with a config file written first).</summary>
+        public HostSession(DirectoryInfo data, params string[] mods) : this(mods, data.FullName) { }
+
         public string Startup { get; }
 
         public string Run(params string[] lines)

@@ -105,6 +105,8 @@ namespace Host
             Directory.CreateDirectory(path);
             return path;
         }
+
+        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => ClassRegistryImpl.EntityBehaviors[className] = entityBehavior;
     }
 
     public class ServerCoreApi : CoreApi, ICoreServerAPI
@@ -119,7 +121,12 @@ namespace Host
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
 
-        public IWorldManagerAPI WorldManager { get; } = new WorldManager();
+        Host.WorldManager worldManager;
+        public IWorldManagerAPI WorldManager => worldManager ??= new Host.WorldManager(this);
+        public IPlayerDataManager PlayerData => WorldImpl;
+        public IServerAPI Server => WorldImpl;
+        public IGroupManager Groups { get; } = new GroupManager();
+        public Vintagestory.Server.CmdLand CmdLand;
     }
 
     public class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -146,7 +153,10 @@ namespace Host
         public ITesselatorManager TesselatorManager => TesselatorImpl;
         public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas();
         public IRenderAPI Render => RenderImpl;
-        public IGuiAPI Gui { get; } = new GuiApi();
         public int TesselationThreadId => Environment.CurrentManagedThreadId;
+        GuiApi guiImpl;
+        public GuiApi GuiImpl => guiImpl ??= new GuiApi(this);
+        public IGuiAPI Gui => GuiImpl;
+        public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new();
     }
 }

@@ -90,6 +90,8 @@ namespace Host
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
+            Server.WorldImpl.WorldMap.OnSendClaims = SendClaimsToClient;
+            Server.WorldImpl.WorldMap.SendClaims(Server.Player, Server.WorldImpl.WorldMap.All);
             Sync();
             return this;
         }
@@ -108,6 +110,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
+            api.ModLoaderImpl.SystemList.AddRange(EntityLoader.BaseGameSystems().Where(s => s.ShouldLoad(api.Side)));
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);
@@ -116,9 +119,11 @@ namespace Host
             foreach (var s in systems) s.Start(api);
             foreach (var s in systems) s.AssetsLoaded(api);
             TypeLoader.Load(api);
+            EntityLoader.RegisterBaseGame(api);
             foreach (var s in systems) s.AssetsFinalize(api);
             foreach (var block in api.WorldImpl.BlockList) block.OnLoaded(api);
             foreach (var item in api.WorldImpl.ItemList) item.OnLoaded(api);
+            if (api is ServerCoreApi server) server.CmdLand = new Vintagestory.Server.CmdLand(server, server.WorldImpl.WorldMap);
             foreach (var s in systems)
             {
                 if (api is ServerCoreApi sapi) s.StartServerSide(sapi);
@@ -144,6 +149,7 @@ namespace Host
                 ElapsedMilliseconds += Math.Min(stepMs, milliseconds - done);
                 Server.EventImpl.RunDue(ElapsedMilliseconds);
                 Client.EventImpl.RunDue(ElapsedMilliseconds);
+                TickEntities(Math.Min(stepMs, milliseconds - done) / 1000f);
                 Sync();
             }
         }
@@ -169,7 +175,10 @@ namespace Host
                 foreach (var (key, data) in chunk.ModData) clientChunk.ModData[key] = data;
                 Client.EventImpl.RaiseChunkDirty(pos, clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.MarkedDirty);
             }
+            SyncWatchedAttributes();
             Hub.Pump();
+            Server.EventImpl.RunMainThreadTasks();
+            Client.EventImpl.RunMainThreadTasks();
         }
 
         ItemStack ToClient(ItemStack stack)

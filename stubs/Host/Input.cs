@@ -24,6 +24,12 @@ namespace Host
 
         public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
 
+        /// <summary>The mouse stays outside every element.</summary>
+        public int MouseX => -1;
+        public int MouseY => -1;
+        public void TriggerOnMouseEnterSlot(ItemSlot slot) { }
+        public void TriggerOnMouseLeaveSlot(ItemSlot slot) { }
+
         /// <summary>Runs the in-world action handlers; returns how they left the handling.</summary>
         public EnumHandling RaiseInWorldAction(EnumEntityAction action, bool on)
         {

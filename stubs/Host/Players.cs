@@ -36,6 +36,8 @@ namespace Host
 
         /// <summary>There are no other players to tell.</summary>
         public void BroadcastHotbarSlot() { }
+        public IEnumerable<IInventory> InventoriesOrdered => new IInventory[] { hotbar, backpack };
+        public void NotifySlot(IPlayer toPlayer, ItemSlot slot) { }
     }
 
     /// <summary>A slot outside any inventory.</summary>
@@ -77,5 +79,17 @@ namespace Host
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
         public string LanguageCode => "en";
         public EnumClientState ConnectionState => EnumClientState.Playing;
+
+        public IPlayerRole Role { get; } = new PlayerRole();
+        public ServerPlayerData ServerData => serverData ??= new ServerPlayerData { PlayerUID = PlayerUID, LastKnownPlayername = PlayerName };
+        ServerPlayerData serverData;
+    }
+
+    /// <summary>The player's role: how many land claims and how many claimed blocks it allows.</summary>
+    public class PlayerRole : IPlayerRole
+    {
+        public string Code => "admin";
+        public int LandClaimMaxAreas { get; set; } = 3;
+        public int LandClaimAllowance { get; set; } = 100000;
     }
 }

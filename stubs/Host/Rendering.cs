@@ -64,12 +64,6 @@ namespace Host
         public void Dispose() => IsPlaying = false;
     }
 
-    public class GuiApi : IGuiAPI
-    {
-        public List<GuiDialog> OpenedGuis { get; } = new();
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(dialogName, bounds);
-    }
-
     public class ParticleManager : IAsyncParticleManager
     {
         readonly GameHost host;
@@ -80,12 +74,6 @@ namespace Host
             host.RecordParticles("client", particleProperties);
             return 1;
         }
-    }
-
-    public class WorldManager : IWorldManagerAPI
-    {
-        public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => ((long)chunkY * 1024 + chunkZ) * 1024 + chunkX;
-        public long MapChunkIndex2D(int chunkX, int chunkZ) => (long)chunkZ * 1024 + chunkX;
     }
 
     /// <summary>One texture place for every texture.</summary>
@@ -149,6 +137,13 @@ namespace Host
             if (current?.ModelMatrix != null) mesh.MatrixTransform(current.ModelMatrix).Translate((float)CameraPos.X, (float)CameraPos.Y, (float)CameraPos.Z);
             Drawn.Add(CurrentRenderer + ": " + GameHost.Describe(mesh));
         }
+
+        public void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        public void PopScissor() { }
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true)
+            => Drawn.Add("itemstack " + inSlot.Itemstack + " at " + posX + "," + posY);
+        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50)
+            => Drawn.Add("texture #" + textureid + " at " + posX + "," + posY + " " + width + "x" + height);
     }
 
     public partial class GameHost
@@ -192,8 +187,9 @@ namespace Host
             ParticleTicks(deltaTime);
             foreach (var dialog in Client.Gui.OpenedGuis.ToList())
             {
-                var texts = dialog.SingleComposer?.Elements.Select(e => e.Text).Where(t => !string.IsNullOrEmpty(t)) ?? Enumerable.Empty<string>();
+                var texts = dialog.SingleComposer?.Texts() ?? Enumerable.Empty<string>();
                 Print("[frame] dialog " + (dialog.SingleComposer?.DialogName ?? dialog.GetType().Name) + ": " + string.Join(" | ", texts).Replace("\n", " / "));
+                foreach (var line in dialog.SingleComposer?.Describe() ?? Enumerable.Empty<string>()) Print("[frame]   " + line);
             }
         }
 

@@ -53,6 +53,13 @@ namespace Host
                 case "worldconfig": WorldConfig(words[1], words[2]); break;
                 case "satiety": Satiety(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
+                case "spawn": Spawn(words[1], words.Skip(2).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
+                case "kill": Kill(long.Parse(words[1])); break;
+                case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
+                case "talk": Talk(long.Parse(words[1])); break;
+                case "tp": Teleport(words.Skip(1).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
+                case "join": Join(words[1]); break;
+                case "click": Click(words[1], words.Length > 2 ? int.Parse(words[2]) : 0); break;
                 case "quit": Stop(); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
@@ -111,6 +118,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(AssetLocation.Create(code));
             if (block == null) { Print("[error] No such block: " + code); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
             bool fromHand = slot.Itemstack?.Collectible == block;
             var stack = fromHand ? slot.Itemstack : new ItemStack(block);
@@ -146,6 +154,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(pos);
             if (block.BlockId == 0) { Print("[error] Nothing to break at " + pos); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             block.OnBlockBroken(Server.World, pos, Server.Player);
             Print("Broke " + block.Code + " at " + pos);
         }
@@ -169,7 +178,8 @@ namespace Host
         }
 
         /// <summary>Right-click on a block (hit point inside it, default its middle): the client's in-world action
-        /// handlers first; unless one handles it, the block's interaction on the client, then, if that did something, on the server.</summary>
+        /// handlers first; unless one handles it and if the player may use the block there, the block's interaction
+        /// on the client, then, if that did something, on the server.</summary>
         void Use(BlockPos pos, Vec3d hit)
         {
             BlockSelection Select(CoreApi api)
@@ -177,6 +187,11 @@ namespace Host
             var clientSel = Select(Client);
             var serverSel = Select(Server);
             if (Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, true) != EnumHandling.PassThrough)
+            {
+                Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
+                return;
+            }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.Use))
             {
                 Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
                 return;
@@ -257,10 +272,11 @@ namespace Host
             Print("Filled " + amount + "x " + liquid.Code + " into the held " + held.Itemstack.Collectible.Code);
         }
 
-        /// <summary>Skips the calendar ahead; tick listeners see the hours gone by when they next run (`tick`).</summary>
+        /// <summary>Skips the calendar ahead; then one tick runs so listeners see the new time.</summary>
         void Hours(double hours)
         {
             Calendar.SkippedHours += hours;
+            AdvanceTime(50);
             Print("Calendar at " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture) + " hours");
         }
 
@@ -275,6 +291,109 @@ namespace Host
                 else config.SetString(key, value);
             }
             Print("World config " + key + " = " + value);
+        }
+
+        /// <summary>Spawns an entity of the given type on the server, at x y z (default beside the player).</summary>
+        void Spawn(string code, double[] xyz)
+        {
+            var entity = EntityLoader.Spawn(Server, AssetLocation.Create(code), xyz.Length >= 3 ? new Vec3d(xyz[0], xyz[1], xyz[2]) : new Vec3d(2.5, 1, 2.5));
+            if (entity == null) { Print("[error] No such entity type: " + code); return; }
+            EntityLoader.Spawn(Client, entity.Code, entity.Pos.XYZ, entity.EntityId);
+            Print("Spawned " + entity.Code + " #" + entity.EntityId + " at " + entity.Pos.XYZ);
+        }
+
+        /// <summary>The player kills the entity: it dies and the server's OnEntityDeath handlers learn who did it.</summary>
+        void Kill(long entityId)
+        {
+            var entity = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId && e.Alive);
+            if (entity == null) { Print("[error] No live entity #" + entityId); return; }
+            entity.Alive = false;
+            var clientCopy = Client.WorldImpl.GetEntityById(entityId);
+            if (clientCopy != null) clientCopy.Alive = false;
+            Server.EventImpl.RaiseEntityDeath(entity, new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = Server.Player.Entity, CauseEntity = Server.Player.Entity });
+            Print("Killed " + entity.Code + " #" + entityId);
+        }
+
+        /// <summary>Trades with a trader: "trade id" opens the trade and lists its goods; "trade id buy n [times]" puts
+        /// selling slot n in the cart; "trade id sell" puts the held stack in the selling cart. Totals are the inventory's.</summary>
+        void Trade(long entityId, string[] args)
+        {
+            if (Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId) is not Vintagestory.GameContent.EntityTradingHumanoid trader || !trader.Alive)
+            {
+                Print("[error] No trader #" + entityId);
+                return;
+            }
+            var inv = trader.Inventory;
+            if (args.Length == 0)
+            {
+                trader.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityTradingHumanoid.PlayerOpenTradePacketId, null);
+                Print("Trading with " + trader.GetName() + " #" + entityId);
+                if (Client.WorldImpl.GetEntityById(entityId) is Vintagestory.GameContent.EntityTradingHumanoid clientTrader)
+                {
+                    var dialog = new Vintagestory.GameContent.GuiDialogTrader(clientTrader.Inventory, clientTrader, Client);
+                    Client.GuiImpl.RegisterDialog(dialog);
+                    dialog.TryOpen();
+                }
+                for (int i = 0; i < inv.SellingSlots.Count; i++) Print("  sells " + i + ": " + inv.SellingSlots[i].StackSize + "x " + inv.SellingSlots[i].Itemstack.GetName() + " for " + inv.SellingSlots[i].Price + " gears");
+                for (int i = 0; i < inv.BuyingSlots.Count; i++) Print("  buys " + i + ": " + inv.BuyingSlots[i].StackSize + "x " + inv.BuyingSlots[i].Itemstack.GetName() + " for " + inv.BuyingSlots[i].Price + " gears");
+            }
+            else if (args[0] == "buy")
+            {
+                inv.AddToBuyingCart(int.Parse(args[1]), args.Length > 2 ? int.Parse(args[2]) : 1);
+                Print("Total cost: " + inv.GetTotalCost() + " gears");
+            }
+            else if (args[0] == "sell")
+            {
+                if (!inv.AddToSellingCart(Server.Player.InventoryManager.ActiveHotbarSlot)) { Print("[error] The trader does not buy that"); return; }
+                Server.Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+                Print("Total gain: " + inv.GetTotalGain() + " gears");
+            }
+        }
+
+        /// <summary>Starts a conversation with the entity, as right-clicking a trader does.</summary>
+        void Talk(long entityId)
+        {
+            var entity = Server.WorldImpl.GetEntityById(entityId);
+            if (entity == null || !entity.Alive) { Print("[error] No live entity #" + entityId); return; }
+            entity.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityBehaviorConversable.BeginConvoPacketId, null);
+            Print("Talking to " + entity.GetName() + " #" + entityId);
+        }
+
+        /// <summary>Clicks the element with this key in an open dialog: a tab (by index), a button, or a list's cell (by index).</summary>
+        void Click(string key, int index)
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis)
+            {
+                switch (dialog.SingleComposer?.GetElement(key))
+                {
+                    case Vintagestory.API.Client.GuiElementHorizontalTabs tabs: Print("Clicked tab " + tabs.tabs[index].Name); tabs.SetValue(index); return;
+                    case Vintagestory.API.Client.GuiElementTextButton button: Print("Clicked " + button.Text + (button.Click() ? "" : " (nothing happened)")); return;
+                    case Vintagestory.API.Client.GuiElement element when element.GetType().GetMethod("Click") is { } click:
+                        Print("Clicked " + key + " row " + index); click.Invoke(element, new object[] { index }); return;
+                }
+            }
+            Print("[error] No element " + key + " in an open dialog");
+        }
+
+        /// <summary>Moves the console player to x y z, on both sides.</summary>
+        void Teleport(double[] xyz)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                api.Player.Entity.Pos.SetPos(xyz[0], xyz[1], xyz[2]);
+                api.Player.Entity.ServerPos.SetPos(xyz[0], xyz[1], xyz[2]);
+            }
+            Print("Teleported to " + Server.Player.Entity.Pos.XYZ);
+        }
+
+        /// <summary>Another player joins the server (no client of their own): a target for grants and transfers.</summary>
+        void Join(string name)
+        {
+            var player = new Player(this, Server, name.ToLowerInvariant() + "-uid", name);
+            player.PrivilegeSet.IntersectWith(new[] { Privilege.chat, Privilege.build, Privilege.useblock, Privilege.claimland });
+            Server.WorldImpl.OtherPlayers.Add(player);
+            Server.EventImpl.RaisePlayerJoin(player);
+            Print(name + " joined");
         }
     }
 }

@@ -26,7 +26,7 @@ namespace Host
         public Dictionary<BlockPos, BlockEntity> BlockEntities { get; } = new();
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IPlayerDataManager, IServerAPI
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -51,13 +51,13 @@ namespace Host
         public IList<Block> Blocks => BlockList;
         public IBlockAccessor BlockAccessor => this;
         public IChunkProvider ChunkProvider => this;
-        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player };
+        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player }.Concat(OtherPlayers).ToArray();
         public IPlayer[] AllPlayers => AllOnlinePlayers;
         IClientPlayer IClientWorldAccessor.Player => Player;
         public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
         public Random Rand { get; } = new Random(1);
 
-        public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? Player : null;
+        public IPlayer PlayerByUid(string playerUid) => AllOnlinePlayers.FirstOrDefault(p => p?.PlayerUID == playerUid);
         public Block GetBlock(int blockId) => blockId >= 0 && blockId < BlockList.Count ? BlockList[blockId] : null;
         public Block GetBlock(AssetLocation blockCode) => BlockList.FirstOrDefault(b => b.Code == blockCode);
         public Item GetItem(int itemId) => ItemList.FirstOrDefault(i => i.Id == itemId);
@@ -188,12 +188,21 @@ namespace Host
             => Entities.Where(e => e.Alive && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e)))
                 .OrderBy(e => e.Pos.XYZ.DistanceTo(position)).FirstOrDefault();
 
+        public Dictionary<long, Entity> LoadedEntities => Entities.ToDictionary(e => e.EntityId);
+
+        /// <summary>A mod spawns an entity: it joins the world and is initialized.</summary>
         public void SpawnEntity(Entity entity)
+        {
+            AddEntity(entity);
+            entity.Initialize(api);
+            Host.Print("Spawned " + entity.Code + " at " + entity.Pos.AsBlockPos);
+        }
+
+        /// <summary>Adds an entity to the world under a new id (the host's entity loader initializes it).</summary>
+        public void AddEntity(Entity entity)
         {
             entity.EntityId = nextEntityId++;
             Entities.Add(entity);
-            entity.Initialize(api);
-            Host.Print("Spawned " + entity.Code + " at " + entity.Pos.AsBlockPos);
         }
 
         public Block GetBlockOrNull(int x, int y, int z, int layer = 4) => y < 0 ? null : GetBlock(new BlockPos(x, y, z));
@@ -222,5 +231,17 @@ namespace Host
                 if (block.BlockId != 0) block.OnNeighbourBlockChange(this, neighbour, pos);
             }
         }
+
+        Vintagestory.Common.WorldMap worldMap;
+
+        /// <summary>The land claims; on the server, the access test runs the OnTestBlockAccess handlers.</summary>
+        public Vintagestory.Common.WorldMap WorldMap => worldMap ??= new Vintagestory.Common.WorldMap { OnTestBlockAccess = IsServer ? api.EventImpl.RaiseTestBlockAccess : null };
+        public ILandClaimAPI Claims => WorldMap;
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+
+        /// <summary>Players other than the console's own, who joined the server (the `join` verb).</summary>
+        public readonly List<Player> OtherPlayers = new();
+        public ServerPlayerData GetPlayerDataByUid(string playerUid) => (PlayerByUid(playerUid) as Player)?.ServerData;
+        public IServerPlayer[] Players => AllOnlinePlayers.Cast<IServerPlayer>().ToArray();
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's client-side API.
 using System;
+using System.Collections.Generic;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
@@ -38,5 +39,7 @@ namespace Vintagestory.API.Client
         IGuiAPI Gui { get; }
         /// <summary>The managed thread id of the tesselation thread (the main thread in the stand-in).</summary>
         int TesselationThreadId { get; }
+
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
     }
 }

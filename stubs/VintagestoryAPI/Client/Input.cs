@@ -38,5 +38,9 @@ namespace Vintagestory.API.Client
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
         HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
+        int MouseX { get; }
+        int MouseY { get; }
+        void TriggerOnMouseEnterSlot(ItemSlot slot);
+        void TriggerOnMouseLeaveSlot(ItemSlot slot);
     }
 }

@@ -145,6 +145,10 @@ namespace Vintagestory.API.Client
         float[] CurrentProjectionMatrix { get; }
         Vintagestory.API.MathTools.Vec3d CameraPos { get; }
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        void PushScissor(ElementBounds bounds, bool stacking = false);
+        void PopScissor();
+        void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true);
+        void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50);
     }
 
     /// <summary>Where a block's tesselation puts its meshes.</summary>

@@ -184,6 +184,10 @@ namespace Vintagestory.API.Common
                 manager.Spawn(particles);
             }
         }
+
+        /// <summary>A full cube unless the type says otherwise.</summary>
+        public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
+        public float Resistance = 2f;
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

@@ -140,6 +140,7 @@ namespace Vintagestory.API.Common
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
 
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+        public bool IsMissing;
     }
 
     public class Item : CollectibleObject

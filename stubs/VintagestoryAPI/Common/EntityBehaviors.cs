@@ -1,16 +1,9 @@
-// Stand-in for the engine's entity behaviors and entity stats (named stat values made of keyed modifiers).
+// Stand-in for the engine's entity stats (named stat values made of keyed modifiers).
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Vintagestory.API.Common.Entities
 {
-    public abstract class EntityBehavior
-    {
-        public Entity entity;
-        protected EntityBehavior(Entity entity) { this.entity = entity; }
-        public abstract string PropertyName();
-    }
-
     /// <summary>Each stat is a base value of 1 plus the sum of its keyed modifiers.</summary>
     public class EntityStats
     {

@@ -33,6 +33,8 @@ namespace Vintagestory.API.Common
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         string GetOrCreateDataPath(string foldername);
+
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
     }
 
     public interface IClassRegistryAPI
@@ -109,6 +111,9 @@ namespace Vintagestory.API.Common
         ITreeAttribute Config { get; }
         Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         void SpawnEntity(Entity entity);
+
+        ILandClaimAPI Claims { get; }
+        Entity GetEntityById(long entityId);
     }
 
     public interface IBlockAccessor

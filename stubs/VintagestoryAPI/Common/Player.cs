@@ -27,6 +27,9 @@ namespace Vintagestory.API.Common
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
         /// <summary>Sends the active hotbar slot to the other players.</summary>
         void BroadcastHotbarSlot();
+
+        IEnumerable<IInventory> InventoriesOrdered { get; }
+        void NotifySlot(IPlayer toPlayer, ItemSlot slot);
     }
 
     public class EntityControls
@@ -34,6 +37,8 @@ namespace Vintagestory.API.Common
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
         public bool LeftMouseDown, RightMouseDown;
+
+        public bool TriesToMove => Forward || Backward || Left || Right;
     }
 
     public class EntityAgent : Entity
@@ -95,6 +100,36 @@ namespace Vintagestory.API.Common.Entities
         public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
         public EntityStats Stats = new EntityStats();
         public T GetBehavior<T>() where T : EntityBehavior => System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<T>(Behaviors));
+
+        public EntityProperties Properties;
+        public Cuboidf SelectionBox;
+
+        /// <summary>Runs each behavior's tick.</summary>
+        public virtual void OnGameTick(float dt)
+        {
+            foreach (var behavior in Behaviors.ToArray()) behavior.OnGameTick(dt);
+        }
+
+        /// <summary>A packet the client sent to this entity: each behavior sees it until one prevents the rest.</summary>
+        public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data)
+        {
+            foreach (var behavior in Behaviors.ToArray())
+            {
+                var handled = EnumHandling.PassThrough;
+                behavior.OnReceivedClientPacket(player, packetid, data, ref handled);
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+        }
+
+        public virtual string GetName() => Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
+
+        /// <summary>Takes the hit: logged on the entity's side (there is no health to lose).</summary>
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
+        {
+            if (!Alive) return false;
+            World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
+            return true;
+        }
     }
 
     /// <summary>An item lying in the world.</summary>

@@ -10,5 +10,6 @@ namespace Vintagestory.API.Config
         public const int GeneralChatGroup = 0;
         public const int InfoLogChatGroup = -2;
         public const int CurrentChatGroup = -1;
+        public static System.Globalization.CultureInfo DefaultCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
     }
 }

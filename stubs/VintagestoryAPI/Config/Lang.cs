@@ -25,5 +25,6 @@ namespace Vintagestory.API.Config
 
         /// <summary>In the given language: the stand-in has one.</summary>
         public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
+        public static string GetIfExists(string key, params object[] args) => HasTranslation(key) ? Get(key, args) : null;
     }
 }

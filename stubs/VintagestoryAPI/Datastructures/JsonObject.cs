@@ -34,5 +34,6 @@ namespace Vintagestory.API.Datastructures
         public override string ToString() => Token?.ToString() ?? "";
 
         public bool IsTrue(string attrName) => this[attrName].AsBool(false);
+        public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => Try(() => Token.ToObject<T[]>(), defaultValue);
     }
 }

@@ -67,6 +67,8 @@ namespace Vintagestory.API.Datastructures
         Newtonsoft.Json.Linq.JToken ToJsonToken();
         /// <summary>A number held under the key as int, whatever its stored type.</summary>
         int GetAsInt(string key, int defaultValue = 0);
+
+        void MarkPathDirty(string path);
     }
 
     public class TreeAttribute : ITreeAttribute
@@ -136,5 +138,8 @@ namespace Vintagestory.API.Datastructures
 
         public int GetAsInt(string key, int defaultValue = 0)
             => attributes.TryGetValue(key, out var v) && v.GetValue() is System.IConvertible c && !(c is string) ? System.Convert.ToInt32(c) : defaultValue;
+        /// <summary>Paths changed since the last sync, for the host to send to the other side.</summary>
+        public readonly HashSet<string> DirtyPaths = new HashSet<string>();
+        public void MarkPathDirty(string path) => DirtyPaths.Add(path);
     }
 }

@@ -29,6 +29,8 @@ namespace Vintagestory.API.MathTools
         public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
         public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
         public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
+
+        public BlockPos(int dim) { dimension = dim; }
     }
 
     public class Vec3i : IEquatable<Vec3i>
@@ -57,6 +59,8 @@ namespace Vintagestory.API.MathTools
         public override bool Equals(object obj) => obj is Vec3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => X + ", " + Y + ", " + Z;
+
+        public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
     }
 
     public class Vec3f : IEquatable<Vec3f>

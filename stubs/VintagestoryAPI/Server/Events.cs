@@ -1,4 +1,4 @@
-// Stand-in for the engine's server-side player delegate, server chunk events and world manager.
+// Stand-in for the engine's server-side player delegate and server chunk events.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 
@@ -13,10 +13,4 @@ namespace Vintagestory.API.Server
     public delegate void ChunkDirtyDelegate(Vec3i chunkCoord, IWorldChunk chunk, Vintagestory.API.Client.EnumChunkDirtyReason reason);
 
     public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
-
-    public interface IWorldManagerAPI
-    {
-        long ChunkIndex3D(int chunkX, int chunkY, int chunkZ);
-        long MapChunkIndex2D(int chunkX, int chunkZ);
-    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for the engine's server-side API.
 using System;
+using System.Collections.Generic;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server
@@ -12,9 +14,15 @@ namespace Vintagestory.API.Server
         void SendIngameError(string code, string message = null, params object[] langparams);
         string LanguageCode { get; }
         EnumClientState ConnectionState { get; }
+
+        IPlayerRole Role { get; }
+        ServerPlayerData ServerData { get; }
     }
 
-    public interface IServerWorldAccessor : IWorldAccessor { }
+    public interface IServerWorldAccessor : IWorldAccessor
+    {
+        Dictionary<long, Entity> LoadedEntities { get; }
+    }
 
     public interface IServerEventAPI : IEventAPI
     {
@@ -26,6 +34,11 @@ namespace Vintagestory.API.Server
         event ChunkDirtyDelegate ChunkDirty;
         event ChunkColumnLoadedDelegate ChunkColumnLoaded;
         event ChunkColumnUnloadDelegate ChunkColumnUnloaded;
+
+        event TestBlockAccessDelegate OnTestBlockAccess;
+        event EntityDeathDelegate OnEntityDeath;
+        event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -36,5 +49,9 @@ namespace Vintagestory.API.Server
         void SendMessage(IPlayer player, int groupId, string message, EnumChatType chatType, string data = null);
         void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
         IWorldManagerAPI WorldManager { get; }
+
+        IPlayerDataManager PlayerData { get; }
+        IServerAPI Server { get; }
+        IGroupManager Groups { get; }
     }
 }
