@@ -39,12 +39,17 @@ namespace Host
             => All.Where(a => a.Location.Path.StartsWith(pathBegins) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();
     }
 
-    public class ClassRegistry : IClassRegistryAPI
+    public partial class ClassRegistry : IClassRegistryAPI
     {
-        public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block) };
+        public readonly Dictionary<string, Type> BlockClasses = new()
+        {
+            ["Block"] = typeof(Block), ["BlockLootVessel"] = typeof(Vintagestory.GameContent.BlockLootVessel),
+            ["BlockWater"] = typeof(Vintagestory.GameContent.BlockWater), ["BlockLakeIce"] = typeof(Vintagestory.GameContent.BlockLakeIce)
+        };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
-            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
+            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
+            ["ItemBook"] = typeof(Vintagestory.GameContent.ItemBook)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
         public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };

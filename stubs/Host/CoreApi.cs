@@ -33,7 +33,7 @@ namespace Host
             => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class CoreApi : ICoreAPI
+    public abstract partial class CoreApi : ICoreAPI
     {
         public readonly GameHost Host;
         public readonly GameWorld WorldImpl;
@@ -107,7 +107,7 @@ namespace Host
         }
     }
 
-    public class ServerCoreApi : CoreApi, ICoreServerAPI
+    public partial class ServerCoreApi : CoreApi, ICoreServerAPI
     {
         public ServerCoreApi(GameHost host) : base(host, EnumAppSide.Server) { }
 

@@ -19,6 +19,7 @@ namespace Host
             if (entity.ServerPos.X == 0 && entity.ServerPos.Y == 0 && entity.ServerPos.Z == 0) entity.ServerPos.SetPos(entity.Pos.XYZ);
             entity.Initialize(entity.Properties ?? new EntityProperties { Code = entity.Code, Class = entity.GetType().Name }, api, 0);
             Entities.Add(entity);
+            api.EventImpl.RaiseEntitySpawn(entity);
             if (!IsServer) return;
             if (entity is not EntityItem) Host.Print("Spawned " + entity.Code + " at " + entity.Pos.XYZ);
             Host.Client.WorldImpl.SpawnEntity(CopyForClient(entity));

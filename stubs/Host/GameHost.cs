@@ -88,6 +88,7 @@ namespace Host
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
             StartEntities();
+            StartPlayerEntities();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -134,6 +135,7 @@ namespace Host
             if (Quit) return;
             Quit = true;
             Server.EventImpl.RaiseGameWorldSave();
+            save?.Write(DataPath);
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();
         }

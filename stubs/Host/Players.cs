@@ -5,7 +5,7 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class PlayerInventoryManager : IPlayerInventoryManager
+    public partial class PlayerInventoryManager : IPlayerInventoryManager
     {
         readonly InventoryGeneric hotbar, backpack;
 
@@ -45,7 +45,7 @@ namespace Host
         public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
     }
 
-    public class Player : IServerPlayer, IClientPlayer
+    public partial class Player : IServerPlayer, IClientPlayer
     {
         readonly GameHost host;
         public readonly HashSet<string> PrivilegeSet = new(Privilege.AllCodes);

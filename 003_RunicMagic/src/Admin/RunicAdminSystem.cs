@@ -3,11 +3,9 @@ using System.Linq;
 using RunicMagic.Casting.Model;
 using RunicMagic.Core;
 using RunicMagic.Discovery.Services;
-using RunicMagic.Language.Catalog;
 using RunicMagic.Language.Model;
 using RunicMagic.Inscription.Model;
 using RunicMagic.Inscription.Services;
-using RunicMagic.Persistence.Protobuf;
 using RunicMagic.WrittenSpells.Model;
 using RunicMagic.WrittenSpells.Services;
 using Vintagestory.API.Common;
@@ -283,8 +281,8 @@ public sealed class RunicAdminSystem : ModSystem
         // Only the two written-magic source kinds can be materialized as parchment. Other source
         // codes that bindspell would accept are rejected here.
         if (!CastSourceProfiles.TryParseAdminCode(sourceCode, out var sourceProfile)
-            || sourceProfile is not (CastSourceProfileKind.StableWrittenMagic
-                or CastSourceProfileKind.VolatileWrittenMagic))
+            || sourceProfile is not (CastSourceProfileKind.PlayerWrittenParchment
+                or CastSourceProfileKind.ServerDefinedParchment))
         {
             return TextCommandResult.Error(Localize(args, "admin-giveparchment-source-invalid"));
         }

@@ -4,7 +4,6 @@ using RunicMagic.Core;
 using RunicMagic.Discovery.Model;
 using RunicMagic.Discovery.Services;
 using RunicMagic.Research.Model;
-using RunicMagic.Research.Services;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;

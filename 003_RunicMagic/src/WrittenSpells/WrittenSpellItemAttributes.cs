@@ -1,7 +1,6 @@
 using RunicMagic.Casting.Model;
 using RunicMagic.Core;
 using RunicMagic.Language.Model;
-using RunicMagic.Magic.Core;
 using RunicMagic.WrittenSpells.Model;
 
 namespace RunicMagic.WrittenSpells;

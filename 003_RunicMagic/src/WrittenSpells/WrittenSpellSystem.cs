@@ -1,7 +1,5 @@
 using System;
-using RunicMagic.Casting.Progression;
 using RunicMagic.Core;
-using RunicMagic.Language.Decipherment;
 using RunicMagic.Language.SpellSyntax;
 using RunicMagic.WrittenSpells.Model;
 using RunicMagic.WrittenSpells.Persistence;

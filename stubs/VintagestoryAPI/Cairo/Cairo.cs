@@ -63,5 +63,8 @@ namespace Cairo
         }
 
         public void Dispose() { }
+
+        public void Arc(double xc, double yc, double radius, double angle1, double angle2) => surface?.Drawn.Add("arc at " + (int)xc + "," + (int)yc + " r " + radius.ToString("0.#"));
+        public void FillPreserve() { }
     }
 }

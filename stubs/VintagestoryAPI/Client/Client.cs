@@ -11,7 +11,7 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
     }
 
-    public interface IClientEventAPI : IEventAPI
+    public partial interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
@@ -20,7 +20,7 @@ namespace Vintagestory.API.Client
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
 
-    public interface ICoreClientAPI : ICoreAPI
+    public partial interface ICoreClientAPI : ICoreAPI
     {
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }

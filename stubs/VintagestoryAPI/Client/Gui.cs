@@ -33,7 +33,7 @@ namespace Vintagestory.API.Client
         public void SetHandled(bool value = true) => IsHandled = value;
     }
 
-    public class KeyEvent
+    public partial class KeyEvent
     {
         public int KeyCode;
         public char KeyChar;
@@ -47,7 +47,7 @@ namespace Vintagestory.API.Client
         public static double ElementToDialogPadding = 20;
     }
 
-    public class CairoFont
+    public partial class CairoFont
     {
         public double UnscaledFontsize = 14;
         public double[] Color = { 1, 1, 1, 1 };
@@ -56,7 +56,7 @@ namespace Vintagestory.API.Client
     }
 
     /// <summary>A box placed relative to its parent: fixed offsets and size, or filling the parent.</summary>
-    public class ElementBounds
+    public partial class ElementBounds
     {
         public double fixedX, fixedY, fixedWidth, fixedHeight;
         public ElementBounds ParentBounds;
@@ -108,7 +108,7 @@ namespace Vintagestory.API.Client
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class GuiDialog : IDisposable
+    public abstract partial class GuiDialog : IDisposable
     {
         protected ICoreClientAPI capi;
         protected bool opened;

@@ -61,7 +61,7 @@ namespace Vintagestory.API.Common
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 
-    public abstract class CollectibleBehavior
+    public abstract partial class CollectibleBehavior
     {
         public CollectibleObject collObj;
 

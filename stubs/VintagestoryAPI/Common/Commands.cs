@@ -217,6 +217,13 @@ namespace Vintagestory.API.Common
             var player = api.World.AllOnlinePlayers.FirstOrDefault(p => string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase));
             return player != null ? (true, player, null) : (false, null, "No such player online: " + name);
         });
+
+        public ICommandArgumentParser OptionalIntRange(string argName, int min, int max, int defaultValue = 0) => new ArgumentParserBase(argName, false, a =>
+        {
+            var (ok, value, error) = Number(a, s => ParseInt(s, x => int.Parse(x, CultureInfo.InvariantCulture)), "a number");
+            if (!ok) return (ok, value, error);
+            return (int)value >= min && (int)value <= max ? (true, value, null) : (false, null, "Number must be between " + min + " and " + max);
+        }, defaultValue);
     }
 
     public interface IChatCommand

@@ -20,7 +20,7 @@ namespace Vintagestory.API.Common
     }
 
     /// <summary>A flying or stuck arrow, spear or stone: it carries the stack it gives back.</summary>
-    public interface IProjectile
+    public partial interface IProjectile
     {
         ItemStack ProjectileStack { get; set; }
     }
@@ -64,7 +64,7 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Common.Entities
 {
-    public abstract class EntityBehavior
+    public abstract partial class EntityBehavior
     {
         public Entity entity;
 
@@ -173,7 +173,7 @@ namespace Vintagestory.GameContent
     using Vintagestory.API.Common.Entities;
 
     /// <summary>A thrown or shot projectile lying in the world; it gives back its stack when collected.</summary>
-    public class EntityProjectile : Entity, IProjectile
+    public partial class EntityProjectile : Entity, IProjectile
     {
         public ItemStack ProjectileStack { get; set; }
 

@@ -7,5 +7,8 @@ namespace Vintagestory.API.Common
 
         /// <summary>Stack attributes that do not make two stacks different.</summary>
         public static string[] IgnoredStackAttributes = { "temperature" };
+
+        public const int GeneralChatGroup = 0;
+        public static bool MeltingFreezingEnabled = true;
     }
 }

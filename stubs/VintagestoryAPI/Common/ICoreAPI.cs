@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface ICoreAPI
+    public partial interface ICoreAPI
     {
         EnumAppSide Side { get; }
         IWorldAccessor World { get; }
@@ -65,7 +65,7 @@ namespace Vintagestory.API.Common
 
     public delegate void PlayerDelegate(Vintagestory.API.Server.IServerPlayer byPlayer);
 
-    public interface IEventAPI
+    public partial interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
@@ -74,7 +74,7 @@ namespace Vintagestory.API.Common
         void EnqueueMainThreadTask(Action action, string code);
     }
 
-    public interface IWorldAccessor
+    public partial interface IWorldAccessor
     {
         ICoreAPI Api { get; }
         EnumAppSide Side { get; }
@@ -110,7 +110,7 @@ namespace Vintagestory.API.Common
         EntityProperties GetEntityType(AssetLocation entityCode);
     }
 
-    public interface IBlockAccessor
+    public partial interface IBlockAccessor
     {
         Block GetBlock(BlockPos pos);
         int GetBlockId(BlockPos pos);

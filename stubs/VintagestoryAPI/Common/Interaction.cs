@@ -46,7 +46,7 @@ namespace Vintagestory.API.Common.Entities
     using Vintagestory.API.Datastructures;
 
     /// <summary>An entity type read from an entities/ JSON asset.</summary>
-    public class EntityProperties
+    public partial class EntityProperties
     {
         public AssetLocation Code;
         public string Class;

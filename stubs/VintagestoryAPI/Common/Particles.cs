@@ -9,7 +9,7 @@ namespace Vintagestory.API.Common
         float Quantity { get; }
     }
 
-    public class SimpleParticleProperties : IParticlePropertiesProvider
+    public partial class SimpleParticleProperties : IParticlePropertiesProvider
     {
         public float MinQuantity, AddQuantity;
         public int Color;

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface IPlayer
+    public partial interface IPlayer
     {
         string PlayerUID { get; }
         string PlayerName { get; }
@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common
         IWorldPlayerData WorldData { get; }
     }
 
-    public interface IPlayerInventoryManager
+    public partial interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
         int ActiveHotbarSlotNumber { get; set; }
@@ -32,19 +32,19 @@ namespace Vintagestory.API.Common
         List<IInventory> OpenedInventories { get; }
     }
 
-    public class EntityControls
+    public partial class EntityControls
     {
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
     }
 
-    public class EntityAgent : Entity
+    public partial class EntityAgent : Entity
     {
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
     }
 
-    public class EntityPlayer : EntityAgent
+    public partial class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
@@ -54,7 +54,7 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Common.Entities
 {
-    public class EntityPos
+    public partial class EntityPos
     {
         public double X, Y, Z;
         public float Yaw, Pitch, Roll;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Vintagestory.API.Config
 {
-    public static class Lang
+    public static partial class Lang
     {
         static readonly Dictionary<string, string> entries = new Dictionary<string, string>();
 

@@ -38,7 +38,7 @@ namespace Vintagestory.API.Datastructures
         public override IAttribute Clone() => new ItemstackAttribute(value?.Clone());
     }
 
-    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    public partial interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
     {
         IAttribute this[string key] { get; set; }
         int Count { get; }

@@ -3,7 +3,7 @@ using System;
 
 namespace Vintagestory.API.MathTools
 {
-    public class BlockPos : IEquatable<BlockPos>
+    public partial class BlockPos : IEquatable<BlockPos>
     {
         public int X, Y, Z;
         public int dimension;
@@ -43,7 +43,7 @@ namespace Vintagestory.API.MathTools
         public override string ToString() => X + ", " + Y + ", " + Z;
     }
 
-    public class Vec3d : IEquatable<Vec3d>
+    public partial class Vec3d : IEquatable<Vec3d>
     {
         public double X, Y, Z;
         public Vec3d() { }

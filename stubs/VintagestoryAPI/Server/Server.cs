@@ -6,7 +6,7 @@ namespace Vintagestory.API.Server
 {
     public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, AllGroups, JoinLeave }
 
-    public interface IServerPlayer : IPlayer
+    public partial interface IServerPlayer : IPlayer
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
@@ -14,7 +14,7 @@ namespace Vintagestory.API.Server
 
     public interface IServerWorldAccessor : IWorldAccessor { }
 
-    public interface IServerEventAPI : IEventAPI
+    public partial interface IServerEventAPI : IEventAPI
     {
         event Action SaveGameLoaded;
         event Action GameWorldSave;
@@ -26,7 +26,7 @@ namespace Vintagestory.API.Server
         void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType);
     }
 
-    public interface ICoreServerAPI : ICoreAPI
+    public partial interface ICoreServerAPI : ICoreAPI
     {
         new IServerWorldAccessor World { get; }
         new IServerEventAPI Event { get; }

@@ -550,7 +550,7 @@ public sealed class ArtifactInteractionService
                 player.PlayerUID,
                 "artifact:rune-lesson:" + binding.InstanceId,
                 "rune-lesson:" + binding.InstanceId,
-                new { binding.DefinitionId },
+                new[] { binding.DefinitionId },
                 binding.DiscoveryTier,
                 api.World.Calendar.TotalHours);
         }
@@ -959,8 +959,8 @@ public sealed class ArtifactInteractionService
 
     private static void NotifyDiscovery(IServerPlayer player, DiscoveryGrantResult discovery)
     {
-        // Any status other than New is reported as a duplicate.
-        Notify(player, discovery.Status == DiscoveryGrantStatus.New
+        // Any status other than Applied is reported as a duplicate.
+        Notify(player, discovery.Status == DiscoveryGrantStatus.Applied
             ? "discovery-status-new"
             : "discovery-status-duplicate");
     }

@@ -2,72 +2,6 @@ namespace RunicMagic.Casting.Model;
 
 using Language.SpellSyntax;
 
-public enum CastSourceProfileKind
-{
-    Verbal,
-    PlayerWrittenParchment,
-    ServerDefinedParchment,
-    PlayerWrittenBookPage,
-    AncientTome,
-    AncientScroll,
-    Artifact
-}
-
-public enum CastMediumKind
-{
-    Verbal,
-    Parchment,
-    BookPage,
-    AncientTome,
-    Scroll,
-    Artifact
-}
-
-public enum InscriptionAuthorityKind
-{
-    NotApplicable,
-    PlayerWritten,
-    ServerDefined
-}
-
-public enum CastKnowledgePolicyKind
-{
-    RequireAllWrittenTokensKnown,
-    BypassKnowledge
-}
-
-public enum CastConsumptionPolicyKind
-{
-    NotApplicable,
-    Reusable,
-    ConsumeOnSuccessfulCast
-}
-
-public enum CastExecutionOutcome
-{
-    Failure,
-    Backfire,
-    Backlash,
-    Success
-}
-
-public enum CastAttemptStatus
-{
-    Success,
-    QueueRequired,
-    QueueFull,
-    CoolingDown,
-    Stale,
-    IngredientsMissing,
-    InsufficientSaturation,
-    InvalidSpellToken,
-    AlreadyProcessed,
-    InvalidCharacter,
-    InvalidTarget,
-    ParseFailed,
-    NotImplemented
-}
-
 /// <summary>
 /// Kind must match the key the profile is stored under in CastSourceProfiles.
 /// UsesWrittenSpellBinding is true for parchments, book pages and scrolls, and false for verbal,
@@ -266,10 +200,6 @@ public sealed record CastAttemptResult(
 
 public static class CastExecutionOutcomeExtensions
 {
-    /// <summary>
-    /// Only Backfire and Backlash count as committed; Success and Failure both return false, so
-    /// callers cannot use this as a success test.
-    /// </summary>
     public static bool IsCommitted(this CastExecutionOutcome outcome)
-        => outcome is CastExecutionOutcome.Backfire or CastExecutionOutcome.Backlash;
+        => outcome is CastExecutionOutcome.CommittedSuccess or CastExecutionOutcome.CommittedPartial;
 }

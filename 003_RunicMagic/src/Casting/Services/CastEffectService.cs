@@ -9,7 +9,6 @@ using Vintagestory.GameContent;
 using RunicMagic.Api;
 using RunicMagic.Casting.Configuration;
 using RunicMagic.Casting.Entities;
-using RunicMagic.Casting.Projectiles;
 using RunicMagic.Casting.Presentation;
 
 namespace RunicMagic.Casting.Services;

@@ -144,8 +144,8 @@ public sealed class CastService
         // Insufficient resources or an invalid context roll back the base cost and release the
         // claim, the same as any other non-success status below. The caster-sacrificed case is the
         // only one that skips the restore.
-        if (descriptorCostStatus is CastAttemptStatus.ResourceInsufficient or CastAttemptStatus
-                .InvalidContext)
+        if (descriptorCostStatus is CastAttemptStatus.ResourceUnavailable or CastAttemptStatus
+                .CasterUnavailable)
         {
             world.RestoreCastCostCheckpoint(request, costCheckpoint);
             ReleaseOneUseClaim(request, claimedBindingId);
@@ -226,7 +226,7 @@ public sealed class CastService
             ? appliedSpellCooldown
             : Math.Max(appliedSpellCooldown, validation.GlobalLockoutMilliseconds);
         return new CastAttemptResult(request.RequestId, CastAttemptStatus.Success,
-            validation.SpellCost, retryRemaining);
+            validation.SpellCost, retryRemaining, 0, null);
     }
 
     private void ReleaseOneUseClaim(CastRequest request, string? bindingId)
@@ -287,7 +287,7 @@ public sealed class CastService
 
         if (!CastExecutionOutcomeExtensions.IsCommitted(
                 executor.ExecuteEffects(characterId, spell, targets,
-                    projectileEntityId: projectileEntityId)))
+                    sourceEntityId: projectileEntityId)))
             return false;
         // The same 0.0001 threshold as the direct-target check keeps the two decisions consistent.
         if (Math.Abs(netTemperatureDeltaCelsius) > 0.0001)
@@ -306,7 +306,7 @@ public sealed class CastService
         // The parse succeeds only if the components are valid and the subject handler is a
         // projectile subject, so an arbitrary token cannot resolve as an impact.
         return parsed.Success && spell is not null &&
-               castSemantics.ValidateComponents(spell) == CastDefinitionValidation.Valid
+               castSemantics.ValidateComponents(spell) == CastAttemptStatus.Success
                && CastHandlerIds.IsProjectileSubject(castSemantics.GetRequired(spell.SubjectId)
                    .Handler);
     }

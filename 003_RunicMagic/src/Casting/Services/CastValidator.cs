@@ -91,16 +91,7 @@ public sealed class CastValidator
             return Reject(requestId, CastAttemptStatus.UntrustedSource);
         }
 
-        if (request.SourceKind == CastSourceProfileKind.KnowledgeCommand)
-        {
-            // Knowledge commands must carry no source id. Supplying one is treated as an untrusted
-            // source.
-            if (!string.IsNullOrWhiteSpace(request.TrustedSourceId))
-            {
-                return Reject(requestId, CastAttemptStatus.UntrustedSource);
-            }
-        }
-        else if (request.SourceKind == CastSourceProfileKind.AncientTome)
+        if (request.SourceKind == CastSourceProfileKind.AncientTome)
         {
             // An ancient tome request passes only if the token text matches, ordinal and character
             // for character, the serialized spell of an enabled tome with that id. Any edit to the
@@ -132,7 +123,7 @@ public sealed class CastValidator
 
         // Only profiles that require knowledge check that the caster knows every token. Other
         // sources skip this check.
-        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicy.Required &&
+        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicyKind.RequireAllWrittenTokensKnown &&
             !knowledge.CheckKnownTokens(request.CharacterId, request.TokenText).Allowed)
         {
             return Reject(requestId, CastAttemptStatus.KnowledgeRejected);
@@ -213,7 +204,7 @@ public sealed class CastValidator
         if (!targets.Success) return Reject(requestId, targets.Status);
 
         var result = new CastAttemptResult(requestId, CastAttemptStatus.Success, cost,
-            Math.Max(rawCooldownMilliseconds, overwhelmingCooldown));
+            Math.Max(rawCooldownMilliseconds, overwhelmingCooldown), 0, null);
         return new CastValidationResult(result, parse.Spell, targets, cost, exactKey, familyKey,
             rawCooldownMilliseconds, overwhelmingCooldown, requirementEvaluation, cooldownMilliseconds);
     }

@@ -44,7 +44,8 @@ public sealed class ProjectileColorResolver
         }
         return new ProjectileColorProfile(
             SpellVisualPalette.ResolveActionRgb(actionIds),
-            ProjectileColorMode.Static);
+            ProjectileColorMode.Static,
+            null!);
     }
 
     /// <summary>
@@ -66,7 +67,8 @@ public sealed class ProjectileColorResolver
             {
                 return new ProjectileColorProfile(
                     0xa020f0,
-                    ProjectileColorMode.Rainbow);
+                    ProjectileColorMode.Rainbow,
+                    null!);
             }
             if (descriptor.Handler == "descriptor.color.animated")
             {
@@ -98,7 +100,8 @@ public sealed class ProjectileColorResolver
         var blue = (int)(blueTotal / staticCount);
         return new ProjectileColorProfile(
             (red << 16) | (green << 8) | blue,
-            ProjectileColorMode.Static);
+            ProjectileColorMode.Static,
+            null!);
     }
 
     /// <summary>

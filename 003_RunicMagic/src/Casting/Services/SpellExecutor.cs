@@ -423,8 +423,8 @@ public sealed class SpellExecutor
                 float amount = (float)Math.Max(0.0,
                     strength * GetParameter(action, "strengthScale"));
                 RunicShieldInteraction shieldInteraction = CastHandlerIds.IsAreaSubject(subject.Handler)
-                    ? RunicShieldInteraction.AreaEffect
-                    : RunicShieldInteraction.DirectTarget;
+                    ? RunicShieldInteraction.BypassVanillaShield
+                    : RunicShieldInteraction.Directional;
                 foreach (long targetEntityId in GetAliveTargets())
                 {
                     bool applied = action.Handler switch
@@ -498,7 +498,7 @@ public sealed class SpellExecutor
     private bool SpellIsOverwhelming(Spell spell) => spell.Effects
         .SelectMany(effect => effect.DescriptorIds)
         .Any(descriptorId => registry.GetRequired(descriptorId).Handler
-            == CastHandlerIds.DescriptorOverwhelming);
+            == CastHandlerIds.DescriptorStrengthOverwhelming);
 
     /// <summary>
     /// The tier starts at the action's base, adds every tier descriptor in turn, and is held
@@ -527,12 +527,12 @@ public sealed class SpellExecutor
         if (subjectHandler == CastHandlerIds.SubjectTouch)
             return targets.TargetEntityIds.Count > 0
                 && targets.TargetEntityIds.All(targetEntityId => world.ApplyEntityColor(
-                    characterId, targetEntityId, color, coveredByTouch: true));
+                    characterId, targetEntityId, color, requireInteractionRange: true));
         // Outside touch casts, per-target colouring results are ignored and the effect always
         // reports success, even with no targets; touch requires at least one target and every one
         // to accept.
         foreach (long targetEntityId in targets.TargetEntityIds)
-            world.ApplyEntityColor(characterId, targetEntityId, color, coveredByTouch: false);
+            world.ApplyEntityColor(characterId, targetEntityId, color, requireInteractionRange: false);
         return true;
     }
 

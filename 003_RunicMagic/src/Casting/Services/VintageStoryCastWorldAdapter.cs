@@ -186,7 +186,7 @@ namespace RunicMagic.Casting.Services
             hunger.Saturation = Math.Max(0f, availableSaturation - (float)costSaturation);
             // Only runic casts gain an overdraw stack, so other source kinds can drain saturation
             // to zero with no extra penalty.
-            if (overdrawn && request.SourceKind == CastSourceKind.Runic)
+            if (overdrawn && request.SourceKind == CastSourceProfileKind.Verbal)
             {
                 RunicVerbalExhaustionState.AddOverdrawStack(player.Entity, sourcePolicy);
             }

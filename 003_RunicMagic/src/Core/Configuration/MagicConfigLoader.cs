@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using RunicMagic.Core.Runtime;
-using RunicMagic.Serverside.Tokens;
 using Vintagestory.API.Common;
 
 namespace RunicMagic.Core.Configuration;

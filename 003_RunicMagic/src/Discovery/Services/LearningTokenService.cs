@@ -1,6 +1,4 @@
 using RunicMagic.Core.Configuration;
-using RunicMagic.Language.Definitions;
-using RunicMagic.Persistence;
 using RunicMagic.Research.Model;
 using Vintagestory.API.Common;
 

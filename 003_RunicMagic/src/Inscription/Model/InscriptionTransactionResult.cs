@@ -10,5 +10,5 @@ public sealed record InscriptionTransactionResult(
     string? Detail = null)
 {
     /// <summary>Whether a new authoritative binding was committed.</summary>
-    public bool Success => Status == InscriptionTransactionStatus.Saved && !string.IsNullOrWhiteSpace(BindingId);
+    public bool Success => Status == InscriptionTransactionStatus.Success && !string.IsNullOrWhiteSpace(BindingId);
 }

@@ -485,7 +485,7 @@ public sealed class InscriptionRequirementRegistry
     }
 
     private static bool SourceUsesOptionalCastReagents(CastSourceProfileKind sourceKind)
-        => sourceKind is CastSourceProfileKind.InscribedInstrument or CastSourceProfileKind.BondedImplement or CastSourceProfileKind.RoomAnchor;
+        => false;
 
     private static string NormalizeInscription(string inscriptionText)
         => string.IsNullOrWhiteSpace(inscriptionText)

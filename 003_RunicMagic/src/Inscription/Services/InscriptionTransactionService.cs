@@ -126,7 +126,7 @@ public sealed class InscriptionTransactionService
         {
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.InvalidRequest,
-                detail: "The selected Spellbook binding is not a reusable player-written spell.");
+                Detail: "The selected Spellbook binding is not a reusable player-written spell.");
         }
 
         return TryCreatePlayerParchment(
@@ -159,13 +159,13 @@ public sealed class InscriptionTransactionService
         {
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.InvalidRequest,
-                detail: "The authored item is not a valid transcription substrate.");
+                Detail: "The authored item is not a valid transcription substrate.");
         }
 
         if (!requirements.TryBuildPlan(CastSourceProfileKind.PlayerWrittenParchment, inscriptionText, out InscriptionRequirementPlan? plan, out string detail) ||
             plan == null)
         {
-            return new InscriptionTransactionResult(InscriptionTransactionStatus.InvalidInscription, detail: detail);
+            return new InscriptionTransactionResult(InscriptionTransactionStatus.InvalidInscription, Detail: detail);
         }
 
         int advancedInkUses = AdvancedRunicInkWearService.CountRequiredUses(plan);
@@ -175,7 +175,7 @@ public sealed class InscriptionTransactionService
         {
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.MissingMaterial,
-                detail: "The Advanced Runic Ink & Quill does not have enough remaining uses.");
+                Detail: "The Advanced Runic Ink & Quill does not have enough remaining uses.");
         }
 
         // Take one inventory snapshot; removal still revalidates before mutation.
@@ -204,7 +204,7 @@ public sealed class InscriptionTransactionService
         {
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.InvalidRequest,
-                detail: $"Player inventory exceeds the RunicMagic safety scan limit of {MaxInventorySlotsInspected} slots.");
+                Detail: $"Player inventory exceeds the RunicMagic safety scan limit of {MaxInventorySlotsInspected} slots.");
         }
 
         Dictionary<ItemSlot, int> plannedConsumption = [];
@@ -227,7 +227,7 @@ public sealed class InscriptionTransactionService
                 {
                     return new InscriptionTransactionResult(
                         InscriptionTransactionStatus.MissingMaterial,
-                        detail: requirement.Id + ": the edited parchment no longer satisfies the required substrate.");
+                        Detail: requirement.Id + ": the edited parchment no longer satisfies the required substrate.");
                 }
 
                 // Only a substrate that is actually consumed counts; a non-consuming match leaves
@@ -240,7 +240,7 @@ public sealed class InscriptionTransactionService
             {
                 return new InscriptionTransactionResult(
                     InscriptionTransactionStatus.MissingMaterial,
-                    detail: requirementDetail ?? requirement.Id);
+                    Detail: requirementDetail ?? requirement.Id);
             }
         }
 
@@ -248,7 +248,7 @@ public sealed class InscriptionTransactionService
         {
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.InvalidRequest,
-                detail: "The player-written parchment profile does not consume a transcription substrate.");
+                Detail: "The player-written parchment profile does not consume a transcription substrate.");
         }
 
         // The plan is captured before the binding is created, so later checks compare slots
@@ -265,8 +265,8 @@ public sealed class InscriptionTransactionService
             return new InscriptionTransactionResult(
                 bindingResult.Status == WrittenSpellBindingCreateStatus.KnowledgeRejected
                     ? InscriptionTransactionStatus.KnowledgeRejected
-                    : InscriptionTransactionStatus.StorageFailed,
-                detail: bindingResult.Detail);
+                    : InscriptionTransactionStatus.BindingRejected,
+                Detail: bindingResult.Detail);
         }
 
         WrittenSpellBindingRecord binding = bindingResult.Binding;
@@ -324,7 +324,7 @@ public sealed class InscriptionTransactionService
             bindings.TryRemoveUnconsumed(binding.BindingId, binding.SourceKind);
             return new InscriptionTransactionResult(
                 InscriptionTransactionStatus.MaterialStateChanged,
-                detail: "The Advanced Runic Ink & Quill changed before inscription committed.");
+                Detail: "The Advanced Runic Ink & Quill changed before inscription committed.");
         }
 
         // The clone is the restore point for the authored slot if anything below throws; it is

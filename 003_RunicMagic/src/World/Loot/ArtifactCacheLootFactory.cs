@@ -292,7 +292,7 @@ public static class ArtifactCacheLootFactory
 
         string sourceMarkup = codec.Serialize(DiscoveryContentSelector.CreateSpell(effectTome));
         WrittenSpellBindingCreateResult bindingResult = bindings.TryCreate(
-            writer: null,
+            creatorCharacterId: null,
             CastSourceProfileKind.AncientScroll,
             sourceMarkup,
             serverApi.World.Calendar.TotalHours);

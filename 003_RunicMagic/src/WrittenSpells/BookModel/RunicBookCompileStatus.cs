@@ -1,4 +1,3 @@
-using RunicMagic.Magic.Core;
 
 namespace RunicMagic.WrittenSpells.BookModel;
 

@@ -1,7 +1,6 @@
 using RunicMagic.Casting.Model;
 using RunicMagic.Core;
 using RunicMagic.Magic.Model;
-using RunicMagic.Persistence;
 
 namespace RunicMagic.WrittenSpells.Model;
 

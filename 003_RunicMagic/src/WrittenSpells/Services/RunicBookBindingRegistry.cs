@@ -103,7 +103,7 @@ public sealed class RunicBookBindingRegistry
         {
             return new RunicBookCompileResult(
                 RunicBookCompileStatus.SpellRejected,
-                detail: "The Runic binding registries have reached their safety capacity.");
+                Detail: "The Runic binding registries have reached their safety capacity.");
         }
 
         List<string> created = new(spellTexts.Length);
@@ -128,8 +128,8 @@ public sealed class RunicBookBindingRegistry
                         result.Status == WrittenSpellBindingCreateStatus.KnowledgeRejected
                             ? RunicBookCompileStatus.UnknownSpellRune
                             : RunicBookCompileStatus.SpellRejected,
-                        failedSpellIndex: spellIndex,
-                        detail: result.Detail);
+                        SpellIndex: spellIndex,
+                        Detail: result.Detail);
                 }
 
                 created.Add(result.Binding.BindingId);
@@ -154,7 +154,7 @@ public sealed class RunicBookBindingRegistry
             // Stack metadata is written only after persistence succeeds, so a failed save never
             // leaves a stack pointing at an id that was dropped.
             AttachBookMetadata(slot, book, spellTexts);
-            return new RunicBookCompileResult(RunicBookCompileStatus.Success, book, created: true);
+            return new RunicBookCompileResult(RunicBookCompileStatus.Success, book, CreatedNewBinding: true);
         }
         catch
         {
@@ -204,7 +204,7 @@ public sealed class RunicBookBindingRegistry
             // reported in the detail.
             if (!knowledge.HasEncountered(playerId, rune))
             {
-                return new RunicBookCompileResult(RunicBookCompileStatus.UnknownControlRune, detail: rune);
+                return new RunicBookCompileResult(RunicBookCompileStatus.UnknownControlRune, Detail: rune);
             }
         }
 
@@ -563,7 +563,7 @@ public sealed class RunicBookBindingRegistry
             {
                 if (current != null)
                 {
-                    return new RunicBookCompileResult(RunicBookCompileStatus.NestedSpellStart, failedSpellIndex: spells.Count);
+                    return new RunicBookCompileResult(RunicBookCompileStatus.NestedSpellStart, SpellIndex: spells.Count);
                 }
 
                 current = new List<string>();
@@ -574,12 +574,12 @@ public sealed class RunicBookBindingRegistry
             {
                 if (current == null)
                 {
-                    return new RunicBookCompileResult(RunicBookCompileStatus.MissingStartOrFinish, failedSpellIndex: spells.Count);
+                    return new RunicBookCompileResult(RunicBookCompileStatus.MissingStartOrFinish, SpellIndex: spells.Count);
                 }
 
                 if (current.Count == 0)
                 {
-                    return new RunicBookCompileResult(RunicBookCompileStatus.EmptySpell, failedSpellIndex: spells.Count);
+                    return new RunicBookCompileResult(RunicBookCompileStatus.EmptySpell, SpellIndex: spells.Count);
                 }
 
                 // Spell words are joined with single spaces. For example, "start a   b finish"
@@ -589,7 +589,7 @@ public sealed class RunicBookBindingRegistry
                 // and the index of the first extra spell is reported.
                 if (spells.Count > maximumSpells)
                 {
-                    return new RunicBookCompileResult(RunicBookCompileStatus.TooManySpells, failedSpellIndex: spells.Count - 1);
+                    return new RunicBookCompileResult(RunicBookCompileStatus.TooManySpells, SpellIndex: spells.Count - 1);
                 }
 
                 current = null;
@@ -604,7 +604,7 @@ public sealed class RunicBookBindingRegistry
         // points at the next slot.
         if (current != null || spells.Count == 0)
         {
-            return new RunicBookCompileResult(RunicBookCompileStatus.MissingStartOrFinish, failedSpellIndex: spells.Count);
+            return new RunicBookCompileResult(RunicBookCompileStatus.MissingStartOrFinish, SpellIndex: spells.Count);
         }
 
         spellTexts = spells.ToArray();

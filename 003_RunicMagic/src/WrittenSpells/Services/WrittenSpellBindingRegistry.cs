@@ -94,7 +94,7 @@ public sealed class WrittenSpellBindingRegistry
             return new WrittenSpellBindingCreateResult(WrittenSpellBindingCreateStatus.ParseRejected, null, parse.Detail);
         }
 
-        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicyKind.RequireCasterVocabulary)
+        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicyKind.RequireAllWrittenTokensKnown)
         {
             // Knowledge-gated profiles need a creator to check against. A server-defined profile
             // that also required vocabulary would always be rejected here, because its creator was

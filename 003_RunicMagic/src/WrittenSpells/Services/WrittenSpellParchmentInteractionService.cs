@@ -170,7 +170,7 @@ public sealed class WrittenSpellParchmentInteractionService
 
         string signerUid = stack.Attributes.GetString("signedbyuid", string.Empty);
         CastSourceProfileKind sourceKind = string.Equals(signerUid, "runicmagic", StringComparison.Ordinal)
-            ? CastSourceProfileKind.DiagnosticBoundParchment
+            ? CastSourceProfileKind.ServerDefinedParchment
             : CastSourceProfileKind.PlayerWrittenParchment;
         string transcriber = stack.Attributes.GetString("transcribedbyuid", string.Empty);
         // Player-written bindings are attributed to the transcriber, falling back to the signer;

@@ -1,0 +1,69 @@
+// Stand-in for the engine's save game: world data and player mod data by key, kept in the data
+// folder (savegame.json) so a restart with the same folder finds them again.
+using Newtonsoft.Json;
+using Vintagestory.API.Server;
+
+namespace Host
+{
+    public class SaveGameData : ISaveGame
+    {
+        public Dictionary<string, byte[]> Data = new();
+        public Dictionary<string, Dictionary<string, byte[]>> PlayerModdata = new();
+        public string SavegameIdentifier = Guid.NewGuid().ToString();
+
+        public byte[] GetData(string name) => Data.GetValueOrDefault(name);
+        public void StoreData(string name, byte[] value) => Data[name] = value;
+
+        public Dictionary<string, byte[]> ModdataOf(string playerUid)
+        {
+            if (!PlayerModdata.TryGetValue(playerUid, out var data)) PlayerModdata[playerUid] = data = new();
+            return data;
+        }
+
+        static string FileIn(string dataPath) => Path.Combine(dataPath, "savegame.json");
+
+        public static SaveGameData Load(string dataPath)
+        {
+            var file = FileIn(dataPath);
+            return File.Exists(file) ? JsonConvert.DeserializeObject<SaveGameData>(File.ReadAllText(file)) : new SaveGameData();
+        }
+
+        public void Write(string dataPath) => File.WriteAllText(FileIn(dataPath), JsonConvert.SerializeObject(this));
+    }
+
+    public class WorldManager : IWorldManagerAPI
+    {
+        readonly GameHost host;
+        public WorldManager(GameHost host) { this.host = host; }
+        public ISaveGame SaveGame => host.Save;
+    }
+
+    public class ServerConfig : IServerConfig, IServerAPI
+    {
+        public bool AllowPvP { get; set; } = true;
+        public IServerConfig Config => this;
+    }
+
+    public partial class ServerCoreApi
+    {
+        IWorldManagerAPI worldManager;
+        public IWorldManagerAPI WorldManager => worldManager ??= new WorldManager(Host);
+        public IServerAPI Server { get; } = new ServerConfig();
+    }
+
+    public partial class GameHost
+    {
+        SaveGameData save;
+        public SaveGameData Save => save ??= SaveGameData.Load(DataPath);
+    }
+
+    public partial class Player
+    {
+        public string LanguageCode => "en";
+        public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
+        public byte[] GetModdata(string key) => host.Save.ModdataOf(PlayerUID).GetValueOrDefault(key);
+        public void SetModdata(string key, byte[] data) => host.Save.ModdataOf(PlayerUID)[key] = data;
+        public void RemoveModdata(string key) => host.Save.ModdataOf(PlayerUID).Remove(key);
+        public Vintagestory.API.Common.EntitySelection CurrentEntitySelection { get; set; }
+    }
+}

@@ -1,0 +1,145 @@
+// Stand-in for more of the engine's world services: entity classes and behaviors by name, entity
+// events, land claims (none: the player may do anything), collision and ray tests against the block
+// grid, block layers, and the client's open dialogs and pause state.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+namespace Host
+{
+    public partial class ClassRegistry
+    {
+        public readonly Dictionary<string, Type> EntityBehaviors = new();
+    }
+
+    public abstract partial class CoreApi
+    {
+        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => ClassRegistryImpl.EntityBehaviors[className] = entityBehavior;
+
+        /// <summary>Adds or replaces the entity type of that code.</summary>
+        public void RegisterEntityClass(string entityClassName, EntityProperties config)
+        {
+            WorldImpl.EntityTypes.RemoveAll(t => t.Code == config.Code);
+            WorldImpl.EntityTypes.Add(config);
+        }
+    }
+
+    public partial class ClientCoreApi
+    {
+        public List<GuiDialog> OpenedGuis => Gui.OpenedGuis;
+        public bool IsGamePaused => false;
+    }
+
+    public partial class EventApi
+    {
+        public event EntityDelegate OnEntitySpawn;
+        public event EntityDelegate OnEntityLoaded;
+        public event ActiveSlotChangeDelegate AfterActiveSlotChanged;
+        public event OnKeyDelegate KeyDown;
+
+        public void RaiseEntitySpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
+        public void RaiseAfterActiveSlotChanged(IServerPlayer player, ActiveSlotChangeEventArgs args) => AfterActiveSlotChanged?.Invoke(player, args);
+        public void RaiseKeyDown(KeyEvent args) => KeyDown?.Invoke(args);
+    }
+
+    public partial class PlayerInventoryManager
+    {
+        public ItemSlot OffhandHotbarSlot { get; } = new DummySlot(null);
+    }
+
+    /// <summary>No land is claimed: every access is granted.</summary>
+    public class LandClaims : ILandClaimAPI
+    {
+        public EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => EnumWorldAccessResponse.Granted;
+        public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => true;
+        public LandClaim[] Get(BlockPos pos) => Array.Empty<LandClaim>();
+    }
+
+    /// <summary>Tests a box against the solid blocks it overlaps.</summary>
+    public class CollisionTester : ICollisionTester
+    {
+        public bool IsColliding(IBlockAccessor blockAccessor, Cuboidf entityBoxRel, Vec3d pos, bool alsoCheckTouch = true)
+        {
+            var box = entityBoxRel ?? new Cuboidf(-0.3f, 0, -0.3f, 0.3f, 1.8f, 0.3f);
+            for (int x = (int)Math.Floor(pos.X + box.X1); x <= (int)Math.Floor(pos.X + box.X2 - 1e-6); x++)
+            for (int y = (int)Math.Floor(pos.Y + box.Y1); y <= (int)Math.Floor(pos.Y + box.Y2 - 1e-6); y++)
+            for (int z = (int)Math.Floor(pos.Z + box.Z1); z <= (int)Math.Floor(pos.Z + box.Z2 - 1e-6); z++)
+            {
+                var block = blockAccessor.GetBlock(new BlockPos(x, y, z));
+                if (block != null && block.BlockId != 0 && !block.IsLiquid()) return true;
+            }
+            return false;
+        }
+    }
+
+    public partial class GameWorld
+    {
+        public ILandClaimAPI Claims { get; } = new LandClaims();
+        public ICollisionTester CollisionTester { get; } = new CollisionTester();
+        public List<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
+        public string SavegameIdentifier => Host.Save.SavegameIdentifier;
+
+        public void SpawnPriorityEntity(Entity entity) => SpawnEntity(entity);
+
+        public bool IsValidPos(BlockPos pos) => pos.Y >= 0 && pos.Y < 256;
+        public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+        public void SetBlock(int blockId, BlockPos pos, int layer) => SetBlock(blockId, pos);
+
+        /// <summary>Walks the line in small steps: the first solid block, and the nearest entity the filter lets through before it.</summary>
+        public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null)
+        {
+            blockSelection = null;
+            entitySelection = null;
+            var dir = new Vec3d(toPos.X - fromPos.X, toPos.Y - fromPos.Y, toPos.Z - fromPos.Z);
+            double length = Math.Sqrt(dir.LengthSq());
+            if (length <= 0) return;
+            double blockDistance = length;
+            for (double t = 0; t <= length; t += 0.05)
+            {
+                var p = new BlockPos((int)Math.Floor(fromPos.X + dir.X * t / length), (int)Math.Floor(fromPos.Y + dir.Y * t / length), (int)Math.Floor(fromPos.Z + dir.Z * t / length));
+                var block = GetBlock(p);
+                if (block == null || block.BlockId == 0 || block.IsLiquid() || bfilter != null && !bfilter(p, block)) continue;
+                blockSelection = new BlockSelection(p, BlockFacing.UP, block) { HitPosition = new Vec3d(fromPos.X + dir.X * t / length - p.X, fromPos.Y + dir.Y * t / length - p.Y, fromPos.Z + dir.Z * t / length - p.Z) };
+                blockDistance = t;
+                break;
+            }
+            var ray = new Ray(fromPos, new Vec3d(dir.X / length, dir.Y / length, dir.Z / length));
+            var tester = new AABBIntersectionTest();
+            double best = blockDistance;
+            foreach (var entity in Entities.Where(e => e.Alive).ToList())
+            {
+                if (efilter != null && !efilter(entity)) continue;
+                double distance = 0;
+                int box = 0;
+                if (!entity.IntersectsRay(ray, tester, ref distance, ref box) || distance > best) continue;
+                best = distance;
+                entitySelection = new EntitySelection { Entity = entity, Position = new Vec3d(fromPos.X + ray.dir.X * distance, fromPos.Y + ray.dir.Y * distance, fromPos.Z + ray.dir.Z * distance) };
+            }
+            if (entitySelection != null) blockSelection = null;
+        }
+    }
+}
+
+namespace Host
+{
+    using Vintagestory.GameContent;
+
+    public partial class GameHost
+    {
+        /// <summary>The player's entity on each side lives: health, hunger, body temperature and breath; then it counts as spawned.</summary>
+        void StartPlayerEntities()
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var entity = api.Player.Entity;
+                entity.AddBehavior(new EntityBehaviorHealth(entity));
+                entity.AddBehavior(new EntityBehaviorHunger(entity));
+                entity.AddBehavior(new EntityBehaviorBodyTemperature(entity));
+                entity.AddBehavior(new EntityBehaviorBreathe(entity));
+                api.EventImpl.RaiseEntitySpawn(entity);
+            }
+        }
+    }
+}

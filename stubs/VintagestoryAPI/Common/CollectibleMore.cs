@@ -1,0 +1,79 @@
+// Stand-in for more of the engine's collectible rules: held help, tool modes, smelting, durability,
+// and the interfaces a placed block offers.
+using System;
+using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public abstract partial class CollectibleObject
+    {
+        public CombustibleProperties CombustibleProps;
+        public int Durability;
+
+        /// <summary>The help lines shown while the item is held.</summary>
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<WorldInteraction>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
+
+        public virtual CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack stack, BlockPos pos) => CombustibleProps;
+
+        public virtual bool CanSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemStack inputStack, ItemStack outputStack)
+        {
+            var smelted = CombustibleProps?.SmeltedStack;
+            if (smelted == null || inputStack == null || inputStack.StackSize < CombustibleProps.SmeltedRatio) return false;
+            if (smelted.ResolvedItemstack == null && !smelted.Resolve(world)) return false;
+            return outputStack == null || outputStack.Collectible == smelted.ResolvedItemstack.Collectible;
+        }
+
+        /// <summary>Turns the input into the smelted stack in the output slot.</summary>
+        public virtual void DoSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot, ItemSlot outputSlot)
+        {
+            if (!CanSmelt(world, cookingSlotsProvider, inputSlot.Itemstack, outputSlot.Itemstack)) return;
+            var product = CombustibleProps.SmeltedStack.ResolvedItemstack.Clone();
+            int batches = inputSlot.Itemstack.StackSize / CombustibleProps.SmeltedRatio;
+            product.StackSize *= batches;
+            if (outputSlot.Itemstack == null) outputSlot.Itemstack = product;
+            else outputSlot.Itemstack.StackSize += product.StackSize;
+            inputSlot.TakeOut(batches * CombustibleProps.SmeltedRatio);
+            inputSlot.MarkDirty();
+            outputSlot.MarkDirty();
+        }
+
+        public virtual void OnSmeltAttempt(InventoryBase inventory) { }
+
+        public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
+
+        public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
+
+        public virtual void SetDurability(ItemStack itemstack, int amount) => itemstack.Attributes.SetInt("durability", amount);
+
+        /// <summary>Wears the item; at zero durability the slot is emptied.</summary>
+        public virtual void DamageItem(IWorldAccessor world, Entities.Entity byEntity, ItemSlot itemslot, int amount = 1, bool destroyOnZeroDurability = true)
+        {
+            var stack = itemslot?.Itemstack;
+            if (stack == null || GetMaxDurability(stack) <= 0) return;
+            int left = GetRemainingDurability(stack) - amount;
+            SetDurability(stack, Math.Max(0, left));
+            if (left <= 0 && destroyOnZeroDurability) itemslot.Itemstack = null;
+            itemslot.MarkDirty();
+        }
+    }
+
+}
+
+namespace Vintagestory.API.Common
+{
+    public abstract partial class CollectibleBehavior
+    {
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling) => Array.Empty<WorldInteraction>();
+    }
+}

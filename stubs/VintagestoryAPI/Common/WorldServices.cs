@@ -1,0 +1,251 @@
+// Stand-in for more engine API surface: entity classes and behaviors by name, entity events, land
+// claims, collision and ray tests, block layers, the save game and player mod data, the server
+// config, key events, and small math and attribute helpers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("003_RunicMagic")]
+
+namespace Vintagestory.API.Common
+{
+    public delegate void EntityDelegate(Entity entity);
+
+    public delegate bool BlockFilter(BlockPos pos, Block block);
+
+    public delegate bool EntityFilter(Entity e);
+
+    public partial interface ICoreAPI
+    {
+        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
+        void RegisterEntityClass(string entityClassName, EntityProperties config);
+    }
+
+    public partial interface IEventAPI
+    {
+        event EntityDelegate OnEntitySpawn;
+        event EntityDelegate OnEntityLoaded;
+    }
+
+    public partial interface IWorldAccessor
+    {
+        ILandClaimAPI Claims { get; }
+        ICollisionTester CollisionTester { get; }
+        List<CollectibleObject> Collectibles { get; }
+        string SavegameIdentifier { get; }
+        void SpawnPriorityEntity(Entity entity);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
+    }
+
+    public partial interface IBlockAccessor
+    {
+        bool IsValidPos(BlockPos pos);
+        Block GetBlock(BlockPos pos, int layer);
+        void SetBlock(int blockId, BlockPos pos, int layer);
+    }
+
+    public partial interface IPlayer
+    {
+        EntitySelection CurrentEntitySelection { get; }
+    }
+
+    public partial interface IPlayerInventoryManager
+    {
+        ItemSlot OffhandHotbarSlot { get; }
+    }
+
+    public static class PlayerExtensions
+    {
+        /// <summary>Whether the entity is within the player's reach (5 blocks, plus the tolerance).</summary>
+        public static bool IsInInteractionRangeOf(this IPlayer player, Entity target, float tolerance = 0)
+            => player?.Entity != null && target != null && player.Entity.Pos.XYZ.DistanceTo(target.Pos.XYZ) <= 5f + tolerance;
+
+        /// <summary>Gives the stack; extraInv also lets other open inventories take it (here: the same ones).</summary>
+        public static bool TryGiveItemstack(this IPlayerInventoryManager inventoryManager, ItemStack itemstack, bool slotNotifyEffect = false, bool extraInv = false)
+            => inventoryManager.TryGiveItemstack(itemstack, slotNotifyEffect);
+    }
+
+    public class LandClaim
+    {
+        public string OwnedByPlayerUid;
+        public string Description;
+    }
+
+    public interface ILandClaimAPI
+    {
+        EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
+        bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
+        LandClaim[] Get(BlockPos pos);
+    }
+
+    public interface ICollisionTester
+    {
+        bool IsColliding(IBlockAccessor blockAccessor, Cuboidf entityBoxRel, Vec3d pos, bool alsoCheckTouch = true);
+    }
+
+    public partial class EntityControls
+    {
+        public void StopAllMovement()
+        {
+            Forward = Backward = Left = Right = Up = Down = Jump = Sneak = Sprint = false;
+        }
+    }
+
+    public partial class SimpleParticleProperties
+    {
+        public int VertexFlags;
+        public int LightEmission;
+        public EnumParticleModel ParticleModel;
+
+        public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float minSize, float maxSize, EnumParticleModel model)
+            : this(minQuantity, maxQuantity, color, minPos, maxPos, minVelocity, maxVelocity, lifeLength, gravityEffect, minSize, maxSize)
+        {
+            ParticleModel = model;
+        }
+    }
+
+    public enum EnumParticleModel { Quad, Cube }
+
+    public partial class DamageSource
+    {
+        public int TicksPerDuration = 1;
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    using Vintagestory.API.Common;
+
+    public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
+
+    public delegate void ActiveSlotChangeDelegate(IServerPlayer byPlayer, ActiveSlotChangeEventArgs eventArgs);
+
+    public partial interface IServerPlayer
+    {
+        string LanguageCode { get; }
+        EnumClientState ConnectionState { get; }
+        byte[] GetModdata(string key);
+        void SetModdata(string key, byte[] data);
+        void RemoveModdata(string key);
+    }
+
+    public partial interface IServerEventAPI
+    {
+        event ActiveSlotChangeDelegate AfterActiveSlotChanged;
+    }
+
+    public interface ISaveGame
+    {
+        byte[] GetData(string name);
+        void StoreData(string name, byte[] value);
+    }
+
+    public interface IWorldManagerAPI
+    {
+        ISaveGame SaveGame { get; }
+    }
+
+    public interface IServerConfig
+    {
+        bool AllowPvP { get; }
+    }
+
+    public interface IServerAPI
+    {
+        IServerConfig Config { get; }
+    }
+
+    public partial interface ICoreServerAPI
+    {
+        IWorldManagerAPI WorldManager { get; }
+        IServerAPI Server { get; }
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    public delegate void OnKeyDelegate(KeyEvent e);
+
+    public partial interface IClientEventAPI
+    {
+        event OnKeyDelegate KeyDown;
+    }
+
+    public partial interface ICoreClientAPI
+    {
+        List<GuiDialog> OpenedGuis { get; }
+        bool IsGamePaused { get; }
+    }
+
+    public partial class KeyEvent
+    {
+        public bool CommandPressed;
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    public partial class Vec3d
+    {
+        public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
+        public Vec3d Set(Vec3d o) { X = o.X; Y = o.Y; Z = o.Z; return this; }
+    }
+
+    public partial class BlockPos
+    {
+        public int InternalY => Y + dimension * 32768;
+    }
+}
+
+namespace Vintagestory.API.Config
+{
+    /// <summary>The engine's global constants under their Config name. The public copy is in
+    /// Common (several mods reach it with only Common imported), so this one is visible only to the
+    /// mod that names it fully qualified; a public second copy would make the simple name ambiguous.</summary>
+    internal static class GlobalConstants
+    {
+        public const int GeneralChatGroup = Vintagestory.API.Common.GlobalConstants.GeneralChatGroup;
+    }
+
+    public static partial class Lang
+    {
+        /// <summary>The entry in the given language; the stand-in has one language.</summary>
+        public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
+    }
+}
+
+namespace Vintagestory.API.Datastructures
+{
+    using Vintagestory.API.Common;
+
+    public partial interface ITreeAttribute
+    {
+        void MarkPathDirty(string path);
+        bool TryGetAttribute(string key, out IAttribute value);
+    }
+
+    public partial class TreeAttribute
+    {
+        public void MarkPathDirty(string path) { }
+        public bool TryGetAttribute(string key, out IAttribute value) => attributes.TryGetValue(key, out value);
+    }
+
+    public class StringArrayAttribute : ScalarAttribute<string[]>
+    {
+        public StringArrayAttribute() { }
+        public StringArrayAttribute(string[] value) : base(value) { }
+        public override IAttribute Clone() => new StringArrayAttribute((string[])value?.Clone());
+    }
+
+    public class IntArrayAttribute : ScalarAttribute<int[]>
+    {
+        public IntArrayAttribute() { }
+        public IntArrayAttribute(int[] value) : base(value) { }
+        public override IAttribute Clone() => new IntArrayAttribute((int[])value?.Clone());
+    }
+}

@@ -1,0 +1,166 @@
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Vintagestory.API.Common;
+using Xunit;
+
+namespace Tests
+{
+    public class RunicMagicTests
+    {
+        const string Mod = "003_RunicMagic";
+
+        /// <summary>The mod's assembly as the host loaded it (the tests do not reference the mods).</summary>
+        static Assembly ModAssembly => AppDomain.CurrentDomain.GetAssemblies().Last(a => a.GetName().Name == Mod);
+
+        static Type ModType(string name) => ModAssembly.GetType(name, true);
+
+        /// <summary>RunicMagicRuntime's service of that name.</summary>
+        static dynamic Runtime(string name) => ModType("RunicMagic.Core.RunicMagicRuntime").GetProperty(name).GetValue(null);
+
+        /// <summary>The spell in this world's words and grammar.</summary>
+        static string Spell(string subject, string action, params string[] descriptors)
+        {
+            var effectType = ModType("RunicMagic.Magic.Model.SpellEffect");
+            var effects = Array.CreateInstance(effectType, 1);
+            effects.SetValue(Activator.CreateInstance(effectType, action, descriptors), 0);
+            var spell = Activator.CreateInstance(ModType("RunicMagic.Magic.Model.Spell"), subject, effects);
+            return (string)((object)Runtime("SpellCodec")).GetType().GetMethod("Serialize").Invoke((object)Runtime("SpellCodec"), new[] { spell });
+        }
+
+        static string Token(string semanticId) => (string)Runtime("WorldLanguage").SemanticToToken[semanticId];
+
+        static int Bindings() => (int)Runtime("WrittenSpellBindings").State.Bindings.Count;
+
+        static string OnlyBindingId() => ((IEnumerable<string>)Runtime("WrittenSpellBindings").State.Bindings.Keys).Single();
+
+        static DirectoryInfo FreshData() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "runic-" + Guid.NewGuid().ToString("N")));
+
+        static string LanguageId(string startup) => Regex.Match(startup, @"world language (runic-[0-9a-f]+)").Groups[1].Value;
+
+        [Fact]
+        public void LexiconIsGeneratedForTheWorldAndKeptInTheSave()
+        {
+            var data = FreshData();
+            string id, token;
+            using (var s = new HostSession(data, Mod))
+            {
+                id = LanguageId(s.Startup);
+                token = Token("subject:self");
+                Assert.Contains("subject:self = " + token, s.Run("/runicadmin lookup subject:self"));
+                Assert.Contains("subject:self = " + token, s.Run("/runicadmin lookup " + token));
+            }
+            using (var s = new HostSession(data, Mod))
+            {
+                Assert.Equal(id, LanguageId(s.Startup));
+                Assert.Equal(token, Token("subject:self"));
+            }
+            using (var s = new HostSession(FreshData(), Mod))
+                Assert.NotEqual(id, LanguageId(s.Startup));
+        }
+
+        [Fact]
+        public void ServerConfigIsLoadedAndWrittenBackNormalized()
+        {
+            var data = FreshData();
+            var file = Path.Combine(data.FullName, "ModConfig", "runicmagic-server.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{ \"casting\": { \"cooldownScale\": 2 } }");
+            using (var s = new HostSession(data, Mod))
+            {
+                Assert.Contains("loaded server config", s.Startup);
+                Assert.Equal(2, (double)Runtime("ServerConfig").Casting.CooldownScale);
+                Assert.Contains("\"maximumExhaustionStacks\"", File.ReadAllText(file));
+            }
+            File.WriteAllText(file, "{ \"casting\": { \"cooldownScale\": 99 } }");
+            using (var s = new HostSession(data, Mod))
+            {
+                Assert.Contains("could not load", s.Startup);
+                Assert.Equal(1, (double)Runtime("ServerConfig").Casting.CooldownScale);
+                Assert.Contains("99", File.ReadAllText(file));
+            }
+        }
+
+        [Fact]
+        public void AdminCommandsReportAndChangeTheRegistries()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            Assert.Contains("World language runic-", s.Run("/runicadmin status"));
+            var page1 = s.Run("/runicadmin words");
+            Assert.Equal(12, Regex.Matches(page1, @"^\w+:[\w.]+ = \w+", RegexOptions.Multiline).Count);
+            Assert.Contains("Number must be between 1 and 9999", s.Run("/runicadmin words 0"));
+            s.Run("/runicadmin discoverall");
+            var heal = Spell("subject:self", "action:heal");
+            s.Run("/runicadmin bindspell player_parchment " + heal);
+            var bindingId = OnlyBindingId();
+            Assert.Contains(bindingId, s.Run("/runicadmin binding " + bindingId));
+            s.Run("/runicadmin giveparchment server_parchment " + heal);
+            var parchment = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+            Assert.Equal("game:paper-parchment", parchment.Collectible.Code.ToString());
+            Assert.Equal("runicmagic", parchment.Attributes.GetString("signedbyuid"));
+            Assert.Equal(2, Bindings());
+            Assert.Contains("Inscription for parchment_player_written", s.Run("/runicadmin inscriptionrequirements player_parchment " + heal));
+            Assert.Contains("Integrity healthy: 2 written spell bindings", s.Run("/runicadmin validate"));
+            Assert.Contains("Repair done", s.Run("/runicadmin repair"));
+        }
+
+        [Fact]
+        public void AdminCommandsNeedControlServer()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Host.Server.Player.PrivilegeSet.Remove(Privilege.controlserver);
+            Assert.DoesNotContain("Integrity", s.Run("/runicadmin validate"));
+        }
+
+        [Fact]
+        public void OtherModsRegisterPurgeHandlersWithCheckedIds()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var system = s.Host.Server.ModLoaderImpl.GetModSystem("RunicMagic.Api.RunicMagicApiSystem");
+            var purge = system.GetType().GetProperty("PurgeEffects").GetValue(system);
+            var tryRegister = ModType("RunicMagic.Api.IRunicPurgeRegistry").GetMethod("TryRegister");
+            var contextType = ModType("RunicMagic.Api.RunicPurgeContext");
+            var handler = Expression.Lambda(typeof(Func<,>).MakeGenericType(contextType, typeof(bool)), Expression.Constant(true), Expression.Parameter(contextType)).Compile();
+            object registration = null;
+            bool Register(string owner, string effect, int polarity = 0)
+            {
+                var args = new object[] { owner, effect, Enum.ToObject(ModType("RunicMagic.Api.RunicPurgePolarity"), polarity), handler, null };
+                bool ok = (bool)tryRegister.Invoke(purge, args);
+                registration ??= args[4];
+                return ok;
+            }
+            Assert.True(Register("othermod", "frost-curse"));
+            var first = registration;
+            bool IsRegistered() => (bool)ModType("RunicMagic.Api.IRunicPurgeRegistration").GetProperty("IsRegistered").GetValue(first);
+            Assert.True(IsRegistered());
+            Assert.False(Register("othermod", "frost-curse"));
+            Assert.False(Register("OtherMod", "x"));
+            Assert.False(Register("othermod", "bad id", 1));
+            Assert.False(Register("othermod", "x", 7));
+            for (int i = 1; i < 256; i++) Assert.True(Register("othermod", "effect" + i, 1));
+            Assert.False(Register("othermod", "one-too-many", 1));
+            ((IDisposable)registration).Dispose();
+            Assert.False(IsRegistered());
+            Assert.True(Register("othermod", "one-too-many", 1));
+        }
+
+        [Fact]
+        public void KnowledgeAndBindingsSurviveARestartWithTheSameData()
+        {
+            var data = FreshData();
+            string bindingId;
+            using (var s = new HostSession(data, Mod))
+            {
+                s.Run("/runicadmin discoverall", "/runicadmin bindspell player_parchment " + Spell("subject:self", "action:heal"));
+                bindingId = OnlyBindingId();
+            }
+            Assert.True(File.Exists(Path.Combine(data.FullName, "savegame.json")));
+            using (var s = new HostSession(data, Mod))
+            {
+                Assert.Equal(1, Bindings());
+                Assert.Contains(bindingId, s.Run("/runicadmin binding " + bindingId));
+                Assert.True((bool)Runtime("CharacterKnowledge").CheckKnownTokens(global::Host.GameHost.PlayerUid, Spell("subject:self", "action:heal")).Allowed);
+            }
+        }
+    }
+}
