@@ -162,5 +162,30 @@ namespace Tests
                 Assert.True((bool)Runtime("CharacterKnowledge").CheckKnownTokens(global::Host.GameHost.PlayerUid, Spell("subject:self", "action:heal")).Allowed);
             }
         }
+
+        [Fact]
+        public void VerbalCastGoesToTheServerAndBack()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var harm = Spell("subject:projectile", "action:harm");
+            Assert.Contains("Cast refused: knowledge rejected.", s.Run(".runiccast " + harm));
+            Assert.Contains("Cast refused: parse rejected.", s.Run(".runiccast foo bar"));
+            s.Run("/runicadmin discoverall");
+            var cast = s.Run(".runiccast " + harm);
+            Assert.Contains("Spawned runicmagic:spell-projectile", cast);
+            Assert.Contains("The spell is cast; it can be cast again in", cast);
+            Assert.Contains("Cast refused: cooldown active; retry in", s.Run(".runiccast " + harm));
+        }
+
+        [Fact]
+        public void HealOnSelfRestoresHealth()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var health = s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+            health.Health = 10;
+            s.Run("/runicadmin discoverall");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:heal")));
+            Assert.True(health.Health > 10);
+        }
     }
 }

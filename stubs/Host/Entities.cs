@@ -50,7 +50,7 @@ namespace Host
             if (copy != null) Host.Client.WorldImpl.DespawnEntity(copy, despawnData);
         }
 
-        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId) ?? (Player?.Entity.EntityId == entityId ? Player.Entity : null);
 
         public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
             => Entities.Where(e => e.Alive && Math.Abs(e.SidedPos.Y - position.Y) <= vertRange

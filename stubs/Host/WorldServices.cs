@@ -129,11 +129,14 @@ namespace Host
     public partial class GameHost
     {
         /// <summary>The player's entity on each side lives: health, hunger, body temperature and breath; then it counts as spawned.</summary>
+        public const long PlayerEntityId = 1_000_000;
+
         void StartPlayerEntities()
         {
             foreach (var api in new CoreApi[] { Server, Client })
             {
                 var entity = api.Player.Entity;
+                entity.EntityId = PlayerEntityId;
                 entity.AddBehavior(new EntityBehaviorHealth(entity));
                 entity.AddBehavior(new EntityBehaviorHunger(entity));
                 entity.AddBehavior(new EntityBehaviorBodyTemperature(entity));

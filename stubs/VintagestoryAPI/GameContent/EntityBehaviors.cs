@@ -38,7 +38,6 @@ namespace Vintagestory.GameContent
             if (damageSource.Type == EnumDamageType.Heal)
             {
                 Health = Math.Min(MaxHealth, Health + damage);
-                damage = 0;
                 return;
             }
             if (damage <= 0) return;

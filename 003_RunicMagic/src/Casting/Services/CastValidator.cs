@@ -91,7 +91,16 @@ public sealed class CastValidator
             return Reject(requestId, CastAttemptStatus.UntrustedSource);
         }
 
-        if (request.SourceKind == CastSourceProfileKind.AncientTome)
+        if (request.SourceKind == CastSourceProfileKind.Verbal)
+        {
+            // Verbal casts must carry no source id. Supplying one is treated as an untrusted
+            // source.
+            if (!string.IsNullOrWhiteSpace(request.TrustedSourceId))
+            {
+                return Reject(requestId, CastAttemptStatus.UntrustedSource);
+            }
+        }
+        else if (request.SourceKind == CastSourceProfileKind.AncientTome)
         {
             // An ancient tome request passes only if the token text matches, ordinal and character
             // for character, the serialized spell of an enabled tome with that id. Any edit to the
