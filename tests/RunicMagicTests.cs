@@ -187,5 +187,35 @@ namespace Tests
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:heal")));
             Assert.True(health.Health > 10);
         }
+
+        static float Health(HostSession s, long id) => s.Host.Server.WorldImpl.GetEntityById(id).GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health;
+
+        [Fact]
+        public void TouchAndProjectileHarmHitTheAimedCreature()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "spawn game:sheep 0.5 1 -12", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm")));
+            Assert.True(Health(s, 1) < 20);
+            s.Run("aim 0.5 1 -12");
+            Assert.Contains("Spawned runicmagic:spell-projectile", s.Run(".runiccast " + Spell("subject:projectile", "action:harm")));
+            Assert.Equal(20, Health(s, 2));
+            s.Run("tick 3");
+            Assert.True(Health(s, 2) < 20);
+        }
+
+        [Fact]
+        public void ExecuteKillsWeakCreaturesButSparesBosses()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:bossdrifter 0.5 1 -3", "aim 0.5 1 -3");
+            var execute = Spell("subject:touch", "action:execute");
+            Assert.Contains("Cast refused", s.Run(".runiccast " + execute));
+            Assert.True(s.Host.Server.WorldImpl.GetEntityById(1).Alive);
+            s.Run("spawn game:sheep -2.5 1 -3", "aim -2.5 1 -3");
+            s.Host.Server.WorldImpl.GetEntityById(2).GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health = 2;
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + execute));
+            Assert.Null(s.Host.Server.WorldImpl.GetEntityById(2));
+        }
     }
 }

@@ -18,6 +18,7 @@ namespace Host
             if (IsServer) entity.EntityId = nextEntityId++;
             if (entity.ServerPos.X == 0 && entity.ServerPos.Y == 0 && entity.ServerPos.Z == 0) entity.ServerPos.SetPos(entity.Pos.XYZ);
             entity.Initialize(entity.Properties ?? new EntityProperties { Code = entity.Code, Class = entity.GetType().Name }, api, 0);
+            AddTypeBehaviors(entity);
             Entities.Add(entity);
             api.EventImpl.RaiseEntitySpawn(entity);
             if (!IsServer) return;
@@ -117,6 +118,7 @@ namespace Host
         void Aim(Vec3d point)
         {
             var target = AimAt(point, out _);
+            FaceAndSelect(point, target);
             Print(target == null ? "Aiming at nothing" : "Aiming at " + target.GetName() + " #" + target.EntityId);
         }
 

@@ -43,7 +43,8 @@ namespace Host
                 {
                     Code = AssetLocation.Create((string)json["code"], asset.Location.Domain),
                     Class = (string)json["class"],
-                    Attributes = new JsonObject(json["attributes"])
+                    Attributes = new JsonObject(json["attributes"]),
+                    BehaviorsJson = (json["behaviors"] as JArray ?? new JArray()).Select(b => new JsonObject(b)).ToArray()
                 });
             }
         }

@@ -146,3 +146,50 @@ namespace Host
         }
     }
 }
+
+namespace Host
+{
+    using Vintagestory.GameContent;
+
+    public partial class GameWorld
+    {
+        /// <summary>The behaviors an entity type's JSON names: the engine's living ones, "boss", or one a mod registered.</summary>
+        void AddTypeBehaviors(Entity entity)
+        {
+            foreach (var json in entity.Properties?.BehaviorsJson ?? Array.Empty<Vintagestory.API.Datastructures.JsonObject>())
+            {
+                string code = json["code"].AsString();
+                if (code == null || entity.Behaviors.Any(b => b.PropertyName() == code)) continue;
+                EntityBehavior behavior = code switch
+                {
+                    "health" => new EntityBehaviorHealth(entity) { Health = json["currenthealth"].AsFloat(20), MaxHealth = json["maxhealth"].AsFloat(20) },
+                    "boss" => new EntityBehaviorBoss(entity),
+                    _ => api.ClassRegistryImpl.EntityBehaviors.TryGetValue(code, out var type) ? (EntityBehavior)Activator.CreateInstance(type, entity) : null
+                };
+                if (behavior == null) continue;
+                entity.AddBehavior(behavior);
+            }
+        }
+    }
+
+    public partial class GameHost
+    {
+        /// <summary>The player turns to face the point on both sides, and selects the entity aimed at.</summary>
+        void FaceAndSelect(Vec3d point, Entity clientTarget)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var entity = api.Player.Entity;
+                double dx = point.X - entity.Pos.X, dy = point.Y - (entity.Pos.Y + 1.6), dz = point.Z - entity.Pos.Z;
+                double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                if (length > 0)
+                {
+                    entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-dx, -dz);
+                    entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(dy / length);
+                }
+                var target = clientTarget == null ? null : api.WorldImpl.GetEntityById(clientTarget.EntityId);
+                api.Player.CurrentEntitySelection = target == null ? null : new EntitySelection { Entity = target, Position = target.Pos.XYZ };
+            }
+        }
+    }
+}

@@ -26,7 +26,9 @@ namespace Vintagestory.API.Common
         public const string buildblockseverywhere = "buildblockseverywhere";
         public const string useblockseverywhere = "useblockseverywhere";
 
-        public static readonly string[] AllCodes = { chat, gamemode, controlserver, root, build, useblock, claimland, commandplayer, give, tp, time, announce, worldedit, buildblockseverywhere, useblockseverywhere };
+        public static readonly string[] AllCodes = { chat, gamemode, controlserver, root, build, useblock, claimland, commandplayer, give, tp, time, announce, worldedit, buildblockseverywhere, useblockseverywhere, attackplayers, attackcreatures };
+        public const string attackplayers = "attackplayers";
+        public const string attackcreatures = "attackcreatures";
     }
 
     public enum EnumCommandStatus { NoSuchCommand, Success, Error, Deferred, UnknownError }

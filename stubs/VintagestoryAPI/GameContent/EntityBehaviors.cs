@@ -114,3 +114,16 @@ namespace Vintagestory.GameContent
         public override string PropertyName() => "breathe";
     }
 }
+
+namespace Vintagestory.GameContent
+{
+    using Vintagestory.API.Common.Entities;
+
+    /// <summary>Marks a boss creature.</summary>
+    public class EntityBehaviorBoss : EntityBehavior
+    {
+        public EntityBehaviorBoss(Entity entity) : base(entity) { }
+
+        public override string PropertyName() => "boss";
+    }
+}
