@@ -217,5 +217,130 @@ namespace Tests
             Assert.Contains("The spell is cast", s.Run(".runiccast " + execute));
             Assert.Null(s.Host.Server.WorldImpl.GetEntityById(2));
         }
+
+        /// <summary>Registers a purge handler for the polarity (0 negative, 1 positive) that counts its calls.</summary>
+        static int[] RegisterCountingPurge(HostSession s, int polarity)
+        {
+            var system = s.Host.Server.ModLoaderImpl.GetModSystem("RunicMagic.Api.RunicMagicApiSystem");
+            var purge = system.GetType().GetProperty("PurgeEffects").GetValue(system);
+            var contextType = ModType("RunicMagic.Api.RunicPurgeContext");
+            var calls = new int[1];
+            var body = Expression.Block(Expression.PostIncrementAssign(Expression.ArrayAccess(Expression.Constant(calls), Expression.Constant(0))), Expression.Constant(true));
+            var handler = Expression.Lambda(typeof(Func<,>).MakeGenericType(contextType, typeof(bool)), body, Expression.Parameter(contextType)).Compile();
+            var args = new object[] { "testmod", "effect" + polarity, Enum.ToObject(ModType("RunicMagic.Api.RunicPurgePolarity"), polarity), handler, null };
+            Assert.True((bool)ModType("RunicMagic.Api.IRunicPurgeRegistry").GetMethod("TryRegister").Invoke(purge, args));
+            return calls;
+        }
+
+        static Vintagestory.API.Datastructures.ITreeAttribute Watched(HostSession s, long id) => s.Host.Server.WorldImpl.GetEntityById(id).WatchedAttributes;
+
+        [Fact]
+        public void SelfBuffsShowInTheHudAndDispelEndsThem()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var positive = RegisterCountingPurge(s, 1);
+            s.Run("/runicadmin discoverall");
+            foreach (var action in new[] { "action:levitate", "action:haste", "action:shield", "action:water_breathing" })
+                Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", action)));
+            var hud = s.Run("tick 1", "frame");
+            foreach (var line in new[] { "Active effects", "Levitation", "Haste", "Ward (3 hits)", "Water breathing" }) Assert.Contains(line, hud);
+            Assert.True(s.Host.Server.Player.Entity.GetWalkSpeedMultiplier() > 1);
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:dispel")));
+            Assert.Equal(1, positive[0]);
+            Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs"));
+            Assert.DoesNotContain("Levitation", s.Run("tick 1", "frame"));
+        }
+
+        [Fact]
+        public void CreatureIsRootedStunnedPoisonedAndCleansed()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var negative = RegisterCountingPurge(s, 0);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            s.Run(".runiccast " + Spell("subject:touch", "action:root"), ".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.shock"));
+            Assert.True(Watched(s, 1).GetDouble("runicmagic:rootExpiresAtMs") > 0);
+            Assert.True(Watched(s, 1).GetDouble("runicmagic:stunExpiresAtMs") > 0);
+            s.Run(".runiccast " + Spell("subject:touch", "action:poison"));
+            var health = s.Host.Server.WorldImpl.GetEntityById(1).GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+            Assert.Single(health.ActiveDoTEffects);
+            float before = health.Health;
+            s.Run("tick 2");
+            Assert.True(health.Health < before);
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:cleanse")));
+            Assert.Empty(health.ActiveDoTEffects);
+            Assert.Equal(1, negative[0]);
+        }
+
+        [Fact]
+        public void WardAbsorbsHits()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:shield"));
+            var player = s.Host.Server.Player.Entity;
+            var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.BluntAttack }, 1);
+            Assert.Equal(20, health.Health);
+            Assert.Equal(2, player.WatchedAttributes.GetInt("runicmagic:shieldHits"));
+        }
+
+        [Fact]
+        public void VerbalCastsCostSaturationAndOverdrawExhausts()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var player = s.Host.Server.Player.Entity;
+            var hunger = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHunger>();
+            var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+            s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:haste"));
+            Assert.True(hunger.Saturation < 1500);
+            hunger.Saturation = 0;
+            s.Run(".runiccast " + Spell("subject:self", "action:levitate"));
+            Assert.Equal(1, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
+            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.Hunger }, 1);
+            Assert.Equal(18.5f, health.Health, 3);
+            hunger.Saturation = 1000;
+            s.Run("tick 400");
+            Assert.Equal(0, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
+        }
+
+        [Fact]
+        public void LightCarrierFollowsAndExpires()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            Assert.Contains("Spawned runicmagic:spell-light", s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:light")));
+            s.Host.Server.Player.Entity.TeleportTo(new Vintagestory.API.MathTools.Vec3d(5.5, 1, 5.5));
+            s.Run("tick 1");
+            var light = s.Host.Server.WorldImpl.Entities.Single(e => e.Code.Path == "spell-light");
+            Assert.True(light.Pos.XYZ.DistanceTo(new Vintagestory.API.MathTools.Vec3d(5.5, 1, 5.5)) < 3);
+            Assert.Contains("spell-light despawned (Expire)", s.Run("tick 61"));
+        }
+
+        [Fact]
+        public void ActiveEffectsComeBackAfterARestart()
+        {
+            var data = FreshData();
+            using (var s = new HostSession(data, Mod))
+                s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:levitate"));
+            using (var s = new HostSession(data, Mod))
+            {
+                s.Run("tick 1");
+                Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
+            }
+        }
+
+        [Fact]
+        public void AreaAndConeHitCreaturesAroundButNotTheCaster()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 2.5 1 0.5", "spawn game:sheep 0.5 1 -3", "spawn game:sheep 0.5 1 20", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:area_self", "action:harm")));
+            Assert.True(Health(s, 1) < 20);
+            Assert.True(Health(s, 2) < 20);
+            Assert.Equal(20, Health(s, 3));
+            Assert.Equal(20, s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
+            float before = Health(s, 2);
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:cone", "action:harm")));
+            Assert.True(Health(s, 2) < before);
+            Assert.Equal(20, Health(s, 3));
+        }
     }
 }

@@ -156,6 +156,7 @@ namespace Host
         public void Sync()
         {
             Hub.Pump();
+            SyncWatchedAttributes();
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
             clientInv.ActiveHotbarSlotNumber = serverInv.ActiveHotbarSlotNumber;

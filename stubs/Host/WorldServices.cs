@@ -193,3 +193,20 @@ namespace Host
         }
     }
 }
+
+namespace Host
+{
+    public partial class GameHost
+    {
+        /// <summary>An entity's watched attributes reach its client copy, as the game sends them.</summary>
+        void SyncWatchedAttributes()
+        {
+            Client.Player.Entity.WatchedAttributes = Server.Player.Entity.WatchedAttributes.Clone();
+            foreach (var entity in Server.WorldImpl.Entities.ToList())
+            {
+                var copy = Client.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entity.EntityId);
+                if (copy != null) copy.WatchedAttributes = entity.WatchedAttributes.Clone();
+            }
+        }
+    }
+}
