@@ -342,5 +342,42 @@ namespace Tests
             Assert.True(Health(s, 2) < before);
             Assert.Equal(20, Health(s, 3));
         }
+
+        [Fact]
+        public void ColdFreezesStillWaterAndTheFieldRelaxesUntilItMelts()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var world = s.Host.Server.WorldImpl;
+            var pos = new Vintagestory.API.MathTools.BlockPos(2, 1, 0);
+            s.Run("/runicadmin discoverall", "place game:water-still-7 2 1 0");
+            s.Host.Temperature = 0;
+            s.Run(".runiccast " + Spell("subject:area_self", "action:harm", "descriptor:element.cold"));
+            Assert.Equal("game:lakeice", world.GetBlock(pos).Code.ToString());
+            s.Host.Temperature = 20;
+            s.Run("tick 600");
+            Assert.Equal("game:water-still-7", world.GetBlock(pos).Code.ToString());
+        }
+
+        [Fact]
+        public void DyeEntityTintsTheCreatureOnTheClient()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:dye_entity", "descriptor:color.red")));
+            Assert.NotNull(Watched(s, 1).GetTreeAttribute("runicmagicColor"));
+            s.Run("tick 1");
+            var tint = s.Host.Client.WorldImpl.GetEntityById(1).RenderColor;
+            Assert.NotEqual(-1, tint);
+            Assert.Equal(0xCC, tint & 0xFF);
+        }
+
+        [Fact]
+        public void BlinkMovesTheCasterAlongTheView()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "aim 0.5 2.6 -20");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:blink")));
+            Assert.True(s.Host.Server.Player.Entity.Pos.Z < -2);
+        }
     }
 }

@@ -128,7 +128,7 @@ namespace Host
 
     public partial class GameHost
     {
-        /// <summary>The player's entity on each side lives: health, hunger, body temperature and breath; then it counts as spawned.</summary>
+        /// <summary>The player's entity on each side lives: health, hunger, body temperature and breath; then it counts as spawned. Client entities tick too.</summary>
         public const long PlayerEntityId = 1_000_000;
 
         void StartPlayerEntities()
@@ -143,6 +143,10 @@ namespace Host
                 entity.AddBehavior(new EntityBehaviorBreathe(entity));
                 api.EventImpl.RaiseEntitySpawn(entity);
             }
+            Client.Event.RegisterGameTickListener(dt =>
+            {
+                foreach (var entity in Client.WorldImpl.Entities.ToList()) if (entity.Alive) entity.OnGameTick(dt);
+            }, 50);
         }
     }
 }
