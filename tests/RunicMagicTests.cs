@@ -379,5 +379,47 @@ namespace Tests
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:blink")));
             Assert.True(s.Host.Server.Player.Entity.Pos.Z < -2);
         }
+
+        static string SpellBody(params string[] spells)
+            => string.Join(" ", spells.Select(spell => Token("other:spell_start") + " " + spell + " " + Token("other:spell_finish")));
+
+        static ItemStack Held(HostSession s) => s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
+
+        [Fact]
+        public void SigningARunicBookBindsItsSpellsAndShiftRightClickCastsTheSelectedOne()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            string sign = "book sign " + Token("other:spell_container") + " Tome | " + SpellBody(Spell("subject:self", "action:haste"), Spell("subject:self", "action:levitate"));
+            s.Run("/runicadmin discoverall", "give game:book-normal", "book edit");
+            Assert.Contains("runicmagic:spellbook-sign-requires-writing-tool", s.Run(sign));
+            Assert.Null(Held(s).Attributes.GetString("signedby"));
+            Assert.Contains("runicmagic:spellbook-status-compiled", s.Run("book tool game:inkandquill", "book edit", sign));
+            Assert.NotNull(Held(s).Attributes.GetString("runicmagic:spellbookBindingId"));
+            Assert.Contains("runicmagic:spellbook-spell-count", s.Run("inv"));
+            var clientSlot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
+            var modes = clientSlot.Itemstack.Collectible.GetToolModes(clientSlot, s.Host.Client.Player, null);
+            Assert.Equal(new[] { "runicmagic:spell-1", "runicmagic:spell-2" }, modes.Select(m => m.Code.ToString()));
+            Assert.Contains("The spell is cast", s.Run("shift on", "hold 0.2"));
+            Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs") > 0);
+            clientSlot.Itemstack.Collectible.SetToolMode(clientSlot, s.Host.Client.Player, null, 1);
+            s.Run("tick 0.1");
+            Assert.Contains("The spell is cast", s.Run("hold 0.2"));
+            Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
+        }
+
+        [Fact]
+        public void ParchmentSignedWithOneSpellIsCastOnceAndConsumed()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "give game:paper-parchment 3", "book tool game:inkandquill", "book edit");
+            Assert.Equal(1, Held(s).StackSize);
+            Assert.Equal(2, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[1].StackSize);
+            Assert.Contains("runicmagic:parchment-status-inscribed", s.Run("book sign " + Token("other:spell_container") + " | " + SpellBody(Spell("subject:self", "action:water_breathing"))));
+            Assert.NotNull(Held(s).Attributes.GetString("runicmagic:writtenSpellBindingId"));
+            var cast = s.Run("shift on", "hold 0.2");
+            Assert.Contains("The spell is cast", cast);
+            Assert.Contains("runicmagic:parchment-status-consumed", cast);
+            Assert.Null(Held(s));
+        }
     }
 }

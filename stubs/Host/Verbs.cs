@@ -62,6 +62,7 @@ namespace Host
                 case "take": Take(int.Parse(words[1])); break;
                 case "put": Put(int.Parse(words[1])); break;
                 case "close": CloseInventories(); break;
+                case "book": Book(words[1], line.Split(' ', 3).ElementAtOrDefault(2) ?? ""); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -368,5 +369,33 @@ namespace Host
             if (records.Count == 0) Print("(nothing drawn)");
             records.Clear();
         }
-    }
+    
+        /// <summary>The editable-book dialog of the held book or parchment, on the server: "edit" opens it, "write" and
+        /// "sign" end it with "title | text", "transcribe" copies "page | text" onto a blank sheet, "tool" puts a stack in the left hand.</summary>
+        void Book(string action, string rest)
+        {
+            var books = Server.ModLoaderImpl.GetModSystem<Vintagestory.GameContent.ModSystemEditableBook>();
+            var player = Server.Player;
+            var parts = rest.Split('|', 2);
+            string first = parts[0].Trim(), second = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (action)
+            {
+                case "tool":
+                    var collectible = Server.WorldImpl.GetCollectible(AssetLocation.Create(first));
+                    if (collectible == null) { Print("[error] No such block or item: " + first); return; }
+                    player.Entity.LeftHandItemSlot.Itemstack = collectible is Block block ? new ItemStack(block) : new ItemStack((Item)collectible);
+                    Client.Player.Entity.LeftHandItemSlot.Itemstack = ToClient(player.Entity.LeftHandItemSlot.Itemstack);
+                    break;
+                case "edit": books.BeginEdit(player, player.InventoryManager.ActiveHotbarSlot); break;
+                case "write": books.EndEdit(player, second, first, false); break;
+                case "sign": books.EndEdit(player, second, first, true); break;
+                case "transcribe":
+                    var slot = player.InventoryManager.ActiveHotbarSlot;
+                    books.Transcribe(player, second, slot.Itemstack?.Attributes.GetString("title"), int.Parse(first, CultureInfo.InvariantCulture), slot);
+                    break;
+                default: Print("[error] book edit|write|sign|transcribe|tool"); return;
+            }
+            Print("Book " + action + ": " + player.InventoryManager.ActiveHotbarSlot.Itemstack);
+        }
+}
 }
