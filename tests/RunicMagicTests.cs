@@ -421,5 +421,97 @@ namespace Tests
             Assert.Contains("runicmagic:parchment-status-consumed", cast);
             Assert.Null(Held(s));
         }
+
+        static bool Encountered(string semanticId) => (bool)Runtime("CharacterKnowledge").HasEncountered(global::Host.GameHost.PlayerUid, semanticId);
+
+        /// <summary>Breaks the tier-1 cache placed at the position and walks the player there to pick up what fell out.</summary>
+        static string LootCache(HostSession s, int x, int z)
+        {
+            var output = s.Run($"place runicmagic:runiccache-1 {x} 1 {z}", $"break {x} 1 {z}");
+            s.Host.Server.Player.Entity.TeleportTo(new Vintagestory.API.MathTools.Vec3d(x + 0.5, 1, z + 0.5));
+            s.Run("tick 2");
+            return output;
+        }
+
+        [Fact]
+        public void RunicCacheAsksToBeBrokenAndDropsItsArtifactAndLoot()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            Assert.Contains("runicmagic:runic-cache-break-required", s.Run("place runicmagic:runiccache-1 3 1 10", "use 3 1 10"));
+            var info = s.Run("block 3 1 10");
+            Assert.Contains("runicmagic:runic-cache-tier", info);
+            Assert.Contains("runicmagic:runic-cache-state-sealed", info);
+            var broken = s.Run("break 3 1 10");
+            Assert.Contains("Dropped 1x runicmagic:item-ancient-tome", broken);
+            Assert.Contains("Stick", broken);
+            Assert.Contains("runicmagic:runic-cache-claimed", broken);
+        }
+
+        [Fact]
+        public void AncientTomeTeachesItsRunesAndCastsItsSpell()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            LootCache(s, 3, 10);
+            Assert.Equal("runicmagic:ancient-tome", Held(s).Collectible.Code.ToString());
+            Assert.False(Encountered("action:heal"));
+            s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health = 10;
+            Assert.Contains("The spell is cast", s.Run("shift on", "hold 0.2"));
+            Assert.True(Encountered("action:heal"));
+            Assert.True(Encountered("subject:self"));
+            Assert.True(s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health > 10);
+        }
+
+        [Fact]
+        public void RunicFragmentTeachesOneRune()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            LootCache(s, 10, 10);
+            Assert.Equal("runicmagic:runic-fragment", Held(s).Collectible.Code.ToString());
+            s.Run("hold 0.2");
+            Assert.Equal(1, ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Count());
+        }
+
+        [Fact]
+        public void AncientScrollCastsItsSpellOnceAndIsConsumed()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            LootCache(s, 1, 0);
+            Assert.Equal("runicmagic:ancient-scroll", Held(s).Collectible.Code.ToString());
+            var used = s.Run("shift on", "hold 0.2");
+            Assert.Contains("The spell is cast", used);
+            Assert.Contains("runicmagic:scroll-status-consumed", used);
+            Assert.Null(Held(s));
+        }
+
+        [Fact]
+        public void LootVesselsAddATierOneArtifactByTheConfiguredChance()
+        {
+            var data = FreshData();
+            Directory.CreateDirectory(Path.Combine(data.FullName, "ModConfig"));
+            File.WriteAllText(Path.Combine(data.FullName, "ModConfig", "runicmagic-server.json"), "{ \"loot\": { \"vanillaLootVesselArtifactsEnabled\": true, \"vanillaLootVesselArtifactChance\": 1 } }");
+            using (var s = new HostSession(data, Mod))
+                Assert.Matches("Dropped 1x runicmagic:item-(ancient-tome|runic-fragment|ancient-scroll)", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
+            using (var s = new HostSession(FreshData(), Mod))
+                Assert.DoesNotContain("runicmagic:item-", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
+        }
+
+        [Fact]
+        public void ResearchJournalShowsEncounteredWordsAndSavesNotes()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            LootCache(s, 3, 10);
+            s.Run("shift on", "hold 0.2", "shift off");
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 5;
+            s.Run("give runicmagic:research-journal");
+            var frame = s.Run("hold 0.2", "tick 0.2", "frame");
+            Assert.Contains("dropdown [" + Token("action:heal"), frame.Replace(Token("subject:self") + ", ", ""));
+            var dialog = s.Host.Client.GuiImpl.OpenedGuis.Single(d => d.GetType().Name == "GuiDialogResearchJournal");
+            Vintagestory.API.Client.GuiComposerDialogHelpers.GetTextArea(dialog.SingleComposer, "interpretation").SetValue("mends wounds");
+            Thread.Sleep(200);
+            ((Vintagestory.API.Client.GuiElementTextButton)dialog.SingleComposer.GetElement("button-runicmagic:research-journal-save")).Click();
+            s.Run("tick 0.2");
+            var notes = ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Select(e => (string)e.Interpretation);
+            Assert.Contains("mends wounds", notes);
+        }
     }
 }
