@@ -513,5 +513,74 @@ namespace Tests
             var notes = ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Select(e => (string)e.Interpretation);
             Assert.Contains("mends wounds", notes);
         }
+
+        /// <summary>Signs a runic book with the haste and levitate spells in the active slot.</summary>
+        static void SignRunicBook(HostSession s)
+        {
+            s.Run("/runicadmin discoverall", "give game:book-normal", "book tool game:inkandquill", "book edit",
+                "book sign " + Token("other:spell_container") + " Tome | " + SpellBody(Spell("subject:self", "action:haste"), Spell("subject:self", "action:levitate")));
+        }
+
+        static IEnumerable<ItemStack> Stacks(HostSession s)
+            => s.Host.Server.Player.InventoryManager.Inventories.Values.SelectMany(inv => inv).Where(slot => !slot.Empty).Select(slot => slot.Itemstack);
+
+        [Fact]
+        public void TranscribingARunicBookCopiesTheSelectedSpellOntoParchment()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            SignRunicBook(s);
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 3;
+            s.Run("give game:paper-parchment 2");
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 0;
+            s.Run("book transcribe 1 | copied text");
+            var copy = Stacks(s).Single(stack => stack.Attributes.HasAttribute("runicmagic:writtenSpellBindingId"));
+            Assert.DoesNotContain(Stacks(s), stack => stack.Attributes.GetString("text") == "copied text");
+            Assert.Equal(Spell("subject:self", "action:haste"), (string)Runtime("WrittenSpellBindings").State.Bindings[copy.Attributes.GetString("runicmagic:writtenSpellBindingId")].InscriptionText);
+        }
+
+        [Fact]
+        public void PlainBooksStillTranscribeTheVanillaWay()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("give game:book-normal", "book edit", "book sign Diary | dear diary");
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 3;
+            s.Run("give game:paper-parchment 1");
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 0;
+            s.Run("book transcribe 1 | dear diary");
+            Assert.Equal("Player", Stacks(s).Single(stack => stack.Attributes.HasAttribute("transcribedby")).Attributes.GetString("transcribedby"));
+        }
+
+        [Fact]
+        public void RuneLessonParchmentIsSignedFromTheLessonSentence()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            string lesson = Token("other:rune_lesson");
+            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
+            var signed = s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
+            Assert.DoesNotContain("invalid", signed);
+            Assert.Equal(1, Held(s).Attributes.GetInt("runicmagic:schemaVersion"));
+            Assert.NotNull(Held(s).Attributes.GetString("runicmagic:instanceId"));
+        }
+
+        class ToolModeDialog : Vintagestory.API.Client.GuiDialog
+        {
+            public ToolModeDialog(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
+            public override string ToggleKeyCombinationCode => "toolmodeselect";
+        }
+
+        [Fact]
+        public void NumberKeysPickASpellWhileTheToolModeMenuIsOpen()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            SignRunicBook(s);
+            var client = s.Host.Client;
+            var help = client.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Collectible.GetHeldInteractionHelp(client.Player.InventoryManager.ActiveHotbarSlot);
+            Assert.Contains(help, h => h.ActionLangCode.StartsWith("runicmagic:"));
+            new ToolModeDialog(client).TryOpen();
+            client.EventImpl.RaiseKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Number2 });
+            s.Run("tick 0.1", "shift on", "hold 0.2");
+            Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
+            Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs"));
+        }
     }
 }
