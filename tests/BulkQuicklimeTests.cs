@@ -22,12 +22,12 @@ namespace Tests
             s.Run("place game:beehivekiln 5 1 5");
             LimePile(s, 5, 2, 5, 10);
             LimePile(s, 5, 3, 5, 10);
-            s.Run("use 5 1 5", "hours 5", "tick 1");
+            s.Run("use 5 1 5", "hours 5 once", "tick 1");
             var partway = Info(s, 5, 2, 5);
             Assert.Contains("Contents: 10x Lime", partway);
             Assert.Contains("Temperature: 1021.7°C", partway);
             Assert.Contains("Fired for 5.01 hours", partway);
-            s.Run("hours 5", "tick 1");
+            s.Run("hours 5 once", "tick 1");
             Assert.Contains("Contents: 16x Quicklime", Info(s, 5, 2, 5));
             Assert.Contains("Contents: 4x Quicklime", Info(s, 5, 3, 5));
             Assert.DoesNotContain("Fired for", Info(s, 5, 3, 5));

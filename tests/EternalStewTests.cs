@@ -183,7 +183,7 @@ namespace Tests
         {
             using var s = LitStoveWithPot();
             CookCarrotStew(s);
-            s.Run("hours 1400", "tick 1");
+            s.Run("hours 1400 once", "tick 1");
             Assert.Contains("Age bonuses: +0.8°C body warmth; -3% hunger rate for 5:58", Info(s, Pot));
             var tooltip = s.Run("slot 4", "give game:bowl-blue-burned", "use " + Pot, "inv");
             Assert.Contains("    Age bonuses: +0.8°C body warmth; -3% hunger rate for 5:58", tooltip);

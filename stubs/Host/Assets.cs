@@ -3,6 +3,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
@@ -41,17 +42,28 @@ namespace Host
             => GetMany(categoryCode + "/" + pathBegins, domain, loadAsset);
     }
 
-    public class ClassRegistry : IClassRegistryAPI
+    public partial class ClassRegistry : IClassRegistryAPI
     {
-        public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block) };
+        public readonly Dictionary<string, Type> BlockClasses = new()
+        {
+            ["Block"] = typeof(Block), ["BlockLootVessel"] = typeof(Vintagestory.GameContent.BlockLootVessel),
+            ["BlockWater"] = typeof(Vintagestory.GameContent.BlockWater), ["BlockLakeIce"] = typeof(Vintagestory.GameContent.BlockLakeIce)
+        };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
-            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable)
+            ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
+            ["ItemBook"] = typeof(Vintagestory.GameContent.ItemBook)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new();
-        public readonly Dictionary<string, Type> CollectibleBehaviors = new();
-        public readonly Dictionary<string, Type> BlockEntities = new();
-        public readonly Dictionary<string, Type> EntityClasses = new();
+        public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };
+        public readonly Dictionary<string, Type> BlockEntities = new()
+        {
+            ["GenericTypedContainer"] = typeof(Vintagestory.GameContent.BlockEntityGenericTypedContainer), ["GroundStorage"] = typeof(Vintagestory.GameContent.BlockEntityGroundStorage),
+            ["Forge"] = typeof(Vintagestory.GameContent.BlockEntityForge), ["Bloomery"] = typeof(Vintagestory.GameContent.BlockEntityBloomery)
+        };
+        public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityItem"] = typeof(EntityItem), ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
+
+        public Type GetEntityClass(string entityClass) => EntityClasses.GetValueOrDefault(entityClass);
 
         public Type GetBlockClass(string blockClass) => BlockClasses.GetValueOrDefault(blockClass);
         public Type GetItemClass(string itemClass) => ItemClasses.GetValueOrDefault(itemClass);
@@ -61,10 +73,19 @@ namespace Host
         public ClassRegistry() => EngineClasses.AddTo(this);
 
         public readonly Dictionary<string, Type> EntityBehaviors = new();
+        /// <summary>An entity of the type's class (registered by a mod, else a plain agent), with the type's code.</summary>
+        public Entity CreateEntity(EntityProperties entityType)
+        {
+            var type = entityType.Class != null ? EntityClasses.GetValueOrDefault(entityType.Class) : null;
+            var entity = (Entity)Activator.CreateInstance(type ?? typeof(EntityAgent));
+            entity.Code = entityType.Code;
+            entity.Properties = entityType;
+            return entity;
+        }
     }
 
     /// <summary>Builds the block and item registries of one side from the blocktypes/ and itemtypes/ JSON.</summary>
-    public static class TypeLoader
+    public static partial class TypeLoader
     {
         public static void LoadLang(AssetManager assets)
         {
@@ -77,8 +98,8 @@ namespace Host
             var world = api.WorldImpl;
             world.BlockList.Add(new Block { Code = new AssetLocation("game:air"), Id = 0 });
             foreach (var asset in api.AssetsImpl.GetMany("blocktypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var block = (Block)Create(api, json, api.ClassRegistryImpl.BlockClasses, "Block", asset);
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
@@ -89,8 +110,8 @@ namespace Host
                 world.BlockList.Add(block);
             }
             foreach (var asset in api.AssetsImpl.GetMany("itemtypes/"))
+            foreach (var json in Variants(JObject.Parse(asset.ToText())))
             {
-                var json = JObject.Parse(asset.ToText());
                 var item = (Item)Create(api, json, api.ClassRegistryImpl.ItemClasses, "Item", asset);
                 if (item == null) continue;
                 item.Id = world.ItemList.Count + 1;
@@ -102,6 +123,7 @@ namespace Host
             foreach (var collectible in world.BlockList.Cast<CollectibleObject>().Concat(world.ItemList))
                 collectible.CombustibleProps?.SmeltedStack?.Resolve(api.World, collectible.Code + " smelted stack");
             LoadGridRecipes(api);
+            LoadEntityTypes(api);
         }
 
         static CollectibleObject Create(CoreApi api, JObject json, Dictionary<string, Type> classes, string defaultClass, IAsset asset)
@@ -118,6 +140,7 @@ namespace Host
             obj.Attributes = new JsonObject(json["attributes"]);
             obj.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
             ReadMore(obj, json);
+            ReadDetails(obj, json);
             return obj;
         }
 
@@ -168,7 +191,7 @@ namespace Host
             block.Replaceable = (int?)json["replaceable"] ?? 0;
             block.ParticleProperties = json["particleProperties"]?.ToObject<AdvancedParticleProperties[]>();
             foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-                block.Textures[texture.Name] = new CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new BakedCompositeTexture() };
+                block.Textures[texture.Name] = new Vintagestory.API.Client.CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new Vintagestory.API.Client.BakedCompositeTexture() };
         }
     }
 }

@@ -18,6 +18,16 @@ namespace Host
         public float HoursPerDay => 24;
         public int DaysPerMonth => 9;
         public int DaysPerYear => 12 * DaysPerMonth;
+
+        /// <summary>Full light from 8 to 16, rising from 5 and falling to 19, dark at night.</summary>
+        public float GetDayLightStrength(double x, double z)
+        {
+            float h = HourOfDay;
+            if (h < 5 || h > 19) return 0;
+            if (h < 8) return (h - 5) / 3;
+            if (h > 16) return (19 - h) / 3;
+            return 1;
+        }
     }
 
     public partial class GameHost

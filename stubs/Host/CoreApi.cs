@@ -33,7 +33,7 @@ namespace Host
             => (T)SystemList.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
-    public abstract class CoreApi : ICoreAPI
+    public abstract partial class CoreApi : ICoreAPI
     {
         public readonly GameHost Host;
         public readonly GameWorld WorldImpl;
@@ -109,7 +109,7 @@ namespace Host
         public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => ClassRegistryImpl.EntityBehaviors[className] = entityBehavior;
     }
 
-    public class ServerCoreApi : CoreApi, ICoreServerAPI
+    public partial class ServerCoreApi : CoreApi, ICoreServerAPI
     {
         public ServerCoreApi(GameHost host) : base(host, EnumAppSide.Server) { }
 
@@ -129,12 +129,11 @@ namespace Host
         public Vintagestory.Server.CmdLand CmdLand;
     }
 
-    public class ClientCoreApi : CoreApi, ICoreClientAPI
+    public partial class ClientCoreApi : CoreApi, ICoreClientAPI
     {
         public ClientCoreApi(GameHost host) : base(host, EnumAppSide.Client)
         {
             TesselatorImpl = new Tesselator(this);
-            RenderImpl = new RenderApi(this);
         }
 
         IClientWorldAccessor ICoreClientAPI.World => WorldImpl;
@@ -144,19 +143,10 @@ namespace Host
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
 
-        public readonly InputApi InputImpl = new();
-        public IInputAPI Input => InputImpl;
-
         public readonly Tesselator TesselatorImpl;
-        public readonly RenderApi RenderImpl;
         public ITesselatorAPI Tesselator => TesselatorImpl;
         public ITesselatorManager TesselatorManager => TesselatorImpl;
-        public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas();
-        public IRenderAPI Render => RenderImpl;
         public int TesselationThreadId => Environment.CurrentManagedThreadId;
-        GuiApi guiImpl;
-        public GuiApi GuiImpl => guiImpl ??= new GuiApi(this);
-        public IGuiAPI Gui => GuiImpl;
         public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new();
     }
 }

@@ -87,6 +87,8 @@ namespace Host
 
             Server.WorldImpl.Player = new Player(this, Server, PlayerUid, PlayerName);
             Client.WorldImpl.Player = new Player(this, Client, PlayerUid, PlayerName);
+            StartEntities();
+            StartPlayerEntities();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -110,7 +112,7 @@ namespace Host
                     api.ModLoaderImpl.SystemList.Add(system);
                 }
             }
-            api.ModLoaderImpl.SystemList.AddRange(EntityLoader.BaseGameSystems().Where(s => s.ShouldLoad(api.Side)));
+            foreach (var system in EngineSystems()) if (system.ShouldLoad(api.Side)) api.ModLoaderImpl.SystemList.Add(system);
             var systems = api.ModLoaderImpl.SystemList.OrderBy(s => s.ExecuteOrder()).ToList();
             api.ModLoaderImpl.SystemList.Clear();
             api.ModLoaderImpl.SystemList.AddRange(systems);
@@ -137,6 +139,7 @@ namespace Host
             if (Quit) return;
             Quit = true;
             Server.EventImpl.RaiseGameWorldSave();
+            save?.Write(DataPath);
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();
         }
@@ -149,7 +152,6 @@ namespace Host
                 ElapsedMilliseconds += Math.Min(stepMs, milliseconds - done);
                 Server.EventImpl.RunDue(ElapsedMilliseconds);
                 Client.EventImpl.RunDue(ElapsedMilliseconds);
-                TickEntities(Math.Min(stepMs, milliseconds - done) / 1000f);
                 Sync();
             }
         }
@@ -158,6 +160,7 @@ namespace Host
         public void Sync()
         {
             Hub.Pump();
+            SyncWatchedAttributes();
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
             clientInv.ActiveHotbarSlotNumber = serverInv.ActiveHotbarSlotNumber;

@@ -5,7 +5,7 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class PlayerInventoryManager : IPlayerInventoryManager
+    public partial class PlayerInventoryManager : IPlayerInventoryManager
     {
         readonly InventoryGeneric hotbar, backpack;
 
@@ -38,6 +38,9 @@ namespace Host
         public void BroadcastHotbarSlot() { }
         public IEnumerable<IInventory> InventoriesOrdered => new IInventory[] { hotbar, backpack };
         public void NotifySlot(IPlayer toPlayer, ItemSlot slot) { }
+        public List<IInventory> OpenedInventories { get; } = new();
+        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
+        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
     }
 
     /// <summary>A slot outside any inventory.</summary>
@@ -46,7 +49,7 @@ namespace Host
         public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
     }
 
-    public class Player : IServerPlayer, IClientPlayer
+    public partial class Player : IServerPlayer, IClientPlayer
     {
         readonly GameHost host;
         public readonly HashSet<string> PrivilegeSet = new(Privilege.AllCodes);
@@ -83,6 +86,7 @@ namespace Host
         public IPlayerRole Role { get; } = new PlayerRole();
         public ServerPlayerData ServerData => serverData ??= new ServerPlayerData { PlayerUID = PlayerUID, LastKnownPlayername = PlayerName };
         ServerPlayerData serverData;
+        public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
     }
 
     /// <summary>The player's role: how many land claims and how many claimed blocks it allows.</summary>
@@ -91,5 +95,10 @@ namespace Host
         public string Code => "admin";
         public int LandClaimMaxAreas { get; set; } = 3;
         public int LandClaimAllowance { get; set; } = 100000;
+    }
+
+    public class WorldPlayerData : IWorldPlayerData
+    {
+        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
     }
 }

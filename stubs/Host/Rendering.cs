@@ -76,74 +76,10 @@ namespace Host
         }
     }
 
-    /// <summary>One texture place for every texture.</summary>
-    public class TextureAtlas : ITextureAtlasAPI
-    {
-        public TextureAtlasPosition[] Positions { get; } = { new TextureAtlasPosition { x2 = 1, y2 = 1 } };
-        public TextureAtlasPosition this[AssetLocation textureLocation] => Positions[0];
-        public TextureAtlasPosition UnknownTexturePosition => Positions[0];
-        public Size2i Size { get; } = new Size2i(4096, 4096);
-
-        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
-        {
-            textureSubId = 0;
-            texPos = Positions[0];
-            return true;
-        }
-    }
-
     public class TerrainMeshPool : ITerrainMeshPool
     {
         public readonly List<MeshData> Meshes = new();
         public void AddMeshData(MeshData data, int lodlevel = 1) { if (data != null) Meshes.Add(data); }
-    }
-
-    class ShaderProgram : IStandardShaderProgram
-    {
-        public BlockPos LightPos;
-        public float[] ModelMatrix { get; set; }
-        public float[] ViewMatrix { get; set; }
-        public float[] ProjectionMatrix { get; set; }
-        public int Tex2D { get; set; }
-        public void Use() { }
-        public void Stop() { }
-    }
-
-    /// <summary>Keeps uploaded meshes and prints each mesh a renderer draws, placed by the shader's model matrix.</summary>
-    public class RenderApi : IRenderAPI
-    {
-        readonly ClientCoreApi capi;
-        ShaderProgram current;
-        public string CurrentRenderer;
-        public readonly List<string> Drawn = new();
-
-        public RenderApi(ClientCoreApi capi) { this.capi = capi; }
-
-        public float[] CameraMatrixOriginf => new Matrixf().Values;
-        public float[] CurrentProjectionMatrix => new Matrixf().Values;
-        public Vec3d CameraPos => capi.Player.Entity.Pos.XYZ.Add(0, 1.5, 0);
-
-        public MeshRef UploadMesh(MeshData data) => new MeshRef(data.Clone());
-        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(UploadMesh(data));
-        public void DeleteMesh(MeshRef meshRef) => meshRef?.Dispose();
-
-        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ)
-            => current = new ShaderProgram { LightPos = new BlockPos(posX, posY, posZ), ModelMatrix = new Matrixf().Values };
-
-        public void RenderMesh(MeshRef meshRef)
-        {
-            if (meshRef == null || meshRef.Disposed) return;
-            var mesh = meshRef.Data.Clone();
-            if (current?.ModelMatrix != null) mesh.MatrixTransform(current.ModelMatrix).Translate((float)CameraPos.X, (float)CameraPos.Y, (float)CameraPos.Z);
-            Drawn.Add(CurrentRenderer + ": " + GameHost.Describe(mesh));
-        }
-
-        public void PushScissor(ElementBounds bounds, bool stacking = false) { }
-        public void PopScissor() { }
-        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true)
-            => Drawn.Add("itemstack " + inSlot.Itemstack + " at " + posX + "," + posY);
-        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50)
-            => Drawn.Add("texture #" + textureid + " at " + posX + "," + posY + " " + width + "x" + height);
     }
 
     public partial class GameHost
@@ -159,7 +95,7 @@ namespace Host
         }
 
         /// <summary>One client frame: dirty blocks get their meshes made again (printed), then each renderer draws (printed).</summary>
-        public void Frame(float deltaTime = 1 / 60f)
+        public void DrawFrame(float deltaTime = 1 / 60f)
         {
             var world = Client.WorldImpl;
             Client.EventImpl.RunMainThreadTasks();
@@ -189,7 +125,7 @@ namespace Host
             {
                 var texts = dialog.SingleComposer?.Texts() ?? Enumerable.Empty<string>();
                 Print("[frame] dialog " + (dialog.SingleComposer?.DialogName ?? dialog.GetType().Name) + ": " + string.Join(" | ", texts).Replace("\n", " / "));
-                foreach (var line in dialog.SingleComposer?.Describe() ?? Enumerable.Empty<string>()) Print("[frame]   " + line);
+                foreach (var line in dialog.SingleComposer?.DescribeFrame() ?? Enumerable.Empty<string>()) Print("[frame]   " + line);
             }
         }
 

@@ -1,24 +1,16 @@
-// Stand-in for the engine's save game and world manager: mod data kept in memory for the run.
+// Stand-in for the engine's world manager: the save game (SaveGame.cs), the land claims and chunk indices.
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class SaveGame : ISaveGame
-    {
-        public readonly Dictionary<string, byte[]> Data = new();
-
-        public byte[] GetData(string name) => Data.GetValueOrDefault(name);
-        public void StoreData(string name, byte[] value) => Data[name] = value;
-    }
-
     public class WorldManager : IWorldManagerAPI
     {
         readonly ServerCoreApi api;
 
         public WorldManager(ServerCoreApi api) { this.api = api; }
 
-        public ISaveGame SaveGame { get; } = new SaveGame();
+        public ISaveGame SaveGame => api.Host.Save;
         public List<LandClaim> LandClaims => api.WorldImpl.WorldMap.All;
         public long ChunkIndex3D(int chunkX, int chunkY, int chunkZ) => ((long)chunkY * 1024 + chunkZ) * 1024 + chunkX;
         public long MapChunkIndex2D(int chunkX, int chunkZ) => (long)chunkZ * 1024 + chunkX;

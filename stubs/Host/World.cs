@@ -26,7 +26,7 @@ namespace Host
         public Dictionary<BlockPos, BlockEntity> BlockEntities { get; } = new();
     }
 
-    public class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IPlayerDataManager, IServerAPI
+    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IPlayerDataManager, IServerAPI
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -71,11 +71,11 @@ namespace Host
 
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
-            var entity = new EntityItem { Itemstack = itemstack, EntityId = nextEntityId++, Code = new AssetLocation("item") };
-            entity.Initialize(api);
+            if (!IsServer) return null;
+            var entity = new EntityItem { Itemstack = itemstack, Code = new AssetLocation("item") };
             entity.Pos.SetPos(position);
             entity.ServerPos.SetPos(position);
-            Entities.Add(entity);
+            SpawnEntity(entity);
             Host.Print("Dropped " + itemstack.StackSize + "x " + itemstack.GetName() + " at " + position.AsBlockPos);
             return entity;
         }
@@ -113,7 +113,8 @@ namespace Host
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
             if (blockId == 0) blocks.Remove(pos.Copy()); else blocks[pos.Copy()] = blockId;
-            if (IsServer) Host.MirrorBlock(pos, blockId);
+            if (blockEntities.TryGetValue(pos, out var be)) be.Block = GetBlock(blockId);
+            if (IsServer) Host.Client.WorldImpl.ExchangeBlock(blockId, pos);
         }
 
         /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
@@ -173,15 +174,10 @@ namespace Host
         public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
             => Host.RecordSound(api.SideName, location, posx, posy, posz);
 
-        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
-            => PlaySoundAt(location, atEntity.Pos.X, atEntity.Pos.Y, atEntity.Pos.Z, dualCallByPlayer, randomizePitch, range, volume);
 
         public List<GridRecipe> GridRecipes { get; } = new();
 
-        public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
-            => Host.RecordParticles(api.SideName, particlePropertiesProvider);
 
-        public IGameCalendar Calendar => Host.Calendar;
         public ITreeAttribute Config { get; } = new TreeAttribute();
 
         public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
@@ -189,14 +185,6 @@ namespace Host
                 .OrderBy(e => e.Pos.XYZ.DistanceTo(position)).FirstOrDefault();
 
         public Dictionary<long, Entity> LoadedEntities => Entities.ToDictionary(e => e.EntityId);
-
-        /// <summary>A mod spawns an entity: it joins the world and is initialized.</summary>
-        public void SpawnEntity(Entity entity)
-        {
-            AddEntity(entity);
-            entity.Initialize(api);
-            Host.Print("Spawned " + entity.Code + " at " + entity.Pos.AsBlockPos);
-        }
 
         /// <summary>Adds an entity to the world under a new id (the host's entity loader initializes it).</summary>
         public void AddEntity(Entity entity)
@@ -213,9 +201,6 @@ namespace Host
         /// <summary>Client side: the blocks whose meshes are to be made again at the next frame.</summary>
         public readonly HashSet<BlockPos> DirtyBlocks = new();
 
-        /// <summary>A mild climate everywhere: 15 °C.</summary>
-        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0)
-            => new ClimateCondition { Temperature = 15, WorldGenTemperature = 15, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f };
 
         public ILoadedSound LoadSound(SoundParams param) => new LoadedSound(Host, api.SideName, param);
 
@@ -237,7 +222,8 @@ namespace Host
         /// <summary>The land claims; on the server, the access test runs the OnTestBlockAccess handlers.</summary>
         public Vintagestory.Common.WorldMap WorldMap => worldMap ??= new Vintagestory.Common.WorldMap { OnTestBlockAccess = IsServer ? api.EventImpl.RaiseTestBlockAccess : null };
         public ILandClaimAPI Claims => WorldMap;
-        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+        readonly ServerConfig serverConfig = new();
+        IServerConfig IServerAPI.Config => serverConfig;
 
         /// <summary>Players other than the console's own, who joined the server (the `join` verb).</summary>
         public readonly List<Player> OtherPlayers = new();

@@ -13,7 +13,7 @@ namespace Vintagestory.API.Client
         ILoadedSound LoadSound(SoundParams param);
     }
 
-    public interface IClientEventAPI : IEventAPI
+    public partial interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
@@ -24,7 +24,7 @@ namespace Vintagestory.API.Client
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
 
-    public interface ICoreClientAPI : ICoreAPI
+    public partial interface ICoreClientAPI : ICoreAPI
     {
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }
@@ -41,5 +41,7 @@ namespace Vintagestory.API.Client
         int TesselationThreadId { get; }
 
         Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        ITextureAtlasAPI EntityTextureAtlas { get; }
     }
 }

@@ -1,5 +1,7 @@
-// Stand-in for the engine's GUI: dialogs and HUD elements, their composers, bounds, fonts and elements; nothing is drawn, the host prints what each would show on `frame`.
+// Stand-in for the engine's dialog framework: dialogs, HUDs, composers, element bounds, fonts, mouse/key events and the
+// common elements; nothing is drawn, the host prints what each would show on `frame`.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -11,111 +13,64 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, CenterTop, CenterMiddle, CenterBottom, RightTop, RightMiddle, RightBottom, LeftFixed, CenterFixed, RightFixed, FixedTop, FixedMiddle, FixedBottom }
-
-    public enum ElementSizing { Fixed, Percentual, FitToChildren }
-
-    public enum EnumButtonStyle { None, MainMenu, Normal, Small }
-
-    public enum EnumTextOrientation { Left, Right, Center, Justify }
-
-    public delegate bool ActionConsumable();
-
-    public delegate IGuiElementCell OnRequireCell<T>(T cell, ElementBounds bounds);
-
-    /// <summary>A box laid out from fixed values, an alignment and a parent; world positions are computed plainly.</summary>
-    public class ElementBounds
+    public interface IGuiAPI
     {
-        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPaddingX, fixedPaddingY, fixedOffsetX, fixedOffsetY;
-        public double renderX, renderY, absX, absY;
-        public EnumDialogArea Alignment;
-        public ElementSizing BothSizing;
-        public ElementBounds ParentBounds;
-        public List<ElementBounds> ChildBounds = new List<ElementBounds>();
-
-        public static ElementBounds Fill => new ElementBounds();
-        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
-        public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => Fixed(fixedX, fixedY, fixedWidth, fixedHeight).WithAlignment(alignment);
-        public static ElementBounds FixedSize(double fixedWidth, double fixedHeight) => Fixed(0, 0, fixedWidth, fixedHeight);
-
-        public double InnerWidth => fixedWidth;
-        public double InnerHeight => fixedHeight;
-        public double OuterWidth => fixedWidth + 2 * fixedPaddingX;
-        public double OuterHeight => fixedHeight + 2 * fixedPaddingY;
-
-        public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) WithChild(b); return this; }
-        public ElementBounds WithChild(ElementBounds bounds) { ChildBounds.Add(bounds); bounds.ParentBounds = this; return this; }
-        public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
-        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
-        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
-        public ElementBounds WithFixedOffset(double x, double y) { fixedX += x; fixedY += y; return this; }
-        public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
-        public ElementBounds WithFixedPadding(double x, double y) { fixedPaddingX = x; fixedPaddingY = y; return this; }
-        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
-        public ElementBounds FixedGrow(double amount) { fixedWidth += amount; fixedHeight += amount; return this; }
-        public ElementBounds FixedUnder(ElementBounds refBounds, double spacing = 0) { fixedY = refBounds.fixedY + refBounds.OuterHeight + spacing; return this; }
-        public ElementBounds FixedRightOf(ElementBounds leftBounds, double leftSpacing = 0) { fixedX = leftBounds.fixedX + leftBounds.OuterWidth + leftSpacing; return this; }
-
-        public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
-
-        public ElementBounds CopyOffsetedSibling(double fixedDeltaX = 0, double fixedDeltaY = 0, double fixedDeltaWidth = 0, double fixedDeltaHeight = 0)
-        {
-            var copy = FlatCopy();
-            copy.ChildBounds = new List<ElementBounds>();
-            copy.fixedX += fixedDeltaX; copy.fixedY += fixedDeltaY; copy.fixedWidth += fixedDeltaWidth; copy.fixedHeight += fixedDeltaHeight;
-            return copy;
-        }
-
-        /// <summary>A new parent of this box's size and place, holding this box at its origin.</summary>
-        public ElementBounds ForkBoundingParent(double leftSpacing = 0, double topSpacing = 0, double rightSpacing = 0, double bottomSpacing = 0)
-        {
-            var parent = Fixed(fixedX, fixedY, fixedWidth + leftSpacing + rightSpacing, fixedHeight + topSpacing + bottomSpacing);
-            fixedX = leftSpacing; fixedY = topSpacing;
-            parent.WithChild(this);
-            return parent;
-        }
-
-        public void MarkDirtyRecursive() { }
-
-        public void CalcWorldBounds()
-        {
-            ParentBounds?.CalcWorldBounds();
-            absX = renderX = (ParentBounds?.absX ?? 0) + fixedX + fixedOffsetX;
-            absY = renderY = (ParentBounds?.absY ?? 0) + fixedY + fixedOffsetY;
-        }
-
-        public Vec2d PositionInside(int posX, int posY)
-            => posX >= absX && posX < absX + OuterWidth && posY >= absY && posY < absY + OuterHeight ? new Vec2d(posX - absX, posY - absY) : null;
-
-        public override string ToString() => $"{fixedX + fixedOffsetX},{fixedY + fixedOffsetY} {fixedWidth}x{fixedHeight}";
+        List<GuiDialog> OpenedGuis { get; }
+        List<GuiDialog> LoadedGuis { get; }
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
+        void RegisterDialog(params GuiDialog[] dialogs);
+        void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f);
+        void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture);
+        int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag);
     }
 
-    public static class ElementStdBounds
+    public class MouseEvent
     {
-        public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle, BothSizing = ElementSizing.FitToChildren };
+        public int X, Y;
+        public bool Handled;
+        public MouseEvent() { }
+        public MouseEvent(int x, int y) { X = x; Y = y; }
+    }
+
+    public class MouseWheelEventArgs
+    {
+        public int delta;
+        public float deltaPrecise;
+        public bool IsHandled { get; private set; }
+        public void SetHandled(bool value = true) => IsHandled = value;
+    }
+
+    public partial class KeyEvent
+    {
+        public int KeyCode;
+        public char KeyChar;
+        public bool CtrlPressed, ShiftPressed, AltPressed;
+        public bool Handled;
     }
 
     public static class GuiStyle
     {
+        public static double TitleBarHeight = 31;
         public static double ElementToDialogPadding = 20;
         public static double DialogToScreenPadding = 10;
-        public static double TitleBarHeight = 31;
         public static double SmallFontSize = 14;
         public static double NormalFontSize = 18;
         public static double[] ActiveButtonTextColor = { 197 / 255.0, 137 / 255.0, 72 / 255.0, 1 };
     }
 
-    public class CairoFont
+    public enum EnumTextOrientation { Left, Right, Center, Justify }
+
+    public delegate IGuiElementCell OnRequireCell<T>(T cell, ElementBounds bounds);
+
+    public partial class CairoFont
     {
-        public double[] Color = { 1, 1, 1, 1 };
         public double UnscaledFontsize = 14;
+        public double[] Color = { 1, 1, 1, 1 };
+        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 14 };
+        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 12 };
         public double LineHeightMultiplier = 1;
         public EnumTextOrientation Orientation;
 
-        public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = 14 };
-        public static CairoFont WhiteSmallText() => new CairoFont { UnscaledFontsize = 16 };
         public CairoFont Clone() => new CairoFont { Color = (double[])Color.Clone(), UnscaledFontsize = UnscaledFontsize, LineHeightMultiplier = LineHeightMultiplier, Orientation = Orientation };
         public CairoFont WithColor(double[] color) { var copy = Clone(); copy.Color = (double[])color.Clone(); return copy; }
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
@@ -137,35 +92,338 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public class LoadedTexture : IDisposable
+    /// <summary>A box placed relative to its parent: fixed offsets and size, or filling the parent.</summary>
+    public partial class ElementBounds
     {
-        static int nextId = 1;
-        public int TextureId;
-        public int Width, Height;
+        public double fixedX, fixedY, fixedWidth, fixedHeight;
+        public ElementBounds ParentBounds;
+        public List<ElementBounds> ChildBounds = new List<ElementBounds>();
+        bool fill;
 
-        public LoadedTexture(ICoreClientAPI capi) { }
-        public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) { TextureId = textureId; Width = width; Height = height; }
-        public void Assign(ImageSurface surface) { TextureId = nextId++; Width = surface.Width; Height = surface.Height; }
-        public void Dispose() => TextureId = 0;
+        public static ElementBounds Fill => new ElementBounds { fill = true };
+        public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
+            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+
+        public double absX => fill ? ParentBounds?.absX ?? 0 : (ParentBounds?.absX ?? 0) + fixedX;
+        public double absY => fill ? ParentBounds?.absY ?? 0 : (ParentBounds?.absY ?? 0) + fixedY;
+        public double OuterWidth => fill ? ParentBounds?.OuterWidth ?? 0 : fixedWidth;
+        public double OuterHeight => fill ? ParentBounds?.OuterHeight ?? 0 : fixedHeight;
+
+        public ElementBounds WithParent(ElementBounds bounds)
+        {
+            ParentBounds = bounds;
+            bounds.ChildBounds.Add(this);
+            return this;
+        }
+
+        public ElementBounds FlatCopy() { var copy = (ElementBounds)MemberwiseClone(); copy.ChildBounds = new List<ElementBounds>(); return copy; }
+
+        public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight)
+            => Fixed(fixedX, fixedY, fixedWidth, fixedHeight).WithAlignment(alignment);
+        public static ElementBounds FixedSize(double fixedWidth, double fixedHeight) => Fixed(0, 0, fixedWidth, fixedHeight);
+
+        public double renderX => absX;
+        public double renderY => absY;
+        public double InnerWidth => fill ? ParentBounds?.InnerWidth ?? 0 : fixedWidth;
+        public double InnerHeight => fill ? ParentBounds?.InnerHeight ?? 0 : fixedHeight;
+
+        public ElementBounds WithChildren(params ElementBounds[] bounds) { foreach (var b in bounds) WithChild(b); return this; }
+        public ElementBounds WithChild(ElementBounds bounds) { ChildBounds.Add(bounds); bounds.ParentBounds = this; return this; }
+        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithFixedAlignmentOffset(double x, double y) { fixedOffsetX = x; fixedOffsetY = y; return this; }
+        public ElementBounds WithFixedOffset(double x, double y) { fixedX += x; fixedY += y; return this; }
+        public ElementBounds WithFixedPadding(double padding) { fixedPaddingX = fixedPaddingY = padding; return this; }
+        public ElementBounds WithFixedPadding(double x, double y) { fixedPaddingX = x; fixedPaddingY = y; return this; }
+        public ElementBounds WithFixedWidth(double width) { fixedWidth = width; return this; }
+        public ElementBounds FixedGrow(double amount) { fixedWidth += amount; fixedHeight += amount; return this; }
+        public ElementBounds FixedUnder(ElementBounds refBounds, double spacing = 0) { fixedY = refBounds.fixedY + refBounds.OuterHeight + spacing; return this; }
+        public ElementBounds FixedRightOf(ElementBounds leftBounds, double leftSpacing = 0) { fixedX = leftBounds.fixedX + leftBounds.OuterWidth + leftSpacing; return this; }
+
+        public ElementBounds CopyOffsetedSibling(double fixedDeltaX = 0, double fixedDeltaY = 0, double fixedDeltaWidth = 0, double fixedDeltaHeight = 0)
+        {
+            var copy = FlatCopy();
+            copy.fixedX += fixedDeltaX; copy.fixedY += fixedDeltaY; copy.fixedWidth += fixedDeltaWidth; copy.fixedHeight += fixedDeltaHeight;
+            return copy;
+        }
+
+        /// <summary>A new parent of this box's size and place, holding this box at its origin.</summary>
+        public ElementBounds ForkBoundingParent(double leftSpacing = 0, double topSpacing = 0, double rightSpacing = 0, double bottomSpacing = 0)
+        {
+            var parent = Fixed(fixedX, fixedY, fixedWidth + leftSpacing + rightSpacing, fixedHeight + topSpacing + bottomSpacing);
+            fixedX = leftSpacing; fixedY = topSpacing;
+            parent.WithChild(this);
+            return parent;
+        }
+
+        public void MarkDirtyRecursive() { }
+
+        public Vec2d PositionInside(int posX, int posY) => PointInside(posX, posY) ? new Vec2d(posX - absX, posY - absY) : null;
+
+        /// <summary>The absolute place is computed from the parents when read, so there is nothing to cache.</summary>
+        public void CalcWorldBounds() { }
+
+        public bool PointInside(double x, double y) => x >= absX && x < absX + OuterWidth && y >= absY && y < absY + OuterHeight;
+
+        public override string ToString() => (int)absX + "," + (int)absY + " " + (int)OuterWidth + "x" + (int)OuterHeight;
     }
 
-    public class MouseEvent
+    /// <summary>The composers of one dialog by key; a missing key reads as null.</summary>
+    public class DialogComposers : IEnumerable<KeyValuePair<string, GuiComposer>>
     {
-        public int X, Y;
-        public bool Handled;
+        readonly Dictionary<string, GuiComposer> composers = new Dictionary<string, GuiComposer>();
+
+        public GuiComposer this[string key]
+        {
+            get => composers.TryGetValue(key, out var c) ? c : null;
+            set => composers[key] = value;
+        }
+
+        public IEnumerable<GuiComposer> Values => composers.Values;
+        public void Remove(string key) => composers.Remove(key);
+        public bool ContainsKey(string key) => composers.ContainsKey(key);
+        public void ClearComposers() { foreach (var c in composers.Values) c.Dispose(); composers.Clear(); }
+        public IEnumerator<KeyValuePair<string, GuiComposer>> GetEnumerator() => composers.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    public abstract partial class GuiDialog : IDisposable
+    {
+        protected ICoreClientAPI capi;
+        protected bool opened;
+        public DialogComposers Composers = new DialogComposers();
+
+        protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
+
+        public virtual string ToggleKeyCombinationCode => null;
+        public virtual string DebugName => GetType().Name;
+        public virtual bool IsOpened() => opened;
+        public virtual void OnGuiOpened() { }
+        public virtual void OnGuiClosed() { }
+
+        public virtual bool TryOpen()
+        {
+            if (opened) return false;
+            opened = true;
+            if (!capi.Gui.LoadedGuis.Contains(this)) capi.Gui.RegisterDialog(this);
+            if (!capi.Gui.OpenedGuis.Contains(this)) capi.Gui.OpenedGuis.Add(this);
+            OnGuiOpened();
+            return true;
+        }
+
+        public virtual bool TryClose()
+        {
+            if (!opened) return false;
+            opened = false;
+            capi.Gui.OpenedGuis.Remove(this);
+            OnGuiClosed();
+            return true;
+        }
+
+        /// <summary>The dialog's toggle hotkey: opens a closed dialog, closes an open one.</summary>
+        public virtual bool OnKeyCombinationToggle(KeyCombination viaKeyComb)
+        {
+            if (IsOpened()) TryClose(); else TryOpen();
+            return true;
+        }
+
+        /// <summary>True while the dialog takes every key for itself (hotkeys stay unfired).</summary>
+        public virtual bool CaptureAllInputs() => false;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnMouseWheel(MouseWheelEventArgs args)
+        {
+            foreach (var composer in Composers.Values.ToList())
+            {
+                composer.OnMouseWheel(args);
+                if (args.IsHandled) return;
+            }
+        }
+
+        /// <summary>Every composer sees the click, so a text box elsewhere loses its focus.</summary>
+        public virtual void OnMouseDown(MouseEvent args)
+        {
+            foreach (var composer in Composers.Values.ToList()) composer.OnMouseDown(args);
+        }
+
+        public virtual void OnKeyPress(KeyEvent args)
+        {
+            foreach (var composer in Composers.Values.ToList())
+            {
+                composer.OnKeyPress(args);
+                if (args.Handled) return;
+            }
+        }
+
+        public virtual void OnRenderGUI(float deltaTime)
+        {
+            foreach (var composer in Composers.Values.ToList()) composer.Render(deltaTime);
+        }
+
+        public virtual string DialogTitle { get; protected set; }
+
+        /// <summary>What a frame shows of the dialog.</summary>
+        public virtual string Describe() => "dialog \"" + DialogTitle + "\"";
+
+        public virtual void Dispose() => TryClose();
+    }
+
+    /// <summary>Builds a dialog's elements; keyed elements can be fetched back.</summary>
+    public class GuiComposer : IDisposable
+    {
+        public readonly ICoreClientAPI Api;
+        public readonly string DialogName;
+        public ElementBounds Bounds;
+        public readonly List<GuiElement> Elements = new List<GuiElement>();
+        public readonly Dictionary<string, GuiElement> KeyedElements = new Dictionary<string, GuiElement>();
+        public bool Composed, Disposed;
+        readonly Stack<ElementBounds> clips = new Stack<ElementBounds>();
+
+        public GuiComposer(ICoreClientAPI api, ElementBounds bounds, string dialogName)
+        {
+            Api = api; Bounds = bounds; DialogName = dialogName;
+        }
+
+        public GuiComposer(ICoreClientAPI capi, string dialogName, ElementBounds bounds) : this(capi, bounds, dialogName) { }
+
+        public GuiComposer AddElement(GuiElement element, string key = null)
+        {
+            element.Key = key;
+            element.ClipBounds = clips.Count > 0 ? clips.Peek() : null;
+            if (element.Bounds.ParentBounds == null && element.Bounds != Bounds) element.Bounds.WithParent(Bounds);
+            Elements.Add(element);
+            if (key != null) KeyedElements[key] = element;
+            return this;
+        }
+
+        public GuiComposer AddStaticElement(GuiElement element, string key = null) => AddElement(element, key);
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(element, key);
+
+        public GuiComposer BeginClip(ElementBounds bounds)
+        {
+            if (bounds.ParentBounds == null) bounds.WithParent(Bounds);
+            clips.Push(bounds);
+            return this;
+        }
+
+        public GuiComposer EndClip()
+        {
+            clips.Pop();
+            return this;
+        }
+
+        public GuiElement GetElement(string key) => KeyedElements.TryGetValue(key, out var e) ? e : null;
+
+        public GuiComposer Compose(bool focusFirstElement = true)
+        {
+            Composed = true;
+            foreach (var element in Elements) element.ComposeElements();
+            if (focusFirstElement) Elements.FirstOrDefault(e => e.Focusable)?.OnFocusGained();
+            return this;
+        }
+
+        public void UnfocusOwnElements()
+        {
+            foreach (var element in Elements) if (element.HasFocus) element.OnFocusLost();
+        }
+
+        public void FocusElement(GuiElement element)
+        {
+            UnfocusOwnElements();
+            element.OnFocusGained();
+        }
+
+        public void OnMouseDown(MouseEvent args)
+        {
+            foreach (var element in Elements.ToList())
+            {
+                bool inside = element.Enabled && element.IsPositionInside(args.X, args.Y);
+                if (!inside || !element.Focusable) { if (element.HasFocus) element.OnFocusLost(); }
+                else if (!element.HasFocus) element.OnFocusGained();
+                if (!inside) continue;
+                element.OnMouseDownOnElement(Api, args);
+                args.Handled = true;
+            }
+        }
+
+        public void OnMouseWheel(MouseWheelEventArgs args)
+        {
+            foreach (var element in Elements.Where(e => e.Enabled && e.IsPositionInside(Api.Input.MouseX, Api.Input.MouseY)).ToList())
+            {
+                element.OnMouseWheel(Api, args);
+                if (args.IsHandled) return;
+            }
+        }
+
+        public void OnKeyPress(KeyEvent args)
+        {
+            foreach (var element in Elements.Where(e => e.HasFocus).ToList())
+            {
+                element.OnKeyPress(Api, args);
+                if (args.Handled) return;
+            }
+        }
+
+        public void Render(float deltaTime)
+        {
+            foreach (var element in Elements) if (element.Enabled) element.RenderInteractiveElements(deltaTime);
+        }
+
+        public void Dispose()
+        {
+            Disposed = true;
+            foreach (var element in Elements) element.Dispose();
+        }
+
+        public GuiComposer AddHorizontalTabs(GuiTab[] tabs, ElementBounds bounds, Action<int> onTabClicked, CairoFont font, CairoFont selectedFont, string key = null)
+            => AddElement(new GuiElementHorizontalTabs(Api, tabs, font, selectedFont, bounds, onTabClicked), key);
+        public GuiComposer AddCellList<T>(ElementBounds bounds, OnRequireCell<T> cellCreator, IEnumerable<T> cells = null, string key = null)
+            => AddElement(new GuiElementCellList<T>(Api, bounds, cellCreator, cells), key);
+        public GuiElementHorizontalTabs GetHorizontalTabs(string key) => GetElement(key) as GuiElementHorizontalTabs;
+        public GuiElementCellList<T> GetCellList<T>(string key) => GetElement(key) as GuiElementCellList<T>;
+        public GuiElementTextButton GetButton(string key) => GetElement(key) as GuiElementTextButton;
+        public void ReCompose() => Compose(false);
+
+        /// <summary>What each element would draw, one line each, as a frame prints it.</summary>
+        public IEnumerable<string> DescribeFrame() => Elements.Select(e => e.DescribeFrame());
+
+        /// <summary>The texts it shows: the title and the texts.</summary>
+        public IEnumerable<string> Texts() => Elements.Select(e => e switch
+        {
+            GuiElementDialogTitleBar title => title.Text,
+            GuiElementDynamicText text => text.Text,
+            GuiElementStaticText text => text.Text,
+            _ => null
+        }).Where(t => !string.IsNullOrEmpty(t));
+    }
+
+    /// <summary>One part of a composed dialog. Drawing describes the element in lines the host prints on a frame.</summary>
     public abstract class GuiElement : IDisposable
     {
         protected ICoreClientAPI api;
         public ElementBounds Bounds;
+        public ElementBounds ClipBounds;
+        public string Key;
+        public bool Enabled = true;
+        public bool HasFocus;
+        public virtual bool Focusable => false;
 
         protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
 
+        public virtual bool IsPositionInside(int posX, int posY)
+            => Bounds.PointInside(posX, posY) && (ClipBounds == null || ClipBounds.PointInside(posX, posY));
+
+        public virtual void ComposeElements() { }
         public virtual void ComposeElements(Context ctx, ImageSurface surface) { }
         public virtual void RenderInteractiveElements(float deltaTime) { }
-        public virtual bool IsPositionInside(int posX, int posY) => Bounds.PositionInside(posX, posY) != null;
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void OnMouseWheel(ICoreClientAPI api, MouseWheelEventArgs args) { }
+        public virtual void OnKeyPress(ICoreClientAPI api, KeyEvent args) { }
+        public virtual void OnFocusGained() => HasFocus = true;
+        public virtual void OnFocusLost() => HasFocus = false;
         public virtual void Dispose() { }
+
+        /// <summary>What the element shows, one line per drawn part, with its place on screen.</summary>
+        public virtual IEnumerable<string> Describe() { yield return GetType().Name + " at " + Bounds; }
 
         protected Context genContext(ImageSurface surface) => new Context(surface);
         protected void generateTexture(ImageSurface surface, ref LoadedTexture intoTexture)
@@ -174,14 +432,14 @@ namespace Vintagestory.API.Client
             intoTexture.Assign(surface);
         }
 
-        /// <summary>What the element would draw, as the host prints it on a frame: by default its child elements and the stacks in its slots.</summary>
-        public virtual string Describe()
+        /// <summary>What the element would draw, as the host prints it in a dialog's frame lines: by default its child elements and the stacks in its slots.</summary>
+        public virtual string DescribeFrame()
         {
             var parts = new List<string>();
             foreach (var field in GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 var value = field.GetValue(this);
-                if (value is GuiElement element && element != this) parts.Add(element.Describe());
+                if (value is GuiElement element && element != this) parts.Add(element.DescribeFrame());
                 else if (value is ItemSlot slot && !slot.Empty) parts.Add("item " + slot.StackSize + "x " + slot.Itemstack.GetName());
             }
             return GetType().Name + (parts.Count > 0 ? ": " + string.Join(" | ", parts) : "");
@@ -191,7 +449,8 @@ namespace Vintagestory.API.Client
     public class GuiElementDialogBackground : GuiElement
     {
         public GuiElementDialogBackground(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
-        public override string Describe() => "background " + Bounds;
+        public override string DescribeFrame() => "background " + Bounds;
+        public override IEnumerable<string> Describe() { yield return "dialog background at " + Bounds; }
     }
 
     public class GuiElementDialogTitleBar : GuiElement
@@ -200,13 +459,15 @@ namespace Vintagestory.API.Client
         readonly Action onClose;
 
         public GuiElementDialogTitleBar(ICoreClientAPI capi, string text, Action onClose, ElementBounds bounds) : base(capi, bounds) { Text = text; this.onClose = onClose; }
-        public override string Describe() => "title '" + Text + "'";
+        public override string DescribeFrame() => "title '" + Text + "'";
+        public override IEnumerable<string> Describe() { yield return "title \"" + Text + "\" at " + Bounds; }
     }
 
     public class GuiElementInset : GuiElement
     {
         public GuiElementInset(ICoreClientAPI capi, ElementBounds bounds) : base(capi, bounds) { }
-        public override string Describe() => "inset " + Bounds;
+        public override string DescribeFrame() => "inset " + Bounds;
+        public override IEnumerable<string> Describe() { yield return "inset at " + Bounds; }
     }
 
     public class GuiElementStaticText : GuiElement
@@ -215,7 +476,8 @@ namespace Vintagestory.API.Client
         public CairoFont Font;
 
         public GuiElementStaticText(ICoreClientAPI capi, string text, EnumTextOrientation orientation, ElementBounds bounds, CairoFont font) : base(capi, bounds) { Text = text; Font = font; }
-        public override string Describe() => "text '" + Text + "'";
+        public override string DescribeFrame() => "text '" + Text + "'";
+        public override IEnumerable<string> Describe() { yield return "text \"" + Text + "\" at " + Bounds; }
     }
 
     public class GuiElementDynamicText : GuiElement
@@ -223,10 +485,12 @@ namespace Vintagestory.API.Client
         public CairoFont Font;
         public string Text;
 
-        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font; }
+        public GuiElementDynamicText(ICoreClientAPI capi, string text, CairoFont font, ElementBounds bounds) : base(capi, bounds) { Text = text; Font = font ?? new CairoFont(); }
+        public GuiElementDynamicText(ICoreClientAPI capi, string text, ElementBounds bounds) : this(capi, text, null, bounds) { }
 
         public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
-        public override string Describe() => "text '" + Text + "' color (" + string.Join(", ", Font.Color) + ") at " + Bounds;
+        public override string DescribeFrame() => "text '" + Text + "' color (" + string.Join(", ", Font.Color) + ") at " + Bounds;
+        public override IEnumerable<string> Describe() { yield return "text \"" + Text + "\" at " + Bounds; }
     }
 
     public abstract class RichTextComponentBase
@@ -280,14 +544,7 @@ namespace Vintagestory.API.Client
 
         public void BeforeCalcBounds() => TotalHeight = Bounds.fixedHeight;
         public void Compose(bool genTextureLater = false) { }
-        public override string Describe() => "richtext '" + string.Concat(Components.Select(c => c.DisplayText)) + "'";
-    }
-
-    public class GuiTab
-    {
-        public string Name;
-        public int DataInt;
-        public bool Active;
+        public override string DescribeFrame() => "richtext '" + string.Concat(Components.Select(c => c.DisplayText)) + "'";
     }
 
     public class GuiElementHorizontalTabs : GuiElement
@@ -310,13 +567,12 @@ namespace Vintagestory.API.Client
             if (callhandler) handler?.Invoke(tabs[selectedIndex].DataInt);
         }
 
-        public override string Describe() => "tabs " + string.Join(", ", tabs.Select((t, i) => (i == activeElement ? "[" + t.Name + "]" : t.Name)));
+        public override string DescribeFrame() => "tabs " + string.Join(", ", tabs.Select((t, i) => (i == activeElement ? "[" + t.Name + "]" : t.Name)));
     }
 
     public class GuiElementTextButton : GuiElement
     {
         public string Text;
-        public bool Enabled = true;
         readonly ActionConsumable onClick;
 
         public GuiElementTextButton(ICoreClientAPI capi, string text, CairoFont font, CairoFont hoverFont, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal) : base(capi, bounds)
@@ -324,19 +580,11 @@ namespace Vintagestory.API.Client
             Text = text; this.onClick = onClick;
         }
 
-        public bool Click() => Enabled && onClick();
-        public override string Describe() => "button '" + Text + "'" + (Enabled ? "" : " (disabled)");
-    }
+        public GuiElementTextButton(ICoreClientAPI capi, string text, ActionConsumable onClick, ElementBounds bounds) : this(capi, text, null, null, onClick, bounds) { }
 
-    public class GuiElementScrollbar : GuiElement
-    {
-        public float VisibleHeight, TotalHeight;
-        readonly Action<float> onNewScrollbarValue;
-
-        public GuiElementScrollbar(ICoreClientAPI capi, Action<float> onNewScrollbarValue, ElementBounds bounds) : base(capi, bounds) { this.onNewScrollbarValue = onNewScrollbarValue; }
-
-        public void SetHeights(float visibleHeight, float totalHeight) { VisibleHeight = visibleHeight; TotalHeight = totalHeight; }
-        public override string Describe() => "scrollbar " + VisibleHeight + "/" + TotalHeight;
+        public bool Click() => Enabled && (onClick?.Invoke() ?? false);
+        public override IEnumerable<string> Describe() { yield return "button \"" + Text + "\" at " + Bounds; }
+        public override string DescribeFrame() => "button '" + Text + "'" + (Enabled ? "" : " (disabled)");
     }
 
     public interface IGuiElementCell : IDisposable
@@ -381,146 +629,23 @@ namespace Vintagestory.API.Client
             elementCells[index].OnMouseUpOnElement(new MouseEvent(), index);
         }
 
-        public override string Describe() => "list of " + elementCells.Count + (elementCells.Count == 0 ? "" : ": " + string.Join(" / ", elementCells.Select(c => (c as GuiElement)?.Describe() ?? c.ToString())));
-    }
-
-    public class GuiComposer : IDisposable
-    {
-        readonly ICoreClientAPI capi;
-        public readonly string DialogName;
-        public readonly ElementBounds Bounds;
-        public readonly List<GuiElement> Elements = new List<GuiElement>();
-        readonly Dictionary<string, GuiElement> byKey = new Dictionary<string, GuiElement>();
-        public bool Composed;
-        public bool Disposed;
-
-        public GuiComposer(ICoreClientAPI capi, string dialogName, ElementBounds bounds) { this.capi = capi; DialogName = dialogName; Bounds = bounds; }
-
-        public GuiComposer AddElement(GuiElement element, string key = null)
-        {
-            Elements.Add(element);
-            if (key != null) byKey[key] = element;
-            return this;
-        }
-
-        public GuiElement GetElement(string key) => byKey.TryGetValue(key, out var element) ? element : null;
-
-        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true, double strokeWidth = 5, float alpha = 0.75f)
-            => AddElement(new GuiElementDialogBackground(capi, bounds));
-        public GuiComposer AddDialogTitleBar(string text, Action onClose = null, CairoFont font = null, ElementBounds bounds = null)
-            => AddElement(new GuiElementDialogTitleBar(capi, text, onClose, bounds ?? ElementBounds.Fill));
-        public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
-            => AddElement(new GuiElementDynamicText(capi, text, font, bounds), key);
-        public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
-            => AddElement(new GuiElementStaticText(capi, text, font.Orientation, bounds, font), key);
-        public GuiComposer AddHorizontalTabs(GuiTab[] tabs, ElementBounds bounds, Action<int> onTabClicked, CairoFont font, CairoFont selectedFont, string key = null)
-            => AddElement(new GuiElementHorizontalTabs(capi, tabs, font, selectedFont, bounds, onTabClicked), key);
-        public GuiComposer AddInset(ElementBounds bounds, int depth = 4, float brightness = 0.85f) => AddElement(new GuiElementInset(capi, bounds));
-        public GuiComposer AddCellList<T>(ElementBounds bounds, OnRequireCell<T> cellCreator, IEnumerable<T> cells = null, string key = null)
-            => AddElement(new GuiElementCellList<T>(capi, bounds, cellCreator, cells), key);
-        public GuiComposer AddVerticalScrollbar(Action<float> onNewScrollbarValue, ElementBounds bounds, string key = null)
-            => AddElement(new GuiElementScrollbar(capi, onNewScrollbarValue, bounds), key);
-        public GuiComposer AddSmallButton(string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null)
-            => AddElement(new GuiElementTextButton(capi, text, CairoFont.WhiteSmallText(), CairoFont.WhiteSmallText(), onClick, bounds, style), key);
-        public GuiComposer BeginChildElements(ElementBounds bounds) => this;
-        public GuiComposer EndChildElements() => this;
-        public GuiComposer BeginClip(ElementBounds clipBounds) => this;
-        public GuiComposer EndClip() => this;
-
-        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
-        public GuiElementHorizontalTabs GetHorizontalTabs(string key) => GetElement(key) as GuiElementHorizontalTabs;
-        public GuiElementCellList<T> GetCellList<T>(string key) => GetElement(key) as GuiElementCellList<T>;
-        public GuiElementTextButton GetButton(string key) => GetElement(key) as GuiElementTextButton;
-        public GuiElementScrollbar GetScrollbar(string key) => GetElement(key) as GuiElementScrollbar;
-
-        public GuiComposer Compose(bool focusFirstElement = true) { Composed = true; return this; }
-        public void ReCompose() => Composed = true;
-        public void Dispose() => Disposed = true;
-
-        public IEnumerable<string> Describe() => Elements.Select(e => e.Describe());
-
-        /// <summary>The texts it shows: the title and the texts.</summary>
-        public IEnumerable<string> Texts() => Elements.Select(e => e switch
-        {
-            GuiElementDialogTitleBar title => title.Text,
-            GuiElementDynamicText text => text.Text,
-            GuiElementStaticText text => text.Text,
-            _ => null
-        }).Where(t => !string.IsNullOrEmpty(t));
-    }
-
-    public static class GuiElementDynamicTextHelper
-    {
-        public static GuiComposer AddDynamicText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
-            => composer.AddDynamicText(text, font, bounds, key);
-
-        public static GuiElementDynamicText GetDynamicText(this GuiComposer composer, string key) => composer.GetDynamicText(key);
-    }
-
-    public abstract class GuiDialog : IDisposable
-    {
-        protected ICoreClientAPI capi;
-        protected bool opened;
-
-        protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
-
-        public GuiComposer SingleComposer { get; set; }
-        public virtual string ToggleKeyCombinationCode => null;
-        public virtual bool Focusable => true;
-        public virtual bool IsOpened() => opened;
-
-        /// <summary>Opens the dialog; an open dialog counts among the loaded ones.</summary>
-        public virtual bool TryOpen()
-        {
-            if (opened) return true;
-            opened = true;
-            capi.Gui.RegisterDialog(this);
-            OnGuiOpened();
-            return true;
-        }
-
-        public virtual bool TryClose()
-        {
-            if (!opened) return true;
-            opened = false;
-            OnGuiClosed();
-            return true;
-        }
-
-        public virtual void OnGuiOpened() { }
-        public virtual void OnGuiClosed() { }
-        public virtual void Dispose() => SingleComposer?.Dispose();
-    }
-
-    public abstract class GuiDialogGeneric : GuiDialog
-    {
-        public string DialogTitle;
-        protected GuiDialogGeneric(string dialogTitle, ICoreClientAPI capi) : base(capi) { DialogTitle = dialogTitle; }
+        public override string DescribeFrame() => "list of " + elementCells.Count + (elementCells.Count == 0 ? "" : ": " + string.Join(" / ", elementCells.Select(c => (c as GuiElement)?.DescribeFrame() ?? c.ToString())));
     }
 
     public class HudElement : GuiDialog
     {
         public HudElement(ICoreClientAPI capi) : base(capi) { }
         public override bool Focusable => false;
+        public override EnumDialogType DialogType => EnumDialogType.HUD;
     }
 
-    public interface IGuiAPI
+    public static class GuiElementDynamicTextHelper
     {
-        List<GuiDialog> LoadedGuis { get; }
-        List<GuiDialog> OpenedGuis { get; }
-        void RegisterDialog(params GuiDialog[] dialogs);
-        GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
-    }
+        public static GuiComposer AddDynamicText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null)
+            => composer.AddElement(new GuiElementDynamicText(composer.Api, text, font, bounds), key);
 
-    public class WorldInteraction
-    {
-        public string ActionLangCode;
-        public string HotKeyCode;
-        public EnumMouseButton MouseButton;
-        public ItemStack[] Itemstacks;
+        public static GuiElementDynamicText GetDynamicText(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementDynamicText;
     }
-
-    public enum EnumMouseButton { Left, Middle, Right, None }
 
     public enum EnumItemRenderTarget { Gui, HandFp, HandTp, HandTpOff, Ground }
 

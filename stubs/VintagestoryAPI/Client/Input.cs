@@ -1,12 +1,15 @@
-// Stand-in for the engine's client input: hotkeys, key codes and the in-world mouse action event.
+// Stand-in for the engine's client input: hotkeys, key codes, the mouse position and buttons, and the in-world mouse action event.
+using System.Collections.Generic;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
     public enum GlKeys
     {
-        Unknown = 0,
-        A = 83, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
+        Unknown = 0, ShiftLeft = 1, ShiftRight = 2, ControlLeft = 3, ControlRight = 4, AltLeft = 5, AltRight = 6,
+        Escape = 50, Enter = 51, Tab = 52, BackSpace = 53,
+        Number0 = 100, Number1, Number2, Number3, Number4, Number5, Number6, Number7, Number8, Number9,
+        A = 200, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 
     public enum HotkeyType { MovementControls, MouseModifiers, CharacterControls, HelpAndOverlays, GUIOrOtherControls, InventoryHotkeys, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseControls }
@@ -25,8 +28,14 @@ namespace Vintagestory.API.Client
         public string Code;
         public string Name;
         public KeyCombination CurrentMapping;
+        public KeyCombination DefaultMapping;
         public HotkeyType KeyCombinationType;
         public ActionConsumable<KeyCombination> Handler;
+    }
+
+    public class MouseButtonState
+    {
+        public bool Left, Middle, Right;
     }
 
     public delegate void OnEntityAction(EnumEntityAction action, bool on, ref EnumHandling handled);
@@ -42,5 +51,9 @@ namespace Vintagestory.API.Client
         int MouseY { get; }
         void TriggerOnMouseEnterSlot(ItemSlot slot);
         void TriggerOnMouseLeaveSlot(ItemSlot slot);
+        MouseButtonState MouseButton { get; }
+        MouseButtonState InWorldMouseButton { get; }
+        Dictionary<string, HotKey> HotKeys { get; }
+        bool IsHotKeyPressed(string hotKeyCode);
     }
 }

@@ -1,16 +1,45 @@
-// Stand-in for the engine's client rendering: meshes, renderers, the tesselator and the render API; nothing is drawn.
+// Stand-in for the engine's client rendering: meshes, renderers called each frame, the tesselator, textures, texture
+// atlases, quad meshes drawn with the standard shader, and the render API. Nothing is drawn: the host records each draw
+// and prints it on `frame`.
 using System;
+using System.Collections.Generic;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
     public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+
+    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay }
 
     public interface IRenderer : IDisposable
     {
         double RenderOrder { get; }
         int RenderRange { get; }
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
+    }
+
+    /// <summary>A texture on the graphics card, known by its id; 0 means nothing is loaded.</summary>
+    public class LoadedTexture : IDisposable
+    {
+        protected ICoreClientAPI capi;
+        public int TextureId;
+        public int Width;
+        public int Height;
+        public bool IgnoreUndisposed;
+
+        public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) { this.capi = capi; TextureId = textureId; Width = width; Height = height; }
+
+        static int nextId = 1;
+        /// <summary>Takes the surface's size, as a new texture.</summary>
+        public void Assign(Cairo.ImageSurface surface) { TextureId = nextId++; Width = surface.Width; Height = surface.Height; }
+
+        public virtual void Dispose()
+        {
+            if (TextureId != 0) capi?.Render.DeleteTexture(TextureId);
+            TextureId = 0;
+        }
     }
 
     /// <summary>Vertex positions of a mesh (x, y, z per vertex) and what it was made from.</summary>
@@ -71,6 +100,8 @@ namespace Vintagestory.API.Client
 
         public byte[] Rgba;
         public short[] RenderPassesAndExtraBits;
+        public float[] Uv;
+        public int[] Indices;
 
         public MeshData Translate(Vintagestory.API.MathTools.Vec3f offset) => offset == null ? this : Translate(offset.X, offset.Y, offset.Z);
 
@@ -116,8 +147,22 @@ namespace Vintagestory.API.Client
     {
         public MeshData Data;
         public bool Disposed;
+        public MeshRef() { }
         public MeshRef(MeshData data) { Data = data; }
         public void Dispose() => Disposed = true;
+    }
+
+    public static class QuadMeshUtil
+    {
+        /// <summary>A quad two units wide and high, centred on the origin, facing +Z.</summary>
+        public static MeshData GetQuad() => new MeshData
+        {
+            xyz = new float[] { -1, -1, 0, 1, -1, 0, 1, 1, 0, -1, 1, 0 },
+            Uv = new float[] { 0, 0, 1, 0, 1, 1, 0, 1 },
+            Indices = new[] { 0, 1, 2, 0, 2, 3 },
+            VerticesCount = 4,
+            IndicesCount = 6
+        };
     }
 
     public interface IShaderProgram
@@ -140,7 +185,7 @@ namespace Vintagestory.API.Client
         void DeleteMesh(MeshRef meshRef);
         void RenderMesh(MeshRef meshRef);
         /// <summary>The standard shader, in use, lit for the given block position.</summary>
-        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null);
         float[] CameraMatrixOriginf { get; }
         float[] CurrentProjectionMatrix { get; }
         Vintagestory.API.MathTools.Vec3d CameraPos { get; }
@@ -149,6 +194,19 @@ namespace Vintagestory.API.Client
         void PopScissor();
         void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true);
         void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50);
+        int FrameWidth { get; }
+        int FrameHeight { get; }
+        void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null);
+        void RenderTextureIntoTexture(LoadedTexture fromTexture, float sourceX, float sourceY, float sourceWidth, float sourceHeight, LoadedTexture intoTexture, float targetX, float targetY, float alphaTest = 0.005f);
+        void BindTexture2d(int textureid);
+        void DeleteTexture(int textureid);
+        TextureAtlasPosition GetTextureAtlasPosition(ItemStack itemstack);
+        bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0, float scale = 1);
+        double[] PerspectiveProjectionMat { get; }
+        double[] CameraMatrixOrigin { get; }
+        void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard);
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null);
+        void GLDeleteTexture(int textureId);
     }
 
     /// <summary>Where a block's tesselation puts its meshes.</summary>
@@ -165,12 +223,14 @@ namespace Vintagestory.API.Client
     public class TextureAtlasPosition
     {
         public int atlasTextureId;
+        public byte atlasNumber;
         public float x1, y1, x2, y2;
     }
 
     public interface ITextureAtlasAPI
     {
         TextureAtlasPosition[] Positions { get; }
+        List<LoadedTexture> AtlasTextures { get; }
         TextureAtlasPosition this[AssetLocation textureLocation] { get; }
         TextureAtlasPosition UnknownTexturePosition { get; }
         Vintagestory.API.MathTools.Size2i Size { get; }

@@ -62,6 +62,8 @@ namespace Vintagestory.API.Common
         /// <summary>The code without the domain when it is the game's.</summary>
         public string ToShortString() => Domain == GameDomain ? Path : ToString();
         public bool EndsWithWildCard => Path != null && Path.EndsWith("*");
+        public string FirstCodePart() => Path.Split('-')[0];
+        public string SecondCodePart() { var parts = Path.Split('-'); return parts.Length > 1 ? parts[1] : null; }
     }
 
     public interface ILogger

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public class Block : CollectibleObject
+    public partial class Block : CollectibleObject
     {
         public int BlockId { get => Id; set => Id = value; }
         public string EntityClass;
@@ -71,6 +71,7 @@ namespace Vintagestory.API.Common
                 if (handled == EnumHandling.PreventSubsequent) return;
             }
             if (preventDefault) return;
+            world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
             if (world.Side == EnumAppSide.Server)
             {
                 foreach (var drop in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? new ItemStack[0])
@@ -130,19 +131,15 @@ namespace Vintagestory.API.Common
             foreach (var behavior in BlockBehaviors) dsc.Append(behavior.GetHeldBlockInfo(world, inSlot));
         }
 
-        /// <summary>Right-click on the placed block; true if it did something (the client then asks the server).</summary>
-        public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
         /// <summary>How easily another block replaces this one (air 9999; above 6000 counts as free space).</summary>
         public int Replaceable;
-        public System.Collections.Generic.Dictionary<string, CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, CompositeTexture>();
+        public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
         public CompositeShape Shape;
         public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos) { }
         /// <summary>Which faces (by BlockFacing.Index) are solid: all six by default.</summary>
         public bool[] SideSolid = { true, true, true, true, true, true };
-
-        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000 && Replaceable > block.Replaceable;
 
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideSolid[blockFace.Index];
 
@@ -188,6 +185,12 @@ namespace Vintagestory.API.Common
         /// <summary>A full cube unless the type says otherwise.</summary>
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
         public float Resistance = 2f;
+        public EnumMatterState MatterState = EnumMatterState.Solid;
+
+        public virtual bool IsLiquid() => MatterState == EnumMatterState.Liquid;
+
+        /// <summary>Air (or a block at least as replaceable as the other) gives way to the other block.</summary>
+        public virtual bool IsReplacableBy(Block block) => BlockId == 0 || Replaceable >= 6000 && Replaceable > block.Replaceable || IsLiquid() && block.IsLiquid();
     }
 
     public abstract class BlockBehavior : CollectibleBehavior

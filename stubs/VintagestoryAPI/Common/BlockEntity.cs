@@ -7,7 +7,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class BlockEntity
+    public abstract partial class BlockEntity
     {
         public ICoreAPI Api;
         public BlockPos Pos;
@@ -68,5 +68,6 @@ namespace Vintagestory.API.Common
 
         /// <summary>Adds the block's meshes when its chunk is tesselated on the client; true if the default block mesh is to be left out.</summary>
         public virtual bool OnTesselation(Vintagestory.API.Client.ITerrainMeshPool mesher, Vintagestory.API.Client.ITesselatorAPI tessThreadTesselator) => false;
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
     }
 }

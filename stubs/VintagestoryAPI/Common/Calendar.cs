@@ -9,5 +9,6 @@ namespace Vintagestory.API.Common
         float HoursPerDay { get; }
         int DaysPerMonth { get; }
         int DaysPerYear { get; }
+        float GetDayLightStrength(double x, double z);
     }
 }

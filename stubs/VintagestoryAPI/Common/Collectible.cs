@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public abstract class CollectibleObject
+    public abstract partial class CollectibleObject
     {
         public int Id;
         public AssetLocation Code;
@@ -69,8 +69,9 @@ namespace Vintagestory.API.Common
         public virtual bool CanSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemStack inputStack, ItemStack outputStack)
         {
             var props = GetCombustibleProperties(world, inputStack, null);
+            if (props?.SmeltedStack != null && props.SmeltedStack.ResolvedItemstack == null) props.SmeltedStack.Resolve(world, null, false);
             var smelted = props?.SmeltedStack?.ResolvedItemstack;
-            if (smelted == null || inputStack.StackSize < props.SmeltedRatio) return false;
+            if (smelted == null || inputStack == null || inputStack.StackSize < props.SmeltedRatio) return false;
             return outputStack == null || outputStack.Equals(world, smelted, GlobalConstants.IgnoredStackAttributes);
         }
 
@@ -141,6 +142,7 @@ namespace Vintagestory.API.Common
 
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public bool IsMissing;
+        public EnumTool? Tool;
     }
 
     public class Item : CollectibleObject
@@ -149,7 +151,7 @@ namespace Vintagestory.API.Common
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 
-    public abstract class CollectibleBehavior
+    public abstract partial class CollectibleBehavior
     {
         public CollectibleObject collObj;
 

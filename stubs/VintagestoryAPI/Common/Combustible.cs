@@ -16,7 +16,7 @@ namespace Vintagestory.API.Common
         [JsonProperty("code")]
         string CodeText { get => Code?.ToString(); set => Code = value == null ? null : new AssetLocation(value); }
 
-        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, bool printWarningOnError = true)
+        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging = null, bool printWarningOnError = true)
         {
             if (Type == EnumItemClass.Block)
             {

@@ -1,18 +1,25 @@
-// Stand-in for the engine's damage sources and the entity death event.
+// Stand-in for the engine's damage sources, the entity death event and small interaction types (slot change events, block layers).
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
     public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Suicide, Internal, Entity, Explosion, Machine, Unknown, Weather, Bleed }
 
-    public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
+    public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury, Acid }
 
-    public class DamageSource
+    public partial class DamageSource
     {
         public EnumDamageSource Source;
         public EnumDamageType Type;
         public Entity SourceEntity;
         public Entity CauseEntity;
+        public Block SourceBlock;
+        public Vec3d SourcePos;
+        public int DamageTier;
+        public float KnockbackStrength = 1f;
+        public bool IgnoreInvFrames;
+        public float YDirKnockbackDiv = 1f;
 
         /// <summary>Who is to blame: the cause (the shooter of a projectile), else the source.</summary>
         public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
@@ -21,4 +28,35 @@ namespace Vintagestory.API.Common
     public delegate void EntityDeathDelegate(Entity entity, DamageSource damageSource);
 
     public delegate void EntityDelegate(Entity entity);
+
+    public class ActiveSlotChangeEventArgs
+    {
+        public int FromSlot { get; }
+        public int ToSlot { get; }
+
+        public ActiveSlotChangeEventArgs(int fromSlot, int toSlot) { FromSlot = fromSlot; ToSlot = toSlot; }
+    }
+
+    public enum EnumMouseButton { Left, Middle, Right, Button4, Button5, None = 255 }
+
+    /// <summary>One line of the held-item or block interaction help.</summary>
+    public class WorldInteraction
+    {
+        public string ActionLangCode;
+        public EnumMouseButton MouseButton;
+        public string HotKeyCode;
+        public string[] HotKeyCodes;
+        public ItemStack[] Itemstacks;
+        public bool RequireFreeHand;
+    }
+
+    public class BlockLayersAccess
+    {
+        public const int Default = 0;
+        public const int Solid = 1;
+        public const int Fluid = 2;
+        public const int SolidBlocks = 1;
+        public const int FluidOrSolid = 3;
+        public const int MostSolid = 4;
+    }
 }

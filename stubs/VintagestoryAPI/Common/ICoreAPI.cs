@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface ICoreAPI
+    public partial interface ICoreAPI
     {
         EnumAppSide Side { get; }
         IWorldAccessor World { get; }
@@ -43,6 +43,8 @@ namespace Vintagestory.API.Common
         Type GetItemClass(string itemClass);
         Type GetBlockEntity(string blockEntityClass);
         string GetBlockEntityClass(Type type);
+
+        Entity CreateEntity(EntityProperties entityType);
     }
 
     public interface IAsset
@@ -65,9 +67,9 @@ namespace Vintagestory.API.Common
         List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true);
     }
 
-    public delegate void PlayerDelegate(IPlayer byPlayer);
+    public delegate void PlayerDelegate(Vintagestory.API.Server.IServerPlayer byPlayer);
 
-    public interface IEventAPI
+    public partial interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
@@ -76,7 +78,7 @@ namespace Vintagestory.API.Common
         void EnqueueMainThreadTask(Action action, string code);
     }
 
-    public interface IWorldAccessor
+    public partial interface IWorldAccessor
     {
         ICoreAPI Api { get; }
         EnumAppSide Side { get; }
@@ -105,7 +107,7 @@ namespace Vintagestory.API.Common
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         List<GridRecipe> GridRecipes { get; }
         /// <summary>Spawns particles; the host only records them.</summary>
-        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         IGameCalendar Calendar { get; }
         /// <summary>The world's settings (world config).</summary>
         ITreeAttribute Config { get; }
@@ -114,9 +116,15 @@ namespace Vintagestory.API.Common
 
         ILandClaimAPI Claims { get; }
         Entity GetEntityById(long entityId);
+        void DespawnEntity(Entity entity, EntityDespawnData despawnData);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        int Seed { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        EntityProperties GetEntityType(AssetLocation entityCode);
     }
 
-    public interface IBlockAccessor
+    public partial interface IBlockAccessor
     {
         Block GetBlock(BlockPos pos);
         int GetBlockId(BlockPos pos);
@@ -136,6 +144,7 @@ namespace Vintagestory.API.Common
         Block GetBlockOrNull(int x, int y, int z, int layer = 4);
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int GetTerrainMapheightAt(BlockPos pos);
         Block GetBlock(AssetLocation code);
     }
 

@@ -23,11 +23,4 @@ namespace Vintagestory.API.Common
         public ItemSlot slot;
         public float weight;
     }
-
-    /// <summary>Something holding an inventory, such as a container block entity.</summary>
-    public interface IBlockEntityContainer
-    {
-        IInventory Inventory { get; }
-        string InventoryClassName { get; }
-    }
 }

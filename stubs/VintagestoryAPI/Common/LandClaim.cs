@@ -10,7 +10,7 @@ namespace Vintagestory.API.Common
     [Flags]
     public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2, Traverse = 4 }
 
-    public enum EnumWorldAccessResponse { Granted, InSpectatorMode, InGuestMode, DeniedByMod, LandClaimed, NoPrivilege }
+    public enum EnumWorldAccessResponse { Granted, InSpectatorMode, InGuestMode, DeniedByMod, LandClaimed, NoPrivilege, InSpawnProtection, NotEnoughFlags }
 
     public enum EnumPlayerAccessResult { Denied, OkOwner, OkGrantedPlayer, OkGrantedGroup, OkPrivilege }
 

@@ -25,7 +25,7 @@ namespace Vintagestory.API.Common
         EnumParticleModel ParticleModel { get; }
     }
 
-    public class SimpleParticleProperties : IParticlePropertiesProvider
+    public partial class SimpleParticleProperties : IParticlePropertiesProvider
     {
         public float MinQuantity, AddQuantity;
         public int Color;
@@ -35,6 +35,7 @@ namespace Vintagestory.API.Common
         public EnumParticleModel ParticleModel { get; set; }
         public EvolvingNatFloat SizeEvolve, OpacityEvolve;
         public bool ShouldDieInLiquid, ShouldSwimOnLiquid, WithTerrainCollision = true;
+        public bool RandomVelocityChange;
 
         public SimpleParticleProperties() { }
 

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface IPlayer
+    public partial interface IPlayer
     {
         string PlayerUID { get; }
         string PlayerName { get; }
@@ -15,9 +15,10 @@ namespace Vintagestory.API.Common
         string[] Privileges { get; }
         BlockSelection CurrentBlockSelection { get; }
         bool HasPrivilege(string privilegeCode);
+        IWorldPlayerData WorldData { get; }
     }
 
-    public interface IPlayerInventoryManager
+    public partial interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
         int ActiveHotbarSlotNumber { get; set; }
@@ -30,9 +31,13 @@ namespace Vintagestory.API.Common
 
         IEnumerable<IInventory> InventoriesOrdered { get; }
         void NotifySlot(IPlayer toPlayer, ItemSlot slot);
+
+        object OpenInventory(IInventory inventory);
+        object CloseInventory(IInventory inventory);
+        List<IInventory> OpenedInventories { get; }
     }
 
-    public class EntityControls
+    public partial class EntityControls
     {
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
@@ -41,13 +46,13 @@ namespace Vintagestory.API.Common
         public bool TriesToMove => Forward || Backward || Left || Right;
     }
 
-    public class EntityAgent : Entity
+    public partial class EntityAgent : Entity
     {
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
     }
 
-    public class EntityPlayer : EntityAgent
+    public partial class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
@@ -59,12 +64,13 @@ namespace Vintagestory.API.Common
                 foreach (var slot in inv)
                     if (!handler(slot)) return;
         }
+        public Vec3d CameraPos => Pos.XYZ.Add(0, 1.6, 0);
     }
 }
 
 namespace Vintagestory.API.Common.Entities
 {
-    public class EntityPos
+    public partial class EntityPos
     {
         public double X, Y, Z;
         public float Yaw, Pitch, Roll;
@@ -76,7 +82,7 @@ namespace Vintagestory.API.Common.Entities
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
     }
 
-    public class Entity
+    public partial class Entity
     {
         public long EntityId;
         public AssetLocation Code;
@@ -97,18 +103,7 @@ namespace Vintagestory.API.Common.Entities
 
         public override string ToString() => Code + " #" + EntityId;
         public IAnimationManager AnimManager = new AnimationManager();
-        public List<EntityBehavior> Behaviors = new List<EntityBehavior>();
         public EntityStats Stats = new EntityStats();
-        public T GetBehavior<T>() where T : EntityBehavior => System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<T>(Behaviors));
-
-        public EntityProperties Properties;
-        public Cuboidf SelectionBox;
-
-        /// <summary>Runs each behavior's tick.</summary>
-        public virtual void OnGameTick(float dt)
-        {
-            foreach (var behavior in Behaviors.ToArray()) behavior.OnGameTick(dt);
-        }
 
         /// <summary>A packet the client sent to this entity: each behavior sees it until one prevents the rest.</summary>
         public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data)
@@ -120,20 +115,10 @@ namespace Vintagestory.API.Common.Entities
                 if (handled == EnumHandling.PreventSubsequent) break;
             }
         }
-
-        public virtual string GetName() => Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
-
-        /// <summary>Takes the hit: logged on the entity's side (there is no health to lose).</summary>
-        public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
-        {
-            if (!Alive) return false;
-            World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
-            return true;
-        }
     }
 
     /// <summary>An item lying in the world.</summary>
-    public class EntityItem : Entity
+    public partial class EntityItem : Entity
     {
         public ItemStack Itemstack;
     }

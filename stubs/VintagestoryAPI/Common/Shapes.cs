@@ -1,4 +1,6 @@
-// Stand-in for the engine's shape and texture references on blocks and items.
+// Stand-in for the engine's shape, texture, drop, burning and igniting descriptions of collectibles.
+using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Common
 {
     public class CompositeShape
@@ -6,22 +8,27 @@ namespace Vintagestory.API.Common
         public AssetLocation Base;
         public float rotateX, rotateY, rotateZ;
         public Vintagestory.API.MathTools.Vec3f RotateXYZCopy => new Vintagestory.API.MathTools.Vec3f(rotateX, rotateY, rotateZ);
+        public CompositeShape Clone() => new CompositeShape { Base = Base?.Clone(), rotateX = rotateX, rotateY = rotateY, rotateZ = rotateZ };
     }
 
-    public class BakedCompositeTexture
+    public class BlockDropItemStack
     {
-        public int TextureSubId;
-        public AssetLocation BakedName;
+        public EnumItemClass Type;
+        public AssetLocation Code;
+        public ItemStack ResolvedItemstack;
     }
 
-    public class CompositeTexture
-    {
-        public AssetLocation Base;
-        public BakedCompositeTexture Baked;
+    public enum EnumIgniteState { NotIgnitable, NotIgnitablePreventDefault, Ignitable, IgniteNow }
 
-        public CompositeTexture() { }
-        public CompositeTexture(AssetLocation baseLoc) { Base = baseLoc; }
-        public CompositeTexture Clone() => new CompositeTexture(Base?.Clone()) { Baked = Baked };
+    public interface IIgnitable
+    {
+        EnumIgniteState OnTryIgniteBlock(EntityAgent byEntity, BlockPos pos, float secondsIgniting);
+        void OnTryIgniteBlockOver(EntityAgent byEntity, BlockPos pos, float secondsIgniting, ref EnumHandling handling);
+    }
+
+    public interface ICombustible
+    {
+        float GetBurnDuration(IWorldAccessor world, BlockPos pos);
     }
 }
 
@@ -48,5 +55,26 @@ namespace Vintagestory.API.Common
             if (asset == null) return null;
             try { return asset.ToObject<Shape>(); } catch (Newtonsoft.Json.JsonException) { return null; }
         }
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    using Vintagestory.API.Common;
+
+    public class BakedCompositeTexture
+    {
+        public int TextureSubId;
+        public AssetLocation BakedName;
+    }
+
+    public class CompositeTexture
+    {
+        public AssetLocation Base;
+        public BakedCompositeTexture Baked;
+
+        public CompositeTexture() { }
+        public CompositeTexture(AssetLocation baseLoc) { Base = baseLoc; }
+        public CompositeTexture Clone() => new CompositeTexture(Base?.Clone()) { Baked = Baked };
     }
 }

@@ -7,7 +7,7 @@ namespace Vintagestory.API.Datastructures
     {
         public new TValue this[TKey key]
         {
-            get => TryGetValue(key, out var value) ? value : default;
+            get => key != null && TryGetValue(key, out var value) ? value : default;
             set => base[key] = value;
         }
     }

@@ -38,7 +38,7 @@ namespace Vintagestory.API.Datastructures
         public override IAttribute Clone() => new ItemstackAttribute(value?.Clone());
     }
 
-    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    public partial interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
     {
         IAttribute this[string key] { get; set; }
         int Count { get; }
@@ -71,7 +71,7 @@ namespace Vintagestory.API.Datastructures
         void MarkPathDirty(string path);
     }
 
-    public class TreeAttribute : ITreeAttribute
+    public partial class TreeAttribute : ITreeAttribute
     {
         protected readonly Dictionary<string, IAttribute> attributes = new Dictionary<string, IAttribute>();
 

@@ -45,7 +45,7 @@ namespace Vintagestory.GameContent
                 return true;
             }
             var top = Inventory.FirstNonEmptySlot;
-            if (top != null && !top.Itemstack.Equals(Api.World, hand.Itemstack, GlobalConstants.IgnoredStackAttributes)) return false;
+            if (top != null && !top.Itemstack.Equals(Api.World, hand.Itemstack, Vintagestory.API.Common.GlobalConstants.IgnoredStackAttributes)) return false;
             int moved = 0;
             foreach (var slot in Inventory)
             {

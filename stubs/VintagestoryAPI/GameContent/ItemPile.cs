@@ -46,7 +46,7 @@ namespace Vintagestory.GameContent
             var hand = byPlayer.InventoryManager.ActiveHotbarSlot;
             if (controls.ShiftKey)
             {
-                if (hand.Empty || !inventory[0].Empty && !inventory[0].Itemstack.Equals(Api.World, hand.Itemstack, GlobalConstants.IgnoredStackAttributes)) return false;
+                if (hand.Empty || !inventory[0].Empty && !inventory[0].Itemstack.Equals(Api.World, hand.Itemstack, Vintagestory.API.Common.GlobalConstants.IgnoredStackAttributes)) return false;
                 int room = MaxStackSize - inventory[0].StackSize;
                 if (room <= 0) return false;
                 lock (inventoryLock)

@@ -224,12 +224,5 @@ namespace Vintagestory.GameContent
         void OnContainedInteractStop(float secondsUsed, BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
         WorldInteraction[] GetContainedInteractionHelp(BlockEntityContainer be, ItemSlot slot, IPlayer byPlayer, BlockSelection blockSel);
     }
-
-    /// <summary>An entity's body temperature, which warm food raises.</summary>
-    public class EntityBehaviorBodyTemperature : EntityBehavior
-    {
-        public float CurBodyTemperature = 37;
-        public EntityBehaviorBodyTemperature(Entity entity) : base(entity) { }
-        public override string PropertyName() => "bodytemperature";
-    }
 }
+

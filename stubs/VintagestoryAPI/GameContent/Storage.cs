@@ -1,9 +1,7 @@
-// Stand-in for the base game's storage block entities that the mods name: ground storage and the tool rack.
+// Stand-in for the base game's storage block entities that the mods name: the tool rack (ground storage is with the containers).
 using Vintagestory.API.Common;
 
 namespace Vintagestory.GameContent
 {
-    public class BlockEntityGroundStorage : BlockEntity { }
-
     public class BlockEntityToolrack : BlockEntity { }
 }

@@ -11,6 +11,9 @@ namespace Vintagestory.API.MathTools
         public float Width => X2 - X1;
         public float Height => Y2 - Y1;
         public float Length => Z2 - Z1;
+        public float XSize => X2 - X1;
+        public float YSize => Y2 - Y1;
+        public float ZSize => Z2 - Z1;
         public Cuboidf Clone() => new Cuboidf(X1, Y1, Z1, X2, Y2, Z2);
         public override string ToString() => $"({X1}, {Y1}, {Z1}) - ({X2}, {Y2}, {Z2})";
     }

@@ -25,6 +25,7 @@ namespace Vintagestory.API.Server
     public interface IServerAPI
     {
         IServerPlayer[] Players { get; }
+        IServerConfig Config { get; }
     }
 
     public interface IGroupManager { }

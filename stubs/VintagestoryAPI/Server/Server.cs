@@ -8,7 +8,7 @@ namespace Vintagestory.API.Server
 {
     public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, AllGroups, JoinLeave }
 
-    public interface IServerPlayer : IPlayer
+    public partial interface IServerPlayer : IPlayer
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
         void SendIngameError(string code, string message = null, params object[] langparams);
@@ -24,7 +24,7 @@ namespace Vintagestory.API.Server
         Dictionary<long, Entity> LoadedEntities { get; }
     }
 
-    public interface IServerEventAPI : IEventAPI
+    public partial interface IServerEventAPI : IEventAPI
     {
         event Action SaveGameLoaded;
         event Action GameWorldSave;
@@ -39,9 +39,12 @@ namespace Vintagestory.API.Server
         event EntityDeathDelegate OnEntityDeath;
         event EntityDelegate OnEntitySpawn;
         event EntityDelegate OnEntityLoaded;
+
+        void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler);
+        void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType);
     }
 
-    public interface ICoreServerAPI : ICoreAPI
+    public partial interface ICoreServerAPI : ICoreAPI
     {
         new IServerWorldAccessor World { get; }
         new IServerEventAPI Event { get; }

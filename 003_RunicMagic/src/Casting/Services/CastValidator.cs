@@ -91,9 +91,9 @@ public sealed class CastValidator
             return Reject(requestId, CastAttemptStatus.UntrustedSource);
         }
 
-        if (request.SourceKind == CastSourceProfileKind.KnowledgeCommand)
+        if (request.SourceKind == CastSourceProfileKind.Verbal)
         {
-            // Knowledge commands must carry no source id. Supplying one is treated as an untrusted
+            // Verbal casts must carry no source id. Supplying one is treated as an untrusted
             // source.
             if (!string.IsNullOrWhiteSpace(request.TrustedSourceId))
             {
@@ -132,7 +132,7 @@ public sealed class CastValidator
 
         // Only profiles that require knowledge check that the caster knows every token. Other
         // sources skip this check.
-        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicy.Required &&
+        if (sourceProfile.KnowledgePolicy == CastKnowledgePolicyKind.RequireAllWrittenTokensKnown &&
             !knowledge.CheckKnownTokens(request.CharacterId, request.TokenText).Allowed)
         {
             return Reject(requestId, CastAttemptStatus.KnowledgeRejected);
@@ -213,7 +213,7 @@ public sealed class CastValidator
         if (!targets.Success) return Reject(requestId, targets.Status);
 
         var result = new CastAttemptResult(requestId, CastAttemptStatus.Success, cost,
-            Math.Max(rawCooldownMilliseconds, overwhelmingCooldown));
+            Math.Max(rawCooldownMilliseconds, overwhelmingCooldown), 0, null);
         return new CastValidationResult(result, parse.Spell, targets, cost, exactKey, familyKey,
             rawCooldownMilliseconds, overwhelmingCooldown, requirementEvaluation, cooldownMilliseconds);
     }

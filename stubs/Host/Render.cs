@@ -1,0 +1,256 @@
+// Stand-in for the game client's renderer: renderers registered per stage run on `frame`, textures
+// and atlases are bookkeeping (ids, sizes, what was drawn into them), and every draw to the screen
+// or into the world is printed. Sounds, particles and 2D textures drawn are recorded and printed on `frame`.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Host
+{
+    public partial class ClientCoreApi
+    {
+        RenderApi render;
+
+        public RenderApi RenderImpl => render ??= new RenderApi(Host);
+        public IRenderAPI Render => RenderImpl;
+        public ITextureAtlasAPI ItemTextureAtlas => RenderImpl.ItemAtlas;
+        public ITextureAtlasAPI BlockTextureAtlas => RenderImpl.BlockAtlas;
+        public ITextureAtlasAPI EntityTextureAtlas => RenderImpl.EntityAtlas;
+    }
+
+    public partial class GuiApi
+    {
+        public void LoadOrUpdateCairoTexture(Cairo.ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
+            => host.Client.RenderImpl.LoadSurface(surface, intoTexture);
+
+        public int LoadCairoTexture(Cairo.ImageSurface surface, bool linearMag)
+        {
+            var texture = new LoadedTexture(host.Client);
+            host.Client.RenderImpl.LoadSurface(surface, texture);
+            return texture.TextureId;
+        }
+    }
+
+    /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows; a texture asked for by
+    /// its location gets a place of its own, and an unknown texture the whole atlas.</summary>
+    public class TextureAtlas : ITextureAtlasAPI
+    {
+        public const int Size = 1024, Cell = 64;
+        readonly List<TextureAtlasPosition> positions = new();
+        public readonly List<string> Labels = new();
+
+        public TextureAtlas(LoadedTexture texture) { AtlasTextures.Add(texture); }
+
+        public TextureAtlasPosition[] Positions => positions.ToArray();
+        public List<LoadedTexture> AtlasTextures { get; } = new();
+        public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition { x2 = 1, y2 = 1 };
+        public TextureAtlasPosition this[AssetLocation textureLocation] => UnknownTexturePosition;
+        Size2i ITextureAtlasAPI.Size => new Size2i(Size, Size);
+
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
+        {
+            int index = Labels.IndexOf(path.ToString());
+            textureSubId = index >= 0 ? index : Add(path.ToString());
+            texPos = positions[textureSubId];
+            return true;
+        }
+
+        public int Add(string label)
+        {
+            int index = positions.Count, perRow = Size / Cell;
+            float x = index % perRow * Cell, y = index / perRow * Cell;
+            positions.Add(new TextureAtlasPosition { atlasTextureId = AtlasTextures[0].TextureId, atlasNumber = 0, x1 = x / Size, y1 = y / Size, x2 = (x + Cell) / Size, y2 = (y + Cell) / Size });
+            Labels.Add(label);
+            return index;
+        }
+
+        public string LabelAt(float px, float py)
+        {
+            int index = (int)(py / Cell) * (Size / Cell) + (int)(px / Cell);
+            return index >= 0 && index < Labels.Count ? Labels[index] : null;
+        }
+    }
+
+    public class RenderApi : IRenderAPI
+    {
+        readonly GameHost host;
+        int nextTextureId = 1;
+        public readonly Dictionary<int, List<string>> TextureContents = new();
+        /// <summary>The plain texts shown on each texture loaded from a Cairo surface.</summary>
+        public readonly Dictionary<int, List<string>> TextureTexts = new();
+        public readonly TextureAtlas ItemAtlas, BlockAtlas, EntityAtlas;
+        readonly Dictionary<string, TextureAtlasPosition> collectibleTextures = new();
+        ShaderProgram current;
+
+        public RenderApi(GameHost host)
+        {
+            this.host = host;
+            ItemAtlas = new TextureAtlas(NewAtlasTexture());
+            BlockAtlas = new TextureAtlas(NewAtlasTexture());
+            EntityAtlas = new TextureAtlas(NewAtlasTexture());
+        }
+
+        LoadedTexture NewAtlasTexture() => new LoadedTexture(host.Client, nextTextureId++, TextureAtlas.Size, TextureAtlas.Size);
+
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
+        public float[] CameraMatrixOriginf => new Matrixf().Values;
+        public float[] CurrentProjectionMatrix => new Matrixf().Values;
+
+        /// <summary>Uploads what a Cairo surface holds: the texture gets an id on first upload and the surface's size.</summary>
+        public void LoadSurface(Cairo.ImageSurface surface, LoadedTexture texture)
+        {
+            if (texture.TextureId == 0) texture.TextureId = nextTextureId++;
+            texture.Width = surface.Width;
+            texture.Height = surface.Height;
+            TextureContents[texture.TextureId] = new List<string>(surface.Drawn);
+            TextureTexts[texture.TextureId] = new List<string>(surface.Texts);
+        }
+
+        public void DeleteTexture(int textureid) { TextureContents.Remove(textureid); TextureTexts.Remove(textureid); }
+        public void GLDeleteTexture(int textureId) => DeleteTexture(textureId);
+        public void BindTexture2d(int textureid) { }
+
+        string Describe(int textureId) => string.Join("; ", TextureContents.GetValueOrDefault(textureId) ?? new List<string>());
+
+        public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null)
+            => host.Print("[render] texture #" + textureid + " " + (int)width + "x" + (int)height + " at " + (int)posX + "," + (int)posY + ": " + Describe(textureid));
+
+        /// <summary>Draws part of one texture into another: from an atlas that is the icon found there, else all the source holds.</summary>
+        public void RenderTextureIntoTexture(LoadedTexture fromTexture, float sourceX, float sourceY, float sourceWidth, float sourceHeight, LoadedTexture intoTexture, float targetX, float targetY, float alphaTest = 0.005f)
+        {
+            if (intoTexture.TextureId == 0) return;
+            if (!TextureContents.TryGetValue(intoTexture.TextureId, out var into)) TextureContents[intoTexture.TextureId] = into = new List<string>();
+            var atlas = new[] { ItemAtlas, BlockAtlas, EntityAtlas }.FirstOrDefault(a => a.AtlasTextures[0].TextureId == fromTexture.TextureId);
+            if (atlas != null) into.Add("icon " + atlas.LabelAt(sourceX + 1, sourceY + 1) + " at " + (int)targetX + "," + (int)targetY);
+            else into.AddRange(TextureContents.GetValueOrDefault(fromTexture.TextureId) ?? new List<string>());
+        }
+
+        /// <summary>The collectible's own texture in the item or block atlas.</summary>
+        public TextureAtlasPosition GetTextureAtlasPosition(ItemStack itemstack)
+        {
+            var key = itemstack.Collectible.Code.ToString();
+            if (!collectibleTextures.TryGetValue(key, out var pos))
+            {
+                var atlas = itemstack.Class == EnumItemClass.Block ? BlockAtlas : ItemAtlas;
+                collectibleTextures[key] = pos = atlas.Positions[atlas.Add(itemstack.GetName())];
+            }
+            return pos;
+        }
+
+        /// <summary>Renders the stack's icon into a new place of the atlas; the callback gets its index at once.</summary>
+        public bool RenderItemStackToAtlas(ItemStack stack, ITextureAtlasAPI atlas, int size, Action<int> onComplete, int color = -1, float sepiaLevel = 0, float scale = 1)
+        {
+            if (atlas is not TextureAtlas hostAtlas) return false;
+            onComplete(hostAtlas.Add(stack.GetName()));
+            return true;
+        }
+
+        public MeshRef UploadMesh(MeshData data) => new MeshRef(data.xyz == null || data.Source == null ? data : data.Clone());
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new MultiTextureMeshRef(UploadMesh(data));
+        public void DeleteMesh(MeshRef meshRef) => meshRef?.Dispose();
+
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null)
+            => current = new ShaderProgram(this) { LightPos = new BlockPos(posX, posY, posZ), ModelMatrix = new Matrixf().Values };
+
+        /// <summary>The renderer running now, and what each drew this frame (meshes made of shapes or blocks, GUI stacks and textures).</summary>
+        public string CurrentRenderer;
+        public readonly List<string> Drawn = new();
+        public Vec3d CameraPos => host.Client.Player.Entity.Pos.XYZ.Add(0, 1.5, 0);
+
+        public void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        public void PopScissor() { }
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true)
+            => Drawn.Add("itemstack " + inSlot.Itemstack + " at " + posX + "," + posY);
+        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50)
+            => Drawn.Add("texture #" + textureid + " at " + posX + "," + posY + " " + width + "x" + height);
+
+        /// <summary>A mesh made from a shape or block is noted as drawn, placed by the shader's model matrix; any mesh drawn with the
+        /// current shader is printed with its texture, and its place and size in the world from the model matrix.</summary>
+        public void RenderMesh(MeshRef meshRef)
+        {
+            if (meshRef == null || meshRef.Disposed) return;
+            if (meshRef.Data?.Source != null)
+            {
+                var mesh = meshRef.Data.Clone();
+                if (current?.ModelMatrix != null) mesh.MatrixTransform(current.ModelMatrix).Translate((float)CameraPos.X, (float)CameraPos.Y, (float)CameraPos.Z);
+                Drawn.Add(CurrentRenderer + ": " + GameHost.Describe(mesh));
+                return;
+            }
+            if (current == null) return;
+            var m = current.ModelMatrix ?? new Matrixf().Values;
+            var cam = host.Client.Player.Entity.CameraPos;
+            double width = 2 * Math.Sqrt(m[0] * m[0] + m[1] * m[1] + m[2] * m[2]), height = 2 * Math.Sqrt(m[4] * m[4] + m[5] * m[5] + m[6] * m[6]);
+            host.Print(FormattableString.Invariant($"[render] quad with texture #{current.Tex2D} at world {m[12] + cam.X:0.##},{m[13] + cam.Y:0.##},{m[14] + cam.Z:0.##} size {width:0.##}x{height:0.##}: {Describe(current.Tex2D)}"));
+        }
+
+        public void StopShader(ShaderProgram program) { if (current == program) current = null; }
+
+        /// <summary>70 degrees of view, near plane 0.1, far plane 1000.</summary>
+        public double[] PerspectiveProjectionMat
+        {
+            get
+            {
+                double f = 1 / Math.Tan(70 * Math.PI / 360), near = 0.1, far = 1000;
+                var m = new double[16];
+                m[0] = f * FrameHeight / FrameWidth; m[5] = f; m[10] = (far + near) / (near - far); m[11] = -1; m[14] = 2 * far * near / (near - far);
+                return m;
+            }
+        }
+
+        /// <summary>The camera at the origin, turned toward the block the player looks at (else north).</summary>
+        public double[] CameraMatrixOrigin
+        {
+            get
+            {
+                var eye = host.Client.Player.Entity.CameraPos;
+                var sel = host.Client.Player.CurrentBlockSelection?.Position;
+                var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
+                Normalize(f);
+                var r = new Vec3d(-f.Z, 0, f.X);
+                if (r.LengthSq() < 1e-9) r = new Vec3d(1, 0, 0);
+                Normalize(r);
+                var u = new Vec3d(r.Y * f.Z - r.Z * f.Y, r.Z * f.X - r.X * f.Z, r.X * f.Y - r.Y * f.X);
+                return new double[] { r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, 0, 0, 0, 1 };
+            }
+        }
+
+        static void Normalize(Vec3d v)
+        {
+            double len = Math.Sqrt(v.LengthSq());
+            if (len > 0) v.Set(v.X / len, v.Y / len, v.Z / len);
+        }
+
+        public void GlToggleBlend(bool blend, EnumBlendMode blendMode = EnumBlendMode.Standard) { }
+
+        public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
+        {
+            var texts = string.Join(" | ", TextureTexts.GetValueOrDefault(textureid) ?? new List<string>());
+            host.Record("client", "2D texture #" + textureid + " " + width + "x" + height + " at " + (int)posX + "," + (int)posY + ": " + texts);
+        }
+    }
+
+    public class ShaderProgram : IStandardShaderProgram
+    {
+        readonly RenderApi render;
+        public ShaderProgram(RenderApi render) { this.render = render; }
+        public BlockPos LightPos;
+        public int Tex2D { get; set; }
+        public float[] ModelMatrix { get; set; }
+        public float[] ViewMatrix { get; set; }
+        public float[] ProjectionMatrix { get; set; }
+        public void Use() { }
+        public void Stop() => render.StopShader(this);
+    }
+
+    public partial class GameHost
+    {
+        readonly List<string> records = new();
+
+        /// <summary>The temperature everywhere, in degrees Celsius.</summary>
+        public float Temperature = 20;
+
+        /// <summary>Notes a sound, particles or 2D texture drawn; the next `frame` prints it.</summary>
+        public void Record(string side, string what) => records.Add("[" + side + "] " + what);
+    }
+}
