@@ -18,6 +18,9 @@ namespace Tests
             Startup = Take();
         }
 
+        /// <summary>A host whose config and save folder is the given one (e.g. with a config file written first).</summary>
+        public HostSession(DirectoryInfo data, params string[] mods) : this(mods, data.FullName) { }
+
         public string Startup { get; }
 
         public string Run(params string[] lines)
@@ -35,10 +38,10 @@ namespace Tests
 
         public void Dispose() => Host.Stop();
 
-        /// <summary>A host with the given data folder (config files put there beforehand are read at start).</summary>
-        public HostSession(DirectoryInfo data, params string[] mods)
+        /// <summary>A host whose config and save folder is the given one.</summary>
+        public HostSession(string[] mods, string dataPath)
         {
-            Host = new GameHost(output, data.FullName).Start(mods);
+            Host = new GameHost(output, dataPath).Start(mods);
             Startup = Take();
         }
     }

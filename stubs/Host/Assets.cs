@@ -38,22 +38,28 @@ namespace Host
 
         public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true)
             => All.Where(a => a.Location.Path.StartsWith(pathBegins) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();
+
+        public List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true)
+            => GetMany(categoryCode + "/" + pathBegins, domain, loadAsset);
     }
 
-    public class ClassRegistry : IClassRegistryAPI
+    public partial class ClassRegistry : IClassRegistryAPI
     {
         public readonly Dictionary<string, Type> BlockClasses = new()
         {
             ["Block"] = typeof(Block), ["BlockFirepit"] = typeof(Vintagestory.GameContent.BlockFirepit), ["FiberBlock"] = typeof(VSSurvivalMod.Systems.WattleAndDaub.FiberBlock),
             ["BlockMicroBlock"] = typeof(Vintagestory.GameContent.BlockMicroBlock),
             ["BlockGroundStorage"] = typeof(Vintagestory.GameContent.BlockGroundStorage), ["BlockOilLamp"] = typeof(Vintagestory.GameContent.BlockOilLamp),
-            ["BlockBed"] = typeof(Vintagestory.GameContent.BlockBed), ["BlockItemPile"] = typeof(Vintagestory.GameContent.BlockItemPile)
+            ["BlockBed"] = typeof(Vintagestory.GameContent.BlockBed), ["BlockItemPile"] = typeof(Vintagestory.GameContent.BlockItemPile),
+            ["BlockLootVessel"] = typeof(Vintagestory.GameContent.BlockLootVessel),
+            ["BlockWater"] = typeof(Vintagestory.GameContent.BlockWater), ["BlockLakeIce"] = typeof(Vintagestory.GameContent.BlockLakeIce)
         };
         public readonly Dictionary<string, Type> ItemClasses = new()
         {
             ["Item"] = typeof(Item), ["ItemShield"] = typeof(Vintagestory.GameContent.ItemShield), ["ItemWearable"] = typeof(Vintagestory.GameContent.ItemWearable),
             ["ItemFirewood"] = typeof(Vintagestory.GameContent.ItemFirewood), ["ItemChisel"] = typeof(Vintagestory.GameContent.ItemChisel),
-            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass), ["ItemPileable"] = typeof(Vintagestory.GameContent.ItemPileable)
+            ["ItemDryGrass"] = typeof(Vintagestory.GameContent.ItemDryGrass), ["ItemPileable"] = typeof(Vintagestory.GameContent.ItemPileable),
+            ["ItemBook"] = typeof(Vintagestory.GameContent.ItemBook)
         };
         public readonly Dictionary<string, Type> BlockBehaviors = new() { ["RightClickConstruction"] = typeof(Vintagestory.GameContent.RightClickConstruction) };
         public readonly Dictionary<string, Type> CollectibleBehaviors = new() { ["HeldBag"] = typeof(Vintagestory.GameContent.CollectibleBehaviorHeldBag) };
@@ -72,9 +78,10 @@ namespace Host
         public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
 
-        public ClassRegistry() { BaseGame.Register(this); }
+        public ClassRegistry() { BaseGame.Register(this); EngineClasses.AddTo(this); }
 
         public readonly Dictionary<string, Type> BlockEntityBehaviors = new();
+        public readonly Dictionary<string, Type> EntityBehaviors = new();
 
         /// <summary>An entity of the type's class (registered by a mod, else a plain agent), with the type's code.</summary>
         public Entity CreateEntity(EntityProperties entityType)
@@ -107,6 +114,7 @@ namespace Host
                 if (block == null) continue;
                 block.Id = world.BlockList.Count;
                 block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                block.Resistance = (float?)json["resistance"] ?? block.Resistance;
                 block.BlockBehaviors = Behaviors(api, json, api.ClassRegistryImpl.BlockBehaviors, block).Cast<BlockBehavior>().ToArray();
                 block.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, block, "collectibleBehaviors").ToArray();
                 BlockProperties.Read(block, json);
@@ -121,6 +129,11 @@ namespace Host
                 item.CollectibleBehaviors = Behaviors(api, json, api.ClassRegistryImpl.CollectibleBehaviors, item).ToArray();
                 world.ItemList.Add(item);
             }
+            world.BlockList[0].Replaceable = 9999;
+            world.BlockList[0].SideSolid = new bool[6];
+            foreach (var collectible in world.BlockList.Cast<CollectibleObject>().Concat(world.ItemList))
+                collectible.CombustibleProps?.SmeltedStack?.Resolve(api.World, collectible.Code + " smelted stack");
+            LoadGridRecipes(api);
             LoadEntityTypes(api);
         }
 
@@ -142,6 +155,7 @@ namespace Host
             if (obj is Block withBehaviors && json["entityBehaviors"] is JArray entityBehaviors)
                 withBehaviors.BlockEntityBehaviors = entityBehaviors.Select(b => new BlockEntityBehaviorType { Name = (string)b["name"], properties = new JsonObject(b["properties"]) }).ToArray();
             BlockProperties.ReadCollectible(obj, json);
+            ReadMore(obj, json);
             ReadDetails(obj, json);
             var textures = (json["textures"] as JObject)?.Properties().ToDictionary(p => p.Name, p => new CompositeTexture(AssetLocation.Create((string)(p.Value["base"] ?? p.Value), asset.Location.Domain)));
             if (textures != null && obj is Block block) block.Textures = textures;
@@ -161,6 +175,45 @@ namespace Host
                 behavior.Initialize(new JsonObject(entry["properties"]));
                 yield return behavior;
             }
+        }
+
+        /// <summary>The grid recipes of recipes/grid/, each file one recipe or an array of them, outputs resolved.</summary>
+        public static void LoadGridRecipes(CoreApi api)
+        {
+            foreach (var asset in api.AssetsImpl.GetMany("recipes/grid/"))
+            {
+                var token = JToken.Parse(asset.ToText());
+                foreach (var json in token is JArray array ? array.Cast<JObject>() : new[] { (JObject)token })
+                {
+                    if (json["output"] is not JObject output) continue;
+                    var recipe = new GridRecipe
+                    {
+                        Name = asset.Location,
+                        IngredientPattern = (string)json["ingredientPattern"],
+                        Output = new CraftingRecipeIngredient
+                        {
+                            Type = string.Equals((string)output["type"], "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item,
+                            Code = AssetLocation.Create((string)output["code"], asset.Location.Domain),
+                            Quantity = (int?)output["quantity"] ?? 1
+                        }
+                    };
+                    if (recipe.Output.Resolve(api.World, asset.Location.ToString())) api.WorldImpl.GridRecipes.Add(recipe);
+                }
+            }
+        }
+
+        /// <summary>The rest of a type's JSON the mods read: combustible properties, and a block's replaceability and textures.</summary>
+        static void ReadMore(CollectibleObject obj, JObject json)
+        {
+            obj.CombustibleProps = (json["combustibleProps"] ?? json["combustibleprops"])?.ToObject<CombustibleProperties>();
+            obj.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
+            obj.TransitionableProps = json["transitionableProps"]?.ToObject<TransitionableProperties[]>();
+            foreach (var part in (json["variant"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>()) obj.Variant[part.Name] = (string)part.Value;
+            if (obj is not Block block) return;
+            block.Replaceable = (int?)json["replaceable"] ?? 0;
+            block.ParticleProperties = json["particleProperties"]?.ToObject<AdvancedParticleProperties[]>();
+            foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                block.Textures[texture.Name] = new Vintagestory.API.Client.CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new Vintagestory.API.Client.BakedCompositeTexture() };
         }
     }
 }

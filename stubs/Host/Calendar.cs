@@ -11,16 +11,18 @@ namespace Host
         public const double StartHours = 10;
         public const double RealSecondsPerHour = 120;
         public const double HoursPerRealSecond = 1 / RealSecondsPerHour;
+        public const double MillisecondsPerHour = RealSecondsPerHour * 1000;
         readonly GameHost host;
+        public double SkippedHours;
 
         public GameCalendar(GameHost host) { this.host = host; }
 
-        public double SkippedHours;
-        public double TotalHours => StartHours + host.ElapsedMilliseconds / 1000.0 * HoursPerRealSecond + SkippedHours;
+        public double TotalHours => StartHours + host.ElapsedMilliseconds / MillisecondsPerHour + SkippedHours;
         public double TotalDays => TotalHours / HoursPerDay;
-        public int DaysPerMonth => 9;
-        public float HoursPerDay => 24;
         public float HourOfDay => (float)(TotalHours % HoursPerDay);
+        public float HoursPerDay => 24;
+        public int DaysPerMonth => 9;
+        public int DaysPerYear => 12 * DaysPerMonth;
 
         /// <summary>The month, 1 to 12: the world starts in May (the fifth).</summary>
         public int Month => ((int)(TotalDays / DaysPerMonth) + 4) % 12 + 1;
@@ -42,5 +44,11 @@ namespace Host
             if (h > 16) return (19 - h) / 3;
             return 1;
         }
+    }
+
+    public partial class GameHost
+    {
+        GameCalendar calendar;
+        public GameCalendar Calendar => calendar ??= new GameCalendar(this);
     }
 }

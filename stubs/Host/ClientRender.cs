@@ -117,12 +117,14 @@ namespace Host
             render.Quiet = !print;
             bool gl = Client.EventImpl.Renderers.Any(r => NeedsGl(r.renderer)) && GlContext.TryCreate(render.FrameWidth, render.FrameHeight);
             if (gl) GlContext.MakeCurrent();
+            render.Drawn.Clear();
             try
             {
                 foreach (EnumRenderStage stage in Enum.GetValues<EnumRenderStage>())
                 {
-                    foreach (var (renderer, _, _) in Client.EventImpl.Renderers.Where(r => r.stage == stage).OrderBy(r => r.renderer.RenderOrder).ToList())
+                    foreach (var (renderer, _, name) in Client.EventImpl.Renderers.Where(r => r.stage == stage).OrderBy(r => r.renderer.RenderOrder).ToList())
                     {
+                        render.CurrentRenderer = name;
                         if (NeedsGl(renderer) && !gl) { if (print) Print("[frame] " + renderer.GetType().Name + " (" + stage + "): not drawn, it calls OpenGL directly and this host has no GL context (" + GlContext.Failure + ")"); continue; }
                         render.Calls.Clear();
                         renderer.OnRenderFrame(dt, stage);
@@ -136,6 +138,8 @@ namespace Host
                 render.Quiet = false;
             }
             render.Calls.Clear();
+            if (print) foreach (var line in render.Drawn) Print("[frame] " + line);
+            render.Drawn.Clear();
         }
 
         /// <summary>Prints each element of each open dialog, then of the block info HUD when shown (it draws first), as "[frame] Dialog: element at bounds".</summary>

@@ -13,8 +13,6 @@ namespace Host
 
     public partial class GameHost
     {
-        GameCalendar calendar;
-        public GameCalendar Calendar => calendar ??= new GameCalendar(this);
         public ClimateCondition Climate = new ClimateCondition { Temperature = 20, WorldGenTemperature = 20, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f, ForestDensity = 0.5f };
 
         /// <summary>The temperature everywhere, in degrees Celsius.</summary>

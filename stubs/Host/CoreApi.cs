@@ -107,9 +107,11 @@ namespace Host
             Directory.CreateDirectory(path);
             return path;
         }
+
+        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => ClassRegistryImpl.EntityBehaviors[className] = entityBehavior;
     }
 
-    public class ServerCoreApi : CoreApi, ICoreServerAPI
+    public partial class ServerCoreApi : CoreApi, ICoreServerAPI
     {
         public ServerCoreApi(GameHost host) : base(host, EnumAppSide.Server) { }
 
@@ -121,7 +123,12 @@ namespace Host
             => ((IServerPlayer)player).SendMessage(groupId, message, chatType, data);
         public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null) => Host.Print("[chat] " + message);
 
-        public IWorldManagerAPI WorldManager => new WorldManager(WorldImpl);
+        Host.WorldManager worldManager;
+        public IWorldManagerAPI WorldManager => worldManager ??= new Host.WorldManager(this);
+        public IPlayerDataManager PlayerData => WorldImpl;
+        public IServerAPI Server => WorldImpl;
+        public IGroupManager Groups { get; } = new GroupManager();
+        public Vintagestory.Server.CmdLand CmdLand;
     }
 
     public partial class ClientCoreApi : CoreApi, ICoreClientAPI
@@ -135,6 +142,10 @@ namespace Host
         public void ShowChatMessage(string message) => Host.Print("[chat] " + message);
         public void TriggerIngameError(object sender, string errorCode, string text) => Host.Print("[error] " + text);
 
-        public ITesselatorAPI Tesselator => Host.TesselatorImpl;
+        public Tesselator TesselatorImpl => Host.TesselatorImpl;
+        public ITesselatorAPI Tesselator => TesselatorImpl;
+        public ITesselatorManager TesselatorManager => TesselatorImpl;
+        public int TesselationThreadId => Environment.CurrentManagedThreadId;
+        public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new();
     }
 }

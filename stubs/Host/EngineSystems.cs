@@ -1,4 +1,4 @@
-// Stand-in for the game's own systems that mods look up with GetModSystem: weather, rooms and the world map
+// Stand-in for the game's own systems that mods look up with GetModSystem: weather, rooms, editable books and the world map
 // (with its waypoint layer) on both sides, and on the client the block info HUD. Waypoints are kept by the server; the client's waypoint
 // layer is filled when its map is first shown (the client setting showMinimapHud set on), and kept up to
 // date from then on, as the game's map does.
@@ -16,7 +16,7 @@ namespace Host
         public bool BlockInfoHudShown { get; private set; }
         bool clientMapActive;
 
-        static IEnumerable<ModSystem> EngineSystems() => new ModSystem[] { new WeatherSystemServer(), new RoomRegistry(), new WorldMapManager() };
+        static IEnumerable<ModSystem> EngineSystems() => new ModSystem[] { new WeatherSystemServer(), new RoomRegistry(), new ModSystemEditableBook(), new WorldMapManager() };
 
         static WaypointMapLayer WaypointLayer(CoreApi api)
             => api.ModLoaderImpl.GetModSystem<WorldMapManager>()?.MapLayers.OfType<WaypointMapLayer>().FirstOrDefault();

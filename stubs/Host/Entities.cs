@@ -1,8 +1,9 @@
 // Stand-in for the engine's entity handling: entities spawned on the server get a copy on the client (with the
 // same id), entity types come from entities/ JSON (code, class, tags, behaviors for both sides or under
-// client/server), with the "add" operations of the mods' patches/ assets applied; the player collects what lies
-// near, and the player's aim and right-click on entities. Watched attributes marked dirty on the server reach the
-// client copy, whose listeners are told.
+// client/server), with the "add" operations of the mods' patches/ assets applied (and, for the types written as
+// entitytypes/ with per-side behaviors, from there); every live server entity ticks as game time passes; the player
+// collects what lies near, and the player's aim and right-click on entities. Watched attributes marked dirty on the
+// server reach the client copy, whose listeners are told.
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Config;
@@ -17,8 +18,7 @@ namespace Host
     public abstract partial class CoreApi
     {
         public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
-        public readonly Dictionary<string, Type> EntityBehaviorClasses = new();
-        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => EntityBehaviorClasses[className] = entityBehavior;
+        public Dictionary<string, Type> EntityBehaviorClasses => ClassRegistryImpl.EntityBehaviors;
         public IEntityTagRegistry EntityTagRegistry => Host.Tags;
     }
 
@@ -52,19 +52,15 @@ namespace Host
 
     public partial class ClientCoreApi
     {
-        public bool IsGamePaused => false;
         public bool IsShuttingDown => Host.Quit;
         public IAmbientManager Ambient { get; } = new AmbientManager();
     }
 
     public partial class EventApi
     {
-        public event EntityDelegate OnEntitySpawn;
-        public event EntityDelegate OnEntityLoaded;
         public event EntityDespawnDelegate OnEntityDespawn;
         public event BlockChangedDelegate BlockChanged;
 
-        public void RaiseEntitySpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
         public void RaiseEntityDespawn(Entity entity, EntityDespawnData reason) => OnEntityDespawn?.Invoke(entity, reason);
         public void RaiseBlockChanged(BlockPos pos, Block oldBlock) => BlockChanged?.Invoke(pos, oldBlock);
     }
@@ -74,6 +70,72 @@ namespace Host
         public void SendLocalisedMessage(int groupId, string message, params object[] args) => host.Print("[chat] " + Lang.Get(message, args));
     }
 
+    public static class EntityLoader
+    {
+        /// <summary>The base game's entity classes and behaviors, unless a mod registered its own under the name.</summary>
+        public static void RegisterBaseGame(CoreApi api)
+        {
+            var registry = api.ClassRegistryImpl;
+            registry.EntityClasses.TryAdd("EntityAgent", typeof(EntityAgent));
+            registry.EntityBehaviors.TryAdd("taskai", typeof(Vintagestory.GameContent.EntityBehaviorTaskAI));
+            registry.EntityClasses.TryAdd("EntityTradingHumanoid", typeof(Vintagestory.GameContent.EntityTradingHumanoid));
+            registry.EntityBehaviors.TryAdd("conversable", typeof(Vintagestory.GameContent.EntityBehaviorConversable));
+            registry.EntityBehaviors.TryAdd("emotionstates", typeof(Vintagestory.GameContent.EntityBehaviorEmotionStates));
+            registry.BlockEntities.TryAdd("GroundStorage", typeof(Vintagestory.GameContent.BlockEntityGroundStorage));
+            registry.BlockEntities.TryAdd("ToolRack", typeof(Vintagestory.GameContent.BlockEntityToolrack));
+        }
+
+        /// <summary>The JSON of the entity type with this code, from any entitytypes/ asset.</summary>
+        public static JObject FindType(CoreApi api, AssetLocation code)
+        {
+            foreach (var asset in api.AssetsImpl.GetMany("entitytypes/"))
+            {
+                var json = JObject.Parse(asset.ToText());
+                if (AssetLocation.Create((string)json["code"], asset.Location.Domain) == code) return json;
+            }
+            return null;
+        }
+
+        /// <summary>Builds the entity with its class and this side's behaviors, places it and adds it to the world.</summary>
+        public static Entity Spawn(CoreApi api, AssetLocation code, Vec3d pos, long mirrorOfId = 0)
+        {
+            var json = FindType(api, code);
+            if (json == null) return null;
+            string className = (string)json["class"] ?? "EntityAgent";
+            if (!api.ClassRegistryImpl.EntityClasses.TryGetValue(className, out var type))
+            {
+                api.Logger.Error("{0}: no entity class {1} registered", code, className);
+                return null;
+            }
+            var entity = (Entity)Activator.CreateInstance(type);
+            entity.Code = code;
+            entity.Properties = new EntityProperties { Code = code, Class = className, Attributes = new JsonObject(json["attributes"]) };
+            if (json["selectionBoxSize"] is JObject box) entity.SelectionBox = new Cuboidf(0, 0, 0, (float?)box["x"] ?? 0.5f, (float?)box["y"] ?? 1.8f, (float?)box["x"] ?? 0.5f);
+            entity.Pos.SetPos(pos);
+            entity.ServerPos.SetPos(pos);
+            api.WorldImpl.AddEntity(entity);
+            if (mirrorOfId > 0) entity.EntityId = mirrorOfId;
+            entity.Initialize(api);
+            var side = json[api.Side == EnumAppSide.Server ? "server" : "client"];
+            foreach (var entry in side?["behaviors"] as JArray ?? new JArray())
+            {
+                if (!api.ClassRegistryImpl.EntityBehaviors.TryGetValue((string)entry["code"], out var behaviorType))
+                {
+                    api.Logger.Error("{0}: no entity behavior {1} registered", code, (string)entry["code"]);
+                    continue;
+                }
+                var behavior = (EntityBehavior)Activator.CreateInstance(behaviorType, entity);
+                entity.Behaviors.Add(behavior);
+                behavior.Initialize(entity.Properties, new JsonObject(entry));
+            }
+            if (api is ServerCoreApi) api.EventImpl.RaiseEntitySpawn(entity);
+            return entity;
+        }
+    }
+}
+
+namespace Host
+{
     public partial class GameWorld
     {
         /// <summary>Starts the entity in this world; on the server it gets an id and a copy on the client.</summary>
@@ -84,12 +146,14 @@ namespace Host
             entity.Initialize(entity.Properties ?? new EntityProperties { Code = entity.Code, Class = entity.GetType().Name }, api, 0);
             var type = entity.Code != null ? Host.EntityType(entity.Code) : null;
             if (type != null) ConfigureFromType(entity, type);
+            AddTypeBehaviors(entity);
             Entities.Add(entity);
             foreach (var behavior in entity.Behaviors.ToList()) behavior.OnEntitySpawn();
-            if (!IsServer) api.EventImpl.RaiseEntitySpawn(entity);
+            api.EventImpl.RaiseEntitySpawn(entity);
             if (!IsServer) return;
             if (entity is not EntityItem) Host.Print("Spawned " + entity.Code + " at " + entity.Pos.XYZ);
-            Host.Client.WorldImpl.SpawnEntity(CopyForClient(entity));
+            var copy = CopyForClient(entity);
+            if (copy != null) Host.Client.WorldImpl.SpawnEntity(copy);
         }
 
         /// <summary>What the entity type's JSON gives the entity: its tags, an animation manager and the behaviors for this side.</summary>
@@ -110,8 +174,10 @@ namespace Host
             }
         }
 
+        /// <summary>A copy of the entity for the client, or null when its class has no plain constructor to make one with.</summary>
         Entity CopyForClient(Entity entity)
         {
+            if (entity.GetType().GetConstructor(Type.EmptyTypes) == null) return null;
             var copy = (Entity)Activator.CreateInstance(entity.GetType());
             copy.EntityId = entity.EntityId;
             copy.Code = entity.Code;
@@ -136,7 +202,7 @@ namespace Host
             if (copy != null) Host.Client.WorldImpl.DespawnEntity(copy, despawnData);
         }
 
-        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId) ?? (Player?.Entity.EntityId == entityId ? Player.Entity : null);
 
         public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
             => Entities.Where(e => e.Alive && Math.Abs(e.SidedPos.Y - position.Y) <= vertRange
@@ -163,6 +229,14 @@ namespace Host
         void Spawn(string code, Vec3d pos, string stackCode, int quantity)
         {
             var type = Server.WorldImpl.GetEntityType(AssetLocation.Create(code));
+            if (type == null && EntityLoader.FindType(Server, AssetLocation.Create(code)) != null)
+            {
+                var loaded = EntityLoader.Spawn(Server, AssetLocation.Create(code), pos);
+                if (loaded == null) return;
+                EntityLoader.Spawn(Client, loaded.Code, loaded.Pos.XYZ, loaded.EntityId);
+                Print("Spawned " + loaded.Code + " #" + loaded.EntityId + " at " + loaded.Pos.XYZ);
+                return;
+            }
             if (type == null) { Print("[error] No such entity type: " + code); return; }
             if (type.Class != null && Server.ClassRegistryImpl.GetEntityClass(type.Class) == null) { Print("[error] No entity class " + type.Class + " registered"); return; }
             var entity = Server.ClassRegistryImpl.CreateEntity(type);
@@ -203,6 +277,7 @@ namespace Host
         void Aim(Vec3d point)
         {
             var target = AimAt(point, out _);
+            FaceAndSelect(point, target);
             Print(target == null ? "Aiming at nothing" : "Aiming at " + target.GetName() + " #" + target.EntityId);
         }
 

@@ -35,6 +35,27 @@ namespace Host
         public void RaisePlayerDisconnect(IPlayer player) => PlayerDisconnect?.Invoke((IServerPlayer)player);
         public void RaiseChunkDirty(Vec3i chunkPos, IWorldChunk chunk, EnumChunkDirtyReason reason) => ChunkDirty?.Invoke(chunkPos, chunk, reason);
 
+        public event TestBlockAccessDelegate OnTestBlockAccess;
+        public event EntityDeathDelegate OnEntityDeath;
+        public event EntityDelegate OnEntitySpawn;
+        public event EntityDelegate OnEntityLoaded;
+
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
+
+        public void RaiseEntitySpawn(Vintagestory.API.Common.Entities.Entity entity) => OnEntitySpawn?.Invoke(entity);
+
+        public EnumWorldAccessResponse RaiseTestBlockAccess(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, EnumWorldAccessResponse response)
+        {
+            if (OnTestBlockAccess == null) return response;
+            foreach (TestBlockAccessDelegate handler in OnTestBlockAccess.GetInvocationList()) response = handler(player, blockSel, accessType, ref claimant, response);
+            return response;
+        }
+
+        public void RaiseEntityDeath(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource) => OnEntityDeath?.Invoke(entity, damageSource);
+
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
             => Add(onGameTick, Math.Max(1, millisecondInterval), millisecondInterval + initialDelayOffsetMs, false);
 
@@ -77,12 +98,6 @@ namespace Host
             foreach (IsPlayerReadyDelegate handler in IsPlayerReady?.GetInvocationList() ?? new Delegate[0]) handler(ref handling);
         }
 
-        /// <summary>Runs the tasks queued for the main thread, as a frame does.</summary>
-        public void RunMainThreadTasks()
-        {
-            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
-        }
-
         /// <summary>Raises a mouse button press; true when a handler marked it handled.</summary>
         public bool RaiseMouseDown(MouseEvent e)
         {
@@ -92,5 +107,17 @@ namespace Host
 
         public void RaiseChunkColumnLoaded(Vec2i chunkCoord, IWorldChunk[] chunks) => ChunkColumnLoaded?.Invoke(chunkCoord, chunks);
         public void RaiseChunkColumnUnloaded(Vec3i chunkCoord) => ChunkColumnUnloaded?.Invoke(chunkCoord);
+
+        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+            => Renderers.Add((renderer, renderStage, profilingName ?? renderer.GetType().Name));
+
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage)
+            => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
+
+        ChunkDirtyDelegate serverChunkDirty;
+        event ChunkDirtyDelegate IServerEventAPI.ChunkDirty { add => serverChunkDirty += value; remove => serverChunkDirty -= value; }
+        public event Action LeaveWorld;
     }
 }

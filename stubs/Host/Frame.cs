@@ -43,11 +43,11 @@ namespace Host
         void TickParticles()
         {
             var capi = Client;
-            var manager = new ParticleManager(capi.WorldImpl);
+            var manager = new ParticleManager(capi.WorldImpl, this);
             foreach (var (pos, block) in capi.WorldImpl.AllBlocks.OrderBy(b => b.pos.X).ThenBy(b => b.pos.Y).ThenBy(b => b.pos.Z))
             {
                 var tick = block.GetType().GetMethod(nameof(Block.OnAsyncClientParticleTick));
-                if (tick.DeclaringType == typeof(Block)) continue;
+                if (tick.DeclaringType == typeof(Block) && !block.ShouldReceiveClientParticleTicks(capi.World, capi.Player, pos, out _)) continue;
                 manager.Spawned.Clear();
                 block.OnAsyncClientParticleTick(manager, pos, 0, 1 / 60f);
                 foreach (var at in manager.Spawned)
@@ -61,7 +61,9 @@ namespace Host
     {
         public readonly List<Vintagestory.API.MathTools.Vec3d> Spawned = new();
 
-        public ParticleManager(IBlockAccessor blockAccess) { BlockAccess = blockAccess; }
+        readonly GameHost host;
+
+        public ParticleManager(IBlockAccessor blockAccess, GameHost host = null) { BlockAccess = blockAccess; this.host = host; }
 
         public IBlockAccessor BlockAccess { get; }
         public int ParticlesAlive(EnumParticleModel model) => Spawned.Count;
@@ -75,6 +77,7 @@ namespace Host
                 _ => null
             };
             if (at != null) Spawned.Add(at.Clone());
+            host?.RecordParticles("client", particleProperties);
             return 1;
         }
     }

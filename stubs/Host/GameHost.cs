@@ -92,9 +92,12 @@ namespace Host
             ClientReady();
             StartEntities();
             StartEngineClient();
+            StartPlayerEntities();
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
+            Server.WorldImpl.WorldMap.OnSendClaims = SendClaimsToClient;
+            Server.WorldImpl.WorldMap.SendClaims(Server.Player, Server.WorldImpl.WorldMap.All);
             Sync();
             return this;
         }
@@ -122,9 +125,11 @@ namespace Host
             foreach (var s in systems) s.Start(api);
             foreach (var s in systems) s.AssetsLoaded(api);
             TypeLoader.Load(api);
+            EntityLoader.RegisterBaseGame(api);
             foreach (var s in systems) s.AssetsFinalize(api);
             foreach (var block in api.WorldImpl.BlockList) block.OnLoaded(api);
             foreach (var item in api.WorldImpl.ItemList) item.OnLoaded(api);
+            if (api is ServerCoreApi server) server.CmdLand = new Vintagestory.Server.CmdLand(server, server.WorldImpl.WorldMap);
             foreach (var s in systems)
             {
                 if (api is ServerCoreApi sapi) s.StartServerSide(sapi);
@@ -138,6 +143,7 @@ namespace Host
             if (Quit) return;
             Quit = true;
             Server.EventImpl.RaiseGameWorldSave();
+            save?.Write(DataPath);
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();
             foreach (var api in new CoreApi[] { Client, Server })
@@ -160,6 +166,7 @@ namespace Host
         public void Sync()
         {
             Hub.Pump();
+            SyncWatchedAttributes();
             var serverInv = Server.Player.InventoryManager;
             var clientInv = Client.Player.InventoryManager;
             ((Vintagestory.Client.NoObf.ClientPlayerInventoryManager)clientInv).SetActiveHotbarSlotNumberFromServer(serverInv.ActiveHotbarSlotNumber);
@@ -177,7 +184,10 @@ namespace Host
                 Client.EventImpl.RaiseChunkDirty(pos, clientChunk, Vintagestory.API.Client.EnumChunkDirtyReason.MarkedDirty);
             }
             SyncEntities();
+            SyncWatchedAttributes();
             Hub.Pump();
+            Server.EventImpl.RunMainThreadTasks();
+            Client.EventImpl.RunMainThreadTasks();
         }
 
         ItemStack ToClient(ItemStack stack)
@@ -188,11 +198,13 @@ namespace Host
             return copy;
         }
 
+        /// <summary>The client gets the block (its block-changed event raised), then the server block entity's tree (sent before the client had the block).</summary>
         public void MirrorBlock(BlockPos pos, int blockId)
         {
             var old = Client.WorldImpl.GetBlock(pos);
             Client.WorldImpl.SetBlockFromServer(blockId, pos.Copy());
             Client.EventImpl.RaiseBlockChanged(pos.Copy(), old);
+            Server.WorldImpl.MarkBlockEntityDirty(pos);
         }
 
         public void MirrorBlockEntity(BlockPos pos, ITreeAttribute tree)

@@ -41,7 +41,7 @@ namespace Host
         public List<GuiDialog> LoadedGuis { get; } = new();
 
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(host.Client, bounds, dialogName);
-        public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
+        public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs.Where(d => !LoadedGuis.Contains(d)));
         public void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f) => host.Print("[sound] " + soundname);
     }
 
@@ -60,22 +60,26 @@ namespace Host
         public HashSet<string> HeldHotKeys { get; } = new();
 
         public bool MouseGrabbed => true;
-        public event OnEntityAction InWorldAction;
 
         public bool IsHotKeyPressed(string hotKeyCode) => HeldHotKeys.Contains(hotKeyCode);
+        public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
 
-        /// <summary>Raises an in-world action; true when a handler took it.</summary>
-        public bool RaiseInWorldAction(EnumEntityAction action, bool on)
+        /// <summary>Raised for mouse actions aimed into the world (the `use` verb raises a right-click).</summary>
+        public event OnEntityAction InWorldAction;
+        public void TriggerOnMouseEnterSlot(ItemSlot slot) { }
+        public void TriggerOnMouseLeaveSlot(ItemSlot slot) { }
+
+        /// <summary>Runs the in-world action handlers; returns how they left the handling.</summary>
+        public EnumHandling RaiseInWorldAction(EnumEntityAction action, bool on)
         {
             var handled = EnumHandling.PassThrough;
-            foreach (OnEntityAction handler in InWorldAction?.GetInvocationList() ?? Array.Empty<Delegate>())
+            foreach (OnEntityAction handler in InWorldAction?.GetInvocationList() ?? new Delegate[0])
             {
                 handler(action, on, ref handled);
                 if (handled == EnumHandling.PreventSubsequent) break;
             }
-            return handled != EnumHandling.PassThrough;
+            return handled;
         }
-        public HotKey GetHotKeyByCode(string toggleKeyCombinationCode) => HotKeys.GetValueOrDefault(toggleKeyCombinationCode);
 
         public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false)
         {

@@ -1,7 +1,7 @@
 // Stand-in for the engine's world manager and tesselation: meshes are built as plain vertex lists and the
 // block entities' meshes, effects and sounds playing are printed on `frame` (the renderers are in Render.cs).
 // A shape with elements gives a cube per element; one without (only texture codes) gives 4 vertices per selected
-// element, 24 when none are selected. Each mesh keeps the atlas places of the shape's textures.
+// element, 24 (a full-block box) when none are selected. Each mesh keeps the atlas places of the shape's textures.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -9,20 +9,8 @@ using Vintagestory.API.Server;
 
 namespace Host
 {
-    public class WorldManager : IWorldManagerAPI
-    {
-        readonly GameWorld world;
-        public WorldManager(GameWorld world) { this.world = world; }
-
-        public int MapSizeX => 1024;
-        public int MapSizeY => 256;
-        public int MapSizeZ => 1024;
-        public int ChunkSize => GameWorld.ChunkSize;
-        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => world.GetChunk(chunkX, chunkY, chunkZ);
-    }
-
     /// <summary>Builds meshes as plain boxes: a block or item is one cube, a shape one cube per element.</summary>
-    public class Tesselator : ITesselatorAPI
+    public class Tesselator : ITesselatorAPI, ITesselatorManager
     {
         readonly GameHost host;
         readonly TextureAtlas atlas;
@@ -35,14 +23,26 @@ namespace Host
         public void TesselateItem(Item item, out MeshData modeldata) => modeldata = MeshData.Cube(0.25f, 0, 0.25f, 0.75f, 0.5f, 0.75f);
         public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => atlas;
 
+        /// <summary>A full-block box named by the shape; when the shape asset exists, each of its texture codes is asked of the texture source.</summary>
+        public void TesselateShape(string typeForLogging, AssetLocation shapeLoc, CompositeShape forShape, out MeshData modeldata, ITexPositionSource texSource)
+        {
+            var asset = host.Client.Assets.TryGet(new AssetLocation(shapeLoc.Domain, "shapes/" + shapeLoc.Path + ".json"));
+            if (asset != null && Newtonsoft.Json.Linq.JObject.Parse(asset.ToText())["textures"] is Newtonsoft.Json.Linq.JObject textures)
+                foreach (var texture in textures.Properties()) _ = texSource[texture.Name];
+            modeldata = MeshData.Box(shapeLoc.ToString(), 0, 0, 0, 1, 1, 1);
+        }
+
+        public MeshData GetDefaultBlockMesh(Block block) => MeshData.Box(block.Code.ToString(), 0, 0, 0, 1, 1, 1);
+
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null)
         {
             Log.Add("'" + typeForLogging + "': " + (selectiveElements != null ? selectiveElements.Length + " elements" : "all elements"));
+            string source = typeForLogging + (selectiveElements != null ? "[" + string.Join(",", selectiveElements) + "]" : "");
             if (shapeBase?.Elements == null || shapeBase.Elements.Length == 0)
             {
                 int vertices = selectiveElements != null ? 4 * selectiveElements.Length : 24;
-                modeldata = new MeshData { VerticesCount = vertices, xyz = new float[vertices * 3], Rgba = Enumerable.Repeat((byte)255, vertices * 4).ToArray(), Flags = new int[vertices] };
-                foreach (var code in shapeBase?.Textures?.Keys ?? Enumerable.Empty<string>()) modeldata.Textures.Add(texSource[code]);
+                modeldata = new MeshData { VerticesCount = vertices, xyz = selectiveElements != null ? new float[vertices * 3] : MeshData.Box(source, 0, 0, 0, 1, 1, 1).xyz, Rgba = Enumerable.Repeat((byte)255, vertices * 4).ToArray(), Flags = new int[vertices], Source = source };
+                foreach (var code in shapeBase?.Textures?.Keys ?? Enumerable.Empty<string>()) modeldata.Textures.Add(texSource?[code]);
                 return;
             }
             modeldata = new MeshData(24, 36);
@@ -60,6 +60,7 @@ namespace Host
                 foreach (var (code, tex) in places) if (tex != null) textures.Add(code + "=" + tex.Code);
             }
             if (places != null) modeldata.Textures.AddRange(places.Values);
+            modeldata.Source = source;
             host.RecordEffect("client", "shape", typeForLogging + " elements " + string.Join("+", names) + " textures " + string.Join(",", textures));
         }
 
@@ -112,11 +113,12 @@ namespace Host
                 Print("Mesh " + be.Block?.Code + " at " + be.Pos + ": " + string.Join(", ", pool.Meshes.Select(Describe)) + (skipDefault ? "" : " + block"));
                 if (pool.Added.Count == 0) continue;
                 Print("Tesselated " + be.Block.Code + " at " + be.Pos + (skipDefault ? "" : " (with its block mesh)") + ":");
-                foreach (var entry in TesselatorImpl.Log) Print("    shape " + entry);
+                foreach (var entry in (earlierShapes.GetValueOrDefault(be.Pos) ?? new List<string>()).Concat(TesselatorImpl.Log).Distinct()) Print("    shape " + entry);
                 foreach (var (mesh, colormap) in pool.Added)
                     Print("    mesh " + mesh.VerticesCount + " vertices" + (colormap != null ? ", tinted" : "")
                         + (mesh.Textures.Count > 0 ? ", textures " + string.Join(", ", mesh.Textures.Select(BlockAtlas.NameOf)) : ""));
             }
+            earlierShapes.Clear();
             foreach (var effect in Effects.Skip(effectsShown)) Print("  " + effect);
             effectsShown = Effects.Count;
             foreach (var sound in PlayingSounds) Print("  playing " + sound.Params.Location + (sound.Params.ShouldLoop ? " (loop)" : ""));

@@ -33,7 +33,7 @@ namespace Host
         }
 
         /// <summary>Every packet delivered, with the channel end that received it, oldest first.</summary>
-        public readonly List<(Channel target, object packet)> Delivered = new();
+        public readonly DeliveryLog Delivered = new();
     }
 
     public class Channel : IServerNetworkChannel, IClientNetworkChannel
@@ -135,5 +135,20 @@ namespace Host
         /// <summary>Hands the packet to the client copy of the block entity at the position.</summary>
         public void SendBlockEntityPacket(IServerPlayer player, Vintagestory.API.MathTools.BlockPos pos, int packetId, byte[] data = null)
             => host.Client.WorldImpl.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data);
+    }
+
+    /// <summary>
+    /// Every packet delivered, with the channel end that received it, oldest first; also seen as (channel name, packet
+    /// type name) pairs.
+    /// </summary>
+    public class DeliveryLog : List<(Channel target, object packet)>, IEnumerable<(string channel, string type)>
+    {
+        IEnumerator<(string channel, string type)> IEnumerable<(string channel, string type)>.GetEnumerator()
+        {
+            foreach (var (target, packet) in (List<(Channel target, object packet)>)this) yield return (target.ChannelName, packet.GetType().Name);
+        }
+
+        public (Channel target, object packet) Single(Func<(Channel target, object packet), bool> predicate)
+            => Enumerable.Single((List<(Channel target, object packet)>)this, predicate);
     }
 }

@@ -43,6 +43,7 @@ namespace Host
             var entity = Client.Player.Entity;
             var pos = entity.Pos;
             var serverEntity = Server.Player.Entity;
+            mirroredPos ??= pos.XYZ;
             foreach (var serverPos in new[] { serverEntity.ServerPos, serverEntity.Pos })
                 if (mirroredPos != null && !serverPos.XYZ.Equals(mirroredPos)) { pos.SetPos(serverPos.XYZ); break; }
             var motion = pos.Motion;

@@ -24,6 +24,10 @@ namespace Host
             InventoryManager = api.Side == EnumAppSide.Server ? new Vintagestory.Common.PlayerInventoryManager(api, uid) : new Vintagestory.Client.NoObf.ClientPlayerInventoryManager(api, uid);
             Entity = new EntityPlayer { PlayerUID = uid, EntityId = 0, Code = new AssetLocation("player") };
             Entity.Initialize(api);
+            Entity.AnimManager = new RecordingAnimationManager(host, api.SideName);
+            Entity.Behaviors.Add(new Vintagestory.GameContent.EntityBehaviorBodyTemperature(Entity));
+            Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("currentsaturation", 750);
+            Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("maxsaturation", 1500);
             Entity.Pos.SetPos(0.5, 1, 0.5);
             Entity.ServerPos.SetPos(0.5, 1, 0.5);
         }
@@ -38,8 +42,21 @@ namespace Host
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => host.Print("[chat] " + message);
         public void SendIngameError(string code, string message = null, params object[] langparams) => host.Print("[error] " + (message ?? code));
+        public string LanguageCode => "en";
+        public EnumClientState ConnectionState => EnumClientState.Playing;
 
-        public void TriggerFpAnimation(EnumHandInteract anim) { }
+        public IPlayerRole Role { get; } = new PlayerRole();
+        public ServerPlayerData ServerData => serverData ??= new ServerPlayerData { PlayerUID = PlayerUID, LastKnownPlayername = PlayerName };
+        ServerPlayerData serverData;
         public IWorldPlayerData WorldData { get; } = new WorldPlayerData();
+        public void TriggerFpAnimation(EnumHandInteract anim) { }
+    }
+
+    /// <summary>The player's role: how many land claims and how many claimed blocks it allows.</summary>
+    public class PlayerRole : IPlayerRole
+    {
+        public string Code => "admin";
+        public int LandClaimMaxAreas { get; set; } = 3;
+        public int LandClaimAllowance { get; set; } = 100000;
     }
 }

@@ -10,14 +10,6 @@ using Vintagestory.API.MathTools;
 
 namespace Host
 {
-    public partial class EventApi
-    {
-        public readonly List<(IRenderer renderer, EnumRenderStage stage, string name)> Renderers = new();
-
-        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage, profilingName));
-        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.RemoveAll(r => r.renderer == renderer && r.stage == renderStage);
-    }
-
     public partial class ClientCoreApi
     {
         RenderApi render;
@@ -46,7 +38,8 @@ namespace Host
         }
     }
 
-    /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows.</summary>
+    /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows; a texture asked for by
+    /// its location gets a place of its own, and an unknown texture the whole atlas.</summary>
     public class TextureAtlas : IBlockTextureAtlasAPI, ITexPositionSource
     {
         public const int Size = 1024, Cell = 64;
@@ -57,6 +50,17 @@ namespace Host
 
         public TextureAtlasPosition[] Positions => positions.ToArray();
         public List<LoadedTexture> AtlasTextures { get; } = new();
+        Size2i ITextureAtlasAPI.Size => new Size2i(Size, Size);
+
+        /// <summary>A texture asked for by its location gets a place of its own.</summary>
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
+        {
+            int index = Labels.IndexOf(path.ToString());
+            textureSubId = index >= 0 ? index : Add(path.ToString());
+            texPos = positions[textureSubId];
+            inserted.TryAdd(path, texPos);
+            return true;
+        }
 
         public int Add(string label)
         {
@@ -67,9 +71,9 @@ namespace Host
             return index;
         }
 
-        Size2i IBlockTextureAtlasAPI.Size => AtlasSize;
         public Size2i AtlasSize => new Size2i(Size, Size);
-        public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition { Code = "unknown" };
+        /// <summary>An unknown texture: the whole atlas.</summary>
+        public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition { x2 = 1, y2 = 1, Code = "unknown" };
         readonly Dictionary<AssetLocation, TextureAtlasPosition> inserted = new();
 
         /// <summary>The place of a texture inserted before (by its baked name), else null.</summary>
@@ -229,28 +233,49 @@ namespace Host
             return true;
         }
 
-        public MeshRef UploadMesh(MeshData data) => new MeshRef { Data = data };
+        public MeshRef UploadMesh(MeshData data) => new MeshRef(data.xyz == null || data.Source == null ? data : data.Clone());
 
         /// <summary>The standard shader, prepared for a block position: meshes drawn with it are recorded at that position.</summary>
         public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ, Vec4f colorMul = null)
         {
             shaderPos = new BlockPos(posX, posY, posZ);
-            current = new ShaderProgram(this) { Name = "standard" };
+            current = new ShaderProgram(this) { Name = "standard", LightPos = new BlockPos(posX, posY, posZ), ModelMatrix = new Matrixf().Values };
             current.Use();
             return current;
         }
+
+        /// <summary>The renderer running now, and what each drew this frame (meshes made of shapes or blocks, GUI stacks and textures).</summary>
+        public string CurrentRenderer;
+        public readonly List<string> Drawn = new();
+        public Vec3d CameraPos => host.Client.Player.Entity.Pos.XYZ.Add(0, 1.5, 0);
 
         /// <summary>
         /// Notes the mesh drawn with the active shader (its uniforms and bound texture); prints the mesh drawn with the prepared
         /// standard shader: its texture, and its place and size in the world from the model matrix.
         /// </summary>
+        public void PushScissor(ElementBounds bounds, bool stacking = false) { }
+        public void PopScissor() { }
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true)
+            => Drawn.Add("itemstack " + inSlot.Itemstack + " at " + posX + "," + posY);
+        public void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50)
+            => Drawn.Add("texture #" + textureid + " at " + posX + "," + posY + " " + width + "x" + height);
+
+        /// <summary>Also: a mesh made from a shape or block is noted as drawn, placed by the shader's model matrix; any mesh drawn with the
+        /// current shader is printed with its texture, and its place and size in the world from the model matrix.</summary>
         public void RenderMesh(MeshRef meshRef)
         {
             var shader = ActiveShader as ShaderProgram;
             Call("mesh of " + (meshRef?.Data?.VerticesCount ?? 0) + " vertices"
                 + (shader != null ? " with shader " + shader.Name + shader.DescribeUniforms() : "")
                 + (boundTexture != 0 ? " texture " + TextureName(boundTexture) : ""));
-            if (Quiet || current == null || meshRef == null || meshRef.Disposed) return;
+            if (meshRef == null || meshRef.Disposed) return;
+            if (meshRef.Data?.Source != null)
+            {
+                var mesh = meshRef.Data.Clone();
+                if (current?.ModelMatrix != null) mesh.MatrixTransform(current.ModelMatrix).Translate((float)CameraPos.X, (float)CameraPos.Y, (float)CameraPos.Z);
+                Drawn.Add(CurrentRenderer + ": " + GameHost.DescribeBox(mesh));
+            }
+            if (Quiet || current == null) return;
             var m = current.ModelMatrix ?? new Matrixf().Values;
             var cam = host.Client.Player.Entity.CameraPos;
             double width = 2 * Math.Sqrt(m[0] * m[0] + m[1] * m[1] + m[2] * m[2]), height = 2 * Math.Sqrt(m[4] * m[4] + m[5] * m[5] + m[6] * m[6]);
@@ -324,6 +349,7 @@ namespace Host
         public readonly SortedDictionary<string, string> Uniforms = new(StringComparer.Ordinal);
 
         public ShaderProgram(RenderApi render) { this.render = render; }
+        public BlockPos LightPos;
         public int Tex2D { get; set; }
         public float[] ModelMatrix { get; set; }
         public float[] ViewMatrix { get; set; }

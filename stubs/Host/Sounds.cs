@@ -27,6 +27,7 @@ namespace Host
             host.RecordEffect(api.SideName, "sound", "start " + Params.Location + (Params.ShouldLoop ? " (loop)" : "") + " at " + Params.Position);
             host.PlaySound(api, Params, this);
             var p = Params.Position;
+            host.RecordSound(api.SideName, Params.Location, p?.X ?? 0, p?.Y ?? 0, p?.Z ?? 0);
             host.Print(string.Format(CultureInfo.InvariantCulture, "[sound] {0}{1}, volume {2:0.###}, range {3}", Params.Location,
                 p == null ? "" : string.Format(CultureInfo.InvariantCulture, " at {0:0.#}, {1:0.#}, {2:0.#}", p.X, p.Y, p.Z), Params.Volume, Params.Range));
         }
@@ -68,6 +69,18 @@ namespace Host
                 if (Host.Assets.Exists(loc)) param.Location = loc;
             }
             return new LoadedSound(Host, api, param);
+        }
+    }
+
+    public partial class GameHost
+    {
+        public readonly List<string> Sounds = new();
+
+        public void RecordSound(string side, AssetLocation location, double x, double y, double z)
+        {
+            var line = side + " " + location + " at " + x.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + ", " + z.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+            Sounds.Add(line);
+            Print("[sound] " + line);
         }
     }
 }

@@ -28,12 +28,10 @@ namespace Host
 
         static void ReadDetails(CollectibleObject obj, JObject json)
         {
-            foreach (var prop in json["variant"] as JObject ?? new JObject()) obj.Variant[prop.Key] = (string)prop.Value;
             if (json["tool"] != null) obj.Tool = Enum.Parse<EnumTool>((string)json["tool"], true);
             if (obj is not Block block) return;
             if (json["sideSolid"]?["all"] != null) Array.Fill(block.SideSolid, (bool)json["sideSolid"]["all"]);
             if (json["matterState"] != null) block.MatterState = Enum.Parse<EnumMatterState>((string)json["matterState"], true);
-            block.Replaceable = (int?)json["replaceable"] ?? 0;
         }
 
         static void LoadEntityTypes(CoreApi api)
@@ -45,7 +43,8 @@ namespace Host
                 {
                     Code = AssetLocation.Create((string)json["code"], asset.Location.Domain),
                     Class = (string)json["class"],
-                    Attributes = new JsonObject(json["attributes"])
+                    Attributes = new JsonObject(json["attributes"]),
+                    BehaviorsJson = (json["behaviors"] as JArray ?? new JArray()).Select(b => new JsonObject(b)).ToArray()
                 });
             }
         }

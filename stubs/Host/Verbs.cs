@@ -42,7 +42,7 @@ namespace Host
                 case "break": Break(Pos(words, 1)); break;
                 case "pick": Pick(Pos(words, 1)); break;
                 case "shift": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.ShiftKey = words.Length < 2 || words[1] == "on"; break;
-                case "gamemode": GameMode(words[1]); break;
+                case "ctrl": foreach (var api in new CoreApi[] { Server, Client }) api.Player.Entity.Controls.CtrlKey = words.Length < 2 || words[1] == "on"; break;
                 case "key": Key(words[1], words.Length > 2 ? words[2] : null); break;
                 case "tick": Tick(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 1); break;
                 case "pos": PlayerPos(words); break;
@@ -54,23 +54,36 @@ namespace Host
                     if (words[1] == "left" || words[1] == "right")
                         ClickBlock(words[1] == "left", Pos(words, 2), words.Length > 5 ? BlockFacing.FromCode(words[5]) : BlockFacing.UP, words.Length > 7 ? new[] { double.Parse(words[6], CultureInfo.InvariantCulture), double.Parse(words[7], CultureInfo.InvariantCulture) } : null);
                     else if (int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int clickX)) Client.InputImpl.Click(clickX, int.Parse(words[2], CultureInfo.InvariantCulture));
-                    else Click(words[1], int.Parse(words[2]));
+                    else if (words.Length > 2 && Client.Player.InventoryManager.GetOwnInventory(words[1]) != null) Click(words[1], int.Parse(words[2]));
+                    else ClickElement(words[1], words.Length > 2 ? int.Parse(words[2]) : 0);
                     break;
                 case "drop": Drop(words.Length > 1 ? int.Parse(words[1]) : null); break;
                 case "mouse": MouseMove(int.Parse(words[1], CultureInfo.InvariantCulture), int.Parse(words[2], CultureInfo.InvariantCulture)); break;
                 case "quit": Stop(); break;
-                case "use": Use(Pos(words, 1), words.Length > 4 && float.TryParse(words[4], NumberStyles.Float, CultureInfo.InvariantCulture, out float useSeconds) ? useSeconds : null, Face(words, 4)); break;
+                case "use":
+                    if (words.Length > 6) Use(Pos(words, 1), null, BlockFacing.UP, hit: new Vec3d(double.Parse(words[4], CultureInfo.InvariantCulture), double.Parse(words[5], CultureInfo.InvariantCulture), double.Parse(words[6], CultureInfo.InvariantCulture)));
+                    else Use(Pos(words, 1), words.Length > 4 && float.TryParse(words[4], NumberStyles.Float, CultureInfo.InvariantCulture, out float useSeconds) ? useSeconds : null, Face(words, 4));
+                    break;
                 case "recipe": SelectRecipe(Pos(words, 1), words[4]); break;
                 case "helve": Helve(Pos(words, 1)); break;
                 case "heat": Heat(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "quench": Quench(); break;
-                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "hours": Hours(double.Parse(words[1], CultureInfo.InvariantCulture), words.Length > 2 && words[2] == "once"); break;
                 case "hold": Hold(words.Length > 1 ? float.Parse(words[1], CultureInfo.InvariantCulture) : 3); break;
                 case "toss": Toss(Pos(words, 1), words.Length > 4 ? int.Parse(words[4]) : 1); break;
                 case "power": Power(Pos(words, 1), float.Parse(words[4], CultureInfo.InvariantCulture)); break;
+                case "worldconfig": SetWorldConfig(words[1], words[2]); break;
+                case "satiety": Satiety(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
+                case "spawn": Spawn(words[1], SpawnPos(words, 2), words.Length > 5 ? words[5] : null, words.Length > 6 ? int.Parse(words[6]) : 1); break;
+                case "kill": Kill(long.Parse(words[1])); break;
+                case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
+                case "talk": Talk(long.Parse(words[1])); break;
+                case "tp": Teleport(words.Skip(1).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
+                case "join": Join(words[1]); break;
+                case "gamemode": GameMode(words[1]); break;
                 case "type": Client.InputImpl.Type(line.Substring(line.IndexOf(' ') + 1)); break;
                 case "wheel": Client.InputImpl.Wheel(int.Parse(words[1], CultureInfo.InvariantCulture)); break;
-                case "spawn": Spawn(words[1], SpawnPos(words, 2), words.Length > 5 ? words[5] : null, words.Length > 6 ? int.Parse(words[6]) : 1); break;
                 case "aim": Aim(Vec(words, 1)); break;
                 case "interact": Interact(Vec(words, 1)); break;
                 case "lightning": Lightning(Pos(words, 1)); break;
@@ -87,6 +100,7 @@ namespace Host
                 case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
                 case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;
                 case "land": LandOnGround(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "book": Book(words[1], line.Split(' ', 3).ElementAtOrDefault(2) ?? ""); break;
                 default: Print("[error] Unknown verb: " + words[0]); break;
             }
         }
@@ -147,6 +161,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(AssetLocation.Create(code));
             if (block == null) { Print("[error] No such block: " + code); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
             bool fromHand = slot.Itemstack?.Collectible == block;
             var stack = fromHand ? slot.Itemstack : new ItemStack(block);
@@ -185,6 +200,7 @@ namespace Host
         {
             var block = Server.WorldImpl.GetBlock(pos);
             if (block.BlockId == 0) { Print("[error] Nothing to break at " + pos); return; }
+            if (!Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.BuildOrBreak)) return;
             block.OnBlockBroken(Server.World, pos, Server.Player);
             Print("Broke " + block.Code + " at " + pos);
         }
@@ -201,32 +217,178 @@ namespace Host
             Print("Picked " + stack.StackSize + "x " + stack.Collectible.Code);
         }
 
-        /// <summary>Sets the player's game mode on both sides.</summary>
-        void GameMode(string mode)
+        void SelectSlot(int number)
         {
-            var gameMode = Enum.Parse<EnumGameMode>(mode, true);
-            foreach (var api in new CoreApi[] { Server, Client }) api.Player.WorldData.CurrentGameMode = gameMode;
-            Print("Game mode: " + gameMode);
+            Server.Player.InventoryManager.ActiveHotbarSlotNumber = number;
+            Print("Active hotbar slot " + number);
         }
 
         static BlockFacing Face(string[] words, int at) => words.Length > at ? BlockFacing.FromCode(words[at]) ?? BlockFacing.UP : BlockFacing.UP;
 
+        /// <summary>Sets the player's satiety (how full they are, of 1500).</summary>
+        void Satiety(float value)
+        {
+            Server.Player.Entity.WatchedAttributes.GetOrAddTreeAttribute("hunger").SetFloat("currentsaturation", value);
+            Print("Satiety " + value.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Puts a liquid portion into the held container's contents, or into the last slot of the container block at a position.</summary>
+        void Fill(string code, int amount, BlockPos pos)
+        {
+            if (Server.WorldImpl.GetItem(AssetLocation.Create(code)) is not Item liquid) { Print("[error] No such item: " + code); return; }
+            if (pos != null)
+            {
+                var be = Server.WorldImpl.GetBlockEntity(pos);
+                if (be is not IBlockEntityContainer container) { Print("[error] No container at " + pos); return; }
+                var slot = container.Inventory[container.Inventory.Count - 1];
+                slot.Itemstack = new ItemStack(liquid, amount);
+                slot.MarkDirty();
+                be.MarkDirty(true);
+                Print("Filled " + amount + "x " + liquid.Code + " into " + be.Block.Code + " at " + pos);
+                return;
+            }
+            var held = Server.Player.InventoryManager.ActiveHotbarSlot;
+            if (held.Empty) { Print("[error] Nothing held to fill"); return; }
+            held.Itemstack.Attributes.GetOrAddTreeAttribute("contents").SetItemstack("0", new ItemStack(liquid, amount));
+            held.MarkDirty();
+            Print("Filled " + amount + "x " + liquid.Code + " into the held " + held.Itemstack.Collectible.Code);
+        }
+
+        /// <summary>Sets a world config value on both sides: true/false, a number, or text.</summary>
+        void SetWorldConfig(string key, string value)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                var config = api.World.Config;
+                if (bool.TryParse(value, out var b)) config.SetBool(key, b);
+                else if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) config.SetDouble(key, d);
+                else config.SetString(key, value);
+            }
+            Print("World config " + key + " = " + value);
+        }
+
+        /// <summary>The player kills the entity: it dies and the server's OnEntityDeath handlers learn who did it.</summary>
+        void Kill(long entityId)
+        {
+            var entity = Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId && e.Alive);
+            if (entity == null) { Print("[error] No live entity #" + entityId); return; }
+            entity.Alive = false;
+            var clientCopy = Client.WorldImpl.GetEntityById(entityId);
+            if (clientCopy != null) clientCopy.Alive = false;
+            Server.EventImpl.RaiseEntityDeath(entity, new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = Server.Player.Entity, CauseEntity = Server.Player.Entity });
+            Print("Killed " + entity.Code + " #" + entityId);
+        }
+
+        /// <summary>Trades with a trader: "trade id" opens the trade and lists its goods; "trade id buy n [times]" puts
+        /// selling slot n in the cart; "trade id sell" puts the held stack in the selling cart. Totals are the inventory's.</summary>
+        void Trade(long entityId, string[] args)
+        {
+            if (Server.WorldImpl.Entities.FirstOrDefault(e => e.EntityId == entityId) is not Vintagestory.GameContent.EntityTradingHumanoid trader || !trader.Alive)
+            {
+                Print("[error] No trader #" + entityId);
+                return;
+            }
+            var inv = trader.Inventory;
+            if (args.Length == 0)
+            {
+                trader.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityTradingHumanoid.PlayerOpenTradePacketId, null);
+                Print("Trading with " + trader.GetName() + " #" + entityId);
+                if (Client.WorldImpl.GetEntityById(entityId) is Vintagestory.GameContent.EntityTradingHumanoid clientTrader)
+                {
+                    var dialog = new Vintagestory.GameContent.GuiDialogTrader(clientTrader.Inventory, clientTrader, Client);
+                    Client.GuiImpl.RegisterDialog(dialog);
+                    dialog.TryOpen();
+                }
+                for (int i = 0; i < inv.SellingSlots.Count; i++) Print("  sells " + i + ": " + inv.SellingSlots[i].StackSize + "x " + inv.SellingSlots[i].Itemstack.GetName() + " for " + inv.SellingSlots[i].Price + " gears");
+                for (int i = 0; i < inv.BuyingSlots.Count; i++) Print("  buys " + i + ": " + inv.BuyingSlots[i].StackSize + "x " + inv.BuyingSlots[i].Itemstack.GetName() + " for " + inv.BuyingSlots[i].Price + " gears");
+            }
+            else if (args[0] == "buy")
+            {
+                inv.AddToBuyingCart(int.Parse(args[1]), args.Length > 2 ? int.Parse(args[2]) : 1);
+                Print("Total cost: " + inv.GetTotalCost() + " gears");
+            }
+            else if (args[0] == "sell")
+            {
+                if (!inv.AddToSellingCart(Server.Player.InventoryManager.ActiveHotbarSlot)) { Print("[error] The trader does not buy that"); return; }
+                Server.Player.InventoryManager.ActiveHotbarSlot.MarkDirty();
+                Print("Total gain: " + inv.GetTotalGain() + " gears");
+            }
+        }
+
+        /// <summary>Starts a conversation with the entity, as right-clicking a trader does.</summary>
+        void Talk(long entityId)
+        {
+            var entity = Server.WorldImpl.GetEntityById(entityId);
+            if (entity == null || !entity.Alive) { Print("[error] No live entity #" + entityId); return; }
+            entity.OnReceivedClientPacket(Server.Player, Vintagestory.GameContent.EntityBehaviorConversable.BeginConvoPacketId, null);
+            Print("Talking to " + entity.GetName() + " #" + entityId);
+        }
+
+        /// <summary>Clicks the element with this key in an open dialog: a tab (by index), a button, or a list's cell (by index).</summary>
+        void ClickElement(string key, int index)
+        {
+            foreach (var dialog in Client.GuiImpl.OpenedGuis)
+            {
+                switch (dialog.SingleComposer?.GetElement(key))
+                {
+                    case Vintagestory.API.Client.GuiElementHorizontalTabs tabs: Print("Clicked tab " + tabs.tabs[index].Name); tabs.SetValue(index); return;
+                    case Vintagestory.API.Client.GuiElementTextButton button: Print("Clicked " + button.Text + (button.Click() ? "" : " (nothing happened)")); return;
+                    case Vintagestory.API.Client.GuiElement element when element.GetType().GetMethod("Click") is { } click:
+                        Print("Clicked " + key + " row " + index); click.Invoke(element, new object[] { index }); return;
+                }
+            }
+            Print("[error] No element " + key + " in an open dialog");
+        }
+
+        /// <summary>Moves the console player to x y z, on both sides.</summary>
+        void Teleport(double[] xyz)
+        {
+            foreach (var api in new CoreApi[] { Server, Client })
+            {
+                api.Player.Entity.Pos.SetPos(xyz[0], xyz[1], xyz[2]);
+                api.Player.Entity.ServerPos.SetPos(xyz[0], xyz[1], xyz[2]);
+            }
+            Print("Teleported to " + Server.Player.Entity.Pos.XYZ);
+        }
+
+        /// <summary>Another player joins the server (no client of their own): a target for grants and transfers.</summary>
+        void Join(string name)
+        {
+            var player = new Player(this, Server, name.ToLowerInvariant() + "-uid", name);
+            player.PrivilegeSet.IntersectWith(new[] { Privilege.chat, Privilege.build, Privilege.useblock, Privilege.claimland });
+            Server.WorldImpl.OtherPlayers.Add(player);
+            Server.EventImpl.RaisePlayerJoin(player);
+            Print(name + " joined");
+        }
+
         /// <summary>
         /// Right-click on a block at a face, client first: the block's interaction (start, then steps of 0.1 s for the seconds given, then stop),
         /// else the held item's; with sneakItemFirst (a click while sneaking), the held item first. The selection keeps the player's
-        /// hit point when keepHit is set. Returns what took it: "block", "item" or "nothing" (on the server).
+        /// hit point when keepHit is set, else takes the hit point given (default the block's middle). The client's in-world action
+        /// handlers see the click first: when one handles it, or the player may not use the block there, nothing else happens.
+        /// Returns what took it: "block", "item" or "nothing" (on the server).
         /// </summary>
-        string Use(BlockPos pos, float? seconds, BlockFacing face, bool sneakItemFirst = false, bool keepHit = false)
+        string Use(BlockPos pos, float? seconds, BlockFacing face, bool sneakItemFirst = false, bool keepHit = false, Vec3d hit = null)
         {
             var used = Server.WorldImpl.GetBlock(pos).Code;
+            foreach (var api in new CoreApi[] { Client, Server })
+            {
+                var sel = new BlockSelection(pos.Copy(), face ?? BlockFacing.UP, api.WorldImpl.GetBlock(pos));
+                sel.HitPosition = keepHit && api.Player.CurrentBlockSelection?.HitPosition != null ? api.Player.CurrentBlockSelection.HitPosition : hit ?? new Vec3d(0.5, 0.5, 0.5);
+                api.Player.CurrentBlockSelection = sel;
+            }
+            if (Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, true) != EnumHandling.PassThrough
+                || !Server.World.Claims.TryAccess(Server.Player, pos, EnumBlockAccessFlags.Use))
+            {
+                Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
+                return "nothing";
+            }
             bool handled = false;
             string result = null;
             foreach (var api in new CoreApi[] { Client, Server })
             {
                 var block = api.WorldImpl.GetBlock(pos);
-                var sel = new BlockSelection(pos.Copy(), face ?? BlockFacing.UP, block);
-                if (keepHit && api.Player.CurrentBlockSelection?.HitPosition != null) sel.HitPosition = api.Player.CurrentBlockSelection.HitPosition;
-                api.Player.CurrentBlockSelection = sel;
+                var sel = api.Player.CurrentBlockSelection;
                 var slot = api.Player.InventoryManager.ActiveHotbarSlot;
                 string held = slot.Itemstack?.Collectible.Code?.ToString() ?? "hand";
                 bool BlockTakes()
@@ -262,6 +424,7 @@ namespace Host
                     result = by;
                 }
             }
+            Client.InputImpl.RaiseInWorldAction(EnumEntityAction.InWorldRightMouseDown, false);
             var now = Server.WorldImpl.GetBlock(pos).Code;
             Print((handled ? "Used " : "Nothing happened using ") + used + " at " + pos);
             if (handled && !now.Equals(used)) Print("Used " + now + " at " + pos);
@@ -320,7 +483,37 @@ namespace Host
             }
         }
 
-        /// <summary>Holds right-click with the held item for the given seconds, in steps of 0.1 s, at the block looked at.</summary>
+        /// <summary>Skips the calendar ahead an hour at a time, letting two seconds of ticks run in each (the skip leaves room for
+        /// them, so n hours pass in all): listeners see each hour. With "once", the hours are skipped at once and one tick runs.</summary>
+        void Hours(double hours, bool once)
+        {
+            if (once)
+            {
+                Calendar.SkippedHours += hours;
+                AdvanceTime(50);
+                hours = 0;
+            }
+            double tickHours = 2000 / GameCalendar.MillisecondsPerHour;
+            for (double left = hours; left > 0; left -= 1)
+            {
+                Calendar.SkippedHours += Math.Min(1, left) - tickHours;
+                AdvanceTime(2000, 250);
+            }
+            Print("Calendar at " + Calendar.TotalHours.ToString("0.##", CultureInfo.InvariantCulture) + " hours");
+            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Sets the player's game mode on both sides.</summary>
+        void GameMode(string mode)
+        {
+            var gameMode = Enum.Parse<EnumGameMode>(mode, true);
+            foreach (var api in new CoreApi[] { Server, Client }) api.Player.WorldData.CurrentGameMode = gameMode;
+            Print("Game mode: " + gameMode);
+        }
+
+        /// <summary>A hotkey: pressed (fired once), or held down / let go (fired when it goes down).</summary>
+        /// <summary>Holds right-click with the held item for the given seconds, in steps of 0.1 s, at the block looked at; the
+        /// player lets go when the item's interaction ends.</summary>
         void Hold(float seconds)
         {
             var running = new List<CoreApi>();
@@ -328,12 +521,16 @@ namespace Host
             {
                 var slot = api.Player.InventoryManager.ActiveHotbarSlot;
                 if (slot.Empty) { Print("[error] Nothing held"); return; }
+                api.Player.Entity.Controls.RightMouseDown = true;
                 var handling = EnumHandHandling.NotHandled;
                 slot.Itemstack.Collectible.OnHeldInteractStart(slot, api.Player.Entity, api.Player.CurrentBlockSelection, null, true, ref handling);
                 if (handling != EnumHandHandling.NotHandled) running.Add(api);
             }
+            Sync();
+            // With no interaction started the button still stays down the whole time (mods may watch it).
+            bool started = running.Count > 0;
             float used = 0;
-            for (int step = 1; step <= Math.Round(seconds * 10) && running.Count > 0; step++)
+            for (int step = 1; step <= Math.Round(seconds * 10) && (running.Count > 0 || !started); step++)
             {
                 AdvanceTime(100);
                 used = step / 10f;
@@ -346,6 +543,7 @@ namespace Host
             }
             foreach (var api in new CoreApi[] { Client, Server })
             {
+                api.Player.Entity.Controls.RightMouseDown = false;
                 var slot = api.Player.InventoryManager.ActiveHotbarSlot;
                 if (!slot.Empty) slot.Itemstack.Collectible.OnHeldInteractStop(used, slot, api.Player.Entity, api.Player.CurrentBlockSelection, null);
             }
@@ -355,18 +553,6 @@ namespace Host
         void Tick(float seconds)
         {
             AdvanceTime((long)(seconds * 1000));
-            Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
-        }
-
-        /// <summary>Skips in-game hours one at a time, letting two seconds of ticks run after each; a part of an hour is skipped last, at once.</summary>
-        void Hours(double hours)
-        {
-            for (int i = 0; i < (int)hours; i++)
-            {
-                Calendar.SkippedHours += 1;
-                AdvanceTime(2000, 250);
-            }
-            Calendar.SkippedHours += hours - (int)hours;
             Print("Time: day " + Calendar.TotalDays.ToString("0.00", CultureInfo.InvariantCulture) + ", hour " + Calendar.HourOfDay.ToString("0.0", CultureInfo.InvariantCulture));
         }
 
@@ -504,8 +690,11 @@ namespace Host
                         foreach (var drawn in element.Describe())
                             Print("[gui] " + key + (element.Key != null ? " " + element.Key : "") + ": " + drawn);
             }
+            var dirty = Client.WorldImpl.DirtyBlocks.ToList();
+            TesselateBlockMeshes(dirty);
             RenderRenderers();
             PrintDialogElements();
+            PrintDialogTexts();
             foreach (var api in new CoreApi[] { Server, Client })
             {
                 var entity = api.Player.Entity;
@@ -562,9 +751,9 @@ namespace Host
         {
             Aim(pos, face, at);
             QuietFrame();
-            var button = left ? Vintagestory.API.Client.EnumMouseButton.Left : Vintagestory.API.Client.EnumMouseButton.Right;
+            var button = left ? EnumMouseButton.Left : EnumMouseButton.Right;
             bool taken = Client.EventImpl.RaiseMouseDown(new Vintagestory.API.Client.MouseEvent(0, 0, button))
-                || Client.InputImpl.RaiseInWorldAction(left ? EnumEntityAction.InWorldLeftMouseDown : EnumEntityAction.InWorldRightMouseDown, true);
+                || Client.InputImpl.RaiseInWorldAction(left ? EnumEntityAction.InWorldLeftMouseDown : EnumEntityAction.InWorldRightMouseDown, true) != EnumHandling.PassThrough;
             var sel = Server.Player.CurrentBlockSelection;
             Print("Clicked " + (left ? "left" : "right") + " on " + sel.Position + " " + sel.Face + " at height " + sel.HitPosition.Y.ToString("0.###", CultureInfo.InvariantCulture) + (taken ? ": taken by input handler" : ""));
             if (!taken && !left && Use(sel.Position, null, sel.Face, sneakItemFirst: true, keepHit: true) == "nothing") PlaceHeld(sel);
@@ -602,7 +791,7 @@ namespace Host
                 var eye = new Vec3d(pos.X + hit.X + n.X * 1.5, pos.Y + hit.Y + n.Y * 1.5, pos.Z + hit.Z + n.Z * 1.5);
                 entity.Pos.SetPos(eye.X - entity.LocalEyePos.X, eye.Y - entity.LocalEyePos.Y, eye.Z - entity.LocalEyePos.Z);
                 entity.ServerPos.SetPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z);
-                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-n.X, -n.Z);
+                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(n.X, n.Z);
                 entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(-n.Y);
                 var ray = new AABBIntersectionTest(api.WorldImpl) { RayOrigin = eye, RayDirection = new Vec3d(-n.X, -n.Y, -n.Z) };
                 api.Player.CurrentBlockSelection = ray.GetSelectedBlock(3f) ?? new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
@@ -631,7 +820,7 @@ namespace Host
         void Craft()
         {
             var slot = Server.Player.InventoryManager.ActiveHotbarSlot;
-            var recipe = GridRecipe.All(Assets).FirstOrDefault(r => r.Matches(slot.Itemstack));
+            var recipe = HeldStackRecipe.All(Assets).FirstOrDefault(r => r.Matches(slot.Itemstack));
             if (recipe == null) { Print("[error] No recipe takes " + (slot.Itemstack?.ToString() ?? "an empty hand")); return; }
             var input = slot.Itemstack;
             var output = recipe.Output.Contains('*') ? input.Collectible : Server.WorldImpl.GetCollectible(AssetLocation.Create(recipe.Output));
@@ -765,5 +954,33 @@ namespace Host
             }, 50);
             Print("#" + id + " walks to " + to);
         }
-    }
+    
+        /// <summary>The editable-book dialog of the held book or parchment, on the server: "edit" opens it, "write" and
+        /// "sign" end it with "title | text", "transcribe" copies "page | text" onto a blank sheet, "tool" puts a stack in the left hand.</summary>
+        void Book(string action, string rest)
+        {
+            var books = Server.ModLoaderImpl.GetModSystem<Vintagestory.GameContent.ModSystemEditableBook>();
+            var player = Server.Player;
+            var parts = rest.Split('|', 2);
+            string first = parts[0].Trim(), second = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (action)
+            {
+                case "tool":
+                    var collectible = Server.WorldImpl.GetCollectible(AssetLocation.Create(first));
+                    if (collectible == null) { Print("[error] No such block or item: " + first); return; }
+                    player.Entity.LeftHandItemSlot.Itemstack = collectible is Block block ? new ItemStack(block) : new ItemStack((Item)collectible);
+                    Client.Player.Entity.LeftHandItemSlot.Itemstack = ToClient(player.Entity.LeftHandItemSlot.Itemstack);
+                    break;
+                case "edit": books.BeginEdit(player, player.InventoryManager.ActiveHotbarSlot); break;
+                case "write": books.EndEdit(player, second, first, false); break;
+                case "sign": books.EndEdit(player, second, first, true); break;
+                case "transcribe":
+                    var slot = player.InventoryManager.ActiveHotbarSlot;
+                    books.Transcribe(player, second, slot.Itemstack?.Attributes.GetString("title"), int.Parse(first, CultureInfo.InvariantCulture), slot);
+                    break;
+                default: Print("[error] book edit|write|sign|transcribe|tool"); return;
+            }
+            Print("Book " + action + ": " + player.InventoryManager.ActiveHotbarSlot.Itemstack);
+        }
+}
 }

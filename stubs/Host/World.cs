@@ -23,9 +23,10 @@ namespace Host
         public void SetModdata<T>(string key, T data) => SetModdata(key, SerializerUtil.Serialize(data));
         public void RemoveModdata(string key) { if (ModData.Remove(key)) MarkModified(); }
         public void MarkModified() => Dirty = true;
+        public Dictionary<BlockPos, BlockEntity> BlockEntities { get; } = new();
     }
 
-    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor
+    public partial class GameWorld : IServerWorldAccessor, IClientWorldAccessor, IChunkProvider, IBlockAccessor, IPlayerDataManager, IServerAPI
     {
         public const int ChunkSize = 32;
         readonly CoreApi api;
@@ -50,13 +51,13 @@ namespace Host
         public IList<Block> Blocks => BlockList;
         public IBlockAccessor BlockAccessor => this;
         public IChunkProvider ChunkProvider => this;
-        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player };
+        public IPlayer[] AllOnlinePlayers => new IPlayer[] { Player }.Concat(OtherPlayers).ToArray();
         public IPlayer[] AllPlayers => AllOnlinePlayers;
         IClientPlayer IClientWorldAccessor.Player => Player;
         public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
         public Random Rand { get; } = new Random(1);
 
-        public IPlayer PlayerByUid(string playerUid) => Player?.PlayerUID == playerUid ? Player : null;
+        public IPlayer PlayerByUid(string playerUid) => AllOnlinePlayers.FirstOrDefault(p => p?.PlayerUID == playerUid);
         public Block GetBlock(int blockId) => blockId >= 0 && blockId < BlockList.Count ? BlockList[blockId] : null;
         public Block GetBlock(AssetLocation blockCode) => BlockList.FirstOrDefault(b => b.Code == blockCode);
         public Item GetItem(int itemId) => ItemList.FirstOrDefault(i => i.Id == itemId);
@@ -119,9 +120,10 @@ namespace Host
         /// <summary>Sets a block that the server placed, creating its block entity without placing it again.</summary>
         public void SetBlockFromServer(int blockId, BlockPos pos)
         {
-            if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); }
+            if (blockEntities.TryGetValue(pos, out var be)) { be.OnBlockRemoved(); blockEntities.Remove(pos); ((WorldChunk)GetChunkAtBlockPos(pos)).BlockEntities.Remove(pos); }
             if (blockId == 0) { blocks.Remove(pos); return; }
             blocks[pos.Copy()] = blockId;
+            DirtyBlocks.Add(pos.Copy());
             var block = GetBlock(blockId);
             if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos);
         }
@@ -147,6 +149,7 @@ namespace Host
                 be.Behaviors.Add(behavior);
             }
             blockEntities[be.Pos] = be;
+            ((WorldChunk)GetChunkAtBlockPos(be.Pos)).BlockEntities[be.Pos] = be;
             be.Initialize(api);
             if (IsServer)
             {
@@ -158,10 +161,11 @@ namespace Host
         public void RemoveBlockEntity(BlockPos position)
         {
             if (!blockEntities.Remove(position, out var be)) return;
+            ((WorldChunk)GetChunkAtBlockPos(position)).BlockEntities.Remove(position);
             be.OnBlockRemoved();
         }
 
-        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => DirtyBlocks.Add(pos.Copy());
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) => (IsServer ? Host.Client.WorldImpl : this).DirtyBlocks.Add(pos.Copy());
 
         /// <summary>On the server, sends the block entity's tree to its client copy.</summary>
         public void MarkBlockEntityDirty(BlockPos pos)
@@ -175,7 +179,10 @@ namespace Host
         public IEnumerable<BlockEntity> AllBlockEntities => blockEntities.Values;
 
         public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
-            => Host.RecordEffect(api.SideName, "sound", location + " at " + new Vec3d(posx, posy, posz));
+        {
+            Host.RecordEffect(api.SideName, "sound", location + " at " + new Vec3d(posx, posy, posz));
+            Host.RecordSound(api.SideName, location, posx, posy, posz);
+        }
 
         public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
             => PlaySoundAt(location, pos.X + 0.5, pos.Y + yOffset, pos.Z + 0.5, dualCallByPlayer, randomizePitch, range, volume);
@@ -217,13 +224,43 @@ namespace Host
         /// <summary>Full daylight everywhere.</summary>
         public Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
 
-        /// <summary>The player holds every privilege, so every claim lets them in.</summary>
-        public ILandClaimAPI Claims { get; } = new OpenClaims();
-
-        /// <summary>Blocks marked dirty since the last frame: the frame meshes them again.</summary>
+        /// <summary>Client side: blocks marked dirty since the last frame: the frame meshes them again.</summary>
         public readonly HashSet<BlockPos> DirtyBlocks = new();
 
         /// <summary>Every placed block, by position.</summary>
         public IEnumerable<(BlockPos pos, Block block)> AllBlocks => blocks.Select(b => (b.Key, GetBlock(b.Value))).ToList();
+        public List<GridRecipe> GridRecipes { get; } = new();
+
+
+        public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Alive && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(e)))
+                .OrderBy(e => e.Pos.XYZ.DistanceTo(position)).FirstOrDefault();
+
+        public Dictionary<long, Entity> LoadedEntities => Entities.ToDictionary(e => e.EntityId);
+
+        /// <summary>Adds an entity to the world under a new id (the host's entity loader initializes it).</summary>
+        public void AddEntity(Entity entity)
+        {
+            entity.EntityId = nextEntityId++;
+            Entities.Add(entity);
+        }
+
+        public Block GetBlockOrNull(int x, int y, int z, int layer = 4) => y < 0 ? null : GetBlock(new BlockPos(x, y, z));
+
+
+        public IEnumerable<BlockPos> BlockPositions => blocks.Keys;
+
+        Vintagestory.Common.WorldMap worldMap;
+
+        /// <summary>The land claims; on the server, the access test runs the OnTestBlockAccess handlers.</summary>
+        public Vintagestory.Common.WorldMap WorldMap => worldMap ??= new Vintagestory.Common.WorldMap { OnTestBlockAccess = IsServer ? api.EventImpl.RaiseTestBlockAccess : null };
+        public ILandClaimAPI Claims => WorldMap;
+        readonly ServerConfig serverConfig = new();
+        IServerConfig IServerAPI.Config => serverConfig;
+
+        /// <summary>Players other than the console's own, who joined the server (the `join` verb).</summary>
+        public readonly List<Player> OtherPlayers = new();
+        public ServerPlayerData GetPlayerDataByUid(string playerUid) => (PlayerByUid(playerUid) as Player)?.ServerData;
+        public IServerPlayer[] Players => AllOnlinePlayers.Cast<IServerPlayer>().ToArray();
     }
 }

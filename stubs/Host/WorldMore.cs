@@ -16,8 +16,12 @@ namespace Host
         public int Seed => 12345;
         public IClassRegistryAPI ClassRegistry => api.ClassRegistry;
 
+        /// <summary>Recorded as a sound at the entity's place, and as a sound at the entity for `frame`.</summary>
         public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
-            => Host.Record(api.SideName, "sound " + location + " at " + atEntity?.Pos.AsBlockPos + " range " + range + " volume " + volume.ToString("0.##"));
+        {
+            if (atEntity != null) PlaySoundAt(location, atEntity.Pos.X, atEntity.Pos.Y, atEntity.Pos.Z, dualCallByPlayer, randomizePitch, range, volume);
+            Host.Record(api.SideName, "sound " + location + " at " + atEntity?.Pos.AsBlockPos + " range " + range + " volume " + volume.ToString("0.##"));
+        }
 
         public void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1)
             => Host.Record(api.SideName, "sound " + location + " for " + forPlayer?.PlayerName + " volume " + volume.ToString("0.##"));
@@ -25,6 +29,7 @@ namespace Host
         public int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null)
         {
             Host.RecordEffect(api.SideName, "particles", particlePropertiesProvider is SimpleParticleProperties p ? p.ParticleModel + " at " + p.MinPos : particlePropertiesProvider?.GetType().Name);
+            Host.RecordParticles(api.SideName, particlePropertiesProvider);
             Host.Record(api.SideName, "particles x" + particlePropertiesProvider.Quantity + " at " + particlePropertiesProvider.Pos);
             Host.Particles.Add(particlePropertiesProvider switch
             {

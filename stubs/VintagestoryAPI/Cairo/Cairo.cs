@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Cairo
 {
-    public enum Format { Argb32, Rgb24, A8 }
+    public enum Format { Argb32, Rgb24, A8, A1 }
     public enum Operator { Clear, Source, Over }
     public enum FontSlant { Normal, Italic, Oblique }
     public enum FontWeight { Normal, Bold }
@@ -63,5 +63,11 @@ namespace Cairo
         }
 
         public void Dispose() { }
+
+        public void Arc(double xc, double yc, double radius, double angle1, double angle2) => surface?.Drawn.Add("arc at " + (int)xc + "," + (int)yc + " r " + radius.ToString("0.#"));
+        public void FillPreserve() { }
+        public void NewPath() { }
+        public void LineTo(double x, double y) { }
+        public void ClosePath() { }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the engine's client-side API.
 using System;
+using System.Collections.Generic;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
@@ -18,7 +19,7 @@ namespace Vintagestory.API.Client
         ColorMapData GetColorMapData(Block block, int posX, int posY, int posZ);
     }
 
-    public interface IClientEventAPI : IEventAPI
+    public partial interface IClientEventAPI : IEventAPI
     {
         event Action<Vintagestory.API.MathTools.Vec3i, IWorldChunk, EnumChunkDirtyReason> ChunkDirty;
         event Action BlockTexturesLoaded;
@@ -32,11 +33,12 @@ namespace Vintagestory.API.Client
         event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event BlockChangedDelegate BlockChanged;
+        event System.Action LeaveWorld;
     }
 
     public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
 
-    public interface ICoreClientAPI : ICoreAPI
+    public partial interface ICoreClientAPI : ICoreAPI
     {
         new IClientWorldAccessor World { get; }
         new IClientEventAPI Event { get; }
@@ -48,7 +50,12 @@ namespace Vintagestory.API.Client
         IInputAPI Input { get; }
         ISettings Settings { get; }
         IGuiAPI Gui { get; }
+        ITesselatorManager TesselatorManager { get; }
         IRenderAPI Render { get; }
+        /// <summary>The managed thread id of the tesselation thread (the main thread in the stand-in).</summary>
+        int TesselationThreadId { get; }
+
+        Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; }
         ITextureAtlasAPI ItemTextureAtlas { get; }
         ITextureAtlasAPI EntityTextureAtlas { get; }
         long ElapsedMilliseconds { get; }

@@ -207,6 +207,7 @@ namespace Vintagestory.API.Client
         }
 
         public override IEnumerable<string> Describe() { yield return "scrollbar " + currentValue + "/" + ScrollRange + " at " + Bounds; }
+        public override string DescribeFrame() => "scrollbar " + visibleHeight + "/" + totalHeight;
     }
 
     /// <summary>Backgrounds, insets and other parts that only draw.</summary>
@@ -218,32 +219,10 @@ namespace Vintagestory.API.Client
         public override IEnumerable<string> Describe() { yield return what() + " at " + Bounds; }
     }
 
-    public class GuiElementStaticText : GuiElement
-    {
-        public string Text;
-        public override IEnumerable<string> Describe() { yield return "text '" + Text + "'"; }
-    }
-
-    public class GuiElementDialogTitleBar : GuiElement
-    {
-        public string Text;
-        public Action OnClose;
-        public override IEnumerable<string> Describe() { yield return "title '" + Text + "'"; }
-        public override void OnPlayerInput(string value) => OnClose?.Invoke();
-    }
-
     public class GuiElementHoverText : GuiElement
     {
         public string Text;
         public override IEnumerable<string> Describe() { yield return "hover text '" + Text + "'"; }
-    }
-
-    public class GuiElementDynamicText : GuiElement
-    {
-        public string Text;
-        public CairoFont Font;
-        public override IEnumerable<string> Describe() { yield return "text '" + Text + "'"; }
-        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false, bool async = false) => Text = text;
     }
 
     public class GuiElementSlider : GuiElement
@@ -285,30 +264,13 @@ namespace Vintagestory.API.Client
         }
     }
 
-    public class GuiElementHorizontalTabs : GuiElement
-    {
-        public GuiTab[] tabs;
-        public Action<int> handler;
-        public int activeElement;
-
-        public void SetValue(int selectedIndex, bool callhandler = true)
-        {
-            activeElement = selectedIndex;
-            for (int i = 0; i < tabs.Length; i++) tabs[i].Active = i == selectedIndex;
-            if (callhandler) handler?.Invoke(tabs[selectedIndex].DataInt);
-        }
-
-        public override IEnumerable<string> Describe() { yield return "tabs " + string.Join(" | ", tabs.Select((t, i) => i == activeElement ? "[" + t.Name + "]" : t.Name)); }
-        public override void OnPlayerInput(string value) => SetValue(int.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
-    }
-
     public static class GuiComposerHelpers
     {
         public static GuiComposer AddShadedDialogBG(this GuiComposer composer, ElementBounds bounds, bool withTitleBar = true, double strokeWidth = 5, float alpha = 0.75f)
-            => composer.AddStaticElement(new GuiElementStatic(composer.Api, bounds, "dialog background"));
+            => composer.AddStaticElement(new GuiElementDialogBackground(composer.Api, bounds));
 
         public static GuiComposer AddInset(this GuiComposer composer, ElementBounds bounds, int depth = 4, float brightness = 0.85f)
-            => composer.AddStaticElement(new GuiElementStatic(composer.Api, bounds, "inset"));
+            => composer.AddStaticElement(new GuiElementInset(composer.Api, bounds));
 
         public static GuiComposer AddTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null)
             => composer.AddInteractiveElement(new GuiElementTextInput(composer.Api, bounds, onTextChanged, font), key);

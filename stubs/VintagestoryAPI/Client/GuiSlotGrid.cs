@@ -7,7 +7,6 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftTop, CenterTop, RightTop, LeftMiddle, CenterMiddle, RightMiddle, LeftBottom, CenterBottom, RightBottom, LeftFixed, CenterFixed, RightFixed, FixedTop, FixedMiddle, FixedBottom }
 
     public static class ElementStdBounds
     {

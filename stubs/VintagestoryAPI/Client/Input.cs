@@ -1,4 +1,4 @@
-// Stand-in for the engine's client input: hotkeys, key combinations, the mouse position and buttons.
+// Stand-in for the engine's client input: hotkeys, key codes, the mouse position and buttons, and the in-world mouse action event.
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 
@@ -28,9 +28,9 @@ namespace Vintagestory.API.Client
     {
         public string Code;
         public string Name;
-        public HotkeyType KeyCombinationType;
-        public KeyCombination DefaultMapping;
         public KeyCombination CurrentMapping;
+        public KeyCombination DefaultMapping;
+        public HotkeyType KeyCombinationType;
         public ActionConsumable<KeyCombination> Handler;
     }
 
@@ -48,17 +48,20 @@ namespace Vintagestory.API.Client
 
     public interface IInputAPI
     {
+        /// <summary>Raised for mouse actions aimed into the world; a handler may set handled to stop the game's own handling.</summary>
+        event OnEntityAction InWorldAction;
+        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
+        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
         int MouseX { get; }
         int MouseY { get; }
+        void TriggerOnMouseEnterSlot(ItemSlot slot);
+        void TriggerOnMouseLeaveSlot(ItemSlot slot);
         MouseButtonState MouseButton { get; }
         MouseButtonState InWorldMouseButton { get; }
         Dictionary<string, HotKey> HotKeys { get; }
         bool IsHotKeyPressed(string hotKeyCode);
-        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
-        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
-        HotKey GetHotKeyByCode(string toggleKeyCombinationCode);
         bool MouseGrabbed { get; }
-        event OnEntityAction InWorldAction;
     }
 }
 

@@ -31,6 +31,10 @@ namespace Vintagestory.API.Client
         public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
         public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) { this.capi = capi; TextureId = textureId; Width = width; Height = height; }
 
+        static int nextId = 300000;
+        /// <summary>Takes the surface's size, as a new texture.</summary>
+        public void Assign(Cairo.ImageSurface surface) { TextureId = nextId++; Width = surface.Width; Height = surface.Height; }
+
         public virtual void Dispose()
         {
             if (TextureId != 0) capi?.Render.DeleteTexture(TextureId);
@@ -51,6 +55,11 @@ namespace Vintagestory.API.Client
     {
         TextureAtlasPosition[] Positions { get; }
         List<LoadedTexture> AtlasTextures { get; }
+        TextureAtlasPosition this[AssetLocation textureLocation] { get; }
+        TextureAtlasPosition UnknownTexturePosition { get; }
+        Vintagestory.API.MathTools.Size2i Size { get; }
+        /// <summary>The texture's place in the atlas, inserted if new; false if it cannot be had.</summary>
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, System.Func<object> onCreate = null, float alphaTest = 0);
     }
 
     public class MeshData
@@ -62,6 +71,9 @@ namespace Vintagestory.API.Client
         public int[] Flags;
         public int VerticesCount;
         public int IndicesCount;
+        /// <summary>The shape or block the mesh was made from.</summary>
+        public string Source;
+        public short[] RenderPassesAndExtraBits;
 
         /// <summary>The atlas places the mesh was tesselated with.</summary>
         public List<TextureAtlasPosition> Textures = new List<TextureAtlasPosition>();
@@ -112,6 +124,7 @@ namespace Vintagestory.API.Client
             }
             IndicesCount += data.IndicesCount;
             Textures.AddRange(data.Textures);
+            Source = Source == null ? data.Source : Source + "+" + data.Source;
             return this;
         }
 
@@ -128,6 +141,45 @@ namespace Vintagestory.API.Client
         {
             for (int i = 0; i < VerticesCount; i++) { xyz[i * 3] += x; xyz[i * 3 + 1] += y; xyz[i * 3 + 2] += z; }
             return this;
+        }
+
+        public MeshData Translate(Vec3f offset) => offset == null ? this : Translate(offset.X, offset.Y, offset.Z);
+
+        /// <summary>A box from (x1,y1,z1) to (x2,y2,z2): 24 vertices, 36 indices.</summary>
+        public static MeshData Box(string source, float x1, float y1, float z1, float x2, float y2, float z2)
+        {
+            var mesh = new MeshData(24, 36) { Source = source, VerticesCount = 24, IndicesCount = 36 };
+            for (int v = 0; v < 24; v++)
+            {
+                int corner = v % 8;
+                mesh.xyz[v * 3] = (corner & 1) == 0 ? x1 : x2;
+                mesh.xyz[v * 3 + 1] = (corner & 2) == 0 ? y1 : y2;
+                mesh.xyz[v * 3 + 2] = (corner & 4) == 0 ? z1 : z2;
+            }
+            return mesh;
+        }
+
+        /// <summary>Applies a column-major 4x4 matrix to every vertex.</summary>
+        public MeshData MatrixTransform(float[] matrix)
+        {
+            for (int i = 0; i < VerticesCount; i++)
+            {
+                float x = xyz[i * 3], y = xyz[i * 3 + 1], z = xyz[i * 3 + 2];
+                xyz[i * 3] = matrix[0] * x + matrix[4] * y + matrix[8] * z + matrix[12];
+                xyz[i * 3 + 1] = matrix[1] * x + matrix[5] * y + matrix[9] * z + matrix[13];
+                xyz[i * 3 + 2] = matrix[2] * x + matrix[6] * y + matrix[10] * z + matrix[14];
+            }
+            return this;
+        }
+
+        /// <summary>The lowest and highest corner of the vertices.</summary>
+        public (float[] min, float[] max) Bounds()
+        {
+            var min = new[] { float.MaxValue, float.MaxValue, float.MaxValue };
+            var max = new[] { float.MinValue, float.MinValue, float.MinValue };
+            for (int i = 0; i < VerticesCount; i++)
+                for (int a = 0; a < 3; a++) { min[a] = Math.Min(min[a], xyz[i * 3 + a]); max[a] = Math.Max(max[a], xyz[i * 3 + a]); }
+            return (min, max);
         }
 
         public MeshData Scale(Vec3f origin, float scaleX, float scaleY, float scaleZ)
@@ -175,6 +227,8 @@ namespace Vintagestory.API.Client
     {
         public MeshData Data;
         public bool Disposed;
+        public MeshRef() { }
+        public MeshRef(MeshData data) { Data = data; }
         public virtual bool Initialized => !Disposed;
         public virtual void Dispose() => Disposed = true;
     }
@@ -183,9 +237,11 @@ namespace Vintagestory.API.Client
     public class MultiTextureMeshRef : IDisposable
     {
         public MeshData Mesh;
+        public MeshRef[] meshrefs;
         public bool Disposed;
         public MultiTextureMeshRef(MeshData mesh) { Mesh = mesh; }
-        public void Dispose() => Disposed = true;
+        public MultiTextureMeshRef(params MeshRef[] meshrefs) { this.meshrefs = meshrefs; }
+        public void Dispose() { Disposed = true; foreach (var m in meshrefs ?? new MeshRef[0]) m?.Dispose(); }
     }
 
     public class FrameBufferRef
@@ -203,7 +259,8 @@ namespace Vintagestory.API.Client
             xyz = new float[] { -1, -1, 0, 1, -1, 0, 1, 1, 0, -1, 1, 0 },
             Uv = new float[] { 0, 0, 1, 0, 1, 1, 0, 1 },
             Indices = new[] { 0, 1, 2, 0, 2, 3 },
-            VerticesCount = 4
+            VerticesCount = 4,
+            IndicesCount = 6
         };
 
         /// <summary>A quad in the XY plane from (x,y) of the given size, with uvs from 0 to 1.</summary>
@@ -271,51 +328,6 @@ namespace Vintagestory.API.Client
         Vec4f RgbaTint { get; set; }
     }
 
-    /// <summary>A 4x4 matrix in column order, as the shaders take it.</summary>
-    public class Matrixf
-    {
-        public float[] Values = new float[16];
-
-        public Matrixf() { Identity(); }
-
-        public Matrixf Identity()
-        {
-            Values = new float[16];
-            Values[0] = Values[5] = Values[10] = Values[15] = 1;
-            return this;
-        }
-
-        public Matrixf Mul(float[] other)
-        {
-            var result = new float[16];
-            for (int col = 0; col < 4; col++)
-                for (int row = 0; row < 4; row++)
-                {
-                    float sum = 0;
-                    for (int k = 0; k < 4; k++) sum += Values[k * 4 + row] * other[col * 4 + k];
-                    result[col * 4 + row] = sum;
-                }
-            Values = result;
-            return this;
-        }
-
-        public Matrixf Set(float[] values)
-        {
-            Array.Copy(values, Values, 16);
-            return this;
-        }
-
-        public Matrixf Translate(float x, float y, float z) => Mul(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, x, y, z, 1 });
-        public Matrixf Translate(double x, double y, double z) => Translate((float)x, (float)y, (float)z);
-        public Matrixf Scale(float x, float y, float z) => Mul(new float[] { x, 0, 0, 0, 0, y, 0, 0, 0, 0, z, 0, 0, 0, 0, 1 });
-
-        public Matrixf RotateY(float rad)
-        {
-            float c = (float)Math.Cos(rad), s = (float)Math.Sin(rad);
-            return Mul(new float[] { c, 0, -s, 0, 0, 1, 0, 0, s, 0, c, 0, 0, 0, 0, 1 });
-        }
-    }
-
     public interface IRenderAPI
     {
         int FrameWidth { get; }
@@ -354,5 +366,10 @@ namespace Vintagestory.API.Client
         bool RemoveTexture(AssetLocation name);
         void RenderRectangle(float posX, float posY, float posZ, float width, float height, int color);
         void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50);
+        Vintagestory.API.MathTools.Vec3d CameraPos { get; }
+        void PushScissor(ElementBounds bounds, bool stacking = false);
+        void PopScissor();
+        void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, bool shading = true, bool rotate = false, bool showStackSize = true);
+        void Render2DTexturePremultipliedAlpha(int textureid, double posX, double posY, double width, double height, float z = 50);
     }
 }

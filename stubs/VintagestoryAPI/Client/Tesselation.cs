@@ -10,7 +10,8 @@ namespace Vintagestory.API.Client
 {
     public interface ITexPositionSource
     {
-        Size2i AtlasSize { get; }
+        /// <summary>The atlas size; a source that does not say gets the block atlas's.</summary>
+        Size2i AtlasSize => new Size2i(1024, 1024);
         TextureAtlasPosition this[string textureCode] { get; }
     }
 
@@ -71,9 +72,6 @@ namespace Vintagestory.API.Client
 
     public interface IBlockTextureAtlasAPI : ITextureAtlasAPI
     {
-        Size2i Size { get; }
-        TextureAtlasPosition UnknownTexturePosition { get; }
-        TextureAtlasPosition this[AssetLocation textureLocation] { get; }
         bool GetOrInsertTexture(CompositeTexture ct, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0f);
     }
 
@@ -86,8 +84,14 @@ namespace Vintagestory.API.Client
         void AddMeshData(MeshData data, ColorMapData colormapdata, int lodlevel = 1);
     }
 
+    public interface ITesselatorManager
+    {
+        MeshData GetDefaultBlockMesh(Block block);
+    }
+
     public interface ITesselatorAPI
     {
+        void TesselateShape(string typeForLogging, AssetLocation shapeLoc, CompositeShape forShape, out MeshData modeldata, ITexPositionSource texSource);
         void TesselateBlock(Block block, out MeshData modeldata);
         void TesselateItem(Item item, out MeshData modeldata);
         ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false);

@@ -3,8 +3,6 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumMouseButton { Left, Middle, Right, Button4, Button5, Button6, Button7, Button8, None = 255 }
-
     public delegate ItemStack[] InteractionStacksDelegate(WorldInteraction wi, BlockSelection blockSelection, EntitySelection entitySelection);
 
     public class WorldInteraction

@@ -59,9 +59,11 @@ namespace Vintagestory.API.Common
         public static implicit operator AssetLocation(string code) => code == null ? null : new AssetLocation(code);
         public override string ToString() => Domain + ":" + Path;
 
+        /// <summary>The code without the domain when it is the game's.</summary>
+        public string ToShortString() => Domain == GameDomain ? Path : ToString();
+        public bool EndsWithWildCard => Path != null && Path.EndsWith("*");
         public string FirstCodePart() => Path.Split('-')[0];
         public string SecondCodePart() { var parts = Path.Split('-'); return parts.Length > 1 ? parts[1] : null; }
-        public string ToShortString() => Domain == GameDomain ? Path : ToString();
     }
 
     public interface ILogger

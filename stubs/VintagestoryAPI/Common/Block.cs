@@ -187,8 +187,31 @@ namespace Vintagestory.API.Common
             if (preventDefault) return result;
             return (world.BlockAccessor.GetBlockEntity(blockSel.Position)?.OnPlayerRightClick(byPlayer, blockSel) ?? false) || result;
         }
+        public CompositeShape Shape;
         /// <summary>Which faces are solid, by BlockFacing index; all six unless the JSON says otherwise.</summary>
         public bool[] SideSolid = { true, true, true, true, true, true };
+
+        public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace, Cuboidi attachmentArea = null) => SideSolid[blockFace.Index];
+
+        /// <summary>Particles the block gives off on the client, from its JSON.</summary>
+        public AdvancedParticleProperties[] ParticleProperties;
+
+        public virtual bool ShouldReceiveClientParticleTicks(IWorldAccessor world, IPlayer byPlayer, BlockPos pos, out bool isWindAffected)
+        {
+            isWindAffected = false;
+            return ParticleProperties != null && ParticleProperties.Length > 0;
+        }
+
+        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking)
+        {
+            foreach (var particles in ParticleProperties ?? new AdvancedParticleProperties[0])
+            {
+                particles.basePos.Set(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5);
+                manager.Spawn(particles);
+            }
+        }
+
+        public float Resistance = 2f;
         public EnumMatterState MatterState = EnumMatterState.Solid;
         /// <summary>9999 for air: from 6000 up, a block may be placed over this one.</summary>
         public int Replaceable;
@@ -223,8 +246,6 @@ namespace Vintagestory.API.Common
         /// <summary>Whether the given block may hang on, or stand on, this block's face: a full cube's faces carry anything.</summary>
         public virtual bool CanAttachBlockAt(IBlockAccessor blockAccessor, Block block, BlockPos pos, BlockFacing blockFace) => Id != 0 && DrawType == EnumDrawType.Cube;
 
-        /// <summary>Client particles of a placed block, ticked off the main thread.</summary>
-        public virtual void OnAsyncClientParticleTick(IAsyncParticleManager manager, BlockPos pos, float windAffectednessAtPos, float secondsTicking) { }
 
         /// <summary>A dash-separated part of the code, counted from the right.</summary>
         public string LastCodePart(int posFromRight = 0)

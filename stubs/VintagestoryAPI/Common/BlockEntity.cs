@@ -86,7 +86,8 @@ namespace Vintagestory.API.Common
 
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
 
-        public ICoreAPI Api => Blockentity.Api;
+        ICoreAPI api;
+        public ICoreAPI Api { get => api ?? Blockentity.Api; set => api = value; }
         public BlockPos Pos => Blockentity.Pos;
         public Block Block => Blockentity.Block;
 

@@ -9,9 +9,10 @@ namespace Vintagestory.API.Common
     {
         double TotalHours { get; }
         double TotalDays { get; }
-        int DaysPerMonth { get; }
-        float HoursPerDay { get; }
         float HourOfDay { get; }
+        float HoursPerDay { get; }
+        int DaysPerMonth { get; }
+        int DaysPerYear { get; }
         float GetDayLightStrength(double x, double z);
         int Month { get; }
         EnumSeason GetSeason(BlockPos pos);

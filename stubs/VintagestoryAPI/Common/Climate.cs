@@ -7,10 +7,11 @@ namespace Vintagestory.API.Common
 
     public class ClimateCondition
     {
+        /// <summary>°C</summary>
         public float Temperature;
-        public float WorldGenTemperature;
         public float Rainfall;
         public float WorldgenRainfall;
+        public float WorldGenTemperature;
         public float Fertility;
         public float ForestDensity;
 
@@ -18,16 +19,6 @@ namespace Vintagestory.API.Common
     }
 
     public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
-
-    /// <summary>Which layer of a position GetBlock reads.</summary>
-    public static class BlockLayersAccess
-    {
-        public const int Default = 0;
-        public const int Solid = 1;
-        public const int Fluid = 2;
-        public const int SolidBlocks = 3;
-        public const int MostSolid = 4;
-    }
 
     public interface IMapRegion
     {

@@ -94,6 +94,37 @@ namespace Vintagestory.API.Common
 
         /// <summary>The variant parts of the code, by group ("state": "closed").</summary>
         public VariantDictionary Variant = new VariantDictionary();
+        public CombustibleProperties CombustibleProps;
+
+        public virtual CombustibleProperties GetCombustibleProperties(IWorldAccessor world, ItemStack stack, BlockPos pos) => CombustibleProps;
+
+        /// <summary>The temperature while the stack has just received heat for the given hours.</summary>
+        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack, double didReceiveHeat) => GetTemperature(world, itemstack);
+
+        /// <summary>Whether the stack can smelt into its smelted stack: enough of it, and room or a match in the output.</summary>
+        public virtual bool CanSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemStack inputStack, ItemStack outputStack)
+        {
+            var props = GetCombustibleProperties(world, inputStack, null);
+            if (props?.SmeltedStack != null && props.SmeltedStack.ResolvedItemstack == null) props.SmeltedStack.Resolve(world, null, false);
+            var smelted = props?.SmeltedStack?.ResolvedItemstack;
+            if (smelted == null || inputStack == null || inputStack.StackSize < props.SmeltedRatio) return false;
+            return outputStack == null || outputStack.Equals(world, smelted, GlobalConstants.IgnoredStackAttributes);
+        }
+
+        /// <summary>Turns the input slot's stack into its smelted stack (count divided by the smelted ratio), into the output slot.</summary>
+        public virtual void DoSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot, ItemSlot outputSlot)
+        {
+            if (!CanSmelt(world, cookingSlotsProvider, inputSlot.Itemstack, outputSlot.Itemstack)) return;
+            var props = GetCombustibleProperties(world, inputSlot.Itemstack, null);
+            int batches = inputSlot.StackSize / props.SmeltedRatio;
+            var output = props.SmeltedStack.ResolvedItemstack.Clone();
+            output.StackSize *= batches;
+            if (outputSlot.Empty) outputSlot.Itemstack = output;
+            else outputSlot.Itemstack.StackSize += output.StackSize;
+            inputSlot.TakeOut(batches * props.SmeltedRatio);
+            inputSlot.MarkDirty();
+            outputSlot.MarkDirty();
+        }
 
         /// <summary>The first behavior of that type: collectible behaviors, then a block's behaviors.</summary>
         public T GetBehavior<T>() where T : CollectibleBehavior
@@ -145,16 +176,55 @@ namespace Vintagestory.API.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual EnumItemStorageFlags GetStorageFlags(ItemStack itemstack) => StorageFlags;
         public EnumTool? Tool;
-        /// <summary>The modes a tool offers; null for none.</summary>
-        public virtual SkillItem[] GetToolModes(ItemSlot slot, Vintagestory.API.Client.IClientPlayer forPlayer, BlockSelection blockSel) => null;
-        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
-        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
 
         /// <summary>Called on the output when a recipe makes this collectible.</summary>
         public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
 
         /// <summary>Left-click with the item.</summary>
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
+        public FoodNutritionProperties NutritionProps;
+        public TransitionableProperties[] TransitionableProps;
+
+        public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Vintagestory.API.Common.Entities.Entity forEntity) => NutritionProps;
+
+        public virtual int GetRandomColor(Vintagestory.API.Client.ICoreClientAPI capi, ItemStack stack) => Vintagestory.API.MathTools.ColorUtil.WhiteArgb;
+
+        public virtual TransitionableProperties[] GetTransitionableProperties(IWorldAccessor world, ItemStack itemstack, Vintagestory.API.Common.Entities.Entity forEntity)
+            => TransitionableProps;
+
+        /// <summary>The stack's perish state: hours since it was made (its "createdTotalHours"), against its fresh and transition hours.</summary>
+        public virtual TransitionState UpdateAndGetTransitionState(IWorldAccessor world, ItemSlot inslot, EnumTransitionType type)
+        {
+            var stack = inslot?.Itemstack;
+            var props = System.Array.Find(GetTransitionableProperties(world, stack, null) ?? new TransitionableProperties[0], p => p.Type == type);
+            if (stack == null || props == null) return null;
+            var tree = stack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            double now = world?.Calendar?.TotalHours ?? 0;
+            if (!tree.HasAttribute("createdTotalHours")) tree.SetDouble("createdTotalHours", now);
+            float fresh = tree.GetFloat("freshHours", props.FreshHours.nextFloat());
+            float transition = tree.GetFloat("transitionHours", props.TransitionHours.nextFloat());
+            tree.SetFloat("freshHours", fresh);
+            tree.SetFloat("transitionHours", transition);
+            float hours = (float)(now - tree.GetDouble("createdTotalHours"));
+            float level = hours <= fresh ? 0 : transition <= 0 ? 1 : System.Math.Min(1, (hours - fresh) / transition);
+            return new TransitionState { Props = props, FreshHours = fresh, TransitionHours = transition, TransitionedHours = hours, FreshHoursLeft = System.Math.Max(0, fresh - hours), TransitionLevel = level };
+        }
+
+        /// <summary>Gives the stack a new perish profile, keeping how fresh it was as a share of its fresh hours.</summary>
+        public static void CarryOverFreshness(ICoreAPI api, ItemSlot inputSlot, ItemStack outStack, TransitionableProperties perishProps)
+        {
+            var inTree = inputSlot?.Itemstack?.Attributes["transitionstate"] as Vintagestory.API.Datastructures.ITreeAttribute;
+            double now = api?.World?.Calendar?.TotalHours ?? 0;
+            float share = 0;
+            if (inTree != null && inTree.GetFloat("freshHours") > 0) share = (float)((now - inTree.GetDouble("createdTotalHours")) / inTree.GetFloat("freshHours"));
+            var tree = outStack.Attributes.GetOrAddTreeAttribute("transitionstate");
+            float fresh = perishProps.FreshHours.nextFloat();
+            tree.SetFloat("freshHours", fresh);
+            tree.SetFloat("transitionHours", perishProps.TransitionHours.nextFloat());
+            tree.SetDouble("createdTotalHours", now - System.Math.Max(0, share) * fresh);
+        }
+
+        public bool IsMissing;
     }
 
     public class Item : CollectibleObject
@@ -164,7 +234,7 @@ namespace Vintagestory.API.Common
         public System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture> Textures = new System.Collections.Generic.Dictionary<string, Vintagestory.API.Client.CompositeTexture>();
     }
 
-    public abstract class CollectibleBehavior
+    public abstract partial class CollectibleBehavior
     {
         public CollectibleObject collObj;
 

@@ -26,7 +26,9 @@ namespace Vintagestory.API.Common
         public const string buildblockseverywhere = "buildblockseverywhere";
         public const string useblockseverywhere = "useblockseverywhere";
 
-        public static readonly string[] AllCodes = { chat, gamemode, controlserver, root, build, useblock, claimland, commandplayer, give, tp, time, announce, worldedit, buildblockseverywhere, useblockseverywhere };
+        public static readonly string[] AllCodes = { chat, gamemode, controlserver, root, build, useblock, claimland, commandplayer, give, tp, time, announce, worldedit, buildblockseverywhere, useblockseverywhere, attackplayers, attackcreatures };
+        public const string attackplayers = "attackplayers";
+        public const string attackcreatures = "attackcreatures";
     }
 
     public enum EnumCommandStatus { NoSuchCommand, Success, Error, Deferred, UnknownError }
@@ -218,6 +220,15 @@ namespace Vintagestory.API.Common
             return player != null ? (true, player, null) : (false, null, "No such player online: " + name);
         });
         public ICommandArgumentParser OptionalFloat(string argName, float defaultValue = 0) => new ArgumentParserBase(argName, false, a => Number(a, s => ParseInt(s, x => float.Parse(x, CultureInfo.InvariantCulture)), "a number"), defaultValue);
+
+        /// <summary>Reads nothing: the rest of the line stays in RawArgs for the handler.</summary>
+        public ICommandArgumentParser Unparsed(string argName) => new ArgumentParserBase(argName, false, a => (true, a.ToString(), null));
+        public ICommandArgumentParser OptionalIntRange(string argName, int min, int max, int defaultValue = 0) => new ArgumentParserBase(argName, false, a =>
+        {
+            var (ok, value, error) = Number(a, s => ParseInt(s, x => int.Parse(x, CultureInfo.InvariantCulture)), "a number");
+            if (!ok) return (ok, value, error);
+            return (int)value >= min && (int)value <= max ? (true, value, null) : (false, null, "Number must be between " + min + " and " + max);
+        }, defaultValue);
     }
 
     public interface IChatCommand
@@ -240,6 +251,8 @@ namespace Vintagestory.API.Common
         IChatCommand IgnoreAdditionalArgs();
         IChatCommand Validate();
         void Execute(TextCommandCallingArgs callargs, Action<TextCommandResult> onCommandComplete = null);
+
+        Dictionary<string, IChatCommand> AllSubcommands { get; }
     }
 
     public interface IChatCommandApi : IEnumerable<KeyValuePair<string, IChatCommand>>

@@ -13,7 +13,15 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Code;
         public string Name;
+        public string Description;
+        public System.Action<Cairo.Context, int, int, float, float, double[]> RenderHandler;
         public override string ToString() => Name ?? Code?.ToString();
+
+        public SkillItem WithIcon(Vintagestory.API.Client.ICoreClientAPI capi, Vintagestory.API.Client.DrawSkillIconDelegate onDrawIcon)
+        {
+            RenderHandler = (cr, x, y, w, h, color) => onDrawIcon(cr, x, y, w, h, color);
+            return this;
+        }
     }
 
     public enum EnumRetentionType { Heat, Sound }

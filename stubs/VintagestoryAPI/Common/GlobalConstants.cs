@@ -9,9 +9,13 @@ namespace Vintagestory.API.Common
         public const string defaultDomain = "game";
 
         /// <summary>Stack attributes that do not make two stacks different.</summary>
-        public static string[] IgnoredStackAttributes = { "temperature" };
-
+        public static string[] IgnoredStackAttributes = { "temperature", "toolMode" };
+        public const string hotBarInvClassName = "hotbar";
+        public const string backpackInvClassName = "backpack";
         public const int GeneralChatGroup = 0;
+        public const int InfoLogChatGroup = -2;
         public const int CurrentChatGroup = -1;
+        public static System.Globalization.CultureInfo DefaultCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
+        public static bool MeltingFreezingEnabled = true;
     }
 }

@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface ICoreAPI
+    public partial interface ICoreAPI
     {
         EnumAppSide Side { get; }
         IWorldAccessor World { get; }
@@ -64,9 +64,11 @@ namespace Vintagestory.API.Common
         bool Exists(AssetLocation location);
         List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
         T Get<T>(AssetLocation location);
+        /// <summary>Assets under category/pathBegins (e.g. "textures", "block/liquid/").</summary>
+        List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true);
     }
 
-    public interface IEventAPI
+    public partial interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
@@ -75,7 +77,7 @@ namespace Vintagestory.API.Common
         void EnqueueMainThreadTask(Action action, string code);
     }
 
-    public interface IWorldAccessor
+    public partial interface IWorldAccessor
     {
         ICoreAPI Api { get; }
         EnumAppSide Side { get; }
@@ -109,15 +111,20 @@ namespace Vintagestory.API.Common
 
         /// <summary>The living entities within the horizontal and vertical ranges of the position that match.</summary>
         Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
-        void SpawnEntity(Entity entity);
-        void DespawnEntity(Entity entity, EntityDespawnData despawnData);
-        Entity GetEntityById(long entityId);
-        int Seed { get; }
-        IGameCalendar Calendar { get; }
-        IClassRegistryAPI ClassRegistry { get; }
+
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
-        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
+        List<GridRecipe> GridRecipes { get; }
+        /// <summary>Spawns particles; the host only records them.</summary>
         int SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+        IGameCalendar Calendar { get; }
+        Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        void SpawnEntity(Entity entity);
+
+        Entity GetEntityById(long entityId);
+        void DespawnEntity(Entity entity, EntityDespawnData despawnData);
+        int Seed { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        void PlaySoundFor(AssetLocation location, IPlayer forPlayer, bool randomizePitch = true, float range = 32, float volume = 1);
         EntityProperties GetEntityType(AssetLocation entityCode);
         ILandClaimAPI Claims { get; }
         void SpawnCubeParticles(Vec3d pos, ItemStack item, float radius, int quantity, float scale = 1f, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
@@ -125,7 +132,7 @@ namespace Vintagestory.API.Common
         int SeaLevel { get; }
     }
 
-    public interface IBlockAccessor
+    public partial interface IBlockAccessor
     {
         Block GetBlock(BlockPos pos);
         int GetBlockId(BlockPos pos);
@@ -142,8 +149,10 @@ namespace Vintagestory.API.Common
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
         void RemoveBlockLight(byte[] oldLightHsV, BlockPos pos);
-        void TriggerNeighbourBlockUpdate(BlockPos pos);
 
+        /// <summary>The block at a position, or null outside the world.</summary>
+        Block GetBlockOrNull(int x, int y, int z, int layer = 4);
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         int GetTerrainMapheightAt(BlockPos pos);
         Block GetBlock(AssetLocation code);
@@ -170,5 +179,7 @@ namespace Vintagestory.API.Common
         void RemoveModdata(string key);
         void MarkModified();
         Dictionary<string, object> LiveModData { get; set; }
+        /// <summary>The block entities in the chunk, by position.</summary>
+        Dictionary<BlockPos, BlockEntity> BlockEntities { get; }
     }
 }

@@ -4,21 +4,11 @@ using Vintagestory.API.Common.Entities;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
-
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Hoe, Saw, Chisel, Shears, Scythe, Spear, Bow, Sling, Wrench, Probe, Meter, Drill, Pike, Poleaxe, Mace, Staff, Club }
 
     public enum EnumMatterState { Solid, Liquid, Gas, Plasma, Boson }
 
     public enum EnumGameMode { Guest, Survival, Creative, Spectator }
-
-    public class EntitySelection
-    {
-        public Entity Entity;
-        public Vintagestory.API.MathTools.Vec3d Position;
-        public Vintagestory.API.MathTools.BlockFacing Face;
-        public Vintagestory.API.MathTools.Vec3d HitPosition;
-    }
 
     public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockInteract }
 
@@ -30,14 +20,8 @@ namespace Vintagestory.API.Common
         float PickingRange { get; set; }
     }
 
-    public delegate bool OnInventorySlot(ItemSlot slot);
-
     public delegate void OnInventoryOpenedDelegate(IPlayer player);
     public delegate void OnInventoryClosedDelegate(IPlayer player);
-
-    public enum EnumFoodCategory { Fruit, Vegetable, Protein, Grain, Dairy, Unknown, NoNutrition = -1 }
-
-    public enum EnumTransitionType { Perish, Dry, Burn, Cure, Convert, Ripen, Melt, Harden }
 
     /// <summary>A collectible's variant values by group name; a missing group reads as null.</summary>
     public class VariantDictionary : Dictionary<string, string>
@@ -50,5 +34,18 @@ namespace Vintagestory.API.Common
 
         /// <summary>Read-only views of the variant values are made from it.</summary>
         public static implicit operator Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string>(VariantDictionary variant) => new Vintagestory.API.Util.RelaxedReadOnlyDictionary<string, string>(variant);
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    using Vintagestory.API.Datastructures;
+
+    /// <summary>An entity type read from an entities/ JSON asset.</summary>
+    public partial class EntityProperties
+    {
+        public AssetLocation Code;
+        public string Class;
+        public JsonObject Attributes;
     }
 }

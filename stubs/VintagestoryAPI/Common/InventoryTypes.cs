@@ -14,6 +14,7 @@ namespace Vintagestory.API.Common
         public EnumMergePriority CurrentPriority;
         public int RequestedQuantity;
         public int MovedQuantity;
+        public int NotMovedQuantity => RequestedQuantity - MovedQuantity;
 
         public ItemStackMoveOperation(IWorldAccessor world, int requestedQuantity, EnumMergePriority currentPriority = EnumMergePriority.AutoMerge)
         {

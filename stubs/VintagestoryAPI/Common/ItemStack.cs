@@ -20,7 +20,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Block block, int stacksize = 1) : this((CollectibleObject)block, stacksize) { }
         public ItemStack(Item item, int stacksize = 1) : this((CollectibleObject)item, stacksize) { }
 
-        ItemStack(CollectibleObject collectible, int stacksize)
+        public ItemStack(CollectibleObject collectible, int stacksize = 1)
         {
             Collectible = collectible;
             Class = collectible.ItemClass;
@@ -69,6 +69,7 @@ namespace Vintagestory.API.Common
         }
 
         public override string ToString() => StackSize + "x " + Collectible?.Code;
+        public JsonObject ItemAttributes => Collectible?.Attributes;
     }
 
     public interface IInventory : IEnumerable<ItemSlot>
@@ -171,6 +172,29 @@ namespace Vintagestory.API.Common
             op.MovedQuantity = targetSlot.StackSize;
             targetSlot.MarkDirty();
             return null;
+        }
+        public ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
+
+        /// <summary>The slot a stack best goes into: one holding the same item with room left, else an empty one.</summary>
+        public virtual WeightedSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null)
+        {
+            var best = new WeightedSlot();
+            if (sourceSlot?.Itemstack == null) return best;
+            foreach (var slot in this)
+            {
+                if (skipSlots != null && skipSlots.Contains(slot) || !slot.CanHold(sourceSlot)) continue;
+                int max = Math.Min(sourceSlot.Itemstack.Collectible?.MaxStackSize ?? 64, slot.MaxSlotStackSize);
+                float weight = slot.Empty ? 1 : slot.Itemstack.Equals(Api?.World, sourceSlot.Itemstack) && slot.StackSize < max ? 3 : 0;
+                if (weight > best.weight) { best.slot = slot; best.weight = weight; }
+            }
+            return best;
+        }
+
+        /// <summary>Points every stack at this side's blocks and items; drops those that no longer exist.</summary>
+        public virtual void ResolveBlocksOrItems()
+        {
+            foreach (var slot in this)
+                if (slot.Itemstack != null && !slot.Itemstack.ResolveBlockOrItem(Api.World)) slot.Itemstack = null;
         }
         public bool PutLocked;
         public Dictionary<EnumFoodCategory, float> PerishableFactorByFoodCategory;

@@ -6,7 +6,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public interface IPlayer
+    public partial interface IPlayer
     {
         string PlayerUID { get; }
         string PlayerName { get; }
@@ -18,7 +18,7 @@ namespace Vintagestory.API.Common
         IWorldPlayerData WorldData { get; }
     }
 
-    public interface IPlayerInventoryManager
+    public partial interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
         int ActiveHotbarSlotNumber { get; set; }
@@ -27,19 +27,27 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string inventoryClassName);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
         ItemSlot OffhandHotbarSlot { get; }
+        /// <summary>Sends the active hotbar slot to the other players.</summary>
+        void BroadcastHotbarSlot();
+
+        IEnumerable<IInventory> InventoriesOrdered { get; }
+        void NotifySlot(IPlayer toPlayer, ItemSlot slot);
 
         object OpenInventory(IInventory inventory);
         object CloseInventory(IInventory inventory);
         List<IInventory> OpenedInventories { get; }
     }
 
-    public class EntityControls
+    public partial class EntityControls
     {
         public bool Forward, Backward, Left, Right, Up, Down, Jump, Sneak, Sprint, Gliding, FloorSitting;
         public bool ShiftKey, CtrlKey;
+        public bool LeftMouseDown, RightMouseDown;
+
+        public bool TriesToMove => Forward || Backward || Left || Right;
     }
 
-    public class EntityAgent : Entity
+    public partial class EntityAgent : Entity
     {
         public EntityControls Controls = new EntityControls();
         public EntityControls ServerControls => Controls;
@@ -53,7 +61,7 @@ namespace Vintagestory.API.Common
         public bool IsActivityRunning(string key) => activityUntilMs.TryGetValue(key, out var until) && World.ElapsedMilliseconds < until;
     }
 
-    public class EntityPlayer : EntityAgent
+    public partial class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
         public IPlayer Player => World?.PlayerByUid(PlayerUID);
@@ -84,7 +92,7 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Common.Entities
 {
-    public class EntityPos
+    public partial class EntityPos
     {
         public double X, Y, Z;
         public float Yaw, Pitch, Roll;
@@ -97,7 +105,6 @@ namespace Vintagestory.API.Common.Entities
 
         /// <summary>Movement per physics tick (1/60 s), in blocks.</summary>
         public Vec3d Motion = new Vec3d();
-        public double InternalY => Y;
 
         /// <summary>A copy moved the given distance along the horizontal facing (yaw turns from +Z toward +X).</summary>
         public EntityPos AheadCopy(double offset)
@@ -150,19 +157,27 @@ namespace Vintagestory.API.Common.Entities
             return true;
         }
 
-        /// <summary>Takes the damage off the "health" tree of the watched attributes, if there is one.</summary>
+        /// <summary>Each behavior may change the damage; then it is taken off the "health" tree of the watched attributes,
+        /// if there is one. False when nothing was dealt.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
         {
-            if (!Alive || damage <= 0) return false;
+            if (!Alive) return false;
+            foreach (var behavior in Behaviors.ToArray()) behavior.OnEntityReceiveDamage(damageSource, ref damage);
+            World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
+            if (damage <= 0) return false;
             var health = WatchedAttributes.GetTreeAttribute("health");
             if (health != null) health.SetFloat("currenthealth", health.GetFloat("currenthealth") - damage);
             return true;
         }
 
-        /// <summary>The entity leaves the world: it is marked dead with the reason and stays in the world's list (Die(reason) in Entities.cs also despawns it).</summary>
+        /// <summary>The entity dies: its behaviors are told; killed by something (a damage source), it despawns (Die(reason) in
+        /// Entities.cs), else it is marked dead with the reason and stays in the world's list.</summary>
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
+            if (!Alive) return;
+            foreach (var behavior in Behaviors.ToArray()) behavior.OnEntityDeath(damageSourceForDeath);
+            if (damageSourceForDeath != null) { Die(reason); return; }
             Alive = false;
             DespawnReason = reason;
         }
@@ -173,8 +188,20 @@ namespace Vintagestory.API.Common.Entities
             Pos.SetPos(position);
             ServerPos.SetPos(position);
         }
-        public IAnimationManager AnimManager;
         public TagSetFast Tags;
+        public IAnimationManager AnimManager = new AnimationManager();
+        public EntityStats Stats = new EntityStats();
+
+        /// <summary>A packet the client sent to this entity: each behavior sees it until one prevents the rest.</summary>
+        public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data)
+        {
+            foreach (var behavior in Behaviors.ToArray())
+            {
+                var handled = EnumHandling.PassThrough;
+                behavior.OnReceivedClientPacket(player, packetid, data, ref handled);
+                if (handled == EnumHandling.PreventSubsequent) break;
+            }
+        }
     }
 
     /// <summary>An item lying in the world.</summary>

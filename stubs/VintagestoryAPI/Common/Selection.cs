@@ -6,14 +6,6 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2, Traverse = 4 }
-
-    public interface ILandClaimAPI
-    {
-        bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag);
-    }
-
-    public delegate bool BlockFilter(BlockPos pos, Block block);
 
     /// <summary>What a selection test reads the blocks through.</summary>
     public class BlockSelectionTester
@@ -25,20 +17,6 @@ namespace Vintagestory.API.Common
     public interface ILookAwarePlacement
     {
         Block GetLookAwareBlockVariant(IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel);
-    }
-
-    public class AdvancedParticleProperties : IParticlePropertiesProvider
-    {
-        public Vec3d basePos = new Vec3d();
-        public Vec3d Pos => basePos;
-        public float Quantity => 1;
-    }
-
-    public interface IAsyncParticleManager
-    {
-        IBlockAccessor BlockAccess { get; }
-        int ParticlesAlive(EnumParticleModel model);
-        int Spawn(IParticlePropertiesProvider particleProperties);
     }
 
     /// <summary>Draws an animated block entity model at its position.</summary>

@@ -17,6 +17,12 @@ namespace Vintagestory.API.Common
         public ShapeElement[] Elements;
 
         /// <summary>The shape at that asset location, or null when there is none.</summary>
-        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath)?.ToObject<Shape>();
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath)
+        {
+            var path = shapePath.Clone().WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json");
+            var asset = api.Assets.TryGet(path);
+            if (asset == null) return null;
+            try { return asset.ToObject<Shape>(); } catch (Newtonsoft.Json.JsonException) { return null; }
+        }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Vintagestory.API.Config
 {
-    public static class Lang
+    public static partial class Lang
     {
         static readonly Dictionary<string, string> entries = new Dictionary<string, string>();
 
@@ -22,5 +22,9 @@ namespace Vintagestory.API.Config
         }
 
         public static string GetMatching(string key, params object[] args) => Get(key, args);
+
+        /// <summary>In the given language: the stand-in has one.</summary>
+        public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
+        public static string GetIfExists(string key, params object[] args) => HasTranslation(key) ? Get(key, args) : null;
     }
 }

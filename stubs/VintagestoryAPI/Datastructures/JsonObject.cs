@@ -33,7 +33,7 @@ namespace Vintagestory.API.Datastructures
 
         public override string ToString() => Token?.ToString() ?? "";
 
-        /// <summary>True when the key holds true (or "true").</summary>
         public bool IsTrue(string attrName) => this[attrName].AsBool(false);
+        public T[] AsArray<T>(T[] defaultValue = null, string defaultDomain = null) => Try(() => Token.ToObject<T[]>(), defaultValue);
     }
 }

@@ -10,7 +10,6 @@ using Vintagestory.API.Util;
 
 namespace Vintagestory.GameContent
 {
-    public enum EnumIgniteState { NotIgnitable, NotIgnitablePreventDefault, Ignitable, IgniteNow }
 
     public interface IIgnitable
     {
@@ -107,10 +106,32 @@ namespace Vintagestory.GameContent
         {
             var slot = byPlayer.InventoryManager.ActiveHotbarSlot;
             if (Stage > 0) return slot.Itemstack != null && TryConstruct(world, blockSel.Position, slot.Itemstack.Collectible, byPlayer);
-            if (slot.Itemstack?.Collectible is not ItemFirewood) return false;
-            slot.TakeOut(1);
-            slot.MarkDirty();
-            world.Logger.Notification("{0} at {1} took 1 firewood", Code, blockSel.Position);
+            if (slot.Itemstack?.Collectible is ItemFirewood)
+            {
+                slot.TakeOut(1);
+                slot.MarkDirty();
+                world.Logger.Notification("{0} at {1} took 1 firewood", Code, blockSel.Position);
+                return true;
+            }
+            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityFirepit firepit) return false;
+            // A pot in the input slot handles the click first; a held cooking pot goes into the empty input
+            // slot; otherwise right-click lights it and sneaking right-click puts it out.
+            var hand = slot;
+            var input = firepit.Inventory[BlockEntityFirepit.InputSlot];
+            if (!hand.Empty && input.Itemstack?.Collectible is IContainedInteractable contained && contained.OnContainedInteractStart(firepit, input, byPlayer, blockSel))
+            {
+                firepit.MarkDirty(true);
+                return true;
+            }
+            if (!hand.Empty && hand.Itemstack.Collectible is BlockCookingContainer && input.Empty)
+            {
+                input.Itemstack = hand.TakeOut(1);
+                hand.MarkDirty();
+                firepit.MarkDirty(true);
+                return true;
+            }
+            if (byPlayer.Entity.Controls.ShiftKey) firepit.Extinguish();
+            else firepit.Ignite();
             return true;
         }
 

@@ -39,6 +39,12 @@ namespace Vintagestory.GameContent
             if (System.Enum.TryParse(properties["layout"].AsString(), true, out EnumGroundStorageLayout layout)) StorageProps.Layout = layout;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling)
+        {
+            return new[] { new WorldInteraction { ActionLangCode = "heldhelp-place", HotKeyCodes = new[] { "shift", "ctrl" }, MouseButton = EnumMouseButton.Right } };
+        }
+
         public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
             => Interact(slot, byEntity, blockSel, entitySel, firstEvent, ref handHandling, ref handling);
 
@@ -202,10 +208,11 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>A block made of stacked items (a pile).</summary>
-    public interface IBlockItemPile { }
-
     /// <summary>A pile of items set down as a block.</summary>
-    public class BlockItemPile : Block, IBlockItemPile { }
+    public class BlockItemPile : Block, IBlockItemPile
+    {
+        public virtual bool Construct(ItemSlot slot, IWorldAccessor world, BlockPos pos, IPlayer player) => false;
+    }
 
     /// <summary>An item that is sneak-placed as a pile block.</summary>
     public class ItemPileable : Item

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 
 namespace Vintagestory.GameContent
 {
@@ -22,6 +23,7 @@ namespace Vintagestory.GameContent
         public int Color;
         public bool Pinned;
         public bool ShowInWorldMap = true;
+        public bool ShowInWorld;
         public string OwningPlayerUid;
         public string Guid;
     }
@@ -36,6 +38,12 @@ namespace Vintagestory.GameContent
         public List<Waypoint> Waypoints = new List<Waypoint>();
         public List<Waypoint> ownWaypoints = new List<Waypoint>();
         public override string Title => "Player Set Markers";
+
+        public void AddWaypoint(Waypoint waypoint, IServerPlayer player)
+        {
+            waypoint.OwningPlayerUid ??= player.PlayerUID;
+            Waypoints.Add(waypoint);
+        }
     }
 
     /// <summary>Holds the map layers and the "worldmap" network channel on each side.</summary>

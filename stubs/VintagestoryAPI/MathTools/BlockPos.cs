@@ -3,7 +3,7 @@ using System;
 
 namespace Vintagestory.API.MathTools
 {
-    public class BlockPos : IEquatable<BlockPos>
+    public partial class BlockPos : IEquatable<BlockPos>
     {
         public int X, Y, Z;
         public int dimension;
@@ -56,7 +56,7 @@ namespace Vintagestory.API.MathTools
         public static Vec3i operator -(Vec3i a) => new Vec3i(-a.X, -a.Y, -a.Z);
     }
 
-    public class Vec3d : IEquatable<Vec3d>
+    public partial class Vec3d : IEquatable<Vec3d>
     {
         public double X, Y, Z;
         public Vec3d() { }

@@ -3,28 +3,6 @@ using System;
 
 namespace Vintagestory.API.MathTools
 {
-    public static class ColorUtil
-    {
-        public static readonly Vec4f WhiteArgbVec = new Vec4f(1, 1, 1, 1);
-        public const int WhiteArgb = unchecked((int)0xFFFFFFFF);
-
-        public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (b << 16) | (g << 8) | r;
-
-        /// <summary>The four channels packed into one int, red in the lowest byte.</summary>
-        public static int ColorFromRgba(int r, int g, int b, int a) => r | g << 8 | b << 16 | a << 24;
-    }
-
-    public class Vec2i : IEquatable<Vec2i>
-    {
-        public int X, Y;
-        public Vec2i() { }
-        public Vec2i(int x, int y) { X = x; Y = y; }
-        public bool Equals(Vec2i other) => other != null && X == other.X && Y == other.Y;
-        public override bool Equals(object obj) => obj is Vec2i v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(X, Y);
-        public override string ToString() => X + ", " + Y;
-    }
-
     /// <summary>4x4 matrices as 16 doubles in column-major order.</summary>
     public static class MatrixToolsd
     {

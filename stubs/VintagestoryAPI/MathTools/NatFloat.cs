@@ -3,6 +3,8 @@ using System;
 
 namespace Vintagestory.API.MathTools
 {
+    public enum EnumDistribution { UNIFORM, TRIANGLE, GAUSSIAN, NARROWGAUSSIAN, INVERSEGAUSSIAN, NARROWINVERSEGAUSSIAN, INVEXP, STRONGINVEXP, STRONGERINVEXP, DIRAC }
+
     public class NatFloat
     {
         static readonly Random rand = new Random(1);
@@ -11,6 +13,11 @@ namespace Vintagestory.API.MathTools
 
         public NatFloat() { }
         public NatFloat(float averagevalue, float variance) { avg = averagevalue; var = variance; }
+        public NatFloat(float averagevalue, float variance, EnumDistribution distribution) { avg = averagevalue; var = variance; dist = distribution; }
+        public EnumDistribution dist;
+        public static NatFloat Zero => new NatFloat(0, 0, EnumDistribution.UNIFORM);
+        public static NatFloat One => new NatFloat(1, 0, EnumDistribution.UNIFORM);
+        public NatFloat Clone() => new NatFloat(avg, var, dist);
 
         public static NatFloat createUniform(float averagevalue, float variance) => new NatFloat(averagevalue, variance);
 

@@ -25,6 +25,8 @@ namespace Vintagestory.API.Util
 
     public static class StringUtil
     {
+        public static string UcFirst(this string text) => string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
+
         /// <summary>The text as an int, or the default when it is not a number.</summary>
         public static int ToInt(this string text, int defaultValue = 0) => int.TryParse(text, out int value) ? value : defaultValue;
 

@@ -82,6 +82,10 @@ namespace Vintagestory.Common
         protected readonly InventoryPlayerBackpacks backpack;
         int activeSlot;
 
+        public void BroadcastHotbarSlot() { }
+        public IEnumerable<IInventory> InventoriesOrdered => new IInventory[] { hotbar, backpack };
+        public void NotifySlot(IPlayer toPlayer, ItemSlot slot) { }
+
         public PlayerInventoryManager(ICoreAPI api, string playerUID)
         {
             hotbar = new InventoryPlayerHotbar("hotbar", playerUID, api);

@@ -12,15 +12,6 @@ namespace Vintagestory.API.Common.Entities
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumDamageType { Gravity, BluntAttack, SlashingAttack, PiercingAttack, Fire, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
-    public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Suicide, Internal, Entity, Explosion, Machine, Unknown, Weather }
-
-    public class DamageSource
-    {
-        public EnumDamageSource Source;
-        public EnumDamageType Type;
-        public Vintagestory.API.Common.Entities.Entity SourceEntity;
-    }
 
     /// <summary>Something an entity can sit on.</summary>
     public interface IMountableSeat { }
