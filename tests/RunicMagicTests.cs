@@ -582,5 +582,36 @@ namespace Tests
             Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
             Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs"));
         }
+
+        static Vintagestory.API.Common.Entities.EntityItem Drop(HostSession s, string code, double z)
+        {
+            var world = s.Host.Server.WorldImpl;
+            var stack = new ItemStack(world.GetItem(new AssetLocation(code)));
+            return (Vintagestory.API.Common.Entities.EntityItem)world.SpawnItemEntity(stack, new Vintagestory.API.MathTools.Vec3d(0.5, 1, z));
+        }
+
+        [Fact]
+        public void ProjectileDyesAndMendsDroppedItems()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            var clay = Drop(s, "game:clay-blue", -4);
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:dye_item", "descriptor:color.red"), "tick 3");
+            Assert.Equal("game:clay-red", clay.Itemstack.Collectible.Code.ToString());
+            var knife = Drop(s, "game:knife-flint", 6);
+            knife.Itemstack.Collectible.SetDurability(knife.Itemstack, 50);
+            s.Run("aim 0.5 1.2 6", ".runiccast " + Spell("subject:projectile", "action:mend_item"), "tick 3");
+            Assert.Equal(75, knife.Itemstack.Collectible.GetRemainingDurability(knife.Itemstack));
+        }
+
+        [Fact]
+        public void PiercingProjectileHitsSeveralCreaturesInALine()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "spawn game:sheep 0.5 1 -6", "aim 0.5 1 -6");
+            s.Run(".runiccast " + Spell("subject:piercing_projectile", "action:harm"), "tick 3");
+            Assert.True(Health(s, 1) < 20);
+            Assert.True(Health(s, 2) < 20);
+        }
     }
 }
