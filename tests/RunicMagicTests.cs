@@ -613,5 +613,19 @@ namespace Tests
             Assert.True(Health(s, 1) < 20);
             Assert.True(Health(s, 2) < 20);
         }
+
+        [Fact]
+        public void ThermoregulateNeedsItsCatalystAndWarmsTheBody()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var body = s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorBodyTemperature>();
+            body.CurBodyTemperature = 33;
+            var spell = Spell("subject:self", "action:thermoregulate");
+            Assert.Contains("Cast refused: catalyst unavailable.", s.Run("/runicadmin discoverall", ".runiccast " + spell));
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 4;
+            Assert.Contains("The spell is cast", s.Run("give game:bone", ".runiccast " + spell));
+            Assert.True(body.CurBodyTemperature > 33);
+            Assert.Equal(1, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+        }
     }
 }
