@@ -627,5 +627,32 @@ namespace Tests
             Assert.True(body.CurBodyTemperature > 33);
             Assert.Equal(1, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }
+
+        [Fact]
+        public void FireHarmSetsTheCreatureAlight()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.fire")));
+            Assert.True(s.Host.Server.WorldImpl.GetEntityById(1).IsOnFire);
+        }
+
+        [Fact]
+        public void StrongFireSeedsWildfireUpToTheCap()
+        {
+            var data = FreshData();
+            Directory.CreateDirectory(Path.Combine(data.FullName, "ModConfig"));
+            File.WriteAllText(Path.Combine(data.FullName, "ModConfig", "runicmagic-server.json"),
+                "{ \"environment\": { \"highPowerObjectIgnitionThreshold\": 1, \"wildfirePowerThresholdExclusive\": 1.5, \"wildfireMaximumSeeds\": 2 } }");
+            using var s = new HostSession(data, Mod);
+            s.Run("/runicadmin discoverall");
+            for (int x = -2; x <= 3; x++) s.Run($"place game:planks-oak {x} 1 2");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:area_self", "action:harm", "descriptor:power.strong", "descriptor:power.strong", "descriptor:element.fire")));
+            var world = s.Host.Server.WorldImpl;
+            int fires = 0;
+            for (int x = -4; x <= 5; x++) for (int y = 0; y <= 3; y++) for (int z = -1; z <= 4; z++)
+                if (world.GetBlock(new Vintagestory.API.MathTools.BlockPos(x, y, z)).Code.Path == "fire") fires++;
+            Assert.InRange(fires, 1, 2);
+        }
     }
 }
