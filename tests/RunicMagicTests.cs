@@ -654,5 +654,28 @@ namespace Tests
                 if (world.GetBlock(new Vintagestory.API.MathTools.BlockPos(x, y, z)).Code.Path == "fire") fires++;
             Assert.InRange(fires, 1, 2);
         }
+
+        [Fact]
+        public void KnowledgeIsKeptInThePlayersDataToo()
+        {
+            var data = FreshData();
+            using (var s = new HostSession(data, Mod))
+                s.Run("/runicadmin discoverall");
+            var save = global::Host.SaveGameData.Load(data.FullName);
+            Assert.NotNull(save.GetData("runicmagic:character-knowledge"));
+            Assert.NotNull(save.ModdataOf(global::Host.GameHost.PlayerUid).GetValueOrDefault("runicmagic:character-knowledge-v1"));
+            save.Data.Remove("runicmagic:character-knowledge");
+            save.Write(data.FullName);
+            using (var s = new HostSession(data, Mod))
+                Assert.True(Encountered("action:heal"));
+        }
+
+        [Fact]
+        public void TheServerDropsCastRequestsBeyondTwelveAWindow()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            for (int i = 0; i < 12; i++) Assert.Contains("Cast refused", s.Run(".runiccast foo"));
+            Assert.DoesNotContain("Cast refused", s.Run(".runiccast foo"));
+        }
     }
 }
