@@ -677,5 +677,25 @@ namespace Tests
             for (int i = 0; i < 12; i++) Assert.Contains("Cast refused", s.Run(".runiccast foo"));
             Assert.DoesNotContain("Cast refused", s.Run(".runiccast foo"));
         }
+
+        [Fact]
+        public void HeatItemSmeltsADroppedNugget()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            var nugget = Drop(s, "game:nugget-nativecopper", -4);
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:heat_item"), "tick 3");
+            Assert.Equal("game:ingot-copper", nugget.Itemstack.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void AreaProjectileHarmsAroundWhereItLands()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -8", "spawn game:sheep 2.5 1 -8", "aim 0.5 1 -8");
+            s.Run(".runiccast " + Spell("subject:area_projectile", "action:harm"), "tick 3");
+            Assert.True(Health(s, 1) < 20);
+            Assert.True(Health(s, 2) < 20);
+        }
     }
 }

@@ -29,7 +29,14 @@ namespace Host
             foreach (var prop in json["variant"] as JObject ?? new JObject()) obj.Variant[prop.Key] = (string)prop.Value;
             if (json["tool"] != null) obj.Tool = Enum.Parse<EnumTool>((string)json["tool"], true);
             obj.Durability = (int?)json["durability"] ?? 0;
-            if (json["combustibleProps"] is JObject burning) obj.CombustibleProps = new CombustibleProperties { BurnDuration = (float?)burning["burnDuration"] ?? 0, BurnTemperature = (int?)burning["burnTemperature"] ?? 0 };
+            if (json["combustibleProps"] is JObject burning) obj.CombustibleProps = new CombustibleProperties
+            {
+                BurnDuration = (float?)burning["burnDuration"] ?? 0, BurnTemperature = (int?)burning["burnTemperature"] ?? 0,
+                MeltingPoint = (int?)burning["meltingPoint"] ?? 0, RequiresContainer = (bool?)burning["requiresContainer"] ?? true, SmeltedRatio = (int?)burning["smeltedRatio"] ?? 1,
+                SmeltedStack = burning["smeltedStack"] is JObject smelted
+                    ? new JsonItemStack { Type = Enum.Parse<EnumItemClass>((string)smelted["type"] ?? "item", true), Code = AssetLocation.Create((string)smelted["code"]), StackSize = (int?)smelted["stacksize"] ?? 1 }
+                    : null
+            };
             if (obj is not Block block) return;
             if (json["sideSolid"]?["all"] != null) Array.Fill(block.SideSolid, (bool)json["sideSolid"]["all"]);
             if (json["matterState"] != null) block.MatterState = Enum.Parse<EnumMatterState>((string)json["matterState"], true);
