@@ -697,5 +697,19 @@ namespace Tests
             Assert.True(Health(s, 1) < 20);
             Assert.True(Health(s, 2) < 20);
         }
+
+        [Fact]
+        public void GroundStorageHelpMovesToCtrlShiftForBoundBooks()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("give game:book-normal");
+            var slot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
+            var handling = EnumHandling.PassThrough;
+            var storable = new Vintagestory.GameContent.CollectibleBehaviorGroundStorable(slot.Itemstack.Collectible);
+            Assert.Equal(new[] { "shift" }, storable.GetHeldInteractionHelp(slot, ref handling)[0].HotKeyCodes);
+            SignRunicBook(s);
+            slot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
+            Assert.Equal(new[] { "ctrl", "shift" }, storable.GetHeldInteractionHelp(slot, ref handling)[0].HotKeyCodes);
+        }
     }
 }

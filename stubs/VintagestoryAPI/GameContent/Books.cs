@@ -107,7 +107,7 @@ namespace Vintagestory.GameContent
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot, ref EnumHandling handling)
         {
-            return new[] { new WorldInteraction { ActionLangCode = "heldhelp-place", HotKeyCodes = new[] { "shift", "ctrl" }, MouseButton = EnumMouseButton.Right } };
+            return new[] { new WorldInteraction { ActionLangCode = "heldhelp-place", HotKeyCodes = new[] { "shift" }, MouseButton = EnumMouseButton.Right } };
         }
     }
 
