@@ -221,8 +221,8 @@ public sealed class InscriptionRequirementRegistry
         {
             acceptedKinds.Add("presenceCatalyst");
         }
-        // Optional cast reagents apply only to the three listed source kinds, and only if the
-        // server enables them.
+        // Optional cast reagents apply only to sources that use them (none at present), and only
+        // if the server enables them.
         if (SourceUsesOptionalCastReagents(sourceKind) && IsRequirementKindEnabled("optionalCastReagent"))
         {
             acceptedKinds.Add("optionalCastReagent");
