@@ -711,5 +711,17 @@ namespace Tests
             slot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
             Assert.Equal(new[] { "ctrl", "shift" }, storable.GetHeldInteractionHelp(slot, ref handling)[0].HotKeyCodes);
         }
+
+        [Fact]
+        public void ColdHarmSlowsTheCreature()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            var sheep = (EntityAgent)s.Host.Server.WorldImpl.GetEntityById(1);
+            Assert.Equal(1, sheep.GetWalkSpeedMultiplier());
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.cold")));
+            Assert.True(sheep.WatchedAttributes.GetDouble("runicmagic:coldSlowExpiresAtMs") > 0);
+            Assert.True(sheep.GetWalkSpeedMultiplier() < 1);
+        }
     }
 }
