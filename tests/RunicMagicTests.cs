@@ -582,5 +582,146 @@ namespace Tests
             Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
             Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs"));
         }
+
+        static Vintagestory.API.Common.Entities.EntityItem Drop(HostSession s, string code, double z)
+        {
+            var world = s.Host.Server.WorldImpl;
+            var stack = new ItemStack(world.GetItem(new AssetLocation(code)));
+            return (Vintagestory.API.Common.Entities.EntityItem)world.SpawnItemEntity(stack, new Vintagestory.API.MathTools.Vec3d(0.5, 1, z));
+        }
+
+        [Fact]
+        public void ProjectileDyesAndMendsDroppedItems()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            var clay = Drop(s, "game:clay-blue", -4);
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:dye_item", "descriptor:color.red"), "tick 3");
+            Assert.Equal("game:clay-red", clay.Itemstack.Collectible.Code.ToString());
+            var knife = Drop(s, "game:knife-flint", 6);
+            knife.Itemstack.Collectible.SetDurability(knife.Itemstack, 50);
+            s.Run("aim 0.5 1.2 6", ".runiccast " + Spell("subject:projectile", "action:mend_item"), "tick 3");
+            Assert.Equal(75, knife.Itemstack.Collectible.GetRemainingDurability(knife.Itemstack));
+        }
+
+        [Fact]
+        public void PiercingProjectileHitsSeveralCreaturesInALine()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "spawn game:sheep 0.5 1 -6", "aim 0.5 1 -6");
+            s.Run(".runiccast " + Spell("subject:piercing_projectile", "action:harm"), "tick 3");
+            Assert.True(Health(s, 1) < 20);
+            Assert.True(Health(s, 2) < 20);
+        }
+
+        [Fact]
+        public void ThermoregulateNeedsItsCatalystAndWarmsTheBody()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var body = s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorBodyTemperature>();
+            body.CurBodyTemperature = 33;
+            var spell = Spell("subject:self", "action:thermoregulate");
+            Assert.Contains("Cast refused: catalyst unavailable.", s.Run("/runicadmin discoverall", ".runiccast " + spell));
+            s.Host.Server.Player.InventoryManager.ActiveHotbarSlotNumber = 4;
+            Assert.Contains("The spell is cast", s.Run("give game:bone", ".runiccast " + spell));
+            Assert.True(body.CurBodyTemperature > 33);
+            Assert.Equal(1, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+        }
+
+        [Fact]
+        public void FireHarmSetsTheCreatureAlight()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.fire")));
+            Assert.True(s.Host.Server.WorldImpl.GetEntityById(1).IsOnFire);
+        }
+
+        [Fact]
+        public void StrongFireSeedsWildfireUpToTheCap()
+        {
+            var data = FreshData();
+            Directory.CreateDirectory(Path.Combine(data.FullName, "ModConfig"));
+            File.WriteAllText(Path.Combine(data.FullName, "ModConfig", "runicmagic-server.json"),
+                "{ \"environment\": { \"highPowerObjectIgnitionThreshold\": 1, \"wildfirePowerThresholdExclusive\": 1.5, \"wildfireMaximumSeeds\": 2 } }");
+            using var s = new HostSession(data, Mod);
+            s.Run("/runicadmin discoverall");
+            for (int x = -2; x <= 3; x++) s.Run($"place game:planks-oak {x} 1 2");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:area_self", "action:harm", "descriptor:power.strong", "descriptor:power.strong", "descriptor:element.fire")));
+            var world = s.Host.Server.WorldImpl;
+            int fires = 0;
+            for (int x = -4; x <= 5; x++) for (int y = 0; y <= 3; y++) for (int z = -1; z <= 4; z++)
+                if (world.GetBlock(new Vintagestory.API.MathTools.BlockPos(x, y, z)).Code.Path == "fire") fires++;
+            Assert.InRange(fires, 1, 2);
+        }
+
+        [Fact]
+        public void KnowledgeIsKeptInThePlayersDataToo()
+        {
+            var data = FreshData();
+            using (var s = new HostSession(data, Mod))
+                s.Run("/runicadmin discoverall");
+            var save = global::Host.SaveGameData.Load(data.FullName);
+            Assert.NotNull(save.GetData("runicmagic:character-knowledge"));
+            Assert.NotNull(save.ModdataOf(global::Host.GameHost.PlayerUid).GetValueOrDefault("runicmagic:character-knowledge-v1"));
+            save.Data.Remove("runicmagic:character-knowledge");
+            save.Write(data.FullName);
+            using (var s = new HostSession(data, Mod))
+                Assert.True(Encountered("action:heal"));
+        }
+
+        [Fact]
+        public void TheServerDropsCastRequestsBeyondTwelveAWindow()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            for (int i = 0; i < 12; i++) Assert.Contains("Cast refused", s.Run(".runiccast foo"));
+            Assert.DoesNotContain("Cast refused", s.Run(".runiccast foo"));
+        }
+
+        [Fact]
+        public void HeatItemSmeltsADroppedNugget()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            var nugget = Drop(s, "game:nugget-nativecopper", -4);
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:heat_item"), "tick 3");
+            Assert.Equal("game:ingot-copper", nugget.Itemstack.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void AreaProjectileHarmsAroundWhereItLands()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -8", "spawn game:sheep 2.5 1 -8", "aim 0.5 1 -8");
+            s.Run(".runiccast " + Spell("subject:area_projectile", "action:harm"), "tick 3");
+            Assert.True(Health(s, 1) < 20);
+            Assert.True(Health(s, 2) < 20);
+        }
+
+        [Fact]
+        public void GroundStorageHelpMovesToCtrlShiftForBoundBooks()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("give game:book-normal");
+            var slot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
+            var handling = EnumHandling.PassThrough;
+            var storable = new Vintagestory.GameContent.CollectibleBehaviorGroundStorable(slot.Itemstack.Collectible);
+            Assert.Equal(new[] { "shift" }, storable.GetHeldInteractionHelp(slot, ref handling)[0].HotKeyCodes);
+            SignRunicBook(s);
+            slot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
+            Assert.Equal(new[] { "ctrl", "shift" }, storable.GetHeldInteractionHelp(slot, ref handling)[0].HotKeyCodes);
+        }
+
+        [Fact]
+        public void ColdHarmSlowsTheCreature()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            var sheep = (EntityAgent)s.Host.Server.WorldImpl.GetEntityById(1);
+            Assert.Equal(1, sheep.GetWalkSpeedMultiplier());
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.cold")));
+            Assert.True(sheep.WatchedAttributes.GetDouble("runicmagic:coldSlowExpiresAtMs") > 0);
+            Assert.True(sheep.GetWalkSpeedMultiplier() < 1);
+        }
     }
 }

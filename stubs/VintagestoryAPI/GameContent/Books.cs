@@ -100,7 +100,6 @@ namespace Vintagestory.GameContent
         }
     }
 
-    /// <summary>Lets an item be set down on the ground (ctrl+shift right-click).</summary>
     /// <summary>A breakable vessel that drops loot.</summary>
     public class BlockLootVessel : Block
     {
