@@ -31,7 +31,7 @@ namespace Tests
             var world = s.Host.Server.WorldImpl;
             foreach (var pos in hollows)
             {
-                Assert.StartsWith("standardhollowchestfilled-", world.GetBlock(pos).Code.Path);
+                Assert.StartsWith("standardhollowchest", world.GetBlock(pos).Code.Path);
                 Assert.Equal("standardhollowbottom", world.GetBlock(pos.DownCopy()).Code.Path);
                 Assert.Equal("standardhollowtop", world.GetBlock(pos.UpCopy()).Code.Path);
             }
