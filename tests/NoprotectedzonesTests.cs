@@ -38,6 +38,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ReputationIsKeptInTheSave()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod)) s.Run("spawn game:trader 3.5 1 3.5", "place game:toolrack 4 1 4", "use 4 1 4", "quit");
+            using var again = new HostSession(data, Mod);
+            Assert.Contains("Standing with traders: Gouging. Anger: 4.0.", again.Run("/npz status"));
+        }
+
+        [Fact]
         public void FarFromTradersNothingCounts()
         {
             using var s = new HostSession(Mod);

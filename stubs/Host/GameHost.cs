@@ -93,6 +93,7 @@ namespace Host
             StartEntities();
             StartEngineClient();
             StartPlayerEntities();
+            Save.RestorePlayerAttributes(PlayerUid, Server.Player.Entity.WatchedAttributes);
             Server.EventImpl.RaiseSaveGameLoaded();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
@@ -143,7 +144,8 @@ namespace Host
             if (Quit) return;
             Quit = true;
             Server.EventImpl.RaiseGameWorldSave();
-            save?.Write(DataPath);
+            Save.KeepPlayerAttributes(PlayerUid, Server.Player.Entity.WatchedAttributes);
+            Save.Write(DataPath);
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();
             foreach (var api in new CoreApi[] { Client, Server })
