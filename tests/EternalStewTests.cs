@@ -59,6 +59,19 @@ namespace Tests
         }
 
         [Fact]
+        public void LitStoveIsTheHeatSourceOfAHearthDistributorOnIt()
+        {
+            using var s = new HostSession("017_EternalStew", "031_PandaHearth");
+            s.Run("place eternalstew:eternalstewstove 3 0 3", "place pandahearth:pandahearthheatdistributor 3 1 3", "place pandahearth:pandahearthbakingrack 4 1 3", "give game:firewood 3");
+            s.Run(Repeat("use 3 0 3", 3));
+            s.Run("tick 4");
+            Assert.Contains("Temperature: Cold", s.Run("block 4 1 3"));
+            s.Run("slot 2", "use 3 0 3", "tick 60");
+            Assert.Contains("Temperature: 380.6°C (target 700°C)", s.Run("block 3 0 3"));
+            Assert.Contains("Temperature: 119°C", s.Run("block 4 1 3"));
+        }
+
+        [Fact]
         public void PotNeedsGroundAndAStoveForLiquid()
         {
             using var s = new HostSession("017_EternalStew");
