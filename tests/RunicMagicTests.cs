@@ -562,6 +562,20 @@ namespace Tests
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:instanceId"));
         }
 
+        [Fact]
+        public void ShiftRightClickARuneLessonTeachesItsRuneAndIsConsumed()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            string lesson = Token("other:rune_lesson");
+            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
+            s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
+            // The reader is a character that has not met the taught rune yet.
+            Runtime("CharacterKnowledge").GetOrCreate(global::Host.GameHost.PlayerUid).EncounteredComponents.Remove("action:heal");
+            Assert.Contains("runicmagic:rune-lesson-status-consumed", s.Run("shift on", "hold 0.2"));
+            Assert.True(Encountered("action:heal"));
+            Assert.Null(Held(s));
+        }
+
         class ToolModeDialog : Vintagestory.API.Client.GuiDialog
         {
             public ToolModeDialog(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
