@@ -78,7 +78,7 @@ namespace Host
         public Type GetBlockEntity(string blockEntityClass) => BlockEntities.GetValueOrDefault(blockEntityClass);
         public string GetBlockEntityClass(Type type) => BlockEntities.FirstOrDefault(p => p.Value == type).Key;
 
-        public ClassRegistry() { BaseGame.Register(this); EngineClasses.AddTo(this); }
+        public ClassRegistry() { BaseGame.Register(this); }
 
         public readonly Dictionary<string, Type> BlockEntityBehaviors = new();
         public readonly Dictionary<string, Type> EntityBehaviors = new();

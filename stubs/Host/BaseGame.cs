@@ -20,6 +20,15 @@ namespace Host
             registry.BlockEntities["MPMultiblock"] = typeof(Vintagestory.GameContent.Mechanics.BEMPMultiblock);
             registry.BlockClasses["BlockMultiblock"] = typeof(BlockMultiblock);
             registry.BlockClasses["BlockAngledGears"] = typeof(Vintagestory.GameContent.Mechanics.BlockAngledGears);
+            registry.BlockClasses["BlockCrate"] = typeof(BlockCrate);
+            registry.BlockEntities["Crate"] = typeof(BlockEntityCrate);
+            registry.BlockEntities["Barrel"] = typeof(BlockEntityBarrel);
+            registry.BlockClasses["BlockBeeHiveKiln"] = typeof(BlockBeeHiveKiln);
+            registry.BlockEntities["BeeHiveKiln"] = typeof(BlockEntityBeeHiveKiln);
+            registry.BlockClasses["BlockFirepit"] = typeof(BlockFirepit);
+            registry.BlockEntities["Firepit"] = typeof(BlockEntityFirepit);
+            registry.BlockClasses["BlockBucket"] = typeof(BlockLiquidContainerBase);
+            registry.BlockClasses["BlockMeal"] = typeof(BlockMeal);
         }
     }
 }
