@@ -42,9 +42,9 @@ namespace Tests
             using var s = new HostSession("011_evrevo");
             s.Run(FilledHive);
             Assert.Contains("is not an allowed flower", s.Run("give game:glass-plain", "use 2 1 -3"));
-            var info = s.Run("give game:flower-catmint-free 2", "use 2 1 -3", "block 2 1 -3");
+            var info = s.Run("give game:flower-cornflower-free 2", "use 2 1 -3", "block 2 1 -3");
             Assert.Contains("Name: Prop Hive (Filled)", info);
-            Assert.Contains("Flower Type: Catmint", info);
+            Assert.Contains("Flower Type: Cornflower", info);
             Assert.Contains("Minimum Grow Temp: 0c (32f)", info);
             Assert.Equal(1, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 
 namespace evrevo.src.flowergrowth
@@ -31,9 +32,8 @@ namespace evrevo.src.flowergrowth
         {
             if (string.IsNullOrEmpty(code)) return "";
 
-            // Strip out common game shortcodes to make it readable
-            string[] words = code.Replace("flower-", "")
-                                 .Replace("fern-", "")
+            // Strip the leading game shortcode (after any domain) and common suffixes to make it readable
+            string[] words = Regex.Replace(code, "^([^:]*:)?(flower|fern)-", "$1")
                                  .Replace("-free", "")
                                  .Replace("-medium", "")
                                  .Replace("-small", "")
