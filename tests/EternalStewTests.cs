@@ -172,6 +172,7 @@ namespace Tests
             var back = Info(s, Pot);
             Assert.Contains("Total satiety: 297", back);
             Assert.Contains("Broth: 9 L", back);
+            Assert.Equal("game:bowl-blue-burned", s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
         }
 
         [Fact]
