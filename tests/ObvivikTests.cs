@@ -55,7 +55,7 @@ namespace Tests
             var pos = GenerateHollows(s)[0];
             var output = s.Run("use " + At(pos), "frame");
             Assert.Contains("[client] dialog \"Hollow Chest\"", output);
-            Assert.Contains("[client] dialog \"Tree hollow\"", output);
+            Assert.DoesNotContain("[client] dialog \"Tree hollow\"", output);
             Assert.Contains("slot 3:", output);
             Assert.Contains("[error] Slot 3 does not take it", s.Run("give game:bone", "put 3"));
             Assert.True(Chest(s, pos)[3].Empty);

@@ -47,7 +47,7 @@ namespace obvivik.src
 
                 if (api.Side == EnumAppSide.Server)
                 {
-                    BEhollowchest.OnPlayerRightClick(byPlayer, blockSel);
+                    (byPlayer as IServerPlayer)?.InventoryManager?.OpenInventory(BEhollowchest.Inventory);
                     BEhollowchest.Inventory.Open(byPlayer);
                 }
 
