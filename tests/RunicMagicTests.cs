@@ -391,11 +391,11 @@ namespace Tests
             using var s = new HostSession(FreshData(), Mod);
             string sign = "book sign " + Token("other:spell_container") + " Tome | " + SpellBody(Spell("subject:self", "action:haste"), Spell("subject:self", "action:levitate"));
             s.Run("/runicadmin discoverall", "give game:book-normal", "book edit");
-            Assert.Contains("runicmagic:spellbook-sign-requires-writing-tool", s.Run(sign));
+            Assert.Contains("Hold a writing tool in your left hand to sign the spellbook.", s.Run(sign));
             Assert.Null(Held(s).Attributes.GetString("signedby"));
-            Assert.Contains("runicmagic:spellbook-status-compiled", s.Run("book tool game:inkandquill", "book edit", sign));
+            Assert.Contains("The book is bound with 2 spells.", s.Run("book tool game:inkandquill", "book edit", sign));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:spellbookBindingId"));
-            Assert.Contains("runicmagic:spellbook-spell-count", s.Run("inv"));
+            Assert.Contains("2 spells", s.Run("inv"));
             var clientSlot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
             var modes = clientSlot.Itemstack.Collectible.GetToolModes(clientSlot, s.Host.Client.Player, null);
             Assert.Equal(new[] { "runicmagic:spell-1", "runicmagic:spell-2" }, modes.Select(m => m.Code.ToString()));
@@ -414,11 +414,11 @@ namespace Tests
             s.Run("/runicadmin discoverall", "give game:paper-parchment 3", "book tool game:inkandquill", "book edit");
             Assert.Equal(1, Held(s).StackSize);
             Assert.Equal(2, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[1].StackSize);
-            Assert.Contains("runicmagic:parchment-status-inscribed", s.Run("book sign " + Token("other:spell_container") + " | " + SpellBody(Spell("subject:self", "action:water_breathing"))));
+            Assert.Contains("The spell is inscribed on the parchment.", s.Run("book sign " + Token("other:spell_container") + " | " + SpellBody(Spell("subject:self", "action:water_breathing"))));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:writtenSpellBindingId"));
             var cast = s.Run("shift on", "hold 0.2");
             Assert.Contains("The spell is cast", cast);
-            Assert.Contains("runicmagic:parchment-status-consumed", cast);
+            Assert.Contains("The parchment is used up.", cast);
             Assert.Null(Held(s));
         }
 
@@ -437,14 +437,15 @@ namespace Tests
         public void RunicCacheAsksToBeBrokenAndDropsItsArtifactAndLoot()
         {
             using var s = new HostSession(FreshData(), Mod);
-            Assert.Contains("runicmagic:runic-cache-break-required", s.Run("place runicmagic:runiccache-1 3 1 10", "use 3 1 10"));
+            Assert.Contains("Break the cache to open it.", s.Run("place runicmagic:runiccache-1 3 1 10", "use 3 1 10"));
             var info = s.Run("block 3 1 10");
-            Assert.Contains("runicmagic:runic-cache-tier", info);
-            Assert.Contains("runicmagic:runic-cache-state-sealed", info);
+            Assert.Contains("Tier: 1", info);
+            Assert.Contains("Sealed: break it to open it", info);
             var broken = s.Run("break 3 1 10");
-            Assert.Contains("Dropped 1x runicmagic:item-ancient-tome", broken);
+            Assert.Contains("Dropped 1x Ancient tome", broken);
             Assert.Contains("Stick", broken);
-            Assert.Contains("runicmagic:runic-cache-claimed", broken);
+            Assert.Contains("You open the tier 1 cache and find: Ancient tome (tier 1).", broken);
+            Assert.DoesNotContain("Dropped 1x Runic cache", broken);
         }
 
         [Fact]
@@ -479,7 +480,7 @@ namespace Tests
             Assert.Equal("runicmagic:ancient-scroll", Held(s).Collectible.Code.ToString());
             var used = s.Run("shift on", "hold 0.2");
             Assert.Contains("The spell is cast", used);
-            Assert.Contains("runicmagic:scroll-status-consumed", used);
+            Assert.Contains("The scroll crumbles away.", used);
             Assert.Null(Held(s));
         }
 
@@ -490,9 +491,9 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(data.FullName, "ModConfig"));
             File.WriteAllText(Path.Combine(data.FullName, "ModConfig", "runicmagic-server.json"), "{ \"loot\": { \"vanillaLootVesselArtifactsEnabled\": true, \"vanillaLootVesselArtifactChance\": 1 } }");
             using (var s = new HostSession(data, Mod))
-                Assert.Matches("Dropped 1x runicmagic:item-(ancient-tome|runic-fragment|ancient-scroll)", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
+                Assert.Matches("Dropped 1x (Ancient tome|Runic fragment|Ancient scroll)", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
             using (var s = new HostSession(FreshData(), Mod))
-                Assert.DoesNotContain("runicmagic:item-", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
+                Assert.DoesNotMatch("Dropped 1x (Ancient|Runic)", s.Run("place game:lootvessel-seed 5 1 5", "break 5 1 5"));
         }
 
         [Fact]
@@ -508,7 +509,7 @@ namespace Tests
             var dialog = s.Host.Client.GuiImpl.OpenedGuis.Single(d => d.GetType().Name == "GuiDialogResearchJournal");
             Vintagestory.API.Client.GuiComposerDialogHelpers.GetTextArea(dialog.SingleComposer, "interpretation").SetValue("mends wounds");
             Thread.Sleep(200);
-            ((Vintagestory.API.Client.GuiElementTextButton)dialog.SingleComposer.GetElement("button-runicmagic:research-journal-save")).Click();
+            ((Vintagestory.API.Client.GuiElementTextButton)dialog.SingleComposer.GetElement("button-Save")).Click();
             s.Run("tick 0.2");
             var notes = ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Select(e => (string)e.Interpretation);
             Assert.Contains("mends wounds", notes);
@@ -557,7 +558,7 @@ namespace Tests
             string lesson = Token("other:rune_lesson");
             s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
             var signed = s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
-            Assert.DoesNotContain("invalid", signed);
+            Assert.Contains("The rune lesson for " + Token("action:heal") + " is sealed.", signed);
             Assert.Equal(1, Held(s).Attributes.GetInt("runicmagic:schemaVersion"));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:instanceId"));
         }
@@ -571,7 +572,7 @@ namespace Tests
             s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
             // The reader is a character that has not met the taught rune yet.
             Runtime("CharacterKnowledge").GetOrCreate(global::Host.GameHost.PlayerUid).EncounteredComponents.Remove("action:heal");
-            Assert.Contains("runicmagic:rune-lesson-status-consumed", s.Run("shift on", "hold 0.2"));
+            Assert.Contains("You learn the rune; the lesson is used up.", s.Run("shift on", "hold 0.2"));
             Assert.True(Encountered("action:heal"));
             Assert.Null(Held(s));
         }
