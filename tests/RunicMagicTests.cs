@@ -738,5 +738,68 @@ namespace Tests
             Assert.True(sheep.WatchedAttributes.GetDouble("runicmagic:coldSlowExpiresAtMs") > 0);
             Assert.True(sheep.GetWalkSpeedMultiplier() < 1);
         }
+
+        [Fact]
+        public void BloodStrengthCostsTheCasterHealthAndDrainHealsIt()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            long player = global::Host.GameHost.PlayerEntityId;
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1")));
+            Assert.Equal(18, Health(s, player));
+            Assert.Equal(15, Health(s, 1));
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:drain")));
+            Assert.Equal(19.5f, Health(s, player));
+        }
+
+        [Fact]
+        public void SolarStrengthHoldsByDayAndLunarByNight()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var lunar = Spell("subject:self", "action:haste", "descriptor:power.lunar");
+            s.Run("/runicadmin discoverall");
+            Assert.Contains("Cast refused: condition unavailable.", s.Run(".runiccast " + lunar));
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:levitate", "descriptor:power.solar")));
+            s.Run("hours 10");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + lunar));
+            Assert.Contains("Cast refused: condition unavailable.", s.Run(".runiccast " + Spell("subject:self", "action:light", "descriptor:power.solar")));
+        }
+
+        [Fact]
+        public void OverwhelmingStrengthLocksOutTheCastsAfterIt()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:heal", "descriptor:power.overwhelming")));
+            Assert.Contains("Cast refused: global lockout active; retry in 200 s.", s.Run(".runiccast " + Spell("subject:self", "action:haste")));
+        }
+
+        [Fact]
+        public void WideAreaReachesFartherAndLongRangeProjectilesFlyLonger()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 5.5 1 0.5", ".runiccast " + Spell("subject:area_self", "action:harm"));
+            Assert.Equal(20, Health(s, 1));
+            s.Run(".runiccast " + Spell("subject:area_self", "action:harm", "descriptor:area_radius.wide"));
+            Assert.True(Health(s, 1) < 20);
+            s.Run("aim 0.5 30 -12", ".runiccast " + Spell("subject:projectile", "action:haste"), ".runiccast " + Spell("subject:projectile", "action:haste", "descriptor:projectile_range.long"));
+            Assert.Single(Regex.Matches(s.Run("tick 3.5"), "spell-projectile despawned"));
+            Assert.Single(Regex.Matches(s.Run("tick 1.5"), "spell-projectile despawned"));
+        }
+
+        [Fact]
+        public void RainbowAndAnimatedColorsKeepChangingTheCreaturesTint()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "spawn game:sheep -2.5 1 -3", "aim 0.5 1 -3");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:dye_entity", "descriptor:color.rainbow")));
+            Assert.Contains("The spell is cast", s.Run("aim -2.5 1 -3", ".runiccast " + Spell("subject:touch", "action:dye_entity", "descriptor:color.animated")));
+            var world = s.Host.Client.WorldImpl;
+            s.Run("tick 1");
+            int[] tints = { world.GetEntityById(1).RenderColor, world.GetEntityById(2).RenderColor };
+            s.Run("tick 3");
+            Assert.NotEqual(tints[0], world.GetEntityById(1).RenderColor);
+            Assert.NotEqual(tints[1], world.GetEntityById(2).RenderColor);
+        }
     }
 }
