@@ -82,6 +82,7 @@ namespace Host
             }
             TypeLoader.LoadLang(Assets);
 
+            if (Save.TotalHours is double hours) Calendar.SkippedHours = hours - GameCalendar.StartHours;
             Server = new ServerCoreApi(this);
             Client = new ClientCoreApi(this);
             StartSide(Server, mods);
@@ -95,6 +96,7 @@ namespace Host
             StartPlayerEntities();
             Save.RestorePlayerAttributes(PlayerUid, Server.Player.Entity.WatchedAttributes);
             Server.EventImpl.RaiseSaveGameLoaded();
+            RestoreWorld();
             Server.EventImpl.RaisePlayerJoin(Server.Player);
             Server.EventImpl.RaisePlayerNowPlaying(Server.Player);
             Server.WorldImpl.WorldMap.OnSendClaims = SendClaimsToClient;
@@ -145,6 +147,7 @@ namespace Host
             Quit = true;
             Server.EventImpl.RaiseGameWorldSave();
             Save.KeepPlayerAttributes(PlayerUid, Server.Player.Entity.WatchedAttributes);
+            Save.KeepWorld(Server.WorldImpl, Calendar.TotalHours);
             Save.Write(DataPath);
             foreach (var api in new CoreApi[] { Client, Server })
                 foreach (var system in api.ModLoaderImpl.SystemList) system.Dispose();

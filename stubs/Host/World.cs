@@ -134,7 +134,10 @@ namespace Host
         public BlockEntity GetBlockEntity(BlockPos position) => blockEntities.GetValueOrDefault(position);
         public T GetBlockEntity<T>(BlockPos position) where T : BlockEntity => GetBlockEntity(position) as T;
 
-        public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null)
+        public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null) => SpawnBlockEntity(classname, position, byItemStack, null);
+
+        /// <summary>A block entity from the save reads its tree before it is initialized, and is not placed.</summary>
+        public void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack, ITreeAttribute saved)
         {
             var type = api.ClassRegistryImpl.BlockEntities.GetValueOrDefault(classname);
             if (type == null) { Logger.Error("No block entity class " + classname + " registered"); return; }
@@ -150,10 +153,11 @@ namespace Host
             }
             blockEntities[be.Pos] = be;
             ((WorldChunk)GetChunkAtBlockPos(be.Pos)).BlockEntities[be.Pos] = be;
+            if (saved != null) be.FromTreeAttributes(saved, this);
             be.Initialize(api);
             if (IsServer)
             {
-                be.OnBlockPlaced(byItemStack);
+                if (saved == null) be.OnBlockPlaced(byItemStack);
                 MarkBlockEntityDirty(be.Pos);
             }
         }

@@ -83,8 +83,15 @@ namespace Vintagestory.GameContent
 
         public override void Initialize(ICoreAPI api)
         {
-            inventory = new InventoryGeneric(Block?.Attributes?["quantitySlots"].AsInt(16) ?? 16, "chest", Pos.ToString(), api);
+            inventory ??= new InventoryGeneric(Block?.Attributes?["quantitySlots"].AsInt(16) ?? 16, "chest", Pos.ToString(), api);
             base.Initialize(api);
+        }
+
+        /// <summary>Read from the save before it is initialized, it makes its inventory first.</summary>
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            inventory ??= new InventoryGeneric(Block?.Attributes?["quantitySlots"].AsInt(16) ?? 16, "chest", Pos.ToString(), null);
+            base.FromTreeAttributes(tree, worldAccessForResolve);
         }
 
         /// <summary>The block info lists what it holds.</summary>
