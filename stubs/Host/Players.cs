@@ -59,4 +59,45 @@ namespace Host
         public int LandClaimMaxAreas { get; set; } = 3;
         public int LandClaimAllowance { get; set; } = 100000;
     }
+
+    public partial class GameHost
+    {
+        /// <summary>The client side of each joined player who has acted: their own hands and entity, as their game would show them.</summary>
+        readonly Dictionary<Player, Player> clientPlayers = new();
+
+        /// <summary>
+        /// as &lt;name&gt; &lt;line&gt;: runs the console line (a verb or a command) as the joined player. For that line the player takes the
+        /// console player's place on both sides, with their own privileges, inventory and entity; the console player is one of the others.
+        /// </summary>
+        void RunAs(string name, string line)
+        {
+            var world = Server.WorldImpl;
+            var player = world.OtherPlayers.FirstOrDefault(p => string.Equals(p.PlayerName, name, StringComparison.OrdinalIgnoreCase));
+            if (player == null) { Print("[error] No player " + name + " has joined"); return; }
+            if (!clientPlayers.TryGetValue(player, out var clientPlayer))
+            {
+                clientPlayers[player] = clientPlayer = new Player(this, Client, player.PlayerUID, player.PlayerName);
+                clientPlayer.Entity.Pos.SetPos(player.Entity.Pos.XYZ);
+                clientPlayer.Entity.ServerPos.SetPos(player.Entity.Pos.XYZ);
+            }
+            var (console, consoleClient) = (world.Player, Client.WorldImpl.Player);
+            int at = world.OtherPlayers.IndexOf(player);
+            world.OtherPlayers[at] = console;
+            world.Player = player;
+            Client.WorldImpl.OtherPlayers.Add(consoleClient);
+            Client.WorldImpl.Player = clientPlayer;
+            try
+            {
+                RunVerb(line);
+                Sync();
+            }
+            finally
+            {
+                world.Player = console;
+                world.OtherPlayers[at] = player;
+                Client.WorldImpl.Player = consoleClient;
+                Client.WorldImpl.OtherPlayers.Remove(consoleClient);
+            }
+        }
+    }
 }

@@ -81,6 +81,7 @@ namespace Host
                 case "talk": Talk(long.Parse(words[1])); break;
                 case "tp": Teleport(words.Skip(1).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray()); break;
                 case "join": Join(words[1]); break;
+                case "as": RunAs(words[1], line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? ""); break;
                 case "gamemode": GameMode(words[1]); break;
                 case "type": Client.InputImpl.Type(line.Substring(line.IndexOf(' ') + 1)); break;
                 case "wheel": Client.InputImpl.Wheel(int.Parse(words[1], CultureInfo.InvariantCulture)); break;

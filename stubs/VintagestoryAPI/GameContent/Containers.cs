@@ -159,7 +159,7 @@ namespace Vintagestory.GameContent
         public override void Initialize(ICoreAPI api)
         {
             base.Initialize(api);
-            inventory = new InventoryGeneric(3, "bloomery", Pos.ToString(), api);
+            inventory ??= new InventoryGeneric(3, "bloomery", Pos.ToString(), api);
         }
 
         public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
@@ -184,7 +184,8 @@ namespace Vintagestory.GameContent
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
         {
             base.FromTreeAttributes(tree, worldAccessForResolve);
-            inventory?.FromTreeAttributes(tree);
+            inventory ??= new InventoryGeneric(3, "bloomery", Pos.ToString(), null);
+            inventory.FromTreeAttributes(tree);
             inventory?.ResolveBlocksOrItems(worldAccessForResolve);
         }
     }

@@ -30,6 +30,13 @@ namespace Vintagestory.GameContent
             base.Initialize(api);
         }
 
+        /// <summary>Read from the save before it is initialized, it makes its inventory first.</summary>
+        public override void FromTreeAttributes(API.Datastructures.ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            inventory ??= new InventoryGeneric(Block?.Attributes?["quantitySlots"].AsInt(16) ?? 16, InventoryClassName + "-" + Pos, null);
+            base.FromTreeAttributes(tree, worldAccessForResolve);
+        }
+
         /// <summary>With an empty hand takes the last stack out; else puts the held stack in, if the crate holds that item or nothing.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool OnBlockInteractStart(IPlayer byPlayer, BlockSelection blockSel)
