@@ -107,5 +107,29 @@ namespace Tests
             Assert.Equal(3.5, layer.Waypoints[0].Position.X);
             Assert.Contains("[error] That bounty is not available.", s.Run("/bounties marcador 9"));
         }
+
+        [Fact]
+        public void TimeLeftOnABountyIsKeptAcrossARestart()
+        {
+            string data;
+            using (var s = Start())
+            {
+                data = s.Host.DataPath;
+                s.Run("spawn game:trader 3.5 1 3.5", "/bounties generate", "hours 10", "quit");
+            }
+            using var again = new HostSession(new DirectoryInfo(data), Mod);
+            Assert.Contains("at Trader (62h left)", again.Run("/bounties list"));
+        }
+
+        [Fact]
+        public void AJoinedPlayerMayNotGenerateOrClearBounties()
+        {
+            using var s = Start();
+            s.Run("spawn game:trader 3.5 1 3.5", "join Bob");
+            Assert.Contains("[error] You may not generate bounties.", s.Run("as Bob /bounties generate"));
+            s.Run("/bounties generate");
+            Assert.Contains("[error] You may not clear bounties.", s.Run("as Bob /bounties clear"));
+            Assert.Contains("(72h left)", s.Run("as Bob /bounties list"));
+        }
     }
 }

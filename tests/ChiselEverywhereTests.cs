@@ -163,5 +163,16 @@ namespace Tests
             s.Run("chunk load 0 0");
             Assert.Single((IDictionary)table.GetValue(null));
         }
+
+        [Fact]
+        public void OverlaysAreKeptAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod))
+                s.Run("give game:chisel-copper", "craft", "place game:planks-oak 6 1 3", "look 6 1 3", ".chiseltest", "quit");
+            using var again = new HostSession(data, Mod);
+            Assert.True(ClientOverlays(again).Contains(new BlockPos(6, 1, 3)));
+            Assert.Contains("ChiselOverlayRenderer (Opaque): mesh 48 vertices at 6, 1, 3", again.Run("frame"));
+        }
     }
 }

@@ -212,5 +212,19 @@ namespace Tests
             }
             finally { host.Stop(); }
         }
+
+        [Fact]
+        public void RecessedPlacementIsKeptAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod))
+            {
+                CarveHalf(s, "5 1 5", "up");
+                s.Run("give game:chest-east", "click right 5 1 5 up", "quit");
+            }
+            using var again = new HostSession(data, Mod);
+            Assert.Contains("Selection boxes of game:chest-east at 5, 2, 5: 0,-0.5,0 -> 1,0.5,1", again.Run("boxes 5 2 5"));
+            Assert.Contains("(chiseledgroundplacement:above:0)", again.Run("boxes 5 1 5"));
+        }
     }
 }

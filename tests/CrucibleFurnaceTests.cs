@@ -265,5 +265,15 @@ namespace Tests
             Assert.Equal("lime", (string)assembly.FluxType);
             Assert.Equal(1, (int)assembly.FluxAmount);
         }
+
+        [Fact]
+        public void FiringGoesOnAfterARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod)) s.Run(LitFurnace().Append("hours 1").Append("quit").ToArray());
+            using var again = new HostSession(data, Mod);
+            Assert.Contains("Firing: 3 hours remaining", again.Run("block 5 1 5"));
+            Assert.Contains("Firing complete! Right-click to collect.", again.Run("hours 3", "tick 1", "block 5 1 5"));
+        }
     }
 }

@@ -136,5 +136,17 @@ namespace Tests
             Assert.Contains(text, frame);
             Assert.DoesNotContain("2D texture", s.Run("break 2 1 -3", "place dorvetro:" + block + "-north 2 1 -9", "look 2 1 -9", "frame"));
         }
+
+        [Fact]
+        public void SaplingKeepsItsGrowthDaysAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod)) s.Run(PinePlanted.Append("hours 100").Append("quit").ToArray());
+            using var again = new HostSession(data, Mod);
+            Assert.Contains("Growth Stage: 4/5", again.Run("tick 5", "block 2 1 -3"));
+            Assert.Equal("dorvetro:pinesack-south", CodeAt(again, 2, 1, -3));
+            again.Run("hours 30");
+            Assert.Equal("log-pine-ud", CodeAt(again, 2, 1, -3));
+        }
     }
 }

@@ -92,5 +92,27 @@ namespace Tests
             Assert.Null(chunk.GetModdata("3, 1, 3-itemizername"));
             Assert.Null(chunk.GetModdata("3, 1, 3-itemizerdesc"));
         }
+
+        [Fact]
+        public void PlacedBlockNameIsKeptAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, "024_itemizer"))
+                s.Run("give game:planks-oak", "/itemizer name Old Door", "/itemizer desc Creaks", "place game:planks-oak 40 1 70", "quit");
+            using var again = new HostSession(data, "024_itemizer");
+            var info = again.Run("block 40 1 70");
+            Assert.Contains("Name: Old Door", info);
+            Assert.Contains("Creaks", info);
+        }
+
+        [Fact]
+        public void AJoinedPlayerMayNotRenameAStackSomeoneElseLocked()
+        {
+            using var s = new HostSession("024_itemizer");
+            s.Run("give game:stick", "/itemizer lock", "place game:crate 3 1 3", "use 3 1 3", "join Bob", "as Bob use 3 1 3");
+            Assert.Contains("[error] [Itemizer] This item has been locked by Player.", s.Run("as Bob /itemizer name Mine"));
+            var bob = s.Host.Server.WorldImpl.OtherPlayers.Single();
+            Assert.False(bob.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.HasAttribute("itemizerName"));
+        }
     }
 }

@@ -130,5 +130,14 @@ namespace Tests
             if (RuntimeInformation.ProcessArchitecture == Architecture.X64) Assert.Contains("Drew page minimalcompass", drawn);
             else Assert.Contains("ImGui's native library (cimgui) is not available", drawn);
         }
+
+        [Fact]
+        public void AJoinedPlayerIsRefusedTheServerSettings()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("join Bob");
+            Assert.Contains("[chat] you're not a server operator, you can't do that!", s.Run("as Bob .mmc server load"));
+            Assert.Contains("[error] You don't have the privilege", s.Run("as Bob /mmc save"));
+        }
     }
 }

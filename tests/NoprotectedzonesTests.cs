@@ -115,5 +115,14 @@ namespace Tests
             Assert.Equal(2.0, Anger(s));
             Assert.Contains("\"DecayPerHour\": 1.5", File.ReadAllText(Path.Combine(data.FullName, "ModConfig", "noprotectedzones.json")));
         }
+
+        [Fact]
+        public void AJoinedPlayerBuildsInsideAnotherPlayersClaim()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("join Bob", "/land claim new", "tp 0 1 0", "/land claim start", "tp 10 5 10", "/land claim end", "/land claim add", "/land claim save Home");
+            Assert.Contains("Placed game:planks-oak at 5, 1, 5", s.Run("as Bob place game:planks-oak 5 1 5"));
+            Assert.Contains("Broke game:planks-oak at 5, 1, 5", s.Run("as Bob break 5 1 5"));
+        }
     }
 }

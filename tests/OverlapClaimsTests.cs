@@ -140,5 +140,16 @@ namespace Tests
             Assert.Contains("\"RequireSameOwner\": true", File.ReadAllText(Path.Combine(data.FullName, "ModConfig", "OverlapClaimsConfig.json")));
             Assert.Contains("=== MOD STARTED ===", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "overlapclaims-debug.txt")));
         }
+
+        [Fact]
+        public void JoinedPlayersInsideNestedClaimsActAsTheirGrantsSay()
+        {
+            using var s = HomeWithBarn();
+            s.Run("join Bob", "join Carol", "/land claim load 1", "/land claim grant Bob all", "/land claim save");
+            Assert.Contains("Placed game:planks-oak at 7, 2, 7", s.Run("as Bob place game:planks-oak 7 2 7"));
+            Assert.Contains("[error] This area is claimed by", s.Run("as Bob place game:planks-oak 15 2 15"));
+            Assert.Contains("[error] This area is claimed by", s.Run("as Carol place game:planks-oak 7 2 8"));
+            Assert.Contains("Placed game:planks-oak at 7, 2, 8", s.Run("place game:planks-oak 7 2 8"));
+        }
     }
 }

@@ -112,5 +112,16 @@ namespace Tests
         }
 
         static int Regex(string text, string pattern) => System.Text.RegularExpressions.Regex.Matches(text, pattern).Count;
+
+        [Fact]
+        public void RackKeepsItsSheetsAndDoughAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory().FullName;
+            using (var s = Hearth(dataPath: data)) s.Run("give pandahearth:pandahearthbakingtop-copper", Bottom, "give game:dough-spelt 1", Bottom, "quit");
+            using var again = new HostSession(new[] { "031_PandaHearth" }, data);
+            var info = Info(again);
+            Assert.Contains("Bottom shelf - Copper baking sheet", info);
+            Assert.Contains("• Spelt dough", info);
+        }
     }
 }

@@ -101,7 +101,7 @@ namespace Tests
             using var s = new HostSession(Mod);
             s.Run("place game:chest 4 1 3", "place panningmachine:panningmachine-north 5 1 3", "give game:sand-granite", "use 5 2 3", "power 5 1 3 1", "tick 30");
             var info = s.Run("block 5 1 3");
-            Assert.Contains("Input: 1 x Sand (granite)", info);
+            Assert.Contains("Input: 2 x Sand (granite)", info);
             Assert.Contains("Water: required", info);
             Assert.Contains("Panning: 1 x Sand (granite)", s.Run("place game:water-still-7 5 1 2", "tick 15", "block 5 1 3"));
         }
@@ -171,6 +171,19 @@ namespace Tests
                 Assert.Equal(4, chest.Sum(slot => slot.StackSize));
             }
             finally { host.Stop(); }
+        }
+
+        [Fact]
+        public void MachineKeepsItsInputPanningAndOutputAcrossARestart()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            using (var s = new HostSession(data, Mod))
+                s.Run("place game:water-still-7 5 1 4", "place panningmachine:panningmachine-north 5 1 3", "give game:sand-granite 3", "use 5 2 3", "power 5 1 3 1", "tick 45", "quit");
+            using var again = new HostSession(data, Mod);
+            var info = again.Run("block 5 1 3");
+            Assert.Contains("Input: 2 x Sand (granite)", info);
+            Assert.Contains("Panning: 1 x Sand (granite) (1/6 processes)", info);
+            Assert.Contains("Output: 1 x ", info);
         }
     }
 }

@@ -737,5 +737,14 @@ namespace Tests
             Assert.True(sheep.WatchedAttributes.GetDouble("runicmagic:coldSlowExpiresAtMs") > 0);
             Assert.True(sheep.GetWalkSpeedMultiplier() < 1);
         }
+
+        [Fact]
+        public void AdminCommandsAreRefusedToAJoinedPlayer()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("join Bob");
+            Assert.Contains("[error] You don't have the privilege to use this command", s.Run("as Bob /runicadmin validate"));
+            Assert.Contains("Integrity healthy", s.Run("/runicadmin validate"));
+        }
     }
 }
