@@ -1,4 +1,4 @@
-// Stand-in for the engine's player: one player, on each side, who holds every privilege, with a hotbar and a backpack.
+// Stand-in for the engine's player: one player, on each side, who holds every privilege, with a hotbar and a backpack; players who join act through "as".
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
