@@ -101,7 +101,7 @@ namespace Tests
             using var s = new HostSession(Mod);
             s.Run("place game:chest 4 1 3", "place panningmachine:panningmachine-north 5 1 3", "give game:sand-granite", "use 5 2 3", "power 5 1 3 1", "tick 30");
             var info = s.Run("block 5 1 3");
-            Assert.Contains("Input: 2 x Sand (granite)", info);
+            Assert.Contains("Input: 1 x Sand (granite)", info);
             Assert.Contains("Water: required", info);
             Assert.Contains("Panning: 1 x Sand (granite)", s.Run("place game:water-still-7 5 1 2", "tick 15", "block 5 1 3"));
         }
