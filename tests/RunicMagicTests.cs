@@ -801,5 +801,14 @@ namespace Tests
             Assert.NotEqual(tints[0], world.GetEntityById(1).RenderColor);
             Assert.NotEqual(tints[1], world.GetEntityById(2).RenderColor);
         }
+
+        [Fact]
+        public void AdminCommandsAreRefusedToAJoinedPlayer()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("join Bob");
+            Assert.Contains("[error] You don't have the privilege to use this command", s.Run("as Bob /runicadmin validate"));
+            Assert.Contains("Integrity healthy", s.Run("/runicadmin validate"));
+        }
     }
 }
