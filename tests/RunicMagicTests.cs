@@ -186,6 +186,7 @@ namespace Tests
             s.Run("/runicadmin discoverall");
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:heal")));
             Assert.True(health.Health > 10);
+            Assert.Contains(", health " + health.Health, s.Run("pos"));
         }
 
         static float Health(HostSession s, long id) => s.Host.Server.WorldImpl.GetEntityById(id).GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health;
@@ -279,7 +280,7 @@ namespace Tests
             var player = s.Host.Server.Player.Entity;
             var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
             player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.BluntAttack }, 1);
-            Assert.Equal(20, health.Health);
+            Assert.Equal(15, health.Health);
             Assert.Equal(2, player.WatchedAttributes.GetInt("runicmagic:shieldHits"));
         }
 
@@ -292,11 +293,10 @@ namespace Tests
             var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
             s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:haste"));
             Assert.True(hunger.Saturation < 1500);
-            hunger.Saturation = 0;
-            s.Run(".runiccast " + Spell("subject:self", "action:levitate"));
+            s.Run("satiety 0", ".runiccast " + Spell("subject:self", "action:levitate"));
             Assert.Equal(1, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
-            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.Hunger }, 1);
-            Assert.Equal(18.5f, health.Health, 3);
+            Assert.Contains("Player takes 0.75 Hunger damage", s.Run("tick 10"));
+            Assert.Equal(14.25f, health.Health, 3);
             hunger.Saturation = 1000;
             s.Run("tick 400");
             Assert.Equal(0, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
@@ -336,7 +336,7 @@ namespace Tests
             Assert.True(Health(s, 1) < 20);
             Assert.True(Health(s, 2) < 20);
             Assert.Equal(20, Health(s, 3));
-            Assert.Equal(20, s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
+            Assert.Equal(15, s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
             float before = Health(s, 2);
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:cone", "action:harm")));
             Assert.True(Health(s, 2) < before);
@@ -736,6 +736,26 @@ namespace Tests
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:element.cold")));
             Assert.True(sheep.WatchedAttributes.GetDouble("runicmagic:coldSlowExpiresAtMs") > 0);
             Assert.True(sheep.GetWalkSpeedMultiplier() < 1);
+        }
+
+        static double Moved(HostSession s)
+        {
+            double from = s.Host.Client.Player.Entity.Pos.X;
+            s.Run("motion 0.1 0 0", "tick 1");
+            return s.Host.Client.Player.Entity.Pos.X - from;
+        }
+
+        [Fact]
+        public void RootStopsAndColdSlowsThePlayer()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            double free = Moved(s);
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:root")));
+            Assert.Equal(0, Moved(s));
+            s.Run("tick 30");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:harm", "descriptor:element.cold")));
+            Assert.InRange(Moved(s), 0.01, free * 0.9);
         }
     }
 }

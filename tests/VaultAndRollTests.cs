@@ -68,7 +68,8 @@ namespace Tests
             var server = s.Host.Server.Player.Entity;
             Assert.Equal(new[] { "airroll" }, server.StartedAnimations);
             Assert.False(server.IsActivityRunning("vaultroll:prep"));
-            Assert.True(Health(s.Host) < -5);
+            Assert.Matches(@"Player takes 2\d\.\d+ Gravity damage", output);
+            Assert.Equal(0, Health(s.Host));
         }
 
         [Fact]

@@ -15,7 +15,8 @@ namespace Host
         public const double SafeFallHeight = 3.5;               // blocks; each block fallen past it costs one health point
         const double GroundFriction = 0.6;
 
-        /// <summary>The client has the player: the player gets its body and health, the HUD and the view are set up, the load events run and physics starts.</summary>
+        /// <summary>The client has the player: the player gets its body and health, the HUD and the view are set up, the load events run,
+        /// and the client's player ticks, then its physics.</summary>
         void ClientReady()
         {
             foreach (var api in new CoreApi[] { Server, Client })
@@ -32,12 +33,13 @@ namespace Host
             StartView();
             Client.EventImpl.RaiseBlockTexturesLoaded();
             Client.EventImpl.RaiseIsPlayerReady();
-            Client.EventImpl.RegisterGameTickListener(dt => { for (int i = Math.Max(1, (int)Math.Round(dt * 60)); i > 0; i--) PhysicsTick(); }, 50);
+            Client.EventImpl.RegisterGameTickListener(dt => { Client.Player.Entity.OnGameTick(dt); for (int i = Math.Max(1, (int)Math.Round(dt * 60)); i > 0; i--) PhysicsTick(); }, 50);
         }
 
         Vec3d mirroredPos;
 
-        /// <summary>One physics tick (1/60 s) of the client's player; where the server moved the player since the last tick, the client follows first.</summary>
+        /// <summary>One physics tick (1/60 s) of the client's player, moving across at its walk speed multiplier; where the server moved the
+        /// player since the last tick, the client follows first.</summary>
         public void PhysicsTick()
         {
             var entity = Client.Player.Entity;
@@ -56,8 +58,9 @@ namespace Host
             bool blockedY = Move(entity, 1, motion.Y);
             entity.OnGround = blockedY && motion.Y < 0;
             if (blockedY) motion.Y = 0;
-            if (Move(entity, 0, motion.X)) motion.X = 0;
-            if (Move(entity, 2, motion.Z)) motion.Z = 0;
+            double walkSpeed = entity.GetWalkSpeedMultiplier();
+            if (Move(entity, 0, motion.X * walkSpeed)) motion.X = 0;
+            if (Move(entity, 2, motion.Z * walkSpeed)) motion.Z = 0;
             if (entity.OnGround)
             {
                 motion.X = Math.Abs(motion.X) < 0.001 ? 0 : motion.X * GroundFriction;

@@ -157,18 +157,15 @@ namespace Vintagestory.API.Common.Entities
             return true;
         }
 
-        /// <summary>Each behavior may change the damage; then it is taken off the "health" tree of the watched attributes,
-        /// if there is one. False when nothing was dealt.</summary>
+        /// <summary>Each behavior may change the damage, and the health behavior takes it off (or, healing, adds it).
+        /// False when nothing was dealt.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
         {
             if (!Alive) return false;
             foreach (var behavior in Behaviors.ToArray()) behavior.OnEntityReceiveDamage(damageSource, ref damage);
             World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
-            if (damage <= 0) return false;
-            var health = WatchedAttributes.GetTreeAttribute("health");
-            if (health != null) health.SetFloat("currenthealth", health.GetFloat("currenthealth") - damage);
-            return true;
+            return damage > 0;
         }
 
         /// <summary>The entity dies: its behaviors are told; killed by something (a damage source), it despawns (Die(reason) in

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.GameContent
 {
@@ -20,15 +21,20 @@ namespace Vintagestory.GameContent
         public int EffectType;
     }
 
-    /// <summary>Health: damage lowers it, healing raises it, and at zero the entity dies.</summary>
+    /// <summary>Health, kept in the watched "health" tree (currenthealth, maxhealth; 20 unless set): damage lowers it,
+    /// healing raises it, and at zero the entity dies.</summary>
     public class EntityBehaviorHealth : EntityBehavior
     {
-        public float Health = 20f;
-        public float MaxHealth = 20f;
+        ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("health");
+        public float Health { get => Tree.GetFloat("currenthealth"); set => Tree.SetFloat("currenthealth", value); }
+        public float MaxHealth { get => Tree.GetFloat("maxhealth"); set => Tree.SetFloat("maxhealth", value); }
         public float PreviousHealth = 20f;
         public List<DamageOverTimeEffect> ActiveDoTEffects = new List<DamageOverTimeEffect>();
 
-        public EntityBehaviorHealth(Entity entity) : base(entity) { }
+        public EntityBehaviorHealth(Entity entity) : base(entity)
+        {
+            if (!Tree.HasAttribute("currenthealth")) { Health = 20f; MaxHealth = 20f; }
+        }
 
         public override string PropertyName() => "health";
 
@@ -84,14 +90,30 @@ namespace Vintagestory.GameContent
         }
     }
 
+    /// <summary>Hunger, kept in the watched "hunger" tree (currentsaturation, maxsaturation; 1500 unless set). On the server
+    /// a starving entity takes 0.5 Hunger damage every 10 seconds.</summary>
     public class EntityBehaviorHunger : EntityBehavior
     {
-        public float Saturation = 1500f;
-        public float MaxSaturation = 1500f;
+        public const float StarvationDamage = 0.5f, StarvationIntervalSeconds = 10f;
+        ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("hunger");
+        public float Saturation { get => Tree.GetFloat("currentsaturation"); set => Tree.SetFloat("currentsaturation", value); }
+        public float MaxSaturation { get => Tree.GetFloat("maxsaturation"); set => Tree.SetFloat("maxsaturation", value); }
+        float starvingSeconds;
 
-        public EntityBehaviorHunger(Entity entity) : base(entity) { }
+        public EntityBehaviorHunger(Entity entity) : base(entity)
+        {
+            if (!Tree.HasAttribute("currentsaturation")) { Saturation = 1500f; MaxSaturation = 1500f; }
+        }
 
         public override string PropertyName() => "hunger";
+
+        public override void OnGameTick(float deltaTime)
+        {
+            if (entity.World?.Side != EnumAppSide.Server || Saturation > 0 || !entity.Alive) { starvingSeconds = 0; return; }
+            if ((starvingSeconds += deltaTime) < StarvationIntervalSeconds) return;
+            starvingSeconds -= StarvationIntervalSeconds;
+            entity.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.Hunger }, StarvationDamage);
+        }
     }
 
     public class EntityBehaviorBodyTemperature : EntityBehavior
