@@ -505,11 +505,10 @@ namespace Tests
             s.Run("give runicmagic:research-journal");
             var frame = s.Run("hold 0.2", "tick 0.2", "frame");
             Assert.Contains("dropdown [" + Token("action:heal"), frame.Replace(Token("subject:self") + ", ", ""));
-            var dialog = s.Host.Client.GuiImpl.OpenedGuis.Single(d => d.GetType().Name == "GuiDialogResearchJournal");
-            Vintagestory.API.Client.GuiComposerDialogHelpers.GetTextArea(dialog.SingleComposer, "interpretation").SetValue("mends wounds");
+            Assert.Contains("text area \"cuts\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cuts", "frame"));
+            s.Run("gui interpretation mends wounds");
             Thread.Sleep(200);
-            ((Vintagestory.API.Client.GuiElementTextButton)dialog.SingleComposer.GetElement("button-runicmagic:research-journal-save")).Click();
-            s.Run("tick 0.2");
+            s.Run(GuiFrame.ClickOn(frame, "button \"runicmagic:research-journal-save\""), "tick 0.2");
             var notes = ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Select(e => (string)e.Interpretation);
             Assert.Contains("mends wounds", notes);
         }

@@ -97,7 +97,7 @@ namespace Host
                 case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
                 case "climate": SetClimate(words); break;
                 case "waypoint": Waypoint(words); break;
-                case "gui": GuiInput(words[1], words.Length > 2 ? words[2] : null); break;
+                case "gui": GuiInput(words[1], line.Split(' ', 3).ElementAtOrDefault(2)); break;
                 case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;
                 case "land": LandOnGround(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 case "book": Book(words[1], line.Split(' ', 3).ElementAtOrDefault(2) ?? ""); break;

@@ -79,7 +79,18 @@ namespace Vintagestory.API.Client
             onTextChanged?.Invoke(Text);
         }
 
-        public override IEnumerable<string> Describe() { yield return "text area \"" + Text + "\" at " + Bounds; }
+        /// <summary>A typed character goes in, backspace takes the last one out.</summary>
+        public override void OnKeyPress(ICoreClientAPI api, KeyEvent args)
+        {
+            if (args.KeyCode == (int)GlKeys.BackSpace) SetValue(Text.Length > 0 ? Text.Substring(0, Text.Length - 1) : "");
+            else if (args.KeyChar != '\0') SetValue(Text + args.KeyChar);
+            args.Handled = true;
+        }
+
+        /// <summary>`gui &lt;key&gt; &lt;text&gt;`: the text replaces what the area holds.</summary>
+        public override void OnPlayerInput(string value) => SetValue(value);
+
+        public override IEnumerable<string> Describe() { yield return "text area \"" + Text + "\" at " + Bounds + (HasFocus ? " (focused)" : ""); }
     }
 
     public class GuiElementDropDown : GuiElement
@@ -106,6 +117,8 @@ namespace Vintagestory.API.Client
             SelectedIndex = index;
             onSelectionChanged?.Invoke(value, true);
         }
+
+        public override void OnPlayerInput(string value) => Select(value);
 
         public override IEnumerable<string> Describe() { yield return "dropdown [" + string.Join(", ", Names ?? new string[0]) + "] selected " + SelectedIndex + " at " + Bounds; }
     }

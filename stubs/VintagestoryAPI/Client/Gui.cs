@@ -398,7 +398,7 @@ namespace Vintagestory.API.Client
         }
 
         public GuiComposer AddDialogTitleBar(string text, Action onClose = null, CairoFont font = null, ElementBounds bounds = null)
-            => Add(new GuiElementDialogTitleBar { Text = text, OnClose = onClose }, bounds, "titlebar");
+            => Add(new GuiElementDialogTitleBar { Text = text, OnClose = onClose }, bounds ?? ElementBounds.Fixed(0, 0, Width, 30), "titlebar");
         public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => Add(new GuiElementStaticText { Text = text, Font = font }, bounds, key);
         public GuiComposer AddHoverText(GuiComposer composer, string text, CairoFont font, int width, ElementBounds bounds, string key = null)
@@ -653,6 +653,7 @@ namespace Vintagestory.API.Client
         public GuiElementTextButton(ICoreClientAPI capi, string text, ActionConsumable onClick, ElementBounds bounds) : this(capi, text, null, null, onClick, bounds) { }
 
         public bool Click() => Enabled && (onClick?.Invoke() ?? false);
+        public override void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) => Click();
         public override IEnumerable<string> Describe() { yield return "button \"" + Text + "\" at " + Bounds; }
         public override string DescribeFrame() => "button '" + Text + "'" + (Enabled ? "" : " (disabled)");
     }
