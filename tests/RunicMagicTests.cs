@@ -575,12 +575,6 @@ namespace Tests
             Assert.Null(Held(s));
         }
 
-        class ToolModeDialog : Vintagestory.API.Client.GuiDialog
-        {
-            public ToolModeDialog(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
-            public override string ToggleKeyCombinationCode => "toolmodeselect";
-        }
-
         [Fact]
         public void NumberKeysPickASpellWhileTheToolModeMenuIsOpen()
         {
@@ -589,8 +583,8 @@ namespace Tests
             var client = s.Host.Client;
             var help = client.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Collectible.GetHeldInteractionHelp(client.Player.InventoryManager.ActiveHotbarSlot);
             Assert.Contains(help, h => h.ActionLangCode.StartsWith("runicmagic:"));
-            new ToolModeDialog(client).TryOpen();
-            client.EventImpl.RaiseKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Number2 });
+            Assert.Contains("Key 2 handled", s.Run("key toolmodeselect", "slot 2"));
+            Assert.Empty(client.GuiImpl.OpenedGuis);
             s.Run("tick 0.1", "shift on", "hold 0.2");
             Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
             Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs"));

@@ -1,5 +1,6 @@
 // Stand-in for the game client's dialogs and input: the open dialogs, the hotkeys with their handlers,
-// the mouse, and the player's inventory dialog behind the "inventorydialog" hotkey (E).
+// the mouse, the player's inventory dialog behind the "inventorydialog" hotkey (E) and the tool mode dialog
+// behind "toolmodeselect" (F).
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.Client.NoObf;
@@ -16,7 +17,7 @@ namespace Host
         public GuiApi GuiImpl { get { StartGui(); return gui; } }
         public InputApi InputImpl { get { StartGui(); return input; } }
 
-        /// <summary>On first use: the dialogs and hotkeys the game itself has, the inventory dialog among them.</summary>
+        /// <summary>On first use: the dialogs and hotkeys the game itself has, the inventory and tool mode dialogs among them.</summary>
         void StartGui()
         {
             if (gui != null) return;
@@ -25,6 +26,8 @@ namespace Host
             var inventory = new GuiDialogInventory(this);
             gui.RegisterDialog(inventory);
             input.RegisterHotKey(inventory.ToggleKeyCombinationCode, "Open inventory", GlKeys.E, HotkeyType.GUIOrOtherControls);
+            gui.RegisterDialog(new GuiDialogToolMode(this, Host.ToolMode));
+            input.RegisterHotKey("toolmodeselect", "Select tool mode", GlKeys.F, HotkeyType.CharacterControls);
             input.RegisterHotKey("jump", "Jump", GlKeys.Space, HotkeyType.MovementControls);
             input.RegisterHotKey("sneak", "Sneak", GlKeys.LShift, HotkeyType.MovementControls);
             input.RegisterHotKey("sitdown", "Sit down", GlKeys.G, HotkeyType.MovementControls);

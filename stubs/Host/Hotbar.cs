@@ -25,9 +25,14 @@ namespace Host
                 Print("    " + element + ": " + string.Join(", ", (element.Slots ?? new int[0]).Select(i => element.Inventory[i]?.ToString() ?? "-")));
         }
 
-        /// <summary>`slot n`: number key n (1 to 9, 0 for the tenth slot) on the hotbar HUD.</summary>
+        /// <summary>`slot n`: number key n goes to the client's key handlers; unhandled, it picks a slot on the hotbar HUD
+        /// (1 to 9, 0 for the tenth slot).</summary>
         void NumberKey(int key)
         {
+            var controls = Client.Player.Entity.Controls;
+            var args = new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Number0 + key, KeyChar = (char)('0' + key), ShiftPressed = controls.ShiftKey, CtrlPressed = controls.CtrlKey };
+            Client.EventImpl.RaiseKeyDown(args);
+            if (args.Handled) { Print("Key " + key + " handled"); return; }
             Hud.OnKeySlot(key == 0 ? 9 : key - 1, true);
             ActiveSlotToServer();
         }

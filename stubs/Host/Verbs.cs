@@ -799,7 +799,7 @@ namespace Host
         }
 
         /// <summary>Lists the held tool's modes for the aimed block, or picks one.</summary>
-        void ToolMode(int mode)
+        internal void ToolMode(int mode)
         {
             if (mode < 0)
             {
