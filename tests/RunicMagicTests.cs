@@ -416,7 +416,8 @@ namespace Tests
             Assert.Equal(2, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[1].StackSize);
             Assert.Contains("runicmagic:parchment-status-inscribed", s.Run("book sign " + Token("other:spell_container") + " | " + SpellBody(Spell("subject:self", "action:water_breathing"))));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:writtenSpellBindingId"));
-            var cast = s.Run("shift on", "hold 0.2");
+            Assert.Contains("Your off hand must be empty.", s.Run("shift on", "hold 0.2"));
+            var cast = s.Run("click hotbar 11", "hold 0.2");
             Assert.Contains("The spell is cast", cast);
             Assert.Contains("runicmagic:parchment-status-consumed", cast);
             Assert.Null(Held(s));

@@ -104,7 +104,9 @@ namespace Vintagestory.API.Common
 
     public partial class EntityAgent
     {
-        public ItemSlot LeftHandItemSlot = new ItemSlot(null);
+        readonly ItemSlot leftHandItemSlot = new ItemSlot(null);
+        /// <summary>The left hand: a player's off-hand hotbar slot, another agent's own slot.</summary>
+        public ItemSlot LeftHandItemSlot => (this as EntityPlayer)?.Player?.InventoryManager?.OffhandHotbarSlot ?? leftHandItemSlot;
         public ItemSlot RightHandItemSlot => (this as EntityPlayer)?.Player?.InventoryManager?.ActiveHotbarSlot;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -120,12 +122,11 @@ namespace Vintagestory.API.Common
             return 1.0;
         }
 
-        /// <summary>Visits every slot the agent carries, until the callback returns false.</summary>
+        /// <summary>Visits every slot the agent carries (a player's inventories hold its left hand), until the callback returns false.</summary>
         public virtual void WalkInventory(OnInventorySlot handler)
         {
-            if (LeftHandItemSlot != null && !handler(LeftHandItemSlot)) return;
             var inventories = (this as EntityPlayer)?.Player?.InventoryManager?.Inventories;
-            if (inventories == null) return;
+            if (inventories == null) { handler(LeftHandItemSlot); return; }
             foreach (var inventory in inventories.Values.ToList())
                 foreach (var slot in inventory)
                     if (!handler(slot)) return;
