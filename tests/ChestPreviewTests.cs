@@ -50,10 +50,8 @@ namespace Tests
             using var s = new HostSession(Mods);
             s.Run("place game:groundstorage 3 1 3", "give game:stick", "use 3 1 3", "look 3 1 3", $"key {Hold} down");
             Assert.DoesNotContain("[render]", s.Run("frame"));
-            s.Run("place game:groundstorage 4 1 4", "give game:backpack");
-            var bag = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack;
-            var arrows = new Vintagestory.API.Common.ItemStack(s.Host.Server.WorldImpl.GetItem(new Vintagestory.API.Common.AssetLocation("game:arrow-flint")), 12);
-            bag.Attributes.GetOrAddTreeAttribute("backpack").GetOrAddTreeAttribute("slots").SetItemstack("0", arrows);
+            s.Run("place game:groundstorage 4 1 4", "give game:backpack", "click hotbar 0", "click backpack 0", "give game:arrow-flint 12", "click hotbar 0",
+                "click backpack 4", "click backpack 0", "click hotbar 0");
             var frame = s.Run("use 4 1 4", "look 4 1 4", "frame");
             Assert.Contains("icon Flint arrow", frame);
             Assert.Contains("text \"12\"", frame);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.Common
 {
@@ -32,6 +33,7 @@ namespace Vintagestory.Common
         public const int BagSlotCount = 4;
         readonly ItemSlot[] bagSlots = new ItemSlot[BagSlotCount];
         readonly List<ItemSlot>[] bagContents = new List<ItemSlot>[BagSlotCount];
+        readonly ItemStack[] slottedBags = new ItemStack[BagSlotCount];
 
         public InventoryPlayerBackpacks(string className, string playerUID, ICoreAPI api) : base(className, playerUID, api)
         {
@@ -49,7 +51,9 @@ namespace Vintagestory.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual ItemSlot NewSlot(int slotId) => slotId < BagSlotCount ? new ItemSlotBackpack(this) : new ItemSlot(this);
 
-        /// <summary>The content slots of the bags now in the bag slots; a bag's slots are kept while it stays.</summary>
+        /// <summary>The content slots of the bags now in the bag slots; a bag's slots are kept while it stays. A bag that leaves
+        /// its slot takes its contents along in its stack (backpack/slots, where the held-bag behavior reads them); a bag
+        /// that comes gives them out to its slots.</summary>
         List<ItemSlot> Contents()
         {
             for (int i = 0; i < BagSlotCount; i++)
@@ -57,8 +61,23 @@ namespace Vintagestory.Common
                 var bag = bagSlots[i].Itemstack;
                 int quantity = bag?.Collectible?.Attributes?["backpack"]["quantitySlots"].AsInt() ?? 0;
                 var list = bagContents[i];
+                ITreeAttribute saved = null;
+                if (bag != slottedBags[i])
+                {
+                    var left = new TreeAttribute();
+                    for (int j = 0; j < list.Count; j++) if (!list[j].Empty) left.SetItemstack(j.ToString(), list[j].Itemstack);
+                    if (slottedBags[i] != null) slottedBags[i].Attributes.GetOrAddTreeAttribute("backpack")["slots"] = left;
+                    saved = bag?.Attributes.GetTreeAttribute("backpack")?.GetTreeAttribute("slots");
+                    bag?.Attributes.GetTreeAttribute("backpack")?.RemoveAttribute("slots");
+                    slottedBags[i] = bag;
+                    list.Clear();
+                }
                 if (list.Count > quantity) list.RemoveRange(quantity, list.Count - quantity);
-                while (list.Count < quantity) list.Add(NewSlot(BagSlotCount + bagContents.Take(i).Sum(l => l.Count) + list.Count));
+                while (list.Count < quantity)
+                {
+                    list.Add(NewSlot(BagSlotCount + bagContents.Take(i).Sum(l => l.Count) + list.Count));
+                    list[^1].Itemstack = saved?.GetItemstack((list.Count - 1).ToString());
+                }
             }
             return bagContents.SelectMany(l => l).ToList();
         }
