@@ -10,9 +10,9 @@ namespace Tests
         public void ConfigGroupsAreLoadedAndReloaded()
         {
             using var s = new HostSession(Mod);
-            Assert.Contains("[SoundsOfNature] Loaded 6 sound groups.", s.Startup);
-            Assert.Contains("Groups: birds-day, cave-drips, crickets, hens, owls-night, waves", s.Run(".son play"));
-            Assert.Contains("[SoundsOfNature] Reloaded 6 sound groups.", s.Run(".son reload"));
+            Assert.Contains("[SoundsOfNature] Loaded 8 sound groups.", s.Startup);
+            Assert.Contains("Groups: birds-day, cave-drips, crickets, gnats, hens, owls-night, storm, waves", s.Run(".son play"));
+            Assert.Contains("[SoundsOfNature] Reloaded 8 sound groups.", s.Run(".son reload"));
         }
 
         [Fact]
@@ -94,6 +94,22 @@ namespace Tests
             Assert.DoesNotContain("[sound]", s.Run(".son play cave-drips"));
             Assert.Contains("[sound]", s.Run("tick 7", ".son play cave-drips"));
             Assert.Contains("[error] [SoundsOfNature] Unknown group 'nosuch'", s.Run(".son play nosuch"));
+        }
+
+        [Fact]
+        public void RainWindStormAndInsectParticlesGateTheirGroups()
+        {
+            using var s = new HostSession(Mod);
+            Assert.Contains("Precip: 0.60  Wind: 0.00 (MUTED: rain)", s.Run("weather rain 0.6", ".son status"));
+            Assert.DoesNotContain("[sound]", s.Run("tick 60"));
+            s.Run("weather rain 0", "weather wind 2", "place game:saltwater-still-7 0 0 0", "place game:saltwater-still-7 8 0 0", "place game:saltwater-still-7 16 0 0");
+            var windy = s.Run("tick 60");
+            Assert.Contains("sounds/ocean/waves", windy);
+            Assert.DoesNotContain("songbird", windy);
+            var storm = s.Run("weather wind 0", "weather storm on", "tick 60");
+            Assert.Contains("sounds/storm/rumble", storm);
+            Assert.DoesNotContain("songbird", storm);
+            Assert.Contains("sounds/insects/buzz.ogg at 3, 1, 3", s.Run("weather storm off", "particle 3 1 3", "tick 60"));
         }
     }
 }

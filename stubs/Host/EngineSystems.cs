@@ -1,4 +1,5 @@
-// Stand-in for the game's own systems that mods look up with GetModSystem: weather, rooms, editable books and the world map
+// Stand-in for the game's own systems that mods look up with GetModSystem: weather, temporal stability, entity particles, rooms,
+// editable books and the world map
 // (with its waypoint layer) on both sides, and on the client the block info HUD. Waypoints are kept by the server; the client's waypoint
 // layer is filled when its map is first shown (the client setting showMinimapHud set on), and kept up to
 // date from then on, as the game's map does.
@@ -16,7 +17,8 @@ namespace Host
         public bool BlockInfoHudShown { get; private set; }
         bool clientMapActive;
 
-        static IEnumerable<ModSystem> EngineSystems() => new ModSystem[] { new WeatherSystemServer(), new RoomRegistry(), new ModSystemEditableBook(), new WorldMapManager() };
+        static IEnumerable<ModSystem> EngineSystems() => new ModSystem[] { new WeatherSystemServer(), new RoomRegistry(), new ModSystemEditableBook(), new WorldMapManager(),
+            new WeatherSystemClient(), new SystemTemporalStability(), new EntityParticleSystem() };
 
         static WaypointMapLayer WaypointLayer(CoreApi api)
             => api.ModLoaderImpl.GetModSystem<WorldMapManager>()?.MapLayers.OfType<WaypointMapLayer>().FirstOrDefault();
@@ -29,6 +31,7 @@ namespace Host
         {
             BlockInfoHud = new HudElementBlockAndEntityInfo(Client);
             BlockInfoHudShown = Client.Settings.Bool["showBlockInfoHud"];
+            UpdateClientClimate();
             Client.Settings.Bool.AddWatcher("showBlockInfoHud", on => { if (on && !BlockInfoHudShown) BlockInfoHud.OnGuiOpened(); BlockInfoHudShown = on; });
             Client.Settings.Bool.AddWatcher("showMinimapHud", on => { if (on) { clientMapActive = true; SendWaypoints(); } });
         }

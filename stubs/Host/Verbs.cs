@@ -95,7 +95,9 @@ namespace Host
                 case "toolmode": ToolMode(words.Length > 1 ? int.Parse(words[1]) : -1); break;
                 case "craft": Craft(); break;
                 case "chunk": Chunk(words[1] == "load", words.Skip(2).Select(int.Parse).ToArray()); break;
-                case "climate": SetClimate(words); break;
+                case "climate": SetClimate(words); UpdateClientClimate(); break;
+                case "weather": SetWeather(words[1], words[2]); break;
+                case "particle": SpawnInsect(Vec(words, 1)); break;
                 case "waypoint": Waypoint(words); break;
                 case "gui": GuiInput(words[1], line.Split(' ', 3).ElementAtOrDefault(2)); break;
                 case "walk": if (words.Length > 4) WalkEntity(long.Parse(words[4]), Pos(words, 1)); else WalkPlayer(Pos(words, 1)); break;

@@ -1,5 +1,6 @@
-// Stand-in for the base game's weather systems (the server's lightning impact event, which the host raises; the client's climate),
-// temporal stability and entity particle systems that the mods look up.
+// Stand-in for the base game's weather systems (the server's lightning impact event, which the host raises; the client's climate,
+// which the host fills), temporal stability (the host's `weather storm` verb sets the storm) and entity particle systems that
+// the mods look up.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Client;
@@ -45,10 +46,21 @@ namespace Vintagestory.GameContent
         public TemporalStormRunTimeData StormData = new TemporalStormRunTimeData();
     }
 
+    /// <summary>The client's live entity particles, newest first.</summary>
     public class EntityParticleSystem : ModSystem
     {
         public ParticleBase FirstAlive;
 
         public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Client;
+
+        public void SpawnParticle(EntityParticle particle)
+        {
+            particle.Next = FirstAlive;
+            if (FirstAlive != null) FirstAlive.Prev = particle;
+            FirstAlive = particle;
+        }
     }
+
+    /// <summary>An ambient insect, as the entity particle system lets fly about (nothing moves it here).</summary>
+    public class EntityParticleInsect : EntityParticle { }
 }
