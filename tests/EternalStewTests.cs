@@ -239,16 +239,21 @@ namespace Tests
         {
             using var s = LitStoveWithPot();
             CookCarrotStew(s);
-            s.Run("slot 6", "give game:bowl-blue-meal");
-            var world = s.Host.Server.World;
-            var hand = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot;
-            var carrots = new ItemStack(world.GetItem(new AssetLocation("game:vegetable-carrot")), 2);
-            ((Vintagestory.GameContent.BlockMeal)hand.Itemstack.Block).SetContents("vegetablestew", hand.Itemstack, new[] { carrots }, 1);
-            hand.MarkDirty();
+            s.Run("slot 6", "give game:bowl-blue-meal", "fill game:vegetable-carrot 2 1 vegetablestew");
             Assert.Contains("Sneak to add a prepared meal.", s.Run("use " + Pot));
             s.Run("shift on", "use " + Pot, "shift off");
             Assert.Contains("Total satiety: 400", Info(s, Pot));
             Assert.Equal("game:bowl-blue-burned", s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void AStewBowlEatenUpIsAnEmptyBowlAgain()
+        {
+            using var s = LitStoveWithPot();
+            CookCarrotStew(s);
+            s.Run("slot 5", "give game:bowl-blue-burned", "use " + Pot, "satiety 0", "hold 2");
+            Assert.Equal("game:bowl-blue-burned", s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+            Assert.InRange(s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHunger>().Saturation, 200, 300);
         }
     }
 }

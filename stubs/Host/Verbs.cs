@@ -74,7 +74,7 @@ namespace Host
                 case "power": Power(Pos(words, 1), float.Parse(words[4], CultureInfo.InvariantCulture)); break;
                 case "worldconfig": SetWorldConfig(words[1], words[2]); break;
                 case "satiety": Satiety(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
-                case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null); break;
+                case "fill": Fill(words[1], int.Parse(words[2]), words.Length > 5 ? Pos(words, 3) : null, words.Skip(3).ToArray()); break;
                 case "spawn": Spawn(words[1], SpawnPos(words, 2), words.Length > 5 ? words[5] : null, words.Length > 6 ? int.Parse(words[6]) : 1); break;
                 case "kill": Kill(long.Parse(words[1])); break;
                 case "trade": Trade(long.Parse(words[1]), words.Skip(2).ToArray()); break;
@@ -235,7 +235,7 @@ namespace Host
         }
 
         /// <summary>Puts a liquid portion into the held container's contents, or into the last slot of the container block at a position.</summary>
-        void Fill(string code, int amount, BlockPos pos)
+        void Fill(string code, int amount, BlockPos pos, string[] meal)
         {
             if (Server.WorldImpl.GetItem(AssetLocation.Create(code)) is not Item liquid) { Print("[error] No such item: " + code); return; }
             if (pos != null)
@@ -251,9 +251,24 @@ namespace Host
             }
             var held = Server.Player.InventoryManager.ActiveHotbarSlot;
             if (held.Empty) { Print("[error] Nothing held to fill"); return; }
+            if (pos == null && FillMeal(held, liquid, amount, meal)) return;
             held.Itemstack.Attributes.GetOrAddTreeAttribute("contents").SetItemstack("0", new ItemStack(liquid, amount));
             held.MarkDirty();
             Print("Filled " + amount + "x " + liquid.Code + " into the held " + held.Itemstack.Collectible.Code);
+        }
+
+        /// <summary>`fill &lt;code&gt; &lt;n&gt; [servings [recipe]]` with a meal held: the meal takes the stack among its contents, with the
+        /// servings (1 by default) and the recipe code, if given.</summary>
+        bool FillMeal(ItemSlot held, Item item, int amount, string[] args)
+        {
+            if (held.Itemstack.Collectible is not Vintagestory.GameContent.IBlockMealContainer meal) return false;
+            var stack = held.Itemstack;
+            var contents = meal.GetNonEmptyContents(Server.World, stack).Append(new ItemStack(item, amount)).ToArray();
+            float servings = args.Length > 0 ? float.Parse(args[0], CultureInfo.InvariantCulture) : 1;
+            meal.SetContents(args.Length > 1 ? args[1] : meal.GetRecipeCode(Server.World, stack), stack, contents, servings);
+            held.MarkDirty();
+            Print("The held " + stack.Collectible.Code + " holds " + string.Join(", ", contents.Select(c => c.StackSize + "x " + c.Collectible.Code)) + ", " + servings + " servings");
+            return true;
         }
 
         /// <summary>Sets a world config value on both sides: true/false, a number, or text.</summary>

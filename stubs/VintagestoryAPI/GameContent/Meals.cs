@@ -144,7 +144,8 @@ namespace Vintagestory.GameContent
         public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
             => secondsUsed < EatSeconds;
 
-        /// <summary>After eating long enough, on the server: eats, and the bowl keeps the servings left.</summary>
+        /// <summary>After eating long enough, on the server: eats, and the bowl keeps the servings left; eaten up, it becomes its
+        /// emptied block (the "emptiedBlockCode" attribute).</summary>
         public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
         {
             var world = byEntity.World;
@@ -153,6 +154,8 @@ namespace Vintagestory.GameContent
             if (servings <= 0) return;
             float eaten = Consume(world, (byEntity as EntityPlayer)?.Player, slot, GetNonEmptyContents(world, slot.Itemstack), servings, true);
             SetQuantityServings(world, slot.Itemstack, Math.Max(0, servings - eaten));
+            var emptied = Attributes?["emptiedBlockCode"].AsString() is string code ? world.GetBlock(AssetLocation.Create(code, Code.Domain)) : null;
+            if (servings - eaten <= 0 && emptied != null) slot.Itemstack = new ItemStack(emptied);
             slot.MarkDirty();
         }
 
