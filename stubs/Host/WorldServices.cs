@@ -34,11 +34,6 @@ namespace Host
         public void RaiseKeyDown(KeyEvent args) => KeyDown?.Invoke(args);
     }
 
-    public partial class PlayerInventoryManager
-    {
-        public ItemSlot OffhandHotbarSlot { get; } = new DummySlot(null);
-    }
-
     public partial class GameWorld
     {
         public List<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).ToList();
