@@ -186,6 +186,7 @@ namespace Tests
             s.Run("/runicadmin discoverall");
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:heal")));
             Assert.True(health.Health > 10);
+            Assert.Contains(", health " + health.Health, s.Run("pos"));
         }
 
         static float Health(HostSession s, long id) => s.Host.Server.WorldImpl.GetEntityById(id).GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health;
@@ -279,7 +280,7 @@ namespace Tests
             var player = s.Host.Server.Player.Entity;
             var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
             player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.BluntAttack }, 1);
-            Assert.Equal(20, health.Health);
+            Assert.Equal(15, health.Health);
             Assert.Equal(2, player.WatchedAttributes.GetInt("runicmagic:shieldHits"));
         }
 
@@ -292,11 +293,10 @@ namespace Tests
             var health = player.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
             s.Run("/runicadmin discoverall", ".runiccast " + Spell("subject:self", "action:haste"));
             Assert.True(hunger.Saturation < 1500);
-            hunger.Saturation = 0;
-            s.Run(".runiccast " + Spell("subject:self", "action:levitate"));
+            s.Run("satiety 0", ".runiccast " + Spell("subject:self", "action:levitate"));
             Assert.Equal(1, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
-            player.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.Hunger }, 1);
-            Assert.Equal(18.5f, health.Health, 3);
+            Assert.Contains("Player takes 0.75 Hunger damage", s.Run("tick 10"));
+            Assert.Equal(14.25f, health.Health, 3);
             hunger.Saturation = 1000;
             s.Run("tick 400");
             Assert.Equal(0, player.WatchedAttributes.GetInt("runicmagic:verbalExhaustionStacks"));
@@ -336,7 +336,7 @@ namespace Tests
             Assert.True(Health(s, 1) < 20);
             Assert.True(Health(s, 2) < 20);
             Assert.Equal(20, Health(s, 3));
-            Assert.Equal(20, s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
+            Assert.Equal(15, s.Host.Server.Player.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
             float before = Health(s, 2);
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:cone", "action:harm")));
             Assert.True(Health(s, 2) < before);
@@ -416,7 +416,8 @@ namespace Tests
             Assert.Equal(2, s.Host.Server.Player.InventoryManager.GetHotbarInventory()[1].StackSize);
             Assert.Contains("The spell is inscribed on the parchment.", s.Run("book sign " + Token("other:spell_container") + " | " + SpellBody(Spell("subject:self", "action:water_breathing"))));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:writtenSpellBindingId"));
-            var cast = s.Run("shift on", "hold 0.2");
+            Assert.Contains("Your off hand must be empty.", s.Run("shift on", "hold 0.2"));
+            var cast = s.Run("click hotbar 11", "hold 0.2");
             Assert.Contains("The spell is cast", cast);
             Assert.Contains("The parchment is used up.", cast);
             Assert.Null(Held(s));
@@ -506,11 +507,10 @@ namespace Tests
             s.Run("give runicmagic:research-journal");
             var frame = s.Run("hold 0.2", "tick 0.2", "frame");
             Assert.Contains("dropdown [" + Token("action:heal"), frame.Replace(Token("subject:self") + ", ", ""));
-            var dialog = s.Host.Client.GuiImpl.OpenedGuis.Single(d => d.GetType().Name == "GuiDialogResearchJournal");
-            Vintagestory.API.Client.GuiComposerDialogHelpers.GetTextArea(dialog.SingleComposer, "interpretation").SetValue("mends wounds");
+            Assert.Contains("text area \"cuts\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cuts", "frame"));
+            s.Run("gui interpretation mends wounds");
             Thread.Sleep(200);
-            ((Vintagestory.API.Client.GuiElementTextButton)dialog.SingleComposer.GetElement("button-Save")).Click();
-            s.Run("tick 0.2");
+            s.Run(GuiFrame.ClickOn(frame, "button \"Save\""), "tick 0.2");
             var notes = ((IEnumerable<dynamic>)Runtime("CharacterKnowledge").GetResearchJournal(global::Host.GameHost.PlayerUid)).Select(e => (string)e.Interpretation);
             Assert.Contains("mends wounds", notes);
         }
@@ -577,12 +577,6 @@ namespace Tests
             Assert.Null(Held(s));
         }
 
-        class ToolModeDialog : Vintagestory.API.Client.GuiDialog
-        {
-            public ToolModeDialog(Vintagestory.API.Client.ICoreClientAPI capi) : base(capi) { }
-            public override string ToggleKeyCombinationCode => "toolmodeselect";
-        }
-
         [Fact]
         public void NumberKeysPickASpellWhileTheToolModeMenuIsOpen()
         {
@@ -591,8 +585,8 @@ namespace Tests
             var client = s.Host.Client;
             var help = client.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Collectible.GetHeldInteractionHelp(client.Player.InventoryManager.ActiveHotbarSlot);
             Assert.Contains(help, h => h.ActionLangCode.StartsWith("runicmagic:"));
-            new ToolModeDialog(client).TryOpen();
-            client.EventImpl.RaiseKeyDown(new Vintagestory.API.Client.KeyEvent { KeyCode = (int)Vintagestory.API.Client.GlKeys.Number2 });
+            Assert.Contains("Key 2 handled", s.Run("key toolmodeselect", "slot 2"));
+            Assert.Empty(client.GuiImpl.OpenedGuis);
             s.Run("tick 0.1", "shift on", "hold 0.2");
             Assert.True(Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:levitateExpiresAtMs") > 0);
             Assert.Equal(0, Watched(s, global::Host.GameHost.PlayerEntityId).GetDouble("runicmagic:hasteExpiresAtMs"));
@@ -746,10 +740,10 @@ namespace Tests
             long player = global::Host.GameHost.PlayerEntityId;
             s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1")));
-            Assert.Equal(18, Health(s, player));
+            Assert.Equal(13.5f, Health(s, player));
             Assert.Equal(15, Health(s, 1));
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:drain")));
-            Assert.Equal(19.5f, Health(s, player));
+            Assert.Equal(15, Health(s, player));
         }
 
         [Fact]
@@ -809,6 +803,26 @@ namespace Tests
             s.Run("join Bob");
             Assert.Contains("[error] You don't have the privilege to use this command", s.Run("as Bob /runicadmin validate"));
             Assert.Contains("Integrity healthy", s.Run("/runicadmin validate"));
+        }
+
+        static double Moved(HostSession s)
+        {
+            double from = s.Host.Client.Player.Entity.Pos.X;
+            s.Run("motion 0.1 0 0", "tick 1");
+            return s.Host.Client.Player.Entity.Pos.X - from;
+        }
+
+        [Fact]
+        public void RootStopsAndColdSlowsThePlayer()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall");
+            double free = Moved(s);
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:root")));
+            Assert.Equal(0, Moved(s));
+            s.Run("tick 30");
+            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:harm", "descriptor:element.cold")));
+            Assert.InRange(Moved(s), 0.01, free * 0.9);
         }
     }
 }
