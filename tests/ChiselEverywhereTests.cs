@@ -163,5 +163,13 @@ namespace Tests
             s.Run("chunk load 0 0");
             Assert.Single((IDictionary)table.GetValue(null));
         }
+
+        [Fact]
+        public void AClickOnASideFaceAimsAtTheOverlay()
+        {
+            using var s = Start();
+            s.Run("look 6 1 3", ".chiseltest");
+            Assert.Contains("aim=hit pos=6, 1, 3", s.Run("click left 6 1 3 north 0.5 0.1", ".chiselaim"));
+        }
     }
 }

@@ -118,5 +118,18 @@ namespace Tests
             s.Run("break 2 1 -3", "place evrevo:prophivefilled-south 20 1 -3", "look 20 1 -3");
             Assert.DoesNotContain("2D texture", s.Run("frame"));
         }
+
+        [Fact]
+        public void TheBoardIsOnScreenAboveTheHiveLookedAt()
+        {
+            using var s = new HostSession("011_evrevo");
+            s.Run(FilledHive);
+            var frame = s.Run("look 2 1 -3", "frame");
+            var at = System.Text.RegularExpressions.Regex.Match(frame, @"2D texture #\d+ 365x110 at (-?\d+),(-?\d+)");
+            Assert.True(at.Success, frame);
+            int x = int.Parse(at.Groups[1].Value), y = int.Parse(at.Groups[2].Value);
+            Assert.InRange(x + 365 / 2, 630, 650);
+            Assert.InRange(y, 0, 360 - 110);
+        }
     }
 }

@@ -247,7 +247,7 @@ namespace Host
         /// <summary>The renderer running now, and what each drew this frame (meshes made of shapes or blocks, GUI stacks and textures).</summary>
         public string CurrentRenderer;
         public readonly List<string> Drawn = new();
-        public Vec3d CameraPos => host.Client.Player.Entity.Pos.XYZ.Add(0, 1.5, 0);
+        public Vec3d CameraPos => host.Client.Player.Entity.CameraPos;
 
         /// <summary>
         /// Notes the mesh drawn with the active shader (its uniforms and bound texture); prints the mesh drawn with the prepared
@@ -305,7 +305,7 @@ namespace Host
         {
             get
             {
-                var eye = host.Client.Player.Entity.CameraPos.Clone().Add(host.Client.Player.Entity.LocalEyePos);
+                var eye = host.Client.Player.Entity.CameraPos;
                 var sel = host.Client.Player.CurrentBlockSelection?.Position;
                 var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
                 Normalize(f);

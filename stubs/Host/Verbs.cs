@@ -791,7 +791,7 @@ namespace Host
                 var eye = new Vec3d(pos.X + hit.X + n.X * 1.5, pos.Y + hit.Y + n.Y * 1.5, pos.Z + hit.Z + n.Z * 1.5);
                 entity.Pos.SetPos(eye.X - entity.LocalEyePos.X, eye.Y - entity.LocalEyePos.Y, eye.Z - entity.LocalEyePos.Z);
                 entity.ServerPos.SetPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z);
-                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(n.X, n.Z);
+                entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-n.X, -n.Z);
                 entity.Pos.Pitch = entity.ServerPos.Pitch = (float)Math.Asin(-n.Y);
                 var ray = new AABBIntersectionTest(api.WorldImpl) { RayOrigin = eye, RayDirection = new Vec3d(-n.X, -n.Y, -n.Z) };
                 api.Player.CurrentBlockSelection = ray.GetSelectedBlock(3f) ?? new BlockSelection(pos.Copy(), face, api.WorldImpl.GetBlock(pos)) { HitPosition = hit };
