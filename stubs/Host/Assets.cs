@@ -202,7 +202,7 @@ namespace Host
             }
         }
 
-        /// <summary>The rest of a type's JSON the mods read: combustible properties, and a block's replaceability and textures.</summary>
+        /// <summary>The rest of a type's JSON the mods read: combustible properties, and a block's replaceability, textures and shape.</summary>
         static void ReadMore(CollectibleObject obj, JObject json)
         {
             obj.CombustibleProps = (json["combustibleProps"] ?? json["combustibleprops"])?.ToObject<CombustibleProperties>();
@@ -214,6 +214,8 @@ namespace Host
             block.ParticleProperties = json["particleProperties"]?.ToObject<AdvancedParticleProperties[]>();
             foreach (var texture in (json["textures"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 block.Textures[texture.Name] = new Vintagestory.API.Client.CompositeTexture(AssetLocation.Create((string)(texture.Value["base"] ?? texture.Value), obj.Code.Domain)) { Baked = new Vintagestory.API.Client.BakedCompositeTexture() };
+            if (json["shape"] is JObject shape)
+                block.Shape = new CompositeShape { Base = AssetLocation.Create((string)shape["base"], obj.Code.Domain), rotateX = (float?)shape["rotateX"] ?? 0, rotateY = (float?)shape["rotateY"] ?? 0, rotateZ = (float?)shape["rotateZ"] ?? 0 };
         }
     }
 }

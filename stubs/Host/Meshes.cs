@@ -1,7 +1,8 @@
 // Stand-in for the engine's world manager and tesselation: meshes are built as plain vertex lists and the
 // block entities' meshes, effects and sounds playing are printed on `frame` (the renderers are in Render.cs).
-// A shape with elements gives a cube per element; one without (only texture codes) gives 4 vertices per selected
-// element, 24 (a full-block box) when none are selected. Each mesh keeps the atlas places of the shape's textures.
+// A shape is read from the assets and gives a cube per element (or per selected element, with its children
+// when the selection ends in "/*"); a shape that is not in the assets gives no mesh, with the error logged.
+// Each mesh keeps the atlas places of the shape's textures that its texture source finds in the assets.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -21,58 +22,73 @@ namespace Host
 
         public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = MeshData.Cube(0, 0, 0, 1, 1, 1);
         public void TesselateItem(Item item, out MeshData modeldata) => modeldata = MeshData.Cube(0.25f, 0, 0.25f, 0.75f, 0.5f, 0.75f);
-        public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => atlas;
+        public ITexPositionSource GetTextureSource(Block block, int altTextureNumber = 0, bool returnNullWhenMissing = false) => new CollectibleTextureSource(host, atlas, block);
 
-        /// <summary>A full-block box named by the shape; when the shape asset exists, each of its texture codes is asked of the texture source.</summary>
+        /// <summary>The shape asset at the location, tesselated with the texture source; none when it is not in the assets.</summary>
         public void TesselateShape(string typeForLogging, AssetLocation shapeLoc, CompositeShape forShape, out MeshData modeldata, ITexPositionSource texSource)
         {
-            var asset = host.Client.Assets.TryGet(new AssetLocation(shapeLoc.Domain, "shapes/" + shapeLoc.Path + ".json"));
-            if (asset != null && Newtonsoft.Json.Linq.JObject.Parse(asset.ToText())["textures"] is Newtonsoft.Json.Linq.JObject textures)
-                foreach (var texture in textures.Properties()) _ = texSource[texture.Name];
-            modeldata = MeshData.Box(shapeLoc.ToString(), 0, 0, 0, 1, 1, 1);
+            var shape = Shape.TryGet(host.Client, shapeLoc);
+            if (shape == null) { host.ErrorOnce("Shape " + shapeLoc + " of " + typeForLogging + " not found"); modeldata = null; return; }
+            TesselateShape(typeForLogging, shape, out modeldata, texSource);
+            modeldata.Source = shapeLoc.ToString();
         }
 
         public MeshData GetDefaultBlockMesh(Block block) => MeshData.Box(block.Code.ToString(), 0, 0, 0, 1, 1, 1);
 
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null, int generalGlowLevel = 0, byte climateColorMapId = 0, byte seasonColorMapId = 0, int? quantityElements = null, string[] selectiveElements = null)
         {
+            if (shapeBase == null) { host.ErrorOnce("No shape to tesselate for " + typeForLogging); modeldata = null; return; }
             Log.Add("'" + typeForLogging + "': " + (selectiveElements != null ? selectiveElements.Length + " elements" : "all elements"));
-            string source = typeForLogging + (selectiveElements != null ? "[" + string.Join(",", selectiveElements) + "]" : "");
-            if (shapeBase?.Elements == null || shapeBase.Elements.Length == 0)
-            {
-                int vertices = selectiveElements != null ? 4 * selectiveElements.Length : 24;
-                modeldata = new MeshData { VerticesCount = vertices, xyz = selectiveElements != null ? new float[vertices * 3] : MeshData.Box(source, 0, 0, 0, 1, 1, 1).xyz, Rgba = Enumerable.Repeat((byte)255, vertices * 4).ToArray(), Flags = new int[vertices], Source = source };
-                foreach (var code in shapeBase?.Textures?.Keys ?? Enumerable.Empty<string>()) modeldata.Textures.Add(texSource?[code]);
-                return;
-            }
             modeldata = new MeshData(24, 36);
             var names = new List<string>();
-            var textures = new SortedSet<string>();
-            Dictionary<string, TextureAtlasPosition> places = null;
-            foreach (var element in Flatten(shapeBase.Elements))
+            foreach (var (element, path) in Flatten(shapeBase.Elements, ""))
             {
-                if (selectiveElements != null && !selectiveElements.Contains(element.Name)) continue;
+                if (selectiveElements != null && !selectiveElements.Any(s => s == path || s.EndsWith("/*") && (path + "/").StartsWith(s[..^1]))) continue;
                 var from = element.From ?? new double[3];
                 var to = element.To ?? new double[] { 16, 16, 16 };
                 modeldata.AddMeshData(MeshData.Cube((float)from[0] / 16, (float)from[1] / 16, (float)from[2] / 16, (float)to[0] / 16, (float)to[1] / 16, (float)to[2] / 16));
                 names.Add(element.Name);
-                places ??= (shapeBase.Textures?.Keys ?? Enumerable.Empty<string>()).ToDictionary(code => code, code => texSource[code]);
-                foreach (var (code, tex) in places) if (tex != null) textures.Add(code + "=" + tex.Code);
             }
-            if (places != null) modeldata.Textures.AddRange(places.Values);
-            modeldata.Source = source;
+            var textures = new SortedSet<string>();
+            foreach (var code in names.Count > 0 ? shapeBase.Textures?.Keys ?? Enumerable.Empty<string>() : Enumerable.Empty<string>())
+            {
+                var tex = texSource?[code];
+                if (tex == null) continue;
+                modeldata.Textures.Add(tex);
+                textures.Add(code + "=" + tex.Code);
+            }
+            if (meshRotationDeg != null)
+                modeldata.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), meshRotationDeg.X * MathF.PI / 180, meshRotationDeg.Y * MathF.PI / 180, meshRotationDeg.Z * MathF.PI / 180);
+            modeldata.Source = typeForLogging + (selectiveElements != null ? "[" + string.Join(",", selectiveElements) + "]" : "");
             host.RecordEffect("client", "shape", typeForLogging + " elements " + string.Join("+", names) + " textures " + string.Join(",", textures));
         }
 
         public void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata, Vec3f meshRotationDeg = null, int? quantityElements = null, string[] selectiveElements = null)
-        {
-            TesselateShape(textureSourceCollectible.Code.ToString(), shape, out modeldata, atlas, null, 0, 0, 0, quantityElements, selectiveElements);
-            if (meshRotationDeg != null)
-                modeldata.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), meshRotationDeg.X * MathF.PI / 180, meshRotationDeg.Y * MathF.PI / 180, meshRotationDeg.Z * MathF.PI / 180);
-        }
+            => TesselateShape(textureSourceCollectible.Code.ToString(), shape, out modeldata, new CollectibleTextureSource(host, atlas, textureSourceCollectible), meshRotationDeg, 0, 0, 0, quantityElements, selectiveElements);
 
-        static IEnumerable<ShapeElement> Flatten(IEnumerable<ShapeElement> elements)
-            => (elements ?? Enumerable.Empty<ShapeElement>()).SelectMany(e => new[] { e }.Concat(Flatten(e.Children)));
+        /// <summary>Each element with its path: the names of its parents and its own, joined by '/'.</summary>
+        static IEnumerable<(ShapeElement, string)> Flatten(IEnumerable<ShapeElement> elements, string parent)
+            => (elements ?? Enumerable.Empty<ShapeElement>()).SelectMany(e => new[] { (e, parent + e.Name) }.Concat(Flatten(e.Children, parent + e.Name + "/")));
+    }
+
+    /// <summary>A block's or item's own textures by code, each placed in the atlas when its image is in the assets.</summary>
+    public class CollectibleTextureSource : ITexPositionSource
+    {
+        readonly GameHost host;
+        readonly TextureAtlas atlas;
+        readonly CollectibleObject collectible;
+
+        public CollectibleTextureSource(GameHost host, TextureAtlas atlas, CollectibleObject collectible) { this.host = host; this.atlas = atlas; this.collectible = collectible; }
+
+        public TextureAtlasPosition this[string textureCode]
+        {
+            get
+            {
+                var textures = collectible is Block block ? block.Textures : (collectible as Item)?.Textures;
+                if (textures == null || !textures.TryGetValue(textureCode, out var texture)) { host.ErrorOnce(collectible?.Code + " has no texture '" + textureCode + "'"); return null; }
+                return atlas.GetOrInsertTexture(texture, out _, out var pos) ? pos : null;
+            }
+        }
     }
 
     /// <summary>The meshes a block entity adds to its chunk, with the tint each was given.</summary>

@@ -39,25 +39,30 @@ namespace Host
     }
 
     /// <summary>An atlas: one big texture with icons at grid places, each labelled with what it shows; a texture asked for by
-    /// its location gets a place of its own, and an unknown texture the whole atlas.</summary>
-    public class TextureAtlas : IBlockTextureAtlasAPI, ITexPositionSource
+    /// its location gets a place of its own when it is in the assets, and an unknown texture the whole atlas.</summary>
+    public class TextureAtlas : IBlockTextureAtlasAPI
     {
         public const int Size = 1024, Cell = 64;
         readonly List<TextureAtlasPosition> positions = new();
         public readonly List<string> Labels = new();
+        readonly GameHost host;
 
-        public TextureAtlas(LoadedTexture texture) { AtlasTextures.Add(texture); }
+        public TextureAtlas(LoadedTexture texture, GameHost host) { AtlasTextures.Add(texture); this.host = host; }
 
         public TextureAtlasPosition[] Positions => positions.ToArray();
         public List<LoadedTexture> AtlasTextures { get; } = new();
         Size2i ITextureAtlasAPI.Size => new Size2i(Size, Size);
 
-        /// <summary>A texture asked for by its location gets a place of its own.</summary>
+        /// <summary>A texture asked for by its location gets a place of its own; one not in the assets gets none.</summary>
         public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
         {
+            textureSubId = 0;
+            texPos = null;
+            if (!host.TextureExists(path)) return false;
             int index = Labels.IndexOf(path.ToString());
             textureSubId = index >= 0 ? index : Add(path.ToString());
             texPos = positions[textureSubId];
+            texPos.Code = path.ToString();
             inserted.TryAdd(path, texPos);
             return true;
         }
@@ -79,13 +84,15 @@ namespace Host
         /// <summary>The place of a texture inserted before (by its baked name), else null.</summary>
         public TextureAtlasPosition this[AssetLocation textureLocation] => textureLocation != null ? inserted.GetValueOrDefault(textureLocation) : null;
 
-        /// <summary>Each baked texture name gets a place the first time it is inserted.</summary>
+        /// <summary>Each baked texture name gets a place the first time it is inserted, when all its parts are in the assets.</summary>
         public bool GetOrInsertTexture(CompositeTexture ct, out int textureSubId, out TextureAtlasPosition texPos, float alphaTest = 0f)
         {
             if (ct.Baked == null) ct.Bake(null);
             var name = ct.Baked.BakedName;
+            textureSubId = 0;
             if (!inserted.TryGetValue(name, out texPos))
             {
+                if (!name.ToString().Split("++").Select(part => host.TextureExists(new AssetLocation(part))).ToList().All(found => found)) return false;
                 inserted[name] = texPos = positions[Add(name.ToString())];
                 texPos.Code = name.ToString();
             }
@@ -95,9 +102,6 @@ namespace Host
         }
 
         public string NameOf(TextureAtlasPosition pos) => pos == UnknownTexturePosition ? "unknown" : inserted.FirstOrDefault(p => p.Value == pos).Key?.ToString() ?? "?";
-
-        /// <summary>Every texture code has a place: the atlas holds no pictures, only names.</summary>
-        public TextureAtlasPosition this[string textureCode] => new TextureAtlasPosition { Code = textureCode };
 
         public string LabelAt(float px, float py)
         {
@@ -128,9 +132,9 @@ namespace Host
         public RenderApi(GameHost host)
         {
             this.host = host;
-            ItemAtlas = new TextureAtlas(NewAtlasTexture());
-            BlockAtlas = new TextureAtlas(NewAtlasTexture());
-            EntityAtlas = new TextureAtlas(NewAtlasTexture());
+            ItemAtlas = new TextureAtlas(NewAtlasTexture(), host);
+            BlockAtlas = new TextureAtlas(NewAtlasTexture(), host);
+            EntityAtlas = new TextureAtlas(NewAtlasTexture(), host);
         }
 
         LoadedTexture NewAtlasTexture() => new LoadedTexture(host.Client, nextTextureId++, TextureAtlas.Size, TextureAtlas.Size);
@@ -149,10 +153,12 @@ namespace Host
         public void GLEnableDepthTest() { }
         public void GLDisableDepthTest() { }
 
+        /// <summary>A texture in the assets gets an id; one that is not gets none (0), with the error logged.</summary>
         public int GetOrLoadTexture(AssetLocation name)
         {
-            if (!textures.TryGetValue(name, out var id)) textures[name] = id = 200000 + textures.Count;
-            return id;
+            if (textures.TryGetValue(name, out var id)) return id;
+            if (!host.TextureExists(name)) return 0;
+            return textures[name] = 200000 + textures.Count;
         }
 
         public bool RemoveTexture(AssetLocation name) => textures.Remove(name);
@@ -389,6 +395,20 @@ namespace Host
     public partial class GameHost
     {
         readonly List<string> records = new();
+        readonly Dictionary<string, bool> textureFound = new();
+        readonly HashSet<string> errorsLogged = new();
+
+        /// <summary>Whether the texture (domain:path, with or without textures/ and .png) is in the client's assets; a missing one is logged once.</summary>
+        public bool TextureExists(AssetLocation texture)
+        {
+            var asset = texture.Clone().WithPathPrefixOnce("textures/").WithPathAppendixOnce(".png");
+            if (!textureFound.TryGetValue(asset.ToString(), out var found)) textureFound[asset.ToString()] = found = Client.Assets.Exists(asset);
+            if (!found) ErrorOnce("Texture " + asset + " not found");
+            return found;
+        }
+
+        /// <summary>Logs an error on the client the first time it happens.</summary>
+        public void ErrorOnce(string message) { if (errorsLogged.Add(message)) Client.Logger.Error(message); }
 
         /// <summary>Notes a sound, particles or 2D texture drawn; the next `frame` prints it.</summary>
         public void Record(string side, string what) { if (Client?.RenderImpl.Quiet != true) records.Add("[" + side + "] " + what); }

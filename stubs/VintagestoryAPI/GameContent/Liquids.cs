@@ -103,7 +103,9 @@ namespace Vintagestory.GameContent
             this.capi = capi; this.forContents = forContents; this.contentTexture = contentTexture;
         }
 
-        public TextureAtlasPosition this[string textureCode] => capi.BlockTextureAtlas[contentTexture?.Base] ?? capi.BlockTextureAtlas.UnknownTexturePosition;
+        /// <summary>The liquid's texture, placed in the block atlas; none when it is not in the assets.</summary>
+        public TextureAtlasPosition this[string textureCode]
+            => contentTexture?.Base != null && capi.BlockTextureAtlas.GetOrInsertTexture(contentTexture.Base, out _, out var texPos) ? texPos : null;
     }
 
     /// <summary>A firepit's slots: fuel, input, output, then the four cooking slots of a pot in it.</summary>
