@@ -50,7 +50,10 @@ namespace Tests
         {
             using var s = new HostSession("012_bulkquicklime");
             LimePile(s, 3, 1, 3, 10);
-            Assert.Contains("[frame] powderpile: mesh game:block/basic/layers/10voxel (24 vertices) from 3, 1, 3 to 4, 2, 4", s.Run("frame"));
+            var frame = s.Run("frame");
+            Assert.Contains("[frame] powderpile: mesh game:block/basic/layers/10voxel (24 vertices) from 3, 1, 3 to 4, 1.63, 4", frame);
+            Assert.Contains("client shape limepile elements layer textures all=game:block/stone/lime", frame);
+            Assert.Contains("[render] quad with texture #" + s.Host.Client.BlockTextureAtlas.AtlasTextures[0].TextureId + " at world 3,1,3", frame);
             s.Run("use 3 1 3", "use 3 1 3", "use 3 1 3", "use 3 1 3");
             Assert.Contains("powderpile: mesh game:block/basic/layers/2voxel", s.Run("frame"));
             s.Run("use 3 1 3");

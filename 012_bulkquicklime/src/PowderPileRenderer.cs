@@ -4,8 +4,8 @@ using Vintagestory.API.Client;
 namespace bulkquicklime;
 
 /// <summary>
-/// Draws a powder pile's layer mesh at the pile's position each frame; the mesh is uploaded on the
-/// main thread.
+/// Draws a powder pile's layer mesh at the pile's position each frame, with the block atlas bound; the mesh is
+/// uploaded on the main thread.
 /// </summary>
 public class PowderPileRenderer : IRenderer, IDisposable
 {
@@ -37,6 +37,8 @@ public class PowderPileRenderer : IRenderer, IDisposable
         if (meshRef == null) return;
         var camPos = capi.Render.CameraPos;
         var prog = capi.Render.PreparedStandardShader(pile.Pos.X, pile.Pos.Y, pile.Pos.Z);
+        // The layer mesh takes its texture from the block atlas.
+        prog.Tex2D = capi.BlockTextureAtlas.AtlasTextures[0].TextureId;
         prog.ModelMatrix = new Matrixf().Translate(pile.Pos.X - camPos.X, pile.Pos.Y - camPos.Y, pile.Pos.Z - camPos.Z).Values;
         prog.ViewMatrix = capi.Render.CameraMatrixOriginf;
         prog.ProjectionMatrix = capi.Render.CurrentProjectionMatrix;
