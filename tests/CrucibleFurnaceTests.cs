@@ -209,7 +209,7 @@ namespace Tests
             var frame = s.Run("tick 1", "frame");
             Assert.Contains("client sound start game:sounds/environment/fire (loop)", frame);
             Assert.Contains("client particles Quad at", frame);
-            Assert.Contains("client shape cruciblefurnace-cokelayers elements cokelayer1+cokelayer2+cokelayer3+cokelayer4 textures coke=ember", frame);
+            Assert.Contains("client shape cruciblefurnace-cokelayers elements cokelayer1+cokelayer2+cokelayer3+cokelayer4 textures coke=game:block/coal/ember,ember=game:block/coal/ember", frame);
             Assert.Contains("playing game:sounds/environment/fire (loop)", frame);
             Assert.Contains("client sound stop game:sounds/environment/fire", s.Run("hours 4", "tick 1", "frame"));
         }
@@ -220,7 +220,7 @@ namespace Tests
             using var s = new HostSession(Mod);
             s.Run(Shell().Concat(SealedCrucibleAt("5 1 5")).ToArray());
             var frame = s.Run("give game:coke 4", "shift on", "use 5 1 5", "use 5 1 5", "frame");
-            Assert.Contains("client shape cruciblefurnace-cokelayers elements cokelayer1+cokelayer2 textures coke=coke", frame);
+            Assert.Contains("client shape cruciblefurnace-cokelayers elements cokelayer1+cokelayer2 textures coke=game:item/resource/coke,ember=game:block/coal/ember", frame);
             Assert.Contains("Mesh cruciblefurnace:cruciblefurnaceblock at 5, 1, 5: 24 vertices, y 0..1, rgba 255,255,255,255, 48 vertices, y 0.438..0.688", frame);
         }
 
