@@ -131,7 +131,7 @@ namespace Tests
             using var s = LitStoveWithPot();
             s.Run(Repeat("use " + Pot, 10));
             s.Run("tick 60", "slot 4", "give game:vegetable-carrot 1", "use " + Pot);
-            Assert.Contains("[frame] eternalstewpotlid: mesh eternalstew:eternalstewpot (24 vertices) from 3, 2, 3 to 4, 3, 4", s.Run("frame"));
+            Assert.Contains("[frame] eternalstewpotlid: mesh eternalstew:eternalstewpot (24 vertices) from 3.16, 2.56, 3.16 to 3.84, 2.63, 3.84", s.Run("frame"));
             var dialog = s.Run("slot 6", "use " + Pot, "frame");
             Assert.Contains("[frame] dialog eternalstewinfo: Eternal stew pot | State: raw", dialog);
             Assert.Contains("[particles] client", dialog);
@@ -249,6 +249,18 @@ namespace Tests
             s.Run("shift on", "use " + Pot, "shift off");
             Assert.Contains("Total satiety: 400", Info(s, Pot));
             Assert.Equal("game:bowl-blue-burned", s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString());
+        }
+
+        [Fact]
+        public void FuelStewAndLadledBowlAreDrawnFromTheirShapes()
+        {
+            using var s = LitStoveWithPot();
+            Assert.Contains("client shape eternalstew-ovenfuel elements firewood1+firewood2+firewood3", s.Run("frame"));
+            CookCarrotStew(s);
+            Assert.Contains("client shape eternalstewmealpart elements vegetable 1 textures vegetable=game:block/food/meal/group10", s.Run("frame"));
+            var bowl = s.Run("slot 5", "give game:bowl-blue-burned", "use " + Pot, "frame");
+            Assert.Contains("Held eternalstew:bowl-blue-meal drawn as mesh eternalstewmeal", bowl);
+            Assert.Contains("textures game:block/clay/ceramic-blue, game:block/food/meal/group10", bowl);
         }
     }
 }

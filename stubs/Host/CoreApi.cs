@@ -145,7 +145,8 @@ namespace Host
         public Tesselator TesselatorImpl => Host.TesselatorImpl;
         public ITesselatorAPI Tesselator => TesselatorImpl;
         public ITesselatorManager TesselatorManager => TesselatorImpl;
-        public int TesselationThreadId => Environment.CurrentManagedThreadId;
+        /// <summary>The host tesselates on its main thread and has no tesselation thread: no thread has this id.</summary>
+        public int TesselationThreadId => 0;
         public Dictionary<string, Action<LinkTextComponent>> LinkProtocols { get; } = new();
     }
 }

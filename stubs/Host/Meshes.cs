@@ -140,6 +140,21 @@ namespace Host
             foreach (var sound in PlayingSounds) Print("  playing " + sound.Params.Location + (sound.Params.ShouldLoop ? " (loop)" : ""));
         }
 
+        /// <summary>Draws the held stack in the hand as the game does: its block's or item's mesh, which its collectible's render hook may replace.</summary>
+        void RenderHeldStack()
+        {
+            var stack = Client.Player.InventoryManager.ActiveHotbarSlot?.Itemstack;
+            if (stack?.Collectible == null) return;
+            MeshData mesh;
+            if (stack.Block != null) TesselatorImpl.TesselateBlock(stack.Block, out mesh); else TesselatorImpl.TesselateItem(stack.Item, out mesh);
+            var info = new ItemRenderInfo { ModelRef = Client.Render.UploadMultiTextureMesh(mesh) };
+            stack.Collectible.OnBeforeRender(Client, stack, EnumItemRenderTarget.HandFp, ref info);
+            var drawn = info.ModelRef?.Mesh;
+            if (drawn == null) return;
+            Print("Held " + stack.Collectible.Code + " drawn as " + (drawn == mesh ? "its default mesh" : "mesh " + drawn.Source) + ": " + Describe(drawn)
+                + (drawn.Textures.Count > 0 ? ", textures " + string.Join(", ", drawn.Textures.Select(BlockAtlas.NameOf)) : ""));
+        }
+
         static string Describe(MeshData mesh)
         {
             if (mesh.VerticesCount == 0) return "0 vertices";

@@ -693,6 +693,7 @@ namespace Host
             var dirty = Client.WorldImpl.DirtyBlocks.ToList();
             TesselateBlockMeshes(dirty);
             RenderRenderers();
+            RenderHeldStack();
             PrintDialogElements();
             PrintDialogTexts();
             foreach (var api in new CoreApi[] { Server, Client })

@@ -27,6 +27,9 @@ namespace Vintagestory.API.Common
             foreach (var behavior in CollectibleBehaviors) behavior.OnLoaded(api);
         }
 
+        /// <summary>Called before the stack is drawn (in the hand, in a slot, on the ground); it may hand in a mesh of its own.</summary>
+        public virtual void OnBeforeRender(Vintagestory.API.Client.ICoreClientAPI capi, ItemStack itemstack, Vintagestory.API.Client.EnumItemRenderTarget target, ref Vintagestory.API.Client.ItemRenderInfo renderinfo) { }
+
         /// <summary>The stack's name: the language entry for the code, then each behavior's change.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual string GetHeldItemName(ItemStack itemStack)

@@ -156,7 +156,6 @@ namespace Vintagestory.GameContent
             slot.MarkDirty();
         }
 
-        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual MeshData GenMesh(ItemSlot slot, ITextureAtlasAPI targetAtlas, BlockPos forBlockPos = null) => MeshData.Box(Code.ToString(), 0, 0, 0, 1, 0.5f, 1);
         public virtual string GetMeshCacheKey(ItemSlot slot) => Code + "-" + string.Join(",", GetNonEmptyContents(api?.World, slot.Itemstack).Select(s => s.Collectible?.Code));
 
