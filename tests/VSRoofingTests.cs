@@ -43,14 +43,12 @@ namespace Tests
         {
             using var s = new HostSession(Mod);
             var frame = s.Run("place vsroofing:roof-north 0 1 0", "frame");
-            Assert.Contains("mesh 24 vertices, tinted, textures game:block/wood/debarked/oak, game:block/wood/debarked/oak", frame);
+            Assert.Contains("mesh 48 vertices, tinted, textures game:block/wood/debarked/oak, game:block/wood/debarked/oak", frame);
             // The material's wildcard texture is filled from its variant ({wood} = pine); it is new to the atlas, so the
-            // first mesh gets the unknown texture and the next one, after the roof changes, gets it.
+            // first mesh gets the unknown texture, and the roof is meshed again once the texture is in.
             frame = s.Run("give game:planks-pine 2", "use 0 1 0", "frame");
-            Assert.Contains("game:block/wood/planks/pine1, unknown", frame);
-            Assert.Contains("textures game:block/wood/debarked/oak, game:block/wood/debarked/oak, unknown, game:block/wood/planks/pine1", frame);
-            frame = s.Run("place vsroofing:roof-north 0 1 1", "frame");
-            Assert.Contains("game:block/wood/debarked/oak, game:block/wood/debarked/oak, game:block/wood/shingles/pine, game:block/wood/planks/pine1", frame);
+            Assert.Contains("textures color=unknown,snow1=game:block/transparent,straw=game:block/wood/planks/pine1", frame);
+            Assert.Contains("textures game:block/wood/debarked/oak, game:block/wood/debarked/oak, game:block/wood/shingles/pine, game:block/wood/planks/pine1, game:block/transparent", frame);
         }
 
         [Fact]
@@ -87,6 +85,15 @@ namespace Tests
             Assert.Contains("taken by item", s.Run("use 7 1 5"));
             Assert.Contains("game:firepit at 5, 1, 5 took 1 firewood", s.Run("use 5 1 5"));
             Assert.Equal(3, s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.StackSize);
+        }
+
+        [Fact]
+        public void ADaubedRoofShowsItsWattleFenceAndAPlantGrowsOnIt()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("place vsroofing:roof-north 0 1 0", "give game:planks-pine 2", "use 0 1 0", "give game:daub-raw 10", "slot 2", "give game:wattlefence-oak 2", "use 0 1 0");
+            Assert.Contains("client shape game:wattlefence-oak elements post+wattle textures wood=game:block/wood/debarked/oak", s.Run("frame"));
+            Assert.Contains("client shape game:flower-catmint-free elements stem+bloom textures flower=game:block/plant/flower", s.Run("slot 3", "give game:flower-catmint-free", "use 0 1 0", "frame"));
         }
     }
 }

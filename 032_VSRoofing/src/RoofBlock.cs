@@ -60,13 +60,20 @@ namespace VSRoofing
             JoinAround(world, pos);
         }
 
-        /// <summary>A held block fills the roof; a held wattle fence daubs it.</summary>
+        /// <summary>A held block fills the roof; a held wattle fence daubs it, and the roof keeps which fence.</summary>
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
             var be = world.BlockAccessor.GetBlockEntity<AutoRoofEntity>(blockSel.Position);
             var held = byPlayer.InventoryManager.ActiveHotbarSlot?.Itemstack?.Block;
             if (be == null || held == null) return false;
-            if (held.Code.Path.StartsWith("wattlefence")) return be.OnBlockWattleFenceInterraction(world, byPlayer);
+            if (held.Code.Path.StartsWith("wattlefence"))
+            {
+                var fence = be.WattleFence;
+                be.WattleFence = held.Code.ToString();
+                if (be.OnBlockWattleFenceInterraction(world, byPlayer)) return true;
+                be.WattleFence = fence;
+                return false;
+            }
             return be.OnAddFillInteraction(byPlayer, held);
         }
 
