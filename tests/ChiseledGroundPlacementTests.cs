@@ -183,11 +183,8 @@ namespace Tests
         {
             using var s = new HostSession(Mod);
             CarveHalf(s, "5 1 5", "up");
-            s.Run("give game:chest-east", "click right 5 1 5 up");
-            var capi = s.Host.Client;
-            // Nothing in the stand-in animates, so the renderer an animated block entity would make is made here.
-            capi.EventImpl.RegisterRenderer(new AnimatableRenderer(capi, new Vec3d(5.5, 2, 5.5), new Vintagestory.API.Client.MeshData()), Vintagestory.API.Client.EnumRenderStage.Opaque);
-            Assert.Contains("mesh 0 vertices at 5, 1, 5 (model at 5.5, 1.5, 5.5)", s.Run("frame"));
+            s.Run("give game:quern-granite", "click right 5 1 5 up");
+            Assert.Contains("AnimatableRenderer (Opaque): mesh 48 vertices at 5, 1, 5 (model at 5.5, 1.5, 5.5)", s.Run("frame"));
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace Host
             registry.BlockEntities["Firepit"] = typeof(BlockEntityFirepit);
             registry.BlockClasses["BlockBucket"] = typeof(BlockLiquidContainerBase);
             registry.BlockClasses["BlockMeal"] = typeof(BlockMeal);
+            registry.BlockEntities["Quern"] = typeof(BlockEntityQuern);
         }
     }
 }
