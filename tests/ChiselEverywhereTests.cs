@@ -174,5 +174,13 @@ namespace Tests
             Assert.True(ClientOverlays(again).Contains(new BlockPos(6, 1, 3)));
             Assert.Contains("ChiselOverlayRenderer (Opaque): mesh 48 vertices at 6, 1, 3", again.Run("frame"));
         }
+
+        [Fact]
+        public void AClickOnASideFaceAimsAtTheOverlay()
+        {
+            using var s = Start();
+            s.Run("look 6 1 3", ".chiseltest");
+            Assert.Contains("aim=hit pos=6, 1, 3", s.Run("click left 6 1 3 north 0.5 0.1", ".chiselaim"));
+        }
     }
 }
