@@ -182,5 +182,15 @@ namespace Tests
             s.Run("look 6 1 3", ".chiseltest");
             Assert.Contains("aim=hit pos=6, 1, 3", s.Run("click left 6 1 3 north 0.5 0.1", ".chiselaim"));
         }
+
+        [Fact]
+        public void TheAimRayStartsAtTheEyesOfThePlayerWhereHeStandsNow()
+        {
+            using var s = Start();
+            s.Run("look 6 1 3", ".chiseltest", "pos 9 1 3.5 90 0", "aim 6.5 1.1 3.5");
+            Assert.Contains("cam[snap]=9,2.6,3.5 dir=-0.857,-0.514,-0 aim=hit pos=6, 1, 3 hit=10, 2, 7", s.Run(".chiselaim"));
+            s.Run("pos 4 1 3.5 -90 0", "aim 6.5 1.1 3.5");
+            Assert.Contains("cam[snap]=4,2.6,3.5 dir=0.857,-0.514,-0 aim=hit pos=6, 1, 3 hit=5, 2, 7", s.Run(".chiselaim"));
+        }
     }
 }

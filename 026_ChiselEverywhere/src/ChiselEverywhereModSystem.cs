@@ -97,7 +97,7 @@ namespace ChiselEverywhere
                 return true;
             }
             if (ep == null) { cam = null; dir = null; return false; }
-            cam = ep.CameraPos.Clone();
+            cam = ep.CameraPos.Clone().Add(ep.LocalEyePos);
             Vec3f view = ep.Pos.GetViewVector();
             dir = new Vec3d(view.X, view.Y, view.Z);
             return true;

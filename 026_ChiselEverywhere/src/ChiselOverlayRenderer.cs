@@ -59,7 +59,7 @@ namespace ChiselEverywhere
             if (eplr == null) return;
             // The camera is captured before the empty check so the aim logic has a fresh camera
             // even when no overlays exist.
-            sys.CaptureCameraSnapshot(eplr.CameraPos.Clone(), eplr.Pos.GetViewVector());
+            sys.CaptureCameraSnapshot(eplr.CameraPos.Clone().Add(eplr.LocalEyePos), eplr.Pos.GetViewVector());
             if (sys.ClientOverlays.Count == 0) return;
             Vec3d cam = eplr.CameraPos;
             IRenderAPI rpi = capi.Render;

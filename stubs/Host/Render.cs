@@ -185,7 +185,7 @@ namespace Host
         public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50)
             => Call((host.Client.GuiImpl.TextTexture.Texts.TryGetValue(textTexture.TextureId, out var text) ? "text '" + text + "'" : "texture #" + textTexture.TextureId)
                 + " at " + F(posX) + ", " + F(posY));
-        public float[] CameraMatrixOriginf => new Matrixf().Values;
+        public float[] CameraMatrixOriginf => CameraMatrixOrigin.Select(v => (float)v).ToArray();
         public float[] CurrentProjectionMatrix => new Matrixf().Values;
 
         /// <summary>Uploads what a Cairo surface holds: the texture gets an id on first upload and the surface's size.</summary>
@@ -306,12 +306,16 @@ namespace Host
             }
         }
 
-        /// <summary>The camera at the origin, turned toward the block the player looks at (else north).</summary>
+        /// <summary>
+        /// The view from the player's eyes, LocalEyePos above CameraPos (the origin of camera-relative places), turned toward
+        /// the block the player looks at (else north).
+        /// </summary>
         public double[] CameraMatrixOrigin
         {
             get
             {
-                var eye = host.Client.Player.Entity.CameraPos;
+                var lift = host.Client.Player.Entity.LocalEyePos;
+                var eye = CameraPos.Add(lift.X, lift.Y, lift.Z);
                 var sel = host.Client.Player.CurrentBlockSelection?.Position;
                 var f = sel == null ? new Vec3d(0, 0, -1) : new Vec3d(sel.X + 0.5, sel.Y + 0.5, sel.Z + 0.5).Sub(eye);
                 Normalize(f);
@@ -319,7 +323,8 @@ namespace Host
                 if (r.LengthSq() < 1e-9) r = new Vec3d(1, 0, 0);
                 Normalize(r);
                 var u = new Vec3d(r.Y * f.Z - r.Z * f.Y, r.Z * f.X - r.X * f.Z, r.X * f.Y - r.Y * f.X);
-                return new double[] { r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, 0, 0, 0, 1 };
+                double Dot(Vec3d a) => a.X * lift.X + a.Y * lift.Y + a.Z * lift.Z;
+                return new double[] { r.X, u.X, -f.X, 0, r.Y, u.Y, -f.Y, 0, r.Z, u.Z, -f.Z, 0, -Dot(r), -Dot(u), Dot(f), 1 };
             }
         }
 

@@ -21,7 +21,9 @@ namespace Host
             {
                 Print("[exception] " + (e is System.Reflection.TargetInvocationException t ? t.InnerException : e));
             }
-            if (!Quit) Sync();
+            if (Quit) return;
+            Sync();
+            QuietFrame();
         }
 
         void RunVerb(string line)

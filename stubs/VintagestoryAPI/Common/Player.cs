@@ -74,8 +74,8 @@ namespace Vintagestory.API.Common
                     if (!handler(slot)) return;
         }
 
-        /// <summary>Where the camera is: at the player's eyes, LocalEyePos above the feet.</summary>
-        public Vec3d CameraPos => Pos.XYZ.Add(LocalEyePos.X, LocalEyePos.Y, LocalEyePos.Z);
+        /// <summary>The origin of camera-relative places: the player's position; the eyes are LocalEyePos above it.</summary>
+        public Vec3d CameraPos => Pos.XYZ;
         public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
         public event System.Action OnFootStep;
         /// <summary>Called with the vertical speed when the player lands.</summary>
