@@ -614,6 +614,17 @@ namespace Tests
         }
 
         [Fact]
+        public void RainbowDyeTakesTheColourOfTheMomentItHits()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "tick 11.8");
+            var clay = Drop(s, "game:clay-blue", -4);
+            // It hits at tick 244: orange (255, 180, 52), at a brightness above 1.
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:dye_item", "descriptor:color.rainbow"), "tick 3");
+            Assert.Equal("game:clay-red", clay.Itemstack.Collectible.Code.ToString());
+        }
+
+        [Fact]
         public void PiercingProjectileHitsSeveralCreaturesInALine()
         {
             using var s = new HostSession(FreshData(), Mod);

@@ -71,7 +71,7 @@ public readonly record struct ProjectileColorProfile(
         // Hue has a 40-tick period; the other two channels oscillate over 31 and 23 ticks.
         float brightness = (tick % 31f) / 93f + 3f / 4f;
         float saturation = (tick % 23f) / (23f * 2f) + 1f / 2f;
-        return HsbToRgb(tick % 40f / 40f, brightness, saturation);
+        return HsbToRgb(tick % 40f / 40f, saturation, brightness);
     }
 
     private static int ResolveAnimatedPalette(float tick, IReadOnlyList<int> frames)
@@ -123,7 +123,7 @@ public readonly record struct ProjectileColorProfile(
     }
 
     /// <summary>
-    /// Rounds to nearest. This assumes value is in [0,1].
+    /// Rounds to nearest. Values outside [0,1] are clamped first, so a brightness above 1 gives 255.
     /// </summary>
-    private static int ToByte(float value) => (int)(value * 255f + 0.5f);
+    private static int ToByte(float value) => (int)(Math.Clamp(value, 0f, 1f) * 255f + 0.5f);
 }
