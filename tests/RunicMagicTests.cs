@@ -105,6 +105,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AdminBindingsRefuseWordsThePlayerDoesNotKnow()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var heal = Spell("subject:self", "action:heal");
+            Assert.Contains("[error] The spell uses words you do not know.", s.Run("/runicadmin bindspell player_parchment " + heal));
+            Assert.Contains("[error] The inscription uses words you do not know.", s.Run("give game:paper-parchment", "/runicadmin inscribeparchment " + heal));
+            Assert.Equal(0, Bindings());
+        }
+
+        [Fact]
         public void AdminCommandsNeedControlServer()
         {
             using var s = new HostSession(FreshData(), Mod);
