@@ -93,10 +93,12 @@ namespace Tests
         {
             using var s = new HostSession("012_bulkquicklime");
             s.Run("place game:beehivekiln 5 1 5", "place bulkquicklime:limepile 5 2 5", "give game:crushed-quartz 4", "shift on", "use 5 2 5", "use 5 2 5", "use 5 1 5", "shift off", "use 5 1 5");
+            Assert.Contains("client shape limepile elements layer textures all=game:item/resource/crushed-quartz", s.Run("frame"));
             Assert.Contains("[bulkquicklime] Item 'game:crushed-quartz' is beehive-kiln cookable but has no resolvable output", s.Run("hours 10 once", "tick 1"));
             Assert.Contains("Contents: 4x Crushed quartz", Info(s, 5, 2, 5));
             s.Run("shift on", "use 5 1 5", "shift off", "tick 1");
-            Assert.Contains("Contents: 4x game:block-glass-plain", Info(s, 5, 2, 5));
+            Assert.Contains("Contents: 4x Plain glass", Info(s, 5, 2, 5));
+            Assert.Contains("client shape limepile elements layer textures all=game:block/glass/plain", s.Run("frame"));
         }
     }
 }
