@@ -131,7 +131,9 @@ namespace Tests
             using var s = LitStoveWithPot();
             s.Run(Repeat("use " + Pot, 10));
             s.Run("tick 60", "slot 4", "give game:vegetable-carrot 1", "use " + Pot);
-            Assert.Contains("[frame] eternalstewpotlid: mesh eternalstew:eternalstewpot (24 vertices) from 3.16, 2.56, 3.16 to 3.84, 2.63, 3.84", s.Run("frame"));
+            var lid = s.Run("frame");
+            Assert.Contains("[frame] eternalstewpotlid: mesh eternalstew:eternalstewpot (24 vertices) from 3.16, 2.56, 3.16 to 3.84, 2.63, 3.84", lid);
+            Assert.Contains("[render] quad with texture #" + s.Host.Client.BlockTextureAtlas.AtlasTextures[0].TextureId + " at world 3,2,3", lid);
             var dialog = s.Run("slot 6", "use " + Pot, "frame");
             Assert.Contains("[frame] dialog eternalstewinfo: Eternal stew pot | State: raw", dialog);
             Assert.Contains("[particles] client", dialog);

@@ -5,7 +5,8 @@ using Vintagestory.API.MathTools;
 namespace EternalStew;
 
 /// <summary>
-/// Draws the pot's lid at the pot each frame while the pot shows it (raw or simmering contents).
+/// Draws the pot's lid at the pot each frame, with the block atlas bound, while the pot shows it (raw or simmering
+/// contents).
 /// </summary>
 public class EternalStewPotRenderer : IRenderer, IDisposable
 {
@@ -34,6 +35,8 @@ public class EternalStewPotRenderer : IRenderer, IDisposable
 
         Vec3d camPos = capi.Render.CameraPos;
         IStandardShaderProgram prog = capi.Render.PreparedStandardShader(pot.Pos.X, pot.Pos.Y, pot.Pos.Z);
+        // The lid mesh takes its texture from the block atlas.
+        prog.Tex2D = capi.BlockTextureAtlas.AtlasTextures[0].TextureId;
         prog.ModelMatrix = new Matrixf().Translate(pot.Pos.X - camPos.X, pot.Pos.Y - camPos.Y, pot.Pos.Z - camPos.Z).Values;
         prog.ViewMatrix = capi.Render.CameraMatrixOriginf;
         prog.ProjectionMatrix = capi.Render.CurrentProjectionMatrix;
