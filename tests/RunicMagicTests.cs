@@ -105,6 +105,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AdminBindingsRefuseWordsThePlayerDoesNotKnow()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            var heal = Spell("subject:self", "action:heal");
+            Assert.Contains("[error] The spell uses words you do not know.", s.Run("/runicadmin bindspell player_parchment " + heal));
+            Assert.Contains("[error] The inscription uses words you do not know.", s.Run("give game:paper-parchment", "/runicadmin inscribeparchment " + heal));
+            Assert.Equal(0, Bindings());
+        }
+
+        [Fact]
         public void AdminCommandsNeedControlServer()
         {
             using var s = new HostSession(FreshData(), Mod);
@@ -611,6 +621,17 @@ namespace Tests
             knife.Itemstack.Collectible.SetDurability(knife.Itemstack, 50);
             s.Run("aim 0.5 1.2 6", ".runiccast " + Spell("subject:projectile", "action:mend_item"), "tick 3");
             Assert.Equal(75, knife.Itemstack.Collectible.GetRemainingDurability(knife.Itemstack));
+        }
+
+        [Fact]
+        public void RainbowDyeTakesTheColourOfTheMomentItHits()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Run("/runicadmin discoverall", "tick 11.8");
+            var clay = Drop(s, "game:clay-blue", -4);
+            // It hits at tick 244: orange (255, 180, 52), at a brightness above 1.
+            s.Run("aim 0.5 1.2 -4", ".runiccast " + Spell("subject:projectile", "action:dye_item", "descriptor:color.rainbow"), "tick 3");
+            Assert.Equal("game:clay-red", clay.Itemstack.Collectible.Code.ToString());
         }
 
         [Fact]
