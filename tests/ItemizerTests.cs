@@ -109,7 +109,7 @@ namespace Tests
         public void AJoinedPlayerMayNotRenameAStackSomeoneElseLocked()
         {
             using var s = new HostSession("024_itemizer");
-            s.Run("give game:stick", "/itemizer lock", "place game:crate 3 1 3", "use 3 1 3", "join Bob", "as Bob use 3 1 3");
+            s.Run("give game:stick", "/itemizer lock", "drop", "join Bob", "as Bob tick 1");
             Assert.Contains("[error] [Itemizer] This item has been locked by Player.", s.Run("as Bob /itemizer name Mine"));
             var bob = s.Host.Server.WorldImpl.OtherPlayers.Single();
             Assert.False(bob.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.HasAttribute("itemizerName"));

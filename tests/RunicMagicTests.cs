@@ -551,30 +551,34 @@ namespace Tests
             Assert.Equal("Player", Stacks(s).Single(stack => stack.Attributes.HasAttribute("transcribedby")).Attributes.GetString("transcribedby"));
         }
 
+        /// <summary>Signs a parchment as the lesson of the heal rune.</summary>
+        static string SignRuneLesson(HostSession s)
+        {
+            string lesson = Token("other:rune_lesson");
+            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
+            return s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
+        }
+
         [Fact]
         public void RuneLessonParchmentIsSignedFromTheLessonSentence()
         {
             using var s = new HostSession(FreshData(), Mod);
-            string lesson = Token("other:rune_lesson");
-            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
-            var signed = s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
-            Assert.Contains("The rune lesson for " + Token("action:heal") + " is sealed.", signed);
+            Assert.Contains("The rune lesson for " + Token("action:heal") + " is sealed.", SignRuneLesson(s));
             Assert.Equal(1, Held(s).Attributes.GetInt("runicmagic:schemaVersion"));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:instanceId"));
         }
 
         [Fact]
-        public void ShiftRightClickARuneLessonTeachesItsRuneAndIsConsumed()
+        public void APlayerWhoPicksUpARuneLessonLearnsItsRuneByShiftRightClick()
         {
             using var s = new HostSession(FreshData(), Mod);
-            string lesson = Token("other:rune_lesson");
-            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
-            s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
-            // The reader is a character that has not met the taught rune yet.
-            Runtime("CharacterKnowledge").GetOrCreate(global::Host.GameHost.PlayerUid).EncounteredComponents.Remove("action:heal");
-            Assert.Contains("You learn the rune; the lesson is used up.", s.Run("shift on", "hold 0.2"));
-            Assert.True(Encountered("action:heal"));
-            Assert.Null(Held(s));
+            SignRuneLesson(s);
+            s.Run("drop", "join Bob", "as Bob tick 1");
+            var bob = s.Host.Server.WorldImpl.OtherPlayers.Single();
+            Assert.False((bool)Runtime("CharacterKnowledge").HasEncountered(bob.PlayerUID, "action:heal"));
+            Assert.Contains("You learn the rune; the lesson is used up.", s.Run("as Bob shift on", "as Bob hold 0.2"));
+            Assert.True((bool)Runtime("CharacterKnowledge").HasEncountered(bob.PlayerUID, "action:heal"));
+            Assert.True(bob.InventoryManager.ActiveHotbarSlot.Empty);
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 // Stand-in for the engine's entity handling: entities spawned on the server get a copy on the client (with the
 // same id), entity types come from entities/ JSON (code, class, tags, behaviors for both sides or under
 // client/server), with the "add" operations of the mods' patches/ assets applied (and, for the types written as
-// entitytypes/ with per-side behaviors, from there); every live server entity ticks as game time passes; the player
+// entitytypes/ with per-side behaviors, from there); every live server entity ticks as game time passes; each player
 // collects what lies near, and the player's aim and right-click on entities. Watched attributes marked dirty on the
 // server reach the client copy, whose listeners are told.
 using Newtonsoft.Json.Linq;
@@ -214,10 +214,10 @@ namespace Host
     {
         public ItemStack ToClientStack(ItemStack stack) => ToClient(stack);
 
-        /// <summary>The player collects items near by, as the game's player does; server entities tick with the game.</summary>
+        /// <summary>Each player who joins collects items near by, as the game's player does; server entities tick with the game.</summary>
         void StartEntities()
         {
-            Server.Player.Entity.AddBehavior(new EntityBehaviorCollectEntities(Server.Player.Entity));
+            Server.EventImpl.PlayerJoin += player => player.Entity.AddBehavior(new EntityBehaviorCollectEntities(player.Entity));
             Server.Event.RegisterGameTickListener(dt =>
             {
                 Server.Player.Entity.OnGameTick(dt);
