@@ -507,7 +507,8 @@ namespace Tests
             s.Run("give runicmagic:research-journal");
             var frame = s.Run("hold 0.2", "tick 0.2", "frame");
             Assert.Contains("dropdown [" + Token("action:heal"), frame.Replace(Token("subject:self") + ", ", ""));
-            Assert.Contains("text area \"cuts\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cuts", "frame"));
+            Assert.Contains("text area \"cures\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cures", "frame"));
+            Assert.Single(s.Host.Client.GuiImpl.OpenedGuis);
             s.Run("gui interpretation mends wounds");
             Thread.Sleep(200);
             s.Run(GuiFrame.ClickOn(frame, "button \"Save\""), "tick 0.2");

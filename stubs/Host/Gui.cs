@@ -113,7 +113,7 @@ namespace Host
             else hotkey.Handler?.Invoke(hotkey.CurrentMapping);
         }
 
-        /// <summary>Types text: each character goes to the open dialogs, then fires the hotkeys bound to its letter.</summary>
+        /// <summary>Types text: each character goes to the open dialogs; when none takes it, it fires the hotkeys bound to its letter.</summary>
         public void Type(string text)
         {
             foreach (char c in text)
@@ -124,7 +124,7 @@ namespace Host
                     dialog.OnKeyPress(args);
                     if (args.Handled) break;
                 }
-                foreach (var hotkey in HotKeys.Values.Where(h => h.CurrentMapping.KeyCode == args.KeyCode && args.KeyCode != 0 && !h.CurrentMapping.Ctrl && !h.CurrentMapping.Alt).ToList())
+                foreach (var hotkey in HotKeys.Values.Where(h => !args.Handled && h.CurrentMapping.KeyCode == args.KeyCode && args.KeyCode != 0 && !h.CurrentMapping.Ctrl && !h.CurrentMapping.Alt).ToList())
                     TriggerHotKey(hotkey.Code);
             }
         }
