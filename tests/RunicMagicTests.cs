@@ -393,7 +393,7 @@ namespace Tests
             s.Run("/runicadmin discoverall", "give game:book-normal", "book edit");
             Assert.Contains("Hold a writing tool in your left hand to sign the spellbook.", s.Run(sign));
             Assert.Null(Held(s).Attributes.GetString("signedby"));
-            Assert.Contains("The book is bound with 2 spells.", s.Run("book tool game:inkandquill", "book edit", sign));
+            Assert.Contains("The book is bound with 2 spells.", s.Run("slot 2", "give game:inkandquill", "click hotbar 1", "click hotbar 11", "slot 1", "book edit", sign));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:spellbookBindingId"));
             Assert.Contains("2 spells", s.Run("inv"));
             var clientSlot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
