@@ -174,7 +174,7 @@ namespace Tests
             try
             {
                 host.Execute("place game:soil-medium-normal 200 0 0");
-                host.Execute("walk 200 1 0");
+                host.Execute("tp 200.5 1 0.5");
                 host.Execute("tick 3.5");
                 var grid = output.ToString();
                 Assert.Contains("[Footprints Debug] ===== GRID LEGEND =====", grid);

@@ -810,11 +810,11 @@ namespace Tests
             Assert.Contains("Integrity healthy", s.Run("/runicadmin validate"));
         }
 
-        static double Moved(HostSession s)
+        /// <summary>The game seconds the player takes to walk three blocks on along x; 0 when it stops on the way.</summary>
+        static double WalkTime(HostSession s)
         {
-            double from = s.Host.Client.Player.Entity.Pos.X;
-            s.Run("motion 0.1 0 0", "tick 1");
-            return s.Host.Client.Player.Entity.Pos.X - from;
+            var walked = Regex.Match(s.Run($"walk {(int)s.Host.Client.Player.Entity.Pos.X + 3} 1 0"), @"Walked to .* in ([\d.]+) s");
+            return walked.Success ? double.Parse(walked.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
         }
 
         [Fact]
@@ -822,12 +822,12 @@ namespace Tests
         {
             using var s = new HostSession(FreshData(), Mod);
             s.Run("/runicadmin discoverall");
-            double free = Moved(s);
+            double free = WalkTime(s);
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:root")));
-            Assert.Equal(0, Moved(s));
+            Assert.Equal(0, WalkTime(s));
             s.Run("tick 30");
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:harm", "descriptor:element.cold")));
-            Assert.InRange(Moved(s), 0.01, free * 0.9);
+            Assert.True(WalkTime(s) > free * 1.1);
         }
     }
 }

@@ -908,32 +908,37 @@ namespace Host
             Print("Set " + key + (value != null ? " to " + value : ""));
         }
 
-        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player walks on the ground in a straight line to the block, a foot step each block.</summary>
+        const double WalkSpeed = 0.1;   // the motion walking gives the player, blocks per physics tick
+
+        /// <summary>walk &lt;x&gt; &lt;y&gt; &lt;z&gt;: the player walks in a straight line to the block, moved by the physics as `motion` and `tick`
+        /// move it (its walk speed multiplier, and what stops its motion, act on it), a foot step each block; it stops where it gets no farther.</summary>
         void WalkPlayer(BlockPos to)
         {
             var target = new Vec3d(to.X + 0.5, to.Y, to.Z + 0.5);
-            var entities = new[] { (EntityPlayer)Server.Player.Entity, Client.Player.Entity };
-            var from = entities[1].Pos.XYZ;
-            double length = from.DistanceTo(target), sinceStep = 0;
-            float yaw = (float)Math.Atan2(target.X - from.X, target.Z - from.Z);
+            var entity = Client.Player.Entity;
+            var from = entity.Pos.XYZ;
+            double length = Math.Sqrt((target.X - from.X) * (target.X - from.X) + (target.Z - from.Z) * (target.Z - from.Z)), done = 0;
             int steps = 0;
-            for (double done = 0; done < length;)
+            long started = ElapsedMilliseconds;
+            while (length - done > 0.01)
             {
-                double step = Math.Min(0.1, length - done);
-                done += step;
-                sinceStep += step;
-                foreach (var e in entities)
+                double dx = target.X - entity.Pos.X, dz = target.Z - entity.Pos.Z, left = Math.Sqrt(dx * dx + dz * dz);
+                // A tick of 50 ms is three physics ticks, the ground's friction taking its share of the motion after each: at most what is left.
+                double speed = Math.Min(WalkSpeed, left / (1 + GroundFriction + GroundFriction * GroundFriction));
+                foreach (var e in new[] { entity, Server.Player.Entity })
                 {
-                    e.OnGround = true;
-                    e.Pos.Yaw = e.ServerPos.Yaw = yaw;
-                    e.Pos.Motion.Set((target.X - from.X) / length * 0.1, 0, (target.Z - from.Z) / length * 0.1);
-                    e.Pos.SetPos(from.X + (target.X - from.X) * done / length, target.Y, from.Z + (target.Z - from.Z) * done / length);
-                    e.ServerPos.SetPos(e.Pos.X, e.Pos.Y, e.Pos.Z);
+                    e.Pos.Yaw = e.ServerPos.Yaw = (float)Math.Atan2(dx, dz);
+                    e.Pos.Motion.Set(dx / left * speed, e.Pos.Motion.Y, dz / left * speed);
                 }
-                if (sinceStep >= 1 - 1e-9) { sinceStep = 0; steps++; entities[1].TriggerFootStep(); }
+                AdvanceTime(50);
+                double now = ((entity.Pos.X - from.X) * (target.X - from.X) + (entity.Pos.Z - from.Z) * (target.Z - from.Z)) / length;
+                if (now - done < 1e-4) break;
+                done = now;
+                for (; steps < Math.Floor(Math.Min(done, length) + 0.01); steps++) entity.TriggerFootStep();
             }
-            foreach (var e in entities) e.Pos.Motion.Set(0, 0, 0);
-            Print("Walked to " + to + ", " + steps + " steps");
+            foreach (var e in new[] { entity, Server.Player.Entity }) e.Pos.Motion.Set(0, 0, 0);
+            Print((length - done > 0.01 ? "Stopped at " + entity.Pos.AsBlockPos : "Walked to " + to) + ", " + steps + " steps in "
+                + ((ElapsedMilliseconds - started) / 1000.0).ToString("0.##", CultureInfo.InvariantCulture) + " s");
         }
 
         /// <summary>land &lt;speed&gt;: the player lands on the ground falling at that speed (blocks a tick).</summary>
