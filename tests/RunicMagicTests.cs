@@ -744,7 +744,9 @@ namespace Tests
             using var s = new HostSession(FreshData(), Mod);
             long player = global::Host.GameHost.PlayerEntityId;
             s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
-            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1")));
+            var cast = s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1"));
+            Assert.Contains("The spell is cast", cast);
+            Assert.Matches(@"game:sheep #1 takes \S+ \w+ damage from game:player #\d+, tier 2", cast);
             Assert.Equal(13.5f, Health(s, player));
             Assert.Equal(15, Health(s, 1));
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:drain")));

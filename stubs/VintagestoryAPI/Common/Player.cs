@@ -164,7 +164,7 @@ namespace Vintagestory.API.Common.Entities
         {
             if (!Alive) return false;
             foreach (var behavior in Behaviors.ToArray()) behavior.OnEntityReceiveDamage(damageSource, ref damage);
-            World?.Logger.Notification("{0} takes {1} {2} damage from {3}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString());
+            World?.Logger.Notification("{0} takes {1} {2} damage from {3}, tier {4}", this is EntityPlayer player ? player.Player?.PlayerName ?? Code.ToString() : ToString(), damage, damageSource.Type, damageSource.GetCauseEntity()?.ToString() ?? damageSource.Source.ToString(), damageSource.DamageTier);
             return damage > 0;
         }
 
