@@ -217,7 +217,8 @@ namespace Tests
             using (var s = new HostSession(data, Mod))
             {
                 CarveHalf(s, "5 1 5", "up");
-                s.Run("give game:chest-east", "click right 5 1 5 up", "quit");
+                CarveHalf(s, "8 1 8", "up");
+                s.Run("give game:chest-east", "click right 5 1 5 up", "give game:ingot-copper 4", "shift on", "click right 8 1 8 up", "quit");
             }
             using var again = new HostSession(data, Mod);
             Assert.Contains("Selection boxes of game:chest-east at 5, 2, 5: 0,-0.5,0 -> 1,0.5,1", again.Run("boxes 5 2 5"));

@@ -126,15 +126,16 @@ namespace Host
 
         /// <summary>
         /// Brings the saved world back on the server: chunk mod data, every block, then each block entity read from its tree before it
-        /// is initialized (it is not placed again). The client gets the blocks and block entity trees, then each chunk column loads
-        /// (as "chunk load" does: the server's event, and the client's chunks newly loaded with their mod data).
+        /// is initialized (it is not placed again). The client gets the chunks' mod data (as the game sends a chunk with its data), the
+        /// blocks and block entity trees, then each chunk column loads (as "chunk load" does: the server's event, and the client's chunks
+        /// newly loaded with their mod data).
         /// </summary>
         void RestoreWorld()
         {
             var world = Server.WorldImpl;
             var chunks = Save.ChunkModdata.Select(c => (at: c.Key.Split(',').Select(int.Parse).ToArray(), data: c.Value)).Select(c => (pos: new Vec3i(c.at[0], c.at[1], c.at[2]), c.data)).ToList();
             foreach (var (pos, data) in chunks)
-                foreach (var (key, value) in data) world.GetWorldChunk(pos).ModData[key] = value;
+                foreach (var (key, value) in data) world.GetWorldChunk(pos).ModData[key] = Client.WorldImpl.GetWorldChunk(pos).ModData[key] = value;
             var codes = world.BlockList.Where(b => b.Code != null).GroupBy(b => b.Code.ToString()).ToDictionary(g => g.Key, g => g.First());
             var placed = Save.Blocks.Where(b => codes.ContainsKey(b.Code)).Select(b => (pos: new BlockPos(b.X, b.Y, b.Z), block: codes[b.Code], b.Tree)).ToList();
             foreach (var (pos, block, _) in placed) world.LoadBlock(block.BlockId, pos);
