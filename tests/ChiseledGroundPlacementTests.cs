@@ -128,6 +128,7 @@ namespace Tests
             s.Run("break 5 2 5");
             Assert.Contains("Selection boxes of game:air", s.Run("boxes 5 2 5"));
             Assert.DoesNotContain("above", s.Run("boxes 5 1 5"));
+            Assert.Contains("Selection boxes of game:planks-oak at 5, 2, 5: 0,0,0 -> 1,1,1", s.Run("place game:planks-oak 5 2 5", "boxes 5 2 5"));
         }
 
         [Fact]

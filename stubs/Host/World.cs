@@ -98,13 +98,13 @@ namespace Host
         public int GetBlockId(BlockPos pos) => blocks.GetValueOrDefault(pos);
         public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
 
-        /// <summary>Removes the old block, sets the new one and, on the server, places it and mirrors it to the client.</summary>
+        /// <summary>Sets the new block, removes the old one and, on the server, places the new one and mirrors it to the client.</summary>
         public void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack)
         {
             pos = pos.Copy();
             var old = GetBlock(pos);
-            if (old.BlockId != 0) old.OnBlockRemoved(this, pos);
             if (blockId == 0) blocks.Remove(pos); else blocks[pos] = blockId;
+            if (old.BlockId != 0) old.OnBlockRemoved(this, pos);
             if (blockId != 0) GetBlock(blockId).OnBlockPlaced(this, pos, byItemstack);
             if (IsServer) Host.MirrorBlock(pos, blockId);
             if (IsServer) TriggerNeighbourBlockUpdate(pos);
