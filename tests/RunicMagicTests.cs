@@ -403,7 +403,7 @@ namespace Tests
             s.Run("/runicadmin discoverall", "give game:book-normal", "book edit");
             Assert.Contains("Hold a writing tool in your left hand to sign the spellbook.", s.Run(sign));
             Assert.Null(Held(s).Attributes.GetString("signedby"));
-            Assert.Contains("The book is bound with 2 spells.", s.Run("book tool game:inkandquill", "book edit", sign));
+            Assert.Contains("The book is bound with 2 spells.", s.Run("slot 2", "give game:inkandquill", "click hotbar 1", "click hotbar 11", "slot 1", "book edit", sign));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:spellbookBindingId"));
             Assert.Contains("2 spells", s.Run("inv"));
             var clientSlot = s.Host.Client.Player.InventoryManager.ActiveHotbarSlot;
@@ -517,7 +517,8 @@ namespace Tests
             s.Run("give runicmagic:research-journal");
             var frame = s.Run("hold 0.2", "tick 0.2", "frame");
             Assert.Contains("dropdown [" + Token("action:heal"), frame.Replace(Token("subject:self") + ", ", ""));
-            Assert.Contains("text area \"cuts\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cuts", "frame"));
+            Assert.Contains("text area \"cures\"", s.Run(GuiFrame.ClickOn(frame, "text area"), "type cures", "frame"));
+            Assert.Single(s.Host.Client.GuiImpl.OpenedGuis);
             s.Run("gui interpretation mends wounds");
             Thread.Sleep(200);
             s.Run(GuiFrame.ClickOn(frame, "button \"Save\""), "tick 0.2");
@@ -561,30 +562,34 @@ namespace Tests
             Assert.Equal("Player", Stacks(s).Single(stack => stack.Attributes.HasAttribute("transcribedby")).Attributes.GetString("transcribedby"));
         }
 
+        /// <summary>Signs a parchment as the lesson of the heal rune.</summary>
+        static string SignRuneLesson(HostSession s)
+        {
+            string lesson = Token("other:rune_lesson");
+            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
+            return s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
+        }
+
         [Fact]
         public void RuneLessonParchmentIsSignedFromTheLessonSentence()
         {
             using var s = new HostSession(FreshData(), Mod);
-            string lesson = Token("other:rune_lesson");
-            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
-            var signed = s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
-            Assert.Contains("The rune lesson for " + Token("action:heal") + " is sealed.", signed);
+            Assert.Contains("The rune lesson for " + Token("action:heal") + " is sealed.", SignRuneLesson(s));
             Assert.Equal(1, Held(s).Attributes.GetInt("runicmagic:schemaVersion"));
             Assert.NotNull(Held(s).Attributes.GetString("runicmagic:instanceId"));
         }
 
         [Fact]
-        public void ShiftRightClickARuneLessonTeachesItsRuneAndIsConsumed()
+        public void APlayerWhoPicksUpARuneLessonLearnsItsRuneByShiftRightClick()
         {
             using var s = new HostSession(FreshData(), Mod);
-            string lesson = Token("other:rune_lesson");
-            s.Run("/runicadmin discoverall", "give game:paper-parchment", "book tool game:inkandquill", "book edit");
-            s.Run("book sign " + Token("other:rune_lesson_container") + " | " + lesson + " " + Token("action:heal") + " " + lesson);
-            // The reader is a character that has not met the taught rune yet.
-            Runtime("CharacterKnowledge").GetOrCreate(global::Host.GameHost.PlayerUid).EncounteredComponents.Remove("action:heal");
-            Assert.Contains("You learn the rune; the lesson is used up.", s.Run("shift on", "hold 0.2"));
-            Assert.True(Encountered("action:heal"));
-            Assert.Null(Held(s));
+            SignRuneLesson(s);
+            s.Run("drop", "join Bob", "as Bob tick 1");
+            var bob = s.Host.Server.WorldImpl.OtherPlayers.Single();
+            Assert.False((bool)Runtime("CharacterKnowledge").HasEncountered(bob.PlayerUID, "action:heal"));
+            Assert.Contains("You learn the rune; the lesson is used up.", s.Run("as Bob shift on", "as Bob hold 0.2"));
+            Assert.True((bool)Runtime("CharacterKnowledge").HasEncountered(bob.PlayerUID, "action:heal"));
+            Assert.True(bob.InventoryManager.ActiveHotbarSlot.Empty);
         }
 
         [Fact]
@@ -760,7 +765,9 @@ namespace Tests
             using var s = new HostSession(FreshData(), Mod);
             long player = global::Host.GameHost.PlayerEntityId;
             s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
-            Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1")));
+            var cast = s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:power.blood", "descriptor:damage_tier.plus1"));
+            Assert.Contains("The spell is cast", cast);
+            Assert.Matches(@"game:sheep #1 takes \S+ \w+ damage from game:player #\d+, tier 2", cast);
             Assert.Equal(13.5f, Health(s, player));
             Assert.Equal(15, Health(s, 1));
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:touch", "action:harm", "descriptor:drain")));
@@ -826,11 +833,11 @@ namespace Tests
             Assert.Contains("Integrity healthy", s.Run("/runicadmin validate"));
         }
 
-        static double Moved(HostSession s)
+        /// <summary>The game seconds the player takes to walk three blocks on along x; 0 when it stops on the way.</summary>
+        static double WalkTime(HostSession s)
         {
-            double from = s.Host.Client.Player.Entity.Pos.X;
-            s.Run("motion 0.1 0 0", "tick 1");
-            return s.Host.Client.Player.Entity.Pos.X - from;
+            var walked = Regex.Match(s.Run($"walk {(int)s.Host.Client.Player.Entity.Pos.X + 3} 1 0"), @"Walked to .* in ([\d.]+) s");
+            return walked.Success ? double.Parse(walked.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
         }
 
         [Fact]
@@ -838,12 +845,12 @@ namespace Tests
         {
             using var s = new HostSession(FreshData(), Mod);
             s.Run("/runicadmin discoverall");
-            double free = Moved(s);
+            double free = WalkTime(s);
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:root")));
-            Assert.Equal(0, Moved(s));
+            Assert.Equal(0, WalkTime(s));
             s.Run("tick 30");
             Assert.Contains("The spell is cast", s.Run(".runiccast " + Spell("subject:self", "action:harm", "descriptor:element.cold")));
-            Assert.InRange(Moved(s), 0.01, free * 0.9);
+            Assert.True(WalkTime(s) > free * 1.1);
         }
     }
 }
