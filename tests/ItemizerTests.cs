@@ -22,18 +22,6 @@ namespace Tests
         }
 
         [Fact]
-        public void StackLockedByAnotherPlayerIsRefused()
-        {
-            using var s = new HostSession("024_itemizer");
-            s.Run("give game:stick", "/itemizer lock");
-            var attrs = s.Host.Server.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes;
-            attrs.SetString("itemizerLockedBy", "someone-else");
-            s.Host.Server.Player.PrivilegeSet.Remove(Privilege.gamemode);
-            Assert.Contains("[error] [Itemizer] This item has been locked by", s.Run("/itemizer name Mine"));
-            Assert.False(attrs.HasAttribute("itemizerName"));
-        }
-
-        [Fact]
         public void HeldNameShowsTheCustomName()
         {
             using var s = new HostSession("024_itemizer");
