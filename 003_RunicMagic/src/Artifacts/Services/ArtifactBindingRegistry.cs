@@ -60,7 +60,7 @@ public sealed partial class ArtifactBindingRegistry
             definitionId,
             discoveryTier,
             creatorCharacterId,
-            false,
+            kind == ArtifactBindingKind.RuneLesson,
             out binding);
 
     public bool TryAdd(
