@@ -21,8 +21,8 @@ internal sealed class CastCostStateService
     {
         if (!context.TryGetPlayer(request.CharacterId, out var player))
             return new CastCostCheckpoint(null, null, 0, 0);
-        var hunger = player.Entity.GetBehavior<EntityBehaviorHunger>();
-        var health = player.Entity.GetBehavior<EntityBehaviorHealth>();
+        var hunger = player.Entity?.GetBehavior<EntityBehaviorHunger>();
+        var health = player.Entity?.GetBehavior<EntityBehaviorHealth>();
         var entity = player.Entity;
         // Exhaustion is read only when an entity exists; otherwise it is recorded as zero stacks
         // and zero progress.
