@@ -433,8 +433,9 @@ internal sealed class CastEffectService : IDisposable
 
     public bool ApplyStun(string characterId, long targetEntityId, int durationMilliseconds)
     {
-        if (durationMilliseconds <= 0 || context.TryGetPlayer(characterId, out _) is not true ||
-            api.World.GetEntityById(targetEntityId) is not EntityAgent target) return false;
+        if (durationMilliseconds <= 0 || context.TryGetPlayer(characterId, out var player) is not true ||
+            api.World.GetEntityById(targetEntityId) is not EntityAgent target ||
+            combatRules.CanHarm(player, target) is not true) return false;
         // If this bolt is fatal, the entity may already be removed. The hit
         // has still succeeded, but a corpse must not regain activation.
         if (target.Alive is not true)
