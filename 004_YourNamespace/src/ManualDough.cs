@@ -274,13 +274,24 @@ public class ManualDough : ModSystem
         {
             waterConsumed = TryConsumeWaterFromSource(player, isLookingAtBarrel);
         }
+        // Blood will yield blood-dough: butchering:blooddough-<veariant>
+        string variant = flourPath;
+        // Code.Path carries no domain, so the split normally does nothing. Example:
+        // "flour-rye" becomes "rye", giving "butchering:blooddough-rye".
+        if (variant.Contains(":")) variant = variant.Split(':')[1];
+        variant = variant.Replace("flour-", "");
+        variant = variant.Replace("-flour", "");
+        variant = variant.Replace("flour", "");
+        variant = variant.Trim('-');
+        string bloodDoughCodePath = $"butchering:blooddough-{variant}";
+        var bloodDoughItem = sapi.World.GetItem(new AssetLocation(bloodDoughCodePath));
         bool bloodConsumed = false;
-        if (!waterConsumed)
+        if (!waterConsumed && bloodDoughItem != null)
         {
             bloodConsumed = TryConsumeBloodFromHotbar(player);
         }
         bool isLookingAtBarrelWithBlood = IsLookingAtBarrelWithBlood(player);
-        if (!waterConsumed && !bloodConsumed && isLookingAtBarrelWithBlood)
+        if (!waterConsumed && !bloodConsumed && isLookingAtBarrelWithBlood && bloodDoughItem != null)
         {
             bloodConsumed = TryConsumeBloodFromSource(player, isLookingAtBarrelWithBlood);
         }
@@ -291,46 +302,36 @@ public class ManualDough : ModSystem
         // Only convert if water or blood was actually consumed
         if (waterConsumed)
         {
-            // Liquid is already used up at this point; if flour cannot be taken or the dough
-            // cannot be given, the liquid is not returned and the cooldown is not restarted.
+            // Liquid is already used up at this point; if flour cannot be taken, the liquid is
+            // not returned and the cooldown is not restarted. Dough that does not fit is dropped.
             if (flourSlot.TakeOut(1) != null)
             {
                 var giveStack = new ItemStack(doughItem, 1);
-                if (player.InventoryManager?.TryGiveItemstack(giveStack, false) == true)
+                if (player.InventoryManager?.TryGiveItemstack(giveStack, false) != true)
                 {
-                    sapi.World.PlaySoundAt(new AssetLocation("sounds/effect/squish2.ogg"), player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z, null, true, 32);
-                    SpawnDoughParticles(new Vec3d(player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z));
-                    flourSlot.MarkDirty();
-                    lastConversionTime = sapi.World.ElapsedMilliseconds;
+                    sapi.World.SpawnItemEntity(giveStack, player.Entity.Pos.XYZ);
                 }
+                sapi.World.PlaySoundAt(new AssetLocation("sounds/effect/squish2.ogg"), player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z, null, true, 32);
+                SpawnDoughParticles(new Vec3d(player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z));
+                flourSlot.MarkDirty();
+                lastConversionTime = sapi.World.ElapsedMilliseconds;
             }
         }
         else if (bloodConsumed)
         {
-            // Blood will yield blood-dough: butchering:blooddough-<veariant>
-            string variant = flourPath;
-            // Code.Path carries no domain, so the split normally does nothing. Example:
-            // "flour-rye" becomes "rye", giving "butchering:blooddough-rye".
-            if (variant.Contains(":")) variant = variant.Split(':')[1];
-            variant = variant.Replace("flour-", "");
-            variant = variant.Replace("-flour", "");
-            variant = variant.Replace("flour", "");
-            variant = variant.Trim('-');
-            string bloodDoughCodePath = $"butchering:blooddough-{variant}";
-            var bloodDoughItem = sapi.World.GetItem(new AssetLocation(bloodDoughCodePath));
-            // Blood is already consumed here, so a missing blood dough item loses the blood
-            // without any conversion.
+            // Blood is only consumed when the blood dough item exists.
             if (bloodDoughItem == null) return;
             if (flourSlot.TakeOut(1) != null)
             {
                 var giveStack = new ItemStack(bloodDoughItem, 1);
-                if (player.InventoryManager?.TryGiveItemstack(giveStack, false) == true)
+                if (player.InventoryManager?.TryGiveItemstack(giveStack, false) != true)
                 {
-                    sapi.World.PlaySoundAt(new AssetLocation("sounds/effect/squish2.ogg"), player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z, null, true, 32);
-                    SpawnBloodDoughParticles(new Vec3d(player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z));
-                    flourSlot.MarkDirty();
-                    lastConversionTime = sapi.World.ElapsedMilliseconds;
+                    sapi.World.SpawnItemEntity(giveStack, player.Entity.Pos.XYZ);
                 }
+                sapi.World.PlaySoundAt(new AssetLocation("sounds/effect/squish2.ogg"), player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z, null, true, 32);
+                SpawnBloodDoughParticles(new Vec3d(player.Entity.Pos.X, player.Entity.Pos.Y, player.Entity.Pos.Z));
+                flourSlot.MarkDirty();
+                lastConversionTime = sapi.World.ElapsedMilliseconds;
             }
         }
     }
