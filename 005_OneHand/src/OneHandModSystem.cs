@@ -474,7 +474,8 @@ namespace OneHand
                 throw new InvalidOperationException("Unexpected HudHotbar slot grid.");
             // The off-hand grid keeps its own selection; the other two show only their first
             // selected slot, index 0 of the array passed.
-            int[] slots = key == "offhandgrid" ? selectiveSlots : SingleSlot0;
+            int[] slots = key == "offhandgrid" ? selectiveSlots :
+                selectiveSlots != null && selectiveSlots.Length > 0 ? new[] { selectiveSlots[0] } : SingleSlot0;
 
             double x = GuiStyle.ElementToDialogPadding + column * GetHotbarSlotStep();
             ElementBounds slotBounds = ElementStdBounds.SlotGrid(EnumDialogArea.LeftFixed, x, bounds.fixedY, 1, 1);
