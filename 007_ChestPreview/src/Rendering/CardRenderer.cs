@@ -305,13 +305,13 @@ internal class CardRenderer : IDisposable
     }
 
     /// <summary>
-    /// The card is pushed back inside the frame; if it is larger than the frame, maxX is negative
-    /// and Math.Clamp throws.
+    /// The card is pushed back inside the frame; if it is larger than the frame, it is placed at
+    /// the frame's origin on that axis.
     /// </summary>
     public void ClampToScreen(ref float x, ref float y, float cardWidth, float cardHeight)
     {
-        var maxX = api.Render.FrameWidth - cardWidth;
-        var maxY = api.Render.FrameHeight - cardHeight;
+        var maxX = Math.Max(0f, api.Render.FrameWidth - cardWidth);
+        var maxY = Math.Max(0f, api.Render.FrameHeight - cardHeight);
         x = Math.Clamp(x, 0, maxX);
         y = Math.Clamp(y, 0, maxY);
     }
