@@ -73,6 +73,13 @@ internal class basetrough : Item
 
         }
 
+        IPlayer byPlayer = (byEntity as EntityPlayer)?.Player;
+        if (byPlayer != null && !byEntity.World.Claims.TryAccess(byPlayer, attachPos, EnumBlockAccessFlags.BuildOrBreak))
+        {
+            handling = EnumHandHandling.PreventDefault;
+            return;
+        }
+
         // Places only into air (block id 0), so the trough never overwrites an existing block.
         if (byEntity.World.BlockAccessor.GetBlock(attachPos).BlockId == 0)
         {
