@@ -42,8 +42,8 @@ namespace ForgivingQuench
             {
                 // This will prevent other mods from overriding if they are less manipulative.
                 bhHandling = EnumHandling.PreventDefault;
-                // Writes the amount onto the item type itself, not onto this stack.
-                itemstack?.Item?.Durability = amount;
+                // Writes the amount onto this stack only, not onto the item type.
+                itemstack?.Attributes?.SetInt("durability", amount);
             }
         }
     }
