@@ -263,13 +263,18 @@ public class ConfigLibCompatibility
 
     ImGui.SameLine();
 
-    // Remove is disabled at one item, so the list is never emptied here and selectedIndex always
-    // points at an item.
+    // Remove is disabled at one item, so the list is never emptied here. selectedIndex may point
+    // past the end (both pages share the materials selection, and Defaults or Restore can shorten
+    // the list); Remove then takes the last item.
     bool disabled2 = (list.Count <= 1);
     if (disabled2)
       ImGui.BeginDisabled();
     if (ImGui.Button(Lang.Get($"footprints:Remove{suffix}")))
     {
+      if (selectedIndex >= list.Count)
+      {
+        selectedIndex = list.Count - 1;
+      }
       string itemToRemove = list.ElementAt(selectedIndex);
       list.Remove(itemToRemove);
       // After removing the last item, the selection moves to the new last index. E.g. removing
