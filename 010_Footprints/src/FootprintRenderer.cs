@@ -452,7 +452,11 @@ namespace Footprints
 
         public void Dispose()
         {
-            // During shutdown the cleanup is skipped entirely, including the event unhooking.
+            // The block index is static, so it is cleared even during shutdown: a later renderer
+            // would otherwise find the old prints in it.
+            footprintsByBlock.Clear();
+
+            // During shutdown the rest of the cleanup is skipped, including the event unhooking.
             if (capi.IsShuttingDown)
                 return;
 
