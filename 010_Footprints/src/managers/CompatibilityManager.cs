@@ -32,6 +32,11 @@ namespace Footprints.src.managers
                         new Vector4(0, 0, Core.ConfigClient.CustomPlayerTextureWidth, Core.ConfigClient.CustomPlayerTextureHeight)
                     ]);
 
+                    UVCoordStorage.RegisterPrintTexture_Low(EPrintTexture.playerCustom,
+                    [
+                        new Vector4(0, 0, Core.ConfigClient.CustomPlayerTextureWidth, Core.ConfigClient.CustomPlayerTextureHeight)
+                    ]);
+
                     // The high and low tiers get the same size here, because both point at the
                     // same file below. Changing one tier's size without giving it its own file
                     // would make its region disagree with the image.
