@@ -126,11 +126,12 @@ namespace evrevo.src.flowergrowth
             growable = hasCoreConditions ? "True" : "False";
             greenHouse = highcheck ? "True" : "False";
 
+            if (!hasCoreConditions) lastUpdateTotalHours = Api.World.Calendar.TotalHours;
             if (Api.Side.IsClient() || !hasCoreConditions || string.IsNullOrWhiteSpace(flowerType)) return;
 
             double currentTotalHours = Api.World.Calendar.TotalHours;
             // Time spent with the conditions unmet is skipped rather than caught up, because the
-            // stamp only advances on ticks that pass the early return above.
+            // stamp is moved forward on every tick where the conditions are unmet.
             if (lastUpdateTotalHours == 0) lastUpdateTotalHours = currentTotalHours;
 
             double hoursPassed = currentTotalHours - lastUpdateTotalHours;
