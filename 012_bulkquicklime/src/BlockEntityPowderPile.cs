@@ -252,7 +252,14 @@ public abstract class BlockEntityPowderPile :
 
     public void OnFallingBlockTesselation(EntityBlockFalling fallingBlock, ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
     {
-        Tesselate(mesher, 2);
+        lock (inventoryLock)
+        {
+            if (inventory[0].Empty) return;
+            var path = new AssetLocation("block/basic/layers/2voxel");
+            var shape = new CompositeShape {Base = path};
+            tessThreadTesselator.TesselateShape(BlockCode, path, shape, out var meshData, this);
+            mesher.AddMeshData(meshData);
+        }
     }
 
     public void GetDecalMesh(ITexPositionSource decalTexSource, out MeshData meshdata)
