@@ -110,7 +110,7 @@ namespace FreeLookMod
 
                 // Read Vintage Story's vanilla mouse smoothing setting via Settings dictionary
                 int smoothingInt = capiStatic.Settings.Int["mouseSmoothing"];
-                float smoothing = GameMath.Clamp(smoothingInt, 0, 100) / 100f;
+                float smoothing = 1f - GameMath.Clamp(smoothingInt, 0, 100) / 100f;
                 // A smoothing of zero would freeze sDX and sDY at zero, so a small floor keeps the
                 // mouse responsive.
                 if (smoothing <= 0.001f) smoothing = 0.001f;
