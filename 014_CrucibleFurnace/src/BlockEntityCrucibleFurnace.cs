@@ -708,8 +708,7 @@ namespace CrucibleFurnace
             if (crucibleMesh != null)
             {
                 // The crucible and coke meshes are added on top of the default block mesh, since
-                // returning true would otherwise stop the block's own model from being drawn only
-                // if nothing else is added.
+                // returning true would stop the block's own model from being drawn.
                 meshdata.AddMeshData(crucibleMesh, 1); // lod 1 — always render detailed mesh
             }
 
@@ -726,7 +725,7 @@ namespace CrucibleFurnace
                 }
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>
