@@ -1955,8 +1955,8 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
     }
 
     /// <summary>
-    /// Order of return: inventory first, then an empty hand, then merging into a hand stack with
-    /// the same code, and finally dropping at the player's feet.
+    /// Order of return: inventory first, then an empty hand, then merging into a hand stack that
+    /// matches it, and finally dropping at the player's feet.
     /// </summary>
     private void HandleEmptyReturn(ItemStack emptyReturn, ItemSlot handSlot, IPlayer player)
     {
@@ -1978,9 +1978,9 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
             return;
         }
 
-        // Merge when the code matches.
+        // Merge when the stacks match.
         if (handSlot.Itemstack.Collectible?.Code != null
-            && handSlot.Itemstack.Collectible.Code.Equals(desired.Collectible?.Code))
+            && handSlot.Itemstack.Equals(api?.World, desired, GlobalConstants.IgnoredStackAttributes))
         {
             handSlot.Itemstack.StackSize += desired.StackSize;
             handSlot.MarkDirty();
