@@ -215,8 +215,22 @@ namespace EternalStew
             // Tesselation threads must marshal back to the render thread before uploading.
             if (System.Environment.CurrentManagedThreadId == capi.TesselationThreadId)
             {
-                // The retry on the main thread fills the cache, so this call returns null and a
-                // later call with the same arguments finds the uploaded mesh.
+                // A mesh already uploaded by an earlier main-thread call is returned from the cache.
+                // Otherwise the retry on the main thread fills the cache, so this call returns null
+                // and a later call with the same arguments finds the uploaded mesh.
+                if (capi.ObjectCache.TryGetValue(MeshCacheKey, out object cached)
+                    && cached is Dictionary<int, MultiTextureMeshRef> cachedRefs)
+                {
+                    lock (cachedRefs)
+                    {
+                        if (cachedRefs.TryGetValue(GetMeshHash(containerBlock, descriptor, foodTranslate),
+                                out MultiTextureMeshRef cachedRef))
+                        {
+                            return cachedRef;
+                        }
+                    }
+                }
+
                 capi.Event.EnqueueMainThreadTask(
                     () => GetOrCreateMealInContainerMeshRef(containerBlock, descriptor, foodTranslate),
                     "eternalstew-createmealmesh");
@@ -237,7 +251,10 @@ namespace EternalStew
                 // Meshes are uploaded once per key and reused until the world is left or the
                 // system is disposed; the cache owns every ref it holds, so callers must not
                 // dispose the returned ref themselves.
-                meshRefs[hash] = meshRef = capi.Render.UploadMultiTextureMesh(meshData);
+                lock (meshRefs)
+                {
+                    meshRefs[hash] = meshRef = capi.Render.UploadMultiTextureMesh(meshData);
+                }
             }
 
             return meshRef;
