@@ -120,8 +120,8 @@ namespace Eidolon_Unchained.src.aitask
         {
             EntityPos p = entity.Pos;
             double yaw   = p.Yaw;
-            // Forward is (-sin yaw, cos yaw); at yaw 0 that is (0, 1), straight along +Z.
-            double dirX  = Math.Sin(yaw) * -1.0;
+            // Forward is (sin yaw, cos yaw); at yaw 0 that is (0, 1), straight along +Z.
+            double dirX  = Math.Sin(yaw);
             double dirZ  = Math.Cos(yaw);
             // Perpendicular to the facing vector, so (0, 1) gives a side axis of (1, 0) along +X.
             double sideX = dirZ;
