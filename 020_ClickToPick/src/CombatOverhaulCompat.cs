@@ -1,5 +1,6 @@
 using HarmonyLib;
 using System;
+using System.Linq;
 using System.Reflection;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -33,13 +34,11 @@ internal static class CombatOverhaulCompat
     }
 
     /// <summary>
-    /// Patches that mod's IsInteractable getter at most once; a failed patch leaves the flag false,
-    /// so a later call retries.
+    /// Patches that mod's IsInteractable getter unless the prefix is already applied; a failed patch
+    /// leaves the flag false, so a later call retries.
     /// </summary>
     public static void TryPatchClientIsInteractable(Harmony harmony)
     {
-        if (_clientInteractablePatched) return;
-
         var type = GetProjectileType();
         if (type == null) return;
 
@@ -50,6 +49,8 @@ internal static class CombatOverhaulCompat
             nameof(ProjectileEntity_GetIsInteractable_RmbGate),
             BindingFlags.NonPublic | BindingFlags.Static);
         if (prefix == null) return;
+
+        if (_clientInteractablePatched && Harmony.GetPatchInfo(getter)?.Prefixes.Any(p => p.PatchMethod == prefix) == true) return;
 
         try
         {
