@@ -67,7 +67,7 @@ namespace Tests
         public void TestStampAndClear()
         {
             using var s = Start();
-            var stamped = s.Run("look 6 1 3", ".chiseltest");
+            var stamped = s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             Assert.Contains("stamped overlay at 6, 1, 3 material=game:rock-granite", stamped);
             Assert.Contains("Rooms of chunk 0, 0, 0 dropped (MarkedDirty)", stamped);
             Assert.Single(ClientOverlays(s));
@@ -77,10 +77,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TheServerStampsOnlyForACreativePlayerInReach()
+        {
+            using var s = Start();
+            Assert.DoesNotContain("stamped overlay", s.Run("pos 6.5 1 1.5", "look 6 1 3", ".chiseltest"));
+            Assert.DoesNotContain("stamped overlay", s.Run("gamemode creative", "pos 0.5 1 0.5", "look 6 1 3", ".chiseltest"));
+            Assert.Empty(ClientOverlays(s));
+        }
+
+        [Fact]
         public void SneakLeftClickClearsTheOverlay()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest", "shift on");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest", "shift on");
             Assert.Contains("cleared overlay at 6, 1, 3", s.Run("click left 6 1 3 up"));
             Assert.Empty(ClientOverlays(s));
         }
@@ -89,7 +98,7 @@ namespace Tests
         public void CarveAndAddVoxelsWithTheToolModeSize()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             Assert.Contains("mesh 48 vertices at 6, 1, 3", s.Run("frame"));
             Assert.Contains("Tool modes: 1size, 2size, 4size, 8size", s.Run("toolmode"));
             s.Run("click left 6 1 3 up");
@@ -117,7 +126,7 @@ namespace Tests
         public void AimAndDebugCommandsReport()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest", "click left 6 1 3 north");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest", "click left 6 1 3 north");
             Assert.Contains("aim overlays=1 sel=6, 1, 3 face=north", s.Run(".chiselaim"));
             Assert.Contains("Chisel Everywhere debug ON", s.Run(".chiseldebug on"));
             Assert.Contains("debug off", s.Run(".chiseldebug off").ToLowerInvariant());
@@ -131,7 +140,7 @@ namespace Tests
             var planks = s.Host.Server.World.BlockAccessor.GetBlock(pos);
             Assert.Single(planks.GetCollisionBoxes(s.Host.Server.World.BlockAccessor, pos));
             Assert.Equal(1, planks.GetRetention(pos, BlockFacing.UP, EnumRetentionType.Heat));
-            s.Run("look 6 1 3", ".chiseltest");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             Assert.Equal(3, planks.GetCollisionBoxes(s.Host.Server.World.BlockAccessor, pos).Length);
             Assert.Equal(-1, planks.GetRetention(pos, BlockFacing.UP, EnumRetentionType.Heat));
             Assert.Equal(10, planks.GetRetention(pos, BlockFacing.UP, EnumRetentionType.Sound));
@@ -143,7 +152,7 @@ namespace Tests
         public void OverlaysAreKeptInChunkDataAndReachANewlyLoadedClient()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             Assert.NotNull(s.Host.Server.World.BlockAccessor.GetChunk(0, 0, 0).GetModdata("chiseleverywhere"));
             ClientOverlays(s).Clear();
             s.Run("chunk load 0 0");
@@ -154,7 +163,7 @@ namespace Tests
         public void ServerCollisionTableFollowsChunkColumns()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             var table = Type.GetType("ChiselEverywhere.OverlayCollision, 026_ChiselEverywhere")
                 .GetField("server", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
             Assert.Single((IDictionary)table.GetValue(null));
@@ -169,7 +178,7 @@ namespace Tests
         {
             var data = Directory.CreateTempSubdirectory();
             using (var s = new HostSession(data, Mod))
-                s.Run("give game:chisel-copper", "craft", "place game:planks-oak 6 1 3", "look 6 1 3", ".chiseltest", "quit");
+                s.Run("give game:chisel-copper", "craft", "place game:planks-oak 6 1 3", "gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest", "quit");
             using var again = new HostSession(data, Mod);
             Assert.True(ClientOverlays(again).Contains(new BlockPos(6, 1, 3)));
             Assert.Contains("ChiselOverlayRenderer (Opaque): mesh 48 vertices at 6, 1, 3", again.Run("frame"));
@@ -179,7 +188,7 @@ namespace Tests
         public void AClickOnASideFaceAimsAtTheOverlay()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest");
             Assert.Contains("aim=hit pos=6, 1, 3", s.Run("click left 6 1 3 north 0.5 0.1", ".chiselaim"));
         }
 
@@ -187,7 +196,7 @@ namespace Tests
         public void TheAimRayStartsAtTheEyesOfThePlayerWhereHeStandsNow()
         {
             using var s = Start();
-            s.Run("look 6 1 3", ".chiseltest", "pos 9 1 3.5 90 0", "aim 6.5 1.1 3.5");
+            s.Run("gamemode creative", "pos 6.5 1 1.5", "look 6 1 3", ".chiseltest", "pos 9 1 3.5 90 0", "aim 6.5 1.1 3.5");
             Assert.Contains("cam[snap]=9,2.6,3.5 dir=-0.857,-0.514,-0 aim=hit pos=6, 1, 3 hit=10, 2, 7", s.Run(".chiselaim"));
             s.Run("pos 4 1 3.5 -90 0", "aim 6.5 1.1 3.5");
             Assert.Contains("cam[snap]=4,2.6,3.5 dir=0.857,-0.514,-0 aim=hit pos=6, 1, 3 hit=5, 2, 7", s.Run(".chiselaim"));

@@ -884,6 +884,7 @@ namespace ChiselEverywhere
         void EditVoxelImpl(IServerPlayer fromPlayer, EditVoxelPacket p)
         {
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             var dict = GetChunkOverlays(pos);
             if (dict == null) return;
             int idx = ToLocalIndex(pos);
@@ -913,6 +914,24 @@ namespace ChiselEverywhere
             SaveChunkOverlays(dict, pos);
         }
 
+        // tool, game mode, reach and claim checks for an overlay cell edit
+        bool MayEditCell(IServerPlayer player, BlockPos pos)
+        {
+            var ep = player?.Entity;
+            if (ep == null) return false;
+            var mode = player.WorldData.CurrentGameMode;
+            if (mode == EnumGameMode.Spectator) return false;
+            var held = player.InventoryManager?.ActiveHotbarSlot?.Itemstack;
+            if (mode != EnumGameMode.Creative && !(held?.Collectible is ItemChiselCE && ItemChiselCE.IsEnabled(held))) return false;
+            double ex = ep.Pos.X + ep.LocalEyePos.X, ey = ep.Pos.Y + ep.LocalEyePos.Y, ez = ep.Pos.Z + ep.LocalEyePos.Z;
+            double dx = Math.Max(0, Math.Max(pos.X - ex, ex - (pos.X + 1)));
+            double dy = Math.Max(0, Math.Max(pos.Y - ey, ey - (pos.Y + 1)));
+            double dz = Math.Max(0, Math.Max(pos.Z - ez, ez - (pos.Z + 1)));
+            double range = player.WorldData.PickingRange;
+            if (dx * dx + dy * dy + dz * dz > range * range) return false;
+            return sapi.World.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak);
+        }
+
         void OnEditOverlay(IServerPlayer fromPlayer, EditOverlayPacket p)
         {
             try { EditOverlayImpl(fromPlayer, p); }
@@ -922,12 +941,14 @@ namespace ChiselEverywhere
         void EditOverlayImpl(IServerPlayer fromPlayer, EditOverlayPacket p)
         {
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             if (p.Clear)
             {
                 SetOverlay(pos, null);
                 sapi.Logger.Notification("[chiseleverywhere] cleared overlay at " + pos);
                 return;
             }
+            if (fromPlayer.WorldData.CurrentGameMode != EnumGameMode.Creative) return;
             string material = "game:rock-granite";
             var held = fromPlayer.InventoryManager?.ActiveHotbarSlot?.Itemstack;
             var heldBlock = held?.Block;
