@@ -36,14 +36,14 @@ namespace Tests
         }
 
         [Fact]
-        public void SeparateAreasOfASubclaimAreAccepted()
+        public void SeparateAreasOfASubclaimAreRefused()
         {
             using var s = new HostSession(Mod);
             s.Run(Claim("Home", 0, 1, 0, 20, 10, 20));
             s.Run(Claim("Sheds", 5, 1, 5, 6, 2, 6).SkipLast(1).ToArray());
-            Assert.Contains("[chat] Area added (8 blocks)", s.Run("tp 12 1 12", "/land claim start", "tp 13 2 13", "/land claim end", "/land claim add"));
+            Assert.Contains("[error] Cannot add this area: NotAdjacent", s.Run("tp 12 1 12", "/land claim start", "tp 13 2 13", "/land claim end", "/land claim add"));
             s.Run("/land claim save Sheds");
-            Assert.Equal(2, Claims(s).Single(c => c.Description == "Sheds").Areas.Count);
+            Assert.Single(Claims(s).Single(c => c.Description == "Sheds").Areas);
         }
 
         [Fact]

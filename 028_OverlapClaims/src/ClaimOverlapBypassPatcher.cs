@@ -760,11 +760,13 @@ namespace OverlapClaims
                     return;
                 }
 
-                // The first existing claim that allows nesting turns the result into success, and
+                // The first existing claim that allows nesting turns an overlap result into success, and
                 // limit errors are checked only after this loop.
+                bool isOverlapError = __result.ToString().Contains("overlap", StringComparison.OrdinalIgnoreCase);
                 foreach (LandClaim existing in allClaims)
                 {
-                    if (!ClaimReflectionHelper.IsNestedAreaAllowed(candidate, candidateArea, existing, OverlapClaimsModSystem.Config, out string reason))
+                    if (!isOverlapError
+                        || !ClaimReflectionHelper.IsNestedAreaAllowed(candidate, candidateArea, existing, OverlapClaimsModSystem.Config, out string reason))
                     {
                         continue;
                     }
@@ -1777,6 +1779,11 @@ namespace OverlapClaims
         {
             try
             {
+                if (!ShouldIgnoreNestedClaimLimits())
+                {
+                    return;
+                }
+
                 string rawMessage = GetTextCommandResultDiagnosticText(result);
                 if (!LooksLikeClaimLimitResultText(rawMessage))
                 {
@@ -2102,7 +2109,7 @@ namespace OverlapClaims
                     }
                 }
 
-                if (ClaimOverlapContext.IsInLoadClaim)
+                if (IsLoadCommandInvocation(__args) && ClaimOverlapContext.IsInLoadClaim)
                 {
                     int loadDepth = ClaimOverlapContext.PopLoadClaimContext();
                     OverlapClaimsModSystem.DeepDebug(
