@@ -129,6 +129,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ChangeOwnerOfAClaimOneNoLongerOwnsIsRefused()
+        {
+            using var s = HomeWithBarn();
+            s.Run("join Bob", "join Carol", "/land claim load 0", "/land claim changeowner Bob", "/land claim save");
+            Assert.Contains("[error] Load the parent claim first", s.Run("/land claim changeowner Carol"));
+        }
+
+        [Fact]
         public void ConfigCanTurnItOffAndTheDebugLogIsWritten()
         {
             var data = Directory.CreateTempSubdirectory();

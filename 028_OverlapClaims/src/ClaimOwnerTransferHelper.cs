@@ -34,6 +34,7 @@ namespace OverlapClaims
             public required string NewOwnerName { get; init; }
             public required long OperationId { get; init; }
             public required long OperationStartedAt { get; init; }
+            public LandClaim EditingClaim { get; init; }
         }
 
         private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
@@ -321,7 +322,8 @@ namespace OverlapClaims
                     NewOwnerUid = newOwner.PlayerUID ?? pending.NewOwnerUid,
                     NewOwnerName = newOwner.PlayerName ?? pending.NewOwnerName,
                     OperationId = pending.OperationId,
-                    OperationStartedAt = pending.OperationStartedAt
+                    OperationStartedAt = pending.OperationStartedAt,
+                    EditingClaim = editedLoadedClaim ? editingClaim : null
                 };
 
                 OverlapClaimsModSystem.DeepDebug($"CHANGEOWNER save prepare success: op={pending.OperationId}, player={playerUid}, target={pending.NewOwnerUid}, claim={pending.ClaimKey}, ownerLookupMs={ownerLookupElapsed}, editedLoadedClaim={editedLoadedClaim}, phaseElapsedMs={OverlapClaimsModSystem.ElapsedMilliseconds(startedAt)}, sinceOpStartMs={ElapsedSince(pending.OperationStartedAt)}");
@@ -350,6 +352,7 @@ namespace OverlapClaims
 
                 if (__result == null || __result.Status == EnumCommandStatus.Error || __result.Status == EnumCommandStatus.NoSuchCommand)
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     OverlapClaimsModSystem.Log($"CHANGEOWNER save aborted: op={prepared.OperationId}, original save failed for player={playerUid}, sinceOpStartMs={ElapsedSince(prepared.OperationStartedAt)}");
                     return;
@@ -358,6 +361,7 @@ namespace OverlapClaims
                 var api = OverlapClaimsModSystem.ServerApi;
                 if (api == null)
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     return;
                 }
@@ -370,6 +374,7 @@ namespace OverlapClaims
 
                 if (allClaims == null || allClaims.Count == 0)
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     return;
                 }
@@ -383,6 +388,7 @@ namespace OverlapClaims
                 rootClaim = ResolveCanonicalRootClaim(rootClaim, allClaims);
                 if (rootClaim == null)
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     return;
                 }
@@ -392,6 +398,7 @@ namespace OverlapClaims
 
                 if (newOwner == null)
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     return;
                 }
@@ -400,6 +407,7 @@ namespace OverlapClaims
                 if (!ValidateTransfer(rootClaim, newOwner, allClaims, out var lateValidateError, true))
                 {
                     OverlapClaimsModSystem.Log($"CHANGEOWNER save final revalidation failed after fresh world snapshot: player={playerUid}, target={prepared.NewOwnerUid}, claim={prepared.ClaimKey}, validateMs={OverlapClaimsModSystem.ElapsedMilliseconds(validateStartedAt)}");
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player, ModText.Get("overlapclaims.changeowner.limit-exceeded"));
                     return;
                 }
@@ -420,6 +428,7 @@ namespace OverlapClaims
                 long applyTransferStartedAt = OverlapClaimsModSystem.StartTiming();
                 if (!ApplyOwnerTransfer(transferClaims, newOwner, null))
                 {
+                    RevertPreparedEditingClaim(prepared);
                     FailPendingTransfer(player.PlayerUID, player);
                     return;
                 }
@@ -500,6 +509,11 @@ namespace OverlapClaims
                 {
                     PendingTransfersByPlayerUid.TryRemove(player.PlayerUID, out _);
                     return TextCommandResult.Error(ModText.Get("overlapclaims.changeowner.new-owner-must-be-online"));
+                }
+
+                if (!string.Equals(ClaimReflectionHelper.TryGetOwnerUid(rootClaim), player.PlayerUID, StringComparison.OrdinalIgnoreCase))
+                {
+                    return TextCommandResult.Error(ModText.Get("overlapclaims.changeowner.load-parent-first"));
                 }
 
                 long validateStartedAt = OverlapClaimsModSystem.StartTiming();
@@ -1342,6 +1356,14 @@ namespace OverlapClaims
                 }
             }
             return null;
+        }
+
+        private static void RevertPreparedEditingClaim(PreparedSaveTransfer prepared)
+        {
+            if (prepared?.EditingClaim != null)
+            {
+                TrySetClaimOwner(prepared.EditingClaim, prepared.PreviousOwnerUid, prepared.PreviousOwnerName);
+            }
         }
 
         private static void FailPendingTransfer(string playerUid, IServerPlayer player)
