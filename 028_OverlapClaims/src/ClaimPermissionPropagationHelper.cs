@@ -41,6 +41,7 @@ namespace OverlapClaims
         [ThreadStatic] private static bool propagationAppliedThisCommand;
         [ThreadStatic] private static int commandScopeDepth;
         [ThreadStatic] private static string activeCommandName;
+        [ThreadStatic] private static HashSet<LandClaim> knownClaimsAtBegin;
 
         public static bool IsInCommandScope => commandScopeDepth > 0;
 
@@ -68,9 +69,16 @@ namespace OverlapClaims
                 ? snapshotScopeClaims.Distinct(ClaimReflectionHelper.LandClaimReferenceComparer.Instance).ToList()
                 : null;
 
+            knownClaimsAtBegin = null;
             if (baselineClaims == null)
             {
                 baselineClaims = ClaimHierarchyResolverHelper.GetAllClaimsCached(api);
+            }
+            else
+            {
+                var existingClaims = ClaimHierarchyResolverHelper.GetAllClaimsCached(api);
+                if (existingClaims != null)
+                    knownClaimsAtBegin = new HashSet<LandClaim>(existingClaims, ClaimReflectionHelper.LandClaimReferenceComparer.Instance);
             }
 
             if (baselineClaims == null || baselineClaims.Count == 0) return;
@@ -104,6 +112,7 @@ namespace OverlapClaims
                 beforeStateSnapshot = null;
                 propagationAppliedThisCommand = false;
                 activeCommandName = null;
+                knownClaimsAtBegin = null;
                 return;
             }
 
@@ -132,6 +141,7 @@ namespace OverlapClaims
                 beforeStateSnapshot = null;
                 propagationAppliedThisCommand = false;
                 activeCommandName = null;
+                knownClaimsAtBegin = null;
                 // The depth is reset to zero rather than decremented; at this point it can only be
                 // 1.
                 commandScopeDepth = 0;
@@ -159,8 +169,11 @@ namespace OverlapClaims
 
             // The after-state is captured over the current claim list. Claims that are new since
             // the baseline have no before fingerprint, so FindChangedClaims treats them as
-            // changed.
-            var afterSnapshot = CapturePermissionState(allClaims);
+            // changed. Claims that existed at begin but were outside a limited scope are skipped.
+            var afterSnapshot = CapturePermissionState(allClaims.Where(c =>
+                knownClaimsAtBegin == null ||
+                beforeStateSnapshot.Fingerprints.ContainsKey(c) ||
+                !knownClaimsAtBegin.Contains(c)));
             var changedClaims = FindChangedClaims(
                 allClaims,
                 beforeStateSnapshot.Fingerprints,
