@@ -388,8 +388,8 @@ namespace OverlapClaims
 
         /// <summary>
         /// Reads every dictionary-valued member of the claim as a subject-to-rights map, choosing
-        /// members by name. For players, a member is taken unless its name mentions a group and not
-        /// a player, member or uid. For groups, the name must contain "group".
+        /// members by name. For players, a member is taken unless its name mentions a group. For
+        /// groups, the name must contain "group".
         /// </summary>
         private static void MergePermissionsFromClaim(
             Dictionary<string, HashSet<string>> target,
@@ -409,10 +409,6 @@ namespace OverlapClaims
                 string name = member.Name.ToLowerInvariant();
 
                 bool nameSaysGroup = name.Contains("group");
-                bool nameSaysPlayer =
-                    name.Contains("player") ||
-                    name.Contains("member") ||
-                    name.Contains("uid");
 
                 // Members that hold names or descriptions are dictionaries of strings, not grants,
                 // so they are skipped before the group or player test.
@@ -433,7 +429,7 @@ namespace OverlapClaims
                 }
                 else
                 {
-                    if (!nameSaysPlayer && nameSaysGroup)
+                    if (nameSaysGroup)
                     {
                         continue;
                     }
