@@ -35,6 +35,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ABrokenConfigFileIsLeftForTheAdminToMend()
+        {
+            var data = Directory.CreateTempSubdirectory();
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(data.FullName, "ModConfig")).FullName, "bounties.json");
+            File.WriteAllText(path, "{ \"BountyTiers\": [ { \"Code\": \"Rare\" ");
+            using var s = new HostSession(data, Mod);
+            Assert.Equal("{ \"BountyTiers\": [ { \"Code\": \"Rare\" ", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void BountiesAreGeneratedOnScheduleAndRelayed()
         {
             using var s = Start("Th3Essentials");

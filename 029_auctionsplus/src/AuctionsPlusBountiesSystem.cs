@@ -162,10 +162,15 @@ public class AuctionsPlusBountiesSystem : ModSystem
         catch (Exception ex)
         {
             api.Logger.Warning("[bounties] Could not load {0}: {1}", ConfigFileName, ex.Message);
+            // The unreadable file is left untouched so the admin can correct it; defaults are used
+            // in memory only.
+            BountiesConfig fallback = BountiesConfig.CreateDefault();
+            fallback.Normalize();
+            return fallback;
         }
 
-        // A failed or missing load falls back to the defaults and stores them, so the next start
-        // reads a file.
+        // A missing file falls back to the defaults and stores them, so the next start reads a
+        // file.
         if (loaded == null)
         {
             loaded = BountiesConfig.CreateDefault();
