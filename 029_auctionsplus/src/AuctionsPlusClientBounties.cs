@@ -54,6 +54,7 @@ internal static class AuctionsPlusClientBounties
       LatestBounties = new List<BountyDto>();
       HasReceivedList = false;
       listRequestPending = false;
+      suppressNextRequest = false;
     }
 
     // A list response sets this flag, so the next request for the same trader is skipped once.
