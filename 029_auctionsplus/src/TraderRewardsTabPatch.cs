@@ -23,6 +23,7 @@ internal static class TraderRewardsTabPatch
     private static readonly FieldInfo CurTabField = AccessTools.Field(typeof(GuiDialogTrader), "curTab");
     private static readonly FieldInfo OwningEntityField = AccessTools.Field(typeof(GuiDialogTrader), "owningEntity");
     private static bool composingTraderDialog;
+    private static bool traderHasAuctionTabs = true;
     private static GuiDialogTrader? openRewardsDialog;
     private static long openTraderEntityId;
     private static string openTraderName = "";
@@ -92,6 +93,7 @@ internal static class TraderRewardsTabPatch
             return tabs;
         }
 
+        traderHasAuctionTabs = existingTabIds.Length > 1;
         auctionsplusModSystem.ClientApi?.Logger.Notification("[bounties] Rewards tab inserted into trader tabs.");
         return tabs.Concat([new GuiTab { Name = Lang.Get("bounties:rewards-tab"), DataInt = RewardsTabId }]).ToArray();
     }
@@ -119,7 +121,7 @@ internal static class TraderRewardsTabPatch
             new GuiTab { Name = Lang.Get("Auction house"), DataInt = 1 },
             new GuiTab { Name = Lang.Get("Your Auctions"), DataInt = 2 },
             new GuiTab { Name = Lang.Get("bounties:rewards-tab"), DataInt = RewardsTabId }
-        };
+        }.Where(tab => traderHasAuctionTabs || tab.DataInt == 0 || tab.DataInt == RewardsTabId).ToArray();
         // A negative Y places the tab strip just above the dialog background, where the standard
         // trader tabs sit.
         var tabBounds = ElementBounds.Fixed(0, -24, TraderTabsWidth, 25);
@@ -160,7 +162,7 @@ internal static class TraderRewardsTabPatch
         var composer = capi.Gui
             .CreateCompo("traderdialog-" + owner.EntityId, dialogBounds)
             .AddShadedDialogBG(bgBounds)
-            .AddDialogTitleBar(Lang.Get("bounties:rewards-tab"), () => dialog.TryClose())
+            .AddDialogTitleBar(Lang.Get("bounties:rewards-tab"), () => { openRewardsDialog = null; dialog.TryClose(); })
             .AddHorizontalTabs(tabs, tabBounds, onTabClicked, CairoFont.WhiteDetailText(),
                 CairoFont.WhiteDetailText().Clone().WithColor(GuiStyle.ActiveButtonTextColor), "tabs")
             .BeginChildElements(bgBounds);
@@ -218,7 +220,7 @@ internal static class TraderRewardsTabPatch
 
         // Set by hand because the tab bar is created fresh and would otherwise highlight its
         // default tab.
-        dialog.SingleComposer.GetHorizontalTabs("tabs").activeElement = RewardsTabId;
+        dialog.SingleComposer.GetHorizontalTabs("tabs").activeElement = tabs.Length - 1;
         rewardsListElem = dialog.SingleComposer.GetCellList<BountyDto>("rewardslist");
         if (rewardsListElem is not null)
         {
@@ -245,7 +247,7 @@ internal static class TraderRewardsTabPatch
     /// </summary>
     internal static void RefreshOpenDialog()
     {
-        if (openRewardsDialog is null)
+        if (openRewardsDialog is null || !openRewardsDialog.IsOpened())
         {
             return;
         }
