@@ -546,6 +546,7 @@ namespace VSRoofing
                         byPlayer.InventoryManager.ActiveHotbarSlot?.TakeOut(1);
                         byPlayer.InventoryManager.ActiveHotbarSlot?.MarkDirty();
                     }
+                    MarkDirty(true, byPlayer);
                     return true;
                 }
                 MarkDirty();
