@@ -22,9 +22,24 @@ namespace VSRoofing
 		internal static readonly CompositeTexture snowNormalTexture = new(new AssetLocation("game:block/liquid/snow/normal1"));
 		internal static readonly CompositeTexture transparentTexture = new(new AssetLocation("game:block/transparent"));
 		/// <summary>
-		/// Process-wide and unbounded: entries are never removed, and nothing here locks it.
+		/// Process-wide and unbounded: entries are never removed; access is locked on the cache.
 		/// </summary>
 		private static readonly Dictionary<string, CompositeTexture> cache = [];
+
+		private static string TextureKey(CompositeTexture texture)
+		{
+			string key = texture.Base.ToString();
+			if (texture.BlendedOverlays != null)
+				foreach (var overlay in texture.BlendedOverlays)
+					key += "\0o" + overlay.Base;
+			if (texture.Alternates != null)
+				foreach (var alternate in texture.Alternates)
+					key += "\0a(" + TextureKey(alternate) + ")";
+			if (texture.Tiles != null)
+				foreach (var tile in texture.Tiles)
+					key += "\0t(" + TextureKey(tile) + ")";
+			return key;
+		}
 
 		public static bool HasPlaceholders(CompositeTexture texture)
 		{
@@ -57,7 +72,7 @@ namespace VSRoofing
 
 		/// <summary>
 		/// Returns the texture itself when it has no placeholders, otherwise a clone filled from
-		/// the material's variant values, cached per variant, code and filled values.
+		/// the material's variant values, cached per variant, code, source texture and filled values.
 		/// </summary>
 		public static CompositeTexture Resolve(
 				string variant,
@@ -71,35 +86,37 @@ namespace VSRoofing
 			// Very major difference with the base game, it's not based on the textures but on the variants
 			HashSet<string> placeholders = [];
 			FindPlaceholders(texture, placeholders);
-			// The key joins the strings with no separator, so different parts can concatenate to
-			// the same key and share one cached texture.
-			string cacheKey = variant + code;
+			// The key joins the parts and the source texture with separators, so different parts
+			// give different keys.
+			string cacheKey = variant + "\0" + code + "\0" + TextureKey(texture);
 			foreach (var placeholder in placeholders)
 			{
 				if (variants.TryGetValue(placeholder, out string? value))
 				{
 					// Placeholders the material has no value for add nothing to the key and stay
 					// unfilled in the clone.
-					cacheKey += value;
+					cacheKey += "\0" + placeholder + "=" + value;
 				}
 			}
 
-			if (cache.TryGetValue(cacheKey, out CompositeTexture? cachedTexture))
+			lock (cache)
 			{
+				if (cache.TryGetValue(cacheKey, out CompositeTexture? cachedTexture))
+				{
+					return cachedTexture;
+				}
+				cachedTexture = texture.Clone();
+				foreach (var placeholder in placeholders)
+				{
+					if (variants.TryGetValue(placeholder, out string? value))
+					{
+						cachedTexture.FillPlaceholder("{" + placeholder + "}", value);
+					}
+				}
+				// The lock keeps lookup and insertion together, so the key is never added twice.
+				cache.Add(cacheKey, cachedTexture);
 				return cachedTexture;
 			}
-			cachedTexture = texture.Clone();
-			foreach (var placeholder in placeholders)
-			{
-				if (variants.TryGetValue(placeholder, out string? value))
-				{
-					cachedTexture.FillPlaceholder("{" + placeholder + "}", value);
-				}
-			}
-			// Add throws if the key already exists, which two threads missing the cache at once
-			// could cause.
-			cache.Add(cacheKey, cachedTexture);
-			return cachedTexture;
 		}
 	}
 
@@ -395,8 +412,8 @@ namespace VSRoofing
 				{
 					foreach (var key in materialVariantTexture.Textures.Keys)
 					{
-						// Throws when collectible is null and the frame defines wildcard textures.
-						if (WildcardUtil.Match(key, collectible!.Code)
+						// No collectible means no wildcard can match.
+						if (collectible != null && WildcardUtil.Match(key, collectible.Code)
 							&& materialVariantTexture.Textures.TryGetValue(key, out var localTexture))
 						{
 							// The "frame-" prefix keeps frame entries apart from variant entries
