@@ -144,7 +144,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // while the neighbouring chunks are loaded. This lets the large schematic be placed
             // without reaching into chunks that are not there. If the temperature check fails,
             // nothing happens, and the sapling tries again every second until it passes.
-            if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(this.Pos))
+            if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(this.Pos))
             {
                 if (TempCheck)
                 {
