@@ -153,7 +153,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // Growth also waits for the chunks around the sapling to be loaded, since the
             // schematic spreads about a dozen blocks out. If the temperature is out of range, the
             // sapling keeps waiting past its final day rather than failing.
-            if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+            if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
             {
                 if (tempCheck)
                 {
