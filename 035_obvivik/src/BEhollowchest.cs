@@ -214,8 +214,8 @@ namespace obvivik.src
                 invDialog = null;
             }
 
-            // Restarts the countdown on close too, in case the last item left while open.
-            if (Api.Side == EnumAppSide.Server && InventoryIsEmpty())
+            // Starts the countdown on close too, in case it was never set for an empty stash.
+            if (Api.Side == EnumAppSide.Server && InventoryIsEmpty() && refillStartDay == 0)
             {
                 int RestockDayInterval = obvivikModSystem.Config.RestockDayInterval;
                 double currentDay = Api.World.Calendar.TotalDays;
