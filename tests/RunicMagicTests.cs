@@ -283,6 +283,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AShockRiderDoesNotStunACreatureTheCasterMayNotHarm()
+        {
+            using var s = new HostSession(FreshData(), Mod);
+            s.Host.Server.Player.PrivilegeSet.Remove(Privilege.attackcreatures);
+            s.Run("/runicadmin discoverall", "spawn game:sheep 0.5 1 -3", "aim 0.5 1 -3");
+            s.Run(".runiccast " + Spell("subject:touch", "action:heal", "descriptor:element.shock"));
+            Assert.Equal(0, Watched(s, 1).GetDouble("runicmagic:stunExpiresAtMs"));
+        }
+
+        [Fact]
         public void WardAbsorbsHits()
         {
             using var s = new HostSession(FreshData(), Mod);
