@@ -261,7 +261,7 @@ namespace RunicMagic.Casting
             var hasCurrentCell = cells.TryGetValue(key, out var currentCell);
             // New cells stop at 16384 entries; existing cells can still be changed once the cap is
             // reached.
-            if (!hasCurrentCell && cells.Count >= 16384)
+            if (!hasCurrentCell && cells.Count >= RunicHardLimits.MaximumThermalCells)
             {
                 return;
             }
@@ -550,14 +550,14 @@ namespace RunicMagic.Casting
                 var state = JsonConvert.DeserializeObject<ThermalFieldStoreState>(Encoding.UTF8.GetString(data));
                 var now = serverApi.World.ElapsedMilliseconds;
                 var allSnapshots = state?.Cells ?? new List<ThermalCellSnapshot>();
-                if (allSnapshots.Count > 16384)
+                if (allSnapshots.Count > RunicHardLimits.MaximumThermalCells)
                 {
                     Mod.Logger.Warning(
                         "[runicmagic] Thermal-field recovery contains {0} cells; salvaging at most the first {1} bounded entries.",
                         allSnapshots.Count,
-                        16384);
+                        RunicHardLimits.MaximumThermalCells);
                 }
-                var snapshots = allSnapshots.Take(16384);
+                var snapshots = allSnapshots.Take(RunicHardLimits.MaximumThermalCells);
                 foreach (var snapshot in snapshots)
                 {
                     // Drop entries that are non-finite, negligible or beyond the ±256 °C clamp
@@ -613,7 +613,7 @@ namespace RunicMagic.Casting
             {
                 var state = new ThermalFieldStoreState
                 {
-                    Cells = cells.Take(16384).Select(pair => new ThermalCellSnapshot
+                    Cells = cells.Take(RunicHardLimits.MaximumThermalCells).Select(pair => new ThermalCellSnapshot
                     {
                         X = pair.Key.X,
                         Y = pair.Key.Y,
