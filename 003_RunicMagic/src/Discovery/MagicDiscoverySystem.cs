@@ -228,7 +228,7 @@ public sealed class MagicDiscoverySystem : global::Vintagestory.API.Common.ModSy
                 // A validated character record is more authoritative than a stale
                 // seed remaining from an earlier active save.
                 if (!knowledge.Store.Characters.ContainsKey(player.PlayerUID) &&
-                    knowledge.Store.Characters.Count >= 100_000)
+                    knowledge.Store.Characters.Count >= RunicHardLimits.MaximumKnowledgeCharacters)
                 {
                     throw new InvalidOperationException(
                         "RunicMagic character knowledge registry reached its hard character limit during player import.");

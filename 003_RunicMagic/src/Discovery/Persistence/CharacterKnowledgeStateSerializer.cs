@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using RunicMagic.Core;
 using RunicMagic.Discovery.Model;
 
 namespace RunicMagic.Discovery.Persistence;
@@ -21,7 +22,7 @@ public static class CharacterKnowledgeStateSerializer
         ArgumentNullException.ThrowIfNull(state);
         // The same 100,000 character cap is enforced on both write and read, so a registry that
         // saves can always be loaded again.
-        if (state.Characters.Count > 100_000)
+        if (state.Characters.Count > RunicHardLimits.MaximumKnowledgeCharacters)
         {
             throw new InvalidOperationException($"Character knowledge registry contains too many characters ({state.Characters.Count}).");
         }
@@ -43,7 +44,7 @@ public static class CharacterKnowledgeStateSerializer
             throw new InvalidOperationException("RunicMagic character knowledge map is missing.");
         }
 
-        if (result.Characters.Count > 100_000)
+        if (result.Characters.Count > RunicHardLimits.MaximumKnowledgeCharacters)
         {
             throw new InvalidOperationException($"Character knowledge registry contains too many characters ({result.Characters.Count}).");
         }

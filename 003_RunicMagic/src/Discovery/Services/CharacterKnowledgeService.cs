@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using RunicMagic.Core;
 using RunicMagic.Discovery.Model;
 using RunicMagic.Language.Model;
 using RunicMagic.Language.SpellSyntax;
@@ -170,7 +171,7 @@ public sealed class CharacterKnowledgeService
         {
             // This is the same limit ValidateStore enforces on load. Adding past it would create a
             // store that could not be loaded again.
-            if (store.Characters.Count >= 100000)
+            if (store.Characters.Count >= RunicHardLimits.MaximumKnowledgeCharacters)
                 throw new System.InvalidOperationException("RunicMagic character knowledge registry reached its hard character limit.");
 
             character = new CharacterMagicKnowledgeState { CharacterId = characterId };
@@ -657,7 +658,7 @@ public sealed class CharacterKnowledgeService
             throw new System.InvalidOperationException($"Unsupported RunicMagic character knowledge schema version {store.SchemaVersion}.");
         if (store.Characters is null)
             throw new System.InvalidOperationException("RunicMagic character knowledge has no character map.");
-        if (store.Characters.Count > 100000)
+        if (store.Characters.Count > RunicHardLimits.MaximumKnowledgeCharacters)
             throw new System.InvalidOperationException($"RunicMagic character knowledge exceeds the hard character limit ({store.Characters.Count}).");
 
         foreach (var (characterId, character) in store.Characters)
