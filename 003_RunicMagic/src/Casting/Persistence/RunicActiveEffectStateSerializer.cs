@@ -143,7 +143,7 @@ public static class RunicActiveEffectStateSerializer
             throw new InvalidOperationException("Runic active-effect player map is missing.");
         // Caps the map at 100,000 players so a corrupt blob cannot force unbounded validation
         // work.
-        if (state.Players.Count > 100_000)
+        if (state.Players.Count > RunicHardLimits.MaximumActiveEffectPlayers)
             throw new InvalidOperationException("Runic active-effect player map is too large.");
         foreach (var pair in state.Players)
         {
