@@ -45,7 +45,7 @@ public static class PersistenceHardening
     /// </summary>
     public static void ValidateRegistryCount(int count, string label)
     {
-        if (count < 0 || count > 250_000)
+        if (count < 0 || count > RunicHardLimits.MaximumRegistryEntries)
         {
             throw new InvalidOperationException($"{label} contains too many records ({count}).");
         }

@@ -84,7 +84,7 @@ public sealed partial class ArtifactBindingRegistry
             || runeLesson != !string.IsNullOrWhiteSpace(creatorCharacterId)
             || creatorCharacterId.Length > 128
             || singleUse != runeLesson
-            || state.Bindings.Count >= 250000
+            || state.Bindings.Count >= RunicHardLimits.MaximumRegistryEntries
             || state.Bindings.ContainsKey(instanceId))
         {
             return false;

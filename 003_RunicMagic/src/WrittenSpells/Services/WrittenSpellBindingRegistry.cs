@@ -51,7 +51,7 @@ public sealed class WrittenSpellBindingRegistry
         }
         // Creation fails once 250000 bindings exist. Existing bindings can still be read, consumed
         // and pruned.
-        if (state.Bindings.Count >= 250000)
+        if (state.Bindings.Count >= RunicHardLimits.MaximumRegistryEntries)
         {
             return new WrittenSpellBindingCreateResult(
                 WrittenSpellBindingCreateStatus.InvalidRequest,
