@@ -63,7 +63,7 @@ namespace RunicMagic.Casting.Entities
             Attributes.SetString(SpellTextAttribute, spellText);
             // Lifetime is held to 1 ms..120 s, so the expiry check in OnGameTick always has a
             // positive bound.
-            Attributes.SetInt(LifetimeAttribute, Math.Clamp(lifetimeMilliseconds, 1, 120000));
+            Attributes.SetInt(LifetimeAttribute, Math.Clamp(lifetimeMilliseconds, 1, RunicHardLimits.MaximumProjectileLifetimeMilliseconds));
             // Colour values go into WatchedAttributes because the client reads them to tint the
             // core and the trail; the other values stay server-side.
             WatchedAttributes.SetInt(ColorAttribute, color.Rgb);

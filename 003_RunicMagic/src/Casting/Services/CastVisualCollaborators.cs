@@ -4,6 +4,7 @@ using System.Linq;
 using RunicMagic.Casting.Configuration;
 using RunicMagic.Casting.Entities;
 using RunicMagic.Casting.Presentation;
+using RunicMagic.Core;
 using RunicMagic.Core.Configuration;
 using RunicMagic.Magic.Model;
 using Vintagestory.API.Common;
@@ -84,7 +85,7 @@ internal sealed class CastVisualService
         // ms whatever the definition says. Range descriptors can stack without limit, so this is
         // the only bound. For example, a base of 3000 plus two modifiers of 1500 gives 6000, which
         // a 5000 maximum cuts to 5000.
-        var clampedLifetime = (int)Math.Clamp(lifetime, 1, Math.Min(maximumLifetime, 120000));
+        var clampedLifetime = (int)Math.Clamp(lifetime, 1, Math.Min(maximumLifetime, RunicHardLimits.MaximumProjectileLifetimeMilliseconds));
         var colorProfile = projectileColors.Resolve(spell);
         // Only piercing projectiles get more than one entity hit, capped at 128. The checked cast
         // throws if the configured value does not fit in an int.

@@ -1086,7 +1086,7 @@ public static class MagicConfigLoader
                definition.Parameters.TryGetValue("baseLifetimeMilliseconds", out var lifetime) &&
                lifetime > 0 && lifetime == Math.Truncate(lifetime) &&
                definition.Parameters.TryGetValue("maximumLifetimeMilliseconds", out var maximumLifetime) &&
-               maximumLifetime >= lifetime && maximumLifetime <= 120_000 && maximumLifetime == Math.Truncate(maximumLifetime) &&
+               maximumLifetime >= lifetime && maximumLifetime <= RunicHardLimits.MaximumProjectileLifetimeMilliseconds && maximumLifetime == Math.Truncate(maximumLifetime) &&
                definition.ColorFrames.Count == 0;
     }
 
