@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RunicMagic.Casting.Entities;
 using RunicMagic.Casting.Persistence;
+using RunicMagic.Core;
 using RunicMagic.Network;
 using RunicMagic.Network.Messages;
 using Vintagestory.API.Common;
@@ -245,7 +246,7 @@ public sealed class RunicActiveEffectPersistenceSystem : ModSystem
         double remaining = expiresAt - now;
         // Capped at 24 hours. Example: an expiry at 5000 with now at 3200 gives 1800. A NaN or
         // infinite expiry gives 0.
-        return remaining <= 0 ? 0 : (long)Math.Round(Math.Min(remaining, 86_400_000d));
+        return remaining <= 0 ? 0 : (long)Math.Round(Math.Min(remaining, RunicHardLimits.MaximumPersistentEffectDurationMilliseconds));
     }
 
     private static RunicPoisonEffectState? CapturePoison(EntityPlayer entity, long now)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using RunicMagic.Core;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -147,7 +148,7 @@ public sealed class EntityBehaviorRunicControlEffects : EntityBehavior
     public void ActivateStun(int durationMilliseconds)
     {
         if (entity.World.Side != EnumAppSide.Server
-            || durationMilliseconds <= 0 || durationMilliseconds > 86_400_000)
+            || durationMilliseconds <= 0 || durationMilliseconds > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds)
             throw new ArgumentOutOfRangeException(nameof(durationMilliseconds), "RunicMagic stun requires a positive duration.");
 
         stunExpiresAtMilliseconds = Math.Max(
@@ -224,7 +225,7 @@ public sealed class EntityBehaviorRunicControlEffects : EntityBehavior
     public void ActivateRoot(int durationMilliseconds)
     {
         if (entity.World.Side != EnumAppSide.Server
-            || durationMilliseconds <= 0 || durationMilliseconds > 86_400_000)
+            || durationMilliseconds <= 0 || durationMilliseconds > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds)
             throw new ArgumentOutOfRangeException(nameof(durationMilliseconds), "RunicMagic root requires a positive duration.");
 
         rootExpiresAtMilliseconds = Math.Max(rootExpiresAtMilliseconds, entity.World.ElapsedMilliseconds + durationMilliseconds);
@@ -234,7 +235,7 @@ public sealed class EntityBehaviorRunicControlEffects : EntityBehavior
     public void ActivateWaterBreathing(int durationMilliseconds)
     {
         if (entity.World.Side != EnumAppSide.Server
-            || durationMilliseconds <= 0 || durationMilliseconds > 86_400_000)
+            || durationMilliseconds <= 0 || durationMilliseconds > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds)
             throw new ArgumentOutOfRangeException(nameof(durationMilliseconds), "RunicMagic water breathing requires a positive duration.");
 
         waterBreathingExpiresAtMilliseconds = entity.World.ElapsedMilliseconds + durationMilliseconds;
@@ -249,7 +250,7 @@ public sealed class EntityBehaviorRunicControlEffects : EntityBehavior
         // Capped at one day so a restored value passes the duration check in the Activate methods.
         return expiresAtMilliseconds <= nowMilliseconds
             ? 0
-            : Math.Min(expiresAtMilliseconds - nowMilliseconds, 86_400_000);
+            : Math.Min(expiresAtMilliseconds - nowMilliseconds, RunicHardLimits.MaximumPersistentEffectDurationMilliseconds);
     }
 
     /// <summary>Removes RunicMagic's detrimental movement controls.</summary>

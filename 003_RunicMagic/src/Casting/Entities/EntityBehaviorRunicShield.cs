@@ -1,6 +1,7 @@
 using System;
 using RunicMagic.Casting.Persistence;
 using RunicMagic.Casting.Services;
+using RunicMagic.Core;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -45,7 +46,7 @@ public sealed class EntityBehaviorRunicShield : EntityBehavior
         if (entity.World.Side != EnumAppSide.Server || !HasActiveWard()) return null;
         // Remaining time is capped at one day, the same limit TryActivate enforces, so a restore
         // never fails on range.
-        long remaining = Math.Clamp(expiresAtMilliseconds - entity.World.ElapsedMilliseconds, 0L, 86_400_000L);
+        long remaining = Math.Clamp(expiresAtMilliseconds - entity.World.ElapsedMilliseconds, 0L, RunicHardLimits.MaximumPersistentEffectDurationMilliseconds);
         if (remaining <= 0L || !float.IsFinite(absorption) || absorption <= 0f || remainingHits <= 0) return null;
         return new RunicShieldEffectState
         {
@@ -74,7 +75,7 @@ public sealed class EntityBehaviorRunicShield : EntityBehavior
     {
         if (entity.World.Side != EnumAppSide.Server || !float.IsFinite(maximumAbsorption)
             || maximumAbsorption <= 0f || hits <= 0 || hits > 128
-            || durationMilliseconds <= 0 || durationMilliseconds > 86_400_000L
+            || durationMilliseconds <= 0 || durationMilliseconds > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds
             || rgb is < 0 or > 0xFFFFFF)
         {
             // Bad input, including a call from the client side, always throws. An already active

@@ -190,7 +190,7 @@ public static class RunicActiveEffectStateSerializer
             // Dividing the limit avoids overflowing TickDuration * TicksLeft. With 10,000 ticks,
             // each tick may last at most 8,640 ms, one day in total.
             if (poison.TicksLeft > 0 && poison.TickDurationMilliseconds > 0 &&
-                poison.TickDurationMilliseconds > 86_400_000L / poison.TicksLeft)
+                poison.TickDurationMilliseconds > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds / poison.TicksLeft)
                 throw new InvalidOperationException(
                     "Runic poison persisted total duration exceeds the hard effect limit.");
         }
@@ -206,7 +206,7 @@ public static class RunicActiveEffectStateSerializer
     /// </summary>
     private static void ValidateDuration(long duration)
     {
-        if (duration is < 0 or > 86_400_000L)
+        if (duration is < 0 or > RunicHardLimits.MaximumPersistentEffectDurationMilliseconds)
             throw new InvalidOperationException(
                 "Runic persisted effect duration is outside the hard limit.");
     }
