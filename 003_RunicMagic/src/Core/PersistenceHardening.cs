@@ -10,7 +10,7 @@ public static class PersistenceHardening
     public static void ValidateBlob(byte[]? bytes, string label)
     {
         ArgumentNullException.ThrowIfNull(bytes);
-        if (bytes.Length > 67_108_864)
+        if (bytes.Length > RunicHardLimits.MaximumPersistentBlobBytes)
         {
             throw new InvalidOperationException($"{label} exceeds the hard persistence limit ({bytes.Length} bytes).");
         }
@@ -28,7 +28,7 @@ public static class PersistenceHardening
     public static void ValidatePlayerBlob(byte[]? bytes, string label)
     {
         ArgumentNullException.ThrowIfNull(bytes);
-        if (bytes.Length > 2_097_152)
+        if (bytes.Length > RunicHardLimits.MaximumPlayerPersistentBlobBytes)
         {
             throw new InvalidOperationException($"{label} exceeds the hard player-state limit ({bytes.Length} bytes).");
         }
@@ -60,8 +60,8 @@ public static class PersistenceHardening
         ArgumentNullException.ThrowIfNull(quarantine);
         // A blank ID becomes "<missing>". An ID over 128 characters becomes its first 48
         // characters plus "#len=N", so a 200-character ID ends with "#len=200".
-        var boundedId = string.IsNullOrWhiteSpace(id) ? "<missing>" : id.Length <= 128 ? id : $"{id[..Math.Min(48, id.Length)]}#len={id.Length}";
-        if (quarantine.Count >= 1024 && !quarantine.ContainsKey(boundedId))
+        var boundedId = string.IsNullOrWhiteSpace(id) ? "<missing>" : id.Length <= RunicHardLimits.MaximumIdentifierLength ? id : $"{id[..Math.Min(48, id.Length)]}#len={id.Length}";
+        if (quarantine.Count >= RunicHardLimits.MaximumQuarantineEntries && !quarantine.ContainsKey(boundedId))
         {
             var victim = quarantine.Keys.OrderBy(key => key, StringComparer.Ordinal).FirstOrDefault();
             if (victim is not null)
