@@ -228,7 +228,7 @@ public sealed class CharacterKnowledgeService
         return GetOrCreate(characterId).ObservedSpells.Values
             .OrderByDescending(record => record.ObservedAtTotalHours)
             .ThenByDescending(record => record.ObservationId, System.StringComparer.Ordinal)
-            .Take(128)
+            .Take(DiscoveryLimits.MaximumSynchronizedResearchObservations)
             .OrderBy(record => record.ObservedAtTotalHours)
             .ThenBy(record => record.ObservationId, System.StringComparer.Ordinal)
             .Select(record => new ResearchJournalObservationView(record.TokenText, record.DiscoveryTier))
@@ -253,7 +253,7 @@ public sealed class CharacterKnowledgeService
             return new ResearchJournalUpdateResult(ResearchJournalUpdateStatus.InvalidRequest, trimmedTokenText);
         }
 
-        if (trimmedInterpretation.Length > 512)
+        if (trimmedInterpretation.Length > DiscoveryLimits.MaximumResearchInterpretationLength)
             return new ResearchJournalUpdateResult(ResearchJournalUpdateStatus.InterpretationTooLong, trimmedTokenText);
         // HasEncountered does not create the character, so an unknown character gets
         // TokenNotEncountered without a record being added.
@@ -552,7 +552,7 @@ public sealed class CharacterKnowledgeService
         semanticIds = System.Array.Empty<string>();
         error = null;
         if (string.IsNullOrWhiteSpace(tokenText)) { error = "Discovery text is empty."; return false; }
-        if (tokenText.Length > 4096) { error = "Discovery text exceeds the maximum stored length."; return false; }
+        if (tokenText.Length > DiscoveryLimits.MaximumObservedTextLength) { error = "Discovery text exceeds the maximum stored length."; return false; }
         // Passing null separators splits on any whitespace. Runs of spaces and surrounding
         // whitespace produce no empty tokens.
         var tokens = tokenText.Split(default(char[]), System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
@@ -723,7 +723,7 @@ public sealed class CharacterKnowledgeService
                 if (!string.Equals(semanticId, researchEntry.SemanticId, System.StringComparison.Ordinal) ||
                     !character.EncounteredComponents.ContainsKey(semanticId) ||
                     !semantics.TryGet(semanticId, out _) || !lexicon.TryGetToken(semanticId, out _) ||
-                    string.IsNullOrWhiteSpace(researchEntry.Interpretation) || researchEntry.Interpretation.Length > 512)
+                    string.IsNullOrWhiteSpace(researchEntry.Interpretation) || researchEntry.Interpretation.Length > DiscoveryLimits.MaximumResearchInterpretationLength)
                 {
                     throw new System.InvalidOperationException($"Research entry '{semanticId}' is malformed.");
                 }
@@ -750,7 +750,7 @@ public sealed class CharacterKnowledgeService
     /// </summary>
     private static void ValidateStoredIdentifier(string value, string label)
     {
-        if (string.IsNullOrWhiteSpace(value) || value.Length > 160)
+        if (string.IsNullOrWhiteSpace(value) || value.Length > DiscoveryLimits.MaximumIdentifierLength)
             throw new System.InvalidOperationException($"Stored {label} is invalid.");
     }
 
@@ -760,22 +760,22 @@ public sealed class CharacterKnowledgeService
     /// </summary>
     private static void ValidateIdentifier(string value, string parameterName)
     {
-        if (string.IsNullOrWhiteSpace(value) || value.Length > 160)
-            throw new System.ArgumentException($"{parameterName} must contain 1-{160} characters.", parameterName);
+        if (string.IsNullOrWhiteSpace(value) || value.Length > DiscoveryLimits.MaximumIdentifierLength)
+            throw new System.ArgumentException($"{parameterName} must contain 1-{DiscoveryLimits.MaximumIdentifierLength} characters.", parameterName);
     }
 
     private static void ValidateTier(int discoveryTier)
     {
         // The valid tiers are 1 to 4 inclusive.
-        if (discoveryTier < 1 || discoveryTier > 4)
-            throw new System.ArgumentOutOfRangeException(nameof(discoveryTier), $"Discovery tier must be {1}-{4}.");
+        if (discoveryTier < DiscoveryLimits.MinimumTier || discoveryTier > DiscoveryLimits.MaximumTier)
+            throw new System.ArgumentOutOfRangeException(nameof(discoveryTier), $"Discovery tier must be {DiscoveryLimits.MinimumTier}-{DiscoveryLimits.MaximumTier}.");
     }
 
     private static void ValidateTextLengths(string tokenText, string context)
     {
         // Null text and null context are allowed. Only their length is limited.
-        if (tokenText?.Length > 4096) throw new System.ArgumentException("Observed token text is too long.", nameof(tokenText));
-        if (context?.Length > 1024) throw new System.ArgumentException("Discovery context is too long.", nameof(context));
+        if (tokenText?.Length > DiscoveryLimits.MaximumObservedTextLength) throw new System.ArgumentException("Observed token text is too long.", nameof(tokenText));
+        if (context?.Length > DiscoveryLimits.MaximumContextLength) throw new System.ArgumentException("Discovery context is too long.", nameof(context));
     }
 
     private static void ValidateTotalHours(double totalHours)
