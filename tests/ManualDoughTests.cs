@@ -42,6 +42,17 @@ namespace Tests
         }
 
         [Fact]
+        public void DoughThatDoesNotFitIsDropped()
+        {
+            using var s = new HostSession(Mods);
+            FlourAndWater(s);
+            foreach (var key in new[] { 3, 4, 5, 6, 7, 8, 9, 0 }) s.Run("slot " + key, "give game:stick 64");
+            s.Run("scroll 1", "give game:stick 64", "slot 1");
+            Assert.Contains("Dropped 1x Spelt dough", s.Run("hold 1.5"));
+            Assert.Equal(4, Count(s, "game:flour-spelt"));
+        }
+
+        [Fact]
         public void BloodFromALookedAtBarrelGivesBloodDough()
         {
             using var s = new HostSession(Mods);
