@@ -34,6 +34,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ACardTallerThanTheWindowIsDrawnAtItsTop()
+        {
+            using var s = WithChest(new HostSession(Mods), 2, 2);
+            s.Host.Client.RenderImpl.FrameHeight = 100;
+            Assert.Contains("170x106 at 315,0", s.Run("look 2 1 2", "mouse 400 300", $"key {Hold} down", "frame"));
+        }
+
+        [Fact]
         public void TheNearbyToggleShowsBillboardsOverChestsInReach()
         {
             using var s = WithChest(WithChest(WithChest(new HostSession(Mods), 2, 2), 5, 1), 20, 20);
