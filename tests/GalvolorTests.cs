@@ -28,6 +28,15 @@ namespace Tests
         }
 
         [Fact]
+        public void NoTroughIsPlacedInsideAnotherPlayersClaim()
+        {
+            using var s = new HostSession("008_galvolor");
+            s.Run("join Bob", "/land claim new", "tp 6 1 0", "/land claim start", "tp 10 5 10", "/land claim end", "/land claim add", "/land claim save Home");
+            s.Run("place game:planks-oak 5 1 5", "as Bob give galvolor:basetrough", "as Bob use 5 1 5 east");
+            Assert.Equal("air", CodeAt(s, 6, 1, 5));
+        }
+
+        [Fact]
         public void SoilThenMatchingSporesGoIntoTheTrough()
         {
             using var s = new HostSession("008_galvolor");
