@@ -220,7 +220,7 @@ public class ConfigLibSupport
             toApply = true;
         }
 
-        float textSize                = (float)settings.textSize;
+        float textSize                = settings.textSize;
         float textSizeBefore          = textSize;
         ImGui.SliderFloat("text size", ref textSize, (float)GuiStyle.SmallFontSize, (float)GuiStyle.SubNormalFontSize);
         parent.settingsManager.clientSettings.textSize = textSize;
