@@ -23,6 +23,14 @@ namespace Tests
         }
 
         [Fact]
+        public void MobChasingAlongXBreaksTheBlockInItsWay()
+        {
+            using var s = new HostSession("019_EidolonUnchained");
+            var output = s.Run("place game:planks-oak 3 1 0", "place game:planks-oak 3 2 0", "spawn eidolonunchained:eidolon 6.5 1 0.5", "tick 3");
+            Assert.Contains("Dropped 1x Oak planks at 3, 1, 0", output);
+        }
+
+        [Fact]
         public void HardBlockIsLeftStanding()
         {
             using var s = new HostSession("019_EidolonUnchained");
