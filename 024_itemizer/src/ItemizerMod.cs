@@ -86,7 +86,7 @@ namespace itemizer
             if (blockSel == null) return false;
             // Name and description are written after the base placement, whatever it returns. A
             // later pick-block or a tooltip reads them back from the same keys.
-            bool resul = base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack, ref handling);
+            bool placed = base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack, ref handling);
             string itemizerName = byItemStack.Attributes.GetString("itemizerName", "");
             if (itemizerName != "")
             {
@@ -97,7 +97,7 @@ namespace itemizer
             {
                 world.ChunkProvider.GetChunk(blockSel.Position.X / 32, blockSel.Position.Y / 32, blockSel.Position.Z / 32).SetModdata(blockSel.Position + "-itemizerdesc", itemizerDesc);
             }
-            return resul;
+            return placed;
         }
         /// <summary>
         /// The base handler runs first, then this position's data is removed so a later block
@@ -210,23 +210,23 @@ namespace itemizer
         }
         /// <summary>
         /// The first argument is split at its first space into an operation and a value. For
-        /// example, "name Iron Blade" gives Str1 "name" and Str2 "Iron Blade", with a value length
-        /// of 15 - 4 - 1 = 10. With no space, Str2 stays empty.
+        /// example, "name Iron Blade" gives operation "name" and value "Iron Blade", with a value length
+        /// of 15 - 4 - 1 = 10. With no space, value stays empty.
         /// </summary>
         TextCommandResult ItemizerCommand(TextCommandCallingArgs args)
         {
             IPlayer player = args.Caller.Player;
             int indexOfSpace = args[0].ToString().IndexOf(" ");
-            string Str1 = "";
-            string Str2 = "";
+            string operation = "";
+            string value = "";
             if (!args[0].ToString().Contains(" "))
             {
-                Str1 = args[0].ToString();
+                operation = args[0].ToString();
             }
             else
             {
-                Str1 = args[0].ToString().Substring(0, indexOfSpace);
-                Str2 = args[0].ToString().Substring(indexOfSpace + 1, args[0].ToString().Length - Str1.Length - 1);
+                operation = args[0].ToString().Substring(0, indexOfSpace);
+                value = args[0].ToString().Substring(indexOfSpace + 1, args[0].ToString().Length - operation.Length - 1);
             }
             if (player.InventoryManager.ActiveHotbarSlot.Empty)
             {
@@ -237,7 +237,7 @@ namespace itemizer
                 // Marks the held slot so its changed attributes are sent to the client.
                 player.InventoryManager.ActiveHotbarSlot.MarkDirty();
                 
-                bool isMessageNull = Str2 == "" || Str2 == null;
+                bool isMessageNull = value == "" || value == null;
                 // Edits are refused only if the item is locked, the caller lacks gamemode
                 // privilege, and the caller is not the one who locked it. The owner and admins
                 // fall through to any operation.
@@ -245,15 +245,15 @@ namespace itemizer
                 {
                     return TextCommandResult.Error("[Itemizer] This item has been locked by " + Api.World.PlayerByUid(player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerLockedBy", ""))?.PlayerName + ". Only them or someone with gamemode privilege can change or unlock this item.");
                 }
-                switch (Str1)
+                switch (operation)
                 {
                     case "name":
                         if (isMessageNull)
                         {
                             return TextCommandResult.Error("[Itemizer] Please provide a name or desc.");
                         }
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerName", Str2);
-                        return TextCommandResult.Success("[Itemizer] Set name to \"" + Str2 + "\"!");
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerName", value);
+                        return TextCommandResult.Success("[Itemizer] Set name to \"" + value + "\"!");
 
                     case "desc":
                         if (isMessageNull)
@@ -262,7 +262,7 @@ namespace itemizer
                         }
                         // Turns the typed escapes \n, \< and \> into a real newline and angle
                         // brackets, so a single-line chat message can hold markup.
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", Str2.Replace(@"\n", "\n").Replace(@"\<","<").Replace(@"\>",">"));
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", value.Replace(@"\n", "\n").Replace(@"\<","<").Replace(@"\>",">"));
                         return TextCommandResult.Success("[Itemizer] Desc set!");
 
                     case "descline":
@@ -270,9 +270,9 @@ namespace itemizer
                         {
                             return TextCommandResult.Error("[Itemizer] Please provide a name or desc.");
                         }
-                        // Adds Str2 after a "<br>" break. When no description exists yet, the
+                        // Adds value after a "<br>" break. When no description exists yet, the
                         // result begins with "<br>".
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "<br>" + Str2);
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "<br>" + value);
                         return TextCommandResult.Success("[Itemizer] Line added!");
                     case "delname":
                         player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.RemoveAttribute("itemizerName");
@@ -311,7 +311,7 @@ namespace itemizer
 
 
                     default:
-                        return TextCommandResult.Error("[Itemizer] Invalid operaition: \"" + Str1 + "\"");
+                        return TextCommandResult.Error("[Itemizer] Invalid operaition: \"" + operation + "\"");
                 }
             }
         }
