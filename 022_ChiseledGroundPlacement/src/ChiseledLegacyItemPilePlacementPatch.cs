@@ -63,9 +63,9 @@ public static class ChiseledLegacyItemPilePlacementPatch
 
         if (!GroundPlacementSupport.TryResolveSurface(
             blockEntity, blockSel,
-            out var surface, out var wasAlreadyChiseled))
+            out var surface, out var exteriorBoundary))
         {
-            if (wasAlreadyChiseled) return true;
+            if (exteriorBoundary) return true;
             handling = EnumHandHandling.PreventDefault;
             return false;
         }

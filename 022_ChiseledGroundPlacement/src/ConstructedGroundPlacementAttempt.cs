@@ -70,9 +70,9 @@ public static class ChiseledFirepitConstructionPatch
         // chiseled block vanilla handling continues.
         if (!GroundPlacementSupport.TryResolveSurface(
             blockEntity!, blockSel!,
-            out var surface, out var wasAlreadyChiseled))
+            out var surface, out var exteriorBoundary))
         {
-            if (wasAlreadyChiseled) return true;
+            if (exteriorBoundary) return true;
             handHandling = EnumHandHandling.PreventDefault;
             return false;
         }

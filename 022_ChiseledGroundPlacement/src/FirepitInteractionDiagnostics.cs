@@ -102,9 +102,9 @@ public static class FirepitInteractionDiagnostics
 
         if (!GroundPlacementSupport.TryResolveSurface(
             blockEntity, __2,
-            out var surface, out var wasAlreadyChiseled))
+            out var surface, out var exteriorBoundary))
         {
-            if (wasAlreadyChiseled) return true;
+            if (exteriorBoundary) return true;
             __5 = EnumHandHandling.PreventDefault;
             return false;
         }

@@ -16,7 +16,7 @@ public static class GroundAttachmentPatch
     public static bool Prefix(
         IBlockAccessor world, Block block, BlockPos pos, BlockFacing blockFace, ref bool __result)
     {
-        var attachmentSuppressed = GroundPlacementRuntime.AttachmentAllowed(pos, blockFace);
+        var attachmentAllowed = GroundPlacementRuntime.AttachmentAllowed(pos, blockFace);
         // DOWN looks below the attached position; any other face looks above.
         var supportPos = blockFace == BlockFacing.DOWN ? pos.DownCopy() : pos.UpCopy();
         var multiCellSupport =
@@ -26,7 +26,7 @@ public static class GroundAttachmentPatch
             placement.SupportFace == blockFace &&
             GroundPlacementSupport.IsSupportedOnFaceIgnoringBlacklist(block, blockFace);
         // Neither case applies, so vanilla decides.
-        if (!attachmentSuppressed && !multiCellSupport) return true;
+        if (!attachmentAllowed && !multiCellSupport) return true;
 
         __result = true;
         return false;

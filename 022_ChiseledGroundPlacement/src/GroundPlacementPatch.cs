@@ -38,10 +38,10 @@ public static class GroundPlacementPatch
         var supportPos = direction == GroundPlacementDirection.Ceiling ? pos.UpCopy() : pos.DownCopy();
         if (world.BlockAccessor.GetBlockEntity(supportPos) is not BlockEntityMicroBlock support) return true;
 
-        if (!GroundPlacementSupport.TryResolveSurface(support, blockSel, out var resolvedSurface, out var explicitRecess))
+        if (!GroundPlacementSupport.TryResolveSurface(support, blockSel, out var resolvedSurface, out var exteriorBoundary))
         {
-            // With an explicit recess vanilla decides; otherwise the failure is reported here.
-            if (explicitRecess) return true;
+            // On the outer boundary vanilla decides; otherwise the failure is reported here.
+            if (exteriorBoundary) return true;
             failureCode = "chiseledgroundplacement-recessedsurfaceinvalid";
             __result = false;
             return false;
