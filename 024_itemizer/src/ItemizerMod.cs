@@ -5,6 +5,7 @@ using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
@@ -46,7 +47,7 @@ namespace itemizer
             // Mod data is kept on the chunk and keyed by the block position's string form plus a
             // suffix. Dividing by 32 gives the chunk coordinates for 32-block chunks, for example
             // x=70 gives chunk 2.
-            string desc = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32).GetModdata<string>(pos + "-itemizername", "");
+            string desc = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize).GetModdata<string>(pos + "-itemizername", "");
             if (desc != "")
             {
                 sb.Clear();
@@ -58,7 +59,7 @@ namespace itemizer
 
         public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         {
-            string desc = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32).GetModdata<string>(pos + "-itemizerdesc", "");
+            string desc = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize).GetModdata<string>(pos + "-itemizerdesc", "");
             string baseInfo = base.GetPlacedBlockInfo(world, pos, forPlayer);
             // With no stored description the stock info is returned unchanged. Otherwise the
             // description comes first, followed by a blank line.
@@ -90,12 +91,12 @@ namespace itemizer
             string itemizerName = byItemStack.Attributes.GetString("itemizerName", "");
             if (itemizerName != "")
             {
-                world.ChunkProvider.GetChunk(blockSel.Position.X / 32, blockSel.Position.Y / 32, blockSel.Position.Z / 32).SetModdata(blockSel.Position + "-itemizername", itemizerName);
+                world.ChunkProvider.GetChunk(blockSel.Position.X / GlobalConstants.ChunkSize, blockSel.Position.Y / GlobalConstants.ChunkSize, blockSel.Position.Z / GlobalConstants.ChunkSize).SetModdata(blockSel.Position + "-itemizername", itemizerName);
             }
             string itemizerDesc = byItemStack.Attributes.GetString("itemizerDesc", "");
             if (itemizerDesc != "")
             {
-                world.ChunkProvider.GetChunk(blockSel.Position.X / 32, blockSel.Position.Y / 32, blockSel.Position.Z / 32).SetModdata(blockSel.Position + "-itemizerdesc", itemizerDesc);
+                world.ChunkProvider.GetChunk(blockSel.Position.X / GlobalConstants.ChunkSize, blockSel.Position.Y / GlobalConstants.ChunkSize, blockSel.Position.Z / GlobalConstants.ChunkSize).SetModdata(blockSel.Position + "-itemizerdesc", itemizerDesc);
             }
             return placed;
         }
@@ -108,7 +109,7 @@ namespace itemizer
             try
             {
                 base.OnBlockBroken(world, pos, byPlayer, ref handling);
-                IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32);
+                IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize);
                 chunk.RemoveModdata(pos + "-itemizerdesc");
                 chunk.RemoveModdata(pos + "-itemizername");
             }
@@ -126,7 +127,7 @@ namespace itemizer
             {
                 itemStack = itemStack.Clone();
             }
-            IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32);
+            IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize);
             string itemizerDesc = chunk.GetModdata<string>(pos + "-itemizerdesc", "");
             string itemizerName = chunk.GetModdata<string>(pos + "-itemizername", "");
             if (itemizerDesc != "" && itemStack != null)
