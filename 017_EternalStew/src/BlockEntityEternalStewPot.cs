@@ -176,10 +176,9 @@ namespace EternalStew
             // Floors divide by a 32-block chunk size, so negative coordinates map to the correct
             // chunk. For example, X = -1 gives chunk -1, not 0.
             if (pos == null) return new Vec3i();
-            int size = 32;
-            int cx = (int)Math.Floor(pos.X / (double)size);
-            int cy = (int)Math.Floor(pos.Y / (double)size);
-            int cz = (int)Math.Floor(pos.Z / (double)size);
+            int cx = (int)Math.Floor(pos.X / (double)GlobalConstants.ChunkSize);
+            int cy = (int)Math.Floor(pos.Y / (double)GlobalConstants.ChunkSize);
+            int cz = (int)Math.Floor(pos.Z / (double)GlobalConstants.ChunkSize);
             return new Vec3i(cx, cy, cz);
         }
 
