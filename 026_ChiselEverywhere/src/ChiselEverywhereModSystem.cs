@@ -810,6 +810,7 @@ namespace ChiselEverywhere
         {
             if (p.Cuboids == null || p.Cuboids.Length == 0) return;
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             var ov = new ChiselOverlay { Cuboids = p.Cuboids, MaterialCodes = p.MaterialCodes ?? new string[0] };
 
             if (fromPlayer.WorldData.CurrentGameMode != EnumGameMode.Creative)
