@@ -151,7 +151,7 @@ public class acaciasaplingsacked : saplingsackedbase
         // Growth runs only on the server, and only once the current day has passed growthFinalDay.
         // It also needs the nearby chunks loaded and the temperature in range. Otherwise the
         // sapling keeps waiting and retries on the next one-second tick.
-        if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays)
+        if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays)
         {
             if (AreSurroundingChunksLoaded(Pos))
             {

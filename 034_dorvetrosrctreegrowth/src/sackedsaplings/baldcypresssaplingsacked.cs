@@ -173,7 +173,7 @@ public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
 			// Growth happens only on the server, only after the final day has passed, and only
 			// when the 3x3 ring of chunks around the sapling is loaded, because the schematic
 			// reaches several blocks out on X and Z.
-			if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+			if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
 			{
 				if (isTempCheck)
 				{

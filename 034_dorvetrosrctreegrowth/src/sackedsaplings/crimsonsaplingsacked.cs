@@ -157,7 +157,7 @@ public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
 			bool isTempCheck = IsTempCheck(Pos);
 			// Growth needs the server side, a passed final day, the 3x3 ring of surrounding chunks
 			// loaded, and a temperature from -2 to 19 C.
-			if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+			if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
 			{
 				if (isTempCheck)
 				{

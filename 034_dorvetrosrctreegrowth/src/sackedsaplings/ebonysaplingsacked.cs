@@ -162,7 +162,7 @@ public class ebonysaplingsacked : saplingsackedbase
         // Growth needs all three conditions: the final day has passed, neighbouring chunks are
         // loaded, and the temperature is currently in range. If it is too cold, the check simply
         // repeats on later ticks.
-        if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays &&
+        if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays &&
             AreSurroundingChunksLoaded(Pos))
         {
             if (Temp)

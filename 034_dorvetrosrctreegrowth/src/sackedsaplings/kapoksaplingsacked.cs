@@ -140,7 +140,7 @@ public class kapoksaplingsacked : saplingsackedbase
 
         // Growth waits until the final day has passed, the neighbouring chunks are loaded, and the
         // current temperature is inside 15–50C.
-        if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays &&
+        if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays &&
             AreSurroundingChunksLoaded(Pos))
         {
             if (Temp)

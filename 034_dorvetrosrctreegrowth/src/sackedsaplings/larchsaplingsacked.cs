@@ -177,7 +177,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // Growth happens only on the server, strictly after the final day, and only when the
             // neighbouring chunks are loaded, so the schematic is not placed into unloaded
             // terrain. If the temperature is out of range, the check simply repeats next tick.
-            if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+            if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
             {
                 //attempt to grow. 
                 if (tempcheck)

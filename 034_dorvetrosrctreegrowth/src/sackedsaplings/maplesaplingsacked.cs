@@ -177,7 +177,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // Only the server places trees. The day must be strictly past growthFinalDay, and all
             // neighbouring chunks must be loaded so the crown is not cut at a chunk edge. Failing
             // any condition just retries on the next tick.
-            if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+            if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
             {
                 //attempt to grow. 
                 if (tempcheck)

@@ -159,7 +159,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // Growth happens only on the server, and only once the current time is strictly past
             // the final day. With a start of 100.3 and 7 days, that means any time after 107.3.
             // Every failed condition is simply tried again on the next one-second tick.
-            if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays)
+            if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays)
             {
                 // The larger schematics reach up to 18 blocks from the sapling, which can cross
                 // into neighbouring chunks. Placement waits until those chunks are present.

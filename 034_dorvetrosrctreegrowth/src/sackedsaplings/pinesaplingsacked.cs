@@ -191,7 +191,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 // Growth waits until the final day has passed, the nearby chunks are loaded and
                 // the temperature is in range; if any fails, it retries on the next one-second
                 // tick.
-                if (growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+                if (growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
                 {
                     if (IsTempCheckBoolean)
                     {

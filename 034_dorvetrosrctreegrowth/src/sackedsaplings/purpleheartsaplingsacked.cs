@@ -173,7 +173,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             {
                 // All three conditions must hold on the same tick; a cold or unloaded area only
                 // delays growth.
-                if (growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+                if (growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
                 {
                     if (IsTempCheckBoolean)
                     {
