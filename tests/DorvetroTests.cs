@@ -91,6 +91,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ASaplingWithoutSoilDoesNotGrow()
+        {
+            using var s = new HostSession(Mod);
+            s.Run("place dorvetro:redwoodsack-north 2 1 -3", "tick 2");
+            Assert.Equal("dorvetro:redwoodsack-north", CodeAt(s, 2, 1, -3));
+        }
+
+        [Fact]
         public void TooWarmASaplingDoesNotGrow()
         {
             using var s = new HostSession(Mod);

@@ -76,6 +76,17 @@ namespace Tests
         }
 
         [Fact]
+        public void LookingIntoTheEmptiedChestDoesNotPutOffTheRestock()
+        {
+            using var s = new HostSession("035_obvivik");
+            var pos = GenerateHollows(s)[0];
+            s.Run("use " + At(pos));
+            for (int i = 0; i < 4; i++) if (!Chest(s, pos)[i].Empty) s.Run("take " + i);
+            s.Run("close", "hours 100", "use " + At(pos), "close");
+            Assert.Contains("ObviVik: Chest at " + pos + " refilled.", s.Run("hours 30"));
+        }
+
+        [Fact]
         public void BreakingDropsTheContents()
         {
             using var s = new HostSession("035_obvivik");
