@@ -282,17 +282,17 @@ namespace VSRoofing
                 {
                     for (int horIdx = maxRow - txAmount; horIdx < maxRow; horIdx++)
                     {
-                        var tesseroid = $"main/{cornerInfo.Placement.ToString().ToLower()}/{vIdx}/{horIdx}/*";
+                        var elementPath = $"main/{cornerInfo.Placement.ToString().ToLower()}/{vIdx}/{horIdx}/*";
                         // Duplicate piece codes are not added twice.
-                        if (!selectiveElements.Contains(tesseroid)) selectiveElements.Add(tesseroid);
+                        if (!selectiveElements.Contains(elementPath)) selectiveElements.Add(elementPath);
                     }
                 }
                 else
                 {
                     for (int horIdx = 0; horIdx < txAmount; horIdx++)
                     {
-                        var tesseroid = $"main/{cornerInfo.Placement.ToString().ToLower()}/{vIdx}/{horIdx}/*";
-                        if (!selectiveElements.Contains(tesseroid)) selectiveElements.Add(tesseroid);
+                        var elementPath = $"main/{cornerInfo.Placement.ToString().ToLower()}/{vIdx}/{horIdx}/*";
+                        if (!selectiveElements.Contains(elementPath)) selectiveElements.Add(elementPath);
                     }
                 }
             }
