@@ -310,15 +310,15 @@ namespace VSRoofing
                     {
                         // Inner corners use three-voxel steps and everything else uses two. This
                         // divides the 16-voxel block into 5 or 8 steps.
-                        var halmeIdx = RoofCornerType != AutoSlopeCornerType.Inner ? 2 : 3;
+                        var stepSize = RoofCornerType != AutoSlopeCornerType.Inner ? 2 : 3;
                         // Element dimensions derived from roof state:
                         //   actualMaxCol : effective element size along the vIdx axis, scaled for half-slabs
                         //                  (slopes 1–2) by (4 - Slope) and full toward the eave (slopes 3–5).
-                        //   maxRow   : element size along the horIdx axis, scaled by `halmeIdx`
+                        //   maxRow   : element size along the horIdx axis, scaled by `stepSize`
                         //              (triple for inner corners, double otherwise).
                         //   taper    : 1..3 around the roof profile (slopes 1–2 → taper in, 3 → flat, 4–5 → taper out).
-                        var actualMaxCol = Math.Max(4 - Info.Slope, 1) * halmeIdx;
-                        var maxRow = Math.Max(Info.Slope - 2, 1) * halmeIdx;
+                        var actualMaxCol = Math.Max(4 - Info.Slope, 1) * stepSize;
+                        var maxRow = Math.Max(Info.Slope - 2, 1) * stepSize;
                         var taper = Math.Abs(Info.Slope - 3) + 1;
                         // COL_DEPTH_HEIGHT_OFFSET is indexed by [Slope - 1, placement], so
                         // placement must be a valid column of that table.
@@ -326,16 +326,16 @@ namespace VSRoofing
                         var heightOffset = COL_DEPTH_HEIGHT_OFFSET[Info.Slope - 1, (int)Info.Placement].Item2 * 16f;
                         bool isCw = BlockFacing.FromCode(Block.Variant["side"]).GetCCW() == BlockFacing.FromCode(CornerInfo?.Direction);
                         // Eave roofs start farther apart, inner corners even further
-                        var initialIdx = RoofType == AutoRoofType.Eave ? 16 / halmeIdx / 2 : 0;
+                        var initialIdx = RoofType == AutoRoofType.Eave ? 16 / stepSize / 2 : 0;
                         // The box index starts at the skipped step count divided by taper, so it
                         // lines up with the steps already skipped.
-                        var vIdx = RoofType == AutoRoofType.Eave ? 16 / halmeIdx / 2 / taper : 0;
-                        for (; initialIdx < 16 / halmeIdx; initialIdx += taper, vIdx++)
+                        var vIdx = RoofType == AutoRoofType.Eave ? 16 / stepSize / 2 / taper : 0;
+                        for (; initialIdx < 16 / stepSize; initialIdx += taper, vIdx++)
                         {
                             var x1 = Info.Slope <= 3 ? vIdx * actualMaxCol / 16f : (vIdx * actualMaxCol + depthOffset) / 16f;
                             // On steep slopes the last box is stretched to the block edge so the
                             // top closes without a gap.
-                            var x2 = Info.Slope <= 3 ? 1 : vIdx == (16 / halmeIdx - 1) / taper ? 1 : (vIdx * actualMaxCol + actualMaxCol + depthOffset) / 16f;
+                            var x2 = Info.Slope <= 3 ? 1 : vIdx == (16 / stepSize - 1) / taper ? 1 : (vIdx * actualMaxCol + actualMaxCol + depthOffset) / 16f;
                             var y1 = Info.Slope <= 3 ? (vIdx * maxRow + (vIdx == 0 ? 0 : heightOffset)) / 16f : 0;
                             var y2 = Info.Slope <= 3 ? (vIdx * maxRow + maxRow + heightOffset) / 16f : (vIdx * maxRow + maxRow) / 16f;
                             var z1 = 0f;
@@ -391,7 +391,7 @@ namespace VSRoofing
                     break;
                 case AutoRoofType.Ridge:
                     {
-                        var halmeIdx = 2;
+                        var stepSize = 2;
                         AutoSlopeInfo?[] info;
                         // A ridge with no recorded faces is treated as two faces on either side of
                         // the block's side, both with this block's own slope info.
@@ -412,18 +412,18 @@ namespace VSRoofing
                             var secondaryCcw = info[BlockFacing.ALLFACES[face].GetCCW().Index];
                             var secondaryCw = info[BlockFacing.ALLFACES[face].GetCW().Index];
 
-                            var actualMaxCol = Math.Max(4 - pi.Slope, 1) * halmeIdx;
-                            var maxRow = Math.Max(pi.Slope - 2, 1) * halmeIdx;
+                            var actualMaxCol = Math.Max(4 - pi.Slope, 1) * stepSize;
+                            var maxRow = Math.Max(pi.Slope - 2, 1) * stepSize;
                             var taper = Math.Abs(pi.Slope - 3) + 1;
                             var depthOffset = COL_DEPTH_HEIGHT_OFFSET[pi.Slope - 1, (int)pi.Placement].Item1 * 16f;
                             var heightOffset = COL_DEPTH_HEIGHT_OFFSET[pi.Slope - 1, (int)pi.Placement].Item2 * 16f;
 
                             var vIdx = 0;
                             var horIdx = 0;
-                            while (vIdx < 16 / halmeIdx)
+                            while (vIdx < 16 / stepSize)
                             {
                                 var x1 = pi.Slope <= 3 ? horIdx * actualMaxCol / 16f : (horIdx * actualMaxCol + depthOffset) / 16f;
-                                var x2 = pi.Slope <= 3 ? 0.5f : horIdx == (16 / halmeIdx - 1) / taper ? 0.5f : (horIdx * actualMaxCol + actualMaxCol + depthOffset) / 16f;
+                                var x2 = pi.Slope <= 3 ? 0.5f : horIdx == (16 / stepSize - 1) / taper ? 0.5f : (horIdx * actualMaxCol + actualMaxCol + depthOffset) / 16f;
                                 var y1 = pi.Slope <= 3 ? (horIdx * maxRow + (horIdx == 0 ? 0 : heightOffset)) / 16f : 0;
                                 var y2 = pi.Slope <= 3 ? (horIdx * maxRow + maxRow + heightOffset) / 16f : (horIdx * maxRow + maxRow) / 16f;
                                 var z1 = 0f;
@@ -441,7 +441,7 @@ namespace VSRoofing
 
                                 // Shallow slopes stop partway. For slope 1, 16 / 2 / 2 / 3 = 1, so
                                 // the loop ends after the second box.
-                                if (pi.Slope < 4 && vIdx >= 16 / halmeIdx / 2 / (4 - pi.Slope)) break;
+                                if (pi.Slope < 4 && vIdx >= 16 / stepSize / 2 / (4 - pi.Slope)) break;
 
                                 vIdx += taper;
                                 horIdx++;
