@@ -274,10 +274,10 @@ namespace VSRoofing
 								{
 									// Alternates are inserted first so their baked variants exist
 									// in the atlas alongside the main texture.
-									capi.BlockTextureAtlas.GetOrInsertTexture(texture, out int codepointless, out var texturePositionless);
+									capi.BlockTextureAtlas.GetOrInsertTexture(texture, out _, out _);
 								}
 							}
-							capi.BlockTextureAtlas.GetOrInsertTexture(cTexture, out int codepoint, out texturePosition);
+							capi.BlockTextureAtlas.GetOrInsertTexture(cTexture, out _, out texturePosition);
 							return texturePosition;
 						}
 						else
@@ -291,10 +291,10 @@ namespace VSRoofing
 								{
 									foreach (var texture in cTexture.Alternates)
 									{
-										capi.BlockTextureAtlas.GetOrInsertTexture(texture, out int codepointless, out var texturePositionless);
+										capi.BlockTextureAtlas.GetOrInsertTexture(texture, out _, out _);
 									}
 								}
-								capi.BlockTextureAtlas.GetOrInsertTexture(cTexture, out int codepoint, out texturePosition);
+								capi.BlockTextureAtlas.GetOrInsertTexture(cTexture, out _, out texturePosition);
 							}, "");
 						}
 					}
