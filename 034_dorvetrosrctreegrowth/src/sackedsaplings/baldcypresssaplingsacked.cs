@@ -235,7 +235,7 @@ private void DoGrow()
     }
     
 	// The upper bound is exclusive, so this yields 1 to 5, one value per variant below.
-	int randomints = (int)random.Next(1, 6);
+	int randomints = random.Next(1, 6);
 	
 	
 	string current_tree = "";

@@ -215,7 +215,7 @@ private void DoGrow()
     }
     
 	// The upper bound is exclusive, so this yields 1 to 3.
-	int randomints = (int)random.Next(1, 4);
+	int randomints = random.Next(1, 4);
 	
 	
 	string current_tree = "";
