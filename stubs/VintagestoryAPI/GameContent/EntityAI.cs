@@ -147,8 +147,8 @@ namespace Vintagestory.GameContent
             double dx = TargetEntity.Pos.X - entity.Pos.X, dz = TargetEntity.Pos.Z - entity.Pos.Z;
             double dist = Math.Sqrt(dx * dx + dz * dz);
             if (dist > seekingRange) return false;
-            // Facing along (-sin yaw, cos yaw).
-            entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(-dx, dz);
+            // Facing along (sin yaw, cos yaw).
+            entity.Pos.Yaw = entity.ServerPos.Yaw = (float)Math.Atan2(dx, dz);
             entity.Controls.Forward = dist > 1.5;
             if (!entity.Controls.Forward) return true;
             double step = Math.Min(moveSpeed * dt, dist - 1.5);
