@@ -65,6 +65,32 @@ namespace Tests
         }
 
         [Fact]
+        public void ANewWorldTakesPrintsWhereTheLastOneHadThem()
+        {
+            using (var first = new HostSession(Mod))
+            {
+                first.Run(Ground(140));
+                first.Run("walk 140 1 5");
+                Assert.Equal(5, Prints(first.Run("frame")));
+            }
+            using var s = new HostSession(Mod);
+            s.Run(Ground(140));
+            s.Run("walk 140 1 5");
+            Assert.Equal(5, Prints(s.Run("frame")));
+        }
+
+        [Fact]
+        public void CustomPrintsAreDrawnAtLowResolution()
+        {
+            using var s = new DataSession(new() { ["Footprints-Client.json"] = "{ \"ConfigVersion\": 2, \"CustomPlayerPrints\": true, \"LowResolution\": true }" }, Mod);
+            s.Run(Ground(160));
+            s.Run("walk 160 1 5");
+            var frame = s.Run("frame");
+            Assert.Equal(5, Prints(frame));
+            Assert.Contains("texture footprints:textures/decals/custom.png", frame);
+        }
+
+        [Fact]
         public void PrintsNeedASurfaceMaterialUnderfoot()
         {
             using var s = new HostSession(Mod);
