@@ -84,6 +84,19 @@ namespace Tests
         }
 
         [Fact]
+        public void HoursSpentInTheColdAreNotMadeUpWhenItWarms()
+        {
+            using var s = new HostSession("011_evrevo");
+            s.Run(FilledHive);
+            s.Run("give game:flower-catmint-free", "use 2 1 -3", "tick 4");
+            s.Host.Temperature = -5;
+            s.Run("place game:farmland-dry-high 3 0 -3", "hours 24");
+            s.Host.Temperature = 20;
+            s.Run("tick 4");
+            Assert.Equal("air", CodeAt(s, 3, 1, -3));
+        }
+
+        [Fact]
         public void AGlassRoofedRoomGrowsFlowersBelowFreezing()
         {
             using var s = new HostSession("011_evrevo");
