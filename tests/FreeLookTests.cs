@@ -32,6 +32,15 @@ namespace Tests
         }
 
         [Fact]
+        public void WithoutMouseSmoothingTheCameraFollowsTheMouseAtOnce()
+        {
+            using var s = Fresh();
+            s.Host.Client.SettingsImpl.Int.Set("mouseSmoothing", 0, false);
+            s.Run("key freeLook down", "mouse 100 0", "frame");
+            Assert.Equal(0.1f, OffsetYaw(s), 4);
+        }
+
+        [Fact]
         public void OffsetRelaxesAfterReleaseAndIsClamped()
         {
             using var s = Fresh();
