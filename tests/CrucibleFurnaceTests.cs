@@ -225,6 +225,14 @@ namespace Tests
         }
 
         [Fact]
+        public void TheFurnaceBlockIsDrawnUnderItsCruciblesAndCoke()
+        {
+            using var s = new HostSession(Mod);
+            s.Run(LoadedFurnace());
+            Assert.Matches(@"Mesh cruciblefurnace:cruciblefurnaceblock at 5, 1, 5: .* \+ block", s.Run("frame"));
+        }
+
+        [Fact]
         public void BrokenAssemblyGivesBackCrucibleMetalAndFlux()
         {
             using var s = new HostSession(Mod);
