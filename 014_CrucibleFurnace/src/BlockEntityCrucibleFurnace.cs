@@ -689,7 +689,7 @@ namespace CrucibleFurnace
 
         #endregion
 
-        #region Meshing (Phase 5)
+        #region Meshing
 
         /// <summary>
         /// Tries to generate the mesh for rendering crucibles and coke layers.
