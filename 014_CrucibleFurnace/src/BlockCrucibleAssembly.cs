@@ -35,7 +35,7 @@ namespace CrucibleFurnace
             var interactions = new List<WorldInteraction>();
 
             // Add metal instructions (right-click with metal, or shift+right-click 5 bits)
-            if (be.MetalUnits < 600)
+            if (be.MetalUnits < BlockEntityCrucibleAssembly.MaxMetalUnits)
             {
                 // An empty MetalType means no metal yet, so both steel and blister steel are
                 // offered; once one is chosen only its own items stay listed.

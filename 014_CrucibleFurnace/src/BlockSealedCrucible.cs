@@ -16,8 +16,8 @@ namespace CrucibleFurnace
         /// </summary>
         public static int GetSteelUnits(ItemStack? stack)
         {
-            if (stack?.Attributes == null) return 600;
-            return stack.Attributes.GetInt("steelUnits", 600);
+            if (stack?.Attributes == null) return BlockEntityCrucibleFurnace.SteelUnitsPerCrucible;
+            return stack.Attributes.GetInt("steelUnits", BlockEntityCrucibleFurnace.SteelUnitsPerCrucible);
         }
 
         /// <summary>
