@@ -116,13 +116,13 @@ public static class BeeHiveKilnPowderPilePatch
         var extraHeatReceived = hoursHeatReceived - heatNeeded;
 
         // Stays 0 below burn temperature, so no conversion happens on such a tick.
-        var cooldt = 0f;
+        var firedHours = 0f;
         if (temp >= BlockEntityBeeHiveKiln.ItemBurnTemperature && extraHeatReceived > 0)
         {
             // Progress lives on the stack attribute, so it survives reloads and travels with the
             // item.
-            cooldt = stack.Attributes.GetFloat("hoursHeatReceived") + extraHeatReceived;
-            stack.Attributes.SetFloat("hoursHeatReceived", cooldt);
+            firedHours = stack.Attributes.GetFloat("hoursHeatReceived") + extraHeatReceived;
+            stack.Attributes.SetFloat("hoursHeatReceived", firedHours);
         }
 
         slot.MarkDirty();
@@ -130,7 +130,7 @@ public static class BeeHiveKilnPowderPilePatch
         kiln.Api.World.BlockAccessor.MarkBlockDirty(pile.Pos);
 
         // When fully cooked, replace the item with cooked output in the pile
-        if (cooldt >= BlockEntityBeeHiveKiln.ItemBurnTimeHours)
+        if (firedHours >= BlockEntityBeeHiveKiln.ItemBurnTimeHours)
         {
             ConvertPileItemToBurned(kiln, pile, slot, doorOpen);
         }
