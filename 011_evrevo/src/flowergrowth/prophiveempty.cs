@@ -24,8 +24,8 @@ namespace evrevo.src.flowergrowth
                 // The facing is the last dash segment of the current block path, so "-south" gives
                 // "south". A path without a dash falls back to "north".
                 string dir = parts?.Length > 1 ? parts[^1] : "north";
-                string hiveunfilled = $"evrevo:prophivefilled-{dir}";
-                var hiveblock = world.GetBlock(new AssetLocation(hiveunfilled));
+                string hivefilled = $"evrevo:prophivefilled-{dir}";
+                var hiveblock = world.GetBlock(new AssetLocation(hivefilled));
 
                 if (hiveblock != null)
                 {
