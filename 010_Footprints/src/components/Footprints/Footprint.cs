@@ -124,12 +124,12 @@ public class Footprint
 
         var side = leftFoot ? 1 : -1;
         var center = rightDir * (stepOffset * side);
-        var strampedPos = new Vec3d(origPos.X + center.X, origPos.Y, origPos.Z + center.Y);
+        var stampedPos = new Vec3d(origPos.X + center.X, origPos.Y, origPos.Z + center.Y);
 
         var blockX = (int)Math.Floor(origPos.X);
         var blockZ = (int)Math.Floor(origPos.Z);
 
-        var localCenterXY = new Vec2d(strampedPos.X - blockX, strampedPos.Z - blockZ);
+        var localCenterXY = new Vec2d(stampedPos.X - blockX, stampedPos.Z - blockZ);
 
         Vec2d[] corners =
         [
@@ -153,7 +153,7 @@ public class Footprint
             }
         }
 
-        return strampedPos.ToVec3f();
+        return stampedPos.ToVec3f();
     }
 
     public static Vec3f ProcessPos(Vec3f pos, Entity entity)
