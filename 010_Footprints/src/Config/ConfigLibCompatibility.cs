@@ -266,8 +266,8 @@ public class ConfigLibCompatibility
     // Remove is disabled at one item, so the list is never emptied here. selectedIndex may point
     // past the end (both pages share the materials selection, and Defaults or Restore can shorten
     // the list); Remove then takes the last item.
-    bool disabled2 = (list.Count <= 1);
-    if (disabled2)
+    bool removeDisabled = (list.Count <= 1);
+    if (removeDisabled)
       ImGui.BeginDisabled();
     if (ImGui.Button(Lang.Get($"footprints:Remove{suffix}")))
     {
@@ -284,7 +284,7 @@ public class ConfigLibCompatibility
         selectedIndex = list.Count - 1;
       }
     }
-    if (disabled2)
+    if (removeDisabled)
       ImGui.EndDisabled();
 
     ImGui.SameLine();
