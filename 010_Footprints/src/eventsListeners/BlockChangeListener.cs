@@ -13,9 +13,8 @@ internal class BlockChangeListener
     /// </summary>
     public static void OnBlockChanged(BlockPos pos, Block? oldBlock)
     {
-        Block? Block = oldBlock;
         // Replacing tall grass leaves the ground intact, so its prints are kept.
-        if(Block?.Code != null && StringUtil.StartsWithFast(Block.Code.ToString(), "game:tallgrass"))
+        if(oldBlock?.Code != null && StringUtil.StartsWithFast(oldBlock.Code.ToString(), "game:tallgrass"))
             return;
         if (FootprintRenderer.footprintsByBlock.TryGetValue(pos.UpCopy(1), out List<components.Footprints.Footprint>? footprintsUp))
         {
