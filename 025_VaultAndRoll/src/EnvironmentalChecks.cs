@@ -33,8 +33,7 @@ namespace VaultAndRoll
             }
 
             // If player is mounted on something => disallow
-            var epl = player as EntityPlayer;
-            if (epl != null && epl.MountedOn != null)
+            if (player.MountedOn != null)
             {
                 capi?.TriggerIngameError(typeof(EnvironmentalChecks), "vault_blocked_mounted", "You can't do this mounted.");
                 return false;
@@ -48,8 +47,7 @@ namespace VaultAndRoll
             }
 
             // disallow vaulting while swimming or wading in water
-            var epl2 = player as EntityPlayer;
-            bool inWater = (epl2 != null && (epl2.CurrentControls & EnumEntityActivity.Swim) != 0) || player.FeetInLiquid;
+            bool inWater = (player.CurrentControls & EnumEntityActivity.Swim) != 0 || player.FeetInLiquid;
             if (inWater)
             {
                 capi?.TriggerIngameError(typeof(EnvironmentalChecks), "vault_blocked_water", "You can't do this in water.");

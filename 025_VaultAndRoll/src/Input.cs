@@ -56,7 +56,7 @@ namespace VaultAndRoll
         /// </summary>
         private bool OnVaultHotKey(KeyCombination e)
         {
-            var player = capi?.World?.Player?.Entity as EntityPlayer;
+            var player = capi?.World?.Player?.Entity;
             if (player == null) return false;
 
             if (!player.OnGround)

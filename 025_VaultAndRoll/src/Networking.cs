@@ -86,7 +86,7 @@ namespace VaultAndRoll
         // Starts the vault animation on the sending player's entity so observers see it.
         private static void OnVaultAnimServer(IServerPlayer fromPlayer, VaultAnimPacket msg)
         {
-            var player = fromPlayer?.Entity as EntityPlayer;
+            var player = fromPlayer?.Entity;
             if (player == null) return;
             if (msg.Start) player.StartAnimation("vault");
         }
@@ -94,18 +94,14 @@ namespace VaultAndRoll
         private static void OnRollAnimServer(IServerPlayer fromPlayer, RollAnimPacket msg)
         {
             // Mirror the animation to other clients.
-            var player = fromPlayer?.Entity as EntityPlayer;
+            var player = fromPlayer?.Entity;
             if (player == null) return;
 
             if (msg.Start) player.StartAnimation(msg.Code);
 
-            // Entity may be null in unusual cases; guard existing code.
-            var epl = player as EntityPlayer;
-            if (epl == null) return;
-
             // Mark the roll activities so fall damage can be reduced while they run.
-            if (msg.Start && msg.Code == "airroll") epl.SetActivityRunning(RollPrepActivityKey, PrepWindowMs);
-            if (msg.Start && msg.Code == "roll")    epl.SetActivityRunning(RollConfirmActivityKey, ConfirmWindowMs);
+            if (msg.Start && msg.Code == "airroll") player.SetActivityRunning(RollPrepActivityKey, PrepWindowMs);
+            if (msg.Start && msg.Code == "roll")    player.SetActivityRunning(RollConfirmActivityKey, ConfirmWindowMs);
         }
 
         // Send a small "start" packet; the server only plays the animation.

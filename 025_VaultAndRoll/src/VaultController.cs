@@ -84,7 +84,7 @@ namespace VaultAndRoll
         public void Toggle()
         {
             if (capi == null) return;
-            var player = capi.World?.Player?.Entity as EntityPlayer;
+            var player = capi.World?.Player?.Entity;
             if (player == null) return;
 
             // check if player is on cooldown
@@ -170,7 +170,7 @@ namespace VaultAndRoll
                 return;
             }
 
-            var player = capi.World?.Player?.Entity as EntityPlayer;
+            var player = capi.World?.Player?.Entity;
             if (player == null)
             {
                 StopTick();
