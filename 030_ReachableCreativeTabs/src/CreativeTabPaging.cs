@@ -199,22 +199,21 @@ internal static class CreativeTabPaging
         }
 
         DialogPagingState state = DialogStates.GetValue(tabState.Dialog, _ => new DialogPagingState());
-        // Despite the name, this is the position within the current page, e.g. index 20 at start
-        // 16 gives 4.
-        int absoluteIndex = index - state.RightPageStart;
-        if (absoluteIndex < 0 || absoluteIndex >= RightPageSize)
+        // The position within the current page, e.g. index 20 at start 16 gives 4.
+        int pageIndex = index - state.RightPageStart;
+        if (pageIndex < 0 || pageIndex >= RightPageSize)
         {
             return false;
         }
 
         GuiTab[] pageTabs = tabState.PageTabs;
         // Rejects positions past a short page and positions holding navigation tabs.
-        if (absoluteIndex >= pageTabs.Length || pageTabs[absoluteIndex].DataInt < 0)
+        if (pageIndex >= pageTabs.Length || pageTabs[pageIndex].DataInt < 0)
         {
             return false;
         }
 
-        index = absoluteIndex;
+        index = pageIndex;
         return true;
     }
 
