@@ -35,8 +35,7 @@ public abstract class QuariNiaRenderer : IRenderer, IDisposable
         this.capi = capi;
         // A single triangle with corners at -1 and 3 covers the whole -1..1 clip square, so no
         // diagonal seam is drawn and it uses one primitive instead of two.
-        var meshData = EntireScreenMesh();
-        mesh = capi.Render.UploadMesh(meshData);
+        mesh = capi.Render.UploadMesh(EntireScreenMesh());
     }
 
     // Builds a mesh data object representing a large triangle covering the entire screen in clip space.
