@@ -542,9 +542,9 @@ namespace ChiselEverywhere
             if (bs?.Position == null || bs.HitPosition == null) return false;
             if (!ClientOverlays.TryGetValue(bs.Position, out var ov) || ov == null || ov.IsEmpty) return false;
 
-            int hx = ClampVoxel((int)Math.Floor(bs.HitPosition.X * 16.0));
-            int hy = ClampVoxel((int)Math.Floor(bs.HitPosition.Y * 16.0));
-            int hz = ClampVoxel((int)Math.Floor(bs.HitPosition.Z * 16.0));
+            int hx = ClampVoxel((int)Math.Floor(bs.HitPosition.X * OverlayVoxels.GRID));
+            int hy = ClampVoxel((int)Math.Floor(bs.HitPosition.Y * OverlayVoxels.GRID));
+            int hz = ClampVoxel((int)Math.Floor(bs.HitPosition.Z * OverlayVoxels.GRID));
             Vec3i hit = new Vec3i(hx, hy, hz);
 
             Vec3i place = hit;
@@ -606,9 +606,9 @@ namespace ChiselEverywhere
                 if (dx * dx + dy * dy + dz * dz > reachSq) continue;
                 OverlayVoxels.ToVoxels(ov.Cuboids, out var solid, out _);
                 if (!OverlayVoxels.RayMarch(cam, dir, pos, solid, out var hit, out var place)) continue;
-                double bx = pos.X + (hit.X + 0.5) / 16.0 - cam.X;
-                double by = pos.Y + (hit.Y + 0.5) / 16.0 - cam.Y;
-                double bz = pos.Z + (hit.Z + 0.5) / 16.0 - cam.Z;
+                double bx = pos.X + (hit.X + 0.5) / OverlayVoxels.GRID - cam.X;
+                double by = pos.Y + (hit.Y + 0.5) / OverlayVoxels.GRID - cam.Y;
+                double bz = pos.Z + (hit.Z + 0.5) / OverlayVoxels.GRID - cam.Z;
                 double along = (bx * dir.X + by * dir.Y + bz * dir.Z) * invLen;
                 if (along < 0 || along > reach) continue;
                 if (best != null && along >= best.T) continue;
@@ -895,7 +895,7 @@ namespace ChiselEverywhere
 
             int size = p.Size;
             if (size < 1) size = 1;
-            if (size > 16) size = 16;
+            if (size > OverlayVoxels.GRID) size = OverlayVoxels.GRID;
 
             byte fill = 0;
             bool changed = OverlayVoxels.SetBlock(solid, mats, new Vec3i(p.Vx, p.Vy, p.Vz), size, p.Add, fill);
