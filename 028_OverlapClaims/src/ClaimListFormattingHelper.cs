@@ -26,7 +26,7 @@ namespace OverlapClaims
         /// </summary>
         public static void TryAugmentExistingLandListResult(object resultObj, string playerUid)
         {
-            var _overlapStart = OverlapClaimsModSystem.StartTiming();
+            var startedAt = OverlapClaimsModSystem.StartTiming();
             if (resultObj == null || string.IsNullOrWhiteSpace(playerUid))
             {
                 return;
@@ -71,7 +71,7 @@ namespace OverlapClaims
             // only when a writable text member accepted the new value.
             if (!string.Equals(originalText, augmentedText) && TrySetResultText(resultObj, augmentedText))
             {
-                OverlapClaimsModSystem.Log(OverlapClaimsModSystem.AppendElapsed($"Augmented /land list for {playerUid}", _overlapStart));
+                OverlapClaimsModSystem.Log(OverlapClaimsModSystem.AppendElapsed($"Augmented /land list for {playerUid}", startedAt));
             }
         }
 
