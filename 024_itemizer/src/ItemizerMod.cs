@@ -5,6 +5,7 @@ using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Util;
@@ -46,7 +47,7 @@ namespace itemizer
             // Mod data is kept on the chunk and keyed by the block position's string form plus a
             // suffix. Dividing by 32 gives the chunk coordinates for 32-block chunks, for example
             // x=70 gives chunk 2.
-            string desc = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32).GetModdata<string>(pos + "-itemizername", "");
+            string desc = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize).GetModdata<string>(pos + "-itemizername", "");
             if (desc != "")
             {
                 sb.Clear();
@@ -58,7 +59,7 @@ namespace itemizer
 
         public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         {
-            string desc = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32).GetModdata<string>(pos + "-itemizerdesc", "");
+            string desc = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize).GetModdata<string>(pos + "-itemizerdesc", "");
             string baseInfo = base.GetPlacedBlockInfo(world, pos, forPlayer);
             // With no stored description the stock info is returned unchanged. Otherwise the
             // description comes first, followed by a blank line.
@@ -86,18 +87,18 @@ namespace itemizer
             if (blockSel == null) return false;
             // Name and description are written after the base placement, whatever it returns. A
             // later pick-block or a tooltip reads them back from the same keys.
-            bool resul = base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack, ref handling);
+            bool placed = base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack, ref handling);
             string itemizerName = byItemStack.Attributes.GetString("itemizerName", "");
             if (itemizerName != "")
             {
-                world.ChunkProvider.GetChunk(blockSel.Position.X / 32, blockSel.Position.Y / 32, blockSel.Position.Z / 32).SetModdata(blockSel.Position + "-itemizername", itemizerName);
+                world.ChunkProvider.GetChunk(blockSel.Position.X / GlobalConstants.ChunkSize, blockSel.Position.Y / GlobalConstants.ChunkSize, blockSel.Position.Z / GlobalConstants.ChunkSize).SetModdata(blockSel.Position + "-itemizername", itemizerName);
             }
             string itemizerDesc = byItemStack.Attributes.GetString("itemizerDesc", "");
             if (itemizerDesc != "")
             {
-                world.ChunkProvider.GetChunk(blockSel.Position.X / 32, blockSel.Position.Y / 32, blockSel.Position.Z / 32).SetModdata(blockSel.Position + "-itemizerdesc", itemizerDesc);
+                world.ChunkProvider.GetChunk(blockSel.Position.X / GlobalConstants.ChunkSize, blockSel.Position.Y / GlobalConstants.ChunkSize, blockSel.Position.Z / GlobalConstants.ChunkSize).SetModdata(blockSel.Position + "-itemizerdesc", itemizerDesc);
             }
-            return resul;
+            return placed;
         }
         /// <summary>
         /// The base handler runs first, then this position's data is removed so a later block
@@ -108,7 +109,7 @@ namespace itemizer
             try
             {
                 base.OnBlockBroken(world, pos, byPlayer, ref handling);
-                IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32);
+                IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize);
                 chunk.RemoveModdata(pos + "-itemizerdesc");
                 chunk.RemoveModdata(pos + "-itemizername");
             }
@@ -126,7 +127,7 @@ namespace itemizer
             {
                 itemStack = itemStack.Clone();
             }
-            IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / 32, pos.Y / 32, pos.Z / 32);
+            IWorldChunk chunk = world.ChunkProvider.GetChunk(pos.X / GlobalConstants.ChunkSize, pos.Y / GlobalConstants.ChunkSize, pos.Z / GlobalConstants.ChunkSize);
             string itemizerDesc = chunk.GetModdata<string>(pos + "-itemizerdesc", "");
             string itemizerName = chunk.GetModdata<string>(pos + "-itemizername", "");
             if (itemizerDesc != "" && itemStack != null)
@@ -210,23 +211,23 @@ namespace itemizer
         }
         /// <summary>
         /// The first argument is split at its first space into an operation and a value. For
-        /// example, "name Iron Blade" gives Str1 "name" and Str2 "Iron Blade", with a value length
-        /// of 15 - 4 - 1 = 10. With no space, Str2 stays empty.
+        /// example, "name Iron Blade" gives operation "name" and value "Iron Blade", with a value length
+        /// of 15 - 4 - 1 = 10. With no space, value stays empty.
         /// </summary>
         TextCommandResult ItemizerCommand(TextCommandCallingArgs args)
         {
             IPlayer player = args.Caller.Player;
             int indexOfSpace = args[0].ToString().IndexOf(" ");
-            string Str1 = "";
-            string Str2 = "";
+            string operation = "";
+            string value = "";
             if (!args[0].ToString().Contains(" "))
             {
-                Str1 = args[0].ToString();
+                operation = args[0].ToString();
             }
             else
             {
-                Str1 = args[0].ToString().Substring(0, indexOfSpace);
-                Str2 = args[0].ToString().Substring(indexOfSpace + 1, args[0].ToString().Length - Str1.Length - 1);
+                operation = args[0].ToString().Substring(0, indexOfSpace);
+                value = args[0].ToString().Substring(indexOfSpace + 1, args[0].ToString().Length - operation.Length - 1);
             }
             if (player.InventoryManager.ActiveHotbarSlot.Empty)
             {
@@ -237,7 +238,7 @@ namespace itemizer
                 // Marks the held slot so its changed attributes are sent to the client.
                 player.InventoryManager.ActiveHotbarSlot.MarkDirty();
                 
-                bool isMessageNull = Str2 == "" || Str2 == null;
+                bool isMessageNull = value == "" || value == null;
                 // Edits are refused only if the item is locked, the caller lacks gamemode
                 // privilege, and the caller is not the one who locked it. The owner and admins
                 // fall through to any operation.
@@ -245,15 +246,15 @@ namespace itemizer
                 {
                     return TextCommandResult.Error("[Itemizer] This item has been locked by " + Api.World.PlayerByUid(player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerLockedBy", ""))?.PlayerName + ". Only them or someone with gamemode privilege can change or unlock this item.");
                 }
-                switch (Str1)
+                switch (operation)
                 {
                     case "name":
                         if (isMessageNull)
                         {
                             return TextCommandResult.Error("[Itemizer] Please provide a name or desc.");
                         }
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerName", Str2);
-                        return TextCommandResult.Success("[Itemizer] Set name to \"" + Str2 + "\"!");
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerName", value);
+                        return TextCommandResult.Success("[Itemizer] Set name to \"" + value + "\"!");
 
                     case "desc":
                         if (isMessageNull)
@@ -262,7 +263,7 @@ namespace itemizer
                         }
                         // Turns the typed escapes \n, \< and \> into a real newline and angle
                         // brackets, so a single-line chat message can hold markup.
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", Str2.Replace(@"\n", "\n").Replace(@"\<","<").Replace(@"\>",">"));
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", value.Replace(@"\n", "\n").Replace(@"\<","<").Replace(@"\>",">"));
                         return TextCommandResult.Success("[Itemizer] Desc set!");
 
                     case "descline":
@@ -270,9 +271,9 @@ namespace itemizer
                         {
                             return TextCommandResult.Error("[Itemizer] Please provide a name or desc.");
                         }
-                        // Adds Str2 after a "<br>" break. When no description exists yet, the
+                        // Adds value after a "<br>" break. When no description exists yet, the
                         // result begins with "<br>".
-                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "<br>" + Str2);
+                        player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.SetString("itemizerDesc", player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("itemizerDesc", "") + "<br>" + value);
                         return TextCommandResult.Success("[Itemizer] Line added!");
                     case "delname":
                         player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.RemoveAttribute("itemizerName");
@@ -311,7 +312,7 @@ namespace itemizer
 
 
                     default:
-                        return TextCommandResult.Error("[Itemizer] Invalid operaition: \"" + Str1 + "\"");
+                        return TextCommandResult.Error("[Itemizer] Invalid operaition: \"" + operation + "\"");
                 }
             }
         }

@@ -542,9 +542,9 @@ namespace ChiselEverywhere
             if (bs?.Position == null || bs.HitPosition == null) return false;
             if (!ClientOverlays.TryGetValue(bs.Position, out var ov) || ov == null || ov.IsEmpty) return false;
 
-            int hx = ClampVoxel((int)Math.Floor(bs.HitPosition.X * 16.0));
-            int hy = ClampVoxel((int)Math.Floor(bs.HitPosition.Y * 16.0));
-            int hz = ClampVoxel((int)Math.Floor(bs.HitPosition.Z * 16.0));
+            int hx = ClampVoxel((int)Math.Floor(bs.HitPosition.X * OverlayVoxels.GRID));
+            int hy = ClampVoxel((int)Math.Floor(bs.HitPosition.Y * OverlayVoxels.GRID));
+            int hz = ClampVoxel((int)Math.Floor(bs.HitPosition.Z * OverlayVoxels.GRID));
             Vec3i hit = new Vec3i(hx, hy, hz);
 
             Vec3i place = hit;
@@ -606,9 +606,9 @@ namespace ChiselEverywhere
                 if (dx * dx + dy * dy + dz * dz > reachSq) continue;
                 OverlayVoxels.ToVoxels(ov.Cuboids, out var solid, out _);
                 if (!OverlayVoxels.RayMarch(cam, dir, pos, solid, out var hit, out var place)) continue;
-                double bx = pos.X + (hit.X + 0.5) / 16.0 - cam.X;
-                double by = pos.Y + (hit.Y + 0.5) / 16.0 - cam.Y;
-                double bz = pos.Z + (hit.Z + 0.5) / 16.0 - cam.Z;
+                double bx = pos.X + (hit.X + 0.5) / OverlayVoxels.GRID - cam.X;
+                double by = pos.Y + (hit.Y + 0.5) / OverlayVoxels.GRID - cam.Y;
+                double bz = pos.Z + (hit.Z + 0.5) / OverlayVoxels.GRID - cam.Z;
                 double along = (bx * dir.X + by * dir.Y + bz * dir.Z) * invLen;
                 if (along < 0 || along > reach) continue;
                 if (best != null && along >= best.T) continue;
@@ -810,6 +810,7 @@ namespace ChiselEverywhere
         {
             if (p.Cuboids == null || p.Cuboids.Length == 0) return;
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             var ov = new ChiselOverlay { Cuboids = p.Cuboids, MaterialCodes = p.MaterialCodes ?? new string[0] };
 
             if (fromPlayer.WorldData.CurrentGameMode != EnumGameMode.Creative)
@@ -884,6 +885,7 @@ namespace ChiselEverywhere
         void EditVoxelImpl(IServerPlayer fromPlayer, EditVoxelPacket p)
         {
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             var dict = GetChunkOverlays(pos);
             if (dict == null) return;
             int idx = ToLocalIndex(pos);
@@ -893,7 +895,7 @@ namespace ChiselEverywhere
 
             int size = p.Size;
             if (size < 1) size = 1;
-            if (size > 16) size = 16;
+            if (size > OverlayVoxels.GRID) size = OverlayVoxels.GRID;
 
             byte fill = 0;
             bool changed = OverlayVoxels.SetBlock(solid, mats, new Vec3i(p.Vx, p.Vy, p.Vz), size, p.Add, fill);
@@ -913,6 +915,24 @@ namespace ChiselEverywhere
             SaveChunkOverlays(dict, pos);
         }
 
+        // tool, game mode, reach and claim checks for an overlay cell edit
+        bool MayEditCell(IServerPlayer player, BlockPos pos)
+        {
+            var ep = player?.Entity;
+            if (ep == null) return false;
+            var mode = player.WorldData.CurrentGameMode;
+            if (mode == EnumGameMode.Spectator) return false;
+            var held = player.InventoryManager?.ActiveHotbarSlot?.Itemstack;
+            if (mode != EnumGameMode.Creative && !(held?.Collectible is ItemChiselCE && ItemChiselCE.IsEnabled(held))) return false;
+            double ex = ep.Pos.X + ep.LocalEyePos.X, ey = ep.Pos.Y + ep.LocalEyePos.Y, ez = ep.Pos.Z + ep.LocalEyePos.Z;
+            double dx = Math.Max(0, Math.Max(pos.X - ex, ex - (pos.X + 1)));
+            double dy = Math.Max(0, Math.Max(pos.Y - ey, ey - (pos.Y + 1)));
+            double dz = Math.Max(0, Math.Max(pos.Z - ez, ez - (pos.Z + 1)));
+            double range = player.WorldData.PickingRange;
+            if (dx * dx + dy * dy + dz * dz > range * range) return false;
+            return sapi.World.Claims.TryAccess(player, pos, EnumBlockAccessFlags.BuildOrBreak);
+        }
+
         void OnEditOverlay(IServerPlayer fromPlayer, EditOverlayPacket p)
         {
             try { EditOverlayImpl(fromPlayer, p); }
@@ -922,12 +942,14 @@ namespace ChiselEverywhere
         void EditOverlayImpl(IServerPlayer fromPlayer, EditOverlayPacket p)
         {
             var pos = new BlockPos(p.X, p.Y, p.Z);
+            if (!MayEditCell(fromPlayer, pos)) return;
             if (p.Clear)
             {
                 SetOverlay(pos, null);
                 sapi.Logger.Notification("[chiseleverywhere] cleared overlay at " + pos);
                 return;
             }
+            if (fromPlayer.WorldData.CurrentGameMode != EnumGameMode.Creative) return;
             string material = "game:rock-granite";
             var held = fromPlayer.InventoryManager?.ActiveHotbarSlot?.Itemstack;
             var heldBlock = held?.Block;

@@ -173,7 +173,7 @@ public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
 			// Growth happens only on the server, only after the final day has passed, and only
 			// when the 3x3 ring of chunks around the sapling is loaded, because the schematic
 			// reaches several blocks out on X and Z.
-			if (Api.Side == EnumAppSide.Server && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
+			if (Api.Side == EnumAppSide.Server && growthDays > 0 && growthFinalDay < Api.World.Calendar.TotalDays && AreSurroundingChunksLoaded(Pos))
 			{
 				if (isTempCheck)
 				{
@@ -235,7 +235,7 @@ private void DoGrow()
     }
     
 	// The upper bound is exclusive, so this yields 1 to 5, one value per variant below.
-	int randomints = (int)random.Next(1, 6);
+	int randomints = random.Next(1, 6);
 	
 	
 	string current_tree = "";
