@@ -109,6 +109,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ABrokenConfigFileIsLeftAsItIsAndABrokenStateFileKeepsTheConfig()
+        {
+            var broken = DataWith("{ \"ColumnsUnderCursor\": 1, ");
+            using (new HostSession(broken, Mods))
+                Assert.Equal("{ \"ColumnsUnderCursor\": 1, ", File.ReadAllText(Path.Combine(broken.FullName, "ModConfig", "chestpreview.json")));
+            var data = DataWith("{ \"ColumnsUnderCursor\": 1 }");
+            File.WriteAllText(Path.Combine(data.FullName, "ModConfig", "chestpreview-state.json"), "{ \"PreviewToggleActive\": tru");
+            using var s = WithChest(new HostSession(data, Mods), 2, 2);
+            Assert.Contains("92x198", s.Run("look 2 1 2", "mouse 400 300", $"key {Hold} down", "frame"));
+        }
+
+        [Fact]
         public void TheConfigLibPageChangesSettingsLive()
         {
             using var s = WithChest(new HostSession(Mods), 2, 2);

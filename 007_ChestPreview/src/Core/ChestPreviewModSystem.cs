@@ -108,11 +108,12 @@ namespace ChestPreview.Core
 
         public Config LoadClientConfig(ICoreClientAPI api)
         {
-            Config loadedConfig;
+            Config loadedConfig = null;
+            bool configUnreadable = false;
             try
             {
                 // A missing file yields null, so defaults are used; anything that throws falls
-                // through to the catch, which keeps fresh defaults.
+                // through to the catch, which uses fresh defaults only if the config itself failed.
                 loadedConfig = api.LoadModConfig<Config>(CONFIG_FILENAME) ?? new Config();
                 State loadedState = api.LoadModConfig<State>(STATE_FILENAME) ?? new State();
                 State.PreviewNearbyToggleActive = loadedState.PreviewNearbyToggleActive;
@@ -123,7 +124,8 @@ namespace ChestPreview.Core
             {
                 this.Mod.Logger.Error("Error while loading config.");
                 this.Mod.Logger.Error(ex);
-                loadedConfig = new Config();
+                configUnreadable = loadedConfig == null;
+                loadedConfig ??= new Config();
             }
 
             // Any unknown or missing mode string becomes OnHoveredContainer, not the UnderCursor
@@ -142,8 +144,12 @@ namespace ChestPreview.Core
             // Self-assignment: the radius is stored back as loaded, with no range check.
             loadedConfig.PreviewNearbyRadius = loadedConfig.PreviewNearbyRadius;
 
-            // Writing both files back creates them on first run and persists the sanitized values.
-            api.StoreModConfig(loadedConfig, CONFIG_FILENAME);
+            // Writing both files back creates them on first run and persists the sanitized values;
+            // an unreadable config file is left untouched so the user can correct it.
+            if (!configUnreadable)
+            {
+                api.StoreModConfig(loadedConfig, CONFIG_FILENAME);
+            }
             api.StoreModConfig(State, STATE_FILENAME);
 
             return loadedConfig;
