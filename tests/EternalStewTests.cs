@@ -238,6 +238,22 @@ namespace Tests
         }
 
         [Fact]
+        public void APotInAFirepitLeavesWhatItCannotHoldInTheCookingSlots()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "eternalstew-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "ModConfig"));
+            File.WriteAllText(Path.Combine(dir, "ModConfig", "eternalstew_config.json"), "{ \"max-ingredient-items\": 8 }");
+            using var s = new HostSession(new[] { "017_EternalStew" }, dir);
+            s.Run("place game:firepit 3 1 3", "give eternalstew:eternalstewpot", "use 3 1 3", "slot 2", "use 3 1 3", "slot 3", "give game:bucket", "fill game:waterportion 1000");
+            s.Run(Repeat("use 3 1 3", 10));
+            s.Run("tick 20", "slot 4", "give game:vegetable-carrot 10");
+            s.Run(Repeat("use 3 1 3", 10));
+            Assert.Contains("Cooking: 10x Carrot", Info(s, "3 1 3"));
+            s.Run("tick 250");
+            Assert.Contains("Cooking: 2x Carrot", Info(s, "3 1 3"));
+        }
+
+        [Fact]
         public void APreparedMealIsStirredInOnlyWhileSneaking()
         {
             using var s = LitStoveWithPot();

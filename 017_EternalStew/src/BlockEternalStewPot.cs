@@ -400,8 +400,8 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
     }
 
     /// <summary>
-    /// The cooking slots are cleared before folding. The clones taken above carry the contents into
-    /// the stew.
+    /// The cooking slots' own stacks are folded into the stew. A slot is cleared only once the
+    /// stew has taken all of its stack; what it does not take stays in the slot.
     /// </summary>
     public override void DoSmelt(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot, ItemSlot outputSlot)
     {
@@ -413,22 +413,22 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
         if (data == null) return;
 
         ItemStack[] rawStacks = cookingSlotsProvider.Slots?
-            .Select(slot => slot?.Itemstack?.Clone())
+            .Select(slot => slot?.Itemstack)
             .Where(stack => stack != null && stack.StackSize > 0)
             .ToArray() ?? Array.Empty<ItemStack>();
 
         if (rawStacks.Length == 0)
             return;
 
-        // Consume the cooking slot contents; they are folded into the stew data.
+        CompleteCookIntoData(world, data, rawStacks);
+
+        // Clear the cooking slots the stew took all of; the rest keep what it did not take.
         foreach (ItemSlot slot in cookingSlotsProvider.Slots)
         {
             if (slot?.Itemstack == null) continue;
-            slot.Itemstack = null;
+            if (slot.Itemstack.StackSize <= 0) slot.Itemstack = null;
             slot.MarkDirty();
         }
-
-        CompleteCookIntoData(world, data, rawStacks);
         SaveStewData(potStack, data);
         inputSlot.MarkDirty();
     }
@@ -520,8 +520,9 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
         ItemStack[] rawStacks,
         bool markKeptWarmState = true)
     {
-        // Folds cooked stacks into the stew's pools, up to the solid cap. Stacks that would harm
-        // or give nothing are skipped. If nothing is accepted the stew is left untouched.
+        // Folds cooked stacks into the stew's pools, up to the solid cap, and takes what it folds
+        // in out of the given stacks. Stacks that would harm or give nothing are skipped. If
+        // nothing is accepted the stew and the stacks are left untouched.
         if (world == null || data == null || rawStacks == null || rawStacks.Length == 0) return;
 
         float ingredientCap = EsConfig.Current?.MaxIngredientItems ?? 64f;
@@ -563,6 +564,7 @@ public class BlockEternalStewPot : BlockCookingContainer, IContainedInteractable
             addedIngredients.Add(accepted);
             addedContentUnits += acceptedItems;
             remainingCapacity -= acceptedItems;
+            rawStack.StackSize -= acceptedItems;
         }
 
         if (addedContentUnits <= 0.0001f) return;
